@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.SocialPlatforms;
+
+public class FacebookUIBlock : LinkAccountUIBlock<FacebookLinkAccount>
+{
+	public override LinkAccountBase<FacebookLinkAccount> GetLinkPlatform()
+	{
+		return AccountManager<FacebookLinkAccount>.AccountInstance;
+	}
+}

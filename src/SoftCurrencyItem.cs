@@ -1,0 +1,11 @@
+public class SoftCurrencyItem : Item
+{
+    public SoftCurrencyItem()
+    {
+        _type = ItemType.SoftCurrencyItem;
+    }
+
+	public override void ApplyEffect(TankController tank)
+	{
+	}
+}
