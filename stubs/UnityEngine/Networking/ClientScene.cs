@@ -176,8 +176,8 @@ namespace UnityEngine.Networking
       GameObject go = null;
       SpawnDelegate handler;
       GameObject prefab;
-      if (_spawnHandlers.TryGetValue(assetId, out handler)) go = handler(position, assetId);
-      else if (_prefabs.TryGetValue(assetId, out prefab)) go = Object.Instantiate(prefab, position, rotation);
+      if (_prefabs.TryGetValue(assetId, out prefab) && prefab) go = Object.Instantiate(prefab, position, rotation);
+      else if (_spawnHandlers.TryGetValue(assetId, out handler)) go = handler(position, assetId);
       else
       {
         if (LogFilter.logError) Debug.LogError("Failed to spawn server object, did you forget to add it to the NetworkManager? assetId=" + assetId + " netId=" + netId);
