@@ -17,7 +17,6 @@ namespace UnityEngine.Networking
     public static NetworkConnection readyConnection { get; private set; }
     public static bool ready { get; private set; }
     public static List<PlayerController> localPlayers { get { return _localPlayers; } }
-    public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get { return _objects; } }
 
     /// <summary>Tells the server this client is ready for spawned objects; there is one ready connection.</summary>
     public static bool Ready(NetworkConnection conn)

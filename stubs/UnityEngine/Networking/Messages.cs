@@ -25,8 +25,6 @@ namespace UnityEngine.Networking
       msg.Deserialize(reader);
       return msg;
     }
-
-    public void ReadMessage<TMsg>(TMsg msg) where TMsg : MessageBase { msg.Deserialize(reader); }
   }
 
   /// <summary>The engine's own message ids; game messages use higher ids.</summary>

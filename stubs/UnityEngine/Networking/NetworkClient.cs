@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
     }
 
     public static List<NetworkClient> allClients { get { return _allClients; } }
-    public static bool active { get { return _allClients.Count > 0; } }
 
     public NetworkConnection connection { get { return _connection; } }
     public bool isConnected { get { return _connection != null && _connection.isConnected; } }
@@ -37,7 +36,6 @@ namespace UnityEngine.Networking
     public int serverPort { get; private set; }
 
     public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { _handlers[msgType] = handler; }
-    public void UnregisterHandler(short msgType) { _handlers.Remove(msgType); }
 
     /// <summary>Connects in the background; the Connect handler runs on the loop once connected, the Disconnect handler
     /// if the connection cannot be made.</summary>

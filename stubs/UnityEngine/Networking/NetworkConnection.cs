@@ -32,8 +32,6 @@ namespace UnityEngine.Networking
     public List<PlayerController> playerControllers { get { return _playerControllers; } }
 
     public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { _handlers[msgType] = handler; }
-    public void UnregisterHandler(short msgType) { _handlers.Remove(msgType); }
-    public bool CheckHandler(short msgType) { return _handlers.ContainsKey(msgType); }
 
     public virtual bool Send(short msgType, MessageBase msg) { return SendByChannel(msgType, msg, Channels.DefaultReliable); }
     public virtual bool SendUnreliable(short msgType, MessageBase msg) { return SendByChannel(msgType, msg, Channels.DefaultUnreliable); }

@@ -23,8 +23,6 @@ namespace UnityEngine.Networking
     public int Position { get { return (int)_stream.Position; } }
     public int Length { get { return (int)_stream.Length; } }
 
-    public void SeekZero() { _stream.Position = 0; }
-
     public byte ReadByte() { return _reader.ReadByte(); }
     public short ReadInt16() { return _reader.ReadInt16(); }
     public ushort ReadUInt16() { return _reader.ReadUInt16(); }

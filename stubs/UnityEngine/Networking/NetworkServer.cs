@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
     /// <summary>The remote connections, indexed by connectionId (slot 0 and the slots of closed ones are null).</summary>
     public static ReadOnlyCollection<NetworkConnection> connections { get { return _connections.AsReadOnly(); } }
     public static List<NetworkConnection> localConnections { get { return _localConnections; } }
-    public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get { return _objects; } }
 
     /// <summary>Starts listening on the port (0 picks a free one, then given by listenPort).</summary>
     public static bool Listen(int serverPort)
@@ -133,7 +132,6 @@ namespace UnityEngine.Networking
     }
 
     public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) { _handlers[msgType] = handler; }
-    public static void UnregisterHandler(short msgType) { _handlers.Remove(msgType); }
 
     private static IEnumerable<NetworkConnection> AllConnections()
     {
@@ -151,13 +149,6 @@ namespace UnityEngine.Networking
       bool result = true;
       foreach (NetworkConnection conn in AllConnections()) result &= conn.SendBytes(msgType, channelId, payload);
       return result;
-    }
-
-    public static void SendToClient(int connectionId, short msgType, MessageBase msg)
-    {
-      if (connectionId >= 0 && connectionId < _connections.Count && _connections[connectionId] != null)
-        _connections[connectionId].Send(msgType, msg);
-      else if (LogFilter.logError) Debug.LogError("Failed to send message to connection ID '" + connectionId + ", not found in connection list");
     }
 
     // ----- ready, players -----

@@ -12,10 +12,7 @@ namespace UnityEngine.Networking
 
     public NetworkWriter() { _writer = new BinaryWriter(_stream, new UTF8Encoding(false)); }
 
-    public int Position { get { return (int)_stream.Position; } }
-
     public byte[] ToArray() { return _stream.ToArray(); }
-    public byte[] AsArray() { return ToArray(); }
 
     public void Write(byte value) { _writer.Write(value); }
     public void Write(short value) { _writer.Write(value); }
@@ -45,10 +42,6 @@ namespace UnityEngine.Networking
 
     public void Write(NetworkInstanceId value) { Write(value.Value); }
     public void Write(NetworkSceneId value) { Write(value.Value); }
-
-    /// <summary>Writes count bytes of the buffer with no length; the reader must know it (ReadBytes).</summary>
-    public void Write(byte[] buffer, int count) { _writer.Write(buffer, 0, count); }
-    public void Write(byte[] buffer, int offset, int count) { _writer.Write(buffer, offset, count); }
 
     /// <summary>Writes a length, then the bytes (ReadBytesAndSize); a null buffer reads back as null.</summary>
     public void WriteBytesAndSize(byte[] buffer, int count)
