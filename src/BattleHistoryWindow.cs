@@ -1,4 +1,3 @@
-using ProfileServer.Server.ModelsShared;
 using System;
 using GameScreen;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Central;
 using Framework;
 using System;
 using UnityEngine;

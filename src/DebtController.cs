@@ -1,4 +1,3 @@
-using GameContainer;
 using System.Linq;
 using UnityEngine;
 

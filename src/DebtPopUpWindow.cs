@@ -1,8 +1,5 @@
 using UnityEngine;
-using Gpm.WebView;
-using GameContainer;
 using UnityEngine.UI;
-using ClansServer;
 using BRIBEVEL.Modules;
 
 /// <summary>

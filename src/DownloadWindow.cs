@@ -1,5 +1,4 @@
 using UnityEngine;
-using GameContainer;
 using TankNetwork;
 using UnityEngine.UI;
 

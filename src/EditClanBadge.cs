@@ -1,6 +1,4 @@
 using UnityEngine;
-using ClansServer;
-using GameContainer;
 
 public class EditClanBadge : GameScreen.Window
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using Framework;
-using GameContainer;
 using UnityEngine.SocialPlatforms;
 using GooglePlayGames;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityQueryDictionary;
 using TankNetwork;
 
 public class EnergyBar : WorldToScreenHudItem

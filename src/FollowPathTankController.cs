@@ -1,4 +1,3 @@
-using RDG;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;

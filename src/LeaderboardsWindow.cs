@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using EnhancedUI.EnhancedScroller;
 using Framework;
-using Framework.Commons;
 using GameScreen;
 using BRIBEVEL.Modules;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using BRIBEVEL;
-using OBROFEN.Server;
 using UnityEngine;
 using UnityEngine.UI;
 using BRIBEVEL.Modules;

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using GameScreen;
 using BRIBEVEL;
-using OBROFEN.Server;
 using System;
 using System.Collections;
 using System.Collections.Generic;

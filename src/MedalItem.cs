@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using BRIBEVEL;
-using OBROFEN.Server;
 
 public class MedalItem : MonoBehaviour
 {

@@ -1,7 +1,6 @@
 using UnityEngine.UI;
 using UnityEngine;
 using BRIBEVEL;
-using OBROFEN.Server;
 using BRIBEVEL.Modules;
 
 public class MedalRequirementWindow : GameScreen.Window

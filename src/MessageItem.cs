@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using OBROFEN.Server;
 using BRIBEVEL;
 
 public class MessageItem : MonoBehaviour

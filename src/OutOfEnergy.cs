@@ -6,7 +6,6 @@ using System;
 using BRIBEVEL.Modules;
 using BRIBEVEL.Frontend;
 
-using DG.DeInspektor.Attributes;
 
 [Serializable]
 public class BuyPackEvent : UnityEvent<PackItemData> { }

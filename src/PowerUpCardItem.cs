@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core;
-using Rewired;
 using BRIBEVEL.Modules;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using User.Inventory;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Shared.Extensions;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Networking;

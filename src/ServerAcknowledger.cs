@@ -1,5 +1,4 @@
 using Framework;
-using Logic;
 using Snapshot;
 using System.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using Framework;
 using GameScreen;
-using HandlerResponses.Purchase;
 
 /// <summary>
 /// Store first page button action

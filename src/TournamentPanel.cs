@@ -4,7 +4,6 @@ using System.Linq;
 using Framework;
 using GameScreen;
 using BRIBEVEL.Modules;
-using UI;
 using User.Inventory;
 using UnityEngine;
 using UnityEngine.Events;

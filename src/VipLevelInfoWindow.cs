@@ -3,7 +3,6 @@ using BRIBEVEL.Games.LoS;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 using System;
 using BRIBEVEL.Survey;
 

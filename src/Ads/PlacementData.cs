@@ -4,7 +4,6 @@ using UnityEngine;
 using Framework;
 using Utils;
 using Utils.Extensions;
-using IO;
 
 
 namespace Ads

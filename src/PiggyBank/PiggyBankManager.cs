@@ -1,6 +1,5 @@
 namespace PiggyBank
 {
-  using FullSerializer;
   using Framework;
   using System;
   using System.Collections;

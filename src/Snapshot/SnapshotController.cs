@@ -1,11 +1,9 @@
 using UnityEngine;
-using TankSchemaSystem;
 using Framework;
 using AssetSystem;
 using System.Collections;
 using System;
 using System.Collections.Generic;
-using ModulesWarMachines;
 
 namespace Snapshot {
 public class SnapshotController : MonoBehaviour {
