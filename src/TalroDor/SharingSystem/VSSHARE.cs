@@ -1,3 +1,4 @@
+// Stand-in for the VSSHARE screenshot-sharing plugin's API (TalroDor.SharingSystem).
 using Framework;
 using UnityEngine;
 
@@ -10,8 +11,8 @@ namespace TalroDor.SharingSystem {
     }
 
     /// <summary>
-    /// Stand-in for the screenshot-sharing plugin's API: keeps the last screenshot and the state of
-    /// its share button. There is no renderer, so a screenshot is a blank screen-sized texture.
+    /// Keeps the last screenshot and the state of its share button. There is no renderer, so a
+    /// screenshot is a blank screen-sized texture.
     /// </summary>
     public static class VSSHARE
     {
