@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using User;
-using User.Inventory;
+using static User.Inventory;
 
 public static class AdviseSuggestion
 {	

@@ -4,8 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using BRIBEVEL.Modules;
-using TankPartId = TankData.PartCollection.Part.Name;
 using UnityEngine;
+using static Store;
 
 public class Analytics
 {
@@ -1674,8 +1674,17 @@ public class Analytics
 		AnalyticsEventX.AttemptBuyProduct (order);
 	}
 
+	private const string SessionCountKey = "SessionCount";
+
+	/// <summary>
+	/// Sessions started on this device, this one included.
+	/// </summary>
+	public static int SessionCount { get { return PlayerPrefs.GetInt(SessionCountKey, 0); } }
+
 	public static void StartSession()
 	{
+		PlayerPrefs.SetInt(SessionCountKey, SessionCount + 1);
+		PlayerPrefs.Save();
 		AnalyticsEventX.StartSession ();
 	}
 

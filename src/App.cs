@@ -6,7 +6,7 @@ using Fabric.Crashlytics;
 using Framework;
 using ModulesSniper.CameraPlugin;
 using SimpleJson;
-using Store;
+using static Store;
 using TankNetwork;
 using UnityEngine;
 using UnityEngine.Advertisements;
@@ -15,11 +15,11 @@ using User;
 using AssetSystem;
 using GameScreen;
 using HandlerResponses;
+using ClanWrapper = HandlerResponses.ClanWrapper;
 using TempAABB;
 using PiggyBank;
 
 using Ads;
-using PackReward = HandlerResponses.Metagame.PackReward;
 
 public class App : AppBase<App>
 {
@@ -58,6 +58,7 @@ public class App : AppBase<App>
 	{
 		Kick,
 		MultipleConnection,
+		Default = Kick,
 	}
 
 	public class ClanWarSyncBattleConfig
@@ -498,7 +499,7 @@ public class App : AppBase<App>
 
 	public static TempAABB.AABB AABBGroup {get {return Instance._aabbGroup;}}
 	public static AppState State { get { return Instance.GetAppState(); } }
-	public static Store.Store Store { get { return Instance.GetComponent<Store.Store>(); } }
+	public static global::Store Store { get { return Instance.GetComponent<global::Store>(); } }
 	public static RemoteOffersManager RemoteOffersManager { get { return Instance.GetComponent<RemoteOffersManager>(); } }
 
 
@@ -2554,7 +2555,7 @@ public class App : AppBase<App>
 			scList.Add(new Store.SkipDeliveryCost(System.TimeSpan.FromSeconds(skipDeliveryCost.time_sec), skipDeliveryCost.cost_seconds));
 		}
 
-		var store = GetComponent<Store.Store>();
+		var store = GetComponent<global::Store>();
 		store.SkipDeliveryCosts = scList;
 		overriden(store);
 

@@ -1,5 +1,5 @@
 using GameScreen;
-using User.Inventory;
+using static User.Inventory;
 using UnityEngine;
 
 public class AttributesInfoWindow : Window {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using Store;
+using static Store;
 using BRIBEVEL.Modules;
 using RankData = Snapshot.RankData;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using GameScreen;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils;
+using static Utils;
 
 /// <summary>
 /// One reward-screen crate slot. State is recomputed from the profile slot by HandleState; Update

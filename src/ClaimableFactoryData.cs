@@ -1,4 +1,4 @@
-using Store;
+using static Store;
 using System.Collections.Generic;
 using UnityEngine;
 

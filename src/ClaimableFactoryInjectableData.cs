@@ -1,4 +1,4 @@
-using User.LocalProfile;
+using static User.LocalProfile;
 
 /// <summary>
 /// Factory whose output depends on profile data given through InjectData; GetInjectDataType names

@@ -14,7 +14,9 @@ public class ClanWarSyncBattleCell : MonoBehaviour
     {
         WIN,
         LOSS,
-        EMPTY
+        EMPTY,
+        VICTORY = WIN,
+        DEFEAT = LOSS
     }
 
     [SerializeField]

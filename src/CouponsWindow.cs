@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GameScreen;
-using Store;
+using static Store;
 using UnityEngine;
 using UnityEngine.UI;
 

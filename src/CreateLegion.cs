@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using GameScreen;
 using Metagame;
-using MetagameHandlerClient;
+using static MetagameHandlerClient;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Store;
+using static Store;
 
 public class CurrencyRewardItem : MonoBehaviour
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HandlerResponses;
-using HandlerResponses.Metagame;
+using static HandlerResponses.Metagame;
 using UnityEngine;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 using GameScreen;
 
-using Store;
+using static Store;
 
 using UnityEngine;
 

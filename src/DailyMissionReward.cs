@@ -6,6 +6,11 @@ using System.Collections.Generic;
 /// </summary>
 public class DailyMissionReward : MonoBehaviour
 {
+    /// <summary>
+    /// Reward shown by kind; the value is the diamond icon it shows.
+    /// </summary>
+    public enum RewardType { HardCurrency = 1 }
+
     [SerializeField] private GameObject _diamonds1;
     [SerializeField] private GameObject _diamonds2;
     [SerializeField] private GameObject _diamonds3;
@@ -32,6 +37,11 @@ public class DailyMissionReward : MonoBehaviour
         if (!_initialized) Init();
         _rewardsQueue.Enqueue(reward);
         ActivateInternal();
+    }
+
+    public void Activate(RewardType type)
+    {
+        Activate((int)type);
     }
 
     private void ActivateInternal()

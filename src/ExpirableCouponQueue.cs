@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Store;
+using static Store;
 
 /// <summary>
 /// Coupons run one after another: each one's ExpireTime is chained from the one before.

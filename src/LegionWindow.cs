@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using EnhancedUI.EnhancedScroller;
 using GameScreen;
 using HandlerResponses;
+using ClanWrapper = HandlerResponses.ClanWrapper;
 using BRIBEVEL.Modules;
 
 /// <summary>

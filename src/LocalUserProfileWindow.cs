@@ -6,6 +6,7 @@ using Cloud;
 using EnhancedUI;
 using EnhancedUI.EnhancedScroller;
 using HandlerResponses;
+using ClanWrapper = HandlerResponses.ClanWrapper;
 using ModestTree;
 using Services;
 using BRIBEVEL.Modules;

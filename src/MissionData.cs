@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using BRIBEVEL;
 using BRIBEVEL.Modules;
 using UnityEngine;
-using User.LocalProfile;
+using static User.LocalProfile;
 
 /// <summary>
 /// A daily mission definition; items hold each player's progress toward it.

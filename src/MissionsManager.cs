@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Framework;
-using Store;
+using static Store;
 using UnityEngine;
 
 /// <summary>

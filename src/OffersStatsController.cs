@@ -1,7 +1,7 @@
 using Framework;
 using System.Collections.Generic;
 using System.Linq;
-using Store;
+using static Store;
 using BRIBEVEL.Modules;
 using UnityEngine;
 

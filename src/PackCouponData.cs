@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Store;
+using static Store;
 using BRIBEVEL.Modules;
 using UnityEngine;
 

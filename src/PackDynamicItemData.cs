@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Store;
+using static Store;
 using UnityEngine;
 
 public class PackDynamicItemData : PackItemData

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Store;
+using static Store;
 using UnityEngine;
 
 [CreateAssetMenu]

@@ -4,7 +4,7 @@ using System;
 using BRIBEVEL.Modules;
 using System.Collections.Generic;
 using User;
-using User.LocalProfile;
+using static User.LocalProfile;
 
 public class PlayerLevelDataPopupAttribute : PropertyAttribute { }
 

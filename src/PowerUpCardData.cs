@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using static Store;
 using UnityEngine.Serialization;
 
 /// <summary>

@@ -7,7 +7,7 @@ using BRIBEVEL.Modules;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using User.Inventory;
+using static User.Inventory;
 
 public class PowerUpCardItem : MonoBehaviour
 {

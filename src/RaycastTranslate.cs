@@ -1,5 +1,5 @@
 using UnityEngine;
-using Utils;
+using static Utils;
 
 /// <summary>
 /// Single-finger drag state machine: wait on the tank, capture it, then translate.

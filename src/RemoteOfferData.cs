@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Store;
+using static Store;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using AssetSystem;
@@ -57,6 +57,21 @@ public class RemoteOfferData : BuyablePackData
 	}
 
 	private int TotalQuantity
+	{
+		get { return _totalQuantity; }
+	}
+
+	public DateTime StartDate
+	{
+		get { return _start; }
+	}
+
+	public DateTime ExpirationDate
+	{
+		get { return _end; }
+	}
+
+	public int Quantity
 	{
 		get { return _totalQuantity; }
 	}

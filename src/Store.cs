@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Utils;
+using static Utils;
 using BRIBEVEL;
 using BRIBEVEL.Modules;
 using UnityEngine;
@@ -943,7 +943,7 @@ public class Store : MonoBehaviour, IOverridable
     /// An Unknown currency is replaced by the best available one. The checks then run in order:
     /// date range, purchase limit, buyer rules, pending orders, and the price for that currency.
     /// </summary>
-    public OrderError CanBuy(IBuyable buyable, Currency currency)
+    public OrderError CanBuy(IBuyable buyable, Currency currency = Currency.Unknown)
     {
         // override property for auto currency we guess below
         bool overrideCurrency = currency == Currency.Unknown;
@@ -1069,6 +1069,11 @@ public class Store : MonoBehaviour, IOverridable
 
     public interface IClaimable
     {
+    }
+
+    public interface INamed
+    {
+        string Name { get; }
     }
 
     public interface IBuyableLimit

@@ -154,7 +154,7 @@ public class StoreWarningsController : MonoBehaviour
                 if (App.UserProfile.EquippedTank.PartsUpgrades.CanUpgrade(u.Name, u.Level + 1))
                 {
                     var item = App.UserProfile.EquippedTank.GetBuyablePartUpgrade(u.Name, 0);
-                    if (item != null && App.Store.CanBuy(item) == User.Inventory.Result.Success)
+                    if (item != null && App.Store.CanBuy(item) == Store.OrderError.None)
                     {
                         allFalse = false;
                         if (CanBuyUpgrade != null)
@@ -188,7 +188,7 @@ public class StoreWarningsController : MonoBehaviour
             // CanBuyTank fires once on the first affordable tank. Otherwise CantBuyTank fires.
             foreach (var t in TankAdvisor.TankItemsList)
             {
-                if (App.Store.CanBuy(t) == User.Inventory.Result.Success)
+                if (App.Store.CanBuy(t) == Store.OrderError.None)
                 {
                     if (CanBuyTank != null)
                     {

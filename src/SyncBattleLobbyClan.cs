@@ -1,6 +1,6 @@
 using System.Linq;
 using HandlerResponses.ClanWrapper;
-using HandlerResponses.UserProfile;
+using static HandlerResponses.UserProfile;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,12 +1,12 @@
 using UnityEngine;
-using User.Inventory;
+using static User.Inventory;
 using PlayerScripts;
 using System;
 using BRIBEVEL.Modules;
 using User;
-using Store;
-using Utils;
-using User.LocalProfile;
+using static Store;
+using static Utils;
+using static User.LocalProfile;
 
 /// <summary>
 /// Abstract base for buyable tank customizations, with the same override pattern as ranks and

@@ -6,6 +6,7 @@ using AssetSystem;
 using BRIBEVEL;
 using BRIBEVEL.Modules;
 using UnityEngine;
+using static Store;
 using UnityEngine.Serialization;
 using UnityEngine.Networking;
 

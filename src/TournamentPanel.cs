@@ -5,7 +5,7 @@ using Framework;
 using GameScreen;
 using BRIBEVEL.Modules;
 using UI;
-using User.Inventory;
+using static User.Inventory;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

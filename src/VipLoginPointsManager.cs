@@ -3,7 +3,7 @@ using HandlerResponses;
 using System.Collections;
 using UnityEngine;
 using User;
-using User.LocalProfile;
+using static User.LocalProfile;
 
 public class VipLoginPointsManager : MonoBehaviour
 {

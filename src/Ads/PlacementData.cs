@@ -2,8 +2,7 @@ using System;
 using UnityEngine;
 
 using Framework;
-using Utils;
-using Utils.Extensions;
+using static Utils;
 using IO;
 
 

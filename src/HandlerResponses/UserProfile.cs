@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using User;
 using ExtensionMethods;
-using Store;
+using static Store;
 using Ads;
 
 namespace HandlerResponses

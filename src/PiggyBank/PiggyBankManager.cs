@@ -8,7 +8,7 @@ namespace PiggyBank
   using BRIBEVEL;
   using BRIBEVEL.Modules;
   using UnityEngine;
-  using Store;
+  using static Store;
 
   public class PiggyBankManager : MonoBehaviour
   {

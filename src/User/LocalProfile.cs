@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ads;
-using FriendlyBattleParty;
+using static FriendlyBattleParty;
 using PiggyBank;
 using UnityEngine;
-using Store;
+using static Store;
 
 namespace User
 {

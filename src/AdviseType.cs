@@ -1,0 +1,12 @@
+/// <summary>
+/// Kinds of suggestion the tank advisor gives.
+/// </summary>
+public enum AdviseType
+{
+    None,
+    NewTank,
+    Pattern,
+    Decal,
+    UpgradeBuy,
+    UpgradeClaim
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Run-time item created from a data asset.
+/// </summary>
+public interface IDataItem<TData, TItem>
+{
+    TData Data { get; }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Has a localized description.
+/// </summary>
+public interface IDescripted
+{
+    string Description { get; }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IThumbnail
+{
+    Sprite Thumbnail { get; }
+}

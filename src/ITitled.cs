@@ -1,0 +1,7 @@
+/// <summary>
+/// Has a localized title.
+/// </summary>
+public interface ITitled
+{
+    string Title { get; }
+}
