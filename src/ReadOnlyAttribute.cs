@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Shows a serialized field in the inspector without letting it be edited.
+/// </summary>
+public class ReadOnlyAttribute : PropertyAttribute
+{
+}
