@@ -34,7 +34,7 @@ public class AdviseCounter
 		}
 	}
 	
-    public AdviseCounter(string userPublicId)
+    public AdviseCounter(string userPublicId = "")
     {
 		_userPublicId = userPublicId;
 		GetCounters();

@@ -657,7 +657,7 @@ public class Analytics
 		AnalyticsEventX.InstantRespawn (cost);
 	}
 
-	public static void OfferEvent(string action, string source, string type, bool forced, bool newPopUp=false)
+	public static void OfferEvent(string action, string source, string type, bool forced=false, bool newPopUp=false)
 	{
 		if(App.UserProfile!= null)
 		{

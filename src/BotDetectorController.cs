@@ -60,7 +60,7 @@ public class BotDetectorController : MonoBehaviour
     /// <summary>
     /// Callbacks are stored before the window opens, replacing any from an earlier request.
     /// </summary>
-    public void VerifyPlayer(UnityAction verifiedAction, UnityAction abortAction)
+    public void VerifyPlayer(UnityAction verifiedAction, UnityAction abortAction = null)
     {
         _verifiedAction = verifiedAction;
         _abortAction = abortAction;

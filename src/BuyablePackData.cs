@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using static Store;
 using BRIBEVEL.Modules;
-using RankData = Snapshot.RankData;
 
 /// <summary>
 /// Store pack definition. Runtime overrides win over the serialized fields without changing the
@@ -46,7 +45,7 @@ public class BuyablePackData : ScriptableObject, IUniquelyIdentified, IItemData<
 	[SerializeField]
 	private BuyableInfo _storeInfo;
 
-	[Snapshot.RankDataPopupAttribute]
+	[RankDataPopupAttribute]
 	[SerializeField]
 	private RankData _unlockedRank;
 

@@ -141,7 +141,7 @@ public class ChatController : MonoBehaviour
 	public Action<MqttConnectionState> MqttConnectionStateChanged;
 	private MqttConnectionState _connectionState;
 
-	public void SetOnMessageReceived(string topic, Action<ChatMessage> action, bool triggerNotification)
+	public void SetOnMessageReceived(string topic, Action<ChatMessage> action, bool triggerNotification = false)
 	{
 		OnMessageReceivedActions[topic] = new KeyValuePair<Action<ChatMessage>, bool>(action, triggerNotification);
 	}

@@ -23,6 +23,8 @@ public class GameCamera : Orbitable {
 
     bool _shotActive = false;
 
+    Vector3 _shakeOffset;
+
     float _intensity = 0f;
     float _force = 0f;
     float _density = 0f;

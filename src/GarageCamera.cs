@@ -24,6 +24,8 @@ public class GarageCamera : Orbitable
     private float _fovMax;
     [SerializeField]
     private float _deltaTimeToTransition;
+    [SerializeField]
+    private Vector3 _visualOffsetGarage;
 
     private float _camRotationX = 0;
     private float _camRotationY = 0;

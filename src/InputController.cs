@@ -266,7 +266,7 @@ public class InputController : Controller
         }
     }
     
-    public void ForceInput(float turretRotation, bool fireState)
+    public void ForceInput(float turretRotation = 0f, bool fireState = false)
     {
         _turretRotation = turretRotation;
         _fireActive = fireState;

@@ -1049,7 +1049,7 @@ public class Store : MonoBehaviour, IOverridable
     /// The order starts in RequestAck and only advances in Update. The returned order has not been
     /// paid yet.
     /// </summary>
-    public Order Buy(IBuyable buyable, Currency currency, string placement = null)
+    public Order Buy(IBuyable buyable, Currency currency = Currency.Unknown, string placement = null)
     {
         Couponfy(ref buyable, ref currency);
 

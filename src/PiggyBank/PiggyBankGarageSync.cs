@@ -45,7 +45,7 @@ public class PiggyBankGarageSync : MonoBehaviour {
         }
     }
 
-    public void Sync(bool force)
+    public void Sync(bool force = true)
     {
         // Forcing clears the synced flag, and a non-forced call on an unsynced bank stays
         // unsynced, so both start a sync.

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class CraneController
+{
+	private Vector3 _sidePosition;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public abstract partial class Item
+{
+    [SerializeField] private Vector3 _offset;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class LerpPosition
+{
+    private Vector3 _fromPos;
+    private Vector3 _toPos;
+}

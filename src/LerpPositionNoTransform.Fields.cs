@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class LerpPositionNoTransform
+{
+    [SerializeField] private Vector3 _startPosition;
+    [SerializeField] private Vector3 _endPosition;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class OnboardingFlow
+{
+    private Vector3 _lastEnemyHitPos;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class OnboardingTankExplosion
+{
+    [SerializeField] private Vector3 _centerOffset;
+    private Vector3 referencePoint;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class PaintEffect
+{
+	[SerializeField] Vector3 _from;
+	[SerializeField] Vector3 _to;
+}

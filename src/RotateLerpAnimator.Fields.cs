@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class RotateLerpAnimator
+{
+	private Vector3 _startEulerAngles;
+}

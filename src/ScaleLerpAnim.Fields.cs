@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class ScaleLerpAnim
+{
+	[SerializeField] private Vector3 _from;
+	[SerializeField] private Vector3 _to;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public partial class ScoresWindow
+{
+    private Vector3 _enabledPosition;
+    private Vector3 _disabledPosition;
+}

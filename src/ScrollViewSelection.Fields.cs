@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class ScrollViewSelection
+{
+    private Vector3 _prevDragPos;
+}

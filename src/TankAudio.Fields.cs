@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public partial class TankAudio
+{
+	private Vector3 _lastPosition;
+	private Vector3 _smoothVelocity;
+	private Vector3 _currentSmoothVelocity;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class TankVisualSuspension
+{
+	private Vector3 _originalLocalPos;
+}

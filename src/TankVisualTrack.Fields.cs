@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class TankVisualTrack
+{
+    private Vector3 _lastPosition;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class TankVisualWheel
+{
+    private Vector3 _lastPosition;
+}
