@@ -71,7 +71,7 @@ public class ChestItemUI : MonoBehaviour
     private Transform _arrow;
 
     [SerializeField]
-    private Range _arrowRange;
+    private Utils.Range _arrowRange;
 
     [SerializeField]
     private ParticleSystem _smoke;
