@@ -1,5 +1,4 @@
 using UnityEngine;
-using PlayerScripts;
 
 /// <summary>
 /// A power-up asset; Name is the Unity object name, while Title is the serialized display text.

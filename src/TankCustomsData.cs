@@ -1,6 +1,5 @@
 using UnityEngine;
 using static User.Inventory;
-using PlayerScripts;
 using System;
 using BRIBEVEL.Modules;
 using User;

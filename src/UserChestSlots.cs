@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Common;
-using Fentetor.Game.Economy;
 
 public class UserChestSlots 
 {

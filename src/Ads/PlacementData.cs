@@ -3,7 +3,6 @@ using UnityEngine;
 
 using Framework;
 using static Utils;
-using IO;
 
 
 namespace Ads
