@@ -4,7 +4,7 @@ using System.Linq;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using UnityEngine.UI;
-using User.Inventory;
+using static User.Inventory;
 
 public class PowerUpCardItem : MonoBehaviour
 {
