@@ -47,6 +47,8 @@ public class AIController : Controller
     private bool _secondPowerUpUsed = false;
 
     // move
+    private Vector3[] _points;
+    private Vector3 _target;
     private int _current = 0;
     private bool _moving = false;
 

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using System.Collections.Generic;
 using TankNetwork;
+using Team = TankNetwork.GameTeam;
 
 public partial class AIControllerCTF : Controller
 {

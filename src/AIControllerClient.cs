@@ -40,6 +40,8 @@ public class AIControllerClient : Controller
 	private Vector2 _direction;
 	private bool _fireState;
 
+	private Vector3[] _points;
+	private Vector3 _target;
 	private int _current;
 	private bool _moving;
 	private float _fireDelay;

@@ -36,6 +36,7 @@ public class AreaPowerUpController : PowerUpControllerBase
     private UniqueId _cardId;
 
     private short _id;
+    private Vector3 _position;
 
     #region methods
 

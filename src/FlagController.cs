@@ -52,7 +52,8 @@ public class FlagController : NetworkBehaviour
     {
         InSpawn,
         Stolen,
-        Dropped
+        Dropped,
+        AtBase = InSpawn
     };
 
     public Transform Spawn

@@ -63,6 +63,8 @@ public class FollowPathTankController : Controller
 
     #region logic
 
+    Vector3[] _points;
+    Vector3 _target;
     int _current;
 
     bool _moving = false;
@@ -317,6 +319,7 @@ public class FollowPathTankController : Controller
         public float SpeedMultiplier = 1f;        
         public float WaitTime;
         public UnityEvent _OnArrive;
+        public Vector3 Point;
     }
 
     #endregion

@@ -34,6 +34,8 @@ public class HelicopterPowerUpController : PowerUpControllerBase
     private AnimationCurve _easyInEasyOut;
     private AnimationCurve _easyInEasyOutFrom;
     private short _id;
+    private Vector3 _position;
+    private Vector3 _startPosition;
 
     private UniqueId _cardId;
     private short _casterId;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Shared.Extensions;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Networking;
@@ -46,6 +45,10 @@ public class SeekerPowerUpController : PowerUpControllerBase
 
     private short _casterId;
 
+    private Vector3[] _points;
+    private Vector3 _position;
+    private Vector3 _finalPosition;
+    private Vector3 _forward;
     private int _current;
 
     private bool _moving;

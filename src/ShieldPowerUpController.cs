@@ -1,4 +1,3 @@
-using Shared.Extensions;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1550,6 +1550,119 @@ public class TankNetworkManager : NetworkManager
         return new TankNetwork.NetworkUserProfile(_totalJoined ++, bot);
     }
 
+    /// <summary>
+    /// Room server: registers the handlers for what clients send and prepares the match.
+    /// </summary>
+    public override void OnStartServer()
+    {
+        base.OnStartServer();
+        OfflineMode = false;
+        _spawnedOnServer = new Dictionary<int, Client>(8);
+        _worldEventMessageList = new NetworkMessageList<TankNetwork.WorldEvent>();
+        _teamScores = new Dictionary<TankNetwork.GameTeam, int>();
+        ResetTeamScores();
+
+        NetworkServer.RegisterHandler(ClientToken, OnServerReceiveToken);
+        NetworkServer.RegisterHandler(ClientInputs, OnServerReceiveInputs);
+        NetworkServer.RegisterHandler(ClientInstantRespawn, OnServerInstantRespawn);
+        NetworkServer.RegisterHandler(ActivatePowerUpCardEvent, OnServerActivatePowerUpCard);
+
+        StartCoroutine(StartServerMatch());
+    }
+
+    /// <summary>
+    /// Loads a battle on one of the play datas. Tokens are refused as not ready until the scene
+    /// and the rules are in place.
+    /// </summary>
+    IEnumerator StartServerMatch()
+    {
+        var playData = _playDatas[UnityEngine.Random.Range(0, _playDatas.Count)];
+
+        yield return App.GotoBattle(playData);
+
+        MatchInfo = new TankNetwork.MatchInfo(playData.UniqueId);
+        MatchInfo.BattleId = UniqueId.Generate();
+        MatchInfo.config = new TankNetwork.MatchInfo.Config();
+        MatchInfo.config.botsUpgradesExpMax = 2.5f;
+        MatchInfo.config.botsUpgradesExpMin = 1f;
+        Tournament = playData.Mode.Tournament;
+        ClanWarSyncBattle = playData.Mode.ClanWarSyncBattle;
+        _spawnPoints = new List<TankSpawnPoint>(FindObjectsOfType<TankSpawnPoint>());
+        GameRules = playData.GetGameRulesInfo();
+        Debug.Log("Server ready: time: " + GameRules.TimeSeconds + " mode: " + GameRules.Mode);
+    }
+
+    /// <summary>
+    /// The token is the player's public id. The profile is fetched from the metagame and kept for
+    /// OnServerAddPlayer; the client gets the match to load, or an error code.
+    /// </summary>
+    void OnServerReceiveToken(NetworkMessage msg)
+    {
+        var publicId = msg.ReadMessage<NetworkUniqueIdMessage>().Data;
+        if (GameRules == null) {
+            SendTokenResult(msg.conn, ErrorServerNotReady);
+        } else if (publicId == UniqueId.Empty) {
+            SendTokenResult(msg.conn, ErrorInvalidToken);
+        } else {
+            StartCoroutine(ServerAcceptToken(msg.conn, publicId));
+        }
+    }
+
+    IEnumerator ServerAcceptToken(NetworkConnection conn, UniqueId publicId)
+    {
+        using (var profileTask = App.GetPublicUserProfile(publicId)) {
+            yield return profileTask;
+            if (!conn.isConnected)
+                yield break;
+            if (profileTask.IsFaulted || profileTask.Result == null || profileTask.Result.publicId != publicId) {
+                SendTokenResult(conn, ErrorInvalidToken);
+                yield break;
+            }
+            var profile = profileTask.Result;
+            _spawnedOnServer[conn.connectionId] = new Client(GeneratePlayerUserProfile(profile), profile.id, publicId, false, TankNetwork.GameTeam.None);
+            SendTokenResult(conn, ErrorNone);
+        }
+    }
+
+    void SendTokenResult(NetworkConnection conn, short errorCode)
+    {
+        var data = errorCode == ErrorNone ? new TankNetwork.ConnectionResponse(MatchInfo) : null;
+        conn.Send(ClientToken, new NetworkResponseMessage<TankNetwork.ConnectionResponse>(data, errorCode));
+    }
+
+    /// <summary>
+    /// Skips the rest of the respawn wait of the sender's tank.
+    /// </summary>
+    void OnServerInstantRespawn(NetworkMessage msg)
+    {
+        var publicId = msg.ReadMessage<NetworkUniqueIdMessage>().Data;
+        Client client;
+        if (_spawnedOnServer.TryGetValue(msg.conn.connectionId, out client) && client.isValid && client.UserPublicId == publicId)
+        {
+            if (!client.TankController.DontRespawn)
+                client.TankController.InstantRespawnTime();
+        }
+    }
+
+    /// <summary>
+    /// Plays the power-up card in the sender's battle deck slot. A slot is used once: the client
+    /// empties it too.
+    /// </summary>
+    void OnServerActivatePowerUpCard(NetworkMessage msg)
+    {
+        var cardEvent = msg.ReadMessage<TankNetwork.PowerUpCardEvent>();
+        Client client;
+        if (!_spawnedOnServer.TryGetValue(msg.conn.connectionId, out client) || !client.isValid || !client.TankController.IsAlive)
+            return;
+        var battleDeck = client.UserProfile.Profile.BattleDeck;
+        var slot = cardEvent.powerUpSlot;
+        if (cardEvent.whoId != client.UserProfile.PlayerId || slot < 0 || slot >= battleDeck.Count || battleDeck[slot] == null)
+            return;
+        var card = battleDeck[slot];
+        battleDeck[slot] = null;
+        UsePowerUp(card.UniqueId, client.TankController, cardEvent.position);
+    }
+
     void OnServerReceiveInputs(NetworkMessage msg)
     {
         Client client;

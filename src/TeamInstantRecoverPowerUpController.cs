@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Shared.Extensions;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -22,6 +22,9 @@ public class TurretPowerUpController : PowerUpControllerBase
     [SerializeField] private AudioSource _shotSource;
 
     private short _id;
+    private Vector3 _finalPosition;
+    private Vector3 _hitPosition;
+    private Vector3 _lastTargetPosition;
     private TankController _caster;
     private bool _startBehavior = false;
 

@@ -1,0 +1,9 @@
+/// <summary>
+/// Engine sound and exhaust state of a tank visual.
+/// </summary>
+public enum EngineState
+{
+    Stopped,
+    Idle,
+    Accelerating
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public partial class PowerUpPlacement
+{
+	private Vector3 _conquestImagePos;
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace TankNetwork
+{
+	public partial class UserState
+	{
+		public Vector3 position;
+	}
+}
