@@ -1,5 +1,4 @@
 using UnityEngine;
-using static Utils;
 using System.Collections.Generic;
 
 namespace Gesture {
