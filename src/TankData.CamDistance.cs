@@ -3,11 +3,6 @@ using UnityEngine;
 
 public partial class TankData
 {
-    [SerializeField]
-    private CamDistance _garageCamera;
-    [SerializeField]
-    private CamDistance _inGameCamera;
-
     /// <summary>
     /// Orbit camera limits for a tank: distance range, vertical angle range and the offset of the
     /// looked-at point.
