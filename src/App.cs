@@ -4,7 +4,6 @@ using System.Linq;
 using com.adjust.sdk;
 using Fabric.Crashlytics;
 using Framework;
-using ModulesSniper.CameraPlugin;
 using SimpleJson;
 using Store;
 using TankNetwork;

@@ -1,4 +1,3 @@
-using Common;
 using ModulesSniper.CrossRewards;
 using UnityEngine;
 

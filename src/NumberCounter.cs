@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
 
-using BRIBEVEL.Frontend;
-using BRIBEVEL.Crew;
 
 /// <summary>
 /// Animates a Text from one integer to another, formatted with thousands separators.

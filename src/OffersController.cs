@@ -4,7 +4,6 @@ using UnityEngine.Events;
 
 using System;
 using BRIBEVEL.Modules;
-using BRIBEVEL.Frontend;
 
 using System.Collections;
 using System.Collections.Generic;

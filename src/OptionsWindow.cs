@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using BRIBEVEL.Core;
 using BRIBEVEL.Modules;
-using BRIBEVEL.Frontend;
-using BRIBEVEL.Online;
 
 /// <summary>
 /// Settings window for sound, vibration, chat mentions, language, server region and graphics

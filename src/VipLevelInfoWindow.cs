@@ -1,11 +1,9 @@
 using BRIBEVEL;
-using BRIBEVEL.Games.LoS;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Assertions;
 using System;
-using BRIBEVEL.Survey;
 
 /// <summary>
 /// Window comparing two adjacent VIP levels side by side, with a points slider toward the next
