@@ -1,0 +1,89 @@
+// Stand-in for the metagame's metagameHandler routes: server date, catalogue hash, room servers and regions.
+using System;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Server.Pomelo;
+using Server.State;
+
+namespace Server.Handlers
+{
+    public class MetagameHandler
+    {
+        const string Prefix = "metagame.metagameHandler.";
+        readonly GameState _state;
+        readonly ServerOptions _options;
+
+        public MetagameHandler(GameState state, ServerOptions options)
+        {
+            _state = state;
+            _options = options;
+        }
+
+        public void Register(PomeloServer pomelo)
+        {
+            pomelo.Register(Prefix + "getServerDate", GetServerDate);
+            pomelo.Register(Prefix + "getMetadataHash", GetMetadataHash);
+            pomelo.Register(Prefix + "getRoomServer", GetRoomServer);
+            pomelo.Register(Prefix + "getRoomAvailableRegions", GetRoomAvailableRegions);
+        }
+
+        JsonNode GetServerDate(Session session, JsonObject body)
+        {
+            return new JsonObject { ["date"] = Json.Date(_state.Now) };
+        }
+
+        JsonNode GetMetadataHash(Session session, JsonObject body)
+        {
+            return new JsonObject { ["shasum"] = _state.Catalogue.Shasum };
+        }
+
+        /// <summary>Matchmaking: checks the mode and the player's energy, then answers the room
+        /// server from the command line.</summary>
+        JsonNode GetRoomServer(Session session, JsonObject body)
+        {
+            var user = _state.User(body, "uid");
+            string modeId = Json.RequireId(body, "modeId");
+            var modes = _state.Catalogue.Root["battle"]["gameModes"] as JsonObject;
+            var mode = Catalogue.Get(modes ?? new JsonObject(), modeId);
+            if (mode == null)
+            {
+                throw new HandlerException(404, "unknown mode " + modeId);
+            }
+            if (user.BotFlag)
+            {
+                throw new HandlerException(403, "bot check required", (int)ErrorCodes.BotFlag);
+            }
+            if (user.Energy < Catalogue.Int(mode, "energyCost"))
+            {
+                throw new HandlerException(403, "not enough energy");
+            }
+            if (string.IsNullOrEmpty(_options.RoomHost))
+            {
+                throw new HandlerException(503, "no room server");
+            }
+            string mapId = Json.Id(body, "mapId");
+            if (mapId == null)
+            {
+                var maps = mode["possibleMaps"] as JsonArray;
+                mapId = maps != null && maps.Count > 0 ? ((string)maps[_state.Random.Next(maps.Count)]).ToLowerInvariant() : null;
+            }
+            return new JsonObject
+            {
+                ["host"] = _options.RoomHost,
+                ["port"] = _options.RoomPort,
+                ["mapId"] = mapId,
+                ["modeId"] = modeId
+            };
+        }
+
+        JsonNode GetRoomAvailableRegions(Session session, JsonObject body)
+        {
+            var reply = new JsonObject();
+            if (!string.IsNullOrEmpty(_options.RoomHost))
+            {
+                reply[_options.Region] = new JsonArray(_options.RoomHost);
+            }
+            return reply;
+        }
+    }
+}

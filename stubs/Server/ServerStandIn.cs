@@ -1,0 +1,171 @@
+// Stand-in for the game's servers in one object: gate, metagame (Pomelo), HTTP and the MQTT chat broker,
+// started on the ports of ServerOptions (0 = a free port), in-process for tests or from Program.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.Json.Nodes;
+using Server.Handlers;
+using Server.Http;
+using Server.Pomelo;
+using Server.State;
+
+namespace Server
+{
+    public class ServerStandIn : IDisposable
+    {
+        readonly object _lock = new object();
+        readonly ServerOptions _options;
+        PomeloServer _pomelo;
+        MiniHttpServer _gate;
+        MiniHttpServer _http;
+        ChatBroker _chat;
+        Captcha _captcha;
+
+        public GameState State { get; private set; }
+
+        public ServerStandIn(ServerOptions options)
+        {
+            _options = options;
+        }
+
+        public int GatePort { get { return _gate.Port; } }
+        public int PomeloPort { get { return _pomelo.Port; } }
+        public int HttpPort { get { return _http.Port; } }
+        public int MqttPort { get { return _chat.Port; } }
+        public string Host { get { return _options.Host; } }
+        public string GateUrl { get { return "http://" + _options.Host + ":" + GatePort; } }
+        public string HttpUrl { get { return "http://" + _options.Host + ":" + HttpPort; } }
+
+        public void Start()
+        {
+            string path = _options.MetadataPath ?? Path.Combine(AppContext.BaseDirectory, "metadata.json");
+            State = new GameState(Catalogue.Load(path));
+            _captcha = new Captcha(State.Random);
+            var address = IPAddress.Parse(_options.Host);
+
+            _pomelo = new PomeloServer(_lock) { HeartbeatSeconds = _options.HeartbeatSeconds };
+            _pomelo.AcceptHandshake = user =>
+            {
+                string token = user["accessToken"] == null ? null : (string)user["accessToken"];
+                return token != null && State.AccessTokens.Contains(token);
+            };
+            new UserHandler(State).Register(_pomelo);
+            new MetagameHandler(State, _options).Register(_pomelo);
+            new BotHandler(State, _captcha).Register(_pomelo);
+            _pomelo.Start(address, _options.PomeloPort);
+
+            _http = new MiniHttpServer(HandleHttp, _lock);
+            _http.Start(address, _options.HttpPort);
+            _chat = new ChatBroker(State, _lock);
+            _chat.Start(address, _options.MqttPort);
+            _gate = new MiniHttpServer(HandleGate, _lock);
+            _gate.Start(address, _options.GatePort);
+        }
+
+        public void Stop()
+        {
+            if (_gate != null) _gate.Stop();
+            if (_http != null) _http.Stop();
+            if (_pomelo != null) _pomelo.Stop();
+            if (_chat != null) _chat.Stop();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+
+        /// <summary>Kicks every connection of the user (private id) with the given reason.</summary>
+        public int Kick(string userId, string reason)
+        {
+            var sessions = _pomelo.Sessions.Where(s => s.UserId == userId).ToList();
+            foreach (var session in sessions)
+            {
+                session.Kick(reason);
+            }
+            return sessions.Count;
+        }
+
+        /// <summary>Sends a push to every connection of the user (private id).</summary>
+        public int Push(string userId, string route, JsonNode data)
+        {
+            var sessions = _pomelo.Sessions.Where(s => s.UserId == userId).ToList();
+            foreach (var session in sessions)
+            {
+                session.Push(route, data);
+            }
+            return sessions.Count;
+        }
+
+        /// <summary>The gate: checks the client's version against the catalogue and hands out the
+        /// metagame, HTTP and chat addresses with a fresh access token.</summary>
+        HttpResponse HandleGate(HttpRequest request)
+        {
+            if (request.Path != "/")
+            {
+                return HttpResponse.NotFound();
+            }
+            string version;
+            request.Query.TryGetValue("v", out version);
+            int major;
+            string leading = new string((version ?? string.Empty).TakeWhile(char.IsDigit).ToArray());
+            int minVersion = Catalogue.Int(State.Catalogue.Game, "minVersion");
+            string status = int.TryParse(leading, out major) && major < minVersion ? "update_available" : "ok";
+            string token = State.NewId();
+            State.AccessTokens.Add(token);
+            var reply = new JsonObject
+            {
+                ["host"] = _options.Host,
+                ["port"] = PomeloPort,
+                ["ssl"] = false,
+                ["httpHost"] = _options.Host,
+                ["httpPort"] = HttpPort,
+                ["chatUrl"] = _options.Host + ":" + MqttPort,
+                ["chatHistoryUrl"] = HttpUrl,
+                ["accessToken"] = token,
+                ["status"] = status
+            };
+            return HttpResponse.Json(reply.ToJsonString());
+        }
+
+        HttpResponse HandleHttp(HttpRequest request)
+        {
+            var catalogue = State.Catalogue;
+            if (request.Path == "/metadata")
+            {
+                var reply = new JsonObject
+                {
+                    ["shasum"] = catalogue.Shasum,
+                    ["metagameJson"] = JsonNode.Parse(catalogue.Json)
+                };
+                return HttpResponse.Json(reply.ToJsonString());
+            }
+            if (request.Path.StartsWith("/cdn/"))
+            {
+                return request.Path.Substring("/cdn/".Length) == catalogue.Shasum ? HttpResponse.Json(catalogue.Json) : HttpResponse.NotFound();
+            }
+            if (request.Path.StartsWith("/captcha/"))
+            {
+                var user = State.UserByPublicId(request.Path.Substring("/captcha/".Length));
+                if (user == null)
+                {
+                    return HttpResponse.NotFound();
+                }
+                return new HttpResponse { ContentType = "image/png", BodyBytes = _captcha.NewImage(user.PublicId) };
+            }
+            if (request.Path.StartsWith("/history/"))
+            {
+                string topic = request.Path.Substring("/history/".Length);
+                string limitText;
+                int limit;
+                if (!request.Query.TryGetValue("limit", out limitText) || !int.TryParse(limitText, out limit))
+                {
+                    limit = 40;
+                }
+                return HttpResponse.Json(_chat.History(topic, limit).ToJsonString());
+            }
+            return HttpResponse.NotFound();
+        }
+    }
+}
