@@ -13,7 +13,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-  public static class Engine
+  public static partial class Engine
   {
     private static readonly List<GameObject> _gameObjects = new List<GameObject>();
     private static readonly List<Object> _looseObjects = new List<Object>();
@@ -57,6 +57,9 @@ namespace UnityEngine
       QuitRequested = false;
       ExitCode = 0;
       Time.Reset();
+      Physics.Reset();
+      Input.Reset();
+      Resources.ClearCache();
       SceneManagement.SceneManager.Reset();
       _mainThread = Thread.CurrentThread;
     }

@@ -15,6 +15,7 @@ namespace UnityEngine
     public string tag = "Untagged";
     internal SceneManagement.Scene _scene;
     internal bool _inDontDestroyOnLoad;
+    internal bool _isAsset;
 
     public GameObject() : this("New Game Object") { }
 
@@ -37,6 +38,13 @@ namespace UnityEngine
       if (clone) Engine.Register(this);
     }
 
+    /// <summary>A GameObject that is an asset (a prefab from Resources or a bundle): in no scene, never active
+    /// in a hierarchy, so its components don't run until it is instantiated.</summary>
+    internal static GameObject CreateAsset(string name)
+    {
+      return new GameObject(name, false) { _isAsset = true };
+    }
+
     internal List<Component> ComponentsList { get { return _components; } }
 
     public Transform transform { get { return _transform; } }
@@ -51,7 +59,7 @@ namespace UnityEngine
       {
         if (_destroyed) return false;
         for (Transform t = _transform; t != null; t = t.parent)
-          if (!t.gameObject._activeSelf) return false;
+          if (!t.gameObject._activeSelf || t.gameObject._isAsset) return false;
         return true;
       }
     }
