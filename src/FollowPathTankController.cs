@@ -1,4 +1,3 @@
-using RDG;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -63,6 +62,8 @@ public class FollowPathTankController : Controller
 
     #region logic
 
+    Vector3[] _points;
+    Vector3 _target;
     int _current;
 
     bool _moving = false;
@@ -317,6 +318,7 @@ public class FollowPathTankController : Controller
         public float SpeedMultiplier = 1f;        
         public float WaitTime;
         public UnityEvent _OnArrive;
+        public Vector3 Point;
     }
 
     #endregion

@@ -2,9 +2,7 @@ using System;
 using UnityEngine;
 
 using Framework;
-using Utils;
-using Utils.Extensions;
-using IO;
+using static Utils;
 
 
 namespace Ads
