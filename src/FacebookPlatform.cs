@@ -10,6 +10,7 @@ using Facebook.Unity;
 using Facebook.MiniJSON;
 #endif
 using UnityEngine.SocialPlatforms;
+using Range = UnityEngine.SocialPlatforms.Range;
 
 public static class SocialExtension
 {

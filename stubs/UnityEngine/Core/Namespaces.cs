@@ -1,14 +1,7 @@
-// Stand-in for Unity namespaces that the game imports but takes nothing from (UnityEngine.Assertions, UnityEngine.Advertisements).
+// Stand-in for Unity a namespace that the game imports but takes nothing from (UnityEngine.Assertions).
 namespace UnityEngine.Assertions
 {
   public static class Assert
-  {
-  }
-}
-
-namespace UnityEngine.Advertisements
-{
-  public static class Advertisement
   {
   }
 }
