@@ -58,7 +58,7 @@ namespace Framework
         /// <returns>The audio source of the created object.</returns>
         /// <param name="clip">The clip info to play.</param>
         /// <param name="position">The position to play the clip.</param>
-        public static AudioSource PlayClipAtPoint(AudioClipInfo clip, Vector3 position)
+        public static AudioSource PlayClipAtPoint(this AudioClipInfo clip, Vector3 position)
         {
             // The clip info must not be null; it is dereferenced without a check.
             return PlayClipAtPoint(clip.Clip, position, clip.Volume, clip.OutputAudioMixerGroup);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using User;
-using ExtensionMethods;
+using static ExtensionMethods;
 using Store;
 using Ads;
 
