@@ -1886,8 +1886,8 @@ public class App : AppBase<App>
 
 		// The asset data is switched before anything is queued. A failure is only logged, and
 		// startup continues with the current data.
-		var dataId = AssetsDataId.LoadFromResources();
-		if (dataId != AssetsDataId.Invalid)
+		var dataId = AssetSystem.AssetsDataId.LoadFromResources();
+		if (dataId != AssetSystem.AssetsDataId.Invalid)
 		{
 			var assetSwitchTask = AssetManager.LoadAssetsDataTask(dataId);
 			yield return assetSwitchTask;
@@ -1911,7 +1911,7 @@ public class App : AppBase<App>
 		}
 		foreach (var playData in NetworkManager.PlayDatas)
 		{
-			AssetManager.QueueBackgroundDownload(new AssetId[] { playData.SceneToDownload });
+			AssetManager.QueueBackgroundDownload(new AssetSystem.AssetId[] { playData.SceneToDownload });
 		}
 
 		var activeScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();

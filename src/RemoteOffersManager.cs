@@ -190,7 +190,7 @@ public class RemoteOffersManager : MonoBehaviour, IDictionary<UniqueId, RemoteOf
 			// listeners keep what they showed before.
 			if (false == query.IsFaulted && null != query.Result)
 			{
-				AssetsDataId assetsDataId = new AssetsDataId(query.Result.assetsDataId.hash, query.Result.assetsDataId.crc);
+				AssetSystem.AssetsDataId assetsDataId = new AssetSystem.AssetsDataId(query.Result.assetsDataId.hash, query.Result.assetsDataId.crc);
 
 				// The asset data must load before the offers are created; if it fails, the refresh
 				// stops with no offers and no event.
