@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using GameScreen;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils;
+using static Utils;
 
 /// <summary>
 /// One reward-screen crate slot. State is recomputed from the profile slot by HandleState; Update
@@ -71,7 +71,7 @@ public class ChestItemUI : MonoBehaviour
     private Transform _arrow;
 
     [SerializeField]
-    private Range _arrowRange;
+    private Utils.Range _arrowRange;
 
     [SerializeField]
     private ParticleSystem _smoke;

@@ -1,34 +1,27 @@
 /// <summary>
-/// A doubly linked ring: the node after the tail is the head and the node before the head is the tail, so walking
-/// Next or Previous never ends.
+/// Doubly linked ring: the node after the tail is the head, and the node before the head is the
+/// tail, so walking Next or Previous never ends.
 /// </summary>
 public class CircularLinkedList<T>
 {
-    public class Node<TValue>
+#pragma warning disable 693
+    public class Node<T>
+#pragma warning restore 693
     {
-        internal Node(TValue value)
+        public T Value;
+        public Node<T> Next { get; internal set; }
+        public Node<T> Previous { get; internal set; }
+
+        internal Node(T value)
         {
             Value = value;
         }
-
-        public TValue Value { get; set; }
-
-        public Node<TValue> Next { get; internal set; }
-
-        public Node<TValue> Previous { get; internal set; }
     }
 
     public Node<T> Head { get; private set; }
+    public Node<T> Tail { get; private set; }
 
-    public Node<T> Tail
-    {
-        get { return Head != null ? Head.Previous : null; }
-    }
-
-    /// <summary>
-    /// Adds the value between the tail and the head; it becomes the new tail.
-    /// </summary>
-    public Node<T> AddLast(T value)
+    public void AddLast(T value)
     {
         var node = new Node<T>(value);
         if (Head == null)
@@ -39,12 +32,11 @@ public class CircularLinkedList<T>
         }
         else
         {
-            Node<T> tail = Head.Previous;
-            node.Previous = tail;
+            node.Previous = Tail;
             node.Next = Head;
-            tail.Next = node;
+            Tail.Next = node;
             Head.Previous = node;
         }
-        return node;
+        Tail = node;
     }
 }

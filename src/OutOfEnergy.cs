@@ -4,9 +4,7 @@ using UnityEngine.Events;
 
 using System;
 using BRIBEVEL.Modules;
-using BRIBEVEL.Frontend;
 
-using DG.DeInspektor.Attributes;
 
 [Serializable]
 public class BuyPackEvent : UnityEvent<PackItemData> { }

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core;
-using Rewired;
 using BRIBEVEL.Modules;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using User.Inventory;
+using static User.Inventory;
 
 public class PowerUpCardItem : MonoBehaviour
 {

@@ -1,6 +1,5 @@
 namespace PiggyBank
 {
-  using FullSerializer;
   using Framework;
   using System;
   using System.Collections;
@@ -8,7 +7,7 @@ namespace PiggyBank
   using BRIBEVEL;
   using BRIBEVEL.Modules;
   using UnityEngine;
-  using Store;
+  using static Store;
 
   public class PiggyBankManager : MonoBehaviour
   {
