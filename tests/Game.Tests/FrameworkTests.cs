@@ -5,12 +5,8 @@ using Framework;
 using UnityEngine;
 using Xunit;
 
-// Every test drives the one static engine loop, so no two tests may run at the same time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Game.Tests
 {
-  [Collection("Engine")]
   public class FrameworkTests : IDisposable
   {
     public class Host : MonoBehaviour
