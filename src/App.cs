@@ -5,7 +5,7 @@ using com.adjust.sdk;
 using Fabric.Crashlytics;
 using Framework;
 using SimpleJson;
-using Store;
+using static Store;
 using TankNetwork;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -13,11 +13,11 @@ using User;
 using AssetSystem;
 using GameScreen;
 using HandlerResponses;
+using ClanWrapper = HandlerResponses.ClanWrapper;
 using TempAABB;
 using PiggyBank;
 
 using Ads;
-using PackReward = HandlerResponses.Metagame.PackReward;
 
 public class App : AppBase<App>
 {
@@ -56,6 +56,7 @@ public class App : AppBase<App>
 	{
 		Kick,
 		MultipleConnection,
+		Default = Kick,
 	}
 
 	public class ClanWarSyncBattleConfig
@@ -496,7 +497,7 @@ public class App : AppBase<App>
 
 	public static TempAABB.AABB AABBGroup {get {return Instance._aabbGroup;}}
 	public static AppState State { get { return Instance.GetAppState(); } }
-	public static Store.Store Store { get { return Instance.GetComponent<Store.Store>(); } }
+	public static global::Store Store { get { return Instance.GetComponent<global::Store>(); } }
 	public static RemoteOffersManager RemoteOffersManager { get { return Instance.GetComponent<RemoteOffersManager>(); } }
 
 
@@ -2552,7 +2553,7 @@ public class App : AppBase<App>
 			scList.Add(new Store.SkipDeliveryCost(System.TimeSpan.FromSeconds(skipDeliveryCost.time_sec), skipDeliveryCost.cost_seconds));
 		}
 
-		var store = GetComponent<Store.Store>();
+		var store = GetComponent<global::Store>();
 		store.SkipDeliveryCosts = scList;
 		overriden(store);
 

@@ -5,6 +5,7 @@ using System.Linq;
 using EnhancedUI;
 using EnhancedUI.EnhancedScroller;
 using HandlerResponses;
+using ClanWrapper = HandlerResponses.ClanWrapper;
 using BRIBEVEL.Modules;
 using UnityEngine;
 using UnityEngine.EventSystems;

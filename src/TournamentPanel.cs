@@ -4,7 +4,7 @@ using System.Linq;
 using Framework;
 using GameScreen;
 using BRIBEVEL.Modules;
-using User.Inventory;
+using static User.Inventory;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
