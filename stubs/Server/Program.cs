@@ -23,7 +23,7 @@ namespace Server
             {
                 server.Start();
                 Console.WriteLine("gate     " + server.GateUrl + "/");
-                Console.WriteLine("metagame tcp://" + server.Host + ":" + server.PomeloPort + " (Pomelo)");
+                Console.WriteLine("metagame " + (options.Ssl ? "ssl://" : "tcp://") + server.Host + ":" + server.PomeloPort + " (Pomelo)");
                 Console.WriteLine("http     " + server.HttpUrl + " (/metadata, /cdn/<shasum>, /captcha/<publicId>, /history/<topic>)");
                 Console.WriteLine("chat     mqtt://" + server.Host + ":" + server.MqttPort);
                 Console.WriteLine("room     " + (string.IsNullOrEmpty(options.RoomHost) ? "(none)" : options.RoomHost + ":" + options.RoomPort));

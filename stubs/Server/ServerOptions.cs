@@ -11,6 +11,8 @@ namespace Server
         public int HttpPort;
         public int MqttPort;
         public int HeartbeatSeconds = 10;
+        /// <summary>Pomelo over SSL with a self-signed certificate made at start.</summary>
+        public bool Ssl;
         /// <summary>The dedicated room server that getRoomServer answers (empty: none).</summary>
         public string RoomHost;
         public int RoomPort;
@@ -22,7 +24,7 @@ namespace Server
             get
             {
                 return "usage: Server [--host 127.0.0.1] [--gate-port N] [--pomelo-port N] [--http-port N] [--mqtt-port N]\n" +
-                       "              [--room-server host:port] [--region NAME] [--heartbeat SECONDS] [--metadata FILE]\n" +
+                       "              [--room-server host:port] [--region NAME] [--heartbeat SECONDS] [--metadata FILE] [--ssl]\n" +
                        "A port of 0 (the default) takes a free port.";
             }
         }
@@ -33,6 +35,11 @@ namespace Server
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
+                if (arg == "--ssl")
+                {
+                    options.Ssl = true;
+                    continue;
+                }
                 if (i + 1 >= args.Length)
                 {
                     throw new ArgumentException("missing value for " + arg);

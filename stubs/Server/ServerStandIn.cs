@@ -4,6 +4,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Server.Handlers;
 using Server.Http;
@@ -45,6 +47,10 @@ namespace Server
             var address = IPAddress.Parse(_options.Host);
 
             _pomelo = new PomeloServer(_lock) { HeartbeatSeconds = _options.HeartbeatSeconds };
+            if (_options.Ssl)
+            {
+                _pomelo.Certificate = SelfSignedCertificate(_options.Host);
+            }
             _pomelo.AcceptHandshake = user =>
             {
                 string token = user["accessToken"] == null ? null : (string)user["accessToken"];
@@ -118,7 +124,7 @@ namespace Server
             {
                 ["host"] = _options.Host,
                 ["port"] = PomeloPort,
-                ["ssl"] = false,
+                ["ssl"] = _options.Ssl,
                 ["httpHost"] = _options.Host,
                 ["httpPort"] = HttpPort,
                 ["chatUrl"] = _options.Host + ":" + MqttPort,
@@ -127,6 +133,33 @@ namespace Server
                 ["status"] = status
             };
             return HttpResponse.Json(reply.ToJsonString());
+        }
+
+        /// <summary>The certificate of the Pomelo server's SSL side; its public key is what a
+        /// pinning client compares.</summary>
+        public X509Certificate2 Certificate { get { return _pomelo.Certificate; } }
+
+        static X509Certificate2 SelfSignedCertificate(string host)
+        {
+            using (var rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=" + host, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var san = new SubjectAlternativeNameBuilder();
+                IPAddress ip;
+                if (IPAddress.TryParse(host, out ip))
+                {
+                    san.AddIpAddress(ip);
+                }
+                else
+                {
+                    san.AddDnsName(host);
+                }
+                request.CertificateExtensions.Add(san.Build());
+                using (var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)))
+                {
+                    return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+                }
+            }
         }
 
         HttpResponse HandleHttp(HttpRequest request)

@@ -1,0 +1,236 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Pomelo.DotNetClient;
+using Server;
+using SimpleJson;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+  public class ServerTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ServerStandIn _server;
+    private readonly HttpClient _http = new HttpClient();
+
+    public ServerTests()
+    {
+      Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder);
+      _server = new ServerStandIn(new ServerOptions { HeartbeatSeconds = 1 });
+      _server.Start();
+    }
+
+    public void Dispose()
+    {
+      _server.Stop();
+      _http.Dispose();
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private JsonObject Gate(string version)
+    {
+      string text = _http.GetStringAsync(_server.GateUrl + "/?v=" + version + "&platform=Android&build=1&user=abcd1234&locale=en&fiu=&adid=").Result;
+      return (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(text);
+    }
+
+    private static void Pump(Func<bool> condition)
+    {
+      Engine.RunRealtime(10f, condition);
+      Assert.True(condition());
+    }
+
+    private class Connection
+    {
+      public PomeloClient Client = new PomeloClient();
+      public NetWorkState State;
+      public JsonObject StateData;
+      public NetWorkState? Init;
+    }
+
+    private Connection Open()
+    {
+      var c = new Connection();
+      c.Client.NetWorkStateChangedEvent += (state, data) => { c.State = state; c.StateData = data; };
+      c.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => c.Init = state);
+      Pump(() => c.Init.HasValue);
+      return c;
+    }
+
+    private delegate bool RemoteCertificateCheck(System.Security.Cryptography.X509Certificates.X509Certificate certificate);
+
+    private JsonObject Handshake(Connection c, string token)
+    {
+      var user = new JsonObject();
+      user["accessToken"] = token;
+      JsonObject answer = null;
+      bool done = false;
+      c.Client.connect(user, json => { answer = json; done = true; });
+      Pump(() => done);
+      return answer;
+    }
+
+    private static JsonObject Request(Connection c, string route, JsonObject body)
+    {
+      JsonObject answer = null;
+      bool done = false;
+      c.Client.request(route, body, json => { answer = json; done = true; });
+      Pump(() => done);
+      return answer;
+    }
+
+    private Connection Login(out string userId)
+    {
+      var c = Open();
+      Assert.Equal(NetWorkState.CONNECTED, c.Init);
+      Assert.NotNull(Handshake(c, (string)Gate("1.0")["accessToken"]));
+      userId = (string)Request(c, "metagame.userHandler.createUser", new JsonObject())["userId"];
+      var body = new JsonObject();
+      body["userId"] = userId;
+      Assert.Equal(userId, (string)((JsonObject)Request(c, "metagame.userHandler.getUser", body)["user"])["id"]);
+      return c;
+    }
+
+    [Fact]
+    public void GateAnswersAddressesTokenAndVersionStatus()
+    {
+      var json = Gate("1.0");
+      Assert.Equal("127.0.0.1", json["host"]);
+      Assert.Equal((long)_server.PomeloPort, json["port"]);
+      Assert.Equal((long)_server.HttpPort, json["httpPort"]);
+      Assert.Equal("127.0.0.1:" + _server.MqttPort, json["chatUrl"]);
+      Assert.Equal("ok", json["status"]);
+      Assert.NotEqual(json["accessToken"], Gate("1.0")["accessToken"]);
+      Assert.Equal("update_available", Gate("0.9")["status"]);
+    }
+
+    [Fact]
+    public void MetadataCarriesTheHashThatGetMetadataHashAnswers()
+    {
+      string userId;
+      var c = Login(out userId);
+      var hash = (string)Request(c, "metagame.metagameHandler.getMetadataHash", new JsonObject())["shasum"];
+      var metadata = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.HttpUrl + "/metadata").Result);
+      Assert.Equal(hash, metadata["shasum"]);
+      Assert.True(((JsonObject)metadata["metagameJson"]).ContainsKey("store"));
+      Assert.Equal(HttpStatusCode.OK, _http.GetAsync(_server.HttpUrl + "/cdn/" + hash).Result.StatusCode);
+    }
+
+    [Fact]
+    public void RequestsPushesAndErrorReplies()
+    {
+      string userId;
+      var c = Login(out userId);
+      JsonObject pushed = null;
+      c.Client.on("clan.update", json => pushed = json);
+      var data = new System.Text.Json.Nodes.JsonObject { ["clanId"] = "c1" };
+      Assert.Equal(1, _server.Push(userId, "clan.update", data));
+      Pump(() => pushed != null);
+      Assert.Equal("c1", pushed["clanId"]);
+
+      var error = Request(c, "metagame.userHandler.noSuchRoute", new JsonObject());
+      Assert.Equal(404L, error["code"]);
+      Assert.True(error.ContainsKey("error"));
+    }
+
+    [Fact]
+    public void HandshakeWithoutGateTokenIsRefused()
+    {
+      var c = Open();
+      Assert.Null(Handshake(c, "not-a-token"));
+      Pump(() => c.State == NetWorkState.ERROR);
+    }
+
+    [Fact]
+    public void KickReportsKickedWithReasonAndFailsWaitingRequests()
+    {
+      string userId;
+      var c = Login(out userId);
+      Assert.Equal(1, _server.Kick(userId, "kick"));
+      Pump(() => c.State == NetWorkState.KICKED);
+      Assert.Equal("kick", c.StateData["reason"]);
+      Assert.Null(Request(c, "metagame.metagameHandler.getServerDate", new JsonObject()));
+    }
+
+    [Fact]
+    public void SecondLoginOfTheSameUserKicksTheFirstForAccountShare()
+    {
+      string userId;
+      var first = Login(out userId);
+      var second = Open();
+      Handshake(second, (string)Gate("1.0")["accessToken"]);
+      var body = new JsonObject();
+      body["userId"] = userId;
+      Request(second, "metagame.userHandler.getUser", body);
+      Pump(() => first.State == NetWorkState.KICKED);
+      Assert.Equal("account share", first.StateData["reason"]);
+      Assert.Equal(NetWorkState.CONNECTED, second.State);
+    }
+
+    [Fact]
+    public void SilentServerTimesOut()
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      var serverSide = new Thread(() =>
+      {
+        using (var tcp = listener.AcceptTcpClient())
+        {
+          var stream = tcp.GetStream();
+          Server.Pomelo.PackageKind kind;
+          Server.Pomelo.PomeloWire.ReadPackage(stream, out kind);
+          byte[] reply = Server.Pomelo.PomeloWire.EncodePackage(Server.Pomelo.PackageKind.Handshake, Encoding.UTF8.GetBytes("{\"code\":200,\"sys\":{\"heartbeat\":1}}"));
+          stream.Write(reply, 0, reply.Length);
+          Thread.Sleep(5000);
+        }
+      });
+      serverSide.Start();
+      var c = new Connection();
+      c.Client.NetWorkStateChangedEvent += (state, data) => c.State = state;
+      c.Client.initClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, null, state => c.Init = state);
+      Pump(() => c.Init.HasValue);
+      Assert.NotNull(Handshake(c, "t"));
+      Pump(() => c.State == NetWorkState.TIMEOUT);
+      listener.Stop();
+    }
+
+    [Fact]
+    public void SslUsesTheCertificateCallback()
+    {
+      using (var ssl = new ServerStandIn(new ServerOptions { Ssl = true }))
+      {
+        ssl.Start();
+        var gate = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(ssl.GateUrl + "/?v=1").Result);
+        Assert.Equal(true, gate["ssl"]);
+        byte[] expectedKey = ssl.Certificate.GetPublicKey();
+
+        var trusted = OpenSsl(ssl, cert => StructuralEquals(cert.GetPublicKey(), expectedKey));
+        Assert.Equal(NetWorkState.CONNECTED, trusted.Init);
+        Assert.NotNull(Handshake(trusted, (string)gate["accessToken"]));
+        Assert.True(Request(trusted, "metagame.metagameHandler.getServerDate", new JsonObject()).ContainsKey("date"));
+
+        Assert.Equal(NetWorkState.ERROR, OpenSsl(ssl, cert => false).Init);
+      }
+    }
+
+    private static bool StructuralEquals(byte[] a, byte[] b)
+    {
+      return ((System.Collections.IStructuralEquatable)a).Equals(b, System.Collections.StructuralComparisons.StructuralEqualityComparer);
+    }
+
+    private static Connection OpenSsl(ServerStandIn server, RemoteCertificateCheck check)
+    {
+      var c = new Connection();
+      c.Client.initClient(server.Host, server.PomeloPort, true, (s, cert, chain, errors) => check(cert), state => c.Init = state);
+      Pump(() => c.Init.HasValue);
+      return c;
+    }
+  }
+}
