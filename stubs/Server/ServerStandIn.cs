@@ -59,6 +59,7 @@ namespace Server
             new UserHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
+            new StoreHandler(State).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

@@ -174,6 +174,38 @@ namespace Game.Tests
       Assert.Equal(NetWorkState.CONNECTED, second.State);
     }
 
+    private static JsonObject Body(string userId, params object[] pairs)
+    {
+      var body = new JsonObject();
+      body["userId"] = userId;
+      for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
+      return body;
+    }
+
+    [Fact]
+    public void UpgradeOrdersChargeTheCatalogueAndSkippingCostsHardCurrency()
+    {
+      var now = new DateTime(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
+      _server.State.Clock = () => now;
+      string userId;
+      var c = Login(out userId);
+      Request(c, "metagame.userHandler.finishTutorial", Body(userId));
+      const string level1 = "ab000011-0000-4000-8000-000000000001";
+      const string level2 = "ab000011-0000-4000-8000-000000000002";
+
+      var stale = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 9999L));
+      Assert.Contains("mismatch", (string)stale["error"]);
+      var order = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 500L));
+      Assert.Equal(403L, Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level2, "currencyType", "soft"))["code"]);
+      Assert.Equal(20L, Request(c, "metagame.storeHandler.claimItem", Body(userId, "orderId", order["orderId"]))["hardCurrency"]);
+
+      order = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level2, "currencyType", "soft"));
+      Assert.Equal(17L, Request(c, "metagame.storeHandler.claimItem", Body(userId, "orderId", order["orderId"]))["hardCurrency"]);
+      var user = (JsonObject)Request(c, "metagame.userHandler.getUser", Body(userId))["user"];
+      Assert.Equal(500L - 150 - 300, user["softCurrency"]);
+      Assert.Equal(2L, ((JsonObject)((JsonObject)((JsonArray)user["tanks"])[0])["partsLevels"])["muzzle"]);
+    }
+
     [Fact]
     public void SilentServerTimesOut()
     {

@@ -153,6 +153,15 @@ namespace Server.Handlers
         JsonNode FinishTutorial(JsonObject body, string flag)
         {
             var user = _state.User(body);
+            bool done;
+            user.TutorialFlags.TryGetValue(flag, out done);
+            // The first tutorial pays its rewards once, as the client does when it finishes it.
+            if (!done && flag == "finishedTutorial")
+            {
+                var rewards = _state.Catalogue.InitialUser["tutorialRewards"];
+                user.SoftCurrency += Catalogue.Int(rewards, "soft");
+                user.HardCurrency += Catalogue.Int(rewards, "hard");
+            }
             user.TutorialFlags[flag] = true;
             return new JsonObject();
         }
