@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace Game.Tests
@@ -36,6 +37,22 @@ namespace Game.Tests
       Assert.Equal(4 * 3 + 1, points.Length);
       Assert.Equal(nodes[0], points[points.Length - 1]);
       Assert.Equal(nodes[2], points[8]);
+    }
+
+    [Fact]
+    public void KillEventKeepsHitPointAndKillFieldsOnTheWire()
+    {
+      var sent = new TankNetwork.KillEvent { eventType = 0, whoId = 3, targetId = 5, hitPoint = new Vector3(1, 2, 3), hitNormal = Vector3.up, hitArea = 2, assistId = 7, isFirstBlood = true, isKillCam = true };
+      var writer = new NetworkWriter();
+      sent.Serialize(writer);
+      var received = new TankNetwork.KillEvent();
+      received.Deserialize(new NetworkReader(writer));
+
+      Assert.Equal(new Vector3(1, 2, 3), received.hitPoint);
+      Assert.Equal(Vector3.up, received.hitNormal);
+      Assert.Equal(2, received.hitArea);
+      Assert.Equal(7, received.assistId);
+      Assert.True(received.isFirstBlood && received.isKillCam && !received.oneShotKill);
     }
   }
 }
