@@ -11,6 +11,11 @@ using UnityEngine;
 
 public class ChatController : MonoBehaviour
 {
+	public enum ChatMessageType
+	{
+		Text = (int)ChatMessageObject.ChatMessageType.Normal
+	}
+
 	public class ChatHistoryMessage
 	{
 		public string topic;

@@ -329,7 +329,7 @@ public class ClanWarPopUpScreen : GameScreen.Window, IEnhancedScrollerDelegate
 
             // Bonus is the modified score minus the raw score; row 0 is the player's clan, row 1
             // the opponent.
-            int bonus = dataIndex == 0 ? (App.ClanWar.ClanModifiedScore - App.ClanWar.clanScore) : 
+            long bonus = dataIndex == 0 ? (App.ClanWar.ClanModifiedScore - App.ClanWar.clanScore) : 
                                             (App.ClanWar.OpponentModifiedScore - App.ClanWar.opponentScore);
             string clanName = dataIndex == 0 ? App.ClanWar.clanName : App.ClanWar.opponentName;
             UniqueId clanBadgeBg = dataIndex == 0 ? App.ClanWar.clanBadgeBg : App.ClanWar.opponentBadgeBg;

@@ -1,4 +1,3 @@
-using Metagame;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using GameScreen;
-using Metagame;
 using static MetagameHandlerClient;
 using BRIBEVEL.Modules;
 using UnityEngine;

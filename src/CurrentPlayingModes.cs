@@ -59,7 +59,7 @@ public class CurrentPlayingModes : MonoBehaviour
                 PlayData = Enumerable.First(App.NetworkManager.PlayDatas, p => p.MapSceneId == playingMode.mapId.Value && p.Mode.UniqueId == playingMode.modeId.Value);
             }
             // The cast throws if modeId is null.
-            ModeData = App.NetworkManager.Modes.Get((int) playingMode.modeId);
+            ModeData = App.NetworkManager.Modes.Get((UniqueId) playingMode.modeId);
             IsRotative = playingMode.isRotative;
             StartDate = playingMode.startDate;
             EndDate = playingMode.endDate;

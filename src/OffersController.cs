@@ -1,4 +1,5 @@
 using UnityEngine;
+using Framework;
 using UnityEngine.UI;
 using UnityEngine.Events;
 

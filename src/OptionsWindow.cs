@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using BRIBEVEL.Core;
 using BRIBEVEL.Modules;
+using LocalizationModule = BRIBEVEL.Modules.LocalizationModule;
 
 /// <summary>
 /// Settings window for sound, vibration, chat mentions, language, server region and graphics

@@ -16,7 +16,7 @@ public class Store : MonoBehaviour, IOverridable
     private List<SkipDeliveryCost> _skipDeliveryCosts = null;
 
     [SerializeField]
-    private UniqueId _freeUpgradeId = null;
+    private UniqueId _freeUpgradeId;
 
     private bool _initialized = false;
     private bool _ready = false;

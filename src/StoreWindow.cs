@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using GameScreen;
-using BRIBEVEL;
 using System.Linq;
 using Ads;
 using Framework;

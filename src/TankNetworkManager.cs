@@ -367,7 +367,7 @@ public class TankNetworkManager : NetworkManager
         controller.EventInitialized -= TankInitializedClient;
         controller.EventInitialized += TankInitializedClient;
         _spawnedOnClient.Add(controller);
-        StartTask(LoadTankVisual(controller.transform.position, controller, controller.Tank.Data));
+        this.StartTask(LoadTankVisual(controller.transform.position, controller, controller.Tank.Data));
     }
 
     private void InitOfflineTank(TankController controller, TankData.Item tank, TankNetwork.GameTeam team, string name, bool hideEnergyBar, ITankVisual visual)
@@ -479,7 +479,7 @@ public class TankNetworkManager : NetworkManager
         playerController.EventInitialized += TankInitializedClient;
         _spawnedOnClient.Add(playerController);
 
-        StartTask(LoadTankVisual(position, playerController, tank));
+        this.StartTask(LoadTankVisual(position, playerController, tank));
         
         return tankGO;
     }
@@ -492,10 +492,10 @@ public class TankNetworkManager : NetworkManager
     {
         var downloadNeeded = !AssetManager.AreAssetIdsAvailable(tank.PrefabVisual);
         var tankVisualAssetId = downloadNeeded ? _tanks[0].PrefabVisual : tank.PrefabVisual;
-        using (var loadTask = StartTask(LoadTankVisual(position, playerTank, tankVisualAssetId))) {
+        using (var loadTask = this.StartTask(LoadTankVisual(position, playerTank, tankVisualAssetId))) {
             yield return loadTask;
             if (loadTask.IsFaulted) {
-                StartTask(LoadTankVisual(position, playerTank, _tanks[0].PrefabVisual));
+                this.StartTask(LoadTankVisual(position, playerTank, _tanks[0].PrefabVisual));
             }
         }
     }

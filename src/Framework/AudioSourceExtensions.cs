@@ -106,7 +106,7 @@ namespace Framework
         /// <param name="go">The game object to add the source to.</param>
         /// <param name="clip">Info of the clip to play.</param>
         /// <param name="loop">Whether or not the clip should loop.</param>
-        public static AudioSource CreateAudioSource(GameObject go, AudioClipInfo clip, bool loop = false)
+        public static AudioSource CreateAudioSource(this GameObject go, AudioClipInfo clip, bool loop = false)
         {
             // The clip info must not be null. The returned source is only configured, not started.
             return CreateAudioSource(go, clip.Clip, clip.Volume, clip.OutputAudioMixerGroup, loop);
@@ -121,7 +121,7 @@ namespace Framework
         /// <param name="volume">The amount to scale the clip.</param>
         /// <param name="group">The mixer to attach the audio clip to.</param>
         /// <param name="loop">Whether or not the clip should loop.</param>
-        public static AudioSource CreateAudioSource(GameObject go, AudioClip clip, float volume = 1f,
+        public static AudioSource CreateAudioSource(this GameObject go, AudioClip clip, float volume = 1f,
             AudioMixerGroup group = null, bool loop = false)
         {
             // Adds a new source on each call, so calling again on the same object leaves several

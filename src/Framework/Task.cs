@@ -215,17 +215,20 @@ namespace Framework
             Finish(true);
         }
     }
+}
 
-    public static class TaskExtensions
+/// <summary>
+/// In the global namespace so that code without `using Framework;` can chain OnFinished too.
+/// </summary>
+public static class TaskExtensions
+{
+    /// <summary>
+    /// Runs the action with the task once it is finished (at once if it already is) and returns the task, so
+    /// calls can be chained.
+    /// </summary>
+    public static TTask OnFinished<TTask>(this TTask task, Action<TTask> action) where TTask : Framework.Task
     {
-        /// <summary>
-        /// Runs the action with the task once it is finished (at once if it already is) and returns the task, so
-        /// calls can be chained.
-        /// </summary>
-        public static TTask OnFinished<TTask>(this TTask task, Action<TTask> action) where TTask : Task
-        {
-            task.AddFinishedAction(t => action((TTask)t));
-            return task;
-        }
+        task.AddFinishedAction(t => action((TTask)t));
+        return task;
     }
 }

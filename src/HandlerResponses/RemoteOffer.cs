@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AssetSystem;
-using Metagame;
+using static HandlerResponses.Metagame;
 using BRIBEVEL.Modules;
 using UnityEngine;
 
