@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 using Framework;
-using BRIBEVEL;
 
 namespace Ads
 {
