@@ -3,5 +3,5 @@
 /// </summary>
 public enum HandlerErrorCode
 {
-	BotFlag = 1
+	BotFlag = 1001
 }
