@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.JsonUtility (System.Text.Json underneath): public and [SerializeField] fields of
 // [Serializable] classes and structs, arrays, List<T>, enums (numbers or names) and Unity's structs. A field typed as
-// an engine object takes a Resources path (string) or, for a ScriptableObject, an inline JSON object.
+// an engine object takes a Resources path (string) or, for a ScriptableObject, an inline JSON object; a struct or
+// class with a (string) constructor (an id) may be given as that string.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -92,6 +93,8 @@ namespace UnityEngine
         return new Rect(Num(e, "x"), Num(e, "y"), Num(e, "width"), Num(e, "height"));
       if (type == typeof(LayerMask))
         return (LayerMask)(e.ValueKind == JsonValueKind.Number ? e.GetInt32() : e.TryGetProperty("m_Bits", out JsonElement bits) ? bits.GetInt32() : 0);
+      if (e.ValueKind == JsonValueKind.String && type.GetConstructor(new[] { typeof(string) }) != null)
+        return Activator.CreateInstance(type, e.GetString());
       if (e.ValueKind != JsonValueKind.Object || depth > MaxDepth) return current;
       object target = current ?? Activator.CreateInstance(type, true);
       return ReadObject(e, target, type, depth);

@@ -1,0 +1,47 @@
+// The start's command line.
+using System;
+using System.IO;
+
+namespace Host
+{
+    public class HostOptions
+    {
+        public const int DefaultGatePort = 7600;
+
+        public string GateUrl = "http://127.0.0.1:" + DefaultGatePort + "/";
+        public string DataFolder = Path.Combine(Environment.CurrentDirectory, "data");
+        public float TimeLimitSeconds;
+        public int RoomServerPort;
+
+        public static string Usage
+        {
+            get
+            {
+                return "usage: Host [--gate URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT]\n" +
+                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + "/; --data (PlayerPrefs and keychain) to ./data.";
+            }
+        }
+
+        public static HostOptions Parse(string[] args)
+        {
+            var options = new HostOptions();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (i + 1 >= args.Length)
+                {
+                    throw new ArgumentException("missing value for " + args[i]);
+                }
+                string value = args[i + 1];
+                switch (args[i++])
+                {
+                    case "--gate": options.GateUrl = value; break;
+                    case "--data": options.DataFolder = Path.GetFullPath(value); break;
+                    case "--time-limit": options.TimeLimitSeconds = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "--room-server": options.RoomServerPort = int.Parse(value); break;
+                    default: throw new ArgumentException("unknown option " + args[i - 1]);
+                }
+            }
+            return options;
+        }
+    }
+}

@@ -1,0 +1,57 @@
+// What Unity does before the game's first frame: the engine set up on the data folder, the main scene's objects built
+// from Resources/Scenes/Main.json (the App object with its components and data), the command line's settings on them,
+// and every later scene the game loads filled from its own file, when it has one.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class MainScene
+    {
+        public const string RoomServerScene = "RoomServer";
+
+        private static readonly Assembly[] _assemblies = { Assembly.Load("Game"), typeof(GameObject).Assembly, Assembly.Load("Plugins") };
+
+        /// <summary>Starts the engine and builds the main scene; the caller runs the player loop.</summary>
+        public static Milestones Build(HostOptions options, Action<string> print)
+        {
+            Engine.Initialize(options.DataFolder, _assemblies);
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
+
+            var settings = new Dictionary<string, string>
+            {
+                { "MetagameHandlerClient", "{\"_productionGateUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.GateUrl) + "}" },
+            };
+            if (options.RoomServerPort > 0)
+            {
+                settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
+            }
+            var milestones = new Milestones(options, print);
+            SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
+            milestones.Watch();
+
+            if (options.RoomServerPort > 0)
+            {
+                Engine.Post(StartRoomServer);
+            }
+            return milestones;
+        }
+
+        private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            SceneBuilder.BuildScene(scene.name, scene, null);
+        }
+
+        /// <summary>What the F3 key does in the game: StartBattleController.StartServer.</summary>
+        private static void StartRoomServer()
+        {
+            GameObject go = SceneBuilder.BuildScene(RoomServerScene, SceneManager.GetActiveScene(), null)[0];
+            Component controller = go.GetComponent(SceneBuilder.FindType("StartBattleController"));
+            controller.GetType().GetMethod("StartServer").Invoke(controller, null);
+        }
+    }
+}

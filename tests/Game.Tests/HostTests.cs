@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using Host;
+using Server;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+  public class HostTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "host-tests-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private static bool RunUntil(Milestones milestones, string milestone)
+    {
+      return Engine.RunUntil(() =>
+      {
+        milestones.Poll();
+        return milestones.Reached(milestone);
+      }, 60f);
+    }
+
+    [Fact]
+    public void FirstLaunchPlaysTheOfflineTutorialBattleAgainstBots()
+    {
+      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder }, null);
+
+      Assert.True(milestones.Reached(Milestones.FirstLaunch));
+      Assert.True(RunUntil(milestones, Milestones.OfflineBattle));
+      Assert.Equal(7, milestones.Bots);
+    }
+
+    [Fact]
+    public void ReturningLaunchSyncsWithTheServer()
+    {
+      using (var server = new ServerStandIn(new ServerOptions()))
+      {
+        server.Start();
+        string userId = server.State.CreateUser().Id;
+        Engine.Initialize(_folder);
+        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(userId);
+
+        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl + "/" }, null);
+
+        Assert.True(milestones.Reached(Milestones.ReturningLaunch));
+        Assert.True(RunUntil(milestones, Milestones.ServerSyncDone));
+      }
+    }
+  }
+}
