@@ -33,6 +33,10 @@ namespace UnityEngine
     private static string FileOf(string url, Hash128 hash) { return Path.Combine(Folder, NameOf(url) + "_" + hash); }
 
     public static bool IsVersionCached(string url, Hash128 hash) { return File.Exists(FileOf(url, hash)); }
+    public static bool IsVersionCached(string url, int version) { return IsVersionCached(url, VersionHash((uint)version)); }
+
+    /// <summary>The hash that stands for a plain version number.</summary>
+    internal static Hash128 VersionHash(uint version) { return new Hash128(0, 0, 0, version); }
 
     public static bool MarkAsUsed(string url, Hash128 hash)
     {

@@ -307,7 +307,7 @@ namespace UnityEngine.Networking
     private AssetBundle _bundle;
 
     public DownloadHandlerAssetBundle(string url, uint crc) { _url = url; _crc = crc; }
-    public DownloadHandlerAssetBundle(string url, uint version, uint crc) : this(url, new Hash128(version, 0, 0, 0), crc) { }
+    public DownloadHandlerAssetBundle(string url, uint version, uint crc) : this(url, Caching.VersionHash(version), crc) { }
     public DownloadHandlerAssetBundle(string url, Hash128 hash, uint crc) { _url = url; _hash = hash; _crc = crc; }
 
     public AssetBundle assetBundle { get { return _bundle; } }
