@@ -59,7 +59,9 @@ namespace Server
             new UserHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
-            new StoreHandler(State).Register(_pomelo);
+            var store = new StoreHandler(State);
+            store.Register(_pomelo);
+            new ChestHandler(State, store).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

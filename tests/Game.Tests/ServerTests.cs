@@ -207,6 +207,26 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void ChestsFillFreeSlotsAndOpenOneAtATimeWhenTheirTimeIsUp()
+    {
+      var now = new DateTime(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
+      _server.State.Clock = () => now;
+      string userId;
+      var c = Login(out userId);
+      var user = _server.State.Users[userId];
+      for (int i = 0; i < 4; i++) Assert.Equal(i, Server.Handlers.ChestHandler.GiveChest(_server.State, user));
+      Assert.Equal(-1, Server.Handlers.ChestHandler.GiveChest(_server.State, user));
+
+      Assert.NotNull(Request(c, "metagame.metagameHandler.startOpeningChest", Body(userId, "slotIndex", 0L))["chest"]);
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.startOpeningChest", Body(userId, "slotIndex", 1L))["code"]);
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.openChest", Body(userId, "slotIndex", 0L))["code"]);
+      now = now.AddSeconds(900);
+      var rewards = (JsonObject)Request(c, "metagame.metagameHandler.openChest", Body(userId, "slotIndex", 0L))["chestRewards"];
+      Assert.InRange((long)rewards["softCurrency"], 50L, 100L);
+      Assert.Null(((JsonArray)Request(c, "metagame.metagameHandler.getUserSlots", Body(userId))["chestSlots"])[0]);
+    }
+
+    [Fact]
     public void SilentServerTimesOut()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -25,6 +25,7 @@ namespace Server.Handlers
             pomelo.Register(Prefix + "getMetadataHash", GetMetadataHash);
             pomelo.Register(Prefix + "getRoomServer", GetRoomServer);
             pomelo.Register(Prefix + "getRoomAvailableRegions", GetRoomAvailableRegions);
+            pomelo.Register(Prefix + "getPiggyBank", GetPiggyBank);
         }
 
         JsonNode GetServerDate(Session session, JsonObject body)
@@ -73,6 +74,18 @@ namespace Server.Handlers
                 ["port"] = _options.RoomPort,
                 ["mapId"] = mapId,
                 ["modeId"] = modeId
+            };
+        }
+
+        JsonNode GetPiggyBank(Session session, JsonObject body)
+        {
+            var user = _state.User(body);
+            _state.ExpirePiggyBank(user);
+            return new JsonObject
+            {
+                ["bankLoad"] = user.PiggyLoad,
+                ["expiredBanksCount"] = user.ExpiredPiggyBanks,
+                ["expiringDate"] = user.PiggyExpiringDate.HasValue ? Json.Date(user.PiggyExpiringDate.Value) : null
             };
         }
 

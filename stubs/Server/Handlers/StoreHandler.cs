@@ -139,6 +139,10 @@ namespace Server.Handlers
                 DeliverTime = now.AddSeconds(deliverSeconds / Math.Max(speed, 1))
             };
             user.Orders.Add(order);
+            if (type == "upgrade")
+            {
+                _state.PiggyDeposit(user, "upgradeDeposit");
+            }
             var reply = new JsonObject { ["orderId"] = order.Id };
             if (type == "pack")
             {

@@ -112,6 +112,35 @@ namespace Server.State
             return user;
         }
 
+        /// <summary>Ends a piggy bank whose time ran out: its savings are lost.</summary>
+        public void ExpirePiggyBank(UserRecord user)
+        {
+            if (user.PiggyExpiringDate.HasValue && user.PiggyExpiringDate.Value <= Now)
+            {
+                user.PiggyLoad = 0;
+                user.PiggyExpiringDate = null;
+                user.ExpiredPiggyBanks++;
+            }
+        }
+
+        /// <summary>Saves into the piggy bank once the user has played enough battles, up to its
+        /// capacity; the first deposit starts the bank's time.</summary>
+        public void PiggyDeposit(UserRecord user, string depositField)
+        {
+            var rules = Catalogue.PiggyBank;
+            ExpirePiggyBank(user);
+            if (user.TotalBattles < Catalogue.Int(rules, "minUserBattlesTillSavingsBegin") ||
+                user.ExpiredPiggyBanks >= Catalogue.Int(rules, "maxPiggyBanksPerUser"))
+            {
+                return;
+            }
+            if (!user.PiggyExpiringDate.HasValue)
+            {
+                user.PiggyExpiringDate = Now.AddHours(Catalogue.Int(rules, "expirationHours"));
+            }
+            user.PiggyLoad = Math.Min(Catalogue.Int(rules, "maxCapacity"), user.PiggyLoad + Catalogue.Int(rules, depositField));
+        }
+
         public UserRecord UserByPublicId(string publicId)
         {
             return Users.Values.FirstOrDefault(u => string.Equals(u.PublicId, publicId, StringComparison.OrdinalIgnoreCase));

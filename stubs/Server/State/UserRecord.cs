@@ -101,6 +101,9 @@ namespace Server.State
         public Dictionary<string, AdStateRecord> AdsStates = new Dictionary<string, AdStateRecord>();
         public string ClanId;
         public string ClanName;
+        public int PiggyLoad;
+        public DateTime? PiggyExpiringDate;
+        public int ExpiredPiggyBanks;
 
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
