@@ -1885,8 +1885,8 @@ public class App : AppBase<App>
 
 		// The asset data is switched before anything is queued. A failure is only logged, and
 		// startup continues with the current data.
-		var dataId = AssetsDataId.LoadFromResources();
-		if (dataId != AssetsDataId.Invalid)
+		var dataId = AssetSystem.AssetsDataId.LoadFromResources();
+		if (dataId != AssetSystem.AssetsDataId.Invalid)
 		{
 			var assetSwitchTask = AssetManager.LoadAssetsDataTask(dataId);
 			yield return assetSwitchTask;
@@ -1910,7 +1910,7 @@ public class App : AppBase<App>
 		}
 		foreach (var playData in NetworkManager.PlayDatas)
 		{
-			AssetManager.QueueBackgroundDownload(new AssetId[] { playData.SceneToDownload });
+			AssetManager.QueueBackgroundDownload(new AssetSystem.AssetId[] { playData.SceneToDownload });
 		}
 
 		var activeScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
