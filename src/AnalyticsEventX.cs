@@ -461,7 +461,7 @@ public static class AnalyticsEventX
         // The model tag follows the DSI number, so all POP events of one DSI share the same tag.
         analyticsProperties.Add("model", "tree_dsi" + (int)dsi + "_prod_20170901");
 
-        Analytics.LogEvent("eventx_" + eventName, analyticsProperties, false);
+        BRIBEVEL.Modules.Analytics.LogEvent("eventx_" + eventName, analyticsProperties, false);
 
         // Log in prefs
         PlayerPrefs.SetInt(prefsKey, 1);

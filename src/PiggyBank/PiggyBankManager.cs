@@ -8,6 +8,7 @@ namespace PiggyBank
   using BRIBEVEL.Modules;
   using UnityEngine;
   using static Store;
+  using Analytics = global::Analytics;
 
   public class PiggyBankManager : MonoBehaviour
   {

@@ -80,7 +80,7 @@ namespace BRIBEVEL.Modules
         /// <summary>
         /// Sets a value sent with every later event.
         /// </summary>
-        public static void SetHeaderModifier(string key, string value)
+        public static void SetHeaderModifier(string key, object value)
         {
             _headers[key] = value;
             var attributes = new Dictionary<string, object>(_headers);
