@@ -112,6 +112,14 @@ namespace Host
                     }
                 }
             }
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type type = assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+                if (type != null)
+                {
+                    return type;
+                }
+            }
             throw new ArgumentException("no component type " + name + " in the build");
         }
     }

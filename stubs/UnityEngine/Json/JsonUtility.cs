@@ -96,7 +96,7 @@ namespace UnityEngine
       if (e.ValueKind == JsonValueKind.String && type.GetConstructor(new[] { typeof(string) }) != null)
         return Activator.CreateInstance(type, e.GetString());
       if (e.ValueKind != JsonValueKind.Object || depth > MaxDepth) return current;
-      object target = current ?? Activator.CreateInstance(type, true);
+      object target = current ?? NewInstance(type);
       return ReadObject(e, target, type, depth);
     }
 
@@ -212,6 +212,15 @@ namespace UnityEngine
         catch (MissingMethodException) { w.WriteNullValue(); return; }
       }
       WriteObject(w, value, type, depth);
+    }
+
+    /// <summary>A new object for a serialized class; one without a parameterless constructor is made
+    /// without running a constructor, as Unity's serializer does.</summary>
+    private static object NewInstance(Type type)
+    {
+      if (type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+        return Activator.CreateInstance(type, true);
+      return System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
     }
   }
 }
