@@ -21,6 +21,14 @@ namespace Framework
                 {
                     _instance = FindObjectOfType<T>();
                 }
+                if (!_instance && IsAutoCreated)
+                {
+                    // Managers and auto-created singletons make their own object on first use, whichever
+                    // name the caller reaches them by.
+                    var go = new GameObject(typeof(T).Name);
+                    DontDestroyOnLoad(go);
+                    _instance = go.AddComponent<T>();
+                }
                 return _instance;
             }
         }
@@ -30,7 +38,22 @@ namespace Framework
         /// </summary>
         public static bool IsValid
         {
-            get { return Instance != null; }
+            get { return _instance || FindObjectOfType<T>() != null; }
+        }
+
+        private static bool IsAutoCreated
+        {
+            get
+            {
+                for (System.Type t = typeof(T).BaseType; t != null; t = t.BaseType)
+                {
+                    if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Manager<>) || t.GetGenericTypeDefinition() == typeof(AutoCreateSingleton<>)))
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
         }
 
         protected static void Register(T instance)

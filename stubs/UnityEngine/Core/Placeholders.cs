@@ -12,8 +12,15 @@ namespace UnityEngine
     /// <summary>For each serialized field (public or [SerializeField]) of the component that is null: a GameObject or
     /// concrete Component field gets a new child object named after the field (with a RectTransform for UI) holding
     /// that component; arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
-    /// as Unity's deserializer leaves no nulls. Placeholders themselves are not filled.</summary>
+    /// as Unity's deserializer leaves no nulls. Placeholders are filled the same way, a few levels deep.</summary>
     public static void AssignPlaceholders(Component component)
+    {
+      AssignPlaceholders(component, 0);
+    }
+
+    private const int MaxPlaceholderDepth = 3;
+
+    private static void AssignPlaceholders(Component component, int depth)
     {
       if (component == null) return;
       foreach (FieldInfo f in SerializedFields.Of(component.GetType()))
@@ -21,7 +28,10 @@ namespace UnityEngine
         object value = f.GetValue(component);
         if (value is Object o ? !ReferenceEquals(o, null) : value != null) continue;
         object filled = Placeholder(component, f);
-        if (filled != null) f.SetValue(component, filled);
+        if (filled == null) continue;
+        f.SetValue(component, filled);
+        if (depth < MaxPlaceholderDepth && filled is Component placeholder && !(placeholder is Transform))
+          AssignPlaceholders(placeholder, depth + 1);
       }
     }
 

@@ -69,7 +69,7 @@ namespace UnityEngine
   {
     private static int _level = 2;
 
-    public static string[] names { get; set; } = { "Low", "Medium", "High" };
+    public static string[] names { get; set; } = { "Very Low", "Low", "Medium", "High" };
     public static int GetQualityLevel() { return _level; }
     public static void SetQualityLevel(int index) { SetQualityLevel(index, true); }
     public static void SetQualityLevel(int index, bool applyExpensiveChanges) { _level = Mathf.Clamp(index, 0, names.Length - 1); }
