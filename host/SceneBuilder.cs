@@ -1,5 +1,5 @@
-// Plays the part of Unity's scene files: a scene is a JSON file in Resources/Scenes/<name>.json listing its objects,
-// each with a name, optional tag, position and children, and its components by type name with their serialized fields.
+// Plays the part of Unity's scene files: a scene is a JSON file in Resources/Scenes/<name>.json listing its objects
+// in the engine's ObjectDescription format (name, tag, position, children, components by type name with their fields).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,13 +24,13 @@ namespace Host
             {
                 return roots;
             }
-            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }))
+            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), ObjectDescription.Options))
             {
                 // Every object is built inactive and filled before any of them wakes, as a loaded scene is.
                 var pending = new List<KeyValuePair<GameObject, bool>>();
                 foreach (JsonElement o in doc.RootElement.GetProperty("objects").EnumerateArray())
                 {
-                    GameObject go = Build(o, null, pending, settings);
+                    GameObject go = ObjectDescription.Build(o, null, pending, settings);
                     if (scene.IsValid() && scene != SceneManager.GetActiveScene())
                     {
                         SceneManager.MoveGameObjectToScene(go, scene);
@@ -55,72 +55,10 @@ namespace Host
             return roots;
         }
 
-        private static GameObject Build(JsonElement o, Transform parent, List<KeyValuePair<GameObject, bool>> pending, Dictionary<string, string> settings)
-        {
-            var go = new GameObject(o.GetProperty("name").GetString());
-            go.SetActive(false);
-            pending.Add(new KeyValuePair<GameObject, bool>(go, !o.TryGetProperty("active", out JsonElement active) || active.GetBoolean()));
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
-            if (o.TryGetProperty("tag", out JsonElement tag))
-            {
-                go.tag = tag.GetString();
-            }
-            if (o.TryGetProperty("position", out JsonElement position))
-            {
-                go.transform.position = JsonUtility.FromJson<Vector3>(position.GetRawText());
-            }
-            if (o.TryGetProperty("components", out JsonElement components))
-            {
-                foreach (JsonElement c in components.EnumerateArray())
-                {
-                    Type type = FindType(c.GetProperty("type").GetString());
-                    Component component = go.GetComponent(type) ?? go.AddComponent(type);
-                    if (c.TryGetProperty("fields", out JsonElement fields))
-                    {
-                        JsonUtility.FromJsonOverwrite(fields.GetRawText(), component);
-                    }
-                    if (settings != null && settings.TryGetValue(type.Name, out string setting))
-                    {
-                        JsonUtility.FromJsonOverwrite(setting, component);
-                    }
-                }
-            }
-            if (o.TryGetProperty("children", out JsonElement children))
-            {
-                foreach (JsonElement child in children.EnumerateArray())
-                {
-                    Build(child, go.transform, pending, settings);
-                }
-            }
-            return go;
-        }
-
         /// <summary>A component type by its name, as a scene file names it (the game's, then the engine's).</summary>
         public static Type FindType(string name)
         {
-            foreach (string candidate in new[] { name, "UnityEngine." + name, "UnityEngine.UI." + name })
-            {
-                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    Type type = assembly.GetType(candidate);
-                    if (type != null && typeof(Component).IsAssignableFrom(type))
-                    {
-                        return type;
-                    }
-                }
-            }
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type type = assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
-                if (type != null)
-                {
-                    return type;
-                }
-            }
-            throw new ArgumentException("no component type " + name + " in the build");
+            return ObjectDescription.FindComponentType(name);
         }
     }
 }

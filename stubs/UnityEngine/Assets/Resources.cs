@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Resources and TextAsset: assets are files in the Resources folder beside the
-// program (<path>.json/.txt/.bytes/...); data assets are filled from JSON, and art that doesn't exist outside the
-// editor comes back as a blank placeholder named after the path.
+// program (<path>.json/.txt/.bytes/...); data assets are filled from JSON, prefabs are built from a JSON object
+// description (ObjectDescription), and art that doesn't exist outside the editor comes back as a blank placeholder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,6 +54,14 @@ namespace UnityEngine
         if (asset != null) _cache[key] = asset;
         return asset;
       }
+    }
+
+    /// <summary>The text of the file at a Resources path (a prefab's description); throws when there is none.</summary>
+    internal static string ReadText(string path)
+    {
+      string file = FindFile(path.Replace('\\', '/').Trim('/'));
+      if (file == null) throw new FileNotFoundException("no Resources file " + path);
+      return File.ReadAllText(file);
     }
 
     private static string FindFile(string path)
@@ -160,6 +168,11 @@ namespace UnityEngine
       else if (type == typeof(Object))
       {
         return null;
+      }
+      else if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && text != null && fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+      {
+        GameObject prefab = ObjectDescription.BuildAsset(name, text);
+        return type == typeof(GameObject) ? prefab : prefab.GetComponent(type);
       }
       else
       {

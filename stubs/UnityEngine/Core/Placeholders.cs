@@ -11,7 +11,8 @@ namespace UnityEngine
   {
     /// <summary>For each serialized field (public or [SerializeField]) of the component that is null: a GameObject or
     /// concrete Component field gets a new child object named after the field (with a RectTransform for UI) holding
-    /// that component; arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
+    /// that component, unless an object above the component's holds one (a reference back up the hierarchy, as a scene
+    /// wires a window to its HUD); arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
     /// as Unity's deserializer leaves no nulls. Placeholders are filled the same way, a few levels deep.</summary>
     public static void AssignPlaceholders(Component component)
     {
@@ -47,6 +48,9 @@ namespace UnityEngine
     {
       Type type = f.FieldType;
       if (type == typeof(string)) return "";
+      if (typeof(Component).IsAssignableFrom(type))
+        for (Transform t = owner.transform.parent; t != null; t = t.parent)
+          if (t.gameObject.GetComponent(type) is Component above) return above;
       if (type == typeof(GameObject) || (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract))
       {
         var go = new GameObject(f.Name);

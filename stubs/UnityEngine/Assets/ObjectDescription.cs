@@ -1,0 +1,101 @@
+// Part of the engine stand-in: the one format for the objects of scene files and of prefabs (Resources/<path>.json):
+// {name, tag, active, position, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
+// that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
+// Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+  public static class ObjectDescription
+  {
+    public static readonly JsonDocumentOptions Options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+
+    /// <summary>Builds the described object under the parent. With a pending list, each object is built inactive and
+    /// listed with its active state, for the caller to wake once all are filled; without one (a prefab, whose root is
+    /// an asset) it gets its state at once. Settings (type name to JSON fields) are laid over the described fields.</summary>
+    public static GameObject Build(JsonElement o, Transform parent, List<KeyValuePair<GameObject, bool>> pending, IDictionary<string, string> settings)
+    {
+      var go = new GameObject(o.GetProperty("name").GetString());
+      bool active = !o.TryGetProperty("active", out JsonElement a) || a.GetBoolean();
+      if (pending != null)
+      {
+        go.SetActive(false);
+        pending.Add(new KeyValuePair<GameObject, bool>(go, active));
+      }
+      else
+      {
+        go.SetActive(active);
+      }
+      if (parent != null) go.transform.SetParent(parent, false);
+      Fill(o, go, pending, settings);
+      return go;
+    }
+
+    private static void Fill(JsonElement o, GameObject go, List<KeyValuePair<GameObject, bool>> pending, IDictionary<string, string> settings)
+    {
+      if (o.TryGetProperty("prefab", out JsonElement prefab))
+        using (JsonDocument doc = JsonDocument.Parse(Resources.ReadText(prefab.GetString()), Options))
+          Fill(doc.RootElement, go, pending, settings);
+      if (o.TryGetProperty("tag", out JsonElement tag)) go.tag = tag.GetString();
+      if (o.TryGetProperty("position", out JsonElement position)) go.transform.localPosition = JsonUtility.FromJson<Vector3>(position.GetRawText());
+      if (o.TryGetProperty("components", out JsonElement components))
+      {
+        foreach (JsonElement c in components.EnumerateArray())
+        {
+          Type type = FindComponentType(c.GetProperty("type").GetString());
+          Component component = go.GetComponent(type) ?? go.AddComponent(type);
+          if (c.TryGetProperty("fields", out JsonElement fields))
+          {
+            JsonUtility.FromJsonOverwrite(fields.GetRawText(), component);
+            foreach (FieldInfo f in SerializedFields.Of(type))
+            {
+              if (fields.TryGetProperty(f.Name, out JsonElement d) && d.ValueKind == JsonValueKind.Object
+                && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)))
+              {
+                GameObject child = Build(d, go.transform, pending, settings);
+                f.SetValue(component, f.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(f.FieldType));
+              }
+            }
+          }
+          if (settings != null && settings.TryGetValue(type.Name, out string setting)) JsonUtility.FromJsonOverwrite(setting, component);
+        }
+      }
+      if (o.TryGetProperty("children", out JsonElement children))
+        foreach (JsonElement child in children.EnumerateArray()) Build(child, go.transform, pending, settings);
+    }
+
+    /// <summary>A prefab: an asset GameObject (in no scene) built from its description, its unwired references filled
+    /// as a loaded prefab's would be.</summary>
+    internal static GameObject BuildAsset(string name, string json)
+    {
+      using (JsonDocument doc = JsonDocument.Parse(json, Options))
+      {
+        GameObject go = GameObject.CreateAsset(name);
+        Fill(doc.RootElement, go, null, null);
+        Engine.AssignPlaceholders(go);
+        return go;
+      }
+    }
+
+    /// <summary>A component type by its name, as a description names it (the game's, then the engine's).</summary>
+    public static Type FindComponentType(string name)
+    {
+      foreach (string candidate in new[] { name, "UnityEngine." + name, "UnityEngine.UI." + name })
+        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+        {
+          Type type = assembly.GetType(candidate);
+          if (type != null && typeof(Component).IsAssignableFrom(type)) return type;
+        }
+      foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+      {
+        Type type = assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+        if (type != null) return type;
+      }
+      throw new ArgumentException("no component type " + name + " in the build");
+    }
+  }
+}
