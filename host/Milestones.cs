@@ -61,7 +61,10 @@ namespace Host
                 bool offline = manager != null && (bool)manager.GetType().GetProperty("OfflineMode").GetValue(manager);
                 if (offline && spawned != null && spawned.Count > 1)
                 {
-                    Bots = spawned.Values.Cast<object>().Count(c => (bool)c.GetType().GetField("IsBot").GetValue(c));
+                    // Bots added by ServerAddBot are flagged; the tutorial's scripted scene tanks are driven by an AI controller.
+                    Type ai = SceneBuilder.FindType("AIControllerClient");
+                    Bots = spawned.Values.Cast<object>().Count(c => (bool)c.GetType().GetField("IsBot").GetValue(c)
+                        || ((Component)c.GetType().GetField("TankController").GetValue(c)).GetComponent(ai) != null);
                     Reach(OfflineBattle, "started in scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " with " + Bots + " bots");
                 }
             }
