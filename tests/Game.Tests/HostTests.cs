@@ -29,7 +29,7 @@ namespace Game.Tests
       }, 60f);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public void FirstLaunchPlaysTheOfflineTutorialBattleAgainstBots()
     {
       Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder }, null);
@@ -37,6 +37,12 @@ namespace Game.Tests
       Assert.True(milestones.Reached(Milestones.FirstLaunch));
       Assert.True(RunUntil(milestones, Milestones.OfflineBattle));
       Assert.Equal(7, milestones.Bots);
+
+      // The bots' AI drives them off their spawn points.
+      var bots = UnityEngine.Object.FindObjectsOfType<AIControllerClient>();
+      var start = System.Array.ConvertAll(bots, b => b.transform.position);
+      Engine.RunFrames(150);
+      Assert.Contains(bots, b => Vector3.Distance(b.transform.position, start[System.Array.IndexOf(bots, b)]) > 1f);
     }
 
     [Fact(Skip = Pending)]
