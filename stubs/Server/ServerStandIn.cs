@@ -62,6 +62,7 @@ namespace Server
             var store = new StoreHandler(State);
             store.Register(_pomelo);
             new ChestHandler(State, store).Register(_pomelo);
+            new MissionsHandler(State).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

@@ -227,6 +227,30 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void DailyMissionsRenewEachLocalDayAndPayOnceWhenDone()
+    {
+      var now = new DateTime(2026, 1, 5, 22, 30, 0, DateTimeKind.Utc);
+      _server.State.Clock = () => now;
+      string userId;
+      var c = Login(out userId);
+      var daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      Assert.Equal("2026-01-05T22:00:00.000Z", daily["lastUpdate"]);
+      var mission = _server.State.Users[userId].DailyMissions[0];
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+
+      mission.Progress = mission.TargetValue;
+      var claimed = Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId));
+      Assert.Equal(true, ((JsonObject)((JsonObject)claimed["missions"])[mission.MissionId])["rewardCollected"]);
+      Assert.Equal(5, _server.State.Users[userId].HardCurrency);
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+
+      now = now.AddHours(24);
+      daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      Assert.Equal("2026-01-06T22:00:00.000Z", daily["lastUpdate"]);
+      Assert.Equal(false, ((JsonObject)((JsonObject)daily["missions"])[mission.MissionId])["rewardCollected"]);
+    }
+
+    [Fact]
     public void SilentServerTimesOut()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -36,6 +36,14 @@ namespace Server.State
         public int OpenSeconds;
     }
 
+    public class DailyMissionRecord
+    {
+        public string MissionId;
+        public int Progress;
+        public int TargetValue;
+        public bool RewardCollected;
+    }
+
     public class AdStateRecord
     {
         public DateTime? CycleStartDate;
@@ -101,6 +109,9 @@ namespace Server.State
         public Dictionary<string, AdStateRecord> AdsStates = new Dictionary<string, AdStateRecord>();
         public string ClanId;
         public string ClanName;
+        public DateTime MissionsDay;
+        public double MissionsUtcOffset;
+        public List<DailyMissionRecord> DailyMissions = new List<DailyMissionRecord>();
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
