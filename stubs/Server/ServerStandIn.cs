@@ -63,6 +63,7 @@ namespace Server
             store.Register(_pomelo);
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
+            new PowerupShopHandler(State).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

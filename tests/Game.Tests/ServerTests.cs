@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -248,6 +249,22 @@ namespace Game.Tests
       daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
       Assert.Equal("2026-01-06T22:00:00.000Z", daily["lastUpdate"]);
       Assert.Equal(false, ((JsonObject)((JsonObject)daily["missions"])[mission.MissionId])["rewardCollected"]);
+    }
+
+    [Fact]
+    public void PowerupShopPricesGrowWithEachBuyUpToTheLimit()
+    {
+      string userId;
+      var c = Login(out userId);
+      var user = _server.State.Users[userId];
+      user.SoftCurrency = 10000;
+      var shop = (JsonObject)Request(c, "metagame.storeHandler.getPowerupShop", Body(userId));
+      Assert.Equal(true, shop["isNew"]);
+      var rare = (JsonObject)((JsonArray)((JsonObject)shop["shop"])["powerups"]).Cast<JsonObject>().Single(p => (string)p["rarity"] == "Rare");
+      for (int i = 0; i < 5; i++) Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]));
+      Assert.Equal(10000 - (200 + 400 + 800 + 1600 + 3200), user.SoftCurrency);
+      Assert.Equal(403L, Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]))["code"]);
+      Assert.Equal(false, Request(c, "metagame.storeHandler.getPowerupShop", Body(userId))["isNew"]);
     }
 
     [Fact]

@@ -26,6 +26,7 @@ namespace Server.Handlers
             pomelo.Register(Prefix + "getRoomServer", GetRoomServer);
             pomelo.Register(Prefix + "getRoomAvailableRegions", GetRoomAvailableRegions);
             pomelo.Register(Prefix + "getPiggyBank", GetPiggyBank);
+            pomelo.Register(Prefix + "buildDeck", BuildDeck);
         }
 
         JsonNode GetServerDate(Session session, JsonObject body)
@@ -87,6 +88,30 @@ namespace Server.Handlers
                 ["expiredBanksCount"] = user.ExpiredPiggyBanks,
                 ["expiringDate"] = user.PiggyExpiringDate.HasValue ? Json.Date(user.PiggyExpiringDate.Value) : null
             };
+        }
+
+        /// <summary>Sets the deck slots (null = empty); each card must be in the collection, and
+        /// the deck keeps the size the user started with.</summary>
+        JsonNode BuildDeck(Session session, JsonObject body)
+        {
+            var user = _state.User(body);
+            var deck = body["battleDeck"] as JsonArray;
+            if (deck == null || deck.Count != user.BattleDeck.Count)
+            {
+                throw new HandlerException(400, "battleDeck must have " + user.BattleDeck.Count + " slots");
+            }
+            var cards = deck.Select(n => n == null ? null : ((string)n).ToLowerInvariant()).ToList();
+            foreach (var group in cards.Where(c => c != null).GroupBy(c => c))
+            {
+                int owned;
+                user.CardCollection.TryGetValue(group.Key, out owned);
+                if (owned < group.Count())
+                {
+                    throw new HandlerException(403, "card not owned: " + group.Key);
+                }
+            }
+            user.BattleDeck = cards;
+            return new JsonObject();
         }
 
         JsonNode GetRoomAvailableRegions(Session session, JsonObject body)

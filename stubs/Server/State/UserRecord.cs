@@ -112,6 +112,9 @@ namespace Server.State
         public DateTime MissionsDay;
         public double MissionsUtcOffset;
         public List<DailyMissionRecord> DailyMissions = new List<DailyMissionRecord>();
+        public DateTime PowerupShopUpdate;
+        public bool PowerupShopSeen;
+        public Dictionary<string, int> PowerupShop = new Dictionary<string, int>();
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
