@@ -268,6 +268,30 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void ClansTakeMembersByTypeAndHandOverCommand()
+    {
+      string a, b;
+      var first = Login(out a);
+      var second = Login(out b);
+      var open = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Steel", "clanType", 0L))["clanId"];
+      JsonObject pushed = null;
+      first.Client.on("clan.update", json => pushed = json);
+
+      Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", open));
+      Pump(() => pushed != null);
+      var approved = (JsonArray)((JsonObject)Request(second, "metagame.clanHandler.getUserClans", Body(b))["clans"])["approved"];
+      Assert.Equal(open, ((JsonObject)approved[0])["clanId"]);
+
+      Request(first, "metagame.clanHandler.leaveClan", Body(a, "clanId", open));
+      var roster = (JsonArray)Request(first, "metagame.clanHandler.getClan", Body(a, "clanId", open))["roster"];
+      Assert.Equal(5L, ((JsonObject)Assert.Single(roster))["level"]);
+
+      var closedId = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Lead", "clanType", 2L))["clanId"];
+      Request(second, "metagame.clanHandler.leaveClan", Body(b, "clanId", open));
+      Assert.Equal(403L, Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", closedId))["code"]);
+    }
+
+    [Fact]
     public void SilentServerTimesOut()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);

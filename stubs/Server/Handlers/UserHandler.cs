@@ -60,9 +60,14 @@ namespace Server.Handlers
             }
             session.UserId = user.Id;
             user.LastLoginDate = _state.Now;
+            var profile = user.ProfileJson();
+            if (_state.ClansOfUser != null)
+            {
+                profile["clans"] = _state.ClansOfUser(user);
+            }
             var reply = new JsonObject
             {
-                ["user"] = user.ProfileJson(),
+                ["user"] = profile,
                 ["clanWar"] = null
             };
             foreach (var pair in ClanWarDate(_state.Now))

@@ -15,6 +15,8 @@ namespace Server.State
         public readonly Random Random = new Random();
         /// <summary>Now, for every route; tests may move it.</summary>
         public Func<DateTime> Clock = () => DateTime.UtcNow;
+        /// <summary>The clan lists of a user's profile, from the clan handler.</summary>
+        public Func<UserRecord, JsonObject> ClansOfUser;
 
         public GameState(Catalogue catalogue)
         {
