@@ -65,6 +65,7 @@ namespace Server
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
             new ClanHandler(State).Register(_pomelo);
+            new RankingHandler(State).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

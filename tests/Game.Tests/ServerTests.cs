@@ -292,6 +292,22 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void GlobalRankingOrdersUsersByScore()
+    {
+      string userId;
+      var c = Login(out userId);
+      var users = new[] { _server.State.Users[userId], _server.State.CreateUser(), _server.State.CreateUser() };
+      users[0].TotalScore = 50;
+      users[1].TotalScore = 300;
+      users[2].TotalScore = 120;
+      var ranking = (JsonObject)Request(c, "metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(userId, "from", 0L, "to", 1L))["ranking"];
+      Assert.Equal(2, ranking.Count);
+      Assert.Equal(users[1].PublicId, ((JsonObject)ranking["1"])["userId"]);
+      Assert.Equal("120", ((JsonObject)ranking["2"])["score"]);
+      Assert.Equal("3", Request(c, "metagame.userHandler.getUserPositionAndScoreInGlobalRanking", Body(users[0].PublicId))["position"]);
+    }
+
+    [Fact]
     public void SilentServerTimesOut()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -70,6 +70,7 @@ namespace Server.State
         public List<string> Medals = new List<string>();
         public int AvailableNicknameChanges;
         public int LeagueScore;
+        public string SubLeague;
         public DateTime NextLeagueReset;
         public string ActiveTankId;
         public string ActivePatternId;
@@ -243,7 +244,7 @@ namespace Server.State
             var json = PublicJson();
             json["id"] = Id;
             json["availableNicknameChanges"] = AvailableNicknameChanges;
-            json["subLeague"] = null;
+            json["subLeague"] = SubLeague;
             json["nextLeagueReset"] = Date(NextLeagueReset);
             json["softCurrency"] = SoftCurrency;
             json["hardCurrency"] = HardCurrency;
