@@ -23,7 +23,7 @@ namespace Game.Tests
     public ServerTests()
     {
       Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder);
+      Engine.Initialize(_folder, typeof(MetagameHandlerClient).Assembly);
       _server = new ServerStandIn(new ServerOptions { HeartbeatSeconds = 1 });
       _server.Start();
     }
@@ -99,6 +99,39 @@ namespace Game.Tests
       return c;
     }
 
+    private static T Await<T>(Framework.Task<T> task)
+    {
+      Pump(() => task.IsFinished);
+      Assert.False(task.IsFaulted, task.Exception == null ? null : task.Exception.ToString());
+      return task.Result;
+    }
+
+    [Fact]
+    public void MetagameHandlerClientConnectsThroughTheGateCreatesAUserAndLoadsIt()
+    {
+      var go = new GameObject("App");
+      var metagame = go.AddComponent<MetagameHandlerClient>();
+      JsonUtility.FromJsonOverwrite("{\"_productionGateUrl\":\"" + _server.GateUrl + "\"}", metagame);
+
+      Assert.Equal(MetagameHandlerClient.ConnectionResult.Success, Await(metagame.Connect("abcd1234")));
+      Assert.True(metagame.IsConnected);
+      UniqueId userId = Await(metagame.CreateUser());
+      HandlerResponses.UserProfile profile = Await(metagame.GetUserProfile(userId));
+
+      var stored = _server.State.Users[userId.ToString()];
+      Assert.Equal(userId, profile.id);
+      Assert.Equal(stored.PublicId, profile.publicId.ToString());
+      Assert.Equal(stored.ActiveTankId, profile.activeTankId.ToString());
+      Assert.True(profile.nextLeagueReset.HasValue);
+      Assert.NotNull(profile.clanWarDate);
+
+      _server.Kick(userId.ToString(), "kick");
+      MetagameHandlerClient.DisconnectReason? reason = null;
+      metagame.EventServerDisconnected += (r, data) => reason = r;
+      Pump(() => reason.HasValue);
+      Assert.Equal(MetagameHandlerClient.DisconnectReason.Kicked, reason);
+    }
+
     [Fact]
     public void GateAnswersAddressesTokenAndVersionStatus()
     {
@@ -120,7 +153,10 @@ namespace Game.Tests
       var hash = (string)Request(c, "metagame.metagameHandler.getMetadataHash", new JsonObject())["shasum"];
       var metadata = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.HttpUrl + "/metadata").Result);
       Assert.Equal(hash, metadata["shasum"]);
-      Assert.True(((JsonObject)metadata["metagameJson"]).ContainsKey("store"));
+      var catalogue = ExtensionMethods.DeserializeObject<HandlerResponses.Metagame>(metadata["metagameJson"]);
+      Assert.Equal(3, catalogue.store.tank.Count);
+      Assert.Equal(2, catalogue.store.tank.Values.First().upgrades.muzzle.Count);
+      Assert.NotEmpty(catalogue.chests.order);
       Assert.Equal(HttpStatusCode.OK, _http.GetAsync(_server.HttpUrl + "/cdn/" + hash).Result.StatusCode);
     }
 
