@@ -8,7 +8,7 @@ namespace Host
     {
         public const int DefaultGatePort = 7600;
 
-        public string GateUrl = "http://127.0.0.1:" + DefaultGatePort + "/";
+        public string GateUrl = "http://127.0.0.1:" + DefaultGatePort;
         public string DataFolder = Path.Combine(Environment.CurrentDirectory, "data");
         public float TimeLimitSeconds;
         public int RoomServerPort;
@@ -18,7 +18,7 @@ namespace Host
             get
             {
                 return "usage: Host [--gate URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT]\n" +
-                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + "/; --data (PlayerPrefs and keychain) to ./data.";
+                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --data (PlayerPrefs and keychain) to ./data.";
             }
         }
 

@@ -22,7 +22,7 @@ namespace Server
             using (var server = new ServerStandIn(options))
             {
                 server.Start();
-                Console.WriteLine("gate     " + server.GateUrl + "/");
+                Console.WriteLine("gate     " + server.GateUrl);
                 Console.WriteLine("metagame " + (options.Ssl ? "ssl://" : "tcp://") + server.Host + ":" + server.PomeloPort + " (Pomelo)");
                 Console.WriteLine("http     " + server.HttpUrl + " (/metadata, /cdn/<shasum>, /captcha/<publicId>, /history/<topic>)");
                 Console.WriteLine("chat     mqtt://" + server.Host + ":" + server.MqttPort);

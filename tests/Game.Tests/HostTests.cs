@@ -39,7 +39,7 @@ namespace Game.Tests
       Assert.Equal(7, milestones.Bots);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public void ReturningLaunchSyncsWithTheServer()
     {
       using (var server = new ServerStandIn(new ServerOptions()))
@@ -49,7 +49,7 @@ namespace Game.Tests
         Engine.Initialize(_folder);
         BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(userId);
 
-        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl + "/" }, null);
+        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl }, null);
 
         Assert.True(milestones.Reached(Milestones.ReturningLaunch));
         Assert.True(RunUntil(milestones, Milestones.ServerSyncDone));

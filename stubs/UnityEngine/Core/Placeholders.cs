@@ -10,8 +10,8 @@ namespace UnityEngine
   public static partial class Engine
   {
     /// <summary>For each serialized field (public or [SerializeField]) of the component that is null: a GameObject or
-    /// concrete Component field gets a new child object named after the field (with a RectTransform for UI) holding
-    /// that component; arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
+    /// concrete Component field gets the child object named after the field (a scene file's, or a new one with a RectTransform for UI)
+    /// holding that component; arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
     /// as Unity's deserializer leaves no nulls. Placeholders are filled the same way, a few levels deep.</summary>
     public static void AssignPlaceholders(Component component)
     {
@@ -49,6 +49,8 @@ namespace UnityEngine
       if (type == typeof(string)) return "";
       if (type == typeof(GameObject) || (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract))
       {
+        Transform wired = owner.transform.Find(f.Name);
+        if (wired != null) return type == typeof(GameObject) ? (object)wired.gameObject : wired.GetComponent(type) ?? wired.gameObject.AddComponent(type);
         var go = new GameObject(f.Name);
         if (NeedsRectTransform(owner, type)) go.AddComponent<RectTransform>();
         go.transform.SetParent(owner.transform, false);

@@ -17,6 +17,7 @@ namespace UnityEngine
     {
       var so = (ScriptableObject)Activator.CreateInstance(type, true);
       so.name = "";
+      SerializedFields.FillNulls(so);
       so.RunAwake();
       return so;
     }

@@ -35,6 +35,26 @@ namespace UnityEngine
       }
     }
 
+    /// <summary>As Unity's serializer leaves a data asset: null strings, arrays, lists and [Serializable] class fields
+    /// become "", empty ones and new instances (a few levels deep).</summary>
+    public static void FillNulls(object target, int depth = 0)
+    {
+      foreach (FieldInfo f in Of(target.GetType()))
+      {
+        Type t = f.FieldType;
+        if (f.GetValue(target) != null || typeof(Object).IsAssignableFrom(t)) continue;
+        if (t == typeof(string)) f.SetValue(target, "");
+        else if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+        else if (IsList(t)) f.SetValue(target, Activator.CreateInstance(t));
+        else if (!t.IsValueType && depth < 3 && t.GetConstructor(Type.EmptyTypes) != null)
+        {
+          object value = Activator.CreateInstance(t);
+          FillNulls(value, depth + 1);
+          f.SetValue(target, value);
+        }
+      }
+    }
+
     public static bool IsList(Type t) { return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>); }
 
     public static Type ElementType(Type t) { return t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null; }
