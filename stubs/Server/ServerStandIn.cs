@@ -64,6 +64,8 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
+            new AccountHandler(State).Register(_pomelo);
+            new ProfileHandler(State).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);
@@ -122,7 +124,7 @@ namespace Server
             int major;
             string leading = new string((version ?? string.Empty).TakeWhile(char.IsDigit).ToArray());
             int minVersion = Catalogue.Int(State.Catalogue.Game, "minVersion");
-            string status = int.TryParse(leading, out major) && major < minVersion ? "update_available" : "ok";
+            string status = State.GateStatus ?? (int.TryParse(leading, out major) && major < minVersion ? "update_available" : "ok");
             string token = State.NewId();
             State.AccessTokens.Add(token);
             var reply = new JsonObject

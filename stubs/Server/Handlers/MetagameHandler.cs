@@ -117,9 +117,13 @@ namespace Server.Handlers
         JsonNode GetRoomAvailableRegions(Session session, JsonObject body)
         {
             var reply = new JsonObject();
-            if (!string.IsNullOrEmpty(_options.RoomHost))
+            foreach (var region in _state.Regions)
             {
-                reply[_options.Region] = new JsonArray(_options.RoomHost);
+                reply[region.Key] = new JsonArray(region.Value.Select(h => (JsonNode)h).ToArray());
+            }
+            if (reply.Count == 0)
+            {
+                reply[_options.Region] = new JsonArray(string.IsNullOrEmpty(_options.RoomHost) ? _options.Host : _options.RoomHost);
             }
             return reply;
         }

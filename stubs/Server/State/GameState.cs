@@ -15,6 +15,13 @@ namespace Server.State
         public readonly Random Random = new Random();
         /// <summary>Now, for every route; tests may move it.</summary>
         public Func<DateTime> Clock = () => DateTime.UtcNow;
+        /// <summary>The gate's status setting ("update_available", "maintenance"); null = by version.</summary>
+        public string GateStatus;
+        /// <summary>Room regions and their ping hosts (getRoomAvailableRegions); empty = the command line's region.</summary>
+        public readonly Dictionary<string, List<string>> Regions = new Dictionary<string, List<string>>();
+        /// <summary>Finished battles in the shape of UserBattleHistory.Battle, oldest first.</summary>
+        public readonly List<JsonObject> BattleHistory = new List<JsonObject>();
+        public readonly List<JsonObject> AbuseReports = new List<JsonObject>();
 
         public GameState(Catalogue catalogue)
         {
@@ -22,6 +29,17 @@ namespace Server.State
         }
 
         public DateTime Now { get { return Clock(); } }
+
+        public void SetGateStatus(string status)
+        {
+            GateStatus = status;
+        }
+
+        /// <summary>Bans the user (private id) until the given time; null lifts the ban.</summary>
+        public void BanUser(string userId, DateTime? until)
+        {
+            Users[userId].BannedUntil = until;
+        }
 
         public string NewId()
         {

@@ -118,6 +118,8 @@ namespace Server.State
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
+        /// <summary>Linked social accounts: platform ("facebook", "gamecenter", "googleplay") → social id.</summary>
+        public Dictionary<string, string> SocialIds = new Dictionary<string, string>();
 
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
