@@ -64,6 +64,10 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
+            new ClanMissionHandler(State).Register(_pomelo);
+            new EventsHandler(State, Path.Combine(AppContext.BaseDirectory, "events.json")).Register(_pomelo);
+            new LeagueHandler(State).Register(_pomelo);
+            new TournamentHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

@@ -67,14 +67,7 @@ namespace Server.Handlers
             return new JsonObject
             {
                 ["dailyMissions"] = DailyJson(user),
-                ["clanMission"] = new JsonObject
-                {
-                    ["mission"] = null,
-                    ["lastUpdate"] = Json.Date(user.MissionsDay),
-                    ["canClaim"] = false,
-                    ["claimed"] = false,
-                    ["ownContribution"] = 0
-                }
+                ["clanMission"] = ClanMissionHandler.MissionJson(_state, user, Json.Id(body, "clanId") == user.ClanId ? user.ClanId : null)
             };
         }
 

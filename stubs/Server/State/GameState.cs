@@ -7,7 +7,7 @@ using Server.Pomelo;
 
 namespace Server.State
 {
-    public class GameState
+    public partial class GameState
     {
         public readonly Catalogue Catalogue;
         public readonly Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>();
@@ -109,6 +109,7 @@ namespace Server.State
                 throw new HandlerException(404, "user mismatch: unknown user " + id);
             }
             user.RechargeEnergy(Now, EnergyPeriod);
+            WeeklyLeagueReset(user);
             return user;
         }
 

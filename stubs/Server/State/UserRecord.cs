@@ -50,7 +50,7 @@ namespace Server.State
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
@@ -243,7 +243,7 @@ namespace Server.State
             var json = PublicJson();
             json["id"] = Id;
             json["availableNicknameChanges"] = AvailableNicknameChanges;
-            json["subLeague"] = null;
+            json["subLeague"] = SubLeague;
             json["nextLeagueReset"] = Date(NextLeagueReset);
             json["softCurrency"] = SoftCurrency;
             json["hardCurrency"] = HardCurrency;
