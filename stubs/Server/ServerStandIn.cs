@@ -68,6 +68,10 @@ namespace Server
             new RankingHandler(State).Register(_pomelo);
             new AccountHandler(State).Register(_pomelo);
             new ProfileHandler(State).Register(_pomelo);
+            new ClanMissionHandler(State).Register(_pomelo);
+            new EventsHandler(State, Path.Combine(AppContext.BaseDirectory, "events.json")).Register(_pomelo);
+            new LeagueHandler(State).Register(_pomelo);
+            new TournamentHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

@@ -50,7 +50,7 @@ namespace Server.State
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
