@@ -56,7 +56,11 @@ namespace Server
                 string token = user["accessToken"] == null ? null : (string)user["accessToken"];
                 return token != null && State.AccessTokens.Contains(token);
             };
-            new UserHandler(State).Register(_pomelo);
+            var clans = new ClanHandler(State);
+            new UserHandler(State, clans).Register(_pomelo);
+            clans.Register(_pomelo);
+            new ClanWarHandler(State, _options).Register(_pomelo);
+            new RankingHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
             var store = new StoreHandler(State);

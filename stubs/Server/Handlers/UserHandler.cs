@@ -11,11 +11,13 @@ namespace Server.Handlers
     {
         const string Prefix = "metagame.userHandler.";
         readonly GameState _state;
+        readonly ClanHandler _clans;
         PomeloServer _pomelo;
 
-        public UserHandler(GameState state)
+        public UserHandler(GameState state, ClanHandler clans)
         {
             _state = state;
+            _clans = clans;
         }
 
         public void Register(PomeloServer pomelo)
@@ -60,10 +62,12 @@ namespace Server.Handlers
             }
             session.UserId = user.Id;
             user.LastLoginDate = _state.Now;
+            var profile = user.ProfileJson();
+            profile["clans"] = _clans.ProfileClansJson(user);
             var reply = new JsonObject
             {
-                ["user"] = user.ProfileJson(),
-                ["clanWar"] = null
+                ["user"] = profile,
+                ["clanWar"] = ClanWarHandler.CurrentWarJson(_state, user.ClanId)
             };
             foreach (var pair in ClanWarDate(_state.Now))
             {

@@ -12,6 +12,7 @@ namespace Server.State
         public readonly Catalogue Catalogue;
         public readonly Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>();
         public readonly HashSet<string> AccessTokens = new HashSet<string>();
+        public readonly Clans Clans = new Clans();
         public readonly Random Random = new Random();
         /// <summary>Now, for every route; tests may move it.</summary>
         public Func<DateTime> Clock = () => DateTime.UtcNow;

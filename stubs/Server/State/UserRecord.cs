@@ -119,6 +119,12 @@ namespace Server.State
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
 
+        /// <summary>The league's group for the current league week: "{leagueId}:0:{ISO week}".</summary>
+        public string SubLeague
+        {
+            get { return LeagueId + ":0:" + System.Globalization.ISOWeek.GetWeekOfYear(NextLeagueReset.AddDays(-7)); }
+        }
+
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
         {
@@ -243,7 +249,7 @@ namespace Server.State
             var json = PublicJson();
             json["id"] = Id;
             json["availableNicknameChanges"] = AvailableNicknameChanges;
-            json["subLeague"] = null;
+            json["subLeague"] = SubLeague;
             json["nextLeagueReset"] = Date(NextLeagueReset);
             json["softCurrency"] = SoftCurrency;
             json["hardCurrency"] = HardCurrency;
