@@ -11,11 +11,13 @@ namespace Server.Handlers
     {
         const string Prefix = "metagame.userHandler.";
         readonly GameState _state;
+        readonly ClanHandler _clans;
         PomeloServer _pomelo;
 
-        public UserHandler(GameState state)
+        public UserHandler(GameState state, ClanHandler clans)
         {
             _state = state;
+            _clans = clans;
         }
 
         public void Register(PomeloServer pomelo)
@@ -61,14 +63,11 @@ namespace Server.Handlers
             session.UserId = user.Id;
             user.LastLoginDate = _state.Now;
             var profile = user.ProfileJson();
-            if (_state.ClansOfUser != null)
-            {
-                profile["clans"] = _state.ClansOfUser(user);
-            }
+            profile["clans"] = _clans.ProfileClansJson(user);
             var reply = new JsonObject
             {
                 ["user"] = profile,
-                ["clanWar"] = null
+                ["clanWar"] = ClanWarHandler.CurrentWarJson(_state, user.ClanId)
             };
             foreach (var pair in ClanWarDate(_state.Now))
             {
