@@ -25,6 +25,7 @@ namespace Server
         Captcha _captcha;
 
         public GameState State { get; private set; }
+        public PurchaseHandler Purchases { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -64,6 +65,8 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
+            Purchases = new PurchaseHandler(State);
+            Purchases.Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

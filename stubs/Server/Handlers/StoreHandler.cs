@@ -47,7 +47,7 @@ namespace Server.Handlers
                 case "tank": item = Catalogue.Get(catalogue.Tanks, itemId); break;
                 case "decal": item = Catalogue.Get(catalogue.Decals, itemId); break;
                 case "pattern": item = Catalogue.Get(catalogue.Patterns, itemId); break;
-                case "pack": item = Catalogue.Get(catalogue.Packs, itemId); break;
+                case "pack": item = Pack(itemId); break;
                 case "upgrade":
                     string tankId;
                     string part;
@@ -144,7 +144,9 @@ namespace Server.Handlers
                 _state.PiggyDeposit(user, "upgradeDeposit");
             }
             var reply = new JsonObject { ["orderId"] = order.Id };
-            if (type == "pack")
+            // Packs, and items with no delivery time (which the client claims by itself without a
+            // claimItem), are delivered at once.
+            if (type == "pack" || deliverSeconds == 0)
             {
                 reply["chestRewards"] = Deliver(user, order);
             }
@@ -152,7 +154,9 @@ namespace Server.Handlers
         }
 
         /// <summary>Claims a delivered order, or skips the rest of its wait for hard currency
-        /// (tiered per-second cost from the catalogue's skipDeliveryCostTable, rounded up).</summary>
+        /// (tiered per-second cost from the catalogue's skipDeliveryCostTable, rounded up), priced at
+        /// the client's claim time (timestamp, never later than now): the wait left to its (VIP)
+        /// delivery time, free for VIP under 180 seconds.</summary>
         JsonNode ClaimItem(Session session, JsonObject body)
         {
             var user = _state.User(body);
@@ -167,7 +171,14 @@ namespace Server.Handlers
                 throw new HandlerException(403, "order already claimed");
             }
             var now = _state.Now;
-            int cost = order.DeliverTime > now ? SkipCost(order.DeliverTimeNoVip - now) : 0;
+            var at = Json.Time(body, "timestamp") ?? now;
+            if (at > now || at < order.Timestamp)
+            {
+                at = now;
+            }
+            var remaining = order.DeliverTime - at;
+            bool vip = user.VipEndingDate.HasValue && user.VipEndingDate.Value > now;
+            int cost = remaining > TimeSpan.Zero && !(vip && remaining.TotalSeconds <= 180) ? SkipCost(remaining) : 0;
             CheckBalance(body, "hardCurrency", user.HardCurrency, user.HardCurrency - cost);
             if (user.HardCurrency < cost)
             {
@@ -222,9 +233,16 @@ namespace Server.Handlers
                     AddCustom(user.Patterns, order.ItemId, Catalogue.Get(catalogue.Patterns, order.ItemId), now);
                     break;
                 case "pack":
-                    return OpenPack(user, Catalogue.Get(catalogue.Packs, order.ItemId), now);
+                    return OpenPack(user, Pack(order.ItemId), now);
             }
             return null;
+        }
+
+        /// <summary>A catalogue pack, or the pack of a remote offer.</summary>
+        JsonNode Pack(string id)
+        {
+            var offer = Catalogue.Get(PurchaseHandler.Offers(_state.Catalogue), id);
+            return Catalogue.Get(_state.Catalogue.Packs, id) ?? (offer == null ? null : offer["pack"]);
         }
 
         /// <summary>A custom bought again while owned runs longer from its current end.</summary>

@@ -124,7 +124,7 @@ namespace Server.State
         }
 
         /// <summary>Saves into the piggy bank once the user has played enough battles, up to its
-        /// capacity; the first deposit starts the bank's time.</summary>
+        /// capacity; filling it up starts the bank's time (as PiggyBank.Deposit does).</summary>
         public void PiggyDeposit(UserRecord user, string depositField)
         {
             var rules = Catalogue.PiggyBank;
@@ -134,11 +134,16 @@ namespace Server.State
             {
                 return;
             }
-            if (!user.PiggyExpiringDate.HasValue)
+            int max = Catalogue.Int(rules, "maxCapacity");
+            if (user.PiggyLoad >= max)
+            {
+                return;
+            }
+            user.PiggyLoad = Math.Min(max, user.PiggyLoad + Catalogue.Int(rules, depositField));
+            if (user.PiggyLoad >= max)
             {
                 user.PiggyExpiringDate = Now.AddHours(Catalogue.Int(rules, "expirationHours"));
             }
-            user.PiggyLoad = Math.Min(Catalogue.Int(rules, "maxCapacity"), user.PiggyLoad + Catalogue.Int(rules, depositField));
         }
 
         public UserRecord UserByPublicId(string publicId)
