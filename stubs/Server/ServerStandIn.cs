@@ -25,6 +25,7 @@ namespace Server
         Captcha _captcha;
 
         public GameState State { get; private set; }
+        public PurchaseHandler Purchases { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -76,6 +77,8 @@ namespace Server
             new EventsHandler(State, Path.Combine(AppContext.BaseDirectory, "events.json")).Register(_pomelo);
             new LeagueHandler(State).Register(_pomelo);
             new TournamentHandler(State, _options).Register(_pomelo);
+            Purchases = new PurchaseHandler(State);
+            Purchases.Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);
