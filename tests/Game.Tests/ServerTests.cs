@@ -268,6 +268,46 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void ClansTakeMembersByTypeAndHandOverCommand()
+    {
+      string a, b;
+      var first = Login(out a);
+      var second = Login(out b);
+      var open = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Steel", "clanType", 0L))["clanId"];
+      JsonObject pushed = null;
+      first.Client.on("clan.update", json => pushed = json);
+
+      Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", open));
+      Pump(() => pushed != null);
+      var approved = (JsonArray)((JsonObject)Request(second, "metagame.clanHandler.getUserClans", Body(b))["clans"])["approved"];
+      Assert.Equal(open, ((JsonObject)approved[0])["clanId"]);
+
+      Request(first, "metagame.clanHandler.leaveClan", Body(a, "clanId", open));
+      var roster = (JsonArray)Request(first, "metagame.clanHandler.getClan", Body(a, "clanId", open))["roster"];
+      Assert.Equal(5L, ((JsonObject)Assert.Single(roster))["level"]);
+
+      var closedId = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Lead", "clanType", 2L))["clanId"];
+      Request(second, "metagame.clanHandler.leaveClan", Body(b, "clanId", open));
+      Assert.Equal(403L, Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", closedId))["code"]);
+    }
+
+    [Fact]
+    public void GlobalRankingOrdersUsersByScore()
+    {
+      string userId;
+      var c = Login(out userId);
+      var users = new[] { _server.State.Users[userId], _server.State.CreateUser(), _server.State.CreateUser() };
+      users[0].TotalScore = 50;
+      users[1].TotalScore = 300;
+      users[2].TotalScore = 120;
+      var ranking = (JsonObject)Request(c, "metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(userId, "from", 0L, "to", 1L))["ranking"];
+      Assert.Equal(2, ranking.Count);
+      Assert.Equal(users[1].PublicId, ((JsonObject)ranking["1"])["userId"]);
+      Assert.Equal("120", ((JsonObject)ranking["2"])["score"]);
+      Assert.Equal("3", Request(c, "metagame.userHandler.getUserPositionAndScoreInGlobalRanking", Body(users[0].PublicId))["position"]);
+    }
+
+    [Fact]
     public void SilentServerTimesOut()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);
