@@ -36,7 +36,16 @@ namespace Host
 
             if (options.RoomServerPort > 0)
             {
-                Engine.Post(StartRoomServer);
+                // As the operator does: F3 once the game is connected, so the server can check the players' tokens
+                // with the metagame.
+                EventInfo sync = SceneBuilder.FindType("App").GetEvent("ServerSyncDone");
+                Action start = null;
+                start = () =>
+                {
+                    sync.RemoveEventHandler(null, start);
+                    StartRoomServer();
+                };
+                sync.AddEventHandler(null, start);
             }
             return milestones;
         }

@@ -64,6 +64,7 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
+            new BattleHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);

@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using Pomelo.DotNetClient;
+using Server;
+using SimpleJson;
+using TankNetwork;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+  // Jobs 30, 31, 35, 36, 45 and 52: matchmaking, parties, battle results and the room server.
+  public class JobsBattleTests : IDisposable
+  {
+    private const string Mode = "30de0000-0000-4000-8000-000000000001";
+    private const string Level2Mode = "30de0000-0000-4000-8000-000000000002";
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-battle-" + Guid.NewGuid().ToString("N"));
+    private readonly ServerStandIn _server;
+    private readonly HttpClient _http = new HttpClient();
+
+    public JobsBattleTests()
+    {
+      Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
+      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 17777 });
+      _server.Start();
+    }
+
+    public void Dispose()
+    {
+      _server.Stop();
+      _http.Dispose();
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private static void Pump(Func<bool> condition)
+    {
+      Engine.RunRealtime(10f, condition);
+      Assert.True(condition());
+    }
+
+    private class Player
+    {
+      public PomeloClient Client = new PomeloClient();
+      public Server.State.UserRecord User;
+      public JsonObject PartyUpdate;
+      public JsonObject StartBattle;
+
+      public JsonObject Body()
+      {
+        var body = new JsonObject();
+        body["userId"] = User.Id;
+        return body;
+      }
+    }
+
+    private Player Login(string clanId = null)
+    {
+      var p = new Player { User = _server.State.CreateUser() };
+      p.User.ClanId = clanId;
+      NetWorkState? init = null;
+      p.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => init = state);
+      Pump(() => init.HasValue);
+      var gate = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.GateUrl + "/?v=1.0").Result);
+      var user = new JsonObject();
+      user["accessToken"] = gate["accessToken"];
+      bool connected = false;
+      p.Client.connect(user, json => connected = true);
+      Pump(() => connected);
+      Request(p, "metagame.userHandler.getUser", p.Body());
+      p.Client.on("party.update", json => p.PartyUpdate = json);
+      p.Client.on("party.startBattle", json => p.StartBattle = json);
+      return p;
+    }
+
+    private static JsonObject Request(Player p, string route, JsonObject body)
+    {
+      JsonObject answer = null;
+      p.Client.request(route, body, json => answer = json);
+      Pump(() => answer != null);
+      return answer;
+    }
+
+    private static JsonObject Battle(Player p, string route, params object[] fields)
+    {
+      var body = p.Body();
+      for (int i = 0; i < fields.Length; i += 2)
+        body[(string)fields[i]] = fields[i + 1];
+      return Request(p, "metagame.battleHandler." + route, body);
+    }
+
+    private static bool Failed(JsonObject reply)
+    {
+      return reply.ContainsKey("code") && (long)reply["code"] >= 400;
+    }
+
+    [Fact]
+    public void ClanPartyIsCreatedJoinedReadiedAndStartedInTheRoomServer()
+    {
+      var leader = Login("c1");
+      var member = Login("c1");
+
+      Battle(leader, "createParty", "clanId", "c1", "modeId", Mode, "expectedEnergy", leader.User.Energy);
+      Pump(() => member.PartyUpdate != null);
+      var party = FriendlyBattleParty.DeserializeParty(member.PartyUpdate);
+      Assert.Equal(leader.User.PublicId, party.members[0].publicId.ToString());
+
+      var joined = Battle(member, "joinParty", "partyId", party.party.ToString(), "clanId", "c1").DeserializeObject<FriendlyBattleParty.Party>();
+      Assert.Equal(2, joined.members.Count);
+      Assert.True(Failed(Battle(leader, "getRoomServer", "partyId", party.party.ToString(), "clanId", "c1", "expectedEnergy", leader.User.Energy)));
+
+      Battle(member, "changeStateOnParty", "partyId", party.party.ToString(), "ready", true, "expectedEnergy", member.User.Energy);
+      var room = new MetagameHandlerClient.NetworkHostInfo(Battle(leader, "getRoomServer", "partyId", party.party.ToString(), "clanId", "c1", "expectedEnergy", leader.User.Energy));
+      Assert.Equal(17777, room.Port);
+
+      Pump(() => member.StartBattle != null);
+      var start = ((JsonObject)member.StartBattle["action"]).DeserializeObject<StartBattleController.StartPartyBattlejson>();
+      Assert.Equal(party.party, start.party);
+      Assert.Equal("127.0.0.1", start.room.host);
+      Assert.Equal(room.MapId, start.room.mapId);
+      var parties = Battle(leader, "getPartiesForClan", "clanId", "c1").DeserializeObject<FriendlyBattleParty.Parties>();
+      Assert.Empty(parties.parties);
+    }
+
+    [Fact]
+    public void PartyGatesClanEnergyLevelAndSize()
+    {
+      var leader = Login("c1");
+      Assert.True(Failed(Battle(Login("c2"), "createParty", "clanId", "c1", "modeId", Mode)));
+      var stale = Battle(leader, "createParty", "clanId", "c1", "modeId", Mode, "expectedEnergy", leader.User.Energy + 1);
+      Assert.True(((JsonObject)stale).DeserializeObject<HandlerResponses.Error>().IsMismatch());
+      Assert.True(Failed(Battle(leader, "createParty", "clanId", "c1", "modeId", Level2Mode)));
+
+      var created = Battle(leader, "createParty", "clanId", "c1", "modeId", Mode).DeserializeObject<FriendlyBattleParty.Party>();
+      for (int i = 1; i < 4; i++)
+        Assert.False(Failed(Battle(Login("c1"), "joinParty", "partyId", created.party.ToString(), "clanId", "c1")));
+      Assert.True(Failed(Battle(Login("c1"), "joinParty", "partyId", created.party.ToString(), "clanId", "c1")));
+    }
+
+    [Fact]
+    public void MatchmakingAnswersTheRoomServerOrTheBotCheck()
+    {
+      var player = Login();
+      var body = new JsonObject();
+      body["uid"] = player.User.Id;
+      body["modeId"] = Mode;
+      body["energy"] = player.User.Energy;
+      var room = new MetagameHandlerClient.NetworkHostInfo(Request(player, "metagame.metagameHandler.getRoomServer", body));
+      Assert.Equal("127.0.0.1:17777", room.Host + ":" + room.Port);
+      Assert.NotEqual(UniqueId.Empty, room.MapId);
+
+      player.User.BotFlag = true;
+      var error = Request(player, "metagame.metagameHandler.getRoomServer", body).DeserializeObject<HandlerResponses.Error>();
+      Assert.True(error.HasCustomError(HandlerErrorCode.BotFlag));
+
+      player.User.BotFlag = false;
+      player.User.Energy = 0;
+      Assert.True(Failed(Request(player, "metagame.metagameHandler.getRoomServer", body)));
+    }
+
+    [Fact]
+    public void OfflineMatchResultIsPaidFromTheLeagueAndCapped()
+    {
+      var player = Login();
+      int soft = player.User.SoftCurrency;
+      var info = new MatchEndUserInfo { UserId = new UniqueId(player.User.Id), Victory = true, Kills = 50, SoftPacks = 2, BattleHistoryScore = 120 };
+      var body = new JsonObject();
+      body["result"] = info.CreatePlayerJson();
+
+      Assert.False(Failed(Request(player, "metagame.metagameHandler.offlineMatchEnded", body)));
+      Assert.Equal(soft + 100 + 2 * 10, player.User.SoftCurrency);
+      Assert.Equal(10, player.User.TotalKills);
+      Assert.Equal(1, player.User.TotalWins);
+      Assert.Equal(120, player.User.LeagueScore);
+    }
+
+    [Fact]
+    public void TeamsAndRespawnFollowTheMode()
+    {
+      foreach (GameMode mode in Enum.GetValues(typeof(GameMode)))
+      {
+        var rules = new GameRulesInfo(mode, 180, 10, 2);
+        Assert.Equal(mode == GameMode.DeathMatch || mode == GameMode.Conquest || mode == GameMode.CaptureTheFlag || mode == GameMode.HardcoreDeathMatch, rules.isTeams);
+        Assert.Equal(mode != GameMode.LastManStanding && mode != GameMode.HardcoreDeathMatch, rules.CanRespawn);
+      }
+    }
+  }
+}
