@@ -10,8 +10,10 @@ namespace UnityEngine
   public static partial class Engine
   {
     /// <summary>For each serialized field (public or [SerializeField]) of the component that is null: a GameObject or
-    /// concrete Component field gets the child object named after the field (a scene file's, or a new one with a RectTransform for UI)
-    /// holding that component; arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
+    /// concrete Component field gets the child object named after the field (a scene file's, or a new one with a
+    /// RectTransform for UI) holding that component, unless an object above the component's holds one (a reference
+    /// back up the hierarchy, as a scene wires a window to its HUD); arrays and lists get empty ones; [Serializable]
+    /// class fields get new instances and strings "",
     /// as Unity's deserializer leaves no nulls. Placeholders are filled the same way, a few levels deep.</summary>
     public static void AssignPlaceholders(Component component)
     {
@@ -47,6 +49,9 @@ namespace UnityEngine
     {
       Type type = f.FieldType;
       if (type == typeof(string)) return "";
+      if (typeof(Component).IsAssignableFrom(type))
+        for (Transform t = owner.transform.parent; t != null; t = t.parent)
+          if (t.gameObject.GetComponent(type) is Component above) return above;
       if (type == typeof(GameObject) || (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract))
       {
         Transform wired = owner.transform.Find(f.Name);
