@@ -1,9 +1,11 @@
 // Plays the part of Unity's scene files: a scene is a JSON file in Resources/Scenes/<name>.json listing its objects,
 // each with a name, optional tag, position and children, and its components by type name with their serialized fields.
+// A field given as {"ref": "Path/To/Object"} references that object of the scene (or its component of the field's type).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -28,14 +30,19 @@ namespace Host
             {
                 // Every object is built inactive and filled before any of them wakes, as a loaded scene is.
                 var pending = new List<KeyValuePair<GameObject, bool>>();
+                var references = new List<Action<List<GameObject>>>();
                 foreach (JsonElement o in doc.RootElement.GetProperty("objects").EnumerateArray())
                 {
-                    GameObject go = Build(o, null, pending, settings);
+                    GameObject go = Build(o, null, pending, settings, references);
                     if (scene.IsValid() && scene != SceneManager.GetActiveScene())
                     {
                         SceneManager.MoveGameObjectToScene(go, scene);
                     }
                     roots.Add(go);
+                }
+                foreach (var resolve in references)
+                {
+                    resolve(roots);
                 }
                 foreach (GameObject go in roots)
                 {
@@ -55,7 +62,8 @@ namespace Host
             return roots;
         }
 
-        private static GameObject Build(JsonElement o, Transform parent, List<KeyValuePair<GameObject, bool>> pending, Dictionary<string, string> settings)
+        private static GameObject Build(JsonElement o, Transform parent, List<KeyValuePair<GameObject, bool>> pending, Dictionary<string, string> settings,
+            List<Action<List<GameObject>>> references)
         {
             var go = new GameObject(o.GetProperty("name").GetString());
             go.SetActive(false);
@@ -81,6 +89,13 @@ namespace Host
                     if (c.TryGetProperty("fields", out JsonElement fields))
                     {
                         JsonUtility.FromJsonOverwrite(fields.GetRawText(), component);
+                        foreach (JsonProperty field in fields.EnumerateObject())
+                        {
+                            if (field.Value.ValueKind == JsonValueKind.Object && field.Value.TryGetProperty("ref", out JsonElement path))
+                            {
+                                references.Add(Reference(component, field.Name, path.GetString()));
+                            }
+                        }
                     }
                     if (settings != null && settings.TryGetValue(type.Name, out string setting))
                     {
@@ -92,10 +107,28 @@ namespace Host
             {
                 foreach (JsonElement child in children.EnumerateArray())
                 {
-                    Build(child, go.transform, pending, settings);
+                    Build(child, go.transform, pending, settings, references);
                 }
             }
             return go;
+        }
+
+        /// <summary>Sets the component's field to the scene object at the path (root name, then child names) or to its
+        /// component of the field's type.</summary>
+        private static Action<List<GameObject>> Reference(Component component, string fieldName, string path)
+        {
+            return roots =>
+            {
+                var field = component.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                string[] names = path.Split('/');
+                GameObject root = roots.FirstOrDefault(r => r.name == names[0]);
+                Transform target = root == null ? null : names.Length == 1 ? root.transform : root.transform.Find(string.Join("/", names.Skip(1)));
+                if (field == null || target == null)
+                {
+                    throw new ArgumentException("scene reference " + component.GetType().Name + "." + fieldName + ": no " + (field == null ? "such field" : "object " + path));
+                }
+                field.SetValue(component, field.FieldType == typeof(GameObject) ? (object)target.gameObject : target.GetComponent(field.FieldType));
+            };
         }
 
         /// <summary>A component type by its name, as a scene file names it (the game's, then the engine's).</summary>

@@ -45,7 +45,9 @@ namespace Game.Tests
       using (var server = new ServerStandIn(new ServerOptions()))
       {
         server.Start();
-        string userId = server.State.CreateUser().Id;
+        var user = server.State.CreateUser();
+        user.TutorialFlags["finishedTutorial"] = true;
+        string userId = user.Id;
         Engine.Initialize(_folder);
         BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(userId);
 
@@ -53,6 +55,7 @@ namespace Game.Tests
 
         Assert.True(milestones.Reached(Milestones.ReturningLaunch));
         Assert.True(RunUntil(milestones, Milestones.ServerSyncDone));
+        Assert.Equal("Menus", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
       }
     }
   }
