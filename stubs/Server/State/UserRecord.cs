@@ -50,7 +50,7 @@ namespace Server.State
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
@@ -70,6 +70,7 @@ namespace Server.State
         public List<string> Medals = new List<string>();
         public int AvailableNicknameChanges;
         public int LeagueScore;
+        public string SubLeague;
         public DateTime NextLeagueReset;
         public string ActiveTankId;
         public string ActivePatternId;
@@ -118,6 +119,8 @@ namespace Server.State
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
+        /// <summary>Linked social accounts: platform ("facebook", "gamecenter", "googleplay") → social id.</summary>
+        public Dictionary<string, string> SocialIds = new Dictionary<string, string>();
 
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
@@ -243,7 +246,7 @@ namespace Server.State
             var json = PublicJson();
             json["id"] = Id;
             json["availableNicknameChanges"] = AvailableNicknameChanges;
-            json["subLeague"] = null;
+            json["subLeague"] = SubLeague;
             json["nextLeagueReset"] = Date(NextLeagueReset);
             json["softCurrency"] = SoftCurrency;
             json["hardCurrency"] = HardCurrency;
