@@ -57,7 +57,11 @@ namespace Server
                 string token = user["accessToken"] == null ? null : (string)user["accessToken"];
                 return token != null && State.AccessTokens.Contains(token);
             };
-            new UserHandler(State).Register(_pomelo);
+            var clans = new ClanHandler(State);
+            new UserHandler(State, clans).Register(_pomelo);
+            clans.Register(_pomelo);
+            new ClanWarHandler(State, _options).Register(_pomelo);
+            new RankingHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
             var store = new StoreHandler(State);
@@ -65,8 +69,6 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
-            new ClanHandler(State).Register(_pomelo);
-            new RankingHandler(State).Register(_pomelo);
             new AccountHandler(State).Register(_pomelo);
             new ProfileHandler(State).Register(_pomelo);
             new ClanMissionHandler(State).Register(_pomelo);
@@ -75,6 +77,7 @@ namespace Server
             new TournamentHandler(State, _options).Register(_pomelo);
             Purchases = new PurchaseHandler(State);
             Purchases.Register(_pomelo);
+            new BattleHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);
