@@ -70,7 +70,6 @@ namespace Server.State
         public List<string> Medals = new List<string>();
         public int AvailableNicknameChanges;
         public int LeagueScore;
-        public string SubLeague;
         public DateTime NextLeagueReset;
         public string ActiveTankId;
         public string ActivePatternId;
