@@ -6,6 +6,7 @@ using Server;
 using SimpleJson;
 using TankNetwork;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace Game.Tests
@@ -184,6 +185,70 @@ namespace Game.Tests
         var rules = new GameRulesInfo(mode, 180, 10, 2);
         Assert.Equal(mode == GameMode.DeathMatch || mode == GameMode.Conquest || mode == GameMode.CaptureTheFlag || mode == GameMode.HardcoreDeathMatch, rules.isTeams);
         Assert.Equal(mode != GameMode.LastManStanding && mode != GameMode.HardcoreDeathMatch, rules.CanRespawn);
+      }
+    }
+
+    private static MessageBase GameMessage(string name, params object[] args)
+    {
+      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
+    }
+
+    private static int FreePort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    [Fact]
+    public void RoomServerTakesATokenSpawnsTheTankAndMovesItByInputs()
+    {
+      int roomPort = FreePort();
+      _server.Stop();
+      using (var server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomPort }))
+      {
+        server.Start();
+        var operatorAccount = server.State.CreateUser();
+        foreach (string tutorial in Server.State.UserRecord.Tutorials)
+          operatorAccount.TutorialFlags[tutorial] = true;
+        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
+        var player = server.State.CreateUser();
+        var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = server.GateUrl, RoomServerPort = roomPort }, null);
+        Assert.True(Engine.RunUntil(() => { milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+
+        var client = new NetworkClient();
+        MessageBase reply = null;
+        client.RegisterHandler(TankNetworkManager.ClientToken, msg =>
+        {
+          reply = (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType("NetworkResponseMessage`1").MakeGenericType(typeof(ConnectionResponse)));
+          reply.Deserialize(msg.reader);
+        });
+        client.RegisterHandler(MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId))));
+        client.Connect("127.0.0.1", roomPort);
+        Engine.RunRealtime(20f, () => reply != null);
+        Assert.NotNull(reply);
+        Assert.Equal((short)0, (short)reply.GetType().GetProperty("ErrorCode").GetValue(reply));
+        var match = ((ConnectionResponse)reply.GetType().GetProperty("Data").GetValue(reply)).MatchInfo;
+        Assert.Equal(App.NetworkManager.MatchInfo.playDataId, match.playDataId);
+
+        ClientScene.Ready(client.connection);
+        ClientScene.AddPlayer(0);
+        TankNetworkManager.Client joined = null;
+        Engine.RunRealtime(10f, () => (joined = System.Linq.Enumerable.FirstOrDefault(App.NetworkManager.SpawnedOnServer.Values, c => !c.IsBot && c.isValid)) != null);
+        Assert.NotNull(joined);
+        var start = joined.TankController.transform.position;
+        for (int tick = 1; tick <= 40; tick++)
+        {
+          var inputs = new NetworkMessageList<UserInput>();
+          inputs.Add(new UserInput { tick = tick, direction = new Vector2(0, 1) });
+          client.Send(TankNetworkManager.ClientInputs, inputs);
+          Engine.RunRealtime(0.05f);
+        }
+        Assert.True((joined.TankController.transform.position - start).magnitude > 1f);
+        client.Shutdown();
+        NetworkServer.Shutdown();
       }
     }
   }
