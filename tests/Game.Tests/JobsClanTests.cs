@@ -1,0 +1,386 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using MqttLib;
+using Pomelo.DotNetClient;
+using Server;
+using SimpleJson;
+using UnityEngine;
+using Xunit;
+using ClanWrapper = HandlerResponses.ClanWrapper;
+
+namespace Game.Tests
+{
+  // Jobs 37-44 (clans, clan wars, chat, leaderboards) against the server stand-in, spoken to with the
+  // game's own Pomelo client and read back into the game's response classes.
+  public class JobsClanTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-clan-" + Guid.NewGuid().ToString("N"));
+    private readonly ServerStandIn _server;
+
+    public JobsClanTests()
+    {
+      Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder, typeof(App).Assembly);
+      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
+      _server.Start();
+    }
+
+    public void Dispose()
+    {
+      _server.Stop();
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private class Player
+    {
+      public PomeloClient Client = new PomeloClient();
+      public string Id;
+      public string PublicId;
+      public List<KeyValuePair<string, JsonObject>> Pushes = new List<KeyValuePair<string, JsonObject>>();
+    }
+
+    private static void Pump(Func<bool> condition)
+    {
+      Engine.RunRealtime(10f, condition);
+      Assert.True(condition());
+    }
+
+    private Player Login()
+    {
+      var p = new Player();
+      bool? init = null;
+      p.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => init = state == Pomelo.DotNetClient.NetWorkState.CONNECTED);
+      Pump(() => init.HasValue);
+      string gate = new HttpClient().GetStringAsync(_server.GateUrl + "/?v=1.0").Result;
+      var user = new JsonObject();
+      user["accessToken"] = ((JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(gate))["accessToken"];
+      bool done = false;
+      p.Client.connect(user, json => done = true);
+      Pump(() => done);
+      foreach (string route in new[] { "clan.update", "clanwar.setParticipation", "syncbattle.update", "syncBattle.start" })
+      {
+        string r = route;
+        p.Client.on(r, json => { lock (p.Pushes) p.Pushes.Add(new KeyValuePair<string, JsonObject>(r, json)); });
+      }
+      p.Id = (string)Call(p, "userHandler.createUser", new JsonObject())["userId"];
+      var profile = (JsonObject)Call(p, "userHandler.getUser", Body(p))["user"];
+      p.PublicId = (string)profile["publicId"];
+      return p;
+    }
+
+    private static JsonObject Body(Player p, params object[] fields)
+    {
+      var body = new JsonObject();
+      body["userId"] = p.Id;
+      for (int i = 0; i < fields.Length; i += 2)
+      {
+        body[(string)fields[i]] = fields[i + 1];
+      }
+      return body;
+    }
+
+    private static JsonObject Call(Player p, string route, JsonObject body)
+    {
+      JsonObject answer = null;
+      p.Client.request("metagame." + route, body, json => answer = json);
+      Pump(() => answer != null);
+      return answer;
+    }
+
+    private static bool Ok(JsonObject answer)
+    {
+      return !answer.ContainsKey("code");
+    }
+
+    private static string CreateClan(Player owner, string name, int clanType)
+    {
+      var metadata = new JsonObject();
+      var icon = new JsonObject();
+      icon["pattern"] = "ba000000-0000-4000-8000-000000000001";
+      icon["background"] = "bb000000-0000-4000-8000-000000000001";
+      metadata["icon"] = icon;
+      metadata["description"] = "tanks";
+      var created = Call(owner, "clanHandler.createClan", Body(owner, "name", name, "clanType", clanType, "metadata", metadata));
+      return created.DeserializeObject<ClanWrapper.CreatedClan>().clanId.ToString();
+    }
+
+    private ClanWrapper.Clan GetClan(Player p, string clanId)
+    {
+      return Call(p, "clanHandler.getClan", Body(p, "clanId", clanId)).DeserializeObject<ClanWrapper.Clan>();
+    }
+
+    [Fact]
+    public void CreateEditSearchAndSuggestClans()
+    {
+      var owner = Login();
+      var other = Login();
+      string clanId = CreateClan(owner, "Iron Wolves", 0);
+      Assert.Equal(409L, Call(other, "clanHandler.createClan", Body(other, "name", "iron wolves", "clanType", 0))["code"]);
+
+      var edit = new JsonObject();
+      edit["clanType"] = 1;
+      var metadata = new JsonObject();
+      metadata["description"] = "new rules";
+      edit["metadata"] = metadata;
+      Assert.True(Ok(Call(owner, "clanHandler.updateClan", Body(owner, "clanId", clanId, "clan", edit))));
+      Assert.Contains(owner.Pushes, p => p.Key == "clan.update");
+
+      var clan = GetClan(other, clanId);
+      Assert.Equal("Iron Wolves", clan.name);
+      Assert.Equal(1, clan.clanType);
+      Assert.Equal("new rules", clan.metadata.description);
+      Assert.Equal(owner.PublicId, clan.owner.publicId.ToString());
+      Assert.Equal(5, clan.roster.Single().level);
+
+      var found = Call(other, "clanHandler.searchClans", Body(other, "term", "wolv")).DeserializeObject<ClanWrapper.SearchedClans>();
+      Assert.Equal(clanId, found.clans.Single().clanId.ToString());
+      var suggested = Call(other, "clanHandler.getSuggestedClans", Body(other, "from", 0, "size", 5)).DeserializeObject<ClanWrapper.SuggestedClans>();
+      Assert.Equal(clanId, suggested.clans.Single().publicId.ToString());
+      Assert.Empty(Call(owner, "clanHandler.getSuggestedClans", Body(owner, "from", 0, "size", 5)).DeserializeObject<ClanWrapper.SuggestedClans>().clans);
+    }
+
+    [Fact]
+    public void ApplyInviteAcceptDeclineAndLeave()
+    {
+      var owner = Login();
+      var applicant = Login();
+      var invitee = Login();
+      string open = CreateClan(Login(), "Open Door", 0);
+      string request = CreateClan(owner, "By Request", 1);
+      string closed = CreateClan(Login(), "Closed Shop", 2);
+
+      Assert.Equal(403L, Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", closed))["code"]);
+      Assert.True(Ok(Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", request))));
+      var lists = Call(applicant, "clanHandler.getUserClans", Body(applicant)).DeserializeObject<ClanWrapper.UserClan>().clans;
+      Assert.Equal(request, lists.pendingApplications.Single().clanId.ToString());
+      Assert.Empty(lists.approved);
+
+      // Denied applicants wait out the cooldown before applying again.
+      Assert.True(Ok(Call(owner, "clanHandler.approveOrDenyMembershipApplication", Body(owner, "clanId", request, "applicantId", applicant.PublicId, "action", "deny"))));
+      Assert.Equal(403L, Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", request))["code"]);
+      Assert.Single(GetClan(owner, request).memberships.denied);
+
+      // An open clan takes the player at once.
+      Assert.True(Ok(Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", open))));
+      Assert.Equal(open, Call(applicant, "clanHandler.getUserClans", Body(applicant)).DeserializeObject<ClanWrapper.UserClan>().clans.approved.Single().clanId.ToString());
+
+      // Invites: declined ones vanish, accepted ones make a member and appear in the profile's clans.
+      Assert.True(Ok(Call(owner, "clanHandler.inviteForMembership", Body(owner, "clanId", request, "inviteeId", invitee.PublicId))));
+      Assert.Contains(invitee.Pushes, p => p.Key == "clan.update");
+      var profile = Call(invitee, "userHandler.getUser", Body(invitee))["user"].DeserializeObject<HandlerResponses.UserProfile>();
+      Assert.Equal(request, profile.clans.pendingInvites.Single().clanId.ToString());
+      Assert.True(Ok(Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "deny"))));
+      Assert.Equal(404L, Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "approve"))["code"]);
+      Call(owner, "clanHandler.inviteForMembership", Body(owner, "clanId", request, "inviteeId", invitee.PublicId));
+      Assert.True(Ok(Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "approve"))));
+      Assert.Equal(2, GetClan(owner, request).membershipCount);
+
+      // The owner leaving hands the clan to the remaining member.
+      Assert.True(Ok(Call(owner, "clanHandler.leaveClan", Body(owner, "clanId", request))));
+      var clan = GetClan(invitee, request);
+      Assert.Equal(invitee.PublicId, clan.owner.publicId.ToString());
+      Assert.Empty(Call(owner, "clanHandler.getUserClans", Body(owner)).DeserializeObject<ClanWrapper.UserClan>().clans.approved);
+    }
+
+    [Fact]
+    public void PromoteDemoteAndKickFollowTheLevelOffsets()
+    {
+      var owner = Login();
+      var a = Login();
+      var b = Login();
+      string clanId = CreateClan(owner, "Steel Rain", 0);
+      Call(a, "clanHandler.applyForMembership", Body(a, "clanId", clanId));
+      Call(b, "clanHandler.applyForMembership", Body(b, "clanId", clanId));
+
+      // Two members of equal level can't touch each other; the owner may.
+      Assert.Equal(403L, Call(a, "clanHandler.promoteOrDemoteMember", Body(a, "clanId", clanId, "playerId", b.PublicId, "action", "promote"))["code"]);
+      Assert.Equal(403L, Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", b.PublicId, "action", "demote"))["code"]);
+      for (int i = 0; i < 3; i++)
+      {
+        Assert.True(Ok(Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", a.PublicId, "action", "promote"))));
+      }
+      Assert.Equal(403L, Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", a.PublicId, "action", "promote"))["code"]);
+      Assert.Equal(4, GetClan(owner, clanId).roster.Single(m => m.user.publicId.ToString() == a.PublicId).level);
+
+      Assert.Equal(403L, Call(b, "clanHandler.kickMember", Body(b, "clanId", clanId, "playerId", a.PublicId))["code"]);
+      Assert.True(Ok(Call(a, "clanHandler.kickMember", Body(a, "clanId", clanId, "playerId", b.PublicId))));
+      Assert.Contains(b.Pushes, p => p.Key == "clan.update");
+      Assert.Equal(b.PublicId, GetClan(owner, clanId).memberships.banned.Single().user.publicId.ToString());
+      Assert.Equal(403L, Call(b, "clanHandler.applyForMembership", Body(b, "clanId", clanId))["code"]);
+      Assert.Equal(403L, Call(a, "clanHandler.kickMember", Body(a, "clanId", clanId, "playerId", owner.PublicId))["code"]);
+    }
+
+    [Fact]
+    public void ClanWarPairsClansAndPaysChestsByScoreShare()
+    {
+      var a = Login();
+      var b = Login();
+      string clanA = CreateClan(a, "Alpha", 0);
+      string clanB = CreateClan(b, "Bravo", 0);
+      Assert.Null(Call(a, "userHandler.getCurrentClanWar", Body(a, "clanId", clanA))["clanWar"]);
+      var opted = Call(a, "clanHandler.setClanWarParticipation", Body(a, "clanId", clanA, "participate", true));
+      Assert.True(opted.DeserializeObject<ClanWrapper.SetClanWarParticipationResponse>().participating);
+      Call(b, "clanHandler.setClanWarParticipation", Body(b, "clanId", clanB, "participate", true));
+      Assert.Contains(a.Pushes, p => p.Key == "clanwar.setParticipation" && (bool)p.Value["participating"]);
+
+      var war = Call(a, "userHandler.getCurrentClanWar", Body(a, "clanId", clanA))["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
+      Assert.Equal(clanB, war.opponentId.ToString());
+      Assert.True(war.valid);
+      Assert.NotNull(war.chatId);
+      Assert.Equal(2, war.syncBattle.joinStates.Count);
+
+      // A scores 3000 to B's 1000: share 3/4 passes 1/3, 1/2 and 2/3 (small, big, small chests of tier 2).
+      var users = _server.State.Users;
+      _server.State.Clans.Contribute(_server.State, users[a.Id], 3000);
+      _server.State.Clans.Contribute(_server.State, users[b.Id], 1000);
+      var contributions = Call(a, "userHandler.getClanWarContributions", Body(a, "clanId", clanA)).DeserializeObject<ClanWrapper.ClanWarContributions>();
+      Assert.Equal(3000, contributions.contributions.Single().contribution);
+      Assert.False(Call(a, "userHandler.getClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().enoughContribution);
+
+      DateTime end = war.endDate.Value;
+      _server.State.Clock = () => end.AddMinutes(1);
+      var summary = Call(a, "userHandler.getClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>();
+      Assert.True(summary.enoughContribution);
+      Assert.Equal(new[] { "c4e50000-0000-4000-8000-000000000001", "c4e50000-0000-4000-8000-000000000002", "c4e50000-0000-4000-8000-000000000001" },
+                   summary.chests.Select(c => c.ToString()));
+      Assert.Empty(Call(b, "userHandler.getClanWarReward", Body(b)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().chests);
+
+      var claimed = Call(a, "userHandler.claimClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewards>();
+      Assert.Equal(3, claimed.rewards.Count);
+      Assert.Equal(403L, Call(a, "userHandler.claimClanWarReward", Body(a))["code"]);
+
+      var history = Call(a, "userHandler.getLastClanWarBattles", Body(a, "clanId", clanA, "offset", 0, "limit", 10)).DeserializeObject<ClanWrapper.ClanWarResults>();
+      var result = history.clanWarBattles.Single();
+      Assert.Equal(3000, result.clanScore);
+      Assert.Equal(15, result.clanDeltaMedals);
+      Assert.Equal(-15, result.opponentDeltaMedals);
+    }
+
+    [Fact]
+    public void SyncBattleLobbyStartsOnceBothClansHaveEnoughPlayers()
+    {
+      var teamA = Enumerable.Range(0, 3).Select(i => Login()).ToList();
+      var teamB = Enumerable.Range(0, 3).Select(i => Login()).ToList();
+      string clanA = CreateClan(teamA[0], "Lobby A", 0);
+      string clanB = CreateClan(teamB[0], "Lobby B", 0);
+      foreach (var p in teamA.Skip(1)) Call(p, "clanHandler.applyForMembership", Body(p, "clanId", clanA));
+      foreach (var p in teamB.Skip(1)) Call(p, "clanHandler.applyForMembership", Body(p, "clanId", clanB));
+      Call(teamA[0], "clanHandler.setClanWarParticipation", Body(teamA[0], "clanId", clanA, "participate", true));
+      Call(teamB[0], "clanHandler.setClanWarParticipation", Body(teamB[0], "clanId", clanB, "participate", true));
+
+      Assert.Equal(403L, Call(teamA[1], "battleHandler.joinSyncBattleLobby", Body(teamA[1], "region", "europe"))["code"]);
+      Assert.True(Ok(Call(teamA[0], "battleHandler.setSyncBattleParticipation", Body(teamA[0], "ready", true))));
+      Call(teamB[0], "battleHandler.setSyncBattleParticipation", Body(teamB[0], "ready", true));
+      Pump(() => teamB[2].Pushes.Any(p => p.Key == "syncbattle.update"));
+      var update = teamB[2].Pushes.Last(p => p.Key == "syncbattle.update").Value["action"].DeserializeObject<HandlerResponses.UserProfile.ClanWarSyncBattleState>();
+      Assert.True(update.joinStates.All(j => j.ready));
+
+      foreach (var p in teamA.Concat(teamB.Take(2))) Assert.True(Ok(Call(p, "battleHandler.joinSyncBattleLobby", Body(p, "region", "europe"))));
+      Call(teamB[1], "battleHandler.leaveSyncBattleLobby", Body(teamB[1]));
+      Assert.DoesNotContain(teamA[0].Pushes, p => p.Key == "syncBattle.start");
+      Call(teamB[1], "battleHandler.joinSyncBattleLobby", Body(teamB[1]));
+      Call(teamB[2], "battleHandler.joinSyncBattleLobby", Body(teamB[2]));
+
+      Pump(() => teamA[0].Pushes.Any(p => p.Key == "syncBattle.start"));
+      var start = teamA[0].Pushes.First(p => p.Key == "syncBattle.start").Value["action"].DeserializeObject<StartBattleController.StartSyncBattlejson>();
+      Assert.Equal("127.0.0.1", start.room.host);
+      Assert.Equal(7777, start.room.port);
+      var war = Call(teamA[0], "userHandler.getCurrentClanWar", Body(teamA[0], "clanId", clanA))["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
+      Assert.Empty(war.syncBattle.lobby.players);
+    }
+
+    [Fact]
+    public void RankingsOrderPlayersAndClans()
+    {
+      var players = Enumerable.Range(0, 3).Select(i => Login()).ToList();
+      var users = _server.State.Users;
+      users[players[0].Id].TotalScore = 10;
+      users[players[1].Id].TotalScore = 30;
+      users[players[2].Id].TotalScore = 20;
+      users[players[1].Id].LeagueScore = 5;
+      users[players[2].Id].LeagueScore = 9;
+      var me = players[0];
+
+      var global = Call(me, "metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(me, "from", 0, "to", 1)).DeserializeObject<HandlerResponses.RankingWrapper>();
+      Assert.Equal(new[] { players[1].PublicId, players[2].PublicId }, global.ranking.Values.Select(v => v.userId.ToString()));
+      var mine = Call(me, "userHandler.getUserPositionAndScoreInGlobalRanking", Body(me, "userId", me.PublicId)).DeserializeObject<HandlerResponses.RankingWrapper.UserInRank>();
+      Assert.Equal("3", mine.position);
+
+      var profile = Call(me, "userHandler.getUser", Body(me))["user"].DeserializeObject<HandlerResponses.UserProfile>();
+      var league = Call(me, "metagameHandler.getUsersBetweenPositionsInLeagueRanking", Body(me, "league", profile.subLeague, "from", 0, "to", 99)).DeserializeObject<HandlerResponses.RankingWrapper>();
+      Assert.Equal(players[2].PublicId, league.ranking["1"].userId.ToString());
+      int week = int.Parse(profile.subLeague.Split(':')[2]);
+      Assert.Equal("-1", Call(me, "userHandler.getUserPositionAndScoreInWeeklyRanking", Body(me, "userId", me.PublicId, "week", week + 1))["position"]);
+      var infos = Call(me, "metagameHandler.getUsersBasicInfoForRankings", Body(me, "users", new[] { players[1].PublicId })).DeserializeObject<HandlerResponses.RankingWrapper.PlayerInfosInRank>();
+      Assert.Equal(users[players[1].Id].Name, infos.users.Single().name);
+
+      string first = CreateClan(players[0], "First", 0);
+      string second = CreateClan(players[1], "Second", 0);
+      _server.State.Clans.All[second].Medals += 10;
+      var top = Call(me, "clanHandler.getTopClansByTrophies", Body(me, "pageSize", 3, "page", 0)).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfos>();
+      Assert.Equal(new[] { second, first }, top.clans.Select(c => c.clanId.ToString()));
+      Assert.Equal(2, Call(me, "clanHandler.getClanPositionInClansRanking", Body(me, "clanId", first)).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfoInRank>().rank);
+    }
+
+    [Fact]
+    public void ChatBrokerAdmitsPlayersByPrivateIdAndKeepsHistory()
+    {
+      var player = Login();
+      var refused = Mqtt(player.PublicId, "battletanks:" + Guid.NewGuid());
+      Thread.Sleep(1000);
+      Assert.False(refused.Client.IsConnected);
+
+      var chat = Mqtt(player.PublicId, "battletanks:" + player.Id);
+      Assert.True(chat.Connected.Wait(TimeSpan.FromSeconds(10)));
+      string topic = "chat/battletanks/room/clanwar/" + Guid.NewGuid();
+      var message = new JsonObject();
+      message["type"] = 1;
+      message["message"] = "hello @all";
+      message["mentions"] = new JsonArray { player.PublicId };
+      chat.Client.Publish(topic, message.ToString());
+      string url = _server.HttpUrl + "/history/" + topic + "?userid=battletanks:" + player.Id + "&limit=40";
+      List<ChatController.ChatHistoryMessage> history = null;
+      Pump(() => (history = global::SimpleJson.SimpleJson.DeserializeObject<List<ChatController.ChatHistoryMessage>>(new HttpClient().GetStringAsync(url).Result)).Count > 0);
+      var parsed = global::SimpleJson.SimpleJson.DeserializeObject<ChatController.ChatMessageObject>(history.Single().payload);
+      Assert.Equal("hello @all", parsed.message);
+      Assert.Equal(player.PublicId, MentionController.GetMentionsList(parsed.mentions).Single().ToString());
+      chat.Client.Disconnect();
+    }
+
+    private class MqttSession
+    {
+      public IMqtt Client;
+      public ManualResetEventSlim Connected = new ManualResetEventSlim();
+    }
+
+    private MqttSession Mqtt(string clientId, string credential)
+    {
+      var session = new MqttSession { Client = MqttClientFactory.CreateClient(string.Empty, clientId, credential, credential, null) };
+      session.Client.Connected += (s, e) => session.Connected.Set();
+      session.Client.InitClient(_server.Host, _server.MqttPort, false, null, state => { });
+      return session;
+    }
+
+    [Fact]
+    public void BanListDropsExpiredBansOnLoad()
+    {
+      var bans = new PlayerBanList();
+      UniqueId expired = UniqueId.Generate();
+      UniqueId running = UniqueId.Generate();
+      bans.Ban(expired, DateTime.UtcNow.AddMinutes(-1));
+      bans.Ban(running, DateTime.UtcNow.AddHours(1));
+      bans.Save();
+
+      var loaded = new PlayerBanList();
+      loaded.Load();
+      Assert.Equal(new[] { running }, loaded.BannedIds);
+      Assert.True(loaded.IsBanned(running));
+      Assert.False(loaded.IsBanned(expired));
+    }
+  }
+}
