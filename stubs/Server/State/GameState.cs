@@ -7,7 +7,7 @@ using Server.Pomelo;
 
 namespace Server.State
 {
-    public class GameState
+    public partial class GameState
     {
         public readonly Catalogue Catalogue;
         public readonly Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>();
@@ -16,6 +16,15 @@ namespace Server.State
         public readonly Random Random = new Random();
         /// <summary>Now, for every route; tests may move it.</summary>
         public Func<DateTime> Clock = () => DateTime.UtcNow;
+        /// <summary>The clan lists of a user's profile, from the clan handler.</summary>
+        public Func<UserRecord, JsonObject> ClansOfUser;
+        /// <summary>The gate's status setting ("update_available", "maintenance"); null = by version.</summary>
+        public string GateStatus;
+        /// <summary>Room regions and their ping hosts (getRoomAvailableRegions); empty = the command line's region.</summary>
+        public readonly Dictionary<string, List<string>> Regions = new Dictionary<string, List<string>>();
+        /// <summary>Finished battles in the shape of UserBattleHistory.Battle, oldest first.</summary>
+        public readonly List<JsonObject> BattleHistory = new List<JsonObject>();
+        public readonly List<JsonObject> AbuseReports = new List<JsonObject>();
 
         public GameState(Catalogue catalogue)
         {
@@ -23,6 +32,17 @@ namespace Server.State
         }
 
         public DateTime Now { get { return Clock(); } }
+
+        public void SetGateStatus(string status)
+        {
+            GateStatus = status;
+        }
+
+        /// <summary>Bans the user (private id) until the given time; null lifts the ban.</summary>
+        public void BanUser(string userId, DateTime? until)
+        {
+            Users[userId].BannedUntil = until;
+        }
 
         public string NewId()
         {
@@ -110,6 +130,7 @@ namespace Server.State
                 throw new HandlerException(404, "user mismatch: unknown user " + id);
             }
             user.RechargeEnergy(Now, EnergyPeriod);
+            WeeklyLeagueReset(user);
             return user;
         }
 
@@ -125,7 +146,7 @@ namespace Server.State
         }
 
         /// <summary>Saves into the piggy bank once the user has played enough battles, up to its
-        /// capacity; the first deposit starts the bank's time.</summary>
+        /// capacity; filling it up starts the bank's time (as PiggyBank.Deposit does).</summary>
         public void PiggyDeposit(UserRecord user, string depositField)
         {
             var rules = Catalogue.PiggyBank;
@@ -135,11 +156,16 @@ namespace Server.State
             {
                 return;
             }
-            if (!user.PiggyExpiringDate.HasValue)
+            int max = Catalogue.Int(rules, "maxCapacity");
+            if (user.PiggyLoad >= max)
+            {
+                return;
+            }
+            user.PiggyLoad = Math.Min(max, user.PiggyLoad + Catalogue.Int(rules, depositField));
+            if (user.PiggyLoad >= max)
             {
                 user.PiggyExpiringDate = Now.AddHours(Catalogue.Int(rules, "expirationHours"));
             }
-            user.PiggyLoad = Math.Min(Catalogue.Int(rules, "maxCapacity"), user.PiggyLoad + Catalogue.Int(rules, depositField));
         }
 
         public UserRecord UserByPublicId(string publicId)

@@ -50,7 +50,7 @@ namespace Server.State
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
@@ -118,12 +118,8 @@ namespace Server.State
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
-
-        /// <summary>The league's group for the current league week: "{leagueId}:0:{ISO week}".</summary>
-        public string SubLeague
-        {
-            get { return LeagueId + ":0:" + System.Globalization.ISOWeek.GetWeekOfYear(NextLeagueReset.AddDays(-7)); }
-        }
+        /// <summary>Linked social accounts: platform ("facebook", "gamecenter", "googleplay") → social id.</summary>
+        public Dictionary<string, string> SocialIds = new Dictionary<string, string>();
 
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
