@@ -69,8 +69,6 @@ namespace Server
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
             new PowerupShopHandler(State).Register(_pomelo);
-            new ClanHandler(State).Register(_pomelo);
-            new RankingHandler(State).Register(_pomelo);
             new AccountHandler(State).Register(_pomelo);
             new ProfileHandler(State).Register(_pomelo);
             new ClanMissionHandler(State).Register(_pomelo);

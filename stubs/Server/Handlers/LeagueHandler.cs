@@ -20,8 +20,8 @@ namespace Server.Handlers
             pomelo.Register("metagame.userHandler.getUserPositionAndScoreInWeeklyRanking", GetUserPositionAndScoreInWeeklyRanking);
         }
 
-        /// <summary>Position (1 = best) and score as strings; "0" and "0" when the user has no entry
-        /// that week.</summary>
+        /// <summary>Position (1 = best) and score as strings; "-1" and "0" when the user has no entry
+        /// that week (the leaderboard shows its tournament message for "-1").</summary>
         JsonNode GetUserPositionAndScoreInWeeklyRanking(Session session, JsonObject body)
         {
             var user = _state.RequirePublicUser(body, "userId");
@@ -30,7 +30,7 @@ namespace Server.Handlers
             int index = ranking.FindIndex(p => p.Key == user.PublicId);
             return new JsonObject
             {
-                ["position"] = (index + 1).ToString(),
+                ["position"] = index < 0 ? "-1" : (index + 1).ToString(),
                 ["score"] = index < 0 ? "0" : ranking[index].Value.ToString()
             };
         }

@@ -26,14 +26,8 @@ namespace Server.Handlers
             pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInWeeklyRanking", (s, b) => Page(b, Weekly(Json.Int(b, "week"))));
             pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInGlobalRanking", (s, b) => Page(b, Global()));
             pomelo.Register(UserPrefix + "getUserPositionAndScoreInLeagueRanking", (s, b) => Position(b, League(Json.Str(b, "leagueId"))));
-            pomelo.Register(UserPrefix + "getUserPositionAndScoreInWeeklyRanking", (s, b) => Position(b, Weekly(Json.Int(b, "week"))));
             pomelo.Register(UserPrefix + "getUserPositionAndScoreInGlobalRanking", (s, b) => Position(b, Global()));
             pomelo.Register(MetagamePrefix + "getUsersBasicInfoForRankings", GetUsersBasicInfoForRankings);
-        }
-
-        static int Week(string subLeague)
-        {
-            return int.Parse(subLeague.Split(':').Last());
         }
 
         /// <summary>Players ordered by score, best first; ties keep the order of creation.</summary>
@@ -49,7 +43,7 @@ namespace Server.Handlers
 
         List<KeyValuePair<UserRecord, long>> Weekly(int? week)
         {
-            return Order(_state.Users.Values.Where(u => Week(u.SubLeague) == week), u => u.LeagueScore);
+            return _state.WeeklyRanking(week ?? -1).Select(p => new KeyValuePair<UserRecord, long>(_state.UserByPublicId(p.Key), p.Value)).ToList();
         }
 
         List<KeyValuePair<UserRecord, long>> Global()
