@@ -58,6 +58,11 @@ namespace Game.Tests
       Engine.Initialize(NewFolder());
       var transactions = new List<Iap.Transaction>();
       Iap.PurchaseEvent += transactions.Add;
+      if (Iap.Initialized)
+      {
+        // Another test's store started the IAP module first; the store lists this product too.
+        AndroidBillingBinding.Initialize(IapData.Data.AndroidPublicKey, new[] { "com.example.pack1" }, null);
+      }
       Iap.Initialize(new[] { "com.example.pack1" });
       Engine.RunFrames(2);
       Assert.True(Iap.CanMakePayments);
