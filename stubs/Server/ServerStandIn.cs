@@ -25,6 +25,7 @@ namespace Server
         Captcha _captcha;
 
         public GameState State { get; private set; }
+        public PurchaseHandler Purchases { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -56,12 +57,27 @@ namespace Server
                 string token = user["accessToken"] == null ? null : (string)user["accessToken"];
                 return token != null && State.AccessTokens.Contains(token);
             };
-            new UserHandler(State).Register(_pomelo);
+            var clans = new ClanHandler(State);
+            new UserHandler(State, clans).Register(_pomelo);
+            clans.Register(_pomelo);
+            new ClanWarHandler(State, _options).Register(_pomelo);
+            new RankingHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
             var store = new StoreHandler(State);
             store.Register(_pomelo);
             new ChestHandler(State, store).Register(_pomelo);
+            new MissionsHandler(State).Register(_pomelo);
+            new PowerupShopHandler(State).Register(_pomelo);
+            new AccountHandler(State).Register(_pomelo);
+            new ProfileHandler(State).Register(_pomelo);
+            new ClanMissionHandler(State).Register(_pomelo);
+            new EventsHandler(State, Path.Combine(AppContext.BaseDirectory, "events.json")).Register(_pomelo);
+            new LeagueHandler(State).Register(_pomelo);
+            new TournamentHandler(State, _options).Register(_pomelo);
+            Purchases = new PurchaseHandler(State);
+            Purchases.Register(_pomelo);
+            new BattleHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
             _http = new MiniHttpServer(HandleHttp, _lock);
@@ -120,7 +136,7 @@ namespace Server
             int major;
             string leading = new string((version ?? string.Empty).TakeWhile(char.IsDigit).ToArray());
             int minVersion = Catalogue.Int(State.Catalogue.Game, "minVersion");
-            string status = int.TryParse(leading, out major) && major < minVersion ? "update_available" : "ok";
+            string status = State.GateStatus ?? (int.TryParse(leading, out major) && major < minVersion ? "update_available" : "ok");
             string token = State.NewId();
             State.AccessTokens.Add(token);
             var reply = new JsonObject

@@ -45,20 +45,23 @@ namespace Game.Tests
       Assert.Contains(bots, b => Vector3.Distance(b.transform.position, start[System.Array.IndexOf(bots, b)]) > 1f);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public void ReturningLaunchSyncsWithTheServer()
     {
       using (var server = new ServerStandIn(new ServerOptions()))
       {
         server.Start();
-        string userId = server.State.CreateUser().Id;
+        var user = server.State.CreateUser();
+        user.TutorialFlags["finishedTutorial"] = true;
+        string userId = user.Id;
         Engine.Initialize(_folder);
         BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(userId);
 
-        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl + "/" }, null);
+        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl }, null);
 
         Assert.True(milestones.Reached(Milestones.ReturningLaunch));
         Assert.True(RunUntil(milestones, Milestones.ServerSyncDone));
+        Assert.Equal("Menus", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
       }
     }
   }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -22,7 +23,7 @@ namespace Game.Tests
     public ServerTests()
     {
       Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder);
+      Engine.Initialize(_folder, typeof(MetagameHandlerClient).Assembly);
       _server = new ServerStandIn(new ServerOptions { HeartbeatSeconds = 1 });
       _server.Start();
     }
@@ -98,6 +99,39 @@ namespace Game.Tests
       return c;
     }
 
+    private static T Await<T>(Framework.Task<T> task)
+    {
+      Pump(() => task.IsFinished);
+      Assert.False(task.IsFaulted, task.Exception == null ? null : task.Exception.ToString());
+      return task.Result;
+    }
+
+    [Fact]
+    public void MetagameHandlerClientConnectsThroughTheGateCreatesAUserAndLoadsIt()
+    {
+      var go = new GameObject("App");
+      var metagame = go.AddComponent<MetagameHandlerClient>();
+      JsonUtility.FromJsonOverwrite("{\"_productionGateUrl\":\"" + _server.GateUrl + "\"}", metagame);
+
+      Assert.Equal(MetagameHandlerClient.ConnectionResult.Success, Await(metagame.Connect("abcd1234")));
+      Assert.True(metagame.IsConnected);
+      UniqueId userId = Await(metagame.CreateUser());
+      HandlerResponses.UserProfile profile = Await(metagame.GetUserProfile(userId));
+
+      var stored = _server.State.Users[userId.ToString()];
+      Assert.Equal(userId, profile.id);
+      Assert.Equal(stored.PublicId, profile.publicId.ToString());
+      Assert.Equal(stored.ActiveTankId, profile.activeTankId.ToString());
+      Assert.True(profile.nextLeagueReset.HasValue);
+      Assert.NotNull(profile.clanWarDate);
+
+      _server.Kick(userId.ToString(), "kick");
+      MetagameHandlerClient.DisconnectReason? reason = null;
+      metagame.EventServerDisconnected += (r, data) => reason = r;
+      Pump(() => reason.HasValue);
+      Assert.Equal(MetagameHandlerClient.DisconnectReason.Kicked, reason);
+    }
+
     [Fact]
     public void GateAnswersAddressesTokenAndVersionStatus()
     {
@@ -119,7 +153,10 @@ namespace Game.Tests
       var hash = (string)Request(c, "metagame.metagameHandler.getMetadataHash", new JsonObject())["shasum"];
       var metadata = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.HttpUrl + "/metadata").Result);
       Assert.Equal(hash, metadata["shasum"]);
-      Assert.True(((JsonObject)metadata["metagameJson"]).ContainsKey("store"));
+      var catalogue = ExtensionMethods.DeserializeObject<HandlerResponses.Metagame>(metadata["metagameJson"]);
+      Assert.Equal(3, catalogue.store.tank.Count);
+      Assert.Equal(2, catalogue.store.tank.Values.First().upgrades.muzzle.Count);
+      Assert.NotEmpty(catalogue.chests.order);
       Assert.Equal(HttpStatusCode.OK, _http.GetAsync(_server.HttpUrl + "/cdn/" + hash).Result.StatusCode);
     }
 
@@ -224,6 +261,86 @@ namespace Game.Tests
       var rewards = (JsonObject)Request(c, "metagame.metagameHandler.openChest", Body(userId, "slotIndex", 0L))["chestRewards"];
       Assert.InRange((long)rewards["softCurrency"], 50L, 100L);
       Assert.Null(((JsonArray)Request(c, "metagame.metagameHandler.getUserSlots", Body(userId))["chestSlots"])[0]);
+    }
+
+    [Fact]
+    public void DailyMissionsRenewEachLocalDayAndPayOnceWhenDone()
+    {
+      var now = new DateTime(2026, 1, 5, 22, 30, 0, DateTimeKind.Utc);
+      _server.State.Clock = () => now;
+      string userId;
+      var c = Login(out userId);
+      var daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      Assert.Equal("2026-01-05T22:00:00.000Z", daily["lastUpdate"]);
+      var mission = _server.State.Users[userId].DailyMissions[0];
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+
+      mission.Progress = mission.TargetValue;
+      var claimed = Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId));
+      Assert.Equal(true, ((JsonObject)((JsonObject)claimed["missions"])[mission.MissionId])["rewardCollected"]);
+      Assert.Equal(5, _server.State.Users[userId].HardCurrency);
+      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+
+      now = now.AddHours(24);
+      daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      Assert.Equal("2026-01-06T22:00:00.000Z", daily["lastUpdate"]);
+      Assert.Equal(false, ((JsonObject)((JsonObject)daily["missions"])[mission.MissionId])["rewardCollected"]);
+    }
+
+    [Fact]
+    public void PowerupShopPricesGrowWithEachBuyUpToTheLimit()
+    {
+      string userId;
+      var c = Login(out userId);
+      var user = _server.State.Users[userId];
+      user.SoftCurrency = 10000;
+      var shop = (JsonObject)Request(c, "metagame.storeHandler.getPowerupShop", Body(userId));
+      Assert.Equal(true, shop["isNew"]);
+      var rare = (JsonObject)((JsonArray)((JsonObject)shop["shop"])["powerups"]).Cast<JsonObject>().Single(p => (string)p["rarity"] == "Rare");
+      for (int i = 0; i < 5; i++) Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]));
+      Assert.Equal(10000 - (200 + 400 + 800 + 1600 + 3200), user.SoftCurrency);
+      Assert.Equal(403L, Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]))["code"]);
+      Assert.Equal(false, Request(c, "metagame.storeHandler.getPowerupShop", Body(userId))["isNew"]);
+    }
+
+    [Fact]
+    public void ClansTakeMembersByTypeAndHandOverCommand()
+    {
+      string a, b;
+      var first = Login(out a);
+      var second = Login(out b);
+      var open = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Steel", "clanType", 0L))["clanId"];
+      JsonObject pushed = null;
+      first.Client.on("clan.update", json => pushed = json);
+
+      Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", open));
+      Pump(() => pushed != null);
+      var approved = (JsonArray)((JsonObject)Request(second, "metagame.clanHandler.getUserClans", Body(b))["clans"])["approved"];
+      Assert.Equal(open, ((JsonObject)approved[0])["clanId"]);
+
+      Request(first, "metagame.clanHandler.leaveClan", Body(a, "clanId", open));
+      var roster = (JsonArray)Request(first, "metagame.clanHandler.getClan", Body(a, "clanId", open))["roster"];
+      Assert.Equal(5L, ((JsonObject)Assert.Single(roster))["level"]);
+
+      var closedId = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Lead", "clanType", 2L))["clanId"];
+      Request(second, "metagame.clanHandler.leaveClan", Body(b, "clanId", open));
+      Assert.Equal(403L, Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", closedId))["code"]);
+    }
+
+    [Fact]
+    public void GlobalRankingOrdersUsersByScore()
+    {
+      string userId;
+      var c = Login(out userId);
+      var users = new[] { _server.State.Users[userId], _server.State.CreateUser(), _server.State.CreateUser() };
+      users[0].TotalScore = 50;
+      users[1].TotalScore = 300;
+      users[2].TotalScore = 120;
+      var ranking = (JsonObject)Request(c, "metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(userId, "from", 0L, "to", 1L))["ranking"];
+      Assert.Equal(2, ranking.Count);
+      Assert.Equal(users[1].PublicId, ((JsonObject)ranking["1"])["userId"]);
+      Assert.Equal("120", ((JsonObject)ranking["2"])["score"]);
+      Assert.Equal("3", Request(c, "metagame.userHandler.getUserPositionAndScoreInGlobalRanking", Body(users[0].PublicId))["position"]);
     }
 
     [Fact]

@@ -36,13 +36,21 @@ namespace Server.State
         public int OpenSeconds;
     }
 
+    public class DailyMissionRecord
+    {
+        public string MissionId;
+        public int Progress;
+        public int TargetValue;
+        public bool RewardCollected;
+    }
+
     public class AdStateRecord
     {
         public DateTime? CycleStartDate;
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
@@ -101,9 +109,17 @@ namespace Server.State
         public Dictionary<string, AdStateRecord> AdsStates = new Dictionary<string, AdStateRecord>();
         public string ClanId;
         public string ClanName;
+        public DateTime MissionsDay;
+        public double MissionsUtcOffset;
+        public List<DailyMissionRecord> DailyMissions = new List<DailyMissionRecord>();
+        public DateTime PowerupShopUpdate;
+        public bool PowerupShopSeen;
+        public Dictionary<string, int> PowerupShop = new Dictionary<string, int>();
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
+        /// <summary>Linked social accounts: platform ("facebook", "gamecenter", "googleplay") → social id.</summary>
+        public Dictionary<string, string> SocialIds = new Dictionary<string, string>();
 
         /// <summary>Adds the energy recharged since the last look: one unit per recharge period up to the cap.</summary>
         public void RechargeEnergy(DateTime now, TimeSpan period)
@@ -229,7 +245,7 @@ namespace Server.State
             var json = PublicJson();
             json["id"] = Id;
             json["availableNicknameChanges"] = AvailableNicknameChanges;
-            json["subLeague"] = null;
+            json["subLeague"] = SubLeague;
             json["nextLeagueReset"] = Date(NextLeagueReset);
             json["softCurrency"] = SoftCurrency;
             json["hardCurrency"] = HardCurrency;

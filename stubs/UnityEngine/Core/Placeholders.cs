@@ -10,9 +10,10 @@ namespace UnityEngine
   public static partial class Engine
   {
     /// <summary>For each serialized field (public or [SerializeField]) of the component that is null: a GameObject or
-    /// concrete Component field gets a new child object named after the field (with a RectTransform for UI) holding
-    /// that component, unless an object above the component's holds one (a reference back up the hierarchy, as a scene
-    /// wires a window to its HUD); arrays and lists get empty ones; [Serializable] class fields get new instances and strings "",
+    /// concrete Component field gets the child object named after the field (a scene file's, or a new one with a
+    /// RectTransform for UI) holding that component, unless an object above the component's holds one (a reference
+    /// back up the hierarchy, as a scene wires a window to its HUD); arrays and lists get empty ones; [Serializable]
+    /// class fields get new instances and strings "",
     /// as Unity's deserializer leaves no nulls. Placeholders are filled the same way, a few levels deep.</summary>
     public static void AssignPlaceholders(Component component)
     {
@@ -53,6 +54,8 @@ namespace UnityEngine
           if (t.gameObject.GetComponent(type) is Component above) return above;
       if (type == typeof(GameObject) || (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract))
       {
+        Transform wired = owner.transform.Find(f.Name);
+        if (wired != null) return type == typeof(GameObject) ? (object)wired.gameObject : wired.GetComponent(type) ?? wired.gameObject.AddComponent(type);
         var go = new GameObject(f.Name);
         if (NeedsRectTransform(owner, type)) go.AddComponent<RectTransform>();
         go.transform.SetParent(owner.transform, false);
