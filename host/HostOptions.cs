@@ -12,13 +12,15 @@ namespace Host
         public string DataFolder = Path.Combine(Environment.CurrentDirectory, "data");
         public float TimeLimitSeconds;
         public int RoomServerPort;
+        public bool Resync;
 
         public static string Usage
         {
             get
             {
-                return "usage: Host [--gate URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT]\n" +
-                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --data (PlayerPrefs and keychain) to ./data.";
+                return "usage: Host [--gate URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT] [--resync]\n" +
+                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --data (PlayerPrefs and keychain) to ./data.\n" +
+                       "--resync runs App's \"Resync With Server\" at start, as from the editor: with no stored user, one is created and stored.";
             }
         }
 
@@ -27,6 +29,11 @@ namespace Host
             var options = new HostOptions();
             for (int i = 0; i < args.Length; i++)
             {
+                if (args[i] == "--resync")
+                {
+                    options.Resync = true;
+                    continue;
+                }
                 if (i + 1 >= args.Length)
                 {
                     throw new ArgumentException("missing value for " + args[i]);

@@ -34,6 +34,11 @@ namespace Host
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();
 
+            if (options.Resync)
+            {
+                Engine.Post(() => SceneBuilder.FindType("App").GetMethod("ResyncServer").Invoke(null, null));
+            }
+
             if (options.RoomServerPort > 0)
             {
                 // As the operator does: F3 once the game is connected, so the server can check the players' tokens

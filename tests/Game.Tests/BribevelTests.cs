@@ -58,7 +58,9 @@ namespace Game.Tests
       Engine.Initialize(NewFolder());
       var transactions = new List<Iap.Transaction>();
       Iap.PurchaseEvent += transactions.Add;
-      Iap.Initialize(new[] { "com.example.pack1" });
+      // A test that ran the game's App first has initialized billing with the game's own products.
+      if (Iap.Initialized) AndroidBillingBinding.Initialize(IapData.Data.AndroidPublicKey, new[] { "com.example.pack1" }, null);
+      else Iap.Initialize(new[] { "com.example.pack1" });
       Engine.RunFrames(2);
       Assert.True(Iap.CanMakePayments);
 
