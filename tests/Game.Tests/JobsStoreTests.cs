@@ -132,6 +132,35 @@ namespace Game.Tests
       Assert.Equal(Tank2, App.UserProfile.EquippedTank.Data.UniqueId.ToString());
     }
 
+    [Fact]
+    public void Job11_AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
+    {
+      var user = _server.State.CreateUser();
+      user.SoftCurrency = 1000;
+      user.HardCurrency = 10;
+      user.Tanks[user.ActiveTankId]["muzzle"] = 1;
+      Boot(user);
+      var garage = Create<GarageTankSelectController>();
+      var buyRegion = garage.GetComponentInChildren<BuyButtonWindow>(true);
+      WireTexts(buyRegion);
+      garage.SelectUpgrade(App.UserProfile.EquippedTank.GetBuyablePartUpgrade(TankData.PartName.Muzzle), TankData.PartName.Muzzle);
+      garage.BuyUpgrade();
+      Run(() => App.UserProfile.Orders.Any(o => o.UniqueId != UniqueId.Empty));
+      var order = App.UserProfile.Orders.First();
+      Assert.Equal(Store.OrderState.PendingDelivery, order.State);
+      Assert.Equal(700, user.SoftCurrency);
+      Assert.Equal(5, user.PiggyLoad);
+
+      // 120 s delivery: skipping it at once costs (120 - 60) s × 0.05 = 3.
+      Assert.Equal(3, App.Store.GetOrderClaimCost(order));
+      // The buy region's skip button claims through the store (its list refresh needs the scene's upgrade rows).
+      Assert.True(App.Store.ClaimOrder(order));
+      Run(() => user.Tanks[user.ActiveTankId]["muzzle"] == 2);
+      Assert.Equal(7, user.HardCurrency);
+      Assert.Equal(7, App.UserProfile.HardCurrency);
+      Assert.Equal(2, App.UserProfile.EquippedTank.PartsUpgrades[TankData.PartName.Muzzle]);
+    }
+
     private const string Decal = "dec00000-0000-4000-8000-000000000001";
     private const string Muzzle1 = "ab000011-0000-4000-8000-000000000001";
     private const string Muzzle2 = "ab000011-0000-4000-8000-000000000002";
