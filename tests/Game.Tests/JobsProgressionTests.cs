@@ -20,6 +20,11 @@ namespace Game.Tests
     public void Dispose()
     {
       Engine.Reset();
+      // A process launches the game once: the analytics' user and App's static events of this launch
+      // would outlive it into the next test's.
+      const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+      typeof(AnalyticsEventX).GetField("CurrentUser", statics).SetValue(null, null);
+      foreach (var field in typeof(App).GetFields(statics).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType))) field.SetValue(null, null);
       if (_server != null) _server.Stop();
       Directory.Delete(_folder, true);
     }
@@ -41,17 +46,37 @@ namespace Game.Tests
 
     private static bool Until(Func<bool> condition)
     {
-      return Engine.RunUntil(condition, 120f);
+      // Real time: the server's replies come over sockets.
+      Engine.RunRealtime(30f, condition);
+      return condition();
     }
 
     private static T Create<T>() where T : Component
     {
+      return Create<T>(null);
+    }
+
+    /// <summary>A GameObject with the component as its scene holds it: wired fields first, blank
+    /// placeholders for the others, then Awake/Start.</summary>
+    private static T Create<T>(Action<T> wire) where T : Component
+    {
       var go = new GameObject(typeof(T).Name);
       go.SetActive(false);
       T component = go.AddComponent<T>();
+      if (wire != null) wire(component);
       Engine.AssignPlaceholders(go);
       go.SetActive(true);
       return component;
+    }
+
+    private static void Set(object target, string field, object value)
+    {
+      target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(target, value);
+    }
+
+    private static T Get<T>(object target, string field)
+    {
+      return (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(target);
     }
 
     [Fact]
@@ -67,6 +92,67 @@ namespace Game.Tests
       Assert.True(Until(() => App.UserProfile.HardCurrency == 5));
       Assert.True(mission.RewardCollected);
       Assert.Equal(5, _user.HardCurrency);
+    }
+
+    [Fact]
+    public void CheckInRewardOfTheDayIsShownAndApplied()
+    {
+      Launch(6);
+      var window = Create<CheckInRewardsWindow>(w => Set(w, "_baseCheckinCell", Create<CheckInRewardCell>().gameObject));
+      var manager = Create<CheckInRewardsManager>(m => Set(m, "_window", window));
+      Assert.True(Until(() => window.CheckInReward != null));
+      Assert.True(Get<GameObject>(manager, "_openButton").activeSelf);
+      Assert.Equal(7, Get<Transform>(window, "_checkinParent").childCount);
+
+      window.ApplyReward();
+
+      Assert.Equal(100, App.UserProfile.SoftCurrency);
+      Assert.Equal(_user.SoftCurrency, App.UserProfile.SoftCurrency);
+      Assert.Null(window.CheckInReward);
+    }
+
+    [Fact]
+    public void HolidayBigRewardIsCollectedOnceEnoughCheckIns()
+    {
+      Launch(6, u => { u.XmasCheckIns = 2; u.XmasLastDate = DateTime.UtcNow.AddDays(-1); });
+      var window = Create<XmasEventWindow>(w =>
+      {
+        Set(w, "_baseDailyCell", Create<XmasEventCell>().gameObject);
+        Set(w, "_baseBigRewardCell", Create<XmasEventCell>().gameObject);
+      });
+      var manager = Create<XmasEventManager>(m => Set(m, "_window", window));
+      Assert.True(Until(() => window.Data != null));
+      Assert.Equal(2, window.Data.dayIndex);
+
+      manager.CollectBigReward();
+
+      Assert.True(Until(() => window.Data.collectedRewards.Contains("0")));
+      Assert.Equal(new[] { "0" }, _user.XmasCollected);
+    }
+
+    [Fact]
+    public void TournamentIsEnteredPlayedAndItsRewardCollected()
+    {
+      Launch(6);
+      var cup = UniqueId.Parse("70c40000-0000-4000-8000-000000000001");
+      var panel = Create<TournamentPanel>(p => Set(p, "_cardItem", Create<PowerUpCardRewardItem>().gameObject));
+      App.UpdateTournaments();
+      Assert.True(Until(() => App.UserProfile.Tournaments != null));
+      panel.Setup(cup);
+      Assert.Equal(TournamentPanel.TournamentState.CanEnter, Get<TournamentPanel.TournamentState>(panel, "_state"));
+
+      panel.ButtonPressed();
+      Assert.True(Until(() => Get<TournamentPanel.TournamentState>(panel, "_state") == TournamentPanel.TournamentState.InTournament));
+      for (int i = 0; i < 5; i++) Server.Handlers.TournamentHandler.MatchEnded(_server.State, _user, "70c40000-0000-4000-8000-000000000001", true);
+      App.UpdateTournaments();
+      Assert.True(Until(() => App.UserProfile.Tournaments.tournaments[0].pendingAcknowledgeEnd));
+      panel.Refresh();
+      Assert.Equal(TournamentPanel.TournamentState.RewardCollect, Get<TournamentPanel.TournamentState>(panel, "_state"));
+
+      panel.ButtonPressed();
+      Assert.True(Until(() => App.UserProfile.SoftCurrency == 500));
+      Assert.Contains(App.UserProfile.Medals, m => m != null && m.UniqueId == App.Tournaments.Get(cup).Medal.UniqueId);
+      Assert.Equal(500, _user.SoftCurrency);
     }
   }
 }
