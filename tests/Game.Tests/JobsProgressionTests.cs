@@ -69,6 +69,29 @@ namespace Game.Tests
       return component;
     }
 
+    /// <summary>A tournament progress bar with its tick prefab (a UI object with its flag child).</summary>
+    private static DynamicTournamentProgress ProgressBar()
+    {
+      var tick = new GameObject("tick", typeof(RectTransform));
+      new GameObject("flag", typeof(RectTransform)).transform.SetParent(tick.transform);
+      return Create<DynamicTournamentProgress>(d => Set(d, "_tickObject", tick));
+    }
+
+    /// <summary>The screen's text keys (assets in the game) as plain "{0}" texts.</summary>
+    private static void Keys(Component component)
+    {
+      foreach (var field in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+        .Where(f => f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(component) == null))
+      {
+        var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
+        key.Translations = new System.Collections.Generic.List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>
+        {
+          new BRIBEVEL.Modules.LocalizationKey.LanguageValuePair { Language = "en", Text = "{0}" }
+        };
+        field.SetValue(component, key);
+      }
+    }
+
     private static void Set(object target, string field, object value)
     {
       target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(target, value);
@@ -135,7 +158,13 @@ namespace Game.Tests
     {
       Launch(6);
       var cup = UniqueId.Parse("70c40000-0000-4000-8000-000000000001");
-      var panel = Create<TournamentPanel>(p => Set(p, "_cardItem", Create<PowerUpCardRewardItem>().gameObject));
+      var panel = Create<TournamentPanel>(p =>
+      {
+        Set(p, "_cardItem", Create<PowerUpCardRewardItem>().gameObject);
+        Set(p, "_wins", ProgressBar());
+        Set(p, "_loses", ProgressBar());
+        Keys(p);
+      });
       App.UpdateTournaments();
       Assert.True(Until(() => App.UserProfile.Tournaments != null));
       panel.Setup(cup);
