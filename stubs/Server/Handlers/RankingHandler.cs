@@ -1,5 +1,5 @@
-// Stand-in for the metagame's rankings: the global ranking by total score and the league ranking by
-// league score, computed from the users; positions start at 1, -1 = not ranked.
+// Stand-in for the metagame's player rankings: league group and weekly rankings by league score, the
+// global ranking by total score, positions in them and the players' basic information.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +11,8 @@ namespace Server.Handlers
 {
     public class RankingHandler
     {
+        const string MetagamePrefix = "metagame.metagameHandler.";
+        const string UserPrefix = "metagame.userHandler.";
         readonly GameState _state;
 
         public RankingHandler(GameState state)
@@ -20,56 +22,68 @@ namespace Server.Handlers
 
         public void Register(PomeloServer pomelo)
         {
-            pomelo.Register("metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", (s, b) => Between(Global(), b));
-            pomelo.Register("metagame.metagameHandler.getUsersBetweenPositionsInLeagueRanking", (s, b) => Between(League(Json.Id(b, "league")), b));
-            pomelo.Register("metagame.userHandler.getUserPositionAndScoreInGlobalRanking", (s, b) => Position(Global(), b, u => u.TotalScore));
-            pomelo.Register("metagame.userHandler.getUserPositionAndScoreInLeagueRanking", (s, b) => Position(League(Json.Id(b, "leagueId")), b, u => u.LeagueScore));
-            pomelo.Register("metagame.metagameHandler.getUsersBasicInfoForRankings", BasicInfo);
+            pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInLeagueRanking", (s, b) => Page(b, League(Json.Str(b, "league"))));
+            pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInWeeklyRanking", (s, b) => Page(b, Weekly(Json.Int(b, "week"))));
+            pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInGlobalRanking", (s, b) => Page(b, Global()));
+            pomelo.Register(UserPrefix + "getUserPositionAndScoreInLeagueRanking", (s, b) => Position(b, League(Json.Str(b, "leagueId"))));
+            pomelo.Register(UserPrefix + "getUserPositionAndScoreInGlobalRanking", (s, b) => Position(b, Global()));
+            pomelo.Register(MetagamePrefix + "getUsersBasicInfoForRankings", GetUsersBasicInfoForRankings);
         }
 
-        List<KeyValuePair<UserRecord, int>> Global()
+        /// <summary>Players ordered by score, best first; ties keep the order of creation.</summary>
+        static List<KeyValuePair<UserRecord, long>> Order(IEnumerable<UserRecord> users, Func<UserRecord, long> score)
         {
-            return _state.Users.Values.OrderByDescending(u => u.TotalScore).ThenBy(u => u.PublicId)
-                .Select(u => new KeyValuePair<UserRecord, int>(u, u.TotalScore)).ToList();
+            return users.Select(u => new KeyValuePair<UserRecord, long>(u, score(u))).OrderByDescending(p => p.Value).ToList();
         }
 
-        /// <summary>The users of a league, named by its id or by the sub-league text the profile carries.</summary>
-        List<KeyValuePair<UserRecord, int>> League(string league)
+        List<KeyValuePair<UserRecord, long>> League(string subLeague)
         {
-            return _state.Users.Values
-                .Where(u => league == null || u.LeagueId == league || string.Equals(u.SubLeague, league, StringComparison.OrdinalIgnoreCase))
-                .OrderByDescending(u => u.LeagueScore).ThenBy(u => u.PublicId)
-                .Select(u => new KeyValuePair<UserRecord, int>(u, u.LeagueScore)).ToList();
+            return Order(_state.Users.Values.Where(u => u.SubLeague == subLeague), u => u.LeagueScore);
         }
 
-        /// <summary>from and to are 0-based and inclusive; keys are 1-based positions.</summary>
-        static JsonNode Between(List<KeyValuePair<UserRecord, int>> ranking, JsonObject body)
+        List<KeyValuePair<UserRecord, long>> Weekly(int? week)
+        {
+            return _state.WeeklyRanking(week ?? -1).Select(p => new KeyValuePair<UserRecord, long>(_state.UserByPublicId(p.Key), p.Value)).ToList();
+        }
+
+        List<KeyValuePair<UserRecord, long>> Global()
+        {
+            return Order(_state.Users.Values, u => u.TotalScore);
+        }
+
+        /// <summary>Positions from..to (0-based, inclusive) keyed by their 1-based place.</summary>
+        static JsonNode Page(JsonObject body, List<KeyValuePair<UserRecord, long>> ranking)
         {
             int from = Math.Max(0, Json.Int(body, "from") ?? 0);
-            int to = Math.Min(ranking.Count - 1, Json.Int(body, "to") ?? ranking.Count - 1);
-            var result = new JsonObject();
+            int to = Math.Min(ranking.Count - 1, Json.Int(body, "to") ?? from + 99);
+            var page = new JsonObject();
             for (int i = from; i <= to; i++)
             {
-                result[(i + 1).ToString()] = new JsonObject { ["userId"] = ranking[i].Key.PublicId, ["score"] = ranking[i].Value.ToString() };
+                page[(i + 1).ToString()] = new JsonObject
+                {
+                    ["userId"] = ranking[i].Key.PublicId,
+                    ["score"] = ranking[i].Value.ToString()
+                };
             }
-            return new JsonObject { ["ranking"] = result };
+            return new JsonObject { ["ranking"] = page };
         }
 
-        JsonNode Position(List<KeyValuePair<UserRecord, int>> ranking, JsonObject body, Func<UserRecord, int> score)
+        /// <summary>The player's 1-based place and score; "-1" when the player is not ranked.</summary>
+        JsonNode Position(JsonObject body, List<KeyValuePair<UserRecord, long>> ranking)
         {
             var user = _state.RequirePublicUser(body, "userId");
             int index = ranking.FindIndex(p => p.Key == user);
             return new JsonObject
             {
-                ["position"] = (index < 0 ? -1 : index + 1).ToString(),
-                ["score"] = score(user).ToString()
+                ["position"] = index < 0 ? "-1" : (index + 1).ToString(),
+                ["score"] = index < 0 ? "0" : ranking[index].Value.ToString()
             };
         }
 
-        JsonNode BasicInfo(Session session, JsonObject body)
+        JsonNode GetUsersBasicInfoForRankings(Session session, JsonObject body)
         {
-            var ids = (body["users"] as JsonArray ?? new JsonArray()).Select(n => ((string)n).ToLowerInvariant());
-            var users = ids.Select(_state.UserByPublicId).Where(u => u != null);
+            var ids = (body["users"] as JsonArray ?? new JsonArray()).Select(n => (string)n);
+            var users = ids.Select(id => _state.UserByPublicId(id)).Where(u => u != null);
             return new JsonObject
             {
                 ["users"] = new JsonArray(users.Select(u => (JsonNode)new JsonObject
