@@ -202,9 +202,7 @@ namespace Game.Tests
       return port;
     }
 
-    // Gets as far as App.GotoBattle on the room server: the loading screen's mode texts, the tank prefab and the spawn
-    // points of the battle scene come with the offline tutorial's scene data (branch offline).
-    [Fact(Skip = "the battle scene's data is not on main yet")]
+    [Fact]
     public void RoomServerTakesATokenSpawnsTheTankAndMovesItByInputs()
     {
       int roomPort = FreePort();
