@@ -1,5 +1,6 @@
 // Plays the part of Unity's scene files: a scene is a JSON file in Resources/Scenes/<name>.json listing its objects
-// in the engine's ObjectDescription format (name, tag, position, children, components by type name with their fields).
+// in the engine's ObjectDescription format (name, tag, position, children, components by type name with their fields);
+// a field given as {"ref": "Path/To/Object"} references that object of the scene (or its component of the field's type).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,7 @@ namespace Host
                     }
                     roots.Add(go);
                 }
+                ObjectDescription.ResolveReferences(roots);
                 foreach (GameObject go in roots)
                 {
                     Engine.AssignPlaceholders(go);

@@ -12,6 +12,24 @@ namespace UnityEngine
 {
   public static class ObjectDescription
   {
+    private static readonly List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>> _references = new List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>>();
+
+    /// <summary>Sets the fields given as {"ref": "Root/Child/..."} since the last call to the scene object at that path
+    /// among the roots (or its component of the field's type), as a scene wires references between its objects.</summary>
+    public static void ResolveReferences(IList<GameObject> roots)
+    {
+      foreach (var r in _references)
+      {
+        string[] names = r.Value.Split('/');
+        GameObject root = roots.FirstOrDefault(g => g.name == names[0]);
+        Transform target = root == null ? null : names.Length == 1 ? root.transform : root.transform.Find(string.Join("/", names.Skip(1)));
+        if (target == null) throw new ArgumentException("scene reference " + r.Key.Key.GetType().Name + "." + r.Key.Value.Name + ": no object " + r.Value);
+        FieldInfo f = r.Key.Value;
+        f.SetValue(r.Key.Key, f.FieldType == typeof(GameObject) ? (object)target.gameObject : target.GetComponent(f.FieldType));
+      }
+      _references.Clear();
+    }
+
     public static readonly JsonDocumentOptions Options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
     /// <summary>Builds the described object under the parent. With a pending list, each object is built inactive and
@@ -56,6 +74,11 @@ namespace UnityEngine
               if (fields.TryGetProperty(f.Name, out JsonElement d) && d.ValueKind == JsonValueKind.Object
                 && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)))
               {
+                if (d.TryGetProperty("ref", out JsonElement path))
+                {
+                  _references.Add(new KeyValuePair<KeyValuePair<Component, FieldInfo>, string>(new KeyValuePair<Component, FieldInfo>(component, f), path.GetString()));
+                  continue;
+                }
                 GameObject child = Build(d, go.transform, pending, settings);
                 f.SetValue(component, f.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(f.FieldType));
               }
