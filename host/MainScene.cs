@@ -18,6 +18,7 @@ namespace Host
         /// <summary>Starts the engine and builds the main scene; the caller runs the player loop.</summary>
         public static Milestones Build(HostOptions options, Action<string> print)
         {
+            ClearLaunchStatics();
             Engine.Initialize(options.DataFolder, _assemblies);
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
@@ -53,6 +54,28 @@ namespace Host
                 sync.AddEventHandler(null, start);
             }
             return milestones;
+        }
+
+        /// <summary>A launch starts as a new process would: a previous launch in this process (tests launch the game
+        /// several times) leaves the game's static event subscriptions and its analytics user behind.</summary>
+        private static void ClearLaunchStatics()
+        {
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (Type type in _assemblies[0].GetTypes())
+            {
+                if (type.IsGenericTypeDefinition)
+                {
+                    continue;
+                }
+                foreach (FieldInfo field in type.GetFields(statics))
+                {
+                    if (typeof(Delegate).IsAssignableFrom(field.FieldType) && !field.IsInitOnly && !field.IsLiteral)
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+            SceneBuilder.FindType("App").Assembly.GetType("AnalyticsEventX").GetField("CurrentUser", statics).SetValue(null, null);
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
