@@ -54,14 +54,23 @@ namespace Game.Tests
       return Run(() => Syncs >= count && connecting.Step() == 0, 150f);
     }
 
+    private static FieldInfo FieldOf(object owner, string name)
+    {
+      for (Type type = owner.GetType(); ; type = type.BaseType)
+      {
+        FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+        if (field != null) return field;
+      }
+    }
+
     public static T Field<T>(object owner, string name)
     {
-      return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+      return (T)FieldOf(owner, name).GetValue(owner);
     }
 
     public static void SetField(object owner, string name, object value)
     {
-      owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(owner, value);
+      FieldOf(owner, name).SetValue(owner, value);
     }
 
     /// <summary>A component on a new object, its serialized references filled as its scene would; woken once active.</summary>
@@ -74,6 +83,15 @@ namespace Game.Tests
       Engine.AssignPlaceholders(component);
       go.SetActive(true);
       return component;
+    }
+
+    /// <summary>An inactive list-row template holding the row's component, as a window's serialized _listItem is.</summary>
+    public static GameObject Template<T>() where T : Component
+    {
+      var go = new GameObject(typeof(T).Name);
+      go.SetActive(false);
+      Engine.AssignPlaceholders(go.AddComponent<T>());
+      return go;
     }
 
     /// <summary>The screen manager the game's windows find by its tag.</summary>
@@ -172,6 +190,220 @@ namespace Game.Tests
         Assert.True(game.Sync());
         Assert.Equal(1, game.Server.Push(game.User.Id, "game.newVersion", new JsonObject()));
         Assert.True(game.Sync(2));
+      }
+    }
+    // Job 4: the listed regions are pinged and one is chosen; a region picked twice in RegionSelectWindow wins on the next sync.
+    [Fact]
+    public void RegionsArePingedAndAManualPickWinsAfterTwoPicks()
+    {
+      using (var game = new ConnectedGame((server, user) =>
+      {
+        server.State.Regions["europe"] = new List<string> { "127.0.0.1" };
+        server.State.Regions["asia"] = new List<string> { "127.0.0.1" };
+      }))
+      {
+        Assert.True(game.Sync());
+        Assert.True(game.Run(() => App.ServerRegion != null));
+        Assert.Equal(new[] { "asia", "europe" }, App.AvailableRegions.Select(r => r.Region).OrderBy(r => r));
+        Assert.All(App.AvailableRegions, r => Assert.True(r.Success));
+
+        var window = ConnectedGame.Create<RegionSelectWindow>(w => ConnectedGame.SetField(w, "_listItem", ConnectedGame.Template<RegionItem>()));
+        window.FillRegions(App.AvailableRegions);
+        RegionItem asia = ConnectedGame.Field<Transform>(window, "_content").Cast<Transform>()
+          .Select(t => t.GetComponent<RegionItem>()).Single(i => ConnectedGame.Field<RegionPing>(i, "_region").Region == "asia");
+        asia.OnPointerClick(null);
+        asia.OnPointerClick(null);
+        Assert.Equal("asia", App.ServerRegion.Region);
+        Assert.Equal(2, PlayerPrefs.GetInt(App.kUserSelectedRegion + "Times"));
+
+        int updates = 0;
+        App.ServerRegionUpdated += () => updates++;
+        App.ResyncServer();
+        Assert.True(game.Sync(2));
+        Assert.True(game.Run(() => updates > 0));
+        Assert.Equal("asia", App.ServerRegion.Region);
+      }
+    }
+
+    // Job 5: the options window's toggles, quality and language.
+    [Fact]
+    public void OptionsChangeSoundVibrationMentionsQualityAndLanguage()
+    {
+      using (var game = new ConnectedGame())
+      {
+        Assert.True(game.Sync());
+        var options = ConnectedGame.Create<OptionsWindow>(w =>
+        {
+          JsonUtility.FromJsonOverwrite(@"{
+            ""_languages"": [ { ""locale"": ""en"", ""language"": ""English"" }, { ""locale"": ""es"", ""language"": ""Espanol"" } ],
+            ""_languageKey"": { ""id"": ""options.language"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Language"" } ] },
+            ""_serverKey"": { ""id"": ""options.server"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Server"" } ] } }", w);
+          ConnectedGame.SetField(w, "_languageWindow", ConnectedGame.Create<LanguageSelectWindow>(l => ConnectedGame.SetField(l, "_listItem", ConnectedGame.Template<LanguageListItem>())));
+          ConnectedGame.SetField(w, "_regionWindow", ConnectedGame.Create<RegionSelectWindow>(r => ConnectedGame.SetField(r, "_listItem", ConnectedGame.Template<RegionItem>())));
+        });
+        Engine.RunFrames(1);
+        Assert.Equal(game.User.Id.Substring(0, 8), ConnectedGame.Field<Text>(options, "_idText").text);
+        Assert.Equal("Language: English", ConnectedGame.Field<Text>(options, "_language").text);
+
+        options.SetAudioToggle(false);
+        options.SetMusicToggle(false);
+        options.SetVibrationToggle(false);
+        options.SetChatMention(false);
+        options.SetQualityTo(1);
+        Assert.False(App.AudioEnabled);
+        Assert.False(App.MusicEnabled);
+        Assert.False(GameSettings.VibrationEnabled);
+        Assert.True(App.NotificationManager.MentionOptOut);
+        Assert.True(game.Run(() => PlayerPrefs.GetInt("QualityOptions", -1) == 1, 10f));
+
+        options.SetLanguageTo(new OptionsWindow.Language { locale = "es", language = "Espanol" });
+        Assert.Equal("es", BRIBEVEL.Modules.LocalizationManager.CurrentLanguage);
+        Assert.Equal("es", PlayerPrefs.GetString(OptionsWindow.LocalizationLanguageString));
+        Assert.True(game.Sync(2));
+      }
+    }
+
+    // Job 6: Google Play links itself at start; Facebook links when the player presses its button.
+    [Fact]
+    public void LinksGooglePlayAndFacebookToTheAccount()
+    {
+      using (var game = new ConnectedGame())
+      {
+        Assert.True(game.Sync());
+        ConnectedGame.ScreenManager();
+        ConnectedGame.Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
+          "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Share your email to link\"}]}}", loader));
+        var facebook = ConnectedGame.Create<FacebookUIBlock>();
+        facebook.Link();
+
+        Assert.True(game.Run(() => game.User.SocialIds.Count == 2));
+        Assert.Equal(GooglePlayGames.PlayGamesPlatform.LocalPlayerEmail, game.User.SocialIds["googleplay"]);
+        Assert.Equal(Facebook.Unity.FB.LocalUserId, game.User.SocialIds["facebook"]);
+      }
+    }
+
+    // Job 6: a Facebook id that belongs to another account shows it; confirming loads that account.
+    [Fact]
+    public void FacebookIdOfAnotherAccountOffersToLoadIt()
+    {
+      UserRecord other = null;
+      using (var game = new ConnectedGame((server, user) =>
+      {
+        other = server.State.CreateUser();
+        other.Name = "Veteran";
+        foreach (string tutorial in UserRecord.Tutorials) other.TutorialFlags[tutorial] = true;
+        other.SocialIds["facebook"] = Facebook.Unity.FB.LocalUserId;
+      }))
+      {
+        Assert.True(game.Sync());
+        ConnectedGame.ScreenManager();
+        var facebook = ConnectedGame.Create<FacebookUIBlock>();
+        facebook.Link();
+
+        var found = ConnectedGame.Field<LinkAccountFoundWindow>(facebook, "_accountFoundWindow");
+        var server = ConnectedGame.Field<LinkAccountProfile>(found, "_server");
+        Assert.True(game.Run(() => ConnectedGame.Field<object>(facebook, "_foundAccount") != null));
+        Assert.True(game.Run(() => server.gameObject.activeSelf));
+        Assert.Equal("Veteran", ConnectedGame.Field<Text>(server, "_userName").text);
+        Assert.False(game.User.SocialIds.ContainsKey("facebook"));
+
+        facebook.LoadFoundAccount();
+        Assert.True(game.Run(() => App.UserProfile.PublicId == new UniqueId(other.PublicId)));
+        Assert.Equal(other.Id, BRIBEVEL.Core.UserSpace.KeychainAccess.GetKeychainString());
+      }
+    }
+
+    [Fact]
+    public void LinkingAFacebookIdOwnedByAnotherAccountAnswersItsCode()
+    {
+      using (var game = new ConnectedGame((server, user) => server.State.CreateUser().SocialIds["facebook"] = "2000")) 
+      {
+        Assert.True(game.Sync());
+        var taken = App.LinkFacebookAccount("2000", "token");
+        var empty = App.LinkFacebookAccount("3000", "");
+        Assert.True(game.Run(() => taken.IsFinished && empty.IsFinished));
+        Assert.Equal(MetagameHandlerClient.UrResponseCode.UR_FB_ACCOUNT_ALREADY_ASSOCIATED, taken.Result);
+        Assert.Equal(MetagameHandlerClient.UrResponseCode.UR_INVALID_TOKEN, empty.Result);
+      }
+    }
+
+    // Job 7: the nickname and flag the edit window applies reach the server; a change with none left is refused and undone by the resync.
+    [Fact]
+    public void NicknameAndFlagChangesReachTheServer()
+    {
+      using (var game = new ConnectedGame())
+      {
+        Assert.True(game.Sync());
+        FlagData flag = App.Flags.First(f => f != App.UserProfile.CountryFlag);
+        App.UserProfile.Nickname = "Commander";
+        App.UserProfile.CountryFlag = flag;
+        Assert.True(game.Run(() => game.User.Name == "Commander" && game.User.CountryFlagId == flag.UniqueId.ToString()));
+        Assert.Equal(0, App.UserProfile.AvaiableNicknameChanges);
+
+        App.UserProfile.CountryFlag = ScriptableObject.CreateInstance<FlagData>();
+        Assert.Equal(flag, App.UserProfile.CountryFlag);
+
+        App.UserProfile.Nickname = "Another";
+        Assert.True(game.Sync(2));
+        Assert.Equal("Commander", App.UserProfile.Nickname);
+        Assert.Equal("Commander", game.User.Name);
+      }
+    }
+
+    // Job 8: another player's public profile, the battle history and an abuse report from ReportAbuseWindow.
+    [Fact]
+    public void PublicProfileBattleHistoryAndAbuseReport()
+    {
+      UserRecord rival = null;
+      using (var game = new ConnectedGame((server, user) =>
+      {
+        rival = server.State.CreateUser();
+        rival.Name = "Rival";
+        Func<UserRecord, int, JsonObject> result = (u, team) => new JsonObject
+        {
+          ["publicId"] = u.PublicId,
+          ["result"] = new JsonObject { ["battlefieldRank"] = team + 1, ["kills"] = 3 - team, ["team"] = team, ["nickname"] = u.Name }
+        };
+        server.State.BattleHistory.Add(new JsonObject
+        {
+          ["modeId"] = "30de0000-0000-4000-8000-000000000001",
+          ["mapId"] = "9a7d0000-0000-4000-8000-000000000001",
+          ["matchResults"] = new JsonObject
+          {
+            ["playersResults"] = new JsonArray(result(user, 0), result(rival, 1)),
+            ["botsResults"] = new JsonArray(),
+            ["teamsScores"] = new JsonObject { ["0"] = 3, ["1"] = 2 }
+          },
+          ["matchEndDate"] = Server.Json.Date(DateTime.UtcNow)
+        });
+      }))
+      {
+        Assert.True(game.Sync());
+        var profile = App.GetPublicUserProfile(new UniqueId(rival.PublicId));
+        var history = App.GetUserBattleHistory(App.UserProfile.PublicId);
+        Assert.True(game.Run(() => profile.IsFinished && history.IsFinished));
+        Assert.Equal("Rival", profile.Result.Create(App.UserProfileData).Nickname);
+        var battle = Assert.Single(history.Result.battleHistories);
+        Assert.Equal(2, battle.matchResults.playersResults.Count);
+
+        var window = ConnectedGame.Create<ReportAbuseWindow>(w =>
+        {
+          var content = new GameObject("_content").transform;
+          var item = new GameObject("reason").AddComponent<AbuseReasonItem>();
+          ConnectedGame.SetField(item, "_reason", MetagameHandlerClient.AbuseReason.HarassmentOrStalking);
+          item.transform.SetParent(content, false);
+          ConnectedGame.SetField(w, "_content", content);
+        });
+        window.Setup(new UniqueId(rival.PublicId), "gg", null);
+        window.Show();
+        ConnectedGame.Field<Transform>(window, "_content").GetChild(0).GetComponent<AbuseReasonItem>().OnClick();
+        window.ReportAbuse();
+
+        Assert.True(game.Run(() => game.Server.State.AbuseReports.Count == 1));
+        JsonObject report = game.Server.State.AbuseReports[0];
+        Assert.Equal("harassmentOrStalking", (string)report["reason"]);
+        Assert.Equal(rival.PublicId, (string)report["offenderPublicId"]);
+        Assert.Equal("gg", (string)report["metadata"]["sentMessage"]);
       }
     }
   }
