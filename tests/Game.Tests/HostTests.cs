@@ -29,7 +29,7 @@ namespace Game.Tests
       }, 60f);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public void FirstLaunchPlaysTheOfflineTutorialBattleAgainstBots()
     {
       Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder }, null);
@@ -37,6 +37,12 @@ namespace Game.Tests
       Assert.True(milestones.Reached(Milestones.FirstLaunch));
       Assert.True(RunUntil(milestones, Milestones.OfflineBattle));
       Assert.Equal(7, milestones.Bots);
+
+      // The bots' AI drives them off their spawn points.
+      var bots = UnityEngine.Object.FindObjectsOfType<AIControllerClient>();
+      var start = System.Array.ConvertAll(bots, b => b.transform.position);
+      Engine.RunFrames(150);
+      Assert.Contains(bots, b => Vector3.Distance(b.transform.position, start[System.Array.IndexOf(bots, b)]) > 1f);
     }
 
     [Fact]
@@ -45,7 +51,9 @@ namespace Game.Tests
       using (var server = new ServerStandIn(new ServerOptions()))
       {
         server.Start();
-        string userId = server.State.CreateUser().Id;
+        var user = server.State.CreateUser();
+        user.TutorialFlags["finishedTutorial"] = true;
+        string userId = user.Id;
         Engine.Initialize(_folder);
         BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(userId);
 
@@ -53,6 +61,7 @@ namespace Game.Tests
 
         Assert.True(milestones.Reached(Milestones.ReturningLaunch));
         Assert.True(RunUntil(milestones, Milestones.ServerSyncDone));
+        Assert.Equal("Menus", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
       }
     }
   }

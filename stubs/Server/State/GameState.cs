@@ -7,11 +7,12 @@ using Server.Pomelo;
 
 namespace Server.State
 {
-    public class GameState
+    public partial class GameState
     {
         public readonly Catalogue Catalogue;
         public readonly Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>();
         public readonly HashSet<string> AccessTokens = new HashSet<string>();
+        public readonly Clans Clans = new Clans();
         public readonly Random Random = new Random();
         /// <summary>Now, for every route; tests may move it.</summary>
         public Func<DateTime> Clock = () => DateTime.UtcNow;
@@ -129,6 +130,7 @@ namespace Server.State
                 throw new HandlerException(404, "user mismatch: unknown user " + id);
             }
             user.RechargeEnergy(Now, EnergyPeriod);
+            WeeklyLeagueReset(user);
             return user;
         }
 
@@ -144,7 +146,7 @@ namespace Server.State
         }
 
         /// <summary>Saves into the piggy bank once the user has played enough battles, up to its
-        /// capacity; the first deposit starts the bank's time.</summary>
+        /// capacity; filling it up starts the bank's time (as PiggyBank.Deposit does).</summary>
         public void PiggyDeposit(UserRecord user, string depositField)
         {
             var rules = Catalogue.PiggyBank;
@@ -154,11 +156,16 @@ namespace Server.State
             {
                 return;
             }
-            if (!user.PiggyExpiringDate.HasValue)
+            int max = Catalogue.Int(rules, "maxCapacity");
+            if (user.PiggyLoad >= max)
+            {
+                return;
+            }
+            user.PiggyLoad = Math.Min(max, user.PiggyLoad + Catalogue.Int(rules, depositField));
+            if (user.PiggyLoad >= max)
             {
                 user.PiggyExpiringDate = Now.AddHours(Catalogue.Int(rules, "expirationHours"));
             }
-            user.PiggyLoad = Math.Min(Catalogue.Int(rules, "maxCapacity"), user.PiggyLoad + Catalogue.Int(rules, depositField));
         }
 
         public UserRecord UserByPublicId(string publicId)

@@ -50,7 +50,7 @@ namespace Server.State
         public int CycleCount;
     }
 
-    public class UserRecord
+    public partial class UserRecord
     {
         public static readonly string[] Tutorials =
         {
@@ -70,7 +70,6 @@ namespace Server.State
         public List<string> Medals = new List<string>();
         public int AvailableNicknameChanges;
         public int LeagueScore;
-        public string SubLeague;
         public DateTime NextLeagueReset;
         public string ActiveTankId;
         public string ActivePatternId;
