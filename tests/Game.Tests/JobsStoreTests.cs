@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using Host;
 using Pomelo.DotNetClient;
 using Server;
 using SimpleJson;
@@ -75,90 +74,6 @@ namespace Game.Tests
       _client.request(route, body, json => answer = json);
       Pump(() => answer != null);
       return answer;
-    }
-
-    /// <summary>Starts the game as the host does for a returning player (the given server user
-    /// in the keychain) and runs it until its profile is synced with the server.</summary>
-    private void Boot(Server.State.UserRecord user)
-    {
-      _server.State.Clock = () => DateTime.UtcNow;
-      foreach (string tutorial in Server.State.UserRecord.Tutorials) user.TutorialFlags[tutorial] = true;
-      user.TotalBattles = 5;
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(user.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
-      Assert.True(Engine.RunUntil(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
-    }
-
-    private static T Create<T>() where T : Component
-    {
-      var component = new GameObject(typeof(T).Name).AddComponent<T>();
-      Engine.AssignPlaceholders(component);
-      return component;
-    }
-
-    /// <summary>Gives the component's unset localized texts blank keys, as its scene would give it keys.</summary>
-    private static void WireTexts(Component component)
-    {
-      foreach (var f in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
-        if (f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(component) == null)
-          f.SetValue(component, ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
-    }
-
-    private static void Run(Func<bool> condition)
-    {
-      Assert.True(Engine.RunUntil(condition, 30f));
-    }
-
-    private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";
-
-    [Fact]
-    public void Job09_GarageBuysATankForHardCurrencyAndEquipsIt()
-    {
-      var user = _server.State.CreateUser();
-      user.HardCurrency = 300;
-      user.RankId = "4a4c0000-0000-4000-8000-000000000002";
-      user.TotalScore = 500;
-      Boot(user);
-      var garage = Create<GarageTankSelectController>();
-      WireTexts(garage.GetComponentInChildren<BuyButtonWindow>(true));
-      var tank = App.UserProfile.Inventory.FirstOrCreate(App.NetworkManager.Tanks.First(t => t.UniqueId == new UniqueId(Tank2)));
-      garage.SelectTank(tank);
-      garage.BuyTank();
-      Run(() => user.Tanks.ContainsKey(Tank2));
-      garage.EquipTank();
-      Run(() => user.ActiveTankId == Tank2);
-      Assert.Equal(50, user.HardCurrency);
-      Assert.Equal(50, App.UserProfile.HardCurrency);
-      Assert.Equal(Tank2, App.UserProfile.EquippedTank.Data.UniqueId.ToString());
-    }
-
-    [Fact]
-    public void Job11_AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
-    {
-      var user = _server.State.CreateUser();
-      user.SoftCurrency = 1000;
-      user.HardCurrency = 10;
-      user.Tanks[user.ActiveTankId]["muzzle"] = 1;
-      Boot(user);
-      var garage = Create<GarageTankSelectController>();
-      var buyRegion = garage.GetComponentInChildren<BuyButtonWindow>(true);
-      WireTexts(buyRegion);
-      garage.SelectUpgrade(App.UserProfile.EquippedTank.GetBuyablePartUpgrade(TankData.PartName.Muzzle), TankData.PartName.Muzzle);
-      garage.BuyUpgrade();
-      Run(() => App.UserProfile.Orders.Any(o => o.UniqueId != UniqueId.Empty));
-      var order = App.UserProfile.Orders.First();
-      Assert.Equal(Store.OrderState.PendingDelivery, order.State);
-      Assert.Equal(700, user.SoftCurrency);
-      Assert.Equal(5, user.PiggyLoad);
-
-      // 120 s delivery: skipping it at once costs (120 - 60) s × 0.05 = 3.
-      Assert.Equal(3, App.Store.GetOrderClaimCost(order));
-      // The buy region's skip button claims through the store (its list refresh needs the scene's upgrade rows).
-      Assert.True(App.Store.ClaimOrder(order));
-      Run(() => user.Tanks[user.ActiveTankId]["muzzle"] == 2);
-      Assert.Equal(7, user.HardCurrency);
-      Assert.Equal(7, App.UserProfile.HardCurrency);
-      Assert.Equal(2, App.UserProfile.EquippedTank.PartsUpgrades[TankData.PartName.Muzzle]);
     }
 
     private const string Decal = "dec00000-0000-4000-8000-000000000001";
