@@ -26,6 +26,7 @@ namespace Server
 
         public GameState State { get; private set; }
         public PurchaseHandler Purchases { get; private set; }
+        public PomeloServer Pomelo { get { return _pomelo; } }
 
         public ServerStandIn(ServerOptions options)
         {
