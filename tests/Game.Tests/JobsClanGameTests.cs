@@ -221,5 +221,59 @@ namespace Game.Tests
       window.InvitePlayer();
       Assert.True(Until(() => clan.Invites.Contains(stranger.Id)));
     }
+  
+
+    /// <summary>The player owns a clan; an opponent clan waits for a war.</summary>
+    private ClanRecord LaunchInClan(out ClanRecord opponent)
+    {
+      Launch();
+      var clan = ServerClan(_user, "Alpha", 0);
+      opponent = ServerClan(OtherUser(), "Bravo", 0);
+      opponent.ParticipatingInWar = true;
+      App.UpdatePlayerClan();
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      return clan;
+    }
+
+    [Fact]
+    public void Job40ClanWarOptInScoreBarRewardsAndHistory()
+    {
+      ClanRecord opponent;
+      var clan = LaunchInClan(out opponent);
+
+      Create<ClanWarJoinPopUp>().PressedJoin();
+      Assert.True(Until(() => App.ClanWarParticipation));
+      Assert.True(clan.ParticipatingInWar);
+
+      var controller = Create<ClanWarController>();
+      Assert.True(Until(() => App.ClanWar != null && App.ClanWarContributionsDict.Count == 2));
+      Assert.Equal(opponent.Id, App.ClanWar.opponentId.ToString());
+
+      // Our side scores 3000 with two sync battle wins (+5 % each), theirs 1000.
+      var war = _server.State.Clans.Wars.Single();
+      _server.State.Clans.Contribute(_server.State, _user, 3000);
+      _server.State.Clans.Contribute(_server.State, _server.State.Users[opponent.OwnerId], 1000);
+      war.SyncBattleWins[war.Side(clan.Id)] = 2;
+      controller.UpdateClanWar();
+      var id = new UniqueId(clan.Id);
+      Assert.True(Until(() => App.ClanWar.clanScore == 3000 && App.ClanWarContributionsDict[id].contributions.Count == 1));
+      var bar = Create<ClanWarTopBarController>();
+      bar.Setup();
+      Assert.Equal("3300", Field<UnityEngine.UI.Text>(bar, "_clanScoreLabel").text);
+      Assert.Equal(3300f / 4300f, bar.GetWarPercentageResult(), 4);
+
+      // After the war's end the reward summary lists the chests; claiming pays them once.
+      DateTime end = war.EndDate;
+      _server.State.Clock = () => end.AddMinutes(1);
+      controller.CheckClanWarRewards();
+      Assert.True(Until(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
+      Assert.Equal(3, App.ClanWarRewards.chests.Count);
+      Assert.Equal(3, Wait(App.ClaimClanWarRewards()).rewards.Count);
+      Assert.Contains(_user.Id, war.RewardsClaimed);
+
+      var history = Wait(App.GetLastClanWarsResults(id)).clanWarBattles.Single();
+      Assert.Equal(3000, history.clanScore);
+      Assert.Equal(2, history.clanSyncBattleWins);
+    }
   }
 }
