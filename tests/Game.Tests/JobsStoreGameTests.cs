@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using Host;
@@ -81,6 +83,123 @@ namespace Game.Tests
     }
 
     private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";
+
+    private class Claimable : Store.IClaimable
+    {
+    }
+
+    private class Buyable : Store.IBuyable, Store.IBuyableLimit, Store.IBuyableDateRange
+    {
+      public IEnumerable<Store.IClaimable> Claimables { get; set; }
+      public Store.BuyableInfo BaseStoreInfo { get; set; }
+      public UniqueId PurchaseId { get; set; }
+      public int MaxPurchases { get; set; }
+      public DateTime? Start { get; set; }
+      public DateTime? End { get; set; }
+    }
+
+    /// <summary>A buyer that owns nothing and keeps what it is sold.</summary>
+    private class Buyer : Store.IBuyer
+    {
+      public readonly List<Store.IBuyable> Bought = new List<Store.IBuyable>();
+      public UniqueId Id { get; set; }
+      public int SoftCurrency { get; set; }
+      public int HardCurrency { get; set; }
+      public bool HasVip { get; set; }
+      public DiscountCouponData.Item DiscountCoupon { get; set; }
+      public ExpirableCouponQueue PendingDiscountCoupons { get; set; }
+      public Store.OrderCollection Orders { get; } = new Store.OrderCollection(EqualityComparer<Store.IClaimable>.Default);
+      public Dictionary<UniqueId, int> PurchaseCounts { get; } = new Dictionary<UniqueId, int>();
+      public Store.BuyableInfo GetBuyableInfo(Store.IBuyable buyable) { return buyable.BaseStoreInfo; }
+      public void Buy(Store.IBuyable buyable) { Bought.Add(buyable); }
+      public bool CanBuy(Store.IBuyable buyable) { return !Bought.Contains(buyable); }
+    }
+
+    private static Buyable Priced(int? soft, int? hard, IapId iap = null, bool? free = null, double deliverySeconds = 0)
+    {
+      return new Buyable { Claimables = new[] { new Claimable() }, BaseStoreInfo = new Store.BuyableInfo(soft, hard, iap, TimeSpan.FromSeconds(deliverySeconds), false, free), PurchaseId = new UniqueId(Guid.NewGuid().ToString()), MaxPurchases = 1 };
+    }
+
+    /// <summary>A store of its own, as the scene holds one, selling to a buyer of the test's.</summary>
+    private static Store StoreFor(Buyer buyer, IapId iap)
+    {
+      var go = new GameObject("Store");
+      var store = go.AddComponent<Store>();
+      typeof(Store).GetField("_iapIds", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<IapId> { iap });
+      typeof(Store).GetField("_skipDeliveryCosts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<Store.SkipDeliveryCost>
+      {
+        new Store.SkipDeliveryCost(TimeSpan.Zero, 0.1f), new Store.SkipDeliveryCost(TimeSpan.FromHours(1), 0.01f)
+      });
+      store.Initialize(buyer, new Dictionary<string, string>(), null);
+      return store;
+    }
+
+    [Fact]
+    public void StoreSellsForTheBestCurrencyOnlyWhatIsOnSaleInLimitUnblockedAndAffordable()
+    {
+      var buyer = new Buyer { SoftCurrency = 100, HardCurrency = 10 };
+      var iap = ScriptableObject.CreateInstance<IapId>();
+      var store = StoreFor(buyer, iap);
+
+      // IAP > hard > soft > free.
+      Assert.Equal(Store.Currency.Iap, store.GetBestCurrencyForBuyable(Priced(100, 10, iap)));
+      Assert.Equal(Store.Currency.Hard, store.GetBestCurrencyForBuyable(Priced(100, 10)));
+      Assert.Equal(Store.Currency.Soft, store.GetBestCurrencyForBuyable(Priced(100, null)));
+      Assert.Equal(Store.Currency.FreeIap, store.GetBestCurrencyForBuyable(Priced(null, null, null, true)));
+      Assert.Equal(Store.OrderError.CurrencyNotAvailable, store.CanBuy(Priced(null, null)));
+
+      var pack = Priced(100, 11);
+      Assert.Equal(Store.OrderError.NotEnoughCurrency, store.CanBuy(pack));
+      Assert.Equal(Store.OrderError.None, store.CanBuy(pack, Store.Currency.Soft));
+      Assert.Equal(Store.OrderError.CurrencyNotAvailable, store.CanBuy(Priced(100, null), Store.Currency.Hard));
+      pack.Start = DateTime.UtcNow.AddDays(1);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+      pack.Start = null;
+      pack.End = DateTime.UtcNow.AddDays(-1);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+      pack.End = null;
+
+      // Bought with no delivery time: paid, delivered and claimed in one frame; its limit is then used up.
+      var order = store.Buy(pack, Store.Currency.Soft);
+      Run(() => order.State == Store.OrderState.Claimed);
+      Assert.Equal(0, buyer.SoftCurrency);
+      Assert.Contains(pack, buyer.Bought);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+
+      // A timed order blocks other buyables sharing its claimable until it is claimed.
+      buyer.SoftCurrency = 100;
+      var upgrade = Priced(100, null, null, null, 7200);
+      var timed = store.Buy(upgrade);
+      Run(() => timed.State == Store.OrderState.PendingDelivery);
+      var same = Priced(10, null);
+      same.Claimables = upgrade.Claimables;
+      Assert.Equal(Store.OrderError.ClaimablePending, store.CanBuy(same));
+      Assert.False(store.CanClaimOrder(timed));
+      UnityEngine.Object.Destroy(store.gameObject);
+    }
+
+    [Fact]
+    public void SkippingADeliveryCostsEachTierForItsShareRoundedUpAndTheLastThreeMinutesAreFreeForVip()
+    {
+      var store = StoreFor(new Buyer(), ScriptableObject.CreateInstance<IapId>());
+      // 1 h above the 1 h tier at 0.01/s plus 1 h at 0.1/s = 36 + 360.
+      Assert.Equal(396, store.GetSkipDeliveryCost(TimeSpan.FromHours(2)));
+      Assert.Equal(1, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(1)));
+      Assert.Equal(18, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(180)));
+      var vipEnd = App.UserProfile.VipEndingDate;
+      App.UserProfile.VipEndingDate = DateTime.UtcNow.AddDays(1);
+      try
+      {
+        Assert.Equal(0, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(180)));
+        Assert.Equal(19, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(181)));
+      }
+      finally
+      {
+        App.UserProfile.VipEndingDate = vipEnd;
+      }
+      UnityEngine.Object.Destroy(store.gameObject);
+    }
+
 
     [Fact]
     public void Job09_GarageBuysATankForHardCurrencyAndEquipsIt()
