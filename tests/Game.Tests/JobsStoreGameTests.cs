@@ -267,5 +267,66 @@ namespace Game.Tests
       Assert.Equal(cards + 3, user.CardCollection.Values.Sum());
     }
 
+
+    [Fact]
+    public void Job20_AChestIsStartedThenOpenedEarlyForHardCurrencyAndItsRewardsReachTheProfile()
+    {
+      var user = _user;
+      int slot = Server.Handlers.ChestHandler.GiveChest(_session.Server.State, user);
+      Assert.True(slot >= 0);
+      // The garage's slots are fetched after each sync, as ChestsController does.
+      var slots = App.GetChestSlots();
+      Run(() => slots.IsFinished);
+      App.UserProfile.ChestSlots.InitializeChestSlots(slots.Result.chestSlots);
+      var popup = Create<ChestOpeningPopUp>();
+      popup.Init(slot, true);
+      popup.StartOpeningChest();
+      Run(() => App.UserProfile.ChestSlots[slot].OpenTime.HasValue);
+      Assert.NotNull(user.ChestSlots[slot].TimeOpened);
+
+      int hard = user.HardCurrency;
+      int soft = user.SoftCurrency;
+      popup.Init(slot);
+      popup.BuyChest();
+      Run(() => App.UserProfile.ChestSlots[slot] == null);
+      Assert.Null(user.ChestSlots[slot]);
+      // A common chest: 50-100 soft, 0-2 hard, for the skip cost of about 900 s.
+      Assert.InRange(user.SoftCurrency, soft + 50, soft + 100);
+      Assert.True(user.HardCurrency < hard);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.Equal(user.SoftCurrency, App.UserProfile.SoftCurrency);
+    }
+
+    [Fact]
+    public void Job19_ARewardedVideoPaysItsPlacementAndIsReportedUntilTheCycleIsUsedUp()
+    {
+      var user = _user;
+      var placement = App.UserProfileData.AdsPlacements.First(p => p.UniqueId == new UniqueId("ad000000-0000-4000-8000-000000000001"));
+      int hard = user.HardCurrency;
+      var home = Create<RightSideHomeWindow>();
+      typeof(RightSideHomeWindow).GetField("_hardCurrencyAdPlacement", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, placement);
+      home.WatchAds();
+      Run(() => user.HardCurrency == hard + 2);
+      Assert.Equal(hard + 2, App.UserProfile.HardCurrency);
+      Assert.Equal(1, user.AdsStates[placement.UniqueId.ToString()].CycleCount);
+
+      // The cycle's views are used up until its duration has passed.
+      var state = App.UserProfile.GetAdsPlacementState(placement);
+      state.CycleCount = placement.CycleLimit;
+      Assert.False(Ads.AdsManager.CanShowVideo(placement));
+      state.CycleStartDate = DateTime.UtcNow - placement.CycleDuration - TimeSpan.FromMinutes(1);
+      Assert.True(Ads.AdsManager.CanShowVideo(placement));
+      Assert.Equal(0, state.CycleCount);
+    }
+
+    [Fact]
+    public void Job21_APowerUpCardPutInTheDeckIsSentToTheServer()
+    {
+      var user = _user;
+      string card = new[] { "ca4d0000-0000-4000-8000-000000000002", "ca4d0000-0000-4000-8000-000000000003" }.First(c => c != user.BattleDeck[0]);
+      user.CardCollection[card] = 3;
+      App.UserProfile.SetPowerUpCardSlot(App.NetworkManager.GetPowerUpCardData(new UniqueId(card)), 0);
+      Run(() => user.BattleDeck[0] == card);
+    }
   }
 }
