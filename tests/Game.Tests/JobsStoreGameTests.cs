@@ -328,5 +328,34 @@ namespace Game.Tests
       App.UserProfile.SetPowerUpCardSlot(App.NetworkManager.GetPowerUpCardData(new UniqueId(card)), 0);
       Run(() => user.BattleDeck[0] == card);
     }
+
+    [Fact]
+    public void Job13_RestoringPurchasesTellsTheServerRefreshesTheStoreWithANewNonceAndResyncs()
+    {
+      int nonce = PlayerPrefs.GetInt("RestoreNonce", 0);
+      int syncs = 0;
+      Action synced = () => syncs++;
+      App.ServerSyncDone += synced;
+      Create<OptionsWindow>().RestorePurchases();
+      Run(() => syncs > 0);
+      App.ServerSyncDone -= synced;
+      Assert.Equal(1, _session.Server.Purchases.Restores(_user.Id));
+      Assert.Equal(nonce + 1, PlayerPrefs.GetInt("RestoreNonce", 0));
+    }
+
+    [Fact]
+    public void Job16_VipLoginPointsAreAskedOnSyncAndTheirGainApplied()
+    {
+      var user = _user;
+      Create<VipLoginPointsManager>();
+      Engine.RunFrames(1);
+      int points = user.VipPoints;
+      App.ResyncServer();
+      Run(() => user.LastVipLoginDate.HasValue && App.UserProfile != null && App.UserProfile.VipPoints == user.VipPoints);
+      // The first login of the day gives the non-VIP bonus once.
+      Assert.True(user.VipPoints > points);
+      Assert.Equal(user.VipPoints, App.UserProfile.VipPoints);
+      Assert.Equal(user.LastVipLoginDate.Value, App.UserProfile.LastVipLoginDate, TimeSpan.FromSeconds(1));
+    }
   }
 }
