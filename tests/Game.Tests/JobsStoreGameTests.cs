@@ -357,5 +357,28 @@ namespace Game.Tests
       Assert.Equal(user.VipPoints, App.UserProfile.VipPoints);
       Assert.Equal(user.LastVipLoginDate.Value, App.UserProfile.LastVipLoginDate, TimeSpan.FromSeconds(1));
     }
+
+    [Fact]
+    public void Job22_ThePiggyBankTakesBattleDepositsUntilFullThenCountsDownItsExpiry()
+    {
+      var bank = App.PiggyBankManager;
+      var sync = bank.PiggyBankServerSync();
+      Run(() => sync.IsFinished);
+      var info = bank.GetCurrentBankInfo().Value;
+      Assert.Equal(_user.PiggyLoad, info.BankLoad);
+      var now = DateTime.UtcNow;
+      bank.BattleDeposit(now);
+      Assert.Equal(info.BankLoad + 10, bank.GetCurrentBankInfo().Value.BankLoad);
+      Assert.Null(bank.TimeLeftToExpire());
+
+      // Filling it clamps the load to its capacity and starts the 72 h countdown; later deposits are refused.
+      while (!bank.GetCurrentBankInfo().Value.IsFull) bank.BattleDeposit(now);
+      info = bank.GetCurrentBankInfo().Value;
+      Assert.Equal(500, info.BankLoad);
+      Assert.Equal(now.AddHours(72), info.ExpiringDate);
+      Assert.InRange(bank.TimeLeftToExpire().Value, TimeSpan.FromHours(71.9), TimeSpan.FromHours(72));
+      bank.UpgradeDeposit(now);
+      Assert.Equal(500, bank.GetCurrentBankInfo().Value.BankLoad);
+    }
   }
 }
