@@ -18,7 +18,11 @@ namespace Game.Tests
     public readonly ServerStandIn Server;
     public readonly Server.State.UserRecord User;
 
-    public StoreSession()
+    public StoreSession() : this("4a4c0000-0000-4000-8000-000000000002", 500)
+    {
+    }
+
+    protected StoreSession(string rankId, int score)
     {
       Directory.CreateDirectory(_folder);
       Engine.Initialize(_folder);
@@ -27,8 +31,8 @@ namespace Game.Tests
       User = Server.State.CreateUser();
       foreach (string tutorial in global::Server.State.UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
       User.TotalBattles = 5;
-      User.RankId = "4a4c0000-0000-4000-8000-000000000002";
-      User.TotalScore = 500;
+      User.RankId = rankId;
+      User.TotalScore = score;
       User.SoftCurrency = 1000;
       User.HardCurrency = 1000;
       User.Tanks[User.ActiveTankId]["muzzle"] = 1;
@@ -59,7 +63,7 @@ namespace Game.Tests
     }
 
 
-    private static T Create<T>() where T : Component
+    internal static T Create<T>() where T : Component
     {
       var go = new GameObject(typeof(T).Name);
       go.SetActive(false);
@@ -77,7 +81,7 @@ namespace Game.Tests
           f.SetValue(component, ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
     }
 
-    private static void Run(Func<bool> condition)
+    internal static void Run(Func<bool> condition)
     {
       Assert.True(Engine.RunUntil(condition, 30f));
     }
@@ -379,6 +383,37 @@ namespace Game.Tests
       Assert.InRange(bank.TimeLeftToExpire().Value, TimeSpan.FromHours(71.9), TimeSpan.FromHours(72));
       bank.UpgradeDeposit(now);
       Assert.Equal(500, bank.GetCurrentBankInfo().Value.BankLoad);
+    }
+  }
+
+  /// <summary>A player still at the lowest rank, for whom energy refills are free.</summary>
+  public class FirstRankSession : StoreSession
+  {
+    public FirstRankSession() : base("4a4c0000-0000-4000-8000-000000000001", 0)
+    {
+    }
+  }
+
+  public class JobsEnergyGameTests : IClassFixture<FirstRankSession>
+  {
+    private readonly FirstRankSession _session;
+
+    public JobsEnergyGameTests(FirstRankSession session)
+    {
+      _session = session;
+    }
+
+    [Fact]
+    public void Job18_AtTheLowestRankAnEmptyTankIsRefilledAtOnceAndOnTheServer()
+    {
+      var user = _session.User;
+      user.Energy = 0;
+      App.UserProfile.Energy = 0;
+      var levels = JobsStoreGameTests.Create<LevelSelectController>();
+      levels.BuyEnergyPack(App.UserProfileData.FullEnergyPack);
+      Assert.True(App.UserProfile.IsEnergyFull);
+      JobsStoreGameTests.Run(() => user.Energy == user.MaxEnergy);
+      Assert.Equal(user.MaxEnergy, App.UserProfile.Energy);
     }
   }
 }
