@@ -224,6 +224,32 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void Job10_ATimedDecalIsBoughtEquippedAndDroppedWhenItExpires()
+    {
+      var user = _user;
+      const string decalId = "dec00000-0000-4000-8000-000000000002";
+      int hard = user.HardCurrency;
+      var garage = Create<GarageTankSelectController>();
+      WireTexts(garage.GetComponentInChildren<BuyButtonWindow>(true));
+      var decal = App.UserProfile.Inventory.FirstOrCreate(App.NetworkManager.TankDecals.First(d => d.UniqueId == new UniqueId(decalId)));
+      garage.SelectDecal(decal);
+      garage.BuyCustoms();
+      Run(() => user.Decals.Any(d => d.Id == decalId));
+      var bought = App.UserProfile.Inventory.OfType<TankDecalData.Item>().First(d => d.Data.UniqueId == new UniqueId(decalId));
+      // 96 h, priced 30 hard currency per tier of the best tank owned.
+      Assert.Equal(96, (bought.ExpireTime - bought.BoughtTime).TotalHours, 3);
+      Assert.Equal(hard - 30 * App.UserProfile.MaxTankTier, user.HardCurrency);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      garage.SelectDecal(bought);
+      garage.EquipDecal();
+      Run(() => user.ActiveDecalId == decalId);
+
+      bought.ExpireTime = DateTime.UtcNow.AddSeconds(-1);
+      Run(() => !App.UserProfile.Inventory.Contains(bought));
+      Assert.Null(App.UserProfile.EquippedDecal);
+    }
+
+    [Fact]
     public void Job11_AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
     {
       var user = _user;
@@ -288,15 +314,18 @@ namespace Game.Tests
       Run(() => App.UserProfile.ChestSlots[slot].OpenTime.HasValue);
       Assert.NotNull(user.ChestSlots[slot].TimeOpened);
 
+      // Half a second in, the 900 s opening costs ceil((899.5 - 60) s × 0.05) = 42 on both clocks (at
+      // exactly 900 s left a clock a hair behind would price 43).
+      Engine.RunRealtime(0.5f);
       int hard = user.HardCurrency;
       int soft = user.SoftCurrency;
       popup.Init(slot);
       popup.BuyChest();
       Run(() => App.UserProfile.ChestSlots[slot] == null);
       Assert.Null(user.ChestSlots[slot]);
-      // A common chest: 50-100 soft, 0-2 hard, for the skip cost of about 900 s.
+      // A common chest: 50-100 soft and 0-2 hard, for 42 hard.
       Assert.InRange(user.SoftCurrency, soft + 50, soft + 100);
-      Assert.True(user.HardCurrency < hard);
+      Assert.InRange(user.HardCurrency, hard - 42, hard - 40);
       Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
       Assert.Equal(user.SoftCurrency, App.UserProfile.SoftCurrency);
     }

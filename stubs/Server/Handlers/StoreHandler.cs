@@ -78,6 +78,13 @@ namespace Server.Handlers
                 throw new HandlerException(404, "unknown " + type + " " + itemId);
             }
             price = Catalogue.ReadPrice(item) ?? new Price();
+            if (type == "decal" || type == "pattern")
+            {
+                // Customs cost their price once per tier of the best tank owned.
+                int tier = user.Tanks.Keys.Select(id => Catalogue.Int(Catalogue.Get(catalogue.Tanks, id), "tier")).DefaultIfEmpty(1).Max();
+                price.Soft *= tier;
+                price.Hard *= tier;
+            }
             deliverSeconds = price.DeliverSeconds;
             return item;
         }
