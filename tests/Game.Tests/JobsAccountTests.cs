@@ -41,7 +41,7 @@ namespace Game.Tests
     {
       return Engine.RunUntil(() =>
       {
-        System.Threading.Thread.Sleep(1);
+        System.Threading.Thread.Sleep(5);
         _milestones.Poll();
         return condition();
       }, seconds);
