@@ -32,7 +32,7 @@ namespace Game.Tests
 
         App.ResyncServer();
 
-        Assert.True(Engine.RunUntil(() => milestones.Reached(Milestones.ServerSyncDone), 30f));
+        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return milestones.Reached(Milestones.ServerSyncDone); }, 30f));
         var user = Assert.Single(server.State.Users.Values);
         Assert.Equal(user.Id, BRIBEVEL.Core.UserSpace.KeychainAccess.GetKeychainString());
         Assert.Equal(user.PublicId, App.UserProfile.PublicId.ToString());

@@ -24,6 +24,8 @@ namespace Game.Tests
     {
       return Engine.RunUntil(() =>
       {
+        // Each simulated frame gives the network threads a moment of real time.
+        System.Threading.Thread.Sleep(1);
         milestones.Poll();
         return milestones.Reached(milestone);
       }, 60f);

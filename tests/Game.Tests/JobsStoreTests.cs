@@ -86,7 +86,7 @@ namespace Game.Tests
       user.TotalBattles = 5;
       BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(user.Id);
       Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
-      Assert.True(Engine.RunUntil(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
+      Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
     }
 
     private static T Create<T>() where T : Component
