@@ -275,5 +275,46 @@ namespace Game.Tests
       Assert.Equal(3000, history.clanScore);
       Assert.Equal(2, history.clanSyncBattleWins);
     }
+  
+
+    [Fact]
+    public void Job41SyncBattleReadyLobbyAndStart()
+    {
+      ClanRecord opponent;
+      var clan = LaunchInClan(out opponent);
+      var mates = Enumerable.Range(0, 2).Select(i => OtherUser()).ToList();
+      var rivals = Enumerable.Range(0, 2).Select(i => OtherUser()).ToList();
+      foreach (var mate in mates) _server.State.Clans.Join(clan, mate, 1);
+      foreach (var rival in rivals) _server.State.Clans.Join(opponent, rival, 1);
+      Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
+      Create<ClanWarController>();
+      Assert.True(Until(() => App.ClanWar != null));
+      var war = _server.State.Clans.Wars.Single();
+
+      // Their leader is ready already; ours says ready, and the syncbattle.update push merges by clan.
+      war.JoinStates[opponent.Id] = true;
+      App.SetSyncBattleParticipation(true);
+      Assert.True(Until(() => App.ClanWar.syncBattle.joinStates.Count(j => j.ready) == 2));
+
+      // Everybody else waits in the lobby; the player's join fills it and syncBattle.start arrives.
+      foreach (var p in mates) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, clan.Id));
+      foreach (var p in rivals.Concat(new[] { _server.State.Users[opponent.OwnerId] })) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, opponent.Id));
+      SimpleJson.JsonObject start = null;
+      Action<SimpleJson.JsonObject> started = json => start = json;
+      App.SyncBattleStart += started;
+      try
+      {
+        Create<LevelSelectController>().JoinLobby();
+        Assert.True(Until(() => start != null));
+      }
+      finally
+      {
+        App.SyncBattleStart -= started;
+      }
+      var room = ExtensionMethods.DeserializeObject<StartBattleController.StartSyncBattlejson>(start["action"]).room;
+      Assert.Equal("127.0.0.1", room.host);
+      Assert.Equal(7777, room.port);
+      Assert.Empty(war.Lobby);
+    }
   }
 }
