@@ -20,6 +20,9 @@ namespace Host
         {
             ClearLaunchStatics();
             Engine.Initialize(options.DataFolder, _assemblies);
+            // A fresh start, as a new process has: no handlers of an earlier game in this process (tests) on App's
+            // static sync event.
+            SceneBuilder.FindType("App").GetField("ServerSyncDone", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
 
