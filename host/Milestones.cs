@@ -48,7 +48,7 @@ namespace Host
                 Reach(ReturningLaunch, "stored user " + keychain.Substring(0, Math.Min(8, keychain.Length)) + "...: gate " + _options.GateUrl);
             }
             EventInfo sync = SceneBuilder.FindType("App").GetEvent("ServerSyncDone");
-            sync.AddEventHandler(null, (Action)(() => Reach(ServerSyncDone, "profile loaded, menus next")));
+            sync.AddEventHandler(null, (Action)(() => Reach(ServerSyncDone, "profile loaded")));
         }
 
         /// <summary>Checks, once a frame, for the points the game reaches without an event.</summary>
