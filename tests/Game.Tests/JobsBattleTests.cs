@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using Pomelo.DotNetClient;
 using Server;
@@ -193,6 +194,14 @@ namespace Game.Tests
       return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
     }
 
+    private static void Input(NetworkClient client, int tick, Vector2 direction, bool fire, float turretAngle)
+    {
+      var inputs = new NetworkMessageList<UserInput>();
+      inputs.Add(new UserInput { tick = tick, direction = direction, fire = fire, turretAngle = turretAngle });
+      client.Send(TankNetworkManager.ClientInputs, inputs);
+      Engine.RunRealtime(0.05f);
+    }
+
     private static int FreePort()
     {
       var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -203,7 +212,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void RoomServerTakesATokenSpawnsTheTankAndMovesItByInputs()
+    public void RoomServerFillsTheMatchWithBotsPlaysItAndEndsIt()
     {
       int roomPort = FreePort();
       _server.Stop();
@@ -220,12 +229,18 @@ namespace Game.Tests
 
         var client = new NetworkClient();
         MessageBase reply = null;
+        int worldEvents = 0;
+        GameStatus.FinalScore finalScore = null;
+        bool disconnected = false;
         client.RegisterHandler(TankNetworkManager.ClientToken, msg =>
         {
           reply = (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType("NetworkResponseMessage`1").MakeGenericType(typeof(ConnectionResponse)));
           reply.Deserialize(msg.reader);
         });
         client.RegisterHandler(MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId))));
+        client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg => worldEvents++);
+        client.RegisterHandler(TankNetworkManager.BattleFinished, msg => finalScore = msg.ReadMessage<GameStatus.FinalScore>());
+        client.RegisterHandler(MsgType.Disconnect, msg => disconnected = true);
         client.Connect("127.0.0.1", roomPort);
         Engine.RunRealtime(20f, () => reply != null);
         Assert.NotNull(reply);
@@ -236,17 +251,33 @@ namespace Game.Tests
         ClientScene.Ready(client.connection);
         ClientScene.AddPlayer(0);
         TankNetworkManager.Client joined = null;
-        Engine.RunRealtime(10f, () => (joined = System.Linq.Enumerable.FirstOrDefault(App.NetworkManager.SpawnedOnServer.Values, c => !c.IsBot && c.isValid)) != null);
+        Engine.RunRealtime(10f, () => (joined = App.NetworkManager.SpawnedOnServer.Values.FirstOrDefault(c => !c.IsBot && c.isValid)) != null);
         Assert.NotNull(joined);
-        var start = joined.TankController.transform.position;
-        for (int tick = 1; tick <= 40; tick++)
+        var me = joined.TankController;
+        var start = me.transform.position;
+        int tick = 0;
+        for (; tick < 40; tick++)
+          Input(client, tick + 1, new Vector2(0, 1), false, 0f);
+        Assert.True((me.transform.position - start).magnitude > 1f);
+
+        // Bots fill the match; the player aims at the nearest enemy and fires: the shots reach the client as world events.
+        Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
+        while (worldEvents == 0 && tick < 200)
         {
-          var inputs = new NetworkMessageList<UserInput>();
-          inputs.Add(new UserInput { tick = tick, direction = new Vector2(0, 1) });
-          client.Send(TankNetworkManager.ClientInputs, inputs);
-          Engine.RunRealtime(0.05f);
+          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
+            .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).First().TankController;
+          var toTarget = target.transform.position - me.transform.position;
+          Input(client, ++tick, Vector2.zero, true, Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg);
         }
-        Assert.True((joined.TankController.transform.position - start).magnitude > 1f);
+        Assert.True(me.UserProfile.ShotsFired > 0);
+        Assert.True(worldEvents > 0);
+
+        Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
+        Engine.RunRealtime(15f, () => disconnected);
+        Assert.NotNull(finalScore);
+        Assert.Equal(8, finalScore.finalScores.Count);
+        Assert.Contains(Enumerable.Range(0, 8), i => finalScore.finalScores[i].PlayerId == me.UserId && finalScore.finalScores[i].shotsFired == me.UserProfile.ShotsFired);
+        Assert.True(disconnected);
         client.Shutdown();
         NetworkServer.Shutdown();
       }

@@ -209,6 +209,7 @@ namespace UnityEngine
         else
         {
           copy = (Component)c.ShallowCopy();
+          FreshUnserialized(copy);
           copy.AttachTo(go);
         }
         map[c] = copy;
@@ -219,6 +220,22 @@ namespace UnityEngine
         childClone.transform.SetParentRaw(go.transform);
       }
       return go;
+    }
+
+    /// <summary>Fields the serializer does not keep start in the copy as a new instance sets them (lists, queues, state
+    /// objects, events), not shared with the original.</summary>
+    private static void FreshUnserialized(Component copy)
+    {
+      Type type = copy.GetType();
+      FieldInfo[] serialized = SerializedFields.Of(type);
+      object fresh = null;
+      foreach (FieldInfo f in FieldsOf(type))
+      {
+        if (f.DeclaringType.Assembly == typeof(Object).Assembly || f.FieldType.IsValueType || f.FieldType == typeof(string)
+          || typeof(Object).IsAssignableFrom(f.FieldType) || Array.IndexOf(serialized, f) >= 0) continue;
+        fresh = fresh ?? Activator.CreateInstance(type, true);
+        f.SetValue(copy, f.GetValue(fresh));
+      }
     }
 
     private static readonly Dictionary<Type, FieldInfo[]> _fields = new Dictionary<Type, FieldInfo[]>();
