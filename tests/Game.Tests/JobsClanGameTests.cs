@@ -41,7 +41,7 @@ namespace Game.Tests
       if (prepare != null) prepare(_user);
       Engine.Initialize(_folder);
       BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(_user.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, line => File.AppendAllText("/tmp/j17b/log", line + "\n"));
+      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
       Assert.True(Until(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }));
     }
 
@@ -50,7 +50,7 @@ namespace Game.Tests
       return Engine.RunUntil(condition, 120f);
     }
 
-    private T Create<T>() where T : Component
+    private T Create<T>(Action<T> configure = null) where T : Component
     {
       var go = new GameObject(typeof(T).Name);
       _windows.Add(go);
@@ -58,6 +58,7 @@ namespace Game.Tests
       T component = go.AddComponent<T>();
       Engine.AssignPlaceholders(go);
       FillKeys(go);
+      if (configure != null) configure(component);
       go.SetActive(true);
       return component;
     }
@@ -74,6 +75,12 @@ namespace Game.Tests
               key.Translations = new List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>();
               f.SetValue(c, key);
             }
+    }
+
+    private static bool Realtime(Func<bool> condition)
+    {
+      Engine.RunRealtime(15f, condition);
+      return condition();
     }
 
     private static T Field<T>(object owner, string name)
@@ -316,5 +323,54 @@ namespace Game.Tests
       Assert.Equal(7777, room.port);
       Assert.Empty(war.Lobby);
     }
+  
+
+    [Fact]
+    public void Job42ClanWarChatShowsHistorySendsMessagesAndMutesReportedPlayers()
+    {
+      ClanRecord opponent;
+      var clan = LaunchInClan(out opponent);
+      Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
+      Create<ClanWarController>();
+      Assert.True(Until(() => App.ClanWar != null));
+      var rival = _server.State.Users[opponent.OwnerId];
+      string topic = "chat/battletanks/room/clanwar/" + App.ClanWar.chatId;
+
+      // The rival spoke before the player opened the chat: it comes back from the broker's /history.
+      var client = MqttLib.MqttClientFactory.CreateClient(string.Empty, rival.PublicId, "battletanks:" + rival.Id, "battletanks:" + rival.Id, null);
+      var connected = new System.Threading.ManualResetEventSlim();
+      client.Connected += (sender, e) => connected.Set();
+      client.InitClient(_server.Host, _server.MqttPort, false, null, state => { });
+      Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
+      client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() + "\",\"timestamp\":\"" + DateTime.UtcNow.AddMinutes(-1).ToString("o") +
+        "\",\"type\":1,\"message\":\"ready?\",\"mentions\":[\"" + _user.PublicId + "\"],\"requestor\":{\"publicID\":\"" + rival.PublicId +
+        "\",\"name\":\"Rival\",\"metadata\":{}}}");
+
+      Action<ClanWarChat> cache = c => typeof(ClanWarChat).GetField("_maxMessages", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, 50);
+      var chat = Create(cache);
+      var messages = Field<List<MessageItem.MessageInfo>>(chat, "_messages");
+      Assert.True(Realtime(() => messages.Count == 1));
+      Assert.Equal("ready?", messages[0].message);
+
+      Field<UnityEngine.UI.InputField>(chat, "_inputField").text = "always";
+      chat.SendMessage();
+      Assert.True(Realtime(() => messages.Count == 2));
+      Assert.Equal("always", messages[0].message);
+      Assert.Equal(App.UserProfile.PublicId, messages[0].requestorPublicID);
+
+      // Reporting the rival sends the report; muting keeps the rival's messages out of the next chat.
+      var report = Create<ReportAbuseWindow>();
+      var bans = new PlayerBanList();
+      report.Setup(new UniqueId(rival.PublicId), "ready?", bans);
+      report.ReportAbuse();
+      Assert.True(Until(() => _server.State.AbuseReports.Count == 1));
+      Assert.Equal(rival.PublicId, (string)_server.State.AbuseReports[0]["offenderPublicId"]);
+      report.MuteUser(1);
+      var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
+      Assert.True(Realtime(() => muted.Count == 1));
+      Assert.Equal("always", muted.Single().message);
+      client.Disconnect();
+    }
   }
 }
+
