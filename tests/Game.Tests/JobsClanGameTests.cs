@@ -371,6 +371,51 @@ namespace Game.Tests
       Assert.Equal("always", muted.Single().message);
       client.Disconnect();
     }
+  
+
+    [Fact]
+    public void Job43LeaderboardTabsAndTopPlayersBarRankPlayersAndClans()
+    {
+      var others = new List<UserRecord>();
+      Launch(user =>
+      {
+        user.TotalScore = 200;
+        user.LeagueScore = 20;
+        foreach (int score in new[] { 500, 100, 300 })
+        {
+          var other = _server.State.CreateUser();
+          other.TotalScore = score;
+          other.LeagueScore = score / 10;
+          others.Add(other);
+        }
+      });
+      ServerClan(others[0], "Top Dogs", 0).Medals = 900;
+      ServerClan(_user, "Mine", 0);
+      ServerClan(others[1], "Third", 0).Medals = 50;
+      App.UpdatePlayerClan();
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+
+      var window = Create<LeaderboardsWindow>();
+      Assert.True(Until(() => Field<bool>(window, "_filledUpBest") && Field<bool>(window, "_filledUpLeague") &&
+                              Field<bool>(window, "_filledUpTournament") && Field<bool>(window, "_filledUpBestLegions")));
+      var best = Field<List<PlayerLeaderboardItem.PlayerLeaderboardInfo>>(window, "_bestPlayers");
+      Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name, others[1].Name }, best.Select(p => p.name));
+      Assert.True(best[2].isPlayer);
+      Assert.Equal(_user.Name, Field<List<PlayerLeaderboardItem.PlayerLeaderboardInfo>>(window, "_leaguePlayers")[2].name);
+      Assert.Equal(new[] { "Top Dogs", "Mine", "Third" }, Field<List<ClanItem.ClanInfo>>(window, "_bestLegions").Select(c => c.name));
+      Assert.Equal("2", Field<ClanItem.ClanInfo>(window, "_localBestLegionPlayer").position);
+
+      // The garage ticker: the top three players and clans in their slots.
+      Func<TopPlayerBarItem[]> slots = () => Enumerable.Range(0, 3).Select(i => Create<TopPlayerBarItem>()).ToArray();
+      var bar = Create<TopPlayersBarWindow>(b =>
+      {
+        foreach (string name in new[] { "_topPlayers", "_tournamentPlayers", "_topLegions" })
+          typeof(TopPlayersBarWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, slots());
+      });
+      Assert.True(Until(() => Field<bool>(bar, "_topPlayersLoaded") && Field<bool>(bar, "_topClansLoaded")));
+      var top = Field<TopPlayerBarItem[]>(bar, "_topPlayers");
+      Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name }, top.Select(t => Field<UnityEngine.UI.Text>(t, "_playerName").text));
+      Assert.Equal("Mine", Field<UnityEngine.UI.Text>(Field<TopPlayerBarItem[]>(bar, "_topLegions")[1], "_playerName").text);
+    }
   }
 }
-
