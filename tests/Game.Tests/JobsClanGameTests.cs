@@ -26,6 +26,7 @@ namespace Game.Tests
     {
       // Windows go first, while App lives: they leave App's static events as they do when closed.
       foreach (var window in _windows) UnityEngine.Object.DestroyImmediate(window);
+      RemoteConfigValues.SetValue(null, null);
       Engine.Reset();
       if (_server != null) _server.Stop();
       if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
@@ -50,9 +51,14 @@ namespace Game.Tests
       return Engine.RunUntil(condition, 120f);
     }
 
-    private T Create<T>(Action<T> configure = null) where T : Component
+    private static readonly FieldInfo RemoteConfigValues = typeof(BRIBEVEL.Modules.RemoteConfig).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic);
+
+    /// <summary>The component on a new object, its references filled as a scene would; a window whose
+    /// layout reads its rects gets a RectTransform.</summary>
+    private T Create<T>(Action<T> configure = null, bool rect = false) where T : Component
     {
       var go = new GameObject(typeof(T).Name);
+      if (rect) go.AddComponent<RectTransform>();
       _windows.Add(go);
       go.SetActive(false);
       T component = go.AddComponent<T>();
@@ -416,6 +422,45 @@ namespace Game.Tests
       var top = Field<TopPlayerBarItem[]>(bar, "_topPlayers");
       Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name }, top.Select(t => Field<UnityEngine.UI.Text>(t, "_playerName").text));
       Assert.Equal("Mine", Field<UnityEngine.UI.Text>(Field<TopPlayerBarItem[]>(bar, "_topLegions")[1], "_playerName").text);
+    }
+  
+
+    [Fact]
+    public void Job44MailboxAcceptsClanInvitesAndShowsTheNewsOfTheCurrentLanguage()
+    {
+      Launch();
+      var inviting = ServerClan(OtherUser(), "Inviters", 1);
+      inviting.Invites.Add(_user.Id);
+
+      // News come from the remote config: one running announcement, one that ended.
+      string language = BRIBEVEL.Modules.LocalizationManager.CurrentLanguage;
+      DateTime now = DateTime.UtcNow;
+      var news = (SimpleJson.JsonObject)SimpleJson.SimpleJson.DeserializeObject("{\"Enabled\":true,\"Announcements\":[" +
+        "{\"StartDate\":\"" + now.AddDays(-1).ToString("o") + "\",\"EndDate\":\"" + now.AddDays(1).ToString("o") + "\"," +
+        "\"Title\":{\"default\":\"News\",\"" + language + "\":\"Patch notes\"},\"Content\":{\"default\":\"New tanks\"}}," +
+        "{\"StartDate\":\"" + now.AddDays(-9).ToString("o") + "\",\"EndDate\":\"" + now.AddDays(-2).ToString("o") + "\",\"Title\":{\"default\":\"Old\"}}]}");
+      var values = (SimpleJson.JsonObject)typeof(BRIBEVEL.Modules.RemoteConfig).GetProperty("Values", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+      values["AnnouncementController"] = news;
+
+      var mailbox = Create<MailboxWindow>(rect: true);
+      var invites = typeof(MailboxWindow).GetField("_clanInviteInfos", BindingFlags.Instance | BindingFlags.NonPublic);
+      Assert.True(Until(() => invites.GetValue(mailbox) is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
+      var invite = ((List<ClanInviteItem.ClanInviteInfo>)invites.GetValue(mailbox)).Single();
+      Assert.Equal("Inviters", invite.name);
+      Assert.True(Field<GameObject>(mailbox, "_inviteNotification").activeSelf);
+
+      // The invite's accept button.
+      typeof(MailboxWindow).GetMethod("AcceptButtonPressed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mailbox, new object[] { invite.clanId });
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.Equal("Inviters", App.UserProfile.PlayerClan.Clan.name);
+      Assert.Equal(2, inviting.Members.Count);
+
+      mailbox.ShowWhatsNew();
+      var scroller = Field<EnhancedUI.EnhancedScroller.EnhancedScroller>(mailbox, "_clanInvitesScroller");
+      Assert.Equal(1, mailbox.GetNumberOfCells(scroller));
+      var shown = Field<AnnouncementController>(mailbox, "_announcementController").GetAnnouncements().Single();
+      Assert.Equal("Patch notes", shown.GetTitle());
+      Assert.Equal("New tanks", shown.GetContent());
     }
   }
 }
