@@ -462,5 +462,169 @@ namespace Game.Tests
       Assert.Equal("Patch notes", shown.GetTitle());
       Assert.Equal("New tanks", shown.GetContent());
     }
+  
+
+    // Rules the jobs rest on.
+
+    [Fact]
+    public void ClanWarBarAppliesTheWinBonusAndShowsChestsPastAThirdHalfAndTwoThirds()
+    {
+      Launch();
+      var bar = Create<ClanWarTopBarController>();
+      Engine.RunUntil(() => false, 0.1f);
+
+      // 5 % per sync battle win: 1000 with 3 wins counts 1150 against 1000 with none.
+      App.ClanWar = new HandlerResponses.UserProfile.ClanWar
+      {
+        clanName = "Alpha", opponentName = "Bravo", clanScore = 1000, opponentScore = 1000, clanSyncBattleWins = 3,
+        endDate = DateTime.UtcNow.AddDays(1), clanBadgeBg = App.ClanBadgeBackgrounds[0].UniqueId, clanBadgePattern = App.ClanBadgePatterns[0].UniqueId,
+        opponentBadgeBg = App.ClanBadgeBackgrounds[0].UniqueId, opponentBadgePattern = App.ClanBadgePatterns[0].UniqueId
+      };
+      Assert.Equal("1150", Field<UnityEngine.UI.Text>(bar, "_clanScoreLabel").text);
+      Assert.Equal("1000", Field<UnityEngine.UI.Text>(bar, "_opponentScoreLabel").text);
+      Assert.Equal(1150f / 2150f, bar.GetWarPercentageResult(), 4);
+
+      Func<float, string> chests = share =>
+      {
+        bar.UpdateStatusBar(share);
+        return string.Concat(new[] { "_smallChestLeft", "_bigChest", "_smallChestRight" }.Select(n => Field<RectTransform>(bar, n).gameObject.activeSelf ? "1" : "0"));
+      };
+      Assert.Equal("000", chests(1f / 3f));
+      Assert.Equal("100", chests(0.34f));
+      Assert.Equal("100", chests(0.5f));
+      Assert.False(Field<UnityEngine.UI.Image>(bar, "_bigChestTeam").enabled);
+      Assert.Equal("110", chests(0.51f));
+      Assert.Equal("111", chests(0.67f));
+      Assert.Equal("000", chests(0.2f));
+    }
+
+    [Fact]
+    public void UserClanListsAreRebuiltWithoutDuplicatesKeepingTheLastApprovedClan()
+    {
+      Launch();
+      var mine = ServerClan(_user, "Mine", 0);
+      var inviting = ServerClan(OtherUser(), "Inviters", 1);
+      inviting.Invites.Add(_user.Id);
+      // A server answer that lists each clan twice.
+      _server.State.Clans.All["again-" + inviting.Id] = inviting;
+      _server.State.Clans.All["again-" + mine.Id] = mine;
+      App.UserProfile.PlayerClan.PendingApplications.Add(new PlayerClanData.PlayerClans { name = "Stale" });
+
+      App.UpdatePlayerClan();
+
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.Equal("Inviters", App.UserProfile.PlayerClan.PendingInvites.Single().name);
+      Assert.Equal("Mine", App.UserProfile.PlayerClan.Approved.Single().name);
+      Assert.Empty(App.UserProfile.PlayerClan.PendingApplications);
+      Assert.Equal("Mine", App.UserProfile.PlayerClan.Clan.name);
+    }
+
+    private void StartOffline()
+    {
+      MainScene.Build(new HostOptions { DataFolder = _folder }, null);
+    }
+
+    [Fact]
+    public void SyncBattleUpdatesMergeJoinStatesByClanAndReplaceTheLobby()
+    {
+      StartOffline();
+      var app = UnityEngine.Object.FindObjectOfType<App>();
+      MethodInfo apply = typeof(App).GetMethod("ApplySyncBattleChanges", BindingFlags.Instance | BindingFlags.NonPublic);
+      UniqueId a = UniqueId.Generate(), b = UniqueId.Generate(), player = UniqueId.Generate();
+      Func<UniqueId, bool, HandlerResponses.UserProfile.SyncBattleJoinState> join = (clan, ready) => new HandlerResponses.UserProfile.SyncBattleJoinState { clanId = clan, ready = ready };
+      var changes = new HandlerResponses.UserProfile.ClanWarSyncBattleState
+      {
+        joinStates = new List<HandlerResponses.UserProfile.SyncBattleJoinState> { join(a, true), join(b, true) },
+        lobby = new HandlerResponses.UserProfile.SyncBattleLobby { players = new List<HandlerResponses.UserProfile.SyncBattleLobbyMember> { new HandlerResponses.UserProfile.SyncBattleLobbyMember { publicId = player, clanId = b } } }
+      };
+
+      // Without a war the update is dropped.
+      apply.Invoke(app, new object[] { changes });
+      Assert.Null(App.ClanWar);
+
+      var kept = join(a, false);
+      App.ClanWar = new HandlerResponses.UserProfile.ClanWar
+      {
+        syncBattle = new HandlerResponses.UserProfile.ClanWarSyncBattleState
+        {
+          joinStates = new List<HandlerResponses.UserProfile.SyncBattleJoinState> { kept },
+          lobby = new HandlerResponses.UserProfile.SyncBattleLobby { players = new List<HandlerResponses.UserProfile.SyncBattleLobbyMember>() }
+        }
+      };
+      int updates = 0;
+      Action updated = () => updates++;
+      App.ClanWarUpdated += updated;
+      apply.Invoke(app, new object[] { changes });
+      App.ClanWarUpdated -= updated;
+
+      Assert.Equal(1, updates);
+      Assert.Same(kept, App.ClanWar.syncBattle.joinStates[0]);
+      Assert.True(kept.ready);
+      Assert.Equal(b, App.ClanWar.syncBattle.joinStates[1].clanId);
+      Assert.Equal(player, App.ClanWar.syncBattle.lobby.players.Single().publicId);
+    }
+
+    [Fact]
+    public void ChatMessagesSurviveTheirJsonRoundTripAndOnlyTextMessagesCarryText()
+    {
+      StartOffline();
+      var chat = new GameObject("chat").AddComponent<ChatController>();
+      MethodInfo create = typeof(ChatController).GetMethod("CreateMessageJson", BindingFlags.Instance | BindingFlags.NonPublic);
+      MethodInfo parse = typeof(ChatController).GetMethod("ParseMessageJson", BindingFlags.Instance | BindingFlags.NonPublic);
+      Func<ChatController.ChatMessageObject, ChatController.ChatMessageObject> roundTrip = m =>
+        (ChatController.ChatMessageObject)parse.Invoke(chat, new object[] { create.Invoke(chat, new object[] { m }).ToString() });
+      UniqueId mentioned = UniqueId.Generate();
+      var sent = new ChatController.ChatMessageObject
+      {
+        type = (int)ChatController.ChatMessageObject.ChatMessageType.Normal, message = "hi @Rival", mentions = new List<UniqueId> { mentioned },
+        requestor = new ChatController.ChatMessageObject.UserInfo { publicID = UniqueId.Generate(), name = "Me", membershipCount = 1, metadata = new ChatController.ChatMessageObject.UserInfo.Metadata { totalScore = 42 } },
+        clan = new ChatController.ChatMessageObject.ClanInfo
+        {
+          name = "Alpha", publicID = UniqueId.Generate(), autoJoin = true, membershipCount = 3,
+          metadata = new ChatController.ChatMessageObject.ClanInfo.Metadata { icon = new ChatController.ChatMessageObject.ClanInfo.Metadata.Icon { pattern = UniqueId.Generate() } }
+        }
+      };
+
+      var received = roundTrip(sent);
+
+      Assert.Equal(ChatController.ChatMessageObject.ChatMessageType.Normal, received.MsgType);
+      Assert.Equal("hi @Rival", received.message);
+      Assert.Equal(new[] { mentioned }, MentionController.GetMentionsList(received.mentions));
+      Assert.Equal(sent.requestor.publicID, received.requestor.publicID);
+      Assert.Equal(42, received.requestor.metadata.totalScore);
+      Assert.Equal(sent.clan.metadata.icon.pattern, received.clan.metadata.icon.pattern);
+      Assert.True(received.clan.autoJoin);
+      Assert.NotEqual(UniqueId.Empty, received.id);
+
+      sent.type = (int)ChatController.ChatMessageObject.ChatMessageType.ClanWarOptIn;
+      var notice = roundTrip(sent);
+      Assert.Equal(ChatController.ChatMessageObject.ChatMessageType.ClanWarOptIn, notice.MsgType);
+      Assert.Null(notice.message);
+      Assert.Null(MentionController.GetMentionsList(notice.mentions));
+      Assert.Null(parse.Invoke(chat, new object[] { "{not json" }));
+    }
+
+    [Fact]
+    public void AnnouncementsShowInsideTheirDatesInTheCurrentLanguageOrTheDefault()
+    {
+      StartOffline();
+      DateTime now = App.ServerTime;
+      Func<DateTime?, DateTime?, bool> canShow = (start, end) => new AnnouncementController.Announcement { StartDate = start, EndDate = end }.CanShow();
+      Assert.True(canShow(now.AddHours(-1), now.AddHours(1)));
+      Assert.False(canShow(now.AddHours(1), now.AddHours(2)));
+      Assert.False(canShow(now.AddHours(-2), now.AddHours(-1)));
+      Assert.True(canShow(null, now.AddHours(-1)));
+
+      string language = BRIBEVEL.Modules.LocalizationManager.CurrentLanguage;
+      var news = new AnnouncementController.Announcement();
+      news.Title["default"] = "News";
+      news.Title[language] = "Local news";
+      news.Content["default"] = "Text";
+      news.Content["xx-other"] = "Other text";
+      Assert.Equal("Local news", news.GetTitle());
+      Assert.Equal("Text", news.GetContent());
+      news.Content.Clear();
+      Assert.Null(news.GetContent());
+    }
   }
 }
