@@ -18,7 +18,11 @@ namespace Host
         /// <summary>Starts the engine and builds the main scene; the caller runs the player loop.</summary>
         public static Milestones Build(HostOptions options, Action<string> print)
         {
+            ClearLaunchStatics();
             Engine.Initialize(options.DataFolder, _assemblies);
+            // A fresh start, as a new process has: no handlers of an earlier game in this process (tests) on App's
+            // static sync event.
+            SceneBuilder.FindType("App").GetField("ServerSyncDone", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
 
@@ -34,6 +38,11 @@ namespace Host
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();
 
+            if (options.Resync)
+            {
+                Engine.Post(() => SceneBuilder.FindType("App").GetMethod("ResyncServer").Invoke(null, null));
+            }
+
             if (options.RoomServerPort > 0)
             {
                 // As the operator does: F3 once the game is connected, so the server can check the players' tokens
@@ -48,6 +57,28 @@ namespace Host
                 sync.AddEventHandler(null, start);
             }
             return milestones;
+        }
+
+        /// <summary>A launch starts as a new process would: a previous launch in this process (tests launch the game
+        /// several times) leaves the game's static event subscriptions and its analytics user behind.</summary>
+        private static void ClearLaunchStatics()
+        {
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (Type type in _assemblies[0].GetTypes())
+            {
+                if (type.IsGenericTypeDefinition)
+                {
+                    continue;
+                }
+                foreach (FieldInfo field in type.GetFields(statics))
+                {
+                    if (typeof(Delegate).IsAssignableFrom(field.FieldType) && !field.IsInitOnly && !field.IsLiteral)
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+            SceneBuilder.FindType("App").Assembly.GetType("AnalyticsEventX").GetField("CurrentUser", statics).SetValue(null, null);
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

@@ -24,12 +24,14 @@ namespace Game.Tests
     {
       return Engine.RunUntil(() =>
       {
+        // Each simulated frame gives the network threads a moment of real time.
+        System.Threading.Thread.Sleep(1);
         milestones.Poll();
         return milestones.Reached(milestone);
       }, 60f);
     }
 
-    [Fact(Skip = Pending)]
+    [Fact]
     public void FirstLaunchPlaysTheOfflineTutorialBattleAgainstBots()
     {
       Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder }, null);
@@ -37,6 +39,12 @@ namespace Game.Tests
       Assert.True(milestones.Reached(Milestones.FirstLaunch));
       Assert.True(RunUntil(milestones, Milestones.OfflineBattle));
       Assert.Equal(7, milestones.Bots);
+
+      // The bots' AI drives them off their spawn points.
+      var bots = UnityEngine.Object.FindObjectsOfType<AIControllerClient>();
+      var start = System.Array.ConvertAll(bots, b => b.transform.position);
+      Engine.RunFrames(150);
+      Assert.Contains(bots, b => Vector3.Distance(b.transform.position, start[System.Array.IndexOf(bots, b)]) > 1f);
     }
 
     [Fact]

@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.IO;
+using System.Linq;
+using Host;
+using Server;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+  /// <summary>One returning player's game, started as the host starts it and synced with the server
+  /// stand-in; the game can be started once per process, so the store jobs share it.</summary>
+  public class StoreSession : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-store-game-" + Guid.NewGuid().ToString("N"));
+    public readonly ServerStandIn Server;
+    public readonly Server.State.UserRecord User;
+
+    public StoreSession()
+    {
+      Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder);
+      Server = new ServerStandIn(new ServerOptions());
+      Server.Start();
+      User = Server.State.CreateUser();
+      foreach (string tutorial in global::Server.State.UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
+      User.TotalBattles = 5;
+      User.RankId = "4a4c0000-0000-4000-8000-000000000002";
+      User.TotalScore = 500;
+      User.SoftCurrency = 1000;
+      User.HardCurrency = 1000;
+      User.Tanks[User.ActiveTankId]["muzzle"] = 1;
+      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
+      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = Server.GateUrl }, null);
+      Assert.True(Engine.RunUntil(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
+    }
+
+    public void Dispose()
+    {
+      Server.Stop();
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+  }
+
+  /// <summary>Issue 14 jobs run from the program's start: the game's own classes driven as the
+  /// player drives them, against the server stand-in.</summary>
+  public class JobsStoreGameTests : IClassFixture<StoreSession>
+  {
+    private readonly StoreSession _session;
+    private readonly Server.State.UserRecord _user;
+
+    public JobsStoreGameTests(StoreSession session)
+    {
+      _session = session;
+      _user = session.User;
+    }
+
+
+    private static T Create<T>() where T : Component
+    {
+      var go = new GameObject(typeof(T).Name);
+      go.SetActive(false);
+      var component = go.AddComponent<T>();
+      Engine.AssignPlaceholders(component);
+      go.SetActive(true);
+      return component;
+    }
+
+    /// <summary>Gives the component's unset localized texts blank keys, as its scene would give it keys.</summary>
+    private static void WireTexts(Component component)
+    {
+      foreach (var f in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+        if (f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(component) == null)
+          f.SetValue(component, ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
+    }
+
+    private static void Run(Func<bool> condition)
+    {
+      Assert.True(Engine.RunUntil(condition, 30f));
+    }
+
+    private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";
+
+    private class Claimable : Store.IClaimable
+    {
+    }
+
+    private class Buyable : Store.IBuyable, Store.IBuyableLimit, Store.IBuyableDateRange
+    {
+      public IEnumerable<Store.IClaimable> Claimables { get; set; }
+      public Store.BuyableInfo BaseStoreInfo { get; set; }
+      public UniqueId PurchaseId { get; set; }
+      public int MaxPurchases { get; set; }
+      public DateTime? Start { get; set; }
+      public DateTime? End { get; set; }
+    }
+
+    /// <summary>A buyer that owns nothing and keeps what it is sold.</summary>
+    private class Buyer : Store.IBuyer
+    {
+      public readonly List<Store.IBuyable> Bought = new List<Store.IBuyable>();
+      public UniqueId Id { get; set; }
+      public int SoftCurrency { get; set; }
+      public int HardCurrency { get; set; }
+      public bool HasVip { get; set; }
+      public DiscountCouponData.Item DiscountCoupon { get; set; }
+      public ExpirableCouponQueue PendingDiscountCoupons { get; set; }
+      public Store.OrderCollection Orders { get; } = new Store.OrderCollection(EqualityComparer<Store.IClaimable>.Default);
+      public Dictionary<UniqueId, int> PurchaseCounts { get; } = new Dictionary<UniqueId, int>();
+      public Store.BuyableInfo GetBuyableInfo(Store.IBuyable buyable) { return buyable.BaseStoreInfo; }
+      public void Buy(Store.IBuyable buyable) { Bought.Add(buyable); }
+      public bool CanBuy(Store.IBuyable buyable) { return !Bought.Contains(buyable); }
+    }
+
+    private static Buyable Priced(int? soft, int? hard, IapId iap = null, bool? free = null, double deliverySeconds = 0)
+    {
+      return new Buyable { Claimables = new[] { new Claimable() }, BaseStoreInfo = new Store.BuyableInfo(soft, hard, iap, TimeSpan.FromSeconds(deliverySeconds), false, free), PurchaseId = new UniqueId(Guid.NewGuid().ToString()), MaxPurchases = 1 };
+    }
+
+    /// <summary>A store of its own, as the scene holds one, selling to a buyer of the test's.</summary>
+    private static Store StoreFor(Buyer buyer, IapId iap)
+    {
+      var go = new GameObject("Store");
+      var store = go.AddComponent<Store>();
+      typeof(Store).GetField("_iapIds", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<IapId> { iap });
+      typeof(Store).GetField("_skipDeliveryCosts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<Store.SkipDeliveryCost>
+      {
+        new Store.SkipDeliveryCost(TimeSpan.Zero, 0.1f), new Store.SkipDeliveryCost(TimeSpan.FromHours(1), 0.01f)
+      });
+      store.Initialize(buyer, new Dictionary<string, string>(), null);
+      return store;
+    }
+
+    [Fact]
+    public void StoreSellsForTheBestCurrencyOnlyWhatIsOnSaleInLimitUnblockedAndAffordable()
+    {
+      var buyer = new Buyer { SoftCurrency = 100, HardCurrency = 10 };
+      var iap = ScriptableObject.CreateInstance<IapId>();
+      var store = StoreFor(buyer, iap);
+
+      // IAP > hard > soft > free.
+      Assert.Equal(Store.Currency.Iap, store.GetBestCurrencyForBuyable(Priced(100, 10, iap)));
+      Assert.Equal(Store.Currency.Hard, store.GetBestCurrencyForBuyable(Priced(100, 10)));
+      Assert.Equal(Store.Currency.Soft, store.GetBestCurrencyForBuyable(Priced(100, null)));
+      Assert.Equal(Store.Currency.FreeIap, store.GetBestCurrencyForBuyable(Priced(null, null, null, true)));
+      Assert.Equal(Store.OrderError.CurrencyNotAvailable, store.CanBuy(Priced(null, null)));
+
+      var pack = Priced(100, 11);
+      Assert.Equal(Store.OrderError.NotEnoughCurrency, store.CanBuy(pack));
+      Assert.Equal(Store.OrderError.None, store.CanBuy(pack, Store.Currency.Soft));
+      Assert.Equal(Store.OrderError.CurrencyNotAvailable, store.CanBuy(Priced(100, null), Store.Currency.Hard));
+      pack.Start = DateTime.UtcNow.AddDays(1);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+      pack.Start = null;
+      pack.End = DateTime.UtcNow.AddDays(-1);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+      pack.End = null;
+
+      // Bought with no delivery time: paid, delivered and claimed in one frame; its limit is then used up.
+      var order = store.Buy(pack, Store.Currency.Soft);
+      Run(() => order.State == Store.OrderState.Claimed);
+      Assert.Equal(0, buyer.SoftCurrency);
+      Assert.Contains(pack, buyer.Bought);
+      Assert.Equal(Store.OrderError.NotAvailable, store.CanBuy(pack, Store.Currency.Soft));
+
+      // A timed order blocks other buyables sharing its claimable until it is claimed.
+      buyer.SoftCurrency = 100;
+      var upgrade = Priced(100, null, null, null, 7200);
+      var timed = store.Buy(upgrade);
+      Run(() => timed.State == Store.OrderState.PendingDelivery);
+      var same = Priced(10, null);
+      same.Claimables = upgrade.Claimables;
+      Assert.Equal(Store.OrderError.ClaimablePending, store.CanBuy(same));
+      Assert.False(store.CanClaimOrder(timed));
+      UnityEngine.Object.Destroy(store.gameObject);
+    }
+
+    [Fact]
+    public void SkippingADeliveryCostsEachTierForItsShareRoundedUpAndTheLastThreeMinutesAreFreeForVip()
+    {
+      var store = StoreFor(new Buyer(), ScriptableObject.CreateInstance<IapId>());
+      // 1 h above the 1 h tier at 0.01/s plus 1 h at 0.1/s = 36 + 360.
+      Assert.Equal(396, store.GetSkipDeliveryCost(TimeSpan.FromHours(2)));
+      Assert.Equal(1, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(1)));
+      Assert.Equal(18, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(180)));
+      var vipEnd = App.UserProfile.VipEndingDate;
+      App.UserProfile.VipEndingDate = DateTime.UtcNow.AddDays(1);
+      try
+      {
+        Assert.Equal(0, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(180)));
+        Assert.Equal(19, store.GetSkipDeliveryCost(TimeSpan.FromSeconds(181)));
+      }
+      finally
+      {
+        App.UserProfile.VipEndingDate = vipEnd;
+      }
+      UnityEngine.Object.Destroy(store.gameObject);
+    }
+
+
+    [Fact]
+    public void Job09_GarageBuysATankForHardCurrencyAndEquipsIt()
+    {
+      var user = _user;
+      int hard = user.HardCurrency;
+      var garage = Create<GarageTankSelectController>();
+      WireTexts(garage.GetComponentInChildren<BuyButtonWindow>(true));
+      var tank = App.UserProfile.Inventory.FirstOrCreate(App.NetworkManager.Tanks.First(t => t.UniqueId == new UniqueId(Tank2)));
+      garage.SelectTank(tank);
+      garage.BuyTank();
+      Run(() => user.Tanks.ContainsKey(Tank2));
+      garage.EquipTank();
+      Run(() => user.ActiveTankId == Tank2);
+      Assert.Equal(hard - 250, user.HardCurrency);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.Equal(Tank2, App.UserProfile.EquippedTank.Data.UniqueId.ToString());
+    }
+
+    [Fact]
+    public void Job11_AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
+    {
+      var user = _user;
+      int soft = user.SoftCurrency;
+      int hard = user.HardCurrency;
+      int piggy = user.PiggyLoad;
+      var garage = Create<GarageTankSelectController>();
+      var buyRegion = garage.GetComponentInChildren<BuyButtonWindow>(true);
+      WireTexts(buyRegion);
+      garage.SelectUpgrade(App.UserProfile.Inventory.OfType<TankData.Item>().First(t => t.Data.UniqueId == new UniqueId("7a4c0000-0000-4000-8000-000000000001")).GetBuyablePartUpgrade(TankData.PartName.Muzzle), TankData.PartName.Muzzle);
+      garage.BuyUpgrade();
+      Run(() => App.UserProfile.Orders.Any(o => o.UniqueId != UniqueId.Empty && o.Buyable is TankData.Item.BuyablePartUpgrade));
+      var order = App.UserProfile.Orders.First(o => o.Buyable is TankData.Item.BuyablePartUpgrade);
+      Assert.Equal(Store.OrderState.PendingDelivery, order.State);
+      Assert.Equal(soft - 300, user.SoftCurrency);
+      Assert.Equal(piggy + 5, user.PiggyLoad);
+
+      // 120 s delivery: skipping it at once costs (120 - 60) s × 0.05 = 3.
+      Assert.Equal(3, App.Store.GetOrderClaimCost(order));
+      // The buy region's skip button claims through the store (its list refresh needs the scene's upgrade rows).
+      Assert.True(App.Store.ClaimOrder(order));
+      Run(() => user.Tanks["7a4c0000-0000-4000-8000-000000000001"]["muzzle"] == 2);
+      Assert.Equal(hard - 3, user.HardCurrency);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.Equal(2, App.UserProfile.Inventory.OfType<TankData.Item>().First(t => t.Data.UniqueId == new UniqueId("7a4c0000-0000-4000-8000-000000000001")).PartsUpgrades[TankData.PartName.Muzzle]);
+    }
+
+    [Fact]
+    public void Job12_AStorePackBoughtForHardCurrencyDeliversItsCurrencyAndChest()
+    {
+      var user = _user;
+      int soft = user.SoftCurrency;
+      int hard = user.HardCurrency;
+      int cards = user.CardCollection.Values.Sum();
+      int decals = user.Decals.Count;
+      var item = Create<StoreListItem>();
+      item.Setup(App.Packs.Get(new UniqueId("ba6c0000-0000-4000-8000-000000000001")).CreatePackItem());
+      item.Buy();
+      // Pack 1: 100 hard currency for 50 hard, 1000 soft, a decal and a common chest (50-100 soft, 0-2 hard, 3 cards).
+      Run(() => user.Decals.Count == decals + 1 && App.UserProfile.SoftCurrency >= soft + 1050);
+      Assert.InRange(user.SoftCurrency, soft + 1050, soft + 1100);
+      Assert.Equal(user.SoftCurrency, App.UserProfile.SoftCurrency);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.InRange(user.HardCurrency, hard - 50, hard - 48);
+      Assert.Equal(cards + 3, user.CardCollection.Values.Sum());
+    }
+
+  }
+}
