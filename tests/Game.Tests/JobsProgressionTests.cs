@@ -5,6 +5,7 @@ using Host;
 using Server;
 using Server.State;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -182,6 +183,39 @@ namespace Game.Tests
       Assert.True(Until(() => App.UserProfile.SoftCurrency == 500));
       Assert.Contains(App.UserProfile.Medals, m => m != null && m.UniqueId == App.Tournaments.Get(cup).Medal.UniqueId);
       Assert.Equal(500, _user.SoftCurrency);
+    }
+
+    [Fact]
+    public void LeagueResetResyncsAndReportsLastWeeksPlaceAndPrizes()
+    {
+      // The server's clock stands still while the game launches, so the week ends only afterwards.
+      DateTime start = DateTime.UtcNow;
+      Launch(6, u => { _server.State.Clock = () => start; u.LeagueScore = 80; u.NextLeagueReset = start.AddSeconds(1); });
+      _server.State.Clock = () => DateTime.UtcNow;
+      // The connecting overlay closes two frames after the sync; a resync asked before is ignored.
+      Engine.RunRealtime(0.5f);
+      var popUp = Create<LeagueResetPopUp>(Keys);
+      var missions = new GameObject("MissionsWindow");
+      missions.SetActive(false);
+      Create<LeagueController>(c =>
+      {
+        Set(c, "_leagueResetPopUp", popUp);
+        Set(c, "_missionsWindow", missions.AddComponent<MissionsWindow>());
+      });
+
+      // The reset time passes: the controller resyncs, the server closes the week (1st of 1, 80 points),
+      // and the report asks for last week's place.
+      Assert.True(Until(() => Get<Text>(popUp, "_diamondsPrize").text == "50"));
+      Assert.Equal("Weekly Gold Medal", Get<Text>(popUp, "_tournamentMedalTitle").text);
+      Assert.EndsWith(App.Leagues[1].DisplayLabel, Get<Text>(popUp, "_newLeagueTitle").text);
+      Assert.Equal(50, App.UserProfile.HardCurrency);
+      Assert.True(Until(() => !App.UserProfile.NewLeagueStarted && !App.UserProfile.LeagueChanged));
+
+      // A place no tier pays shows the tiers that could have been won.
+      popUp.Setup(60, 5);
+      Assert.False(Get<GameObject>(popUp, "_rewards").activeSelf);
+      Assert.Equal("2-3", Get<Text>(popUp, "_tournamentMedalSilverRange").text);
+      Assert.Equal("20", Get<Text>(popUp, "_hcTier2Prize").text);
     }
   }
 }
