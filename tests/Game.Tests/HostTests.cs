@@ -46,6 +46,53 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void FirstLaunchTutorialBattleCreatesTheUserAndOpensTheGarage()
+    {
+      using (var server = new ServerStandIn(new ServerOptions()))
+      {
+        server.Start();
+        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl }, null);
+        Assert.True(RunUntil(milestones, Milestones.OfflineBattle));
+
+        // The player taps the intro, drives, aims at the enemy tank ahead and fires until it is destroyed.
+        var flow = UnityEngine.Object.FindObjectOfType<OnboardingFlow>();
+        flow.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+        Vector2 stick = UnityEngine.Object.FindObjectOfType<VirtualJoystick>().transform.position;
+        Input.SetTouches(new Touch { fingerId = 0, position = stick, phase = TouchPhase.Began });
+        Engine.RunFrames(1);
+        Input.SetTouches(new Touch { fingerId = 0, position = stick + Vector2.up * 50f, phase = TouchPhase.Moved });
+        Engine.RunFrames(20);
+        Input.SetTouches(new Touch { fingerId = 0, position = stick + Vector2.up * 50f, phase = TouchPhase.Ended });
+        Engine.RunFrames(1);
+        Input.SetTouches();
+        var player = GameObject.Find("Rockie").GetComponent<TankController>();
+        var enemy = GameObject.Find("Dagger").GetComponent<TankController>();
+        var input = UnityEngine.Object.FindObjectOfType<InputController>();
+        var reward = UnityEngine.Object.FindObjectOfType<GameHud>().transform.Find("TutorialReward").gameObject;
+        Assert.True(Engine.RunUntil(() =>
+        {
+          Vector3 aim = enemy.transform.position - player.transform.position;
+          input.ForceInput(Quaternion.LookRotation(aim).eulerAngles.y - player.transform.eulerAngles.y);
+          input.FirePress(true);
+          return reward.activeSelf;
+        }, 120f));
+        Assert.True(App.UserProfile.TutorialDone);
+
+        // Continue: no user yet, so the connection screen creates one, then the garage opens.
+        reward.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+        Engine.RunRealtime(60f, () =>
+        {
+          milestones.Poll();
+          return milestones.Reached(Milestones.ServerSyncDone) && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menus";
+        });
+        Assert.Equal("Menus", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        string userId = BRIBEVEL.Core.UserSpace.KeychainAccess.GetKeychainString();
+        Assert.True(server.State.Users.ContainsKey(userId));
+        Assert.True(server.State.Users[userId].TutorialFlags["finishedTutorial"]);
+      }
+    }
+
+    [Fact]
     public void ReturningLaunchSyncsWithTheServer()
     {
       using (var server = new ServerStandIn(new ServerOptions()))

@@ -2,6 +2,9 @@
 // {name, tag, active, position, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
 // Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
+// A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), and a UnityEvent field
+// {"calls": [{"ref": "Root/Child", "type": "OnboardingFlow", "method": "JoystickState", "argument": true}]}: persistent
+// calls to that component's (or, with type "GameObject", the object's) public method, "argument" optional. "layer": a number.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +16,7 @@ namespace UnityEngine
   public static class ObjectDescription
   {
     private static readonly List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>> _references = new List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>>();
+    private static readonly List<KeyValuePair<Events.UnityEventBase, JsonElement>> _calls = new List<KeyValuePair<Events.UnityEventBase, JsonElement>>();
 
     /// <summary>Sets the fields given as {"ref": "Root/Child/..."} since the last call to the scene object at that path
     /// among the roots (or its component of the field's type), as a scene wires references between its objects.</summary>
@@ -20,14 +24,32 @@ namespace UnityEngine
     {
       foreach (var r in _references)
       {
-        string[] names = r.Value.Split('/');
-        GameObject root = roots.FirstOrDefault(g => g.name == names[0]);
-        Transform target = root == null ? null : names.Length == 1 ? root.transform : root.transform.Find(string.Join("/", names.Skip(1)));
-        if (target == null) throw new ArgumentException("scene reference " + r.Key.Key.GetType().Name + "." + r.Key.Value.Name + ": no object " + r.Value);
+        Transform target = Find(roots, r.Value, r.Key.Key.GetType().Name + "." + r.Key.Value.Name);
         FieldInfo f = r.Key.Value;
         f.SetValue(r.Key.Key, f.FieldType == typeof(GameObject) ? (object)target.gameObject : target.GetComponent(f.FieldType));
       }
       _references.Clear();
+      foreach (var e in _calls)
+      {
+        string method = e.Value.GetProperty("method").GetString();
+        Transform target = Find(roots, e.Value.GetProperty("ref").GetString(), method);
+        string type = e.Value.GetProperty("type").GetString();
+        Object o = type == "GameObject" ? (Object)target.gameObject : target.GetComponent(FindComponentType(type));
+        object argument = null;
+        if (e.Value.TryGetProperty("argument", out JsonElement a))
+          argument = a.ValueKind == JsonValueKind.String ? a.GetString() : a.ValueKind == JsonValueKind.Number ? (object)a.GetDouble() : a.GetBoolean();
+        e.Key.AddPersistentListener(o, method, argument);
+      }
+      _calls.Clear();
+    }
+
+    private static Transform Find(IList<GameObject> roots, string path, string what)
+    {
+      string[] names = path.Split('/');
+      GameObject root = roots.FirstOrDefault(g => g.name == names[0]);
+      Transform target = root == null ? null : names.Length == 1 ? root.transform : root.transform.Find(string.Join("/", names.Skip(1)));
+      if (target == null) throw new ArgumentException("scene reference " + what + ": no object " + path);
+      return target;
     }
 
     public static readonly JsonDocumentOptions Options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
@@ -59,6 +81,7 @@ namespace UnityEngine
         using (JsonDocument doc = JsonDocument.Parse(Resources.ReadText(prefab.GetString()), Options))
           Fill(doc.RootElement, go, pending, settings);
       if (o.TryGetProperty("tag", out JsonElement tag)) go.tag = tag.GetString();
+      if (o.TryGetProperty("layer", out JsonElement layer)) go.layer = layer.GetInt32();
       if (o.TryGetProperty("position", out JsonElement position)) go.transform.localPosition = JsonUtility.FromJson<Vector3>(position.GetRawText());
       if (o.TryGetProperty("components", out JsonElement components))
       {
@@ -71,6 +94,14 @@ namespace UnityEngine
             JsonUtility.FromJsonOverwrite(fields.GetRawText(), component);
             foreach (FieldInfo f in SerializedFields.Of(type))
             {
+              if (typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) && fields.TryGetProperty(f.Name, out JsonElement e)
+                && e.ValueKind == JsonValueKind.Object && e.TryGetProperty("calls", out JsonElement calls))
+              {
+                if (f.GetValue(component) == null) f.SetValue(component, Activator.CreateInstance(f.FieldType));
+                foreach (JsonElement call in calls.EnumerateArray())
+                  _calls.Add(new KeyValuePair<Events.UnityEventBase, JsonElement>((Events.UnityEventBase)f.GetValue(component), call.Clone()));
+                continue;
+              }
               if (fields.TryGetProperty(f.Name, out JsonElement d) && d.ValueKind == JsonValueKind.Object
                 && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)))
               {

@@ -1,6 +1,9 @@
-// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners.
+// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners and the
+// persistent calls a scene wires (target object, method name, optional fixed argument), which run first.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -14,6 +17,29 @@ namespace UnityEngine.Events
   public abstract class UnityEventBase
   {
     private readonly List<Delegate> _listeners = new List<Delegate>();
+    private readonly List<KeyValuePair<Object, KeyValuePair<string, object>>> _persistent = new List<KeyValuePair<Object, KeyValuePair<string, object>>>();
+
+    /// <summary>A call the scene wires: the target's public method of that name, with the fixed argument if one is given,
+    /// else with the event's own arguments.</summary>
+    public void AddPersistentListener(Object target, string methodName, object argument)
+    {
+      _persistent.Add(new KeyValuePair<Object, KeyValuePair<string, object>>(target, new KeyValuePair<string, object>(methodName, argument)));
+    }
+
+    /// <summary>Runs the persistent calls whose target still exists, as Unity does before the runtime listeners.</summary>
+    protected void InvokePersistent(params object[] args)
+    {
+      foreach (var call in _persistent.ToArray())
+      {
+        if (call.Key == null) continue;
+        object[] callArgs = call.Value.Value != null ? new[] { call.Value.Value } : args;
+        MethodInfo method = call.Key.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
+          .FirstOrDefault(m => m.Name == call.Value.Key && m.GetParameters().Length == callArgs.Length);
+        if (method == null) throw new MissingMethodException(call.Key.GetType().Name, call.Value.Key);
+        method.Invoke(call.Key, callArgs.Select((a, i) => a is IConvertible && !method.GetParameters()[i].ParameterType.IsEnum
+          ? Convert.ChangeType(a, method.GetParameters()[i].ParameterType) : a).ToArray());
+      }
+    }
 
     protected void AddDelegate(Delegate d) { if (d != null) _listeners.Add(d); }
 
@@ -28,7 +54,7 @@ namespace UnityEngine.Events
 
     public void RemoveAllListeners() { _listeners.Clear(); }
 
-    public int GetPersistentEventCount() { return 0; }
+    public int GetPersistentEventCount() { return _persistent.Count; }
   }
 
   [Serializable]
@@ -39,6 +65,7 @@ namespace UnityEngine.Events
 
     public void Invoke()
     {
+      InvokePersistent();
       foreach (Delegate d in Snapshot()) ((UnityAction)d)();
     }
   }
@@ -51,6 +78,7 @@ namespace UnityEngine.Events
 
     public void Invoke(T0 arg0)
     {
+      InvokePersistent(arg0);
       foreach (Delegate d in Snapshot()) ((UnityAction<T0>)d)(arg0);
     }
   }
@@ -63,6 +91,7 @@ namespace UnityEngine.Events
 
     public void Invoke(T0 arg0, T1 arg1)
     {
+      InvokePersistent(arg0, arg1);
       foreach (Delegate d in Snapshot()) ((UnityAction<T0, T1>)d)(arg0, arg1);
     }
   }
@@ -75,6 +104,7 @@ namespace UnityEngine.Events
 
     public void Invoke(T0 arg0, T1 arg1, T2 arg2)
     {
+      InvokePersistent(arg0, arg1, arg2);
       foreach (Delegate d in Snapshot()) ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
     }
   }

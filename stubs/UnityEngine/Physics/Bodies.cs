@@ -164,7 +164,8 @@ namespace UnityEngine
       Vector3 o = toLocal.MultiplyPoint3x4(ray.origin) - LocalCenter;
       Vector3 d = toLocal.MultiplyVector(ray.direction);
       var box = new Bounds(Vector3.zero, LocalExtents * 2f);
-      if (!box.IntersectRay(new Ray(o, d), out float localT)) return false;
+      // As Unity's: a ray that starts inside the shape doesn't hit it.
+      if (box.Contains(o) || !box.IntersectRay(new Ray(o, d), out float localT)) return false;
       Vector3 localPoint = o + d.normalized * localT;
       Vector3 world = transform.TransformPoint(localPoint + LocalCenter);
       float distance = Vector3.Distance(ray.origin, world);
@@ -187,8 +188,11 @@ namespace UnityEngine
 
   public class BoxCollider : Collider
   {
-    public Vector3 center { get; set; }
-    public Vector3 size { get; set; } = Vector3.one;
+    [SerializeField] private Vector3 m_Center;
+    [SerializeField] private Vector3 m_Size = Vector3.one;
+
+    public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+    public Vector3 size { get { return m_Size; } set { m_Size = value; } }
     internal override Vector3 LocalCenter { get { return center; } }
     internal override Vector3 LocalExtents { get { return size * 0.5f; } }
   }

@@ -172,7 +172,8 @@ namespace UnityEngine
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; internal set; }
-    public Transform transform { get { return collider != null ? collider.transform : null; } }
+    // As Unity's: the transform of the body the collider belongs to, else the collider's.
+    public Transform transform { get { return rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null; } }
     public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
   }
 
