@@ -26,6 +26,7 @@ namespace Game.Tests
     {
       // Windows go first, while App lives: they leave App's static events as they do when closed.
       foreach (var window in _windows) UnityEngine.Object.DestroyImmediate(window);
+      RemoteConfigValues.SetValue(null, null);
       Engine.Reset();
       if (_server != null) _server.Stop();
       if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
@@ -41,7 +42,7 @@ namespace Game.Tests
       if (prepare != null) prepare(_user);
       Engine.Initialize(_folder);
       BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(_user.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, line => File.AppendAllText("/tmp/j17b/log", line + "\n"));
+      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
       Assert.True(Until(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }));
     }
 
@@ -50,14 +51,20 @@ namespace Game.Tests
       return Engine.RunUntil(condition, 120f);
     }
 
-    private T Create<T>() where T : Component
+    private static readonly FieldInfo RemoteConfigValues = typeof(BRIBEVEL.Modules.RemoteConfig).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic);
+
+    /// <summary>The component on a new object, its references filled as a scene would; a window whose
+    /// layout reads its rects gets a RectTransform.</summary>
+    private T Create<T>(Action<T> configure = null, bool rect = false) where T : Component
     {
       var go = new GameObject(typeof(T).Name);
+      if (rect) go.AddComponent<RectTransform>();
       _windows.Add(go);
       go.SetActive(false);
       T component = go.AddComponent<T>();
       Engine.AssignPlaceholders(go);
       FillKeys(go);
+      if (configure != null) configure(component);
       go.SetActive(true);
       return component;
     }
@@ -74,6 +81,12 @@ namespace Game.Tests
               key.Translations = new List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>();
               f.SetValue(c, key);
             }
+    }
+
+    private static bool Realtime(Func<bool> condition)
+    {
+      Engine.RunRealtime(15f, condition);
+      return condition();
     }
 
     private static T Field<T>(object owner, string name)
@@ -274,6 +287,344 @@ namespace Game.Tests
       var history = Wait(App.GetLastClanWarsResults(id)).clanWarBattles.Single();
       Assert.Equal(3000, history.clanScore);
       Assert.Equal(2, history.clanSyncBattleWins);
+    }
+  
+
+    [Fact]
+    public void Job41SyncBattleReadyLobbyAndStart()
+    {
+      ClanRecord opponent;
+      var clan = LaunchInClan(out opponent);
+      var mates = Enumerable.Range(0, 2).Select(i => OtherUser()).ToList();
+      var rivals = Enumerable.Range(0, 2).Select(i => OtherUser()).ToList();
+      foreach (var mate in mates) _server.State.Clans.Join(clan, mate, 1);
+      foreach (var rival in rivals) _server.State.Clans.Join(opponent, rival, 1);
+      Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
+      Create<ClanWarController>();
+      Assert.True(Until(() => App.ClanWar != null));
+      var war = _server.State.Clans.Wars.Single();
+
+      // Their leader is ready already; ours says ready, and the syncbattle.update push merges by clan.
+      war.JoinStates[opponent.Id] = true;
+      App.SetSyncBattleParticipation(true);
+      Assert.True(Until(() => App.ClanWar.syncBattle.joinStates.Count(j => j.ready) == 2));
+
+      // Everybody else waits in the lobby; the player's join fills it and syncBattle.start arrives.
+      foreach (var p in mates) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, clan.Id));
+      foreach (var p in rivals.Concat(new[] { _server.State.Users[opponent.OwnerId] })) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, opponent.Id));
+      SimpleJson.JsonObject start = null;
+      Action<SimpleJson.JsonObject> started = json => start = json;
+      App.SyncBattleStart += started;
+      try
+      {
+        Create<LevelSelectController>().JoinLobby();
+        Assert.True(Until(() => start != null));
+      }
+      finally
+      {
+        App.SyncBattleStart -= started;
+      }
+      var room = ExtensionMethods.DeserializeObject<StartBattleController.StartSyncBattlejson>(start["action"]).room;
+      Assert.Equal("127.0.0.1", room.host);
+      Assert.Equal(7777, room.port);
+      Assert.Empty(war.Lobby);
+    }
+  
+
+    [Fact]
+    public void Job42ClanWarChatShowsHistorySendsMessagesAndMutesReportedPlayers()
+    {
+      ClanRecord opponent;
+      var clan = LaunchInClan(out opponent);
+      Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
+      Create<ClanWarController>();
+      Assert.True(Until(() => App.ClanWar != null));
+      var rival = _server.State.Users[opponent.OwnerId];
+      string topic = "chat/battletanks/room/clanwar/" + App.ClanWar.chatId;
+
+      // The rival spoke before the player opened the chat: it comes back from the broker's /history.
+      var client = MqttLib.MqttClientFactory.CreateClient(string.Empty, rival.PublicId, "battletanks:" + rival.Id, "battletanks:" + rival.Id, null);
+      var connected = new System.Threading.ManualResetEventSlim();
+      client.Connected += (sender, e) => connected.Set();
+      client.InitClient(_server.Host, _server.MqttPort, false, null, state => { });
+      Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
+      client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() + "\",\"timestamp\":\"" + DateTime.UtcNow.AddMinutes(-1).ToString("o") +
+        "\",\"type\":1,\"message\":\"ready?\",\"mentions\":[\"" + _user.PublicId + "\"],\"requestor\":{\"publicID\":\"" + rival.PublicId +
+        "\",\"name\":\"Rival\",\"metadata\":{}}}");
+
+      Action<ClanWarChat> cache = c => typeof(ClanWarChat).GetField("_maxMessages", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, 50);
+      var chat = Create(cache);
+      var messages = Field<List<MessageItem.MessageInfo>>(chat, "_messages");
+      Assert.True(Realtime(() => messages.Count == 1));
+      Assert.Equal("ready?", messages[0].message);
+
+      Field<UnityEngine.UI.InputField>(chat, "_inputField").text = "always";
+      chat.SendMessage();
+      Assert.True(Realtime(() => messages.Count == 2));
+      Assert.Equal("always", messages[0].message);
+      Assert.Equal(App.UserProfile.PublicId, messages[0].requestorPublicID);
+
+      // Reporting the rival sends the report; muting keeps the rival's messages out of the next chat.
+      var report = Create<ReportAbuseWindow>();
+      var bans = new PlayerBanList();
+      report.Setup(new UniqueId(rival.PublicId), "ready?", bans);
+      report.ReportAbuse();
+      Assert.True(Until(() => _server.State.AbuseReports.Count == 1));
+      Assert.Equal(rival.PublicId, (string)_server.State.AbuseReports[0]["offenderPublicId"]);
+      report.MuteUser(1);
+      var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
+      Assert.True(Realtime(() => muted.Count == 1));
+      Assert.Equal("always", muted.Single().message);
+      client.Disconnect();
+    }
+  
+
+    [Fact]
+    public void Job43LeaderboardTabsAndTopPlayersBarRankPlayersAndClans()
+    {
+      var others = new List<UserRecord>();
+      Launch(user =>
+      {
+        user.TotalScore = 200;
+        user.LeagueScore = 20;
+        foreach (int score in new[] { 500, 100, 300 })
+        {
+          var other = _server.State.CreateUser();
+          other.TotalScore = score;
+          other.LeagueScore = score / 10;
+          others.Add(other);
+        }
+      });
+      ServerClan(others[0], "Top Dogs", 0).Medals = 900;
+      ServerClan(_user, "Mine", 0);
+      ServerClan(others[1], "Third", 0).Medals = 50;
+      App.UpdatePlayerClan();
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+
+      var window = Create<LeaderboardsWindow>();
+      Assert.True(Until(() => Field<bool>(window, "_filledUpBest") && Field<bool>(window, "_filledUpLeague") &&
+                              Field<bool>(window, "_filledUpTournament") && Field<bool>(window, "_filledUpBestLegions")));
+      var best = Field<List<PlayerLeaderboardItem.PlayerLeaderboardInfo>>(window, "_bestPlayers");
+      Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name, others[1].Name }, best.Select(p => p.name));
+      Assert.True(best[2].isPlayer);
+      Assert.Equal(_user.Name, Field<List<PlayerLeaderboardItem.PlayerLeaderboardInfo>>(window, "_leaguePlayers")[2].name);
+      Assert.Equal(new[] { "Top Dogs", "Mine", "Third" }, Field<List<ClanItem.ClanInfo>>(window, "_bestLegions").Select(c => c.name));
+      Assert.Equal("2", Field<ClanItem.ClanInfo>(window, "_localBestLegionPlayer").position);
+
+      // The garage ticker: the top three players and clans in their slots.
+      Func<TopPlayerBarItem[]> slots = () => Enumerable.Range(0, 3).Select(i => Create<TopPlayerBarItem>()).ToArray();
+      var bar = Create<TopPlayersBarWindow>(b =>
+      {
+        foreach (string name in new[] { "_topPlayers", "_tournamentPlayers", "_topLegions" })
+          typeof(TopPlayersBarWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, slots());
+      });
+      Assert.True(Until(() => Field<bool>(bar, "_topPlayersLoaded") && Field<bool>(bar, "_topClansLoaded")));
+      var top = Field<TopPlayerBarItem[]>(bar, "_topPlayers");
+      Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name }, top.Select(t => Field<UnityEngine.UI.Text>(t, "_playerName").text));
+      Assert.Equal("Mine", Field<UnityEngine.UI.Text>(Field<TopPlayerBarItem[]>(bar, "_topLegions")[1], "_playerName").text);
+    }
+  
+
+    [Fact]
+    public void Job44MailboxAcceptsClanInvitesAndShowsTheNewsOfTheCurrentLanguage()
+    {
+      Launch();
+      var inviting = ServerClan(OtherUser(), "Inviters", 1);
+      inviting.Invites.Add(_user.Id);
+
+      // News come from the remote config: one running announcement, one that ended.
+      string language = BRIBEVEL.Modules.LocalizationManager.CurrentLanguage;
+      DateTime now = DateTime.UtcNow;
+      var news = (SimpleJson.JsonObject)SimpleJson.SimpleJson.DeserializeObject("{\"Enabled\":true,\"Announcements\":[" +
+        "{\"StartDate\":\"" + now.AddDays(-1).ToString("o") + "\",\"EndDate\":\"" + now.AddDays(1).ToString("o") + "\"," +
+        "\"Title\":{\"default\":\"News\",\"" + language + "\":\"Patch notes\"},\"Content\":{\"default\":\"New tanks\"}}," +
+        "{\"StartDate\":\"" + now.AddDays(-9).ToString("o") + "\",\"EndDate\":\"" + now.AddDays(-2).ToString("o") + "\",\"Title\":{\"default\":\"Old\"}}]}");
+      var values = (SimpleJson.JsonObject)typeof(BRIBEVEL.Modules.RemoteConfig).GetProperty("Values", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+      values["AnnouncementController"] = news;
+
+      var mailbox = Create<MailboxWindow>(rect: true);
+      var invites = typeof(MailboxWindow).GetField("_clanInviteInfos", BindingFlags.Instance | BindingFlags.NonPublic);
+      Assert.True(Until(() => invites.GetValue(mailbox) is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
+      var invite = ((List<ClanInviteItem.ClanInviteInfo>)invites.GetValue(mailbox)).Single();
+      Assert.Equal("Inviters", invite.name);
+      Assert.True(Field<GameObject>(mailbox, "_inviteNotification").activeSelf);
+
+      // The invite's accept button.
+      typeof(MailboxWindow).GetMethod("AcceptButtonPressed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mailbox, new object[] { invite.clanId });
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.Equal("Inviters", App.UserProfile.PlayerClan.Clan.name);
+      Assert.Equal(2, inviting.Members.Count);
+
+      mailbox.ShowWhatsNew();
+      var scroller = Field<EnhancedUI.EnhancedScroller.EnhancedScroller>(mailbox, "_clanInvitesScroller");
+      Assert.Equal(1, mailbox.GetNumberOfCells(scroller));
+      var shown = Field<AnnouncementController>(mailbox, "_announcementController").GetAnnouncements().Single();
+      Assert.Equal("Patch notes", shown.GetTitle());
+      Assert.Equal("New tanks", shown.GetContent());
+    }
+  
+
+    // Rules the jobs rest on.
+
+    [Fact]
+    public void ClanWarBarAppliesTheWinBonusAndShowsChestsPastAThirdHalfAndTwoThirds()
+    {
+      Launch();
+      var bar = Create<ClanWarTopBarController>();
+      Engine.RunUntil(() => false, 0.1f);
+
+      // 5 % per sync battle win: 1000 with 3 wins counts 1150 against 1000 with none.
+      App.ClanWar = new HandlerResponses.UserProfile.ClanWar
+      {
+        clanName = "Alpha", opponentName = "Bravo", clanScore = 1000, opponentScore = 1000, clanSyncBattleWins = 3,
+        endDate = DateTime.UtcNow.AddDays(1), clanBadgeBg = App.ClanBadgeBackgrounds[0].UniqueId, clanBadgePattern = App.ClanBadgePatterns[0].UniqueId,
+        opponentBadgeBg = App.ClanBadgeBackgrounds[0].UniqueId, opponentBadgePattern = App.ClanBadgePatterns[0].UniqueId
+      };
+      Assert.Equal("1150", Field<UnityEngine.UI.Text>(bar, "_clanScoreLabel").text);
+      Assert.Equal("1000", Field<UnityEngine.UI.Text>(bar, "_opponentScoreLabel").text);
+      Assert.Equal(1150f / 2150f, bar.GetWarPercentageResult(), 4);
+
+      Func<float, string> chests = share =>
+      {
+        bar.UpdateStatusBar(share);
+        return string.Concat(new[] { "_smallChestLeft", "_bigChest", "_smallChestRight" }.Select(n => Field<RectTransform>(bar, n).gameObject.activeSelf ? "1" : "0"));
+      };
+      Assert.Equal("000", chests(1f / 3f));
+      Assert.Equal("100", chests(0.34f));
+      Assert.Equal("100", chests(0.5f));
+      Assert.False(Field<UnityEngine.UI.Image>(bar, "_bigChestTeam").enabled);
+      Assert.Equal("110", chests(0.51f));
+      Assert.Equal("111", chests(0.67f));
+      Assert.Equal("000", chests(0.2f));
+    }
+
+    [Fact]
+    public void UserClanListsAreRebuiltWithoutDuplicatesKeepingTheLastApprovedClan()
+    {
+      Launch();
+      var mine = ServerClan(_user, "Mine", 0);
+      var inviting = ServerClan(OtherUser(), "Inviters", 1);
+      inviting.Invites.Add(_user.Id);
+      // A server answer that lists each clan twice.
+      _server.State.Clans.All["again-" + inviting.Id] = inviting;
+      _server.State.Clans.All["again-" + mine.Id] = mine;
+      App.UserProfile.PlayerClan.PendingApplications.Add(new PlayerClanData.PlayerClans { name = "Stale" });
+
+      App.UpdatePlayerClan();
+
+      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.Equal("Inviters", App.UserProfile.PlayerClan.PendingInvites.Single().name);
+      Assert.Equal("Mine", App.UserProfile.PlayerClan.Approved.Single().name);
+      Assert.Empty(App.UserProfile.PlayerClan.PendingApplications);
+      Assert.Equal("Mine", App.UserProfile.PlayerClan.Clan.name);
+    }
+
+    private void StartOffline()
+    {
+      MainScene.Build(new HostOptions { DataFolder = _folder }, null);
+    }
+
+    [Fact]
+    public void SyncBattleUpdatesMergeJoinStatesByClanAndReplaceTheLobby()
+    {
+      StartOffline();
+      var app = UnityEngine.Object.FindObjectOfType<App>();
+      MethodInfo apply = typeof(App).GetMethod("ApplySyncBattleChanges", BindingFlags.Instance | BindingFlags.NonPublic);
+      UniqueId a = UniqueId.Generate(), b = UniqueId.Generate(), player = UniqueId.Generate();
+      Func<UniqueId, bool, HandlerResponses.UserProfile.SyncBattleJoinState> join = (clan, ready) => new HandlerResponses.UserProfile.SyncBattleJoinState { clanId = clan, ready = ready };
+      var changes = new HandlerResponses.UserProfile.ClanWarSyncBattleState
+      {
+        joinStates = new List<HandlerResponses.UserProfile.SyncBattleJoinState> { join(a, true), join(b, true) },
+        lobby = new HandlerResponses.UserProfile.SyncBattleLobby { players = new List<HandlerResponses.UserProfile.SyncBattleLobbyMember> { new HandlerResponses.UserProfile.SyncBattleLobbyMember { publicId = player, clanId = b } } }
+      };
+
+      // Without a war the update is dropped.
+      apply.Invoke(app, new object[] { changes });
+      Assert.Null(App.ClanWar);
+
+      var kept = join(a, false);
+      App.ClanWar = new HandlerResponses.UserProfile.ClanWar
+      {
+        syncBattle = new HandlerResponses.UserProfile.ClanWarSyncBattleState
+        {
+          joinStates = new List<HandlerResponses.UserProfile.SyncBattleJoinState> { kept },
+          lobby = new HandlerResponses.UserProfile.SyncBattleLobby { players = new List<HandlerResponses.UserProfile.SyncBattleLobbyMember>() }
+        }
+      };
+      int updates = 0;
+      Action updated = () => updates++;
+      App.ClanWarUpdated += updated;
+      apply.Invoke(app, new object[] { changes });
+      App.ClanWarUpdated -= updated;
+
+      Assert.Equal(1, updates);
+      Assert.Same(kept, App.ClanWar.syncBattle.joinStates[0]);
+      Assert.True(kept.ready);
+      Assert.Equal(b, App.ClanWar.syncBattle.joinStates[1].clanId);
+      Assert.Equal(player, App.ClanWar.syncBattle.lobby.players.Single().publicId);
+    }
+
+    [Fact]
+    public void ChatMessagesSurviveTheirJsonRoundTripAndOnlyTextMessagesCarryText()
+    {
+      StartOffline();
+      var chat = new GameObject("chat").AddComponent<ChatController>();
+      MethodInfo create = typeof(ChatController).GetMethod("CreateMessageJson", BindingFlags.Instance | BindingFlags.NonPublic);
+      MethodInfo parse = typeof(ChatController).GetMethod("ParseMessageJson", BindingFlags.Instance | BindingFlags.NonPublic);
+      Func<ChatController.ChatMessageObject, ChatController.ChatMessageObject> roundTrip = m =>
+        (ChatController.ChatMessageObject)parse.Invoke(chat, new object[] { create.Invoke(chat, new object[] { m }).ToString() });
+      UniqueId mentioned = UniqueId.Generate();
+      var sent = new ChatController.ChatMessageObject
+      {
+        type = (int)ChatController.ChatMessageObject.ChatMessageType.Normal, message = "hi @Rival", mentions = new List<UniqueId> { mentioned },
+        requestor = new ChatController.ChatMessageObject.UserInfo { publicID = UniqueId.Generate(), name = "Me", membershipCount = 1, metadata = new ChatController.ChatMessageObject.UserInfo.Metadata { totalScore = 42 } },
+        clan = new ChatController.ChatMessageObject.ClanInfo
+        {
+          name = "Alpha", publicID = UniqueId.Generate(), autoJoin = true, membershipCount = 3,
+          metadata = new ChatController.ChatMessageObject.ClanInfo.Metadata { icon = new ChatController.ChatMessageObject.ClanInfo.Metadata.Icon { pattern = UniqueId.Generate() } }
+        }
+      };
+
+      var received = roundTrip(sent);
+
+      Assert.Equal(ChatController.ChatMessageObject.ChatMessageType.Normal, received.MsgType);
+      Assert.Equal("hi @Rival", received.message);
+      Assert.Equal(new[] { mentioned }, MentionController.GetMentionsList(received.mentions));
+      Assert.Equal(sent.requestor.publicID, received.requestor.publicID);
+      Assert.Equal(42, received.requestor.metadata.totalScore);
+      Assert.Equal(sent.clan.metadata.icon.pattern, received.clan.metadata.icon.pattern);
+      Assert.True(received.clan.autoJoin);
+      Assert.NotEqual(UniqueId.Empty, received.id);
+
+      sent.type = (int)ChatController.ChatMessageObject.ChatMessageType.ClanWarOptIn;
+      var notice = roundTrip(sent);
+      Assert.Equal(ChatController.ChatMessageObject.ChatMessageType.ClanWarOptIn, notice.MsgType);
+      Assert.Null(notice.message);
+      Assert.Null(MentionController.GetMentionsList(notice.mentions));
+      Assert.Null(parse.Invoke(chat, new object[] { "{not json" }));
+    }
+
+    [Fact]
+    public void AnnouncementsShowInsideTheirDatesInTheCurrentLanguageOrTheDefault()
+    {
+      StartOffline();
+      DateTime now = App.ServerTime;
+      Func<DateTime?, DateTime?, bool> canShow = (start, end) => new AnnouncementController.Announcement { StartDate = start, EndDate = end }.CanShow();
+      Assert.True(canShow(now.AddHours(-1), now.AddHours(1)));
+      Assert.False(canShow(now.AddHours(1), now.AddHours(2)));
+      Assert.False(canShow(now.AddHours(-2), now.AddHours(-1)));
+      Assert.True(canShow(null, now.AddHours(-1)));
+
+      string language = BRIBEVEL.Modules.LocalizationManager.CurrentLanguage;
+      var news = new AnnouncementController.Announcement();
+      news.Title["default"] = "News";
+      news.Title[language] = "Local news";
+      news.Content["default"] = "Text";
+      news.Content["xx-other"] = "Other text";
+      Assert.Equal("Local news", news.GetTitle());
+      Assert.Equal("Text", news.GetContent());
+      news.Content.Clear();
+      Assert.Null(news.GetContent());
     }
   }
 }
