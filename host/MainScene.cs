@@ -79,6 +79,16 @@ namespace Host
                 }
             }
             SceneBuilder.FindType("App").Assembly.GetType("AnalyticsEventX").GetField("CurrentUser", statics).SetValue(null, null);
+            // Billing is set up once per process: the IAP module starts uninitialized and the billing binding without
+            // the callbacks the previous launch attached, so the new launch's store hears billing start.
+            SceneBuilder.FindType("App").Assembly.GetType("BRIBEVEL.Modules.Iap").GetProperty("Initialized", statics).SetValue(null, false);
+            foreach (FieldInfo field in _assemblies[2].GetType("BRIBEVEL.Modules.IAPModule.AndroidBillingBinding").GetFields(statics))
+            {
+                if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+                {
+                    field.SetValue(null, null);
+                }
+            }
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
 using System.Linq;
+using BRIBEVEL.Modules;
+using BRIBEVEL.Modules.IAPModule;
 using Host;
 using Server;
 using UnityEngine;
@@ -443,6 +445,30 @@ namespace Game.Tests
       Assert.True(App.UserProfile.IsEnergyFull);
       JobsStoreGameTests.Run(() => user.Energy == user.MaxEnergy);
       Assert.Equal(user.MaxEnergy, App.UserProfile.Energy);
+    }
+  }
+
+  public class JobsSubscriptionGameTests : IClassFixture<StoreSession>
+  {
+    [Fact]
+    public void Job15_ASubscriptionStaysUnpaidUntilTheStoreApprovesItThenVipRunsToItsExpiry()
+    {
+      const string sku = "com.example.tanks.vip";
+      // The store console lists the product (an earlier test may have started billing with others).
+      if (AndroidBillingBinding.GetProduct(sku) == null) AndroidBillingBinding.Initialize(IapData.Data.AndroidPublicKey, null, new[] { sku });
+      JobsStoreGameTests.Create<SubscriptionManager>();
+      var popup = JobsStoreGameTests.Create<SubscriptionOfferPopUp>();
+      typeof(SubscriptionOfferPopUp).GetField("_subscriptionOffer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(popup, Resources.Load<BuyablePackData>("Data/Packs/VipSubscription"));
+      var vipEnd = App.UserProfile.VipEndingDate;
+      popup.Buy();
+      JobsStoreGameTests.Run(() => !App.UserProfile.Orders.Any());
+      Assert.False(App.UserProfile.HasVip);
+      Assert.Equal(vipEnd, App.UserProfile.VipEndingDate);
+
+      AndroidBillingBinding.TestApproveNextPurchase();
+      popup.Buy();
+      JobsStoreGameTests.Run(() => App.UserProfile.HasVip);
+      Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
     }
   }
 }
