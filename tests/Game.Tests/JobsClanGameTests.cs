@@ -172,8 +172,15 @@ namespace Game.Tests
       var request = ServerClan(OtherUser(), "By Request", 1);
       var inviting = ServerClan(OtherUser(), "Inviters", 1);
 
-      Assert.Equal(request.Id, Wait(App.SearchClans("request")).clans.Single().clanId.ToString());
-      Assert.Equal(3, Wait(App.GetSuggestedClans(0, 10)).clans.Count);
+      // The profile window's clan search: suggestions on opening, then a search by name.
+      var profile = Create<LocalUserProfileWindow>();
+      profile.ShowSearchLeagionWindow();
+      Func<List<ClanItem.ClanInfo>> listed = () => Field<List<ClanItem.ClanInfo>>(profile, "_searchedClanInfos");
+      Assert.True(Until(() => listed().Count == 3));
+      Field<UnityEngine.UI.InputField>(profile, "_searchClanInputField").text = "request";
+      profile.SearchClan();
+      Assert.True(Until(() => listed().Count == 1));
+      Assert.Equal(request.Id, listed()[0].publicId.ToString());
 
       // Applying to a clan by request leaves a pending application; an invite arrives by clan.update.
       var legion = Create<LegionWindow>();
@@ -197,7 +204,6 @@ namespace Game.Tests
       Assert.Equal("Open Door", App.UserProfile.PlayerClan.Clan.name);
       Assert.Equal(2, open.Members.Count);
 
-      var profile = Create<LocalUserProfileWindow>();
       profile.ConfirmLeaveClan();
       Assert.True(Until(() => App.UserProfile.PlayerClan.Clan == null));
       Assert.Null(_user.ClanId);
@@ -281,8 +287,14 @@ namespace Game.Tests
       controller.CheckClanWarRewards();
       Assert.True(Until(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
       Assert.Equal(3, App.ClanWarRewards.chests.Count);
-      Assert.Equal(3, Wait(App.ClaimClanWarRewards()).rewards.Count);
+      // The results pop-up's claim button hands the rewards to the claim pop-up.
+      var screens = Create<GameScreen.ScreenManager>();
+      var results = Create<ClanWarResultsPopUp>(popUp => typeof(ClanWarResultsPopUp).GetField("_chests", BindingFlags.Instance | BindingFlags.NonPublic)
+        .SetValue(popUp, Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>()).ToArray()));
+      results.ClaimRewards();
+      Assert.True(Until(() => App.ClanWarRewards == null));
       Assert.Contains(_user.Id, war.RewardsClaimed);
+      Assert.Equal(3, Field<List<HandlerResponses.ChestRewards>>(screens.ClanWarClaimRewardPopUp, "_chestRewards").Count);
 
       var history = Wait(App.GetLastClanWarsResults(id)).clanWarBattles.Single();
       Assert.Equal(3000, history.clanScore);
