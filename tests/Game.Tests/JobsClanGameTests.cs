@@ -326,16 +326,24 @@ namespace Game.Tests
       foreach (var p in rivals.Concat(new[] { _server.State.Users[opponent.OwnerId] })) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, opponent.Id));
       SimpleJson.JsonObject start = null;
       Action<SimpleJson.JsonObject> started = json => start = json;
+      var countdown = new List<int>();
+      Action<int> tick = seconds => countdown.Add(seconds);
       App.SyncBattleStart += started;
+      App.SyncBattleStartInSeconds += tick;
       try
       {
+        Create<StartBattleController>();
         Create<LevelSelectController>().JoinLobby();
         Assert.True(Until(() => start != null));
+        Assert.True(Until(() => countdown.Contains(1)));
       }
       finally
       {
         App.SyncBattleStart -= started;
+        App.SyncBattleStartInSeconds -= tick;
       }
+      // The 5-s countdown before joining the room (placeholder windows may hold further StartBattleControllers).
+      Assert.Equal(new[] { 5, 4, 3, 2, 1 }, countdown.Distinct());
       var room = ExtensionMethods.DeserializeObject<StartBattleController.StartSyncBattlejson>(start["action"]).room;
       Assert.Equal("127.0.0.1", room.host);
       Assert.Equal(7777, room.port);
