@@ -18,7 +18,11 @@ namespace Game.Tests
     public readonly ServerStandIn Server;
     public readonly Server.State.UserRecord User;
 
-    public StoreSession()
+    public StoreSession() : this("4a4c0000-0000-4000-8000-000000000002", 500)
+    {
+    }
+
+    protected StoreSession(string rankId, int score)
     {
       Directory.CreateDirectory(_folder);
       Engine.Initialize(_folder);
@@ -27,8 +31,8 @@ namespace Game.Tests
       User = Server.State.CreateUser();
       foreach (string tutorial in global::Server.State.UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
       User.TotalBattles = 5;
-      User.RankId = "4a4c0000-0000-4000-8000-000000000002";
-      User.TotalScore = 500;
+      User.RankId = rankId;
+      User.TotalScore = score;
       User.SoftCurrency = 1000;
       User.HardCurrency = 1000;
       User.Tanks[User.ActiveTankId]["muzzle"] = 1;
@@ -59,7 +63,7 @@ namespace Game.Tests
     }
 
 
-    private static T Create<T>() where T : Component
+    internal static T Create<T>() where T : Component
     {
       var go = new GameObject(typeof(T).Name);
       go.SetActive(false);
@@ -77,7 +81,7 @@ namespace Game.Tests
           f.SetValue(component, ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
     }
 
-    private static void Run(Func<bool> condition)
+    internal static void Run(Func<bool> condition)
     {
       Assert.True(Engine.RunUntil(condition, 30f));
     }
@@ -267,5 +271,149 @@ namespace Game.Tests
       Assert.Equal(cards + 3, user.CardCollection.Values.Sum());
     }
 
+
+    [Fact]
+    public void Job20_AChestIsStartedThenOpenedEarlyForHardCurrencyAndItsRewardsReachTheProfile()
+    {
+      var user = _user;
+      int slot = Server.Handlers.ChestHandler.GiveChest(_session.Server.State, user);
+      Assert.True(slot >= 0);
+      // The garage's slots are fetched after each sync, as ChestsController does.
+      var slots = App.GetChestSlots();
+      Run(() => slots.IsFinished);
+      App.UserProfile.ChestSlots.InitializeChestSlots(slots.Result.chestSlots);
+      var popup = Create<ChestOpeningPopUp>();
+      popup.Init(slot, true);
+      popup.StartOpeningChest();
+      Run(() => App.UserProfile.ChestSlots[slot].OpenTime.HasValue);
+      Assert.NotNull(user.ChestSlots[slot].TimeOpened);
+
+      int hard = user.HardCurrency;
+      int soft = user.SoftCurrency;
+      popup.Init(slot);
+      popup.BuyChest();
+      Run(() => App.UserProfile.ChestSlots[slot] == null);
+      Assert.Null(user.ChestSlots[slot]);
+      // A common chest: 50-100 soft, 0-2 hard, for the skip cost of about 900 s.
+      Assert.InRange(user.SoftCurrency, soft + 50, soft + 100);
+      Assert.True(user.HardCurrency < hard);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.Equal(user.SoftCurrency, App.UserProfile.SoftCurrency);
+    }
+
+    [Fact]
+    public void Job19_ARewardedVideoPaysItsPlacementAndIsReportedUntilTheCycleIsUsedUp()
+    {
+      var user = _user;
+      var placement = App.UserProfileData.AdsPlacements.First(p => p.UniqueId == new UniqueId("ad000000-0000-4000-8000-000000000001"));
+      int hard = user.HardCurrency;
+      var home = Create<RightSideHomeWindow>();
+      typeof(RightSideHomeWindow).GetField("_hardCurrencyAdPlacement", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, placement);
+      home.WatchAds();
+      Run(() => user.HardCurrency == hard + 2);
+      Assert.Equal(hard + 2, App.UserProfile.HardCurrency);
+      Assert.Equal(1, user.AdsStates[placement.UniqueId.ToString()].CycleCount);
+
+      // The cycle's views are used up until its duration has passed.
+      var state = App.UserProfile.GetAdsPlacementState(placement);
+      state.CycleCount = placement.CycleLimit;
+      Assert.False(Ads.AdsManager.CanShowVideo(placement));
+      state.CycleStartDate = DateTime.UtcNow - placement.CycleDuration - TimeSpan.FromMinutes(1);
+      Assert.True(Ads.AdsManager.CanShowVideo(placement));
+      Assert.Equal(0, state.CycleCount);
+    }
+
+    [Fact]
+    public void Job21_APowerUpCardPutInTheDeckIsSentToTheServer()
+    {
+      var user = _user;
+      string card = new[] { "ca4d0000-0000-4000-8000-000000000002", "ca4d0000-0000-4000-8000-000000000003" }.First(c => c != user.BattleDeck[0]);
+      user.CardCollection[card] = 3;
+      App.UserProfile.SetPowerUpCardSlot(App.NetworkManager.GetPowerUpCardData(new UniqueId(card)), 0);
+      Run(() => user.BattleDeck[0] == card);
+    }
+
+    [Fact]
+    public void Job13_RestoringPurchasesTellsTheServerRefreshesTheStoreWithANewNonceAndResyncs()
+    {
+      int nonce = PlayerPrefs.GetInt("RestoreNonce", 0);
+      int syncs = 0;
+      Action synced = () => syncs++;
+      App.ServerSyncDone += synced;
+      Create<OptionsWindow>().RestorePurchases();
+      Run(() => syncs > 0);
+      App.ServerSyncDone -= synced;
+      Assert.Equal(1, _session.Server.Purchases.Restores(_user.Id));
+      Assert.Equal(nonce + 1, PlayerPrefs.GetInt("RestoreNonce", 0));
+    }
+
+    [Fact]
+    public void Job16_VipLoginPointsAreAskedOnSyncAndTheirGainApplied()
+    {
+      var user = _user;
+      Create<VipLoginPointsManager>();
+      Engine.RunFrames(1);
+      int points = user.VipPoints;
+      App.ResyncServer();
+      Run(() => user.LastVipLoginDate.HasValue && App.UserProfile != null && App.UserProfile.VipPoints == user.VipPoints);
+      // The first login of the day gives the non-VIP bonus once.
+      Assert.True(user.VipPoints > points);
+      Assert.Equal(user.VipPoints, App.UserProfile.VipPoints);
+      Assert.Equal(user.LastVipLoginDate.Value, App.UserProfile.LastVipLoginDate, TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
+    public void Job22_ThePiggyBankTakesBattleDepositsUntilFullThenCountsDownItsExpiry()
+    {
+      var bank = App.PiggyBankManager;
+      var sync = bank.PiggyBankServerSync();
+      Run(() => sync.IsFinished);
+      var info = bank.GetCurrentBankInfo().Value;
+      Assert.Equal(_user.PiggyLoad, info.BankLoad);
+      var now = DateTime.UtcNow;
+      bank.BattleDeposit(now);
+      Assert.Equal(info.BankLoad + 10, bank.GetCurrentBankInfo().Value.BankLoad);
+      Assert.Null(bank.TimeLeftToExpire());
+
+      // Filling it clamps the load to its capacity and starts the 72 h countdown; later deposits are refused.
+      while (!bank.GetCurrentBankInfo().Value.IsFull) bank.BattleDeposit(now);
+      info = bank.GetCurrentBankInfo().Value;
+      Assert.Equal(500, info.BankLoad);
+      Assert.Equal(now.AddHours(72), info.ExpiringDate);
+      Assert.InRange(bank.TimeLeftToExpire().Value, TimeSpan.FromHours(71.9), TimeSpan.FromHours(72));
+      bank.UpgradeDeposit(now);
+      Assert.Equal(500, bank.GetCurrentBankInfo().Value.BankLoad);
+    }
+  }
+
+  /// <summary>A player still at the lowest rank, for whom energy refills are free.</summary>
+  public class FirstRankSession : StoreSession
+  {
+    public FirstRankSession() : base("4a4c0000-0000-4000-8000-000000000001", 0)
+    {
+    }
+  }
+
+  public class JobsEnergyGameTests : IClassFixture<FirstRankSession>
+  {
+    private readonly FirstRankSession _session;
+
+    public JobsEnergyGameTests(FirstRankSession session)
+    {
+      _session = session;
+    }
+
+    [Fact]
+    public void Job18_AtTheLowestRankAnEmptyTankIsRefilledAtOnceAndOnTheServer()
+    {
+      var user = _session.User;
+      user.Energy = 0;
+      App.UserProfile.Energy = 0;
+      var levels = JobsStoreGameTests.Create<LevelSelectController>();
+      levels.BuyEnergyPack(App.UserProfileData.FullEnergyPack);
+      Assert.True(App.UserProfile.IsEnergyFull);
+      JobsStoreGameTests.Run(() => user.Energy == user.MaxEnergy);
+      Assert.Equal(user.MaxEnergy, App.UserProfile.Energy);
+    }
   }
 }
