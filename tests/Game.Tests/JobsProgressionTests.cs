@@ -217,5 +217,52 @@ namespace Game.Tests
       Assert.Equal("2-3", Get<Text>(popUp, "_tournamentMedalSilverRange").text);
       Assert.Equal("20", Get<Text>(popUp, "_hcTier2Prize").text);
     }
+
+    [Fact]
+    public void BattleStatsRankAndLevelUpShowTheirWindowsInTurnAndMedalsGate()
+    {
+      Launch(2);
+      var rankUp = Create<RankUpWindow>(w => Set(w, "_content", Inactive("content")));
+      var results = Create<BattleResultsWindow>(w =>
+      {
+        Set(w, "_rankUpWindow", rankUp);
+        Set(w, "_rewardLevelUp", Inactive("levelUp"));
+        Keys(w);
+      });
+      var levelUpReward = Create<LevelUpReward>(r => { Set(r, "_battleResultsWindow", results); Set(r, "_level", true); });
+      // As the battle's HUD wires them, then the battle's end stores the new stats.
+      App.UserProfile.PlayerLevelChanged += results.LeveledUp;
+      App.UserProfile.RankChanged += results.RankedUp;
+      int hard = App.UserProfile.HardCurrency;
+      var stats = App.UserProfile.Stats;
+      stats.Battles++;
+      stats.Score = 500;
+      App.UserProfile.Stats = stats;
+      results.StartToCountLevelSlider();
+
+      Assert.True(Until(() => Get<GameObject>(results, "_rewardLevelUp").activeSelf));
+      Assert.Equal(hard + 5 + 10, App.UserProfile.HardCurrency);
+      Assert.False(Get<GameObject>(rankUp, "_content").activeSelf);
+      levelUpReward.Finish();
+      Assert.True(Until(() => Get<GameObject>(rankUp, "_content").activeSelf));
+      Assert.Equal("Private", Get<Text>(rankUp, "_newRankName").text);
+      Assert.Equal("+ 10", Get<Text>(rankUp, "_hardCurrencyReward").text);
+
+      // A medal is added once; owning silver meets a bronze requirement (a parent of bronze), not a gold one.
+      var gold = App.Medals.Find(m => m.Title == "Weekly Gold Medal");
+      var silver = App.Medals.Find(m => m.Title == "Weekly Silver Medal");
+      var bronze = App.Medals.Find(m => m.Title == "Weekly Bronze Medal");
+      Assert.True(App.UserProfile.AddMedal(silver.UniqueId));
+      Assert.False(App.UserProfile.AddMedal(silver.UniqueId));
+      Assert.True(App.UserProfile.HasMedalRequirements(new System.Collections.Generic.List<MedalData> { bronze }));
+      Assert.False(App.UserProfile.HasMedalRequirements(new System.Collections.Generic.List<MedalData> { bronze, gold }));
+    }
+
+    private static GameObject Inactive(string name)
+    {
+      var go = new GameObject(name);
+      go.SetActive(false);
+      return go;
+    }
   }
 }
