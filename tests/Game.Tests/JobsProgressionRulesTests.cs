@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // The rules jobs 23, 27 and 51 rest on, through the game's own classes.
+  // The rules jobs 23, 27, 28 and 51 rest on, through the game's own classes.
   public class JobsProgressionRulesTests
   {
     [Fact]
@@ -58,6 +58,26 @@ namespace Game.Tests
       Assert.Equal("100 / 300 B", Utils.FormatBytes(100, 300));
       Assert.Equal(string.Empty, Utils.FormatBytes(-1, 300));
       Assert.StartsWith("0.67 / 2.86 MB", Utils.FormatBytes(700000, 3000000).Replace(',', '.'));
+    }
+
+    [Fact]
+    public void AdviseGraphTakesTheFirstSuggestionDepthFirstSkippingPrunedSubtrees()
+    {
+      var root = new PrunningNode(null, () => false);
+      var pruned = new PrunningNode(root, () => true);
+      new SuggestionNode<string>(pruned, () => "pruned", AdviseType.NewTank);
+      var open = new PrunningNode(root, () => false);
+      new SuggestionNode<string>(open, () => null, AdviseType.Pattern);
+      new SuggestionNode<string>(open, () => "decal", AdviseType.Decal);
+      new SuggestionNode<string>(root, () => "later", AdviseType.UpgradeBuy);
+      TankAdvisor.AdviseWrapper wrapper;
+
+      Assert.True(new AdviseGraph(root).Advise(out wrapper));
+      Assert.Equal(AdviseType.Decal, wrapper.Type);
+      Assert.Equal("decal", wrapper.Suggestion);
+
+      Assert.False(new AdviseGraph(open.Edges[0]).Advise(out wrapper));
+      Assert.Equal(AdviseType.None, wrapper.Type);
     }
   }
 }

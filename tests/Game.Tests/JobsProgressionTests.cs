@@ -264,5 +264,37 @@ namespace Game.Tests
       go.SetActive(false);
       return go;
     }
+
+    [Fact]
+    public void AdvisorWaitsForABattleThenSuggestsWhatThePlayerCanAfford()
+    {
+      Launch(6, u => u.SoftCurrency = 5000);
+      var tankWindow = Inactive("tankAdvise").AddComponent<AdvisePopupUnityObjectWindow>();
+      var upgradeWindow = Inactive("upgradeAdvise").AddComponent<AdvisePopupUpgradeWindow>();
+      var accepted = new AdviseUpgrade();
+      TankData.Item.BuyablePartUpgrade opened = null;
+      accepted.AddListener(u => opened = u);
+      Set(upgradeWindow, "_adviseEvent", new AdvisePopupUpgradeWindow.EventUpgradeWrapper { Type = AdviseType.UpgradeBuy, Event = accepted });
+      var manager = Create<ImprovementsAdvisorManager>(m => Set(m, "_beforeBattleWindows", new System.Collections.Generic.List<ImprovementsAdvisorManager.PopupWrapper>
+      {
+        new ImprovementsAdvisorManager.PopupWrapper { Type = AdviseType.NewTank, Window = tankWindow },
+        new ImprovementsAdvisorManager.PopupWrapper { Type = AdviseType.UpgradeBuy, Window = upgradeWindow }
+      }));
+
+      // A new player's counter waits one battle.
+      Assert.False(manager.AdviseBeforeBattle());
+      TankAdvisor.InjectBattleStats();
+      Assert.True(manager.AdviseBeforeBattle());
+      var first = Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised");
+      Assert.Equal(1, first.Level);
+      Assert.Null(Get<UnityEngine.Object>(tankWindow, "_advised"));
+
+      // The same upgrade is not offered twice in a row; accepting restarts the wait.
+      Assert.True(manager.AdviseBeforeBattle());
+      Assert.NotEqual(first.PartName, Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised").PartName);
+      upgradeWindow.AcceptAdvise();
+      Assert.Same(Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised"), opened);
+      Assert.False(manager.AdviseBeforeBattle());
+    }
   }
 }
