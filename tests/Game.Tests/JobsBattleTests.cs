@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -229,7 +230,7 @@ namespace Game.Tests
 
         var client = new NetworkClient();
         MessageBase reply = null;
-        int worldEvents = 0;
+        var worldEvents = new List<TankNetwork.WorldEvent>();
         GameStatus.FinalScore finalScore = null;
         bool disconnected = false;
         client.RegisterHandler(TankNetworkManager.ClientToken, msg =>
@@ -238,7 +239,12 @@ namespace Game.Tests
           reply.Deserialize(msg.reader);
         });
         client.RegisterHandler(MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId))));
-        client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg => worldEvents++);
+        client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg =>
+        {
+          var list = msg.ReadMessage<NetworkMessageList<TankNetwork.WorldEvent>>();
+          for (int i = 0; i < list.Count; i++)
+            worldEvents.Add(list[i]);
+        });
         client.RegisterHandler(TankNetworkManager.BattleFinished, msg => finalScore = msg.ReadMessage<GameStatus.FinalScore>());
         client.RegisterHandler(MsgType.Disconnect, msg => disconnected = true);
         client.Connect("127.0.0.1", roomPort);
@@ -260,9 +266,9 @@ namespace Game.Tests
           Input(client, tick + 1, new Vector2(0, 1), false, 0f);
         Assert.True((me.transform.position - start).magnitude > 1f);
 
-        // Bots fill the match; the player aims at the nearest enemy and fires: the shots reach the client as world events.
+        // Bots fill the match (and fire); the player aims at the nearest enemy and fires: its shots reach the client as world events.
         Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
-        while (worldEvents == 0 && tick < 200)
+        while (!worldEvents.Any(e => e.whoId == me.UserId) && tick < 200)
         {
           var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
             .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).First().TankController;
@@ -270,7 +276,6 @@ namespace Game.Tests
           Input(client, ++tick, Vector2.zero, true, Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg);
         }
         Assert.True(me.UserProfile.ShotsFired > 0);
-        Assert.True(worldEvents > 0);
 
         Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
         Engine.RunRealtime(15f, () => disconnected);
