@@ -296,5 +296,28 @@ namespace Game.Tests
       Assert.Same(Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised"), opened);
       Assert.False(manager.AdviseBeforeBattle());
     }
+
+    [Fact]
+    public void GoingToTheBackgroundSchedulesTheProfilesNotifications()
+    {
+      Launch(6, u => { u.Energy = 10; u.NextEnergy = DateTime.UtcNow.AddMinutes(5); });
+      Assert.False(App.UserProfile.IsEnergyFull);
+
+      Engine.SetApplicationPaused(true);
+
+      var schedule = ((SimpleJson.JsonArray)SimpleJson.SimpleJson.DeserializeObject(PlayerPrefs.GetString("BRIBEVEL.Notifications.Schedule", "[]")))
+        .Cast<SimpleJson.JsonObject>().ToDictionary(n => (string)n["analyticsId"], n => DateTime.Parse((string)n["fireUTCDate"], null, System.Globalization.DateTimeStyles.RoundtripKind));
+      DateTime full = App.UserProfile.FullRechargeEnergyTime;
+      Assert.Equal(full, schedule["FullEnergyAtFull"]);
+      Assert.Equal(full.AddHours(12), schedule["FullEnergyTwelveHoursAfter"]);
+      Assert.Equal(App.UserProfile.NextLeagueReset.AddHours(-4).AddDays(7), schedule["LeagueFourHoursForResetNextWeek"].ToUniversalTime());
+      Assert.Equal(DayOfWeek.Friday, schedule["LeagueFriday20h0"].DayOfWeek);
+      Assert.Equal(20, schedule["LeagueFriday20h0"].Hour);
+      Assert.True(schedule.ContainsKey("Retention30"));
+
+      // Back in the foreground the schedule is cancelled.
+      Engine.SetApplicationPaused(false);
+      Assert.Equal("[]", PlayerPrefs.GetString("BRIBEVEL.Notifications.Schedule", "[]"));
+    }
   }
 }
