@@ -79,6 +79,8 @@ namespace Host
                 }
             }
             SceneBuilder.FindType("App").Assembly.GetType("AnalyticsEventX").GetField("CurrentUser", statics).SetValue(null, null);
+            // The notifications module listens to the modules host once per process; its subscription was cleared above.
+            SceneBuilder.FindType("App").Assembly.GetType("BRIBEVEL.Modules.Notifications").GetField("_listening", statics).SetValue(null, false);
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

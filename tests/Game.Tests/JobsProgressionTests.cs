@@ -319,5 +319,52 @@ namespace Game.Tests
       Engine.SetApplicationPaused(false);
       Assert.Equal("[]", PlayerPrefs.GetString("BRIBEVEL.Notifications.Schedule", "[]"));
     }
+
+    [Fact]
+    public void CrossRewardWaitsTwoBattlesAndADebtShowsItsPopUpOnce()
+    {
+      Launch(6, u => u.SoftCurrency = -50);
+      File.WriteAllText(Path.Combine(Application.persistentDataPath, "crossreward"), string.Empty);
+      var notifications = Create<NotificationsController>();
+      var events = Create<GameEventsController>(c =>
+      {
+        Set(c, "_notificationsController", notifications);
+        var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
+        key.Translations = new System.Collections.Generic.List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>
+        {
+          new BRIBEVEL.Modules.LocalizationKey.LanguageValuePair { Language = "en", Text = "Cross reward!" }
+        };
+        Set(c, "_gameEvents", new System.Collections.Generic.List<GameEventsController.GameEvent>
+        {
+          new GameEventsController.GameEvent { gameEvent = GameEventsController.GameEvents.SniperCrossReward, key = key }
+        });
+      });
+      var manager = Create<CrossRewardManager>();
+      foreach (var component in new Component[] { notifications, events, manager }) UnityEngine.Object.DontDestroyOnLoad(component.gameObject);
+      Engine.RunRealtime(0.1f);
+
+      // The first menus load with a reward sets the target two battles ahead.
+      App.GotoMenus();
+      Assert.True(Until(() => PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.Equal(8, PlayerPrefs.GetInt("kCrossRewardBattleTarget"));
+      var stats = App.UserProfile.Stats;
+      stats.Battles += 2;
+      App.UserProfile.Stats = stats;
+      App.GotoMenus();
+      Assert.True(Until(() => !PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.Equal(1, PlayerPrefs.GetInt("CrossReward.Given"));
+      Assert.Contains(Get<System.Collections.IList>(notifications, "_notifications").Cast<object>(), n => (string)n.GetType().GetField("message").GetValue(n) == "Cross reward!");
+
+      // Soft currency below zero: the debt pop-up goes over the base screen once.
+      Assert.True(App.UserProfile.HasDebt);
+      var screens = Create<GameScreen.ScreenManager>();
+      screens.ShowScreen(Create<GameScreen.UIScreen>());
+      var popUp = Create<DebtPopUpWindow>();
+      var debt = Create<DebtController>(d => { Set(d, "_screenManager", screens); Set(d, "_debtPopup", popUp); });
+      debt.Check();
+      Assert.Equal(2, screens.Screens.Count());
+      debt.Check();
+      Assert.Equal(2, screens.Screens.Count());
+    }
   }
 }
