@@ -366,5 +366,29 @@ namespace Game.Tests
       debt.Check();
       Assert.Equal(2, screens.Screens.Count());
     }
+
+    [Fact]
+    public void RatingIsAskedAtABattleMilestoneAndFiveStarsOpenTheStorePage()
+    {
+      Launch(5);
+      var popUp = Create<RatingPopUpScreen>(r =>
+      {
+        Set(r, "_stars", Enumerable.Range(0, 5).Select(i => new GameObject("star", typeof(RectTransform)).AddComponent<Image>()).ToArray());
+        Keys(r);
+      });
+      var screens = Create<GameScreen.ScreenManager>(s => Set(s, "_ratingPopup", popUp));
+      screens.ShowScreen(Create<GameScreen.UIScreen>());
+
+      Assert.False(AppRater.AskForRating(4));
+      Assert.True(AppRater.AskForRating(5));
+      Assert.True(Until(() => screens.Screens.Count() == 2));
+      Assert.False(AppRater.ShouldAskForRating(5));
+      popUp.ChooseRating(5);
+      popUp.PressedOk();
+
+      Assert.True(Until(() => AppRater.AcceptedToRate));
+      Assert.Contains("market://details?id=com.example.battletanksbeta", Application.OpenedUrls);
+      Assert.False(AppRater.ShouldAskForRating(30));
+    }
   }
 }
