@@ -390,5 +390,34 @@ namespace Game.Tests
       Assert.Contains("market://details?id=com.example.battletanksbeta", Application.OpenedUrls);
       Assert.False(AppRater.ShouldAskForRating(30));
     }
+
+    [Fact]
+    public void EachRankReachedUnlocksItsGooglePlayAchievement()
+    {
+      Launch(6);
+      Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
+        "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Link\"}]}}", loader));
+      Assert.True(Until(() => GooglePlayGames.PlayGamesPlatform.Instance.localUser.authenticated));
+      var achievements = Create<Social.AchievementManager>(m => JsonUtility.FromJsonOverwrite(
+        "{\"_rankAchievements\":[{\"_unlockedRank\":\"Data/Ranks/Rank2\",\"_IdGooglePlay\":\"ach.rank2\"},{\"_unlockedRank\":\"Data/Ranks/Rank1\",\"_IdGooglePlay\":\"ach.rank1\"}]}", m));
+
+      // Hooked at the next sync (asked once the connecting overlay has closed), it reports the ranks
+      // already reached; a rank-up reports the new one.
+      Engine.RunRealtime(0.5f);
+      App.ResyncServer();
+      Assert.True(Until(() => Achieved().Contains("ach.rank1")));
+      Assert.DoesNotContain("ach.rank2", Achieved());
+      var stats = App.UserProfile.Stats;
+      stats.Score = 500;
+      App.UserProfile.Stats = stats;
+      Assert.Contains("ach.rank2", Achieved());
+    }
+
+    private static string[] Achieved()
+    {
+      string[] ids = null;
+      GooglePlayGames.PlayGamesPlatform.Instance.LoadAchievements(a => ids = a.Where(x => x.completed).Select(x => x.id).ToArray());
+      return ids;
+    }
   }
 }

@@ -1,5 +1,7 @@
-// Stand-in for Google Play Games for Unity (GooglePlayGames, GooglePlayGames.BasicApi): a local sign-in with a fixed test account; no games services.
+// Stand-in for Google Play Games for Unity (GooglePlayGames, GooglePlayGames.BasicApi): a local sign-in with a fixed test account; achievements kept in memory, no leaderboards.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SocialPlatforms;
 using GooglePlayGames.BasicApi;
@@ -120,6 +122,7 @@ namespace GooglePlayGames
     private static PlayGamesClientConfiguration _configuration;
 
     private readonly PlayGamesLocalUser _localUser;
+    private readonly Dictionary<string, PlayGamesAchievement> _achievements = new Dictionary<string, PlayGamesAchievement>();
 
     private PlayGamesPlatform()
     {
@@ -179,10 +182,27 @@ namespace GooglePlayGames
       callback(known ? new IUserProfile[] { _localUser } : new IUserProfile[0]);
     }
 
-    // No games services (achievements, leaderboards) behind the stand-in: reports fail and loads come back empty.
-    public void ReportProgress(string achievementID, double progress, Action<bool> callback) { callback(false); }
+    /// <summary>The signed-in player's progress is kept (it never goes down); signed out, the report fails.</summary>
+    public void ReportProgress(string achievementID, double progress, Action<bool> callback)
+    {
+      if (!_localUser.authenticated)
+      {
+        callback(false);
+        return;
+      }
+      PlayGamesAchievement achievement;
+      if (!_achievements.TryGetValue(achievementID, out achievement))
+      {
+        _achievements[achievementID] = achievement = new PlayGamesAchievement { id = achievementID };
+      }
+      achievement.percentCompleted = Math.Max(achievement.percentCompleted, Math.Min(progress, 100.0));
+      achievement.lastReportedDate = DateTime.UtcNow;
+      callback(true);
+    }
+
+    // No leaderboards behind the stand-in: reports fail and loads come back empty.
     public void LoadAchievementDescriptions(Action<IAchievementDescription[]> callback) { callback(new IAchievementDescription[0]); }
-    public void LoadAchievements(Action<IAchievement[]> callback) { callback(new IAchievement[0]); }
+    public void LoadAchievements(Action<IAchievement[]> callback) { callback(_localUser.authenticated ? _achievements.Values.ToArray<IAchievement>() : new IAchievement[0]); }
     public IAchievement CreateAchievement() { throw new NotSupportedException("No achievements in the stand-in"); }
     public void ReportScore(long score, string board, Action<bool> callback) { callback(false); }
     public void LoadScores(string leaderboardID, Action<IScore[]> callback) { callback(new IScore[0]); }
@@ -191,5 +211,16 @@ namespace GooglePlayGames
     public void ShowLeaderboardUI() { }
     public void LoadScores(ILeaderboard board, Action<bool> callback) { callback(false); }
     public bool GetLoading(ILeaderboard board) { return false; }
+  }
+
+  public class PlayGamesAchievement : IAchievement
+  {
+    public string id { get; set; }
+    public double percentCompleted { get; set; }
+    public bool completed { get { return percentCompleted >= 100.0; } }
+    public bool hidden { get { return false; } }
+    public DateTime lastReportedDate { get; internal set; }
+
+    public void ReportProgress(Action<bool> callback) { PlayGamesPlatform.Instance.ReportProgress(id, percentCompleted, callback); }
   }
 }
