@@ -296,5 +296,128 @@ namespace Game.Tests
       Assert.Same(Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised"), opened);
       Assert.False(manager.AdviseBeforeBattle());
     }
+
+    [Fact]
+    public void GoingToTheBackgroundSchedulesTheProfilesNotifications()
+    {
+      Launch(6, u => { u.Energy = 10; u.NextEnergy = DateTime.UtcNow.AddMinutes(5); });
+      Assert.False(App.UserProfile.IsEnergyFull);
+
+      Engine.SetApplicationPaused(true);
+
+      var schedule = ((SimpleJson.JsonArray)SimpleJson.SimpleJson.DeserializeObject(PlayerPrefs.GetString("BRIBEVEL.Notifications.Schedule", "[]")))
+        .Cast<SimpleJson.JsonObject>().ToDictionary(n => (string)n["analyticsId"], n => DateTime.Parse((string)n["fireUTCDate"], null, System.Globalization.DateTimeStyles.RoundtripKind));
+      DateTime full = App.UserProfile.FullRechargeEnergyTime;
+      Assert.Equal(full, schedule["FullEnergyAtFull"]);
+      Assert.Equal(full.AddHours(12), schedule["FullEnergyTwelveHoursAfter"]);
+      Assert.Equal(App.UserProfile.NextLeagueReset.AddHours(-4).AddDays(7), schedule["LeagueFourHoursForResetNextWeek"].ToUniversalTime());
+      Assert.Equal(DayOfWeek.Friday, schedule["LeagueFriday20h0"].DayOfWeek);
+      Assert.Equal(20, schedule["LeagueFriday20h0"].Hour);
+      Assert.True(schedule.ContainsKey("Retention30"));
+
+      // Back in the foreground the schedule is cancelled.
+      Engine.SetApplicationPaused(false);
+      Assert.Equal("[]", PlayerPrefs.GetString("BRIBEVEL.Notifications.Schedule", "[]"));
+    }
+
+    [Fact]
+    public void CrossRewardWaitsTwoBattlesAndADebtShowsItsPopUpOnce()
+    {
+      Launch(6, u => u.SoftCurrency = -50);
+      File.WriteAllText(Path.Combine(Application.persistentDataPath, "crossreward"), string.Empty);
+      var notifications = Create<NotificationsController>();
+      var events = Create<GameEventsController>(c =>
+      {
+        Set(c, "_notificationsController", notifications);
+        var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
+        key.Translations = new System.Collections.Generic.List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>
+        {
+          new BRIBEVEL.Modules.LocalizationKey.LanguageValuePair { Language = "en", Text = "Cross reward!" }
+        };
+        Set(c, "_gameEvents", new System.Collections.Generic.List<GameEventsController.GameEvent>
+        {
+          new GameEventsController.GameEvent { gameEvent = GameEventsController.GameEvents.SniperCrossReward, key = key }
+        });
+      });
+      var manager = Create<CrossRewardManager>();
+      foreach (var component in new Component[] { notifications, events, manager }) UnityEngine.Object.DontDestroyOnLoad(component.gameObject);
+      Engine.RunRealtime(0.1f);
+
+      // The first menus load with a reward sets the target two battles ahead.
+      App.GotoMenus();
+      Assert.True(Until(() => PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.Equal(8, PlayerPrefs.GetInt("kCrossRewardBattleTarget"));
+      var stats = App.UserProfile.Stats;
+      stats.Battles += 2;
+      App.UserProfile.Stats = stats;
+      App.GotoMenus();
+      Assert.True(Until(() => !PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.Equal(1, PlayerPrefs.GetInt("CrossReward.Given"));
+      Assert.Contains(Get<System.Collections.IList>(notifications, "_notifications").Cast<object>(), n => (string)n.GetType().GetField("message").GetValue(n) == "Cross reward!");
+
+      // Soft currency below zero: the debt pop-up goes over the base screen once.
+      Assert.True(App.UserProfile.HasDebt);
+      var screens = Create<GameScreen.ScreenManager>();
+      screens.ShowScreen(Create<GameScreen.UIScreen>());
+      var popUp = Create<DebtPopUpWindow>();
+      var debt = Create<DebtController>(d => { Set(d, "_screenManager", screens); Set(d, "_debtPopup", popUp); });
+      debt.Check();
+      Assert.Equal(2, screens.Screens.Count());
+      debt.Check();
+      Assert.Equal(2, screens.Screens.Count());
+    }
+
+    [Fact]
+    public void RatingIsAskedAtABattleMilestoneAndFiveStarsOpenTheStorePage()
+    {
+      Launch(5);
+      var popUp = Create<RatingPopUpScreen>(r =>
+      {
+        Set(r, "_stars", Enumerable.Range(0, 5).Select(i => new GameObject("star", typeof(RectTransform)).AddComponent<Image>()).ToArray());
+        Keys(r);
+      });
+      var screens = Create<GameScreen.ScreenManager>(s => Set(s, "_ratingPopup", popUp));
+      screens.ShowScreen(Create<GameScreen.UIScreen>());
+
+      Assert.False(AppRater.AskForRating(4));
+      Assert.True(AppRater.AskForRating(5));
+      Assert.True(Until(() => screens.Screens.Count() == 2));
+      Assert.False(AppRater.ShouldAskForRating(5));
+      popUp.ChooseRating(5);
+      popUp.PressedOk();
+
+      Assert.True(Until(() => AppRater.AcceptedToRate));
+      Assert.Contains("market://details?id=com.example.battletanksbeta", Application.OpenedUrls);
+      Assert.False(AppRater.ShouldAskForRating(30));
+    }
+
+    [Fact]
+    public void EachRankReachedUnlocksItsGooglePlayAchievement()
+    {
+      Launch(6);
+      Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
+        "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Link\"}]}}", loader));
+      Assert.True(Until(() => GooglePlayGames.PlayGamesPlatform.Instance.localUser.authenticated));
+      var achievements = Create<Social.AchievementManager>(m => JsonUtility.FromJsonOverwrite(
+        "{\"_rankAchievements\":[{\"_unlockedRank\":\"Data/Ranks/Rank2\",\"_IdGooglePlay\":\"ach.rank2\"},{\"_unlockedRank\":\"Data/Ranks/Rank1\",\"_IdGooglePlay\":\"ach.rank1\"}]}", m));
+
+      // Hooked at the next sync (asked once the connecting overlay has closed), it reports the ranks
+      // already reached; a rank-up reports the new one.
+      Engine.RunRealtime(0.5f);
+      App.ResyncServer();
+      Assert.True(Until(() => Achieved().Contains("ach.rank1")));
+      Assert.DoesNotContain("ach.rank2", Achieved());
+      var stats = App.UserProfile.Stats;
+      stats.Score = 500;
+      App.UserProfile.Stats = stats;
+      Assert.Contains("ach.rank2", Achieved());
+    }
+
+    private static string[] Achieved()
+    {
+      string[] ids = null;
+      GooglePlayGames.PlayGamesPlatform.Instance.LoadAchievements(a => ids = a.Where(x => x.completed).Select(x => x.id).ToArray());
+      return ids;
+    }
   }
 }
