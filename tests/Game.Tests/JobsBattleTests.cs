@@ -247,6 +247,8 @@ namespace Game.Tests
         });
         client.RegisterHandler(TankNetworkManager.BattleFinished, msg => finalScore = msg.ReadMessage<GameStatus.FinalScore>());
         client.RegisterHandler(MsgType.Disconnect, msg => disconnected = true);
+        var kills = new List<KillEvent>();
+        client.RegisterHandler(TankNetworkManager.ServerKilled, msg => kills.Add(msg.ReadMessage<KillEvent>()));
         client.Connect("127.0.0.1", roomPort);
         Engine.RunRealtime(20f, () => reply != null);
         Assert.NotNull(reply);
@@ -266,16 +268,39 @@ namespace Game.Tests
           Input(client, tick + 1, new Vector2(0, 1), false, 0f);
         Assert.True((me.transform.position - start).magnitude > 1f);
 
-        // Bots fill the match (and fire); the player aims at the nearest enemy and fires: its shots reach the client as world events.
+        // Bots fill the match (and fire); the player aims at the nearest enemy and fires once aimed until it kills one (to
+        // keep the test short, the enemy is left one point from death when the gun is loaded and aimed; a killed player
+        // asks for an instant respawn): its shots and hits reach the client as world events, the kill as ServerKilled.
         Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
-        while (!worldEvents.Any(e => e.whoId == me.UserId) && tick < 200)
+        while (!kills.Any(k => k.whoId == me.UserId) && tick < 400)
         {
-          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
-            .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).First().TankController;
+          if (!me.IsAlive)
+            client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
+          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
+            .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).Select(c => c.TankController).FirstOrDefault();
+          if (target == null)
+          {
+            Engine.RunRealtime(0.05f);
+            continue;
+          }
           var toTarget = target.transform.position - me.transform.position;
-          Input(client, ++tick, Vector2.zero, true, Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg);
+          bool aimed = Vector3.Angle(me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
+          if (aimed && me.CanFire && target.Energy > 1)
+            target.ApplyDamage(target.Energy - 1, me);
+          Input(client, ++tick, Vector2.zero, aimed, Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg);
         }
-        Assert.True(me.UserProfile.ShotsFired > 0);
+        var kill = kills.First(k => k.whoId == me.UserId);
+        Engine.RunRealtime(1f, () => worldEvents.Any(e => e.eventType == TankNetworkManager.WorldEventType_TankHit && e.whoId == me.UserId && e.targetId == kill.targetId));
+        Assert.Contains(worldEvents, e => e.eventType == TankNetworkManager.WorldEventType_TankHit && e.whoId == me.UserId && e.targetId == kill.targetId);
+        Assert.True(me.UserProfile.Kills >= 1);
+
+        // Killed, the player asks for an instant respawn (1430): back long before the respawn time.
+        var bot = App.NetworkManager.SpawnedOnServer.Values.First(c => c.IsBot && c.isValid).TankController;
+        App.NetworkManager.PowerUpHit(bot, me, 1000f, 0);
+        Assert.False(me.IsAlive);
+        client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
+        Engine.RunRealtime(App.NetworkManager.RespawnTimeSeconds / 4, () => me.IsAlive);
+        Assert.True(me.IsAlive);
 
         Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
         Engine.RunRealtime(15f, () => disconnected);
