@@ -172,8 +172,15 @@ namespace Game.Tests
       var request = ServerClan(OtherUser(), "By Request", 1);
       var inviting = ServerClan(OtherUser(), "Inviters", 1);
 
-      Assert.Equal(request.Id, Wait(App.SearchClans("request")).clans.Single().clanId.ToString());
-      Assert.Equal(3, Wait(App.GetSuggestedClans(0, 10)).clans.Count);
+      // The profile window's clan search: suggestions on opening, then a search by name.
+      var profile = Create<LocalUserProfileWindow>();
+      profile.ShowSearchLeagionWindow();
+      Func<List<ClanItem.ClanInfo>> listed = () => Field<List<ClanItem.ClanInfo>>(profile, "_searchedClanInfos");
+      Assert.True(Until(() => listed().Count == 3));
+      Field<UnityEngine.UI.InputField>(profile, "_searchClanInputField").text = "request";
+      profile.SearchClan();
+      Assert.True(Until(() => listed().Count == 1));
+      Assert.Equal(request.Id, listed()[0].publicId.ToString());
 
       // Applying to a clan by request leaves a pending application; an invite arrives by clan.update.
       var legion = Create<LegionWindow>();
@@ -197,7 +204,6 @@ namespace Game.Tests
       Assert.Equal("Open Door", App.UserProfile.PlayerClan.Clan.name);
       Assert.Equal(2, open.Members.Count);
 
-      var profile = Create<LocalUserProfileWindow>();
       profile.ConfirmLeaveClan();
       Assert.True(Until(() => App.UserProfile.PlayerClan.Clan == null));
       Assert.Null(_user.ClanId);
@@ -281,8 +287,14 @@ namespace Game.Tests
       controller.CheckClanWarRewards();
       Assert.True(Until(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
       Assert.Equal(3, App.ClanWarRewards.chests.Count);
-      Assert.Equal(3, Wait(App.ClaimClanWarRewards()).rewards.Count);
+      // The results pop-up's claim button hands the rewards to the claim pop-up.
+      var screens = Create<GameScreen.ScreenManager>();
+      var results = Create<ClanWarResultsPopUp>(popUp => typeof(ClanWarResultsPopUp).GetField("_chests", BindingFlags.Instance | BindingFlags.NonPublic)
+        .SetValue(popUp, Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>()).ToArray()));
+      results.ClaimRewards();
+      Assert.True(Until(() => App.ClanWarRewards == null));
       Assert.Contains(_user.Id, war.RewardsClaimed);
+      Assert.Equal(3, Field<List<HandlerResponses.ChestRewards>>(screens.ClanWarClaimRewardPopUp, "_chestRewards").Count);
 
       var history = Wait(App.GetLastClanWarsResults(id)).clanWarBattles.Single();
       Assert.Equal(3000, history.clanScore);
@@ -314,16 +326,24 @@ namespace Game.Tests
       foreach (var p in rivals.Concat(new[] { _server.State.Users[opponent.OwnerId] })) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, opponent.Id));
       SimpleJson.JsonObject start = null;
       Action<SimpleJson.JsonObject> started = json => start = json;
+      var countdown = new List<int>();
+      Action<int> tick = seconds => countdown.Add(seconds);
       App.SyncBattleStart += started;
+      App.SyncBattleStartInSeconds += tick;
       try
       {
+        Create<StartBattleController>();
         Create<LevelSelectController>().JoinLobby();
         Assert.True(Until(() => start != null));
+        Assert.True(Until(() => countdown.Contains(1)));
       }
       finally
       {
         App.SyncBattleStart -= started;
+        App.SyncBattleStartInSeconds -= tick;
       }
+      // The 5-s countdown before joining the room (placeholder windows may hold further StartBattleControllers).
+      Assert.Equal(new[] { 5, 4, 3, 2, 1 }, countdown.Distinct());
       var room = ExtensionMethods.DeserializeObject<StartBattleController.StartSyncBattlejson>(start["action"]).room;
       Assert.Equal("127.0.0.1", room.host);
       Assert.Equal(7777, room.port);
