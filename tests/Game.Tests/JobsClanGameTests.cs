@@ -48,7 +48,13 @@ namespace Game.Tests
 
     private static bool Until(Func<bool> condition)
     {
-      return Engine.RunUntil(condition, 120f);
+      // Simulated frames, a millisecond apart, so that the in-process server's socket replies can arrive.
+      for (int frame = 0; frame < 3600 && !condition(); frame++)
+      {
+        Engine.Step(1f / 30f);
+        System.Threading.Thread.Sleep(1);
+      }
+      return condition();
     }
 
     private static readonly FieldInfo RemoteConfigValues = typeof(BRIBEVEL.Modules.RemoteConfig).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic);
