@@ -226,7 +226,7 @@ namespace Game.Tests
         BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
         var player = server.State.CreateUser();
         var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = server.GateUrl, RoomServerPort = roomPort }, null);
-        Assert.True(Engine.RunUntil(() => { milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
 
         var client = new NetworkClient();
         MessageBase reply = null;

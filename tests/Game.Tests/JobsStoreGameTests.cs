@@ -40,7 +40,7 @@ namespace Game.Tests
       User.Tanks[User.ActiveTankId]["muzzle"] = 1;
       BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
       Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = Server.GateUrl }, null);
-      Assert.True(Engine.RunUntil(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
+      Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
     }
 
     public void Dispose()
@@ -85,7 +85,8 @@ namespace Game.Tests
 
     internal static void Run(Func<bool> condition)
     {
-      Assert.True(Engine.RunUntil(condition, 30f));
+      // A millisecond of real time a frame lets the in-process server's socket replies arrive.
+      Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return condition(); }, 30f));
     }
 
     private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";
