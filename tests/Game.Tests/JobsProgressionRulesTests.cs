@@ -79,5 +79,29 @@ namespace Game.Tests
       Assert.False(new AdviseGraph(open.Edges[0]).Advise(out wrapper));
       Assert.Equal(AdviseType.None, wrapper.Type);
     }
+
+    [Fact]
+    public void BundlesComeFromTheBaseUrlWithOneSlashOrFromTheStreamingFolder()
+    {
+      const System.Reflection.BindingFlags instance = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+      var go = new GameObject("AssetManager");
+      go.SetActive(false);
+      var manager = go.AddComponent<AssetSystem.AssetManager>();
+      var path = typeof(AssetSystem.AssetManager).GetMethod("GetAssetBundlePath", instance);
+      var baseUrl = typeof(AssetSystem.AssetManager).GetField("_productionBaseUrl", instance);
+      try
+      {
+        foreach (string url in new[] { "http://127.0.0.1:7600/bundles", "http://127.0.0.1:7600/bundles/" })
+        {
+          baseUrl.SetValue(manager, url);
+          Assert.Equal("http://127.0.0.1:7600/bundles/tanks_scout", path.Invoke(manager, new object[] { false, "tanks_scout" }));
+        }
+        Assert.Equal(System.IO.Path.Combine(Application.streamingAssetsPath, "AssetBundles", "tanks_scout"), path.Invoke(manager, new object[] { true, "tanks_scout" }));
+      }
+      finally
+      {
+        Object.DestroyImmediate(go);
+      }
+    }
   }
 }
