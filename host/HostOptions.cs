@@ -9,6 +9,7 @@ namespace Host
         public const int DefaultGatePort = 7600;
 
         public string GateUrl = "http://127.0.0.1:" + DefaultGatePort;
+        public string AssetUrl;
         public string DataFolder = Path.Combine(Environment.CurrentDirectory, "data");
         public float TimeLimitSeconds;
         public int RoomServerPort;
@@ -18,8 +19,9 @@ namespace Host
         {
             get
             {
-                return "usage: Host [--gate URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT] [--resync]\n" +
-                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --data (PlayerPrefs and keychain) to ./data.\n" +
+                return "usage: Host [--gate URL] [--asset-url URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT] [--resync]\n" +
+                       "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --asset-url (where asset bundles are downloaded from) to the gate's /bundles/;\n" +
+                       "--data (PlayerPrefs and keychain) to ./data.\n" +
                        "--resync runs App's \"Resync With Server\" at start, as from the editor: with no stored user, one is created and stored.";
             }
         }
@@ -42,6 +44,7 @@ namespace Host
                 switch (args[i++])
                 {
                     case "--gate": options.GateUrl = value; break;
+                    case "--asset-url": options.AssetUrl = value; break;
                     case "--data": options.DataFolder = Path.GetFullPath(value); break;
                     case "--time-limit": options.TimeLimitSeconds = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
                     case "--room-server": options.RoomServerPort = int.Parse(value); break;

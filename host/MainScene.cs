@@ -29,6 +29,7 @@ namespace Host
             var settings = new Dictionary<string, string>
             {
                 { "MetagameHandlerClient", "{\"_productionGateUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.GateUrl) + "}" },
+                { "AssetManager", "{\"_productionBaseUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.AssetUrl ?? options.GateUrl.TrimEnd('/') + "/bundles/") + "}" },
             };
             if (options.RoomServerPort > 0)
             {

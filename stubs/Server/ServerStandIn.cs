@@ -125,9 +125,13 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token.</summary>
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
+            if (request.Path.StartsWith(Bundles.Prefix))
+            {
+                return Bundles.Serve(request);
+            }
             if (request.Path != "/")
             {
                 return HttpResponse.NotFound();
