@@ -217,7 +217,8 @@ namespace UnityEngine.Networking
       uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
       if (downloadHandler != null)
       {
-        string handlerError = downloadHandler.Receive(data);
+        // A bundle handler reads nothing from an error reply (the body is the server's error page).
+        string handlerError = downloadHandler.Receive(httpError != null && downloadHandler is DownloadHandlerAssetBundle ? null : data);
         if (handlerError != null && error == null) error = handlerError;
       }
       isDone = true;
