@@ -74,7 +74,6 @@ namespace Server
             new ProfileHandler(State).Register(_pomelo);
             new ClanMissionHandler(State).Register(_pomelo);
             new EventsHandler(State, Path.Combine(AppContext.BaseDirectory, "events.json")).Register(_pomelo);
-            new LeagueHandler(State).Register(_pomelo);
             new TournamentHandler(State, _options).Register(_pomelo);
             Purchases = new PurchaseHandler(State);
             Purchases.Register(_pomelo);

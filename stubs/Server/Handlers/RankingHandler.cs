@@ -26,6 +26,7 @@ namespace Server.Handlers
             pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInWeeklyRanking", (s, b) => Page(b, Weekly(Json.Int(b, "week"))));
             pomelo.Register(MetagamePrefix + "getUsersBetweenPositionsInGlobalRanking", (s, b) => Page(b, Global()));
             pomelo.Register(UserPrefix + "getUserPositionAndScoreInLeagueRanking", (s, b) => Position(b, League(Json.Str(b, "leagueId"))));
+            pomelo.Register(UserPrefix + "getUserPositionAndScoreInWeeklyRanking", (s, b) => Position(b, Weekly(Json.Int(b, "week") ?? _state.RequirePublicUser(b, "userId").LeagueWeek)));
             pomelo.Register(UserPrefix + "getUserPositionAndScoreInGlobalRanking", (s, b) => Position(b, Global()));
             pomelo.Register(MetagamePrefix + "getUsersBasicInfoForRankings", GetUsersBasicInfoForRankings);
         }
