@@ -20,12 +20,8 @@ namespace Game.Tests
 
     public void Dispose()
     {
+      // The next launch's MainScene.Build clears what this launch leaves in the game's statics.
       Engine.Reset();
-      // A process launches the game once: the analytics' user and App's static events of this launch
-      // would outlive it into the next test's.
-      const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
-      typeof(AnalyticsEventX).GetField("CurrentUser", statics).SetValue(null, null);
-      foreach (var field in typeof(App).GetFields(statics).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType))) field.SetValue(null, null);
       if (_server != null) _server.Stop();
       Directory.Delete(_folder, true);
     }
