@@ -35,6 +35,9 @@ namespace Host
             {
                 settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
             }
+            // The store app reports paid purchases to the game's server at its gate.
+            _assemblies[2].GetType("BRIBEVEL.Modules.IAPModule.AndroidBillingBinding").GetField("PurchaseNotificationUrl")
+                .SetValue(null, options.GateUrl.TrimEnd('/') + "/store/purchases");
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();

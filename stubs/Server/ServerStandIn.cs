@@ -20,6 +20,7 @@ namespace Server
         readonly ServerOptions _options;
         PomeloServer _pomelo;
         MiniHttpServer _gate;
+        StoreHandler _store;
         MiniHttpServer _http;
         ChatBroker _chat;
         Captcha _captcha;
@@ -65,7 +66,7 @@ namespace Server
             new RankingHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
-            var store = new StoreHandler(State);
+            var store = _store = new StoreHandler(State);
             store.Register(_pomelo);
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
@@ -124,12 +125,21 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles.</summary>
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and takes
+        /// the store app's purchase notices.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
             if (request.Path.StartsWith(Bundles.Prefix))
             {
                 return Bundles.Serve(request);
+            }
+            if (request.Path == "/store/purchases")
+            {
+                string userId, sku, orderId;
+                request.Query.TryGetValue("userId", out userId);
+                request.Query.TryGetValue("sku", out sku);
+                request.Query.TryGetValue("orderId", out orderId);
+                return _store.PurchasePaid(userId, sku, orderId) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
             }
             if (request.Path != "/")
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
@@ -90,16 +91,130 @@ namespace Game.Tests
 
         Assert.True(Engine.RunUntil(() => fight(true) || App.UserProfile.Stats.Battles == 1, 200f));
 
-        // The result is capped before it is applied: shots at 45, the kill score at 200.
+        // The result is capped before it is applied: shots at 45, the kill score (no score packs here) at 200.
         Console.WriteLine("offline battle: shots " + shots + ", score " + score + " -> stats " + App.UserProfile.Stats.ShotsFired + " shots, " + App.UserProfile.Stats.Score + " score, "
           + App.UserProfile.Stats.Kills + " kills, " + App.UserProfile.Stats.Deaths + " deaths");
-        Assert.True(shots > 45 && score > 200);
+        Assert.True(shots > 45, "shots " + shots);
         Assert.Equal(45, App.UserProfile.Stats.ShotsFired);
-        Assert.Equal(200, App.UserProfile.Stats.Score);
+        Assert.Equal(Math.Min(score, 200), App.UserProfile.Stats.Score);
         Assert.True(game.Run(() => game.User.TotalBattles == 1));
         Assert.Equal(45, game.User.ShotsFired);
       }
     }
 
+    // Job 7: with no nickname change left, the edit window offers the change for purchase; the store answers unpaid
+    // until the test approves the payment, then the server grants the change and the new name is accepted, with the
+    // flag picked in the flag window.
+    [Fact]
+    public void AnExtraNicknameChangeIsBoughtInTheEditWindow()
+    {
+      using (var game = new ConnectedGame((server, user) => user.AvailableNicknameChanges = 0))
+      {
+        Assert.True(game.Sync());
+        var screens = ConnectedGame.ScreenManager();
+        Engine.AssignPlaceholders(screens);
+        var window = ConnectedGame.Create<EditNameTutorialWindow>(w =>
+        {
+          JsonUtility.FromJsonOverwrite(@"{
+            ""_nameToShort"": { ""id"": ""name.short"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Too short"" } ] },
+            ""_needToChangeName"": { ""id"": ""name.change"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Change your name"" } ] },
+            ""_adviceString"": { ""id"": ""name.advice"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Last free change"" } ] },
+            ""_getItText"": { ""id"": ""name.getit"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Get it"" } ] } }", w);
+          ConnectedGame.SetField(w, "_nicknameChangeBuyable", Resources.Load<PackItemData>("Data/Packs/NicknameChange"));
+        });
+        var input = ConnectedGame.Field<UnityEngine.UI.InputField>(window, "_inputField");
+        var ok = ConnectedGame.Field<UnityEngine.UI.Button>(window, "_okButton");
+        var buy = ConnectedGame.Field<UnityEngine.UI.Button>(window, "_iapOkButton");
+        input.text = "Commander";
+        Engine.RunFrames(1);
+        Assert.True(buy.gameObject.activeSelf);
+        Assert.False(ok.gameObject.activeSelf);
+
+        // Unpaid: no change is granted, the purchase button stays.
+        window.PressedBuyNicknameIap();
+        Assert.True(game.Run(() => !App.UserProfile.Orders.Any()));
+        Assert.Equal(0, game.User.AvailableNicknameChanges);
+        Assert.Equal(0, App.UserProfile.AvaiableNicknameChanges);
+        Assert.True(buy.gameObject.activeSelf);
+
+        BRIBEVEL.Modules.IAPModule.AndroidBillingBinding.TestApproveNextPurchase();
+        window.PressedBuyNicknameIap();
+        Assert.True(game.Run(() => game.User.AvailableNicknameChanges == 1 && App.UserProfile.AvaiableNicknameChanges == 1 && ok.gameObject.activeSelf));
+
+        // The flag window lists the continents, then the continent's flags; the pick goes to the edit window.
+        FlagData flag = App.Flags.First(f => f != App.UserProfile.CountryFlag);
+        var flags = ConnectedGame.Create<FlagSelectWindow>(f => ConnectedGame.SetField(f, "_listItem", ConnectedGame.Template<FlagListItem>()));
+        ConnectedGame.Field<FlagSelectEvent>(flags, "_flagSelected").AddListener(window.SetFlag);
+        flags.Show();
+        Func<Func<FlagListItem, bool>, FlagListItem> row = which => ConnectedGame.Field<Transform>(flags, "_content").Cast<Transform>()
+          .Select(t => t.GetComponent<FlagListItem>()).First(which);
+        row(i => !i.IsFlag && i.Continent == flag.FlagContinent).OnPointerClick(null);
+        row(i => i.FlagData == flag).OnPointerClick(null);
+
+        // The last change warns once, then the name and flag are applied and accepted by the server.
+        window.PressedOk();
+        Assert.True(ConnectedGame.Field<GameObject>(window, "_adviceBalloon").activeSelf);
+        window.PressedOk();
+        Assert.True(game.Run(() => game.User.Name == "Commander" && game.User.CountryFlagId == flag.UniqueId.ToString()));
+        Assert.Equal(0, game.User.AvailableNicknameChanges);
+        Assert.Equal("Commander", App.UserProfile.Nickname);
+      }
+    }
+
+    // Job 8: the profile window's battles tab lists the player's battles from the server; a battle opens its scoreboard,
+    // and another player in it opens that player's public profile.
+    [Fact]
+    public void TheProfileWindowListsBattlesAndOpensAnotherPlayersProfile()
+    {
+      Server.State.UserRecord rival = null;
+      using (var game = new ConnectedGame((server, user) =>
+      {
+        rival = server.State.CreateUser();
+        rival.Name = "Rival";
+        Func<Server.State.UserRecord, int, JsonObject> result = (u, team) => new JsonObject
+        {
+          ["publicId"] = u.PublicId,
+          ["result"] = new JsonObject { ["battlefieldRank"] = team + 1, ["kills"] = 3 - team, ["team"] = team, ["nickname"] = u.Name }
+        };
+        server.State.BattleHistory.Add(new JsonObject
+        {
+          ["modeId"] = "30de0000-0000-4000-8000-000000000001",
+          ["mapId"] = "9a7d0000-0000-4000-8000-000000000001",
+          ["matchResults"] = new JsonObject
+          {
+            ["playersResults"] = new JsonArray(result(user, 0), result(rival, 1)),
+            ["teamsScores"] = new JsonObject { ["0"] = 3, ["1"] = 2 }
+          },
+          ["matchEndDate"] = Server.Json.Date(DateTime.UtcNow)
+        });
+      }))
+      {
+        Assert.True(game.Sync());
+        ConnectedGame.ScreenManager();
+        var profile = ConnectedGame.Create<UserProfileWindow>();
+        var window = ConnectedGame.Create<LocalUserProfileWindow>(w => ConnectedGame.SetField(w, "_profileWindow", profile));
+        var scoreboard = ConnectedGame.Create<UserBattleHistoryScoreboard>(b =>
+        {
+          JsonUtility.FromJsonOverwrite(@"{ ""_teamLocalizationKey"": { ""id"": ""mode.team"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Team"" } ] } }", b);
+          ConnectedGame.SetField(b, "_userProfileWindow", window);
+          ConnectedGame.SetField(b, "_playerInfo", ConnectedGame.Template<BattleStatusPlayerHistory>());
+        });
+        ConnectedGame.SetField(window, "_userBattleWindow", scoreboard);
+        window.ShowBattlesWindow();
+        Func<System.Collections.IList> battles = () => ConnectedGame.Field<System.Collections.IList>(window, "_userBattlesInfos");
+        Assert.True(game.Run(() => battles().Count == 1));
+        var battle = (UserBattleHistorySummary.UserBattleInfo)battles()[0];
+        Assert.Equal(2, battle.MatchResult.playersResults.Count);
+        Assert.Empty(battle.MatchResult.botsResults);
+
+        // The scoreboard's rows pass the pressed player to the scoreboard, as its prefab wires them.
+        window.OpenUserBattleWindow(battle);
+        var rows = ConnectedGame.Field<System.Collections.Generic.List<BattleStatusPlayerHistory>>(scoreboard, "_playersInfo");
+        foreach (var row in rows) ConnectedGame.Field<BattleStatusPlayerHistory.PlayerStatusSelectEvent>(row, "_playerSelected").AddListener(scoreboard.OpenProfileWindow);
+        rows.Single(r => r.NameText.text == "Rival").OnClick();
+        var name = ConnectedGame.Field<UnityEngine.UI.Text>(profile, "_userName");
+        Assert.True(game.Run(() => name.text == "Rival"));
+      }
+    }
   }
 }

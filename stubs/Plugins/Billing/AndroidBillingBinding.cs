@@ -55,6 +55,10 @@ namespace BRIBEVEL.Modules.IAPModule
     public static event Action<string, bool> OnConsumeFinished;
     public static event Action<SubscriptionInfo> OnSubscriptionUpdated;
 
+    /// <summary>Where the store tells the game's server that a product was paid, as its console is set up (the
+    /// host sets it); unset, no one is told.</summary>
+    public static string PurchaseNotificationUrl;
+
     private static string _playerId;
     private static Dictionary<string, object> _payload;
 
@@ -138,6 +142,24 @@ namespace BRIBEVEL.Modules.IAPModule
 
     public static void MarkAsPayingUser() { _payingUser = true; }
 
+    /// <summary>Sends the paid product, its order id and the payload's user id to the game's server, as the store
+    /// does on its own, apart from the game; the outcome is logged.</summary>
+    private static void NotifyServer(PurchaseInfo info)
+    {
+      if (string.IsNullOrEmpty(PurchaseNotificationUrl)) return;
+      object userId = null;
+      if (_payload != null) _payload.TryGetValue("userId", out userId);
+      string url = PurchaseNotificationUrl + "?sku=" + Uri.EscapeDataString(info.Sku) + "&orderId=" + Uri.EscapeDataString(info.OrderId) +
+        "&userId=" + Uri.EscapeDataString(userId as string ?? string.Empty);
+      var http = new System.Net.Http.HttpClient();
+      http.GetAsync(url).ContinueWith(t =>
+      {
+        string outcome = t.IsFaulted ? t.Exception.GetBaseException().Message : ((int)t.Result.StatusCode).ToString();
+        http.Dispose();
+        Engine.Post(() => Debug.Log("AndroidBillingBinding: the game server was told of the purchase of " + info.Sku + ": " + outcome));
+      });
+    }
+
     private static void Purchase(string sku, string placement, bool subscription)
     {
       bool approved = _approveNextPurchase;
@@ -159,6 +181,7 @@ namespace BRIBEVEL.Modules.IAPModule
         info.OrderId = "GPA." + Guid.NewGuid().ToString("N");
         info.PurchaseTime = DateTime.UtcNow;
         _purchases[sku] = info;
+        NotifyServer(info);
       }
       Debug.Log("AndroidBillingBinding: purchase of " + sku + " (" + placement + ", player " + _playerId + ", " +
         (_payload == null ? 0 : _payload.Count) + " payload values): " + result);

@@ -1,5 +1,6 @@
 // Stand-in for the metagame's storeHandler: orders priced from the catalogue (buyItem), delivery and
-// skip cost (claimItem), VIP login points; plus the user routes that move currency (watchedAd).
+// skip cost (claimItem), VIP login points; plus the user routes that move currency (watchedAd) and the
+// store app's notice of a paid purchase.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,7 @@ namespace Server.Handlers
     {
         const string Prefix = "metagame.storeHandler.";
         readonly GameState _state;
+        readonly HashSet<string> _paidOrders = new HashSet<string>();
 
         public StoreHandler(GameState state)
         {
@@ -243,6 +245,35 @@ namespace Server.Handlers
                     return OpenPack(user, Pack(order.ItemId), now);
             }
             return null;
+        }
+
+        /// <summary>The store app's notice that a product was paid (its order id, and the user id the game put in the
+        /// purchase payload): the catalogue pack sold for that product is opened for the user, once per order. The
+        /// first paid pack makes the user a paying one: the paying energy cap, filled, and the first purchase bonus.</summary>
+        public bool PurchasePaid(string userId, string sku, string orderId)
+        {
+            UserRecord user;
+            var pack = _state.Catalogue.Packs.Select(p => p.Value).FirstOrDefault(p => (Catalogue.ReadPrice(p) ?? new Price()).Iap == sku);
+            if (pack == null || string.IsNullOrEmpty(orderId) || userId == null || !_state.Users.TryGetValue(userId, out user))
+            {
+                return false;
+            }
+            if (_paidOrders.Add(orderId))
+            {
+                if (!user.Paying)
+                {
+                    var game = _state.Catalogue.Game;
+                    var bonus = game["firstIapBonus"];
+                    string pattern = ((string)bonus["pattern"]).ToLowerInvariant();
+                    user.Paying = true;
+                    user.MaxEnergy = Catalogue.Int(game["maxEnergy"], "payingPlayer", user.MaxEnergy);
+                    user.Energy = Math.Max(user.Energy, user.MaxEnergy);
+                    user.HardCurrency += Catalogue.Int(bonus, "hardCurrency");
+                    AddCustom(user.Patterns, pattern, Catalogue.Get(_state.Catalogue.Patterns, pattern), _state.Now);
+                }
+                OpenPack(user, pack, _state.Now);
+            }
+            return true;
         }
 
         /// <summary>A catalogue pack, or the pack of a remote offer.</summary>
