@@ -35,6 +35,8 @@ namespace Host
             {
                 settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
             }
+            // The remote config's live values come from the gate's /remoteconfig.
+            BRIBEVEL.Modules.RemoteConfig.ServerUrl = options.GateUrl.TrimEnd('/') + "/remoteconfig";
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();

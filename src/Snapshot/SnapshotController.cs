@@ -47,7 +47,7 @@ public class SnapshotController : MonoBehaviour {
     IEnumerator LoadStageRoutine() {
         bool spawnTank = true;
 
-        // The tank is loaded before the menu switch and spawn.
+        // The tank is loaded before the spawn.
         var tankLoadTask = LoadTank(App.UserProfile.EquippedTank);
         yield return tankLoadTask;
 
@@ -55,7 +55,6 @@ public class SnapshotController : MonoBehaviour {
         if (tankLoadTask.Result) {
             _loadedTankAsset = tankLoadTask.Result;
         }
-        App.GotoMenus(App.MenusScreen.Garage, false);
 
         if (spawnTank) {
             // The stage spawn uses the origin at full scale, unlike the AR spawn.

@@ -27,6 +27,7 @@ namespace Server
         public GameState State { get; private set; }
         public PurchaseHandler Purchases { get; private set; }
         public PomeloServer Pomelo { get { return _pomelo; } }
+        public RemoteConfig RemoteConfig { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -46,6 +47,7 @@ namespace Server
             string path = _options.MetadataPath ?? Path.Combine(AppContext.BaseDirectory, "metadata.json");
             State = new GameState(Catalogue.Load(path));
             _captcha = new Captcha(State.Random);
+            RemoteConfig = new RemoteConfig(Path.Combine(AppContext.BaseDirectory, "remoteconfig.json"));
             var address = IPAddress.Parse(_options.Host);
 
             _pomelo = new PomeloServer(_lock) { HeartbeatSeconds = _options.HeartbeatSeconds };
@@ -124,12 +126,16 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles.</summary>
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and the remote config.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
             if (request.Path.StartsWith(Bundles.Prefix))
             {
                 return Bundles.Serve(request);
+            }
+            if (request.Path == RemoteConfig.Path)
+            {
+                return RemoteConfig.Serve();
             }
             if (request.Path != "/")
             {

@@ -107,7 +107,61 @@ namespace UnityEngine
       return true;
     }
 
-    public byte[] EncodeToPNG() { return new byte[0]; }
+    /// <summary>The pixels as an 8-bit RGBA PNG, rows top first (Unity's rows start at the bottom).</summary>
+    public byte[] EncodeToPNG()
+    {
+      var raw = new System.IO.MemoryStream();
+      for (int y = m_Height - 1; y >= 0; y--)
+      {
+        raw.WriteByte(0);
+        for (int x = 0; x < m_Width; x++)
+        {
+          Color c = _pixels[y * m_Width + x];
+          foreach (float v in new[] { c.r, c.g, c.b, c.a }) raw.WriteByte((byte)Math.Round(Mathf.Clamp01(v) * 255f));
+        }
+      }
+      var deflated = new System.IO.MemoryStream();
+      using (var z = new System.IO.Compression.ZLibStream(deflated, System.IO.Compression.CompressionLevel.Fastest, true))
+        raw.WriteTo(z);
+      var png = new System.IO.MemoryStream();
+      png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, 0, 8);
+      var header = new byte[13];
+      BigEndian(header, 0, m_Width);
+      BigEndian(header, 4, m_Height);
+      header[8] = 8;
+      header[9] = 6;
+      PngChunk(png, "IHDR", header);
+      PngChunk(png, "IDAT", deflated.ToArray());
+      PngChunk(png, "IEND", new byte[0]);
+      return png.ToArray();
+    }
+
+    private static void PngChunk(System.IO.MemoryStream png, string type, byte[] data)
+    {
+      var field = new byte[4];
+      BigEndian(field, 0, data.Length);
+      png.Write(field, 0, 4);
+      byte[] typed = new byte[4 + data.Length];
+      for (int i = 0; i < 4; i++) typed[i] = (byte)type[i];
+      Array.Copy(data, 0, typed, 4, data.Length);
+      png.Write(typed, 0, typed.Length);
+      uint crc = 0xFFFFFFFF;
+      foreach (byte b in typed)
+      {
+        crc ^= b;
+        for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+      }
+      BigEndian(field, 0, (int)~crc);
+      png.Write(field, 0, 4);
+    }
+
+    private static void BigEndian(byte[] target, int offset, int value)
+    {
+      target[offset] = (byte)(value >> 24);
+      target[offset + 1] = (byte)(value >> 16);
+      target[offset + 2] = (byte)(value >> 8);
+      target[offset + 3] = (byte)value;
+    }
   }
 
   internal static class ImageHeader
