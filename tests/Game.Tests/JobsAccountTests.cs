@@ -1,114 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
-using Host;
 using Server;
 using Server.State;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  /// <summary>The game started by the host against the server stand-in (in-process), with a stored user: a returning launch.</summary>
-  internal sealed class ConnectedGame : IDisposable
-  {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs13-" + Guid.NewGuid().ToString("N"));
-    private readonly Milestones _milestones;
-
-    public readonly ServerStandIn Server = new ServerStandIn(new ServerOptions());
-    public readonly UserRecord User;
-    public int Syncs;
-
-    public ConnectedGame(Action<ServerStandIn, UserRecord> arrange = null)
-    {
-      Server.Start();
-      User = Server.State.CreateUser();
-      // A returning player who has played the tutorials: the game goes to the menus once synced.
-      foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
-      if (arrange != null) arrange(Server, User);
-      Engine.Initialize(_folder);
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
-      _milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = Server.GateUrl }, null);
-      App.ServerSyncDone += () => Syncs++;
-    }
-
-    /// <summary>Runs frames until the condition holds; each frame also gives the network threads a moment.</summary>
-    public bool Run(Func<bool> condition, float seconds = 60f)
-    {
-      return Engine.RunUntil(() =>
-      {
-        System.Threading.Thread.Sleep(5);
-        _milestones.Poll();
-        return condition();
-      }, seconds);
-    }
-
-    /// <summary>Runs until the count of ServerSyncDone is reached and the connect overlay is gone.</summary>
-    public bool Sync(int count = 1)
-    {
-      var connecting = Field<Connecting>(Framework.Singleton<App>.Instance, "_connecting");
-      return Run(() => Syncs >= count && connecting.Step() == 0, 150f);
-    }
-
-    private static FieldInfo FieldOf(object owner, string name)
-    {
-      for (Type type = owner.GetType(); ; type = type.BaseType)
-      {
-        FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-        if (field != null) return field;
-      }
-    }
-
-    public static T Field<T>(object owner, string name)
-    {
-      return (T)FieldOf(owner, name).GetValue(owner);
-    }
-
-    public static void SetField(object owner, string name, object value)
-    {
-      FieldOf(owner, name).SetValue(owner, value);
-    }
-
-    /// <summary>A component on a new object, its serialized references filled as its scene would; woken once active.</summary>
-    public static T Create<T>(Action<T> serialized = null) where T : Component
-    {
-      var go = new GameObject(typeof(T).Name);
-      go.SetActive(false);
-      T component = go.AddComponent<T>();
-      if (serialized != null) serialized(component);
-      Engine.AssignPlaceholders(component);
-      go.SetActive(true);
-      return component;
-    }
-
-    /// <summary>An inactive list-row template holding the row's component, as a window's serialized _listItem is.</summary>
-    public static GameObject Template<T>() where T : Component
-    {
-      var go = new GameObject(typeof(T).Name);
-      go.SetActive(false);
-      Engine.AssignPlaceholders(go.AddComponent<T>());
-      return go;
-    }
-
-    /// <summary>The screen manager the game's windows find by its tag.</summary>
-    public static GameScreen.ScreenManager ScreenManager()
-    {
-      var go = new GameObject("ScreenManager") { tag = "ScreenManager" };
-      return go.AddComponent<GameScreen.ScreenManager>();
-    }
-
-    public void Dispose()
-    {
-      Engine.Reset();
-      Server.Dispose();
-      try { Directory.Delete(_folder, true); } catch (IOException) { }
-    }
-  }
-
   public class JobsAccountTests
   {
     private static App Instance { get { return Framework.Singleton<App>.Instance; } }
@@ -126,7 +29,7 @@ namespace Game.Tests
     [InlineData("maintenance", "_maintenance")]
     public void GateStatusShowsItsScreenInsteadOfConnecting(string status, string screen)
     {
-      using (var game = new ConnectedGame((server, user) => server.State.SetGateStatus(status)))
+      using (var game = new GameFixture((server, user) => server.State.SetGateStatus(status)))
       {
         Assert.True(game.Run(() => Shown(screen)));
         game.Run(() => false, 5f);
@@ -139,10 +42,10 @@ namespace Game.Tests
     [Fact]
     public void BanShowsCountdownThenResyncsWhenItEnds()
     {
-      using (var game = new ConnectedGame((server, user) => server.State.BanUser(user.Id, DateTime.UtcNow.AddSeconds(3))))
+      using (var game = new GameFixture((server, user) => server.State.BanUser(user.Id, DateTime.UtcNow.AddSeconds(3))))
       {
         Assert.True(game.Run(() => Shown("_banned")));
-        Text countdown = ConnectedGame.Field<BRIBEVEL.Modules.LocalizedText>(Instance, "_bannedEndTimeText").GetComponent<Text>();
+        Text countdown = Field<BRIBEVEL.Modules.LocalizedText>(Instance, "_bannedEndTimeText").GetComponent<Text>();
         Assert.True(game.Run(() => countdown.text.StartsWith("Your ban ends in ")));
         Assert.Equal(0, game.Syncs);
 
@@ -154,11 +57,11 @@ namespace Game.Tests
     [Fact]
     public void BanOfMoreThanAYearHidesTheEndTime()
     {
-      using (var game = new ConnectedGame((server, user) => server.State.BanUser(user.Id, DateTime.UtcNow.AddDays(400))))
+      using (var game = new GameFixture((server, user) => server.State.BanUser(user.Id, DateTime.UtcNow.AddDays(400))))
       {
         Assert.True(game.Run(() => Shown("_banned")));
         game.Run(() => false, 2f);
-        Assert.False(ConnectedGame.Field<BRIBEVEL.Modules.LocalizedText>(Instance, "_bannedEndTimeText").gameObject.activeSelf);
+        Assert.False(Field<BRIBEVEL.Modules.LocalizedText>(Instance, "_bannedEndTimeText").gameObject.activeSelf);
       }
     }
 
@@ -168,13 +71,13 @@ namespace Game.Tests
     [InlineData("kick", "You were disconnected from the server")]
     public void KickShowsTheReasonAndReconnects(string reason, string shown)
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
         Assert.Equal(1, game.Server.Kick(game.User.Id, reason));
 
         Assert.True(game.Run(() => Shown("_kicked")));
-        Assert.Equal(shown, ConnectedGame.Field<Text>(ConnectedGame.Field<GameKick>(Instance, "_kicked"), "_text").text);
+        Assert.Equal(shown, Field<Text>(Field<GameKick>(Instance, "_kicked"), "_text").text);
 
         Instance.TryReconnectAfterKick();
         Assert.True(game.Sync(2));
@@ -185,7 +88,7 @@ namespace Game.Tests
     [Fact]
     public void NewVersionPushResyncs()
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
         Assert.Equal(1, game.Server.Push(game.User.Id, "game.newVersion", new JsonObject()));
@@ -196,7 +99,7 @@ namespace Game.Tests
     [Fact]
     public void RegionsArePingedAndAManualPickWinsAfterTwoPicks()
     {
-      using (var game = new ConnectedGame((server, user) =>
+      using (var game = new GameFixture((server, user) =>
       {
         server.State.Regions["europe"] = new List<string> { "127.0.0.1" };
         server.State.Regions["asia"] = new List<string> { "127.0.0.1" };
@@ -207,10 +110,10 @@ namespace Game.Tests
         Assert.Equal(new[] { "asia", "europe" }, App.AvailableRegions.Select(r => r.Region).OrderBy(r => r));
         Assert.All(App.AvailableRegions, r => Assert.True(r.Success));
 
-        var window = ConnectedGame.Create<RegionSelectWindow>(w => ConnectedGame.SetField(w, "_listItem", ConnectedGame.Template<RegionItem>()));
+        var window = Create<RegionSelectWindow>(w => SetField(w, "_listItem", Template<RegionItem>()));
         window.FillRegions(App.AvailableRegions);
-        RegionItem asia = ConnectedGame.Field<Transform>(window, "_content").Cast<Transform>()
-          .Select(t => t.GetComponent<RegionItem>()).Single(i => ConnectedGame.Field<RegionPing>(i, "_region").Region == "asia");
+        RegionItem asia = Field<Transform>(window, "_content").Cast<Transform>()
+          .Select(t => t.GetComponent<RegionItem>()).Single(i => Field<RegionPing>(i, "_region").Region == "asia");
         asia.OnPointerClick(null);
         asia.OnPointerClick(null);
         Assert.Equal("asia", App.ServerRegion.Region);
@@ -229,21 +132,21 @@ namespace Game.Tests
     [Fact]
     public void OptionsChangeSoundVibrationMentionsQualityAndLanguage()
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
-        var options = ConnectedGame.Create<OptionsWindow>(w =>
+        var options = Create<OptionsWindow>(w =>
         {
           JsonUtility.FromJsonOverwrite(@"{
             ""_languages"": [ { ""locale"": ""en"", ""language"": ""English"" }, { ""locale"": ""es"", ""language"": ""Espanol"" } ],
             ""_languageKey"": { ""id"": ""options.language"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Language"" } ] },
             ""_serverKey"": { ""id"": ""options.server"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Server"" } ] } }", w);
-          ConnectedGame.SetField(w, "_languageWindow", ConnectedGame.Create<LanguageSelectWindow>(l => ConnectedGame.SetField(l, "_listItem", ConnectedGame.Template<LanguageListItem>())));
-          ConnectedGame.SetField(w, "_regionWindow", ConnectedGame.Create<RegionSelectWindow>(r => ConnectedGame.SetField(r, "_listItem", ConnectedGame.Template<RegionItem>())));
+          SetField(w, "_languageWindow", Create<LanguageSelectWindow>(l => SetField(l, "_listItem", Template<LanguageListItem>())));
+          SetField(w, "_regionWindow", Create<RegionSelectWindow>(r => SetField(r, "_listItem", Template<RegionItem>())));
         });
         Engine.RunFrames(1);
-        Assert.Equal(game.User.Id.Substring(0, 8), ConnectedGame.Field<Text>(options, "_idText").text);
-        Assert.Equal("Language: English", ConnectedGame.Field<Text>(options, "_language").text);
+        Assert.Equal(game.User.Id.Substring(0, 8), Field<Text>(options, "_idText").text);
+        Assert.Equal("Language: English", Field<Text>(options, "_language").text);
 
         options.SetAudioToggle(false);
         options.SetMusicToggle(false);
@@ -267,13 +170,13 @@ namespace Game.Tests
     [Fact]
     public void LinksGooglePlayAndFacebookToTheAccount()
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
-        ConnectedGame.ScreenManager();
-        ConnectedGame.Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
+        ScreenManager();
+        Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
           "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Share your email to link\"}]}}", loader));
-        var facebook = ConnectedGame.Create<FacebookUIBlock>();
+        var facebook = Create<FacebookUIBlock>();
         facebook.Link();
 
         Assert.True(game.Run(() => game.User.SocialIds.Count == 2));
@@ -287,7 +190,7 @@ namespace Game.Tests
     public void FacebookIdOfAnotherAccountOffersToLoadIt()
     {
       UserRecord other = null;
-      using (var game = new ConnectedGame((server, user) =>
+      using (var game = new GameFixture((server, user) =>
       {
         other = server.State.CreateUser();
         other.Name = "Veteran";
@@ -296,15 +199,15 @@ namespace Game.Tests
       }))
       {
         Assert.True(game.Sync());
-        ConnectedGame.ScreenManager();
-        var facebook = ConnectedGame.Create<FacebookUIBlock>();
+        ScreenManager();
+        var facebook = Create<FacebookUIBlock>();
         facebook.Link();
 
-        var found = ConnectedGame.Field<LinkAccountFoundWindow>(facebook, "_accountFoundWindow");
-        var server = ConnectedGame.Field<LinkAccountProfile>(found, "_server");
-        Assert.True(game.Run(() => ConnectedGame.Field<object>(facebook, "_foundAccount") != null));
+        var found = Field<LinkAccountFoundWindow>(facebook, "_accountFoundWindow");
+        var server = Field<LinkAccountProfile>(found, "_server");
+        Assert.True(game.Run(() => Field<object>(facebook, "_foundAccount") != null));
         Assert.True(game.Run(() => server.gameObject.activeSelf));
-        Assert.Equal("Veteran", ConnectedGame.Field<Text>(server, "_userName").text);
+        Assert.Equal("Veteran", Field<Text>(server, "_userName").text);
         Assert.False(game.User.SocialIds.ContainsKey("facebook"));
 
         facebook.LoadFoundAccount();
@@ -316,7 +219,7 @@ namespace Game.Tests
     [Fact]
     public void LinkingAFacebookIdOwnedByAnotherAccountAnswersItsCode()
     {
-      using (var game = new ConnectedGame((server, user) => server.State.CreateUser().SocialIds["facebook"] = "2000")) 
+      using (var game = new GameFixture((server, user) => server.State.CreateUser().SocialIds["facebook"] = "2000")) 
       {
         Assert.True(game.Sync());
         var taken = App.LinkFacebookAccount("2000", "token");
@@ -331,7 +234,7 @@ namespace Game.Tests
     [Fact]
     public void NicknameAndFlagChangesReachTheServer()
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
         FlagData flag = App.Flags.First(f => f != App.UserProfile.CountryFlag);
@@ -355,7 +258,7 @@ namespace Game.Tests
     public void PublicProfileBattleHistoryAndAbuseReport()
     {
       UserRecord rival = null;
-      using (var game = new ConnectedGame((server, user) =>
+      using (var game = new GameFixture((server, user) =>
       {
         rival = server.State.CreateUser();
         rival.Name = "Rival";
@@ -386,17 +289,17 @@ namespace Game.Tests
         var battle = Assert.Single(history.Result.battleHistories);
         Assert.Equal(2, battle.matchResults.playersResults.Count);
 
-        var window = ConnectedGame.Create<ReportAbuseWindow>(w =>
+        var window = Create<ReportAbuseWindow>(w =>
         {
           var content = new GameObject("_content").transform;
           var item = new GameObject("reason").AddComponent<AbuseReasonItem>();
-          ConnectedGame.SetField(item, "_reason", MetagameHandlerClient.AbuseReason.HarassmentOrStalking);
+          SetField(item, "_reason", MetagameHandlerClient.AbuseReason.HarassmentOrStalking);
           item.transform.SetParent(content, false);
-          ConnectedGame.SetField(w, "_content", content);
+          SetField(w, "_content", content);
         });
         window.Setup(new UniqueId(rival.PublicId), "gg", null);
         window.Show();
-        ConnectedGame.Field<Transform>(window, "_content").GetChild(0).GetComponent<AbuseReasonItem>().OnClick();
+        Field<Transform>(window, "_content").GetChild(0).GetComponent<AbuseReasonItem>().OnClick();
         window.ReportAbuse();
 
         Assert.True(game.Run(() => game.Server.State.AbuseReports.Count == 1));

@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using Host;
 using Server;
 using Server.Handlers;
 using Server.State;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
@@ -16,88 +15,25 @@ namespace Game.Tests
   // builds it), then each job's windows and App calls driven as the player drives them.
   public class JobsClanGameTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-clan-game-" + Guid.NewGuid().ToString("N"));
+    private GameFixture _game;
     private ServerStandIn _server;
     private UserRecord _user;
 
-    private readonly List<GameObject> _windows = new List<GameObject>();
-
     public void Dispose()
     {
-      // Windows go first, while App lives: they leave App's static events as they do when closed.
-      foreach (var window in _windows) UnityEngine.Object.DestroyImmediate(window);
-      RemoteConfigValues.SetValue(null, null);
-      Engine.Reset();
-      if (_server != null) _server.Stop();
-      if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private void Launch(Action<UserRecord> prepare = null)
     {
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
-      _server.Start();
-      _user = _server.State.CreateUser();
-      _user.TotalBattles = 20;
-      foreach (string tutorial in UserRecord.Tutorials) _user.TutorialFlags[tutorial] = true;
-      if (prepare != null) prepare(_user);
-      Engine.Initialize(_folder);
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(_user.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
-      Assert.True(Until(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }));
-    }
-
-    private static bool Until(Func<bool> condition)
-    {
-      // Simulated frames, a millisecond apart, so that the in-process server's socket replies can arrive.
-      for (int frame = 0; frame < 3600 && !condition(); frame++)
+      _game = new GameFixture((server, user) =>
       {
-        Engine.Step(1f / 30f);
-        System.Threading.Thread.Sleep(1);
-      }
-      return condition();
-    }
-
-    private static readonly FieldInfo RemoteConfigValues = typeof(BRIBEVEL.Modules.RemoteConfig).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic);
-
-    /// <summary>The component on a new object, its references filled as a scene would; a window whose
-    /// layout reads its rects gets a RectTransform.</summary>
-    private T Create<T>(Action<T> configure = null, bool rect = false) where T : Component
-    {
-      var go = new GameObject(typeof(T).Name);
-      if (rect) go.AddComponent<RectTransform>();
-      _windows.Add(go);
-      go.SetActive(false);
-      T component = go.AddComponent<T>();
-      Engine.AssignPlaceholders(go);
-      FillKeys(go);
-      if (configure != null) configure(component);
-      go.SetActive(true);
-      return component;
-    }
-
-    /// <summary>The localization key assets a scene would reference (placeholders leave assets unset).</summary>
-    private static void FillKeys(GameObject go)
-    {
-      foreach (Component c in go.GetComponentsInChildren<Component>(true))
-        for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-          foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            if (f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(c) == null)
-            {
-              var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
-              key.Translations = new List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>();
-              f.SetValue(c, key);
-            }
-    }
-
-    private static bool Realtime(Func<bool> condition)
-    {
-      Engine.RunRealtime(15f, condition);
-      return condition();
-    }
-
-    private static T Field<T>(object owner, string name)
-    {
-      return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+        _server = server;
+        _user = user;
+        user.TotalBattles = 20;
+        if (prepare != null) prepare(user);
+      });
+      Assert.True(_game.Sync());
     }
 
     private UserRecord OtherUser()
@@ -124,16 +60,16 @@ namespace Game.Tests
       return clan;
     }
 
-    private static T Wait<T>(Framework.Task<T> task)
+    private T Wait<T>(Framework.Task<T> task)
     {
-      Assert.True(Until(() => task.IsFinished));
+      Assert.True(_game.Run(() => task.IsFinished));
       Assert.False(task.IsFaulted);
       return task.Result;
     }
 
-    private static void Wait(Framework.Task task)
+    private void Wait(Framework.Task task)
     {
-      Assert.True(Until(() => task.IsFinished));
+      Assert.True(_game.Run(() => task.IsFinished));
       Assert.False(task.IsFaulted);
     }
 
@@ -147,7 +83,7 @@ namespace Game.Tests
 
       window.SaveClan();
 
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       var clan = ServerClan("Iron Wolves");
       Assert.Equal(1, clan.ClanType);
       Assert.Equal(_user.Id, clan.OwnerId);
@@ -164,7 +100,7 @@ namespace Game.Tests
       Field<UnityEngine.UI.InputField>(window, "_descriptionText").text = "we roll";
       window.SaveClan();
 
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan.description == "we roll"));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan.description == "we roll"));
       Assert.Equal(App.ClanBadgeBackgrounds[1].UniqueId.ToString(), clan.Background);
       Assert.Equal(App.ClanBadgePatterns[1].UniqueId, App.UserProfile.PlayerClan.Clan.pattern);
     }
@@ -182,36 +118,36 @@ namespace Game.Tests
       var profile = Create<LocalUserProfileWindow>();
       profile.ShowSearchLeagionWindow();
       Func<List<ClanItem.ClanInfo>> listed = () => Field<List<ClanItem.ClanInfo>>(profile, "_searchedClanInfos");
-      Assert.True(Until(() => listed().Count == 3));
+      Assert.True(_game.Run(() => listed().Count == 3));
       Field<UnityEngine.UI.InputField>(profile, "_searchClanInputField").text = "request";
       profile.SearchClan();
-      Assert.True(Until(() => listed().Count == 1));
+      Assert.True(_game.Run(() => listed().Count == 1));
       Assert.Equal(request.Id, listed()[0].publicId.ToString());
 
       // Applying to a clan by request leaves a pending application; an invite arrives by clan.update.
       var legion = Create<LegionWindow>();
       legion.Init(new UniqueId(request.Id));
       legion.JoinClanPressed();
-      Assert.True(Until(() => request.Applications.Contains(_user.Id)));
+      Assert.True(_game.Run(() => request.Applications.Contains(_user.Id)));
       inviting.Invites.Add(_user.Id);
       ClanHandler.PushUpdate(_server.Pomelo, new[] { _user.Id }, inviting.Id);
-      Assert.True(Until(() => App.UserProfile.PlayerClan.PendingInvites.Count == 1));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.PendingInvites.Count == 1));
       Assert.Equal("Inviters", App.UserProfile.PlayerClan.PendingInvites[0].name);
       Assert.Equal("By Request", App.UserProfile.PlayerClan.PendingApplications.Single().name);
 
       // Declining the invite drops it; accepting an open clan's join makes the player a member.
       legion.Init(new UniqueId(inviting.Id));
       legion.DeclineInvitation();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.PendingInvites.Count == 0));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.PendingInvites.Count == 0));
       Assert.Empty(inviting.Invites);
       legion.Init(new UniqueId(open.Id));
       legion.JoinClanPressed();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       Assert.Equal("Open Door", App.UserProfile.PlayerClan.Clan.name);
       Assert.Equal(2, open.Members.Count);
 
       profile.ConfirmLeaveClan();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan == null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan == null));
       Assert.Null(_user.ClanId);
       Assert.Single(open.Members);
     }
@@ -229,22 +165,22 @@ namespace Game.Tests
       clan = ServerClan(_user, "Steel Rain", 0);
       _server.State.Clans.Join(clan, member, 1);
       App.UpdatePlayerClan();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
 
       var window = Create<UserProfileWindow>();
       window.Setup(Wait(App.GetPublicUserProfile(new UniqueId(member.PublicId))).Create(App.UserProfileData));
       window.PromotePlayer();
-      Assert.True(Until(() => clan.Level(member.Id) == 2));
+      Assert.True(_game.Run(() => clan.Level(member.Id) == 2));
       window.DemotePlayer();
-      Assert.True(Until(() => clan.Level(member.Id) == 1));
+      Assert.True(_game.Run(() => clan.Level(member.Id) == 1));
       window.KickPlayer();
-      Assert.True(Until(() => clan.Members.Count == 1));
+      Assert.True(_game.Run(() => clan.Members.Count == 1));
       Assert.True(clan.Banned.ContainsKey(member.Id));
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan.members.Count == 1));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan.members.Count == 1));
 
       window.Setup(Wait(App.GetPublicUserProfile(new UniqueId(stranger.PublicId))).Create(App.UserProfileData));
       window.InvitePlayer();
-      Assert.True(Until(() => clan.Invites.Contains(stranger.Id)));
+      Assert.True(_game.Run(() => clan.Invites.Contains(stranger.Id)));
     }
   
 
@@ -256,7 +192,7 @@ namespace Game.Tests
       opponent = ServerClan(OtherUser(), "Bravo", 0);
       opponent.ParticipatingInWar = true;
       App.UpdatePlayerClan();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       return clan;
     }
 
@@ -267,11 +203,11 @@ namespace Game.Tests
       var clan = LaunchInClan(out opponent);
 
       Create<ClanWarJoinPopUp>().PressedJoin();
-      Assert.True(Until(() => App.ClanWarParticipation));
+      Assert.True(_game.Run(() => App.ClanWarParticipation));
       Assert.True(clan.ParticipatingInWar);
 
       var controller = Create<ClanWarController>();
-      Assert.True(Until(() => App.ClanWar != null && App.ClanWarContributionsDict.Count == 2));
+      Assert.True(_game.Run(() => App.ClanWar != null && App.ClanWarContributionsDict.Count == 2));
       Assert.Equal(opponent.Id, App.ClanWar.opponentId.ToString());
 
       // Our side scores 3000 with two sync battle wins (+5 % each), theirs 1000.
@@ -281,7 +217,7 @@ namespace Game.Tests
       war.SyncBattleWins[war.Side(clan.Id)] = 2;
       controller.UpdateClanWar();
       var id = new UniqueId(clan.Id);
-      Assert.True(Until(() => App.ClanWar.clanScore == 3000 && App.ClanWarContributionsDict[id].contributions.Count == 1));
+      Assert.True(_game.Run(() => App.ClanWar.clanScore == 3000 && App.ClanWarContributionsDict[id].contributions.Count == 1));
       var bar = Create<ClanWarTopBarController>();
       bar.Setup();
       Assert.Equal("3300", Field<UnityEngine.UI.Text>(bar, "_clanScoreLabel").text);
@@ -291,14 +227,13 @@ namespace Game.Tests
       DateTime end = war.EndDate;
       _server.State.Clock = () => end.AddMinutes(1);
       controller.CheckClanWarRewards();
-      Assert.True(Until(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
+      Assert.True(_game.Run(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
       Assert.Equal(3, App.ClanWarRewards.chests.Count);
       // The results pop-up's claim button hands the rewards to the claim pop-up.
       var screens = Create<GameScreen.ScreenManager>();
-      var results = Create<ClanWarResultsPopUp>(popUp => typeof(ClanWarResultsPopUp).GetField("_chests", BindingFlags.Instance | BindingFlags.NonPublic)
-        .SetValue(popUp, Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>()).ToArray()));
+      var results = Create<ClanWarResultsPopUp>(popUp => SetField(popUp, "_chests", Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>()).ToArray()));
       results.ClaimRewards();
-      Assert.True(Until(() => App.ClanWarRewards == null));
+      Assert.True(_game.Run(() => App.ClanWarRewards == null));
       Assert.Contains(_user.Id, war.RewardsClaimed);
       Assert.Equal(3, Field<List<HandlerResponses.ChestRewards>>(screens.ClanWarClaimRewardPopUp, "_chestRewards").Count);
 
@@ -319,13 +254,13 @@ namespace Game.Tests
       foreach (var rival in rivals) _server.State.Clans.Join(opponent, rival, 1);
       Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
       Create<ClanWarController>();
-      Assert.True(Until(() => App.ClanWar != null));
+      Assert.True(_game.Run(() => App.ClanWar != null));
       var war = _server.State.Clans.Wars.Single();
 
       // Their leader is ready already; ours says ready, and the syncbattle.update push merges by clan.
       war.JoinStates[opponent.Id] = true;
       App.SetSyncBattleParticipation(true);
-      Assert.True(Until(() => App.ClanWar.syncBattle.joinStates.Count(j => j.ready) == 2));
+      Assert.True(_game.Run(() => App.ClanWar.syncBattle.joinStates.Count(j => j.ready) == 2));
 
       // Everybody else waits in the lobby; the player's join fills it and syncBattle.start arrives.
       foreach (var p in mates) war.Lobby.Add(new KeyValuePair<string, string>(p.Id, clan.Id));
@@ -340,8 +275,8 @@ namespace Game.Tests
       {
         Create<StartBattleController>();
         Create<LevelSelectController>().JoinLobby();
-        Assert.True(Until(() => start != null));
-        Assert.True(Until(() => countdown.Contains(1)));
+        Assert.True(_game.Run(() => start != null));
+        Assert.True(_game.Run(() => countdown.Contains(1)));
       }
       finally
       {
@@ -364,7 +299,7 @@ namespace Game.Tests
       var clan = LaunchInClan(out opponent);
       Wait(App.SetClanWarParticipation(new UniqueId(clan.Id), true));
       Create<ClanWarController>();
-      Assert.True(Until(() => App.ClanWar != null));
+      Assert.True(_game.Run(() => App.ClanWar != null));
       var rival = _server.State.Users[opponent.OwnerId];
       string topic = "chat/battletanks/room/clanwar/" + App.ClanWar.chatId;
 
@@ -378,7 +313,7 @@ namespace Game.Tests
         "\",\"type\":1,\"message\":\"ready?\",\"mentions\":[\"" + _user.PublicId + "\"],\"requestor\":{\"publicID\":\"" + rival.PublicId +
         "\",\"name\":\"Rival\",\"metadata\":{}}}");
 
-      Action<ClanWarChat> cache = c => typeof(ClanWarChat).GetField("_maxMessages", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, 50);
+      Action<ClanWarChat> cache = c => SetField(c, "_maxMessages", 50);
       var chat = Create(cache);
       var messages = Field<List<MessageItem.MessageInfo>>(chat, "_messages");
       Assert.True(Realtime(() => messages.Count == 1));
@@ -395,7 +330,7 @@ namespace Game.Tests
       var bans = new PlayerBanList();
       report.Setup(new UniqueId(rival.PublicId), "ready?", bans);
       report.ReportAbuse();
-      Assert.True(Until(() => _server.State.AbuseReports.Count == 1));
+      Assert.True(_game.Run(() => _server.State.AbuseReports.Count == 1));
       Assert.Equal(rival.PublicId, (string)_server.State.AbuseReports[0]["offenderPublicId"]);
       report.MuteUser(1);
       var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
@@ -425,10 +360,10 @@ namespace Game.Tests
       ServerClan(_user, "Mine", 0);
       ServerClan(others[1], "Third", 0).Medals = 50;
       App.UpdatePlayerClan();
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
 
       var window = Create<LeaderboardsWindow>();
-      Assert.True(Until(() => Field<bool>(window, "_filledUpBest") && Field<bool>(window, "_filledUpLeague") &&
+      Assert.True(_game.Run(() => Field<bool>(window, "_filledUpBest") && Field<bool>(window, "_filledUpLeague") &&
                               Field<bool>(window, "_filledUpTournament") && Field<bool>(window, "_filledUpBestLegions")));
       var best = Field<List<PlayerLeaderboardItem.PlayerLeaderboardInfo>>(window, "_bestPlayers");
       Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name, others[1].Name }, best.Select(p => p.name));
@@ -442,9 +377,9 @@ namespace Game.Tests
       var bar = Create<TopPlayersBarWindow>(b =>
       {
         foreach (string name in new[] { "_topPlayers", "_tournamentPlayers", "_topLegions" })
-          typeof(TopPlayersBarWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, slots());
+          SetField(b, name, slots());
       });
-      Assert.True(Until(() => Field<bool>(bar, "_topPlayersLoaded") && Field<bool>(bar, "_topClansLoaded")));
+      Assert.True(_game.Run(() => Field<bool>(bar, "_topPlayersLoaded") && Field<bool>(bar, "_topClansLoaded")));
       var top = Field<TopPlayerBarItem[]>(bar, "_topPlayers");
       Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name }, top.Select(t => Field<UnityEngine.UI.Text>(t, "_playerName").text));
       Assert.Equal("Mine", Field<UnityEngine.UI.Text>(Field<TopPlayerBarItem[]>(bar, "_topLegions")[1], "_playerName").text);
@@ -470,14 +405,14 @@ namespace Game.Tests
 
       var mailbox = Create<MailboxWindow>(rect: true);
       var invites = typeof(MailboxWindow).GetField("_clanInviteInfos", BindingFlags.Instance | BindingFlags.NonPublic);
-      Assert.True(Until(() => invites.GetValue(mailbox) is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
+      Assert.True(_game.Run(() => invites.GetValue(mailbox) is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
       var invite = ((List<ClanInviteItem.ClanInviteInfo>)invites.GetValue(mailbox)).Single();
       Assert.Equal("Inviters", invite.name);
       Assert.True(Field<GameObject>(mailbox, "_inviteNotification").activeSelf);
 
       // The invite's accept button.
       typeof(MailboxWindow).GetMethod("AcceptButtonPressed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mailbox, new object[] { invite.clanId });
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       Assert.Equal("Inviters", App.UserProfile.PlayerClan.Clan.name);
       Assert.Equal(2, inviting.Members.Count);
 
@@ -538,7 +473,7 @@ namespace Game.Tests
 
       App.UpdatePlayerClan();
 
-      Assert.True(Until(() => App.UserProfile.PlayerClan.Clan != null));
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       Assert.Equal("Inviters", App.UserProfile.PlayerClan.PendingInvites.Single().name);
       Assert.Equal("Mine", App.UserProfile.PlayerClan.Approved.Single().name);
       Assert.Empty(App.UserProfile.PlayerClan.PendingApplications);
@@ -547,7 +482,7 @@ namespace Game.Tests
 
     private void StartOffline()
     {
-      MainScene.Build(new HostOptions { DataFolder = _folder }, null);
+      _game = GameFixture.FirstLaunch();
     }
 
     [Fact]

@@ -1,12 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using Host;
 using Server;
 using Server.State;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
@@ -14,56 +14,26 @@ namespace Game.Tests
   // with it (App as the host builds it), then each job's classes driven as its screen drives them.
   public class JobsProgressionTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs15-" + Guid.NewGuid().ToString("N"));
+    private GameFixture _game;
     private ServerStandIn _server;
     private UserRecord _user;
 
     public void Dispose()
     {
-      // The next launch's MainScene.Build clears what this launch leaves in the game's statics.
-      Engine.Reset();
-      if (_server != null) _server.Stop();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     /// <summary>A returning player with the given battles, synced with the server stand-in.</summary>
     private void Launch(int battles, Action<UserRecord> prepare = null)
     {
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
-      _server.Start();
-      _user = _server.State.CreateUser();
-      _user.TotalBattles = battles;
-      foreach (string tutorial in UserRecord.Tutorials) _user.TutorialFlags[tutorial] = true;
-      if (prepare != null) prepare(_user);
-      Engine.Initialize(_folder);
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(_user.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl }, null);
-      Assert.True(Until(() => { milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }));
-    }
-
-    private static bool Until(Func<bool> condition)
-    {
-      // Real time: the server's replies come over sockets.
-      Engine.RunRealtime(30f, condition);
-      return condition();
-    }
-
-    private static T Create<T>() where T : Component
-    {
-      return Create<T>(null);
-    }
-
-    /// <summary>A GameObject with the component as its scene holds it: wired fields first, blank
-    /// placeholders for the others, then Awake/Start.</summary>
-    private static T Create<T>(Action<T> wire) where T : Component
-    {
-      var go = new GameObject(typeof(T).Name);
-      go.SetActive(false);
-      T component = go.AddComponent<T>();
-      if (wire != null) wire(component);
-      Engine.AssignPlaceholders(go);
-      go.SetActive(true);
-      return component;
+      _game = new GameFixture((server, user) =>
+      {
+        _server = server;
+        _user = user;
+        user.TotalBattles = battles;
+        if (prepare != null) prepare(user);
+      });
+      Assert.True(_game.Sync());
     }
 
     /// <summary>A tournament progress bar with its tick prefab (a UI object with its flag child).</summary>
@@ -71,45 +41,20 @@ namespace Game.Tests
     {
       var tick = new GameObject("tick", typeof(RectTransform));
       new GameObject("flag", typeof(RectTransform)).transform.SetParent(tick.transform);
-      return Create<DynamicTournamentProgress>(d => Set(d, "_tickObject", tick));
-    }
-
-    /// <summary>The screen's text keys (assets in the game) as plain "{0}" texts.</summary>
-    private static void Keys(Component component)
-    {
-      foreach (var field in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
-        .Where(f => f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(component) == null))
-      {
-        var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
-        key.Translations = new System.Collections.Generic.List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>
-        {
-          new BRIBEVEL.Modules.LocalizationKey.LanguageValuePair { Language = "en", Text = "{0}" }
-        };
-        field.SetValue(component, key);
-      }
-    }
-
-    private static void Set(object target, string field, object value)
-    {
-      target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(target, value);
-    }
-
-    private static T Get<T>(object target, string field)
-    {
-      return (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(target);
+      return Create<DynamicTournamentProgress>(d => SetField(d, "_tickObject", tick));
     }
 
     [Fact]
     public void DailyMissionRewardIsClaimedFromTheMissionsPoll()
     {
       Launch(3);
-      Assert.True(Until(() => App.MissionsManager.DailyMissions != null));
+      Assert.True(Realtime(() => App.MissionsManager.DailyMissions != null));
       var mission = _user.DailyMissions.First(m => m.MissionId == "d1550000-0000-4000-8000-000000000001");
       mission.Progress = mission.TargetValue;
 
       App.MissionsManager.CollectDailyMissionReward(UniqueId.Parse(mission.MissionId));
 
-      Assert.True(Until(() => App.UserProfile.HardCurrency == 5));
+      Assert.True(Realtime(() => App.UserProfile.HardCurrency == 5));
       Assert.True(mission.RewardCollected);
       Assert.Equal(5, _user.HardCurrency);
     }
@@ -118,11 +63,11 @@ namespace Game.Tests
     public void CheckInRewardOfTheDayIsShownAndApplied()
     {
       Launch(6);
-      var window = Create<CheckInRewardsWindow>(w => Set(w, "_baseCheckinCell", Create<CheckInRewardCell>().gameObject));
-      var manager = Create<CheckInRewardsManager>(m => Set(m, "_window", window));
-      Assert.True(Until(() => window.CheckInReward != null));
-      Assert.True(Get<GameObject>(manager, "_openButton").activeSelf);
-      Assert.Equal(7, Get<Transform>(window, "_checkinParent").childCount);
+      var window = Create<CheckInRewardsWindow>(w => SetField(w, "_baseCheckinCell", Create<CheckInRewardCell>().gameObject));
+      var manager = Create<CheckInRewardsManager>(m => SetField(m, "_window", window));
+      Assert.True(Realtime(() => window.CheckInReward != null));
+      Assert.True(Field<GameObject>(manager, "_openButton").activeSelf);
+      Assert.Equal(7, Field<Transform>(window, "_checkinParent").childCount);
 
       window.ApplyReward();
 
@@ -137,16 +82,16 @@ namespace Game.Tests
       Launch(6, u => { u.XmasCheckIns = 2; u.XmasLastDate = DateTime.UtcNow.AddDays(-1); });
       var window = Create<XmasEventWindow>(w =>
       {
-        Set(w, "_baseDailyCell", Create<XmasEventCell>().gameObject);
-        Set(w, "_baseBigRewardCell", Create<XmasEventCell>().gameObject);
+        SetField(w, "_baseDailyCell", Create<XmasEventCell>().gameObject);
+        SetField(w, "_baseBigRewardCell", Create<XmasEventCell>().gameObject);
       });
-      var manager = Create<XmasEventManager>(m => Set(m, "_window", window));
-      Assert.True(Until(() => window.Data != null));
+      var manager = Create<XmasEventManager>(m => SetField(m, "_window", window));
+      Assert.True(Realtime(() => window.Data != null));
       Assert.Equal(2, window.Data.dayIndex);
 
       manager.CollectBigReward();
 
-      Assert.True(Until(() => window.Data.collectedRewards.Contains("0")));
+      Assert.True(Realtime(() => window.Data.collectedRewards.Contains("0")));
       Assert.Equal(new[] { "0" }, _user.XmasCollected);
     }
 
@@ -157,26 +102,26 @@ namespace Game.Tests
       var cup = UniqueId.Parse("70c40000-0000-4000-8000-000000000001");
       var panel = Create<TournamentPanel>(p =>
       {
-        Set(p, "_cardItem", Create<PowerUpCardRewardItem>().gameObject);
-        Set(p, "_wins", ProgressBar());
-        Set(p, "_loses", ProgressBar());
+        SetField(p, "_cardItem", Create<PowerUpCardRewardItem>().gameObject);
+        SetField(p, "_wins", ProgressBar());
+        SetField(p, "_loses", ProgressBar());
         Keys(p);
       });
       App.UpdateTournaments();
-      Assert.True(Until(() => App.UserProfile.Tournaments != null));
+      Assert.True(Realtime(() => App.UserProfile.Tournaments != null));
       panel.Setup(cup);
-      Assert.Equal(TournamentPanel.TournamentState.CanEnter, Get<TournamentPanel.TournamentState>(panel, "_state"));
+      Assert.Equal(TournamentPanel.TournamentState.CanEnter, Field<TournamentPanel.TournamentState>(panel, "_state"));
 
       panel.ButtonPressed();
-      Assert.True(Until(() => Get<TournamentPanel.TournamentState>(panel, "_state") == TournamentPanel.TournamentState.InTournament));
+      Assert.True(Realtime(() => Field<TournamentPanel.TournamentState>(panel, "_state") == TournamentPanel.TournamentState.InTournament));
       for (int i = 0; i < 5; i++) Server.Handlers.TournamentHandler.MatchEnded(_server.State, _user, "70c40000-0000-4000-8000-000000000001", true);
       App.UpdateTournaments();
-      Assert.True(Until(() => App.UserProfile.Tournaments.tournaments[0].pendingAcknowledgeEnd));
+      Assert.True(Realtime(() => App.UserProfile.Tournaments.tournaments[0].pendingAcknowledgeEnd));
       panel.Refresh();
-      Assert.Equal(TournamentPanel.TournamentState.RewardCollect, Get<TournamentPanel.TournamentState>(panel, "_state"));
+      Assert.Equal(TournamentPanel.TournamentState.RewardCollect, Field<TournamentPanel.TournamentState>(panel, "_state"));
 
       panel.ButtonPressed();
-      Assert.True(Until(() => App.UserProfile.SoftCurrency == 500));
+      Assert.True(Realtime(() => App.UserProfile.SoftCurrency == 500));
       Assert.Contains(App.UserProfile.Medals, m => m != null && m.UniqueId == App.Tournaments.Get(cup).Medal.UniqueId);
       Assert.Equal(500, _user.SoftCurrency);
     }
@@ -195,37 +140,37 @@ namespace Game.Tests
       missions.SetActive(false);
       Create<LeagueController>(c =>
       {
-        Set(c, "_leagueResetPopUp", popUp);
-        Set(c, "_missionsWindow", missions.AddComponent<MissionsWindow>());
+        SetField(c, "_leagueResetPopUp", popUp);
+        SetField(c, "_missionsWindow", missions.AddComponent<MissionsWindow>());
       });
 
       // The reset time passes: the controller resyncs, the server closes the week (1st of 1, 80 points),
       // and the report asks for last week's place.
-      Assert.True(Until(() => Get<Text>(popUp, "_diamondsPrize").text == "50"));
-      Assert.Equal("Weekly Gold Medal", Get<Text>(popUp, "_tournamentMedalTitle").text);
-      Assert.EndsWith(App.Leagues[1].DisplayLabel, Get<Text>(popUp, "_newLeagueTitle").text);
+      Assert.True(Realtime(() => Field<Text>(popUp, "_diamondsPrize").text == "50"));
+      Assert.Equal("Weekly Gold Medal", Field<Text>(popUp, "_tournamentMedalTitle").text);
+      Assert.EndsWith(App.Leagues[1].DisplayLabel, Field<Text>(popUp, "_newLeagueTitle").text);
       Assert.Equal(50, App.UserProfile.HardCurrency);
-      Assert.True(Until(() => !App.UserProfile.NewLeagueStarted && !App.UserProfile.LeagueChanged));
+      Assert.True(Realtime(() => !App.UserProfile.NewLeagueStarted && !App.UserProfile.LeagueChanged));
 
       // A place no tier pays shows the tiers that could have been won.
       popUp.Setup(60, 5);
-      Assert.False(Get<GameObject>(popUp, "_rewards").activeSelf);
-      Assert.Equal("2-3", Get<Text>(popUp, "_tournamentMedalSilverRange").text);
-      Assert.Equal("20", Get<Text>(popUp, "_hcTier2Prize").text);
+      Assert.False(Field<GameObject>(popUp, "_rewards").activeSelf);
+      Assert.Equal("2-3", Field<Text>(popUp, "_tournamentMedalSilverRange").text);
+      Assert.Equal("20", Field<Text>(popUp, "_hcTier2Prize").text);
     }
 
     [Fact]
     public void BattleStatsRankAndLevelUpShowTheirWindowsInTurnAndMedalsGate()
     {
       Launch(2);
-      var rankUp = Create<RankUpWindow>(w => Set(w, "_content", Inactive("content")));
+      var rankUp = Create<RankUpWindow>(w => SetField(w, "_content", Inactive("content")));
       var results = Create<BattleResultsWindow>(w =>
       {
-        Set(w, "_rankUpWindow", rankUp);
-        Set(w, "_rewardLevelUp", Inactive("levelUp"));
+        SetField(w, "_rankUpWindow", rankUp);
+        SetField(w, "_rewardLevelUp", Inactive("levelUp"));
         Keys(w);
       });
-      var levelUpReward = Create<LevelUpReward>(r => { Set(r, "_battleResultsWindow", results); Set(r, "_level", true); });
+      var levelUpReward = Create<LevelUpReward>(r => { SetField(r, "_battleResultsWindow", results); SetField(r, "_level", true); });
       // As the battle's HUD wires them, then the battle's end stores the new stats.
       App.UserProfile.PlayerLevelChanged += results.LeveledUp;
       App.UserProfile.RankChanged += results.RankedUp;
@@ -236,13 +181,13 @@ namespace Game.Tests
       App.UserProfile.Stats = stats;
       results.StartToCountLevelSlider();
 
-      Assert.True(Until(() => Get<GameObject>(results, "_rewardLevelUp").activeSelf));
+      Assert.True(Realtime(() => Field<GameObject>(results, "_rewardLevelUp").activeSelf));
       Assert.Equal(hard + 5 + 10, App.UserProfile.HardCurrency);
-      Assert.False(Get<GameObject>(rankUp, "_content").activeSelf);
+      Assert.False(Field<GameObject>(rankUp, "_content").activeSelf);
       levelUpReward.Finish();
-      Assert.True(Until(() => Get<GameObject>(rankUp, "_content").activeSelf));
-      Assert.Equal("Private", Get<Text>(rankUp, "_newRankName").text);
-      Assert.Equal("+ 10", Get<Text>(rankUp, "_hardCurrencyReward").text);
+      Assert.True(Realtime(() => Field<GameObject>(rankUp, "_content").activeSelf));
+      Assert.Equal("Private", Field<Text>(rankUp, "_newRankName").text);
+      Assert.Equal("+ 10", Field<Text>(rankUp, "_hardCurrencyReward").text);
 
       // A medal is added once; owning silver meets a bronze requirement (a parent of bronze), not a gold one.
       var gold = App.Medals.Find(m => m.Title == "Weekly Gold Medal");
@@ -254,13 +199,6 @@ namespace Game.Tests
       Assert.False(App.UserProfile.HasMedalRequirements(new System.Collections.Generic.List<MedalData> { bronze, gold }));
     }
 
-    private static GameObject Inactive(string name)
-    {
-      var go = new GameObject(name);
-      go.SetActive(false);
-      return go;
-    }
-
     [Fact]
     public void AdvisorWaitsForABattleThenSuggestsWhatThePlayerCanAfford()
     {
@@ -270,8 +208,8 @@ namespace Game.Tests
       var accepted = new AdviseUpgrade();
       TankData.Item.BuyablePartUpgrade opened = null;
       accepted.AddListener(u => opened = u);
-      Set(upgradeWindow, "_adviseEvent", new AdvisePopupUpgradeWindow.EventUpgradeWrapper { Type = AdviseType.UpgradeBuy, Event = accepted });
-      var manager = Create<ImprovementsAdvisorManager>(m => Set(m, "_beforeBattleWindows", new System.Collections.Generic.List<ImprovementsAdvisorManager.PopupWrapper>
+      SetField(upgradeWindow, "_adviseEvent", new AdvisePopupUpgradeWindow.EventUpgradeWrapper { Type = AdviseType.UpgradeBuy, Event = accepted });
+      var manager = Create<ImprovementsAdvisorManager>(m => SetField(m, "_beforeBattleWindows", new System.Collections.Generic.List<ImprovementsAdvisorManager.PopupWrapper>
       {
         new ImprovementsAdvisorManager.PopupWrapper { Type = AdviseType.NewTank, Window = tankWindow },
         new ImprovementsAdvisorManager.PopupWrapper { Type = AdviseType.UpgradeBuy, Window = upgradeWindow }
@@ -281,15 +219,15 @@ namespace Game.Tests
       Assert.False(manager.AdviseBeforeBattle());
       TankAdvisor.InjectBattleStats();
       Assert.True(manager.AdviseBeforeBattle());
-      var first = Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised");
+      var first = Field<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised");
       Assert.Equal(1, first.Level);
-      Assert.Null(Get<UnityEngine.Object>(tankWindow, "_advised"));
+      Assert.Null(Field<UnityEngine.Object>(tankWindow, "_advised"));
 
       // The same upgrade is not offered twice in a row; accepting restarts the wait.
       Assert.True(manager.AdviseBeforeBattle());
-      Assert.NotEqual(first.PartName, Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised").PartName);
+      Assert.NotEqual(first.PartName, Field<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised").PartName);
       upgradeWindow.AcceptAdvise();
-      Assert.Same(Get<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised"), opened);
+      Assert.Same(Field<TankData.Item.BuyablePartUpgrade>(upgradeWindow, "_advised"), opened);
       Assert.False(manager.AdviseBeforeBattle());
     }
 
@@ -324,13 +262,13 @@ namespace Game.Tests
       var notifications = Create<NotificationsController>();
       var events = Create<GameEventsController>(c =>
       {
-        Set(c, "_notificationsController", notifications);
+        SetField(c, "_notificationsController", notifications);
         var key = ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>();
         key.Translations = new System.Collections.Generic.List<BRIBEVEL.Modules.LocalizationKey.LanguageValuePair>
         {
           new BRIBEVEL.Modules.LocalizationKey.LanguageValuePair { Language = "en", Text = "Cross reward!" }
         };
-        Set(c, "_gameEvents", new System.Collections.Generic.List<GameEventsController.GameEvent>
+        SetField(c, "_gameEvents", new System.Collections.Generic.List<GameEventsController.GameEvent>
         {
           new GameEventsController.GameEvent { gameEvent = GameEventsController.GameEvents.SniperCrossReward, key = key }
         });
@@ -341,22 +279,22 @@ namespace Game.Tests
 
       // The first menus load with a reward sets the target two battles ahead.
       App.GotoMenus();
-      Assert.True(Until(() => PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.True(Realtime(() => PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
       Assert.Equal(8, PlayerPrefs.GetInt("kCrossRewardBattleTarget"));
       var stats = App.UserProfile.Stats;
       stats.Battles += 2;
       App.UserProfile.Stats = stats;
       App.GotoMenus();
-      Assert.True(Until(() => !PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
+      Assert.True(Realtime(() => !PlayerPrefs.HasKey("kCrossRewardBattleTarget")));
       Assert.Equal(1, PlayerPrefs.GetInt("CrossReward.Given"));
-      Assert.Contains(Get<System.Collections.IList>(notifications, "_notifications").Cast<object>(), n => (string)n.GetType().GetField("message").GetValue(n) == "Cross reward!");
+      Assert.Contains(Field<System.Collections.IList>(notifications, "_notifications").Cast<object>(), n => (string)n.GetType().GetField("message").GetValue(n) == "Cross reward!");
 
       // Soft currency below zero: the debt pop-up goes over the base screen once.
       Assert.True(App.UserProfile.HasDebt);
       var screens = Create<GameScreen.ScreenManager>();
       screens.ShowScreen(Create<GameScreen.UIScreen>());
       var popUp = Create<DebtPopUpWindow>();
-      var debt = Create<DebtController>(d => { Set(d, "_screenManager", screens); Set(d, "_debtPopup", popUp); });
+      var debt = Create<DebtController>(d => { SetField(d, "_screenManager", screens); SetField(d, "_debtPopup", popUp); });
       debt.Check();
       Assert.Equal(2, screens.Screens.Count());
       debt.Check();
@@ -369,20 +307,20 @@ namespace Game.Tests
       Launch(5);
       var popUp = Create<RatingPopUpScreen>(r =>
       {
-        Set(r, "_stars", Enumerable.Range(0, 5).Select(i => new GameObject("star", typeof(RectTransform)).AddComponent<Image>()).ToArray());
+        SetField(r, "_stars", Enumerable.Range(0, 5).Select(i => new GameObject("star", typeof(RectTransform)).AddComponent<Image>()).ToArray());
         Keys(r);
       });
-      var screens = Create<GameScreen.ScreenManager>(s => Set(s, "_ratingPopup", popUp));
+      var screens = Create<GameScreen.ScreenManager>(s => SetField(s, "_ratingPopup", popUp));
       screens.ShowScreen(Create<GameScreen.UIScreen>());
 
       Assert.False(AppRater.AskForRating(4));
       Assert.True(AppRater.AskForRating(5));
-      Assert.True(Until(() => screens.Screens.Count() == 2));
+      Assert.True(Realtime(() => screens.Screens.Count() == 2));
       Assert.False(AppRater.ShouldAskForRating(5));
       popUp.ChooseRating(5);
       popUp.PressedOk();
 
-      Assert.True(Until(() => AppRater.AcceptedToRate));
+      Assert.True(Realtime(() => AppRater.AcceptedToRate));
       Assert.Contains("market://details?id=com.example.battletanksbeta", Application.OpenedUrls);
       Assert.False(AppRater.ShouldAskForRating(30));
     }
@@ -393,7 +331,7 @@ namespace Game.Tests
       Launch(6);
       Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
         "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Link\"}]}}", loader));
-      Assert.True(Until(() => GooglePlayGames.PlayGamesPlatform.Instance.localUser.authenticated));
+      Assert.True(Realtime(() => GooglePlayGames.PlayGamesPlatform.Instance.localUser.authenticated));
       var achievements = Create<Social.AchievementManager>(m => JsonUtility.FromJsonOverwrite(
         "{\"_rankAchievements\":[{\"_unlockedRank\":\"Data/Ranks/Rank2\",\"_IdGooglePlay\":\"ach.rank2\"},{\"_unlockedRank\":\"Data/Ranks/Rank1\",\"_IdGooglePlay\":\"ach.rank1\"}]}", m));
 
@@ -401,7 +339,7 @@ namespace Game.Tests
       // already reached; a rank-up reports the new one.
       Engine.RunRealtime(0.5f);
       App.ResyncServer();
-      Assert.True(Until(() => Achieved().Contains("ach.rank1")));
+      Assert.True(Realtime(() => Achieved().Contains("ach.rank1")));
       Assert.DoesNotContain("ach.rank2", Achieved());
       var stats = App.UserProfile.Stats;
       stats.Score = 500;

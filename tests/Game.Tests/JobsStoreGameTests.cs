@@ -1,53 +1,34 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.IO;
 using System.Linq;
 using BRIBEVEL.Modules;
 using BRIBEVEL.Modules.IAPModule;
-using Host;
 using Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
   /// <summary>One returning player's game, started as the host starts it and synced with the server
   /// stand-in; the game can be started once per process, so the store jobs share it.</summary>
-  public class StoreSession : IDisposable
+  public class StoreSession : GameFixture
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-store-game-" + Guid.NewGuid().ToString("N"));
-    public readonly ServerStandIn Server;
-    public readonly Server.State.UserRecord User;
-
     public StoreSession() : this("4a4c0000-0000-4000-8000-000000000002", 500)
     {
     }
 
-    protected StoreSession(string rankId, int score)
+    protected StoreSession(string rankId, int score) : base((server, user) =>
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder);
-      Server = new ServerStandIn(new ServerOptions());
-      Server.Start();
-      User = Server.State.CreateUser();
-      foreach (string tutorial in global::Server.State.UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
-      User.TotalBattles = 5;
-      User.RankId = rankId;
-      User.TotalScore = score;
-      User.SoftCurrency = 1000;
-      User.HardCurrency = 1000;
-      User.Tanks[User.ActiveTankId]["muzzle"] = 1;
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = Server.GateUrl }, null);
-      Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return milestones.Reached(Milestones.ServerSyncDone); }, 60f));
-    }
-
-    public void Dispose()
+      user.TotalBattles = 5;
+      user.RankId = rankId;
+      user.TotalScore = score;
+      user.SoftCurrency = 1000;
+      user.HardCurrency = 1000;
+      user.Tanks[user.ActiveTankId]["muzzle"] = 1;
+    })
     {
-      Server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      Assert.True(Sync());
     }
   }
 
@@ -65,28 +46,9 @@ namespace Game.Tests
     }
 
 
-    internal static T Create<T>() where T : Component
+    private void Run(Func<bool> condition)
     {
-      var go = new GameObject(typeof(T).Name);
-      go.SetActive(false);
-      var component = go.AddComponent<T>();
-      Engine.AssignPlaceholders(component);
-      go.SetActive(true);
-      return component;
-    }
-
-    /// <summary>Gives the component's unset localized texts blank keys, as its scene would give it keys.</summary>
-    private static void WireTexts(Component component)
-    {
-      foreach (var f in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
-        if (f.FieldType == typeof(BRIBEVEL.Modules.LocalizationKey) && f.GetValue(component) == null)
-          f.SetValue(component, ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
-    }
-
-    internal static void Run(Func<bool> condition)
-    {
-      // A millisecond of real time a frame lets the in-process server's socket replies arrive.
-      Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return condition(); }, 30f));
+      Assert.True(_session.Run(condition));
     }
 
     private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";
@@ -132,8 +94,8 @@ namespace Game.Tests
     {
       var go = new GameObject("Store");
       var store = go.AddComponent<Store>();
-      typeof(Store).GetField("_iapIds", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<IapId> { iap });
-      typeof(Store).GetField("_skipDeliveryCosts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(store, new List<Store.SkipDeliveryCost>
+      SetField(store, "_iapIds", new List<IapId> { iap });
+      SetField(store, "_skipDeliveryCosts", new List<Store.SkipDeliveryCost>
       {
         new Store.SkipDeliveryCost(TimeSpan.Zero, 0.1f), new Store.SkipDeliveryCost(TimeSpan.FromHours(1), 0.01f)
       });
@@ -214,7 +176,6 @@ namespace Game.Tests
       var user = _user;
       int hard = user.HardCurrency;
       var garage = Create<GarageTankSelectController>();
-      WireTexts(garage.GetComponentInChildren<BuyButtonWindow>(true));
       var tank = App.UserProfile.Inventory.FirstOrCreate(App.NetworkManager.Tanks.First(t => t.UniqueId == new UniqueId(Tank2)));
       garage.SelectTank(tank);
       garage.BuyTank();
@@ -233,7 +194,6 @@ namespace Game.Tests
       const string decalId = "dec00000-0000-4000-8000-000000000002";
       int hard = user.HardCurrency;
       var garage = Create<GarageTankSelectController>();
-      WireTexts(garage.GetComponentInChildren<BuyButtonWindow>(true));
       var decal = App.UserProfile.Inventory.FirstOrCreate(App.NetworkManager.TankDecals.First(d => d.UniqueId == new UniqueId(decalId)));
       garage.SelectDecal(decal);
       garage.BuyCustoms();
@@ -260,8 +220,6 @@ namespace Game.Tests
       int hard = user.HardCurrency;
       int piggy = user.PiggyLoad;
       var garage = Create<GarageTankSelectController>();
-      var buyRegion = garage.GetComponentInChildren<BuyButtonWindow>(true);
-      WireTexts(buyRegion);
       garage.SelectUpgrade(App.UserProfile.Inventory.OfType<TankData.Item>().First(t => t.Data.UniqueId == new UniqueId("7a4c0000-0000-4000-8000-000000000001")).GetBuyablePartUpgrade(TankData.PartName.Muzzle), TankData.PartName.Muzzle);
       garage.BuyUpgrade();
       Run(() => App.UserProfile.Orders.Any(o => o.UniqueId != UniqueId.Empty && o.Buyable is TankData.Item.BuyablePartUpgrade));
@@ -340,7 +298,7 @@ namespace Game.Tests
       var placement = App.UserProfileData.AdsPlacements.First(p => p.UniqueId == new UniqueId("ad000000-0000-4000-8000-000000000001"));
       int hard = user.HardCurrency;
       var home = Create<RightSideHomeWindow>();
-      typeof(RightSideHomeWindow).GetField("_hardCurrencyAdPlacement", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, placement);
+      SetField(home, "_hardCurrencyAdPlacement", placement);
       home.WatchAds();
       Run(() => user.HardCurrency == hard + 2);
       Assert.Equal(hard + 2, App.UserProfile.HardCurrency);
@@ -441,34 +399,41 @@ namespace Game.Tests
       var user = _session.User;
       user.Energy = 0;
       App.UserProfile.Energy = 0;
-      var levels = JobsStoreGameTests.Create<LevelSelectController>();
+      var levels = Create<LevelSelectController>();
       levels.BuyEnergyPack(App.UserProfileData.FullEnergyPack);
       Assert.True(App.UserProfile.IsEnergyFull);
-      JobsStoreGameTests.Run(() => user.Energy == user.MaxEnergy);
+      Assert.True(_session.Run(() => user.Energy == user.MaxEnergy));
       Assert.Equal(user.MaxEnergy, App.UserProfile.Energy);
     }
   }
 
   public class JobsSubscriptionGameTests : IClassFixture<StoreSession>
   {
+    private readonly StoreSession _session;
+
+    public JobsSubscriptionGameTests(StoreSession session)
+    {
+      _session = session;
+    }
+
     [Fact]
     public void Job15_ASubscriptionStaysUnpaidUntilTheStoreApprovesItThenVipRunsToItsExpiry()
     {
       const string sku = "com.example.tanks.vip";
       // The store console lists the product (an earlier test may have started billing with others).
       if (AndroidBillingBinding.GetProduct(sku) == null) AndroidBillingBinding.Initialize(IapData.Data.AndroidPublicKey, null, new[] { sku });
-      JobsStoreGameTests.Create<SubscriptionManager>();
-      var popup = JobsStoreGameTests.Create<SubscriptionOfferPopUp>();
-      typeof(SubscriptionOfferPopUp).GetField("_subscriptionOffer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(popup, Resources.Load<BuyablePackData>("Data/Packs/VipSubscription"));
+      Create<SubscriptionManager>();
+      var popup = Create<SubscriptionOfferPopUp>();
+      SetField(popup, "_subscriptionOffer", Resources.Load<BuyablePackData>("Data/Packs/VipSubscription"));
       var vipEnd = App.UserProfile.VipEndingDate;
       popup.Buy();
-      JobsStoreGameTests.Run(() => !App.UserProfile.Orders.Any());
+      Assert.True(_session.Run(() => !App.UserProfile.Orders.Any()));
       Assert.False(App.UserProfile.HasVip);
       Assert.Equal(vipEnd, App.UserProfile.VipEndingDate);
 
       AndroidBillingBinding.TestApproveNextPurchase();
       popup.Buy();
-      JobsStoreGameTests.Run(() => App.UserProfile.HasVip);
+      Assert.True(_session.Run(() => App.UserProfile.HasVip));
       Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
     }
   }

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BRIBEVEL.Modules;
+using Host;
+using Server;
+using Server.State;
+using UnityEngine;
+
+namespace Game.Tests
+{
+  /// <summary>The game started as the host starts it (MainScene.Build) in a data folder of its own: a returning
+  /// launch against the server stand-in in-process, or a first launch; with the helpers tests use to create
+  /// scene objects and reach serialized fields.</summary>
+  public class GameFixture : IDisposable
+  {
+    private static readonly List<GameObject> Created = new List<GameObject>();
+    private static readonly FieldInfo RemoteConfigValues = typeof(RemoteConfig).GetField("_values", BindingFlags.Static | BindingFlags.NonPublic);
+
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+    public readonly ServerStandIn Server;
+    public readonly UserRecord User;
+    public readonly Milestones Milestones;
+    /// <summary>The ServerSyncDone events since the launch.</summary>
+    public int Syncs;
+
+    /// <summary>A returning launch: the server started, a user who has played the tutorials (then arranged) in
+    /// the keychain, the game built; call Sync to wait until it is synced.</summary>
+    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null) : this(true, true, arrange)
+    {
+    }
+
+    private GameFixture(bool server, bool returning, Action<ServerStandIn, UserRecord> arrange)
+    {
+      var options = new HostOptions { DataFolder = Folder };
+      if (server)
+      {
+        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
+        Server.Start();
+        options.GateUrl = Server.GateUrl;
+      }
+      if (returning)
+      {
+        User = Server.State.CreateUser();
+        foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
+        if (arrange != null) arrange(Server, User);
+        Engine.Initialize(Folder);
+        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
+      }
+      Milestones = MainScene.Build(options, null);
+      App.ServerSyncDone += () => Syncs++;
+    }
+
+    /// <summary>A first launch (no stored user: the offline tutorial), with or without the server stand-in.</summary>
+    public static GameFixture FirstLaunch(bool server = false)
+    {
+      return new GameFixture(server, false, null);
+    }
+
+    /// <summary>Runs simulated frames until the condition holds; each frame also gives the network threads a moment.</summary>
+    public bool Run(Func<bool> condition, float seconds = 120f)
+    {
+      return Engine.RunUntil(() =>
+      {
+        System.Threading.Thread.Sleep(5);
+        Milestones.Poll();
+        return condition();
+      }, seconds);
+    }
+
+    /// <summary>Runs until the count of ServerSyncDone is reached and the connect overlay is gone.</summary>
+    public bool Sync(int count = 1)
+    {
+      var connecting = Field<Connecting>(Framework.Singleton<App>.Instance, "_connecting");
+      return Run(() => Syncs >= count && connecting.Step() == 0, 150f);
+    }
+
+    /// <summary>Runs frames paced in real time (the server's replies come over sockets) until the condition holds.</summary>
+    public static bool Realtime(Func<bool> condition, float seconds = 30f)
+    {
+      Engine.RunRealtime(seconds, condition);
+      return condition();
+    }
+
+    public void Dispose()
+    {
+      // Windows go first, while App lives: they leave App's static events as they do when closed.
+      foreach (GameObject go in Created) UnityEngine.Object.DestroyImmediate(go);
+      Created.Clear();
+      RemoteConfigValues.SetValue(null, null);
+      Engine.Reset();
+      if (Server != null) Server.Dispose();
+      try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+
+    private static FieldInfo FieldOf(object owner, string name)
+    {
+      for (Type type = owner.GetType(); ; type = type.BaseType)
+      {
+        FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+        if (field != null) return field;
+      }
+    }
+
+    public static T Field<T>(object owner, string name)
+    {
+      return (T)FieldOf(owner, name).GetValue(owner);
+    }
+
+    public static void SetField(object owner, string name, object value)
+    {
+      FieldOf(owner, name).SetValue(owner, value);
+    }
+
+    /// <summary>A component on a new object as its scene holds it: wired fields first, then blank placeholders for
+    /// the other serialized references and keys without texts for its localization keys, then Awake/Start.</summary>
+    public static T Create<T>(Action<T> wire = null, bool rect = false) where T : Component
+    {
+      var go = new GameObject(typeof(T).Name);
+      if (rect) go.AddComponent<RectTransform>();
+      Created.Add(go);
+      go.SetActive(false);
+      T component = go.AddComponent<T>();
+      if (wire != null) wire(component);
+      Engine.AssignPlaceholders(go);
+      Keys(go, null);
+      go.SetActive(true);
+      return component;
+    }
+
+    /// <summary>The component's unset localization keys (assets in the game) as plain "{0}" texts.</summary>
+    public static void Keys(Component component)
+    {
+      Keys(component.gameObject, "{0}");
+    }
+
+    private static void Keys(GameObject go, string text)
+    {
+      foreach (Component c in go.GetComponentsInChildren<Component>(true))
+        for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+          foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            if (f.FieldType == typeof(LocalizationKey) && f.GetValue(c) == null)
+            {
+              var key = ScriptableObject.CreateInstance<LocalizationKey>();
+              key.Translations = new List<LocalizationKey.LanguageValuePair>();
+              if (text != null) key.Translations.Add(new LocalizationKey.LanguageValuePair { Language = "en", Text = text });
+              f.SetValue(c, key);
+            }
+    }
+
+    /// <summary>An inactive list-row template holding the row's component, as a window's serialized _listItem is.</summary>
+    public static GameObject Template<T>() where T : Component
+    {
+      var go = new GameObject(typeof(T).Name);
+      go.SetActive(false);
+      Engine.AssignPlaceholders(go.AddComponent<T>());
+      return go;
+    }
+
+    /// <summary>The screen manager the game's windows find by its tag.</summary>
+    public static GameScreen.ScreenManager ScreenManager()
+    {
+      var go = new GameObject("ScreenManager") { tag = "ScreenManager" };
+      return go.AddComponent<GameScreen.ScreenManager>();
+    }
+
+    public static GameObject Inactive(string name)
+    {
+      var go = new GameObject(name);
+      go.SetActive(false);
+      return go;
+    }
+  }
+}
