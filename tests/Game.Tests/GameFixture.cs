@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Net.Security;
 using System.Reflection;
 using BRIBEVEL.Modules;
 using Host;
+using Pomelo.DotNetClient;
 using Server;
 using Server.State;
+using SimpleJson;
 using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -170,6 +175,89 @@ namespace Game.Tests
       var go = new GameObject(name);
       go.SetActive(false);
       return go;
+    }
+  }
+
+  /// <summary>A Pomelo client of the server stand-in as MetagameHandlerClient opens one: the socket, then the
+  /// handshake with the gate's access token; with the helpers tests use to send requests.</summary>
+  public class PomeloSession
+  {
+    private static readonly HttpClient Http = new HttpClient();
+
+    public readonly PomeloClient Client = new PomeloClient();
+    public NetWorkState? Init;
+    public NetWorkState State;
+    public JsonObject StateData;
+    public string UserId;
+
+    /// <summary>The socket opened (over SSL if a certificate check is given), not yet handshaken.</summary>
+    public PomeloSession(string host, int port, RemoteCertificateValidationCallback ssl = null)
+    {
+      Client.NetWorkStateChangedEvent += (state, data) => { State = state; StateData = data; };
+      Client.initClient(host, port, ssl != null, ssl, state => Init = state);
+      Pump(() => Init.HasValue);
+    }
+
+    /// <summary>Opened to the server and handshaken with a new gate token.</summary>
+    public PomeloSession(ServerStandIn server) : this(server.Host, server.PomeloPort)
+    {
+      Handshake((string)Gate(server)["accessToken"]);
+    }
+
+    /// <summary>The gate's answer to the query.</summary>
+    public static JsonObject Gate(ServerStandIn server, string query = "v=1.0")
+    {
+      return (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(Http.GetStringAsync(server.GateUrl + "/?" + query).Result);
+    }
+
+    /// <summary>Runs frames in real time until the condition holds (the replies come over sockets).</summary>
+    public static void Pump(Func<bool> condition)
+    {
+      Engine.RunRealtime(10f, condition);
+      Assert.True(condition());
+    }
+
+    /// <summary>A request body: the user id (if any), then the name/value pairs.</summary>
+    public static JsonObject Body(string userId, params object[] pairs)
+    {
+      var body = new JsonObject();
+      if (userId != null) body["userId"] = userId;
+      for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
+      return body;
+    }
+
+    /// <summary>The handshake's answer (null if refused).</summary>
+    public JsonObject Handshake(string token)
+    {
+      var user = new JsonObject();
+      user["accessToken"] = token;
+      JsonObject answer = null;
+      bool done = false;
+      Client.connect(user, json => { answer = json; done = true; });
+      Pump(() => done);
+      return answer;
+    }
+
+    /// <summary>The route's answer (null if the connection failed it).</summary>
+    public JsonObject Request(string route, JsonObject body)
+    {
+      JsonObject answer = null;
+      bool done = false;
+      Client.request(route, body, json => { answer = json; done = true; });
+      Pump(() => done);
+      return answer;
+    }
+
+    /// <summary>The route's answer to a body of the session's user id and the name/value pairs.</summary>
+    public JsonObject Call(string route, params object[] pairs)
+    {
+      return Request(route, Body(UserId, pairs));
+    }
+
+    /// <summary>A new user on the server, the session's from now on.</summary>
+    public string CreateUser()
+    {
+      return UserId = (string)Call("metagame.userHandler.createUser")["userId"];
     }
   }
 }

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using Pomelo.DotNetClient;
 using Server;
 using SimpleJson;
 using TankNetwork;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.PomeloSession;
 
 namespace Game.Tests
 {
@@ -20,7 +19,6 @@ namespace Game.Tests
     private const string Level2Mode = "30de0000-0000-4000-8000-000000000002";
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-battle-" + Guid.NewGuid().ToString("N"));
     private readonly ServerStandIn _server;
-    private readonly HttpClient _http = new HttpClient();
 
     public JobsBattleTests()
     {
@@ -33,65 +31,35 @@ namespace Game.Tests
     public void Dispose()
     {
       _server.Stop();
-      _http.Dispose();
       Engine.Reset();
       Directory.Delete(_folder, true);
     }
 
-    private static void Pump(Func<bool> condition)
+    private class Player : PomeloSession
     {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
-    }
-
-    private class Player
-    {
-      public PomeloClient Client = new PomeloClient();
       public Server.State.UserRecord User;
       public JsonObject PartyUpdate;
       public JsonObject StartBattle;
 
-      public JsonObject Body()
+      public Player(ServerStandIn server) : base(server)
       {
-        var body = new JsonObject();
-        body["userId"] = User.Id;
-        return body;
       }
     }
 
     private Player Login(string clanId = null)
     {
-      var p = new Player { User = _server.State.CreateUser() };
-      p.User.ClanId = clanId;
-      NetWorkState? init = null;
-      p.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => init = state);
-      Pump(() => init.HasValue);
-      var gate = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.GateUrl + "/?v=1.0").Result);
-      var user = new JsonObject();
-      user["accessToken"] = gate["accessToken"];
-      bool connected = false;
-      p.Client.connect(user, json => connected = true);
-      Pump(() => connected);
-      Request(p, "metagame.userHandler.getUser", p.Body());
+      var user = _server.State.CreateUser();
+      user.ClanId = clanId;
+      var p = new Player(_server) { User = user, UserId = user.Id };
+      p.Call("metagame.userHandler.getUser");
       p.Client.on("party.update", json => p.PartyUpdate = json);
       p.Client.on("party.startBattle", json => p.StartBattle = json);
       return p;
     }
 
-    private static JsonObject Request(Player p, string route, JsonObject body)
-    {
-      JsonObject answer = null;
-      p.Client.request(route, body, json => answer = json);
-      Pump(() => answer != null);
-      return answer;
-    }
-
     private static JsonObject Battle(Player p, string route, params object[] fields)
     {
-      var body = p.Body();
-      for (int i = 0; i < fields.Length; i += 2)
-        body[(string)fields[i]] = fields[i + 1];
-      return Request(p, "metagame.battleHandler." + route, body);
+      return p.Call("metagame.battleHandler." + route, fields);
     }
 
     private static bool Failed(JsonObject reply)
@@ -150,17 +118,17 @@ namespace Game.Tests
       body["uid"] = player.User.Id;
       body["modeId"] = Mode;
       body["energy"] = player.User.Energy;
-      var room = new MetagameHandlerClient.NetworkHostInfo(Request(player, "metagame.metagameHandler.getRoomServer", body));
+      var room = new MetagameHandlerClient.NetworkHostInfo(player.Request("metagame.metagameHandler.getRoomServer", body));
       Assert.Equal("127.0.0.1:17777", room.Host + ":" + room.Port);
       Assert.NotEqual(UniqueId.Empty, room.MapId);
 
       player.User.BotFlag = true;
-      var error = Request(player, "metagame.metagameHandler.getRoomServer", body).DeserializeObject<HandlerResponses.Error>();
+      var error = player.Request("metagame.metagameHandler.getRoomServer", body).DeserializeObject<HandlerResponses.Error>();
       Assert.True(error.HasCustomError(HandlerErrorCode.BotFlag));
 
       player.User.BotFlag = false;
       player.User.Energy = 0;
-      Assert.True(Failed(Request(player, "metagame.metagameHandler.getRoomServer", body)));
+      Assert.True(Failed(player.Request("metagame.metagameHandler.getRoomServer", body)));
     }
 
     [Fact]
@@ -172,7 +140,7 @@ namespace Game.Tests
       var body = new JsonObject();
       body["result"] = info.CreatePlayerJson();
 
-      Assert.False(Failed(Request(player, "metagame.metagameHandler.offlineMatchEnded", body)));
+      Assert.False(Failed(player.Request("metagame.metagameHandler.offlineMatchEnded", body)));
       Assert.Equal(soft + 100 + 2 * 10, player.User.SoftCurrency);
       Assert.Equal(10, player.User.TotalKills);
       Assert.Equal(1, player.User.TotalWins);

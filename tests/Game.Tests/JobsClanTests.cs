@@ -5,11 +5,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using MqttLib;
-using Pomelo.DotNetClient;
 using Server;
 using SimpleJson;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.PomeloSession;
 using ClanWrapper = HandlerResponses.ClanWrapper;
 
 namespace Game.Tests
@@ -36,60 +36,27 @@ namespace Game.Tests
       Directory.Delete(_folder, true);
     }
 
-    private class Player
+    private class Player : PomeloSession
     {
-      public PomeloClient Client = new PomeloClient();
-      public string Id;
       public string PublicId;
       public List<KeyValuePair<string, JsonObject>> Pushes = new List<KeyValuePair<string, JsonObject>>();
-    }
 
-    private static void Pump(Func<bool> condition)
-    {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
+      public Player(ServerStandIn server) : base(server)
+      {
+      }
     }
 
     private Player Login()
     {
-      var p = new Player();
-      bool? init = null;
-      p.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => init = state == Pomelo.DotNetClient.NetWorkState.CONNECTED);
-      Pump(() => init.HasValue);
-      string gate = new HttpClient().GetStringAsync(_server.GateUrl + "/?v=1.0").Result;
-      var user = new JsonObject();
-      user["accessToken"] = ((JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(gate))["accessToken"];
-      bool done = false;
-      p.Client.connect(user, json => done = true);
-      Pump(() => done);
+      var p = new Player(_server);
       foreach (string route in new[] { "clan.update", "clanwar.setParticipation", "syncbattle.update", "syncBattle.start" })
       {
         string r = route;
         p.Client.on(r, json => { lock (p.Pushes) p.Pushes.Add(new KeyValuePair<string, JsonObject>(r, json)); });
       }
-      p.Id = (string)Call(p, "userHandler.createUser", new JsonObject())["userId"];
-      var profile = (JsonObject)Call(p, "userHandler.getUser", Body(p))["user"];
-      p.PublicId = (string)profile["publicId"];
+      p.CreateUser();
+      p.PublicId = (string)((JsonObject)p.Call("metagame.userHandler.getUser")["user"])["publicId"];
       return p;
-    }
-
-    private static JsonObject Body(Player p, params object[] fields)
-    {
-      var body = new JsonObject();
-      body["userId"] = p.Id;
-      for (int i = 0; i < fields.Length; i += 2)
-      {
-        body[(string)fields[i]] = fields[i + 1];
-      }
-      return body;
-    }
-
-    private static JsonObject Call(Player p, string route, JsonObject body)
-    {
-      JsonObject answer = null;
-      p.Client.request("metagame." + route, body, json => answer = json);
-      Pump(() => answer != null);
-      return answer;
     }
 
     private static bool Ok(JsonObject answer)
@@ -105,13 +72,13 @@ namespace Game.Tests
       icon["background"] = "bb000000-0000-4000-8000-000000000001";
       metadata["icon"] = icon;
       metadata["description"] = "tanks";
-      var created = Call(owner, "clanHandler.createClan", Body(owner, "name", name, "clanType", clanType, "metadata", metadata));
+      var created = owner.Call("metagame.clanHandler.createClan", "name", name, "clanType", clanType, "metadata", metadata);
       return created.DeserializeObject<ClanWrapper.CreatedClan>().clanId.ToString();
     }
 
     private ClanWrapper.Clan GetClan(Player p, string clanId)
     {
-      return Call(p, "clanHandler.getClan", Body(p, "clanId", clanId)).DeserializeObject<ClanWrapper.Clan>();
+      return p.Call("metagame.clanHandler.getClan", "clanId", clanId).DeserializeObject<ClanWrapper.Clan>();
     }
 
     [Fact]
@@ -120,14 +87,14 @@ namespace Game.Tests
       var owner = Login();
       var other = Login();
       string clanId = CreateClan(owner, "Iron Wolves", 0);
-      Assert.Equal(409L, Call(other, "clanHandler.createClan", Body(other, "name", "iron wolves", "clanType", 0))["code"]);
+      Assert.Equal(409L, other.Call("metagame.clanHandler.createClan", "name", "iron wolves", "clanType", 0)["code"]);
 
       var edit = new JsonObject();
       edit["clanType"] = 1;
       var metadata = new JsonObject();
       metadata["description"] = "new rules";
       edit["metadata"] = metadata;
-      Assert.True(Ok(Call(owner, "clanHandler.updateClan", Body(owner, "clanId", clanId, "clan", edit))));
+      Assert.True(Ok(owner.Call("metagame.clanHandler.updateClan", "clanId", clanId, "clan", edit)));
       Assert.Contains(owner.Pushes, p => p.Key == "clan.update");
 
       var clan = GetClan(other, clanId);
@@ -137,11 +104,11 @@ namespace Game.Tests
       Assert.Equal(owner.PublicId, clan.owner.publicId.ToString());
       Assert.Equal(5, clan.roster.Single().level);
 
-      var found = Call(other, "clanHandler.searchClans", Body(other, "term", "wolv")).DeserializeObject<ClanWrapper.SearchedClans>();
+      var found = other.Call("metagame.clanHandler.searchClans", "term", "wolv").DeserializeObject<ClanWrapper.SearchedClans>();
       Assert.Equal(clanId, found.clans.Single().clanId.ToString());
-      var suggested = Call(other, "clanHandler.getSuggestedClans", Body(other, "from", 0, "size", 5)).DeserializeObject<ClanWrapper.SuggestedClans>();
+      var suggested = other.Call("metagame.clanHandler.getSuggestedClans", "from", 0, "size", 5).DeserializeObject<ClanWrapper.SuggestedClans>();
       Assert.Equal(clanId, suggested.clans.Single().publicId.ToString());
-      Assert.Empty(Call(owner, "clanHandler.getSuggestedClans", Body(owner, "from", 0, "size", 5)).DeserializeObject<ClanWrapper.SuggestedClans>().clans);
+      Assert.Empty(owner.Call("metagame.clanHandler.getSuggestedClans", "from", 0, "size", 5).DeserializeObject<ClanWrapper.SuggestedClans>().clans);
     }
 
     [Fact]
@@ -154,37 +121,37 @@ namespace Game.Tests
       string request = CreateClan(owner, "By Request", 1);
       string closed = CreateClan(Login(), "Closed Shop", 2);
 
-      Assert.Equal(403L, Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", closed))["code"]);
-      Assert.True(Ok(Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", request))));
-      var lists = Call(applicant, "clanHandler.getUserClans", Body(applicant)).DeserializeObject<ClanWrapper.UserClan>().clans;
+      Assert.Equal(403L, applicant.Call("metagame.clanHandler.applyForMembership", "clanId", closed)["code"]);
+      Assert.True(Ok(applicant.Call("metagame.clanHandler.applyForMembership", "clanId", request)));
+      var lists = applicant.Call("metagame.clanHandler.getUserClans").DeserializeObject<ClanWrapper.UserClan>().clans;
       Assert.Equal(request, lists.pendingApplications.Single().clanId.ToString());
       Assert.Empty(lists.approved);
 
       // Denied applicants wait out the cooldown before applying again.
-      Assert.True(Ok(Call(owner, "clanHandler.approveOrDenyMembershipApplication", Body(owner, "clanId", request, "applicantId", applicant.PublicId, "action", "deny"))));
-      Assert.Equal(403L, Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", request))["code"]);
+      Assert.True(Ok(owner.Call("metagame.clanHandler.approveOrDenyMembershipApplication", "clanId", request, "applicantId", applicant.PublicId, "action", "deny")));
+      Assert.Equal(403L, applicant.Call("metagame.clanHandler.applyForMembership", "clanId", request)["code"]);
       Assert.Single(GetClan(owner, request).memberships.denied);
 
       // An open clan takes the player at once.
-      Assert.True(Ok(Call(applicant, "clanHandler.applyForMembership", Body(applicant, "clanId", open))));
-      Assert.Equal(open, Call(applicant, "clanHandler.getUserClans", Body(applicant)).DeserializeObject<ClanWrapper.UserClan>().clans.approved.Single().clanId.ToString());
+      Assert.True(Ok(applicant.Call("metagame.clanHandler.applyForMembership", "clanId", open)));
+      Assert.Equal(open, applicant.Call("metagame.clanHandler.getUserClans").DeserializeObject<ClanWrapper.UserClan>().clans.approved.Single().clanId.ToString());
 
       // Invites: declined ones vanish, accepted ones make a member and appear in the profile's clans.
-      Assert.True(Ok(Call(owner, "clanHandler.inviteForMembership", Body(owner, "clanId", request, "inviteeId", invitee.PublicId))));
+      Assert.True(Ok(owner.Call("metagame.clanHandler.inviteForMembership", "clanId", request, "inviteeId", invitee.PublicId)));
       Assert.Contains(invitee.Pushes, p => p.Key == "clan.update");
-      var profile = Call(invitee, "userHandler.getUser", Body(invitee))["user"].DeserializeObject<HandlerResponses.UserProfile>();
+      var profile = invitee.Call("metagame.userHandler.getUser")["user"].DeserializeObject<HandlerResponses.UserProfile>();
       Assert.Equal(request, profile.clans.pendingInvites.Single().clanId.ToString());
-      Assert.True(Ok(Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "deny"))));
-      Assert.Equal(404L, Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "approve"))["code"]);
-      Call(owner, "clanHandler.inviteForMembership", Body(owner, "clanId", request, "inviteeId", invitee.PublicId));
-      Assert.True(Ok(Call(invitee, "clanHandler.approveOrDenyMembershipInvitation", Body(invitee, "clanId", request, "action", "approve"))));
+      Assert.True(Ok(invitee.Call("metagame.clanHandler.approveOrDenyMembershipInvitation", "clanId", request, "action", "deny")));
+      Assert.Equal(404L, invitee.Call("metagame.clanHandler.approveOrDenyMembershipInvitation", "clanId", request, "action", "approve")["code"]);
+      owner.Call("metagame.clanHandler.inviteForMembership", "clanId", request, "inviteeId", invitee.PublicId);
+      Assert.True(Ok(invitee.Call("metagame.clanHandler.approveOrDenyMembershipInvitation", "clanId", request, "action", "approve")));
       Assert.Equal(2, GetClan(owner, request).membershipCount);
 
       // The owner leaving hands the clan to the remaining member.
-      Assert.True(Ok(Call(owner, "clanHandler.leaveClan", Body(owner, "clanId", request))));
+      Assert.True(Ok(owner.Call("metagame.clanHandler.leaveClan", "clanId", request)));
       var clan = GetClan(invitee, request);
       Assert.Equal(invitee.PublicId, clan.owner.publicId.ToString());
-      Assert.Empty(Call(owner, "clanHandler.getUserClans", Body(owner)).DeserializeObject<ClanWrapper.UserClan>().clans.approved);
+      Assert.Empty(owner.Call("metagame.clanHandler.getUserClans").DeserializeObject<ClanWrapper.UserClan>().clans.approved);
     }
 
     [Fact]
@@ -194,25 +161,25 @@ namespace Game.Tests
       var a = Login();
       var b = Login();
       string clanId = CreateClan(owner, "Steel Rain", 0);
-      Call(a, "clanHandler.applyForMembership", Body(a, "clanId", clanId));
-      Call(b, "clanHandler.applyForMembership", Body(b, "clanId", clanId));
+      a.Call("metagame.clanHandler.applyForMembership", "clanId", clanId);
+      b.Call("metagame.clanHandler.applyForMembership", "clanId", clanId);
 
       // Two members of equal level can't touch each other; the owner may.
-      Assert.Equal(403L, Call(a, "clanHandler.promoteOrDemoteMember", Body(a, "clanId", clanId, "playerId", b.PublicId, "action", "promote"))["code"]);
-      Assert.Equal(403L, Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", b.PublicId, "action", "demote"))["code"]);
+      Assert.Equal(403L, a.Call("metagame.clanHandler.promoteOrDemoteMember", "clanId", clanId, "playerId", b.PublicId, "action", "promote")["code"]);
+      Assert.Equal(403L, owner.Call("metagame.clanHandler.promoteOrDemoteMember", "clanId", clanId, "playerId", b.PublicId, "action", "demote")["code"]);
       for (int i = 0; i < 3; i++)
       {
-        Assert.True(Ok(Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", a.PublicId, "action", "promote"))));
+        Assert.True(Ok(owner.Call("metagame.clanHandler.promoteOrDemoteMember", "clanId", clanId, "playerId", a.PublicId, "action", "promote")));
       }
-      Assert.Equal(403L, Call(owner, "clanHandler.promoteOrDemoteMember", Body(owner, "clanId", clanId, "playerId", a.PublicId, "action", "promote"))["code"]);
+      Assert.Equal(403L, owner.Call("metagame.clanHandler.promoteOrDemoteMember", "clanId", clanId, "playerId", a.PublicId, "action", "promote")["code"]);
       Assert.Equal(4, GetClan(owner, clanId).roster.Single(m => m.user.publicId.ToString() == a.PublicId).level);
 
-      Assert.Equal(403L, Call(b, "clanHandler.kickMember", Body(b, "clanId", clanId, "playerId", a.PublicId))["code"]);
-      Assert.True(Ok(Call(a, "clanHandler.kickMember", Body(a, "clanId", clanId, "playerId", b.PublicId))));
+      Assert.Equal(403L, b.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", a.PublicId)["code"]);
+      Assert.True(Ok(a.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", b.PublicId)));
       Assert.Contains(b.Pushes, p => p.Key == "clan.update");
       Assert.Equal(b.PublicId, GetClan(owner, clanId).memberships.banned.Single().user.publicId.ToString());
-      Assert.Equal(403L, Call(b, "clanHandler.applyForMembership", Body(b, "clanId", clanId))["code"]);
-      Assert.Equal(403L, Call(a, "clanHandler.kickMember", Body(a, "clanId", clanId, "playerId", owner.PublicId))["code"]);
+      Assert.Equal(403L, b.Call("metagame.clanHandler.applyForMembership", "clanId", clanId)["code"]);
+      Assert.Equal(403L, a.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", owner.PublicId)["code"]);
     }
 
     [Fact]
@@ -222,13 +189,13 @@ namespace Game.Tests
       var b = Login();
       string clanA = CreateClan(a, "Alpha", 0);
       string clanB = CreateClan(b, "Bravo", 0);
-      Assert.Null(Call(a, "userHandler.getCurrentClanWar", Body(a, "clanId", clanA))["clanWar"]);
-      var opted = Call(a, "clanHandler.setClanWarParticipation", Body(a, "clanId", clanA, "participate", true));
+      Assert.Null(a.Call("metagame.userHandler.getCurrentClanWar", "clanId", clanA)["clanWar"]);
+      var opted = a.Call("metagame.clanHandler.setClanWarParticipation", "clanId", clanA, "participate", true);
       Assert.True(opted.DeserializeObject<ClanWrapper.SetClanWarParticipationResponse>().participating);
-      Call(b, "clanHandler.setClanWarParticipation", Body(b, "clanId", clanB, "participate", true));
+      b.Call("metagame.clanHandler.setClanWarParticipation", "clanId", clanB, "participate", true);
       Assert.Contains(a.Pushes, p => p.Key == "clanwar.setParticipation" && (bool)p.Value["participating"]);
 
-      var war = Call(a, "userHandler.getCurrentClanWar", Body(a, "clanId", clanA))["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
+      var war = a.Call("metagame.userHandler.getCurrentClanWar", "clanId", clanA)["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
       Assert.Equal(clanB, war.opponentId.ToString());
       Assert.True(war.valid);
       Assert.NotNull(war.chatId);
@@ -236,25 +203,25 @@ namespace Game.Tests
 
       // A scores 3000 to B's 1000: share 3/4 passes 1/3, 1/2 and 2/3 (small, big, small chests of tier 2).
       var users = _server.State.Users;
-      _server.State.Clans.Contribute(_server.State, users[a.Id], 3000);
-      _server.State.Clans.Contribute(_server.State, users[b.Id], 1000);
-      var contributions = Call(a, "userHandler.getClanWarContributions", Body(a, "clanId", clanA)).DeserializeObject<ClanWrapper.ClanWarContributions>();
+      _server.State.Clans.Contribute(_server.State, users[a.UserId], 3000);
+      _server.State.Clans.Contribute(_server.State, users[b.UserId], 1000);
+      var contributions = a.Call("metagame.userHandler.getClanWarContributions", "clanId", clanA).DeserializeObject<ClanWrapper.ClanWarContributions>();
       Assert.Equal(3000, contributions.contributions.Single().contribution);
-      Assert.False(Call(a, "userHandler.getClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().enoughContribution);
+      Assert.False(a.Call("metagame.userHandler.getClanWarReward").DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().enoughContribution);
 
       DateTime end = war.endDate.Value;
       _server.State.Clock = () => end.AddMinutes(1);
-      var summary = Call(a, "userHandler.getClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>();
+      var summary = a.Call("metagame.userHandler.getClanWarReward").DeserializeObject<ClanWrapper.ClanWarRewardsSummary>();
       Assert.True(summary.enoughContribution);
       Assert.Equal(new[] { "c4e50000-0000-4000-8000-000000000001", "c4e50000-0000-4000-8000-000000000002", "c4e50000-0000-4000-8000-000000000001" },
                    summary.chests.Select(c => c.ToString()));
-      Assert.Empty(Call(b, "userHandler.getClanWarReward", Body(b)).DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().chests);
+      Assert.Empty(b.Call("metagame.userHandler.getClanWarReward").DeserializeObject<ClanWrapper.ClanWarRewardsSummary>().chests);
 
-      var claimed = Call(a, "userHandler.claimClanWarReward", Body(a)).DeserializeObject<ClanWrapper.ClanWarRewards>();
+      var claimed = a.Call("metagame.userHandler.claimClanWarReward").DeserializeObject<ClanWrapper.ClanWarRewards>();
       Assert.Equal(3, claimed.rewards.Count);
-      Assert.Equal(403L, Call(a, "userHandler.claimClanWarReward", Body(a))["code"]);
+      Assert.Equal(403L, a.Call("metagame.userHandler.claimClanWarReward")["code"]);
 
-      var history = Call(a, "userHandler.getLastClanWarBattles", Body(a, "clanId", clanA, "offset", 0, "limit", 10)).DeserializeObject<ClanWrapper.ClanWarResults>();
+      var history = a.Call("metagame.userHandler.getLastClanWarBattles", "clanId", clanA, "offset", 0, "limit", 10).DeserializeObject<ClanWrapper.ClanWarResults>();
       var result = history.clanWarBattles.Single();
       Assert.Equal(3000, result.clanScore);
       Assert.Equal(15, result.clanDeltaMedals);
@@ -268,29 +235,29 @@ namespace Game.Tests
       var teamB = Enumerable.Range(0, 3).Select(i => Login()).ToList();
       string clanA = CreateClan(teamA[0], "Lobby A", 0);
       string clanB = CreateClan(teamB[0], "Lobby B", 0);
-      foreach (var p in teamA.Skip(1)) Call(p, "clanHandler.applyForMembership", Body(p, "clanId", clanA));
-      foreach (var p in teamB.Skip(1)) Call(p, "clanHandler.applyForMembership", Body(p, "clanId", clanB));
-      Call(teamA[0], "clanHandler.setClanWarParticipation", Body(teamA[0], "clanId", clanA, "participate", true));
-      Call(teamB[0], "clanHandler.setClanWarParticipation", Body(teamB[0], "clanId", clanB, "participate", true));
+      foreach (var p in teamA.Skip(1)) p.Call("metagame.clanHandler.applyForMembership", "clanId", clanA);
+      foreach (var p in teamB.Skip(1)) p.Call("metagame.clanHandler.applyForMembership", "clanId", clanB);
+      teamA[0].Call("metagame.clanHandler.setClanWarParticipation", "clanId", clanA, "participate", true);
+      teamB[0].Call("metagame.clanHandler.setClanWarParticipation", "clanId", clanB, "participate", true);
 
-      Assert.Equal(403L, Call(teamA[1], "battleHandler.joinSyncBattleLobby", Body(teamA[1], "region", "europe"))["code"]);
-      Assert.True(Ok(Call(teamA[0], "battleHandler.setSyncBattleParticipation", Body(teamA[0], "ready", true))));
-      Call(teamB[0], "battleHandler.setSyncBattleParticipation", Body(teamB[0], "ready", true));
+      Assert.Equal(403L, teamA[1].Call("metagame.battleHandler.joinSyncBattleLobby", "region", "europe")["code"]);
+      Assert.True(Ok(teamA[0].Call("metagame.battleHandler.setSyncBattleParticipation", "ready", true)));
+      teamB[0].Call("metagame.battleHandler.setSyncBattleParticipation", "ready", true);
       Pump(() => teamB[2].Pushes.Any(p => p.Key == "syncbattle.update"));
       var update = teamB[2].Pushes.Last(p => p.Key == "syncbattle.update").Value["action"].DeserializeObject<HandlerResponses.UserProfile.ClanWarSyncBattleState>();
       Assert.True(update.joinStates.All(j => j.ready));
 
-      foreach (var p in teamA.Concat(teamB.Take(2))) Assert.True(Ok(Call(p, "battleHandler.joinSyncBattleLobby", Body(p, "region", "europe"))));
-      Call(teamB[1], "battleHandler.leaveSyncBattleLobby", Body(teamB[1]));
+      foreach (var p in teamA.Concat(teamB.Take(2))) Assert.True(Ok(p.Call("metagame.battleHandler.joinSyncBattleLobby", "region", "europe")));
+      teamB[1].Call("metagame.battleHandler.leaveSyncBattleLobby");
       Assert.DoesNotContain(teamA[0].Pushes, p => p.Key == "syncBattle.start");
-      Call(teamB[1], "battleHandler.joinSyncBattleLobby", Body(teamB[1]));
-      Call(teamB[2], "battleHandler.joinSyncBattleLobby", Body(teamB[2]));
+      teamB[1].Call("metagame.battleHandler.joinSyncBattleLobby");
+      teamB[2].Call("metagame.battleHandler.joinSyncBattleLobby");
 
       Pump(() => teamA[0].Pushes.Any(p => p.Key == "syncBattle.start"));
       var start = teamA[0].Pushes.First(p => p.Key == "syncBattle.start").Value["action"].DeserializeObject<StartBattleController.StartSyncBattlejson>();
       Assert.Equal("127.0.0.1", start.room.host);
       Assert.Equal(7777, start.room.port);
-      var war = Call(teamA[0], "userHandler.getCurrentClanWar", Body(teamA[0], "clanId", clanA))["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
+      var war = teamA[0].Call("metagame.userHandler.getCurrentClanWar", "clanId", clanA)["clanWar"].DeserializeObject<HandlerResponses.UserProfile.ClanWar>();
       Assert.Empty(war.syncBattle.lobby.players);
     }
 
@@ -299,32 +266,32 @@ namespace Game.Tests
     {
       var players = Enumerable.Range(0, 3).Select(i => Login()).ToList();
       var users = _server.State.Users;
-      users[players[0].Id].TotalScore = 10;
-      users[players[1].Id].TotalScore = 30;
-      users[players[2].Id].TotalScore = 20;
-      users[players[1].Id].LeagueScore = 5;
-      users[players[2].Id].LeagueScore = 9;
+      users[players[0].UserId].TotalScore = 10;
+      users[players[1].UserId].TotalScore = 30;
+      users[players[2].UserId].TotalScore = 20;
+      users[players[1].UserId].LeagueScore = 5;
+      users[players[2].UserId].LeagueScore = 9;
       var me = players[0];
 
-      var global = Call(me, "metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(me, "from", 0, "to", 1)).DeserializeObject<HandlerResponses.RankingWrapper>();
+      var global = me.Call("metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", "from", 0, "to", 1).DeserializeObject<HandlerResponses.RankingWrapper>();
       Assert.Equal(new[] { players[1].PublicId, players[2].PublicId }, global.ranking.Values.Select(v => v.userId.ToString()));
-      var mine = Call(me, "userHandler.getUserPositionAndScoreInGlobalRanking", Body(me, "userId", me.PublicId)).DeserializeObject<HandlerResponses.RankingWrapper.UserInRank>();
+      var mine = me.Call("metagame.userHandler.getUserPositionAndScoreInGlobalRanking", "userId", me.PublicId).DeserializeObject<HandlerResponses.RankingWrapper.UserInRank>();
       Assert.Equal("3", mine.position);
 
-      var profile = Call(me, "userHandler.getUser", Body(me))["user"].DeserializeObject<HandlerResponses.UserProfile>();
-      var league = Call(me, "metagameHandler.getUsersBetweenPositionsInLeagueRanking", Body(me, "league", profile.subLeague, "from", 0, "to", 99)).DeserializeObject<HandlerResponses.RankingWrapper>();
+      var profile = me.Call("metagame.userHandler.getUser")["user"].DeserializeObject<HandlerResponses.UserProfile>();
+      var league = me.Call("metagame.metagameHandler.getUsersBetweenPositionsInLeagueRanking", "league", profile.subLeague, "from", 0, "to", 99).DeserializeObject<HandlerResponses.RankingWrapper>();
       Assert.Equal(players[2].PublicId, league.ranking["1"].userId.ToString());
       int week = int.Parse(profile.subLeague.Split(':')[2]);
-      Assert.Equal("-1", Call(me, "userHandler.getUserPositionAndScoreInWeeklyRanking", Body(me, "userId", me.PublicId, "week", week + 1))["position"]);
-      var infos = Call(me, "metagameHandler.getUsersBasicInfoForRankings", Body(me, "users", new[] { players[1].PublicId })).DeserializeObject<HandlerResponses.RankingWrapper.PlayerInfosInRank>();
-      Assert.Equal(users[players[1].Id].Name, infos.users.Single().name);
+      Assert.Equal("-1", me.Call("metagame.userHandler.getUserPositionAndScoreInWeeklyRanking", "userId", me.PublicId, "week", week + 1)["position"]);
+      var infos = me.Call("metagame.metagameHandler.getUsersBasicInfoForRankings", "users", new[] { players[1].PublicId }).DeserializeObject<HandlerResponses.RankingWrapper.PlayerInfosInRank>();
+      Assert.Equal(users[players[1].UserId].Name, infos.users.Single().name);
 
       string first = CreateClan(players[0], "First", 0);
       string second = CreateClan(players[1], "Second", 0);
       _server.State.Clans.All[second].Medals += 10;
-      var top = Call(me, "clanHandler.getTopClansByTrophies", Body(me, "pageSize", 3, "page", 0)).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfos>();
+      var top = me.Call("metagame.clanHandler.getTopClansByTrophies", "pageSize", 3, "page", 0).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfos>();
       Assert.Equal(new[] { second, first }, top.clans.Select(c => c.clanId.ToString()));
-      Assert.Equal(2, Call(me, "clanHandler.getClanPositionInClansRanking", Body(me, "clanId", first)).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfoInRank>().rank);
+      Assert.Equal(2, me.Call("metagame.clanHandler.getClanPositionInClansRanking", "clanId", first).DeserializeObject<HandlerResponses.RankingWrapper.LegionInfoInRank>().rank);
     }
 
     [Fact]
@@ -335,7 +302,7 @@ namespace Game.Tests
       Thread.Sleep(1000);
       Assert.False(refused.Client.IsConnected);
 
-      var chat = Mqtt(player.PublicId, "battletanks:" + player.Id);
+      var chat = Mqtt(player.PublicId, "battletanks:" + player.UserId);
       Assert.True(chat.Connected.Wait(TimeSpan.FromSeconds(10)));
       string topic = "chat/battletanks/room/clanwar/" + Guid.NewGuid();
       var message = new JsonObject();
@@ -343,7 +310,7 @@ namespace Game.Tests
       message["message"] = "hello @all";
       message["mentions"] = new JsonArray { player.PublicId };
       chat.Client.Publish(topic, message.ToString());
-      string url = _server.HttpUrl + "/history/" + topic + "?userid=battletanks:" + player.Id + "&limit=40";
+      string url = _server.HttpUrl + "/history/" + topic + "?userid=battletanks:" + player.UserId + "&limit=40";
       List<ChatController.ChatHistoryMessage> history = null;
       Pump(() => (history = global::SimpleJson.SimpleJson.DeserializeObject<List<ChatController.ChatHistoryMessage>>(new HttpClient().GetStringAsync(url).Result)).Count > 0);
       var parsed = global::SimpleJson.SimpleJson.DeserializeObject<ChatController.ChatMessageObject>(history.Single().payload);

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using Pomelo.DotNetClient;
 using Server;
 using SimpleJson;
 using UnityEngine;
@@ -17,8 +15,7 @@ namespace Game.Tests
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-store-" + Guid.NewGuid().ToString("N"));
     private readonly ServerStandIn _server;
     private DateTime _now = new DateTime(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
-    private PomeloClient _client;
-    private string _userId;
+    private PomeloSession _pomelo;
 
     public JobsStoreTests()
     {
@@ -36,44 +33,13 @@ namespace Game.Tests
       Directory.Delete(_folder, true);
     }
 
-    private static void Pump(Func<bool> condition)
-    {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
-    }
-
     /// <summary>A fresh user logged in over Pomelo, as MetagameHandlerClient connects.</summary>
     private Server.State.UserRecord Login()
     {
-      string token;
-      using (var http = new HttpClient())
-      {
-        var gate = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(http.GetStringAsync(_server.GateUrl + "/?v=1.0").Result);
-        token = (string)gate["accessToken"];
-      }
-      _client = new PomeloClient();
-      NetWorkState? init = null;
-      _client.initClient(_server.Host, _server.PomeloPort, false, null, s => init = s);
-      Pump(() => init.HasValue);
-      var user = new JsonObject();
-      user["accessToken"] = token;
-      bool done = false;
-      _client.connect(user, json => done = true);
-      Pump(() => done);
-      _userId = (string)Request("metagame.userHandler.createUser")["userId"];
-      Request("metagame.userHandler.getUser");
-      return _server.State.Users[_userId];
-    }
-
-    private JsonObject Request(string route, params object[] pairs)
-    {
-      var body = new JsonObject();
-      body["userId"] = _userId;
-      for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
-      JsonObject answer = null;
-      _client.request(route, body, json => answer = json);
-      Pump(() => answer != null);
-      return answer;
+      _pomelo = new PomeloSession(_server);
+      _pomelo.CreateUser();
+      _pomelo.Call("metagame.userHandler.getUser");
+      return _server.State.Users[_pomelo.UserId];
     }
 
     private const string Decal = "dec00000-0000-4000-8000-000000000001";
@@ -87,11 +53,11 @@ namespace Game.Tests
       var user = Login();
       user.SoftCurrency = 1000;
       // The client sends its balance after paying (Store charges before the order is sent).
-      Request("metagame.storeHandler.buyItem", "type", "decal", "itemId", Decal, "currencyType", "soft", "softCurrency", 400L);
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "decal", "itemId", Decal, "currencyType", "soft", "softCurrency", 400L);
       Assert.Contains(user.Decals, d => d.Id == Decal && d.ExpiresAt == _now.AddHours(48));
       Assert.Empty(user.Orders.FindAll(o => !o.Claimed));
 
-      Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle1, "currencyType", "soft");
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle1, "currencyType", "soft");
       Assert.Single(user.Orders.FindAll(o => !o.Claimed));
       Assert.Equal(0, user.Tanks[user.ActiveTankId]["muzzle"]);
     }
@@ -102,26 +68,26 @@ namespace Game.Tests
       var user = Login();
       user.SoftCurrency = 2000;
       user.HardCurrency = 10;
-      Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle1, "currencyType", "soft");
-      Assert.Equal(403L, Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle2, "currencyType", "soft")["code"]);
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle1, "currencyType", "soft");
+      Assert.Equal(403L, _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle2, "currencyType", "soft")["code"]);
       _now = _now.AddSeconds(60);
-      Assert.Equal(10L, Request("metagame.storeHandler.claimItem", "orderId", user.Orders[0].Id)["hardCurrency"]);
+      Assert.Equal(10L, _pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[0].Id)["hardCurrency"]);
 
       // Bought at 12:01:00 for 120 s, claimed by the client at 12:01:30 (90 s left: 30 s above the
       // 60 s tier at 0.05/s = 2 after rounding up) and received a minute later.
-      Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle2, "currencyType", "soft");
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", Muzzle2, "currencyType", "soft");
       _now = _now.AddSeconds(60);
-      Assert.Contains("mismatch", (string)Request("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id, "timestamp", "2026-01-05T12:01:30.000Z", "hardCurrency", 9L)["error"]);
-      Assert.Equal(8L, Request("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id, "timestamp", "2026-01-05T12:01:30.000Z", "hardCurrency", 8L)["hardCurrency"]);
+      Assert.Contains("mismatch", (string)_pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id, "timestamp", "2026-01-05T12:01:30.000Z", "hardCurrency", 9L)["error"]);
+      Assert.Equal(8L, _pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id, "timestamp", "2026-01-05T12:01:30.000Z", "hardCurrency", 8L)["hardCurrency"]);
       Assert.Equal(2, user.Tanks[user.ActiveTankId]["muzzle"]);
-      Assert.Equal(403L, Request("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id)["code"]);
+      Assert.Equal(403L, _pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[1].Id)["code"]);
 
       user.VipEndingDate = _now.AddDays(1);
-      Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", "ab000012-0000-4000-8000-000000000001", "currencyType", "soft");
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", "ab000012-0000-4000-8000-000000000001", "currencyType", "soft");
       _now = _now.AddSeconds(60);
-      Request("metagame.storeHandler.claimItem", "orderId", user.Orders[2].Id);
-      Request("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", "ab000012-0000-4000-8000-000000000002", "currencyType", "soft");
-      Assert.Equal(8L, Request("metagame.storeHandler.claimItem", "orderId", user.Orders[3].Id)["hardCurrency"]);
+      _pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[2].Id);
+      _pomelo.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", "ab000012-0000-4000-8000-000000000002", "currencyType", "soft");
+      Assert.Equal(8L, _pomelo.Call("metagame.storeHandler.claimItem", "orderId", user.Orders[3].Id)["hardCurrency"]);
     }
 
     [Fact]
@@ -130,7 +96,7 @@ namespace Game.Tests
       var user = Login();
       user.TotalBattles = 3;
       for (int i = 0; i < 5; i++) _server.State.PiggyDeposit(user, "battleDeposit");
-      Assert.Equal(403L, Request("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 50L)["code"]);
+      Assert.Equal(403L, _pomelo.Call("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 50L)["code"]);
       for (int i = 0; i < 44; i++) _server.State.PiggyDeposit(user, "battleDeposit");
       Assert.Null(user.PiggyExpiringDate);
       _server.State.PiggyDeposit(user, "upgradeDeposit");
@@ -138,10 +104,10 @@ namespace Game.Tests
       Assert.Equal(500, user.PiggyLoad);
       Assert.Equal(_now.AddHours(72), user.PiggyExpiringDate);
 
-      Assert.Equal(409L, Request("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 495L)["code"]);
-      Assert.False(Request("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 500L).ContainsKey("code"));
+      Assert.Equal(409L, _pomelo.Call("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 495L)["code"]);
+      Assert.False(_pomelo.Call("metagame.metagameHandler.serverAck", "type", "piggyBank", "bankLoad", 500L).ContainsKey("code"));
       _now = _now.AddHours(73);
-      var bank = Request("metagame.metagameHandler.getPiggyBank");
+      var bank = _pomelo.Call("metagame.metagameHandler.getPiggyBank");
       Assert.Equal(0L, bank["bankLoad"]);
       Assert.Equal(1L, bank["expiredBanksCount"]);
     }
@@ -151,19 +117,19 @@ namespace Game.Tests
     {
       var user = Login();
       user.HardCurrency = 30;
-      var offers = (JsonObject)Request("metagame.storeHandler.getActiveRemoteOffers", "countryCode", "PT")["offers"];
+      var offers = (JsonObject)_pomelo.Call("metagame.storeHandler.getActiveRemoteOffers", "countryCode", "PT")["offers"];
       Assert.Equal(30L, ((JsonObject)((JsonObject)((JsonObject)offers[Offer])["pack"])["purchaseInfo"])["hard"]);
-      Assert.Equal(1L, Request("metagame.storeHandler.sawRemoteOffer", "offerId", Offer)["seen"]);
-      Assert.Equal(404L, Request("metagame.storeHandler.sawRemoteOffer", "offerId", Decal)["code"]);
+      Assert.Equal(1L, _pomelo.Call("metagame.storeHandler.sawRemoteOffer", "offerId", Offer)["seen"]);
+      Assert.Equal(404L, _pomelo.Call("metagame.storeHandler.sawRemoteOffer", "offerId", Decal)["code"]);
 
-      var order = Request("metagame.storeHandler.buyItem", "type", "pack", "itemId", Offer, "currencyType", "hard", "hardCurrency", 0L);
+      var order = _pomelo.Call("metagame.storeHandler.buyItem", "type", "pack", "itemId", Offer, "currencyType", "hard", "hardCurrency", 0L);
       Assert.NotNull(order["chestRewards"]);
       Assert.True(user.SoftCurrency >= 550);
 
       _now = new DateTime(2036, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-      Assert.Empty((JsonObject)Request("metagame.storeHandler.getActiveRemoteOffers")["offers"]);
-      Assert.False(Request("metagame.storeHandler.willRestorePurchases").ContainsKey("code"));
-      Assert.Equal(1, _server.Purchases.Restores(_userId));
+      Assert.Empty((JsonObject)_pomelo.Call("metagame.storeHandler.getActiveRemoteOffers")["offers"]);
+      Assert.False(_pomelo.Call("metagame.storeHandler.willRestorePurchases").ContainsKey("code"));
+      Assert.Equal(1, _server.Purchases.Restores(_pomelo.UserId));
     }
   }
 }

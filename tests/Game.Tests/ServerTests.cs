@@ -11,6 +11,7 @@ using Server;
 using SimpleJson;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.PomeloSession;
 
 namespace Game.Tests
 {
@@ -38,64 +39,16 @@ namespace Game.Tests
 
     private JsonObject Gate(string version)
     {
-      string text = _http.GetStringAsync(_server.GateUrl + "/?v=" + version + "&platform=Android&build=1&user=abcd1234&locale=en&fiu=&adid=").Result;
-      return (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(text);
+      return PomeloSession.Gate(_server, "v=" + version + "&platform=Android&build=1&user=abcd1234&locale=en&fiu=&adid=");
     }
 
-    private static void Pump(Func<bool> condition)
+    private PomeloSession Login(out string userId)
     {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
-    }
-
-    private class Connection
-    {
-      public PomeloClient Client = new PomeloClient();
-      public NetWorkState State;
-      public JsonObject StateData;
-      public NetWorkState? Init;
-    }
-
-    private Connection Open()
-    {
-      var c = new Connection();
-      c.Client.NetWorkStateChangedEvent += (state, data) => { c.State = state; c.StateData = data; };
-      c.Client.initClient(_server.Host, _server.PomeloPort, false, null, state => c.Init = state);
-      Pump(() => c.Init.HasValue);
-      return c;
-    }
-
-    private delegate bool RemoteCertificateCheck(System.Security.Cryptography.X509Certificates.X509Certificate certificate);
-
-    private JsonObject Handshake(Connection c, string token)
-    {
-      var user = new JsonObject();
-      user["accessToken"] = token;
-      JsonObject answer = null;
-      bool done = false;
-      c.Client.connect(user, json => { answer = json; done = true; });
-      Pump(() => done);
-      return answer;
-    }
-
-    private static JsonObject Request(Connection c, string route, JsonObject body)
-    {
-      JsonObject answer = null;
-      bool done = false;
-      c.Client.request(route, body, json => { answer = json; done = true; });
-      Pump(() => done);
-      return answer;
-    }
-
-    private Connection Login(out string userId)
-    {
-      var c = Open();
+      var c = new PomeloSession(_server.Host, _server.PomeloPort);
       Assert.Equal(NetWorkState.CONNECTED, c.Init);
-      Assert.NotNull(Handshake(c, (string)Gate("1.0")["accessToken"]));
-      userId = (string)Request(c, "metagame.userHandler.createUser", new JsonObject())["userId"];
-      var body = new JsonObject();
-      body["userId"] = userId;
-      Assert.Equal(userId, (string)((JsonObject)Request(c, "metagame.userHandler.getUser", body)["user"])["id"]);
+      Assert.NotNull(c.Handshake((string)Gate("1.0")["accessToken"]));
+      userId = c.CreateUser();
+      Assert.Equal(userId, (string)((JsonObject)c.Call("metagame.userHandler.getUser")["user"])["id"]);
       return c;
     }
 
@@ -150,7 +103,7 @@ namespace Game.Tests
     {
       string userId;
       var c = Login(out userId);
-      var hash = (string)Request(c, "metagame.metagameHandler.getMetadataHash", new JsonObject())["shasum"];
+      var hash = (string)c.Request("metagame.metagameHandler.getMetadataHash", new JsonObject())["shasum"];
       var metadata = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(_server.HttpUrl + "/metadata").Result);
       Assert.Equal(hash, metadata["shasum"]);
       var catalogue = ExtensionMethods.DeserializeObject<HandlerResponses.Metagame>(metadata["metagameJson"]);
@@ -172,7 +125,7 @@ namespace Game.Tests
       Pump(() => pushed != null);
       Assert.Equal("c1", pushed["clanId"]);
 
-      var error = Request(c, "metagame.userHandler.noSuchRoute", new JsonObject());
+      var error = c.Request("metagame.userHandler.noSuchRoute", new JsonObject());
       Assert.Equal(404L, error["code"]);
       Assert.True(error.ContainsKey("error"));
     }
@@ -180,8 +133,8 @@ namespace Game.Tests
     [Fact]
     public void HandshakeWithoutGateTokenIsRefused()
     {
-      var c = Open();
-      Assert.Null(Handshake(c, "not-a-token"));
+      var c = new PomeloSession(_server.Host, _server.PomeloPort);
+      Assert.Null(c.Handshake("not-a-token"));
       Pump(() => c.State == NetWorkState.ERROR);
     }
 
@@ -193,7 +146,7 @@ namespace Game.Tests
       Assert.Equal(1, _server.Kick(userId, "kick"));
       Pump(() => c.State == NetWorkState.KICKED);
       Assert.Equal("kick", c.StateData["reason"]);
-      Assert.Null(Request(c, "metagame.metagameHandler.getServerDate", new JsonObject()));
+      Assert.Null(c.Request("metagame.metagameHandler.getServerDate", new JsonObject()));
     }
 
     [Fact]
@@ -201,22 +154,12 @@ namespace Game.Tests
     {
       string userId;
       var first = Login(out userId);
-      var second = Open();
-      Handshake(second, (string)Gate("1.0")["accessToken"]);
-      var body = new JsonObject();
-      body["userId"] = userId;
-      Request(second, "metagame.userHandler.getUser", body);
+      var second = new PomeloSession(_server.Host, _server.PomeloPort);
+      second.Handshake((string)Gate("1.0")["accessToken"]);
+      second.Request("metagame.userHandler.getUser", Body(userId));
       Pump(() => first.State == NetWorkState.KICKED);
       Assert.Equal("account share", first.StateData["reason"]);
       Assert.Equal(NetWorkState.CONNECTED, second.State);
-    }
-
-    private static JsonObject Body(string userId, params object[] pairs)
-    {
-      var body = new JsonObject();
-      body["userId"] = userId;
-      for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
-      return body;
     }
 
     [Fact]
@@ -226,19 +169,19 @@ namespace Game.Tests
       _server.State.Clock = () => now;
       string userId;
       var c = Login(out userId);
-      Request(c, "metagame.userHandler.finishTutorial", Body(userId));
+      c.Call("metagame.userHandler.finishTutorial");
       const string level1 = "ab000011-0000-4000-8000-000000000001";
       const string level2 = "ab000011-0000-4000-8000-000000000002";
 
-      var stale = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 9999L));
+      var stale = c.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 9999L);
       Assert.Contains("mismatch", (string)stale["error"]);
-      var order = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 500L));
-      Assert.Equal(403L, Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level2, "currencyType", "soft"))["code"]);
-      Assert.Equal(20L, Request(c, "metagame.storeHandler.claimItem", Body(userId, "orderId", order["orderId"]))["hardCurrency"]);
+      var order = c.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", level1, "currencyType", "soft", "softCurrency", 500L);
+      Assert.Equal(403L, c.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", level2, "currencyType", "soft")["code"]);
+      Assert.Equal(20L, c.Call("metagame.storeHandler.claimItem", "orderId", order["orderId"])["hardCurrency"]);
 
-      order = Request(c, "metagame.storeHandler.buyItem", Body(userId, "type", "upgrade", "itemId", level2, "currencyType", "soft"));
-      Assert.Equal(17L, Request(c, "metagame.storeHandler.claimItem", Body(userId, "orderId", order["orderId"]))["hardCurrency"]);
-      var user = (JsonObject)Request(c, "metagame.userHandler.getUser", Body(userId))["user"];
+      order = c.Call("metagame.storeHandler.buyItem", "type", "upgrade", "itemId", level2, "currencyType", "soft");
+      Assert.Equal(17L, c.Call("metagame.storeHandler.claimItem", "orderId", order["orderId"])["hardCurrency"]);
+      var user = (JsonObject)c.Call("metagame.userHandler.getUser")["user"];
       Assert.Equal(500L - 150 - 300, user["softCurrency"]);
       Assert.Equal(2L, ((JsonObject)((JsonObject)((JsonArray)user["tanks"])[0])["partsLevels"])["muzzle"]);
     }
@@ -254,13 +197,13 @@ namespace Game.Tests
       for (int i = 0; i < 4; i++) Assert.Equal(i, Server.Handlers.ChestHandler.GiveChest(_server.State, user));
       Assert.Equal(-1, Server.Handlers.ChestHandler.GiveChest(_server.State, user));
 
-      Assert.NotNull(Request(c, "metagame.metagameHandler.startOpeningChest", Body(userId, "slotIndex", 0L))["chest"]);
-      Assert.Equal(403L, Request(c, "metagame.metagameHandler.startOpeningChest", Body(userId, "slotIndex", 1L))["code"]);
-      Assert.Equal(403L, Request(c, "metagame.metagameHandler.openChest", Body(userId, "slotIndex", 0L))["code"]);
+      Assert.NotNull(c.Call("metagame.metagameHandler.startOpeningChest", "slotIndex", 0L)["chest"]);
+      Assert.Equal(403L, c.Call("metagame.metagameHandler.startOpeningChest", "slotIndex", 1L)["code"]);
+      Assert.Equal(403L, c.Call("metagame.metagameHandler.openChest", "slotIndex", 0L)["code"]);
       now = now.AddSeconds(900);
-      var rewards = (JsonObject)Request(c, "metagame.metagameHandler.openChest", Body(userId, "slotIndex", 0L))["chestRewards"];
+      var rewards = (JsonObject)c.Call("metagame.metagameHandler.openChest", "slotIndex", 0L)["chestRewards"];
       Assert.InRange((long)rewards["softCurrency"], 50L, 100L);
-      Assert.Null(((JsonArray)Request(c, "metagame.metagameHandler.getUserSlots", Body(userId))["chestSlots"])[0]);
+      Assert.Null(((JsonArray)c.Call("metagame.metagameHandler.getUserSlots")["chestSlots"])[0]);
     }
 
     [Fact]
@@ -270,19 +213,19 @@ namespace Game.Tests
       _server.State.Clock = () => now;
       string userId;
       var c = Login(out userId);
-      var daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      var daily = (JsonObject)c.Call("metagame.metagameHandler.getMissions", "tz", 120L)["dailyMissions"];
       Assert.Equal("2026-01-05T22:00:00.000Z", daily["lastUpdate"]);
       var mission = _server.State.Users[userId].DailyMissions[0];
-      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+      Assert.Equal(403L, c.Call("metagame.metagameHandler.claimDailyMissionReward", "dmId", mission.MissionId)["code"]);
 
       mission.Progress = mission.TargetValue;
-      var claimed = Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId));
+      var claimed = c.Call("metagame.metagameHandler.claimDailyMissionReward", "dmId", mission.MissionId);
       Assert.Equal(true, ((JsonObject)((JsonObject)claimed["missions"])[mission.MissionId])["rewardCollected"]);
       Assert.Equal(5, _server.State.Users[userId].HardCurrency);
-      Assert.Equal(403L, Request(c, "metagame.metagameHandler.claimDailyMissionReward", Body(userId, "dmId", mission.MissionId))["code"]);
+      Assert.Equal(403L, c.Call("metagame.metagameHandler.claimDailyMissionReward", "dmId", mission.MissionId)["code"]);
 
       now = now.AddHours(24);
-      daily = (JsonObject)Request(c, "metagame.metagameHandler.getMissions", Body(userId, "tz", 120L))["dailyMissions"];
+      daily = (JsonObject)c.Call("metagame.metagameHandler.getMissions", "tz", 120L)["dailyMissions"];
       Assert.Equal("2026-01-06T22:00:00.000Z", daily["lastUpdate"]);
       Assert.Equal(false, ((JsonObject)((JsonObject)daily["missions"])[mission.MissionId])["rewardCollected"]);
     }
@@ -294,13 +237,13 @@ namespace Game.Tests
       var c = Login(out userId);
       var user = _server.State.Users[userId];
       user.SoftCurrency = 10000;
-      var shop = (JsonObject)Request(c, "metagame.storeHandler.getPowerupShop", Body(userId));
+      var shop = (JsonObject)c.Call("metagame.storeHandler.getPowerupShop");
       Assert.Equal(true, shop["isNew"]);
       var rare = (JsonObject)((JsonArray)((JsonObject)shop["shop"])["powerups"]).Cast<JsonObject>().Single(p => (string)p["rarity"] == "Rare");
-      for (int i = 0; i < 5; i++) Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]));
+      for (int i = 0; i < 5; i++) c.Call("metagame.storeHandler.buyPowerup", "powerupId", rare["id"]);
       Assert.Equal(10000 - (200 + 400 + 800 + 1600 + 3200), user.SoftCurrency);
-      Assert.Equal(403L, Request(c, "metagame.storeHandler.buyPowerup", Body(userId, "powerupId", rare["id"]))["code"]);
-      Assert.Equal(false, Request(c, "metagame.storeHandler.getPowerupShop", Body(userId))["isNew"]);
+      Assert.Equal(403L, c.Call("metagame.storeHandler.buyPowerup", "powerupId", rare["id"])["code"]);
+      Assert.Equal(false, c.Call("metagame.storeHandler.getPowerupShop")["isNew"]);
     }
 
     [Fact]
@@ -309,22 +252,22 @@ namespace Game.Tests
       string a, b;
       var first = Login(out a);
       var second = Login(out b);
-      var open = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Steel", "clanType", 0L))["clanId"];
+      var open = (string)first.Call("metagame.clanHandler.createClan", "name", "Steel", "clanType", 0L)["clanId"];
       JsonObject pushed = null;
       first.Client.on("clan.update", json => pushed = json);
 
-      Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", open));
+      second.Call("metagame.clanHandler.applyForMembership", "clanId", open);
       Pump(() => pushed != null);
-      var approved = (JsonArray)((JsonObject)Request(second, "metagame.clanHandler.getUserClans", Body(b))["clans"])["approved"];
+      var approved = (JsonArray)((JsonObject)second.Call("metagame.clanHandler.getUserClans")["clans"])["approved"];
       Assert.Equal(open, ((JsonObject)approved[0])["clanId"]);
 
-      Request(first, "metagame.clanHandler.leaveClan", Body(a, "clanId", open));
-      var roster = (JsonArray)Request(first, "metagame.clanHandler.getClan", Body(a, "clanId", open))["roster"];
+      first.Call("metagame.clanHandler.leaveClan", "clanId", open);
+      var roster = (JsonArray)first.Call("metagame.clanHandler.getClan", "clanId", open)["roster"];
       Assert.Equal(5L, ((JsonObject)Assert.Single(roster))["level"]);
 
-      var closedId = (string)Request(first, "metagame.clanHandler.createClan", Body(a, "name", "Lead", "clanType", 2L))["clanId"];
-      Request(second, "metagame.clanHandler.leaveClan", Body(b, "clanId", open));
-      Assert.Equal(403L, Request(second, "metagame.clanHandler.applyForMembership", Body(b, "clanId", closedId))["code"]);
+      var closedId = (string)first.Call("metagame.clanHandler.createClan", "name", "Lead", "clanType", 2L)["clanId"];
+      second.Call("metagame.clanHandler.leaveClan", "clanId", open);
+      Assert.Equal(403L, second.Call("metagame.clanHandler.applyForMembership", "clanId", closedId)["code"]);
     }
 
     [Fact]
@@ -336,11 +279,11 @@ namespace Game.Tests
       users[0].TotalScore = 50;
       users[1].TotalScore = 300;
       users[2].TotalScore = 120;
-      var ranking = (JsonObject)Request(c, "metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", Body(userId, "from", 0L, "to", 1L))["ranking"];
+      var ranking = (JsonObject)c.Call("metagame.metagameHandler.getUsersBetweenPositionsInGlobalRanking", "from", 0L, "to", 1L)["ranking"];
       Assert.Equal(2, ranking.Count);
       Assert.Equal(users[1].PublicId, ((JsonObject)ranking["1"])["userId"]);
       Assert.Equal("120", ((JsonObject)ranking["2"])["score"]);
-      Assert.Equal("3", Request(c, "metagame.userHandler.getUserPositionAndScoreInGlobalRanking", Body(users[0].PublicId))["position"]);
+      Assert.Equal("3", c.Request("metagame.userHandler.getUserPositionAndScoreInGlobalRanking", Body(users[0].PublicId))["position"]);
     }
 
     [Fact]
@@ -361,11 +304,8 @@ namespace Game.Tests
         }
       });
       serverSide.Start();
-      var c = new Connection();
-      c.Client.NetWorkStateChangedEvent += (state, data) => c.State = state;
-      c.Client.initClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, null, state => c.Init = state);
-      Pump(() => c.Init.HasValue);
-      Assert.NotNull(Handshake(c, "t"));
+      var c = new PomeloSession("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+      Assert.NotNull(c.Handshake("t"));
       Pump(() => c.State == NetWorkState.TIMEOUT);
       listener.Stop();
     }
@@ -376,30 +316,22 @@ namespace Game.Tests
       using (var ssl = new ServerStandIn(new ServerOptions { Ssl = true }))
       {
         ssl.Start();
-        var gate = (JsonObject)global::SimpleJson.SimpleJson.DeserializeObject(_http.GetStringAsync(ssl.GateUrl + "/?v=1").Result);
+        var gate = PomeloSession.Gate(ssl, "v=1");
         Assert.Equal(true, gate["ssl"]);
         byte[] expectedKey = ssl.Certificate.GetPublicKey();
 
-        var trusted = OpenSsl(ssl, cert => StructuralEquals(cert.GetPublicKey(), expectedKey));
+        var trusted = new PomeloSession(ssl.Host, ssl.PomeloPort, (s, cert, chain, errors) => StructuralEquals(cert.GetPublicKey(), expectedKey));
         Assert.Equal(NetWorkState.CONNECTED, trusted.Init);
-        Assert.NotNull(Handshake(trusted, (string)gate["accessToken"]));
-        Assert.True(Request(trusted, "metagame.metagameHandler.getServerDate", new JsonObject()).ContainsKey("date"));
+        Assert.NotNull(trusted.Handshake((string)gate["accessToken"]));
+        Assert.True(trusted.Request("metagame.metagameHandler.getServerDate", new JsonObject()).ContainsKey("date"));
 
-        Assert.Equal(NetWorkState.ERROR, OpenSsl(ssl, cert => false).Init);
+        Assert.Equal(NetWorkState.ERROR, new PomeloSession(ssl.Host, ssl.PomeloPort, (s, cert, chain, errors) => false).Init);
       }
     }
 
     private static bool StructuralEquals(byte[] a, byte[] b)
     {
       return ((System.Collections.IStructuralEquatable)a).Equals(b, System.Collections.StructuralComparisons.StructuralEqualityComparer);
-    }
-
-    private static Connection OpenSsl(ServerStandIn server, RemoteCertificateCheck check)
-    {
-      var c = new Connection();
-      c.Client.initClient(server.Host, server.PomeloPort, true, (s, cert, chain, errors) => check(cert), state => c.Init = state);
-      Pump(() => c.Init.HasValue);
-      return c;
     }
   }
 }
