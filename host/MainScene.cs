@@ -35,9 +35,10 @@ namespace Host
             {
                 settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
             }
+            // The remote config's live values come from the gate's /remoteconfig.
+            BRIBEVEL.Modules.RemoteConfig.ServerUrl = options.GateUrl.TrimEnd('/') + "/remoteconfig";
             // The store app reports paid purchases to the game's server at its gate.
-            _assemblies[2].GetType("BRIBEVEL.Modules.IAPModule.AndroidBillingBinding").GetField("PurchaseNotificationUrl")
-                .SetValue(null, options.GateUrl.TrimEnd('/') + "/store/purchases");
+            BRIBEVEL.Modules.IAPModule.AndroidBillingBinding.PurchaseNotificationUrl = options.GateUrl.TrimEnd('/') + "/store/purchases";
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();

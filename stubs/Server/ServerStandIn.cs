@@ -28,6 +28,7 @@ namespace Server
         public GameState State { get; private set; }
         public PurchaseHandler Purchases { get; private set; }
         public PomeloServer Pomelo { get { return _pomelo; } }
+        public RemoteConfig RemoteConfig { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -47,6 +48,7 @@ namespace Server
             string path = _options.MetadataPath ?? Path.Combine(AppContext.BaseDirectory, "metadata.json");
             State = new GameState(Catalogue.Load(path));
             _captcha = new Captcha(State.Random);
+            RemoteConfig = new RemoteConfig(Path.Combine(AppContext.BaseDirectory, "remoteconfig.json"));
             var address = IPAddress.Parse(_options.Host);
 
             _pomelo = new PomeloServer(_lock) { HeartbeatSeconds = _options.HeartbeatSeconds };
@@ -125,13 +127,17 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and takes
-        /// the store app's purchase notices.</summary>
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and the remote config,
+        /// and takes the store app's purchase notices.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
             if (request.Path.StartsWith(Bundles.Prefix))
             {
                 return Bundles.Serve(request);
+            }
+            if (request.Path == RemoteConfig.Path)
+            {
+                return RemoteConfig.Serve();
             }
             if (request.Path == "/store/purchases")
             {

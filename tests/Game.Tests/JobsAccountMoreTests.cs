@@ -10,7 +10,7 @@ namespace Game.Tests
   {
     private static bool Holds(AIControllerClient bot)
     {
-      return ConnectedGame.Field<bool>(bot, "_dontKill");
+      return GameFixture.Field<bool>(bot, "_dontKill");
     }
 
     // Job 1 (job 30's first battle): a player with no battles yet is sent offline against seven bots added by
@@ -19,31 +19,31 @@ namespace Game.Tests
     [Fact]
     public void FirstBattleIsPlayedOfflineAgainstBotsThatFollowThePlayersKillsAndDeaths()
     {
-      using (var game = new ConnectedGame())
+      using (var game = new GameFixture())
       {
         Assert.True(game.Sync());
         // The level select screen with its connecting window, which spins the map list until the match names its map.
-        var screens = ConnectedGame.ScreenManager();
+        var screens = GameFixture.ScreenManager();
         Engine.AssignPlaceholders(screens);
-        screens.ShowScreen(ConnectedGame.Field<GameScreen.UIScreen>(screens, "_levelScreen"));
+        screens.ShowScreen(GameFixture.Field<GameScreen.UIScreen>(screens, "_levelScreen"));
         Engine.RunFrames(2);
-        var connecting = ConnectedGame.Create<JoinMatchWindow>(w =>
+        var connecting = GameFixture.Create<JoinMatchWindow>(w =>
         {
           JsonUtility.FromJsonOverwrite(@"{ ""_findingMatchKey"": { ""id"": ""match.finding"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Finding match"" } ] },
             ""_downloadingMapKey"": { ""id"": ""match.downloading"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Downloading map"" } ] } }", w);
-          GameObject map = ConnectedGame.Template<MapListItem>();
+          GameObject map = GameFixture.Template<MapListItem>();
           JsonUtility.FromJsonOverwrite(@"{ ""_lockedLvlKey"": { ""id"": ""map.locked"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Level {0}"" } ] } }", map.GetComponent<MapListItem>());
-          ConnectedGame.SetField(w, "_mapItem", map);
+          GameFixture.SetField(w, "_mapItem", map);
         });
-        var start = ConnectedGame.Create<StartBattleController>(c =>
+        var start = GameFixture.Create<StartBattleController>(c =>
         {
-          ConnectedGame.SetField(c, "_offlineBattle", App.NetworkManager.PlayDatas.First());
-          ConnectedGame.SetField(c, "_connectingWindow", connecting);
+          GameFixture.SetField(c, "_offlineBattle", App.NetworkManager.PlayDatas.First());
+          GameFixture.SetField(c, "_connectingWindow", connecting);
         });
-        var levels = ConnectedGame.Create<LevelSelectController>(l =>
+        var levels = GameFixture.Create<LevelSelectController>(l =>
         {
-          ConnectedGame.SetField(l, "_startBattleController", start);
-          ConnectedGame.SetField(l, "_connectingWindow", connecting);
+          GameFixture.SetField(l, "_startBattleController", start);
+          GameFixture.SetField(l, "_connectingWindow", connecting);
         });
         levels.LevelSelect(App.PlayingModes.PlayingModes.First());
         UnityEngine.Random.InitState(1);
@@ -68,8 +68,8 @@ namespace Game.Tests
           {
             Vector3 aim = enemy.transform.position - player.transform.position;
             // The turret angle is taken from the hull's heading, or from the heading when the drag began while the screen is touched.
-            float heading = ConnectedGame.Field<bool>(player, "_isDragging") ? ConnectedGame.Field<float>(player, "_rotationWhenPressed")
-              : ConnectedGame.Field<float>(player, "_rotation") - ConnectedGame.Field<float>(player, "_rotationOffset");
+            float heading = GameFixture.Field<bool>(player, "_isDragging") ? GameFixture.Field<float>(player, "_rotationWhenPressed")
+              : GameFixture.Field<float>(player, "_rotation") - GameFixture.Field<float>(player, "_rotationOffset");
             input.ForceInput(Quaternion.LookRotation(aim).eulerAngles.y - heading);
             shots = Math.Max(shots, player.UserProfile.ShotsFired);
             score = Math.Max(score, player.UserProfile.Score);
@@ -79,7 +79,7 @@ namespace Game.Tests
         };
         Assert.True(Engine.RunUntil(() => fight(true) || player.UserProfile.Kills > 0, 120f));
         Assert.All(bots, b => Assert.False(Holds(b)));
-        Vector2 stick = ConnectedGame.Field<VirtualJoystick>(input, "_virtualJoystick").transform.position;
+        Vector2 stick = GameFixture.Field<VirtualJoystick>(input, "_virtualJoystick").transform.position;
         Input.SetTouches(new Touch { fingerId = 0, position = stick, phase = TouchPhase.Began });
         Engine.RunFrames(1);
         Input.SetTouches(new Touch { fingerId = 0, position = stick + Vector2.up * 50f, phase = TouchPhase.Moved });
@@ -108,23 +108,23 @@ namespace Game.Tests
     [Fact]
     public void AnExtraNicknameChangeIsBoughtInTheEditWindow()
     {
-      using (var game = new ConnectedGame((server, user) => user.AvailableNicknameChanges = 0))
+      using (var game = new GameFixture((server, user) => user.AvailableNicknameChanges = 0))
       {
         Assert.True(game.Sync());
-        var screens = ConnectedGame.ScreenManager();
+        var screens = GameFixture.ScreenManager();
         Engine.AssignPlaceholders(screens);
-        var window = ConnectedGame.Create<EditNameTutorialWindow>(w =>
+        var window = GameFixture.Create<EditNameTutorialWindow>(w =>
         {
           JsonUtility.FromJsonOverwrite(@"{
             ""_nameToShort"": { ""id"": ""name.short"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Too short"" } ] },
             ""_needToChangeName"": { ""id"": ""name.change"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Change your name"" } ] },
             ""_adviceString"": { ""id"": ""name.advice"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Last free change"" } ] },
             ""_getItText"": { ""id"": ""name.getit"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Get it"" } ] } }", w);
-          ConnectedGame.SetField(w, "_nicknameChangeBuyable", Resources.Load<PackItemData>("Data/Packs/NicknameChange"));
+          GameFixture.SetField(w, "_nicknameChangeBuyable", Resources.Load<PackItemData>("Data/Packs/NicknameChange"));
         });
-        var input = ConnectedGame.Field<UnityEngine.UI.InputField>(window, "_inputField");
-        var ok = ConnectedGame.Field<UnityEngine.UI.Button>(window, "_okButton");
-        var buy = ConnectedGame.Field<UnityEngine.UI.Button>(window, "_iapOkButton");
+        var input = GameFixture.Field<UnityEngine.UI.InputField>(window, "_inputField");
+        var ok = GameFixture.Field<UnityEngine.UI.Button>(window, "_okButton");
+        var buy = GameFixture.Field<UnityEngine.UI.Button>(window, "_iapOkButton");
         input.text = "Commander";
         Engine.RunFrames(1);
         Assert.True(buy.gameObject.activeSelf);
@@ -143,17 +143,17 @@ namespace Game.Tests
 
         // The flag window lists the continents, then the continent's flags; the pick goes to the edit window.
         FlagData flag = App.Flags.First(f => f != App.UserProfile.CountryFlag);
-        var flags = ConnectedGame.Create<FlagSelectWindow>(f => ConnectedGame.SetField(f, "_listItem", ConnectedGame.Template<FlagListItem>()));
-        ConnectedGame.Field<FlagSelectEvent>(flags, "_flagSelected").AddListener(window.SetFlag);
+        var flags = GameFixture.Create<FlagSelectWindow>(f => GameFixture.SetField(f, "_listItem", GameFixture.Template<FlagListItem>()));
+        GameFixture.Field<FlagSelectEvent>(flags, "_flagSelected").AddListener(window.SetFlag);
         flags.Show();
-        Func<Func<FlagListItem, bool>, FlagListItem> row = which => ConnectedGame.Field<Transform>(flags, "_content").Cast<Transform>()
+        Func<Func<FlagListItem, bool>, FlagListItem> row = which => GameFixture.Field<Transform>(flags, "_content").Cast<Transform>()
           .Select(t => t.GetComponent<FlagListItem>()).First(which);
         row(i => !i.IsFlag && i.Continent == flag.FlagContinent).OnPointerClick(null);
         row(i => i.FlagData == flag).OnPointerClick(null);
 
         // The last change warns once, then the name and flag are applied and accepted by the server.
         window.PressedOk();
-        Assert.True(ConnectedGame.Field<GameObject>(window, "_adviceBalloon").activeSelf);
+        Assert.True(GameFixture.Field<GameObject>(window, "_adviceBalloon").activeSelf);
         window.PressedOk();
         Assert.True(game.Run(() => game.User.Name == "Commander" && game.User.CountryFlagId == flag.UniqueId.ToString()));
         Assert.Equal(0, game.User.AvailableNicknameChanges);
@@ -167,7 +167,7 @@ namespace Game.Tests
     public void TheProfileWindowListsBattlesAndOpensAnotherPlayersProfile()
     {
       Server.State.UserRecord rival = null;
-      using (var game = new ConnectedGame((server, user) =>
+      using (var game = new GameFixture((server, user) =>
       {
         rival = server.State.CreateUser();
         rival.Name = "Rival";
@@ -190,18 +190,18 @@ namespace Game.Tests
       }))
       {
         Assert.True(game.Sync());
-        ConnectedGame.ScreenManager();
-        var profile = ConnectedGame.Create<UserProfileWindow>();
-        var window = ConnectedGame.Create<LocalUserProfileWindow>(w => ConnectedGame.SetField(w, "_profileWindow", profile));
-        var scoreboard = ConnectedGame.Create<UserBattleHistoryScoreboard>(b =>
+        GameFixture.ScreenManager();
+        var profile = GameFixture.Create<UserProfileWindow>();
+        var window = GameFixture.Create<LocalUserProfileWindow>(w => GameFixture.SetField(w, "_profileWindow", profile));
+        var scoreboard = GameFixture.Create<UserBattleHistoryScoreboard>(b =>
         {
           JsonUtility.FromJsonOverwrite(@"{ ""_teamLocalizationKey"": { ""id"": ""mode.team"", ""Translations"": [ { ""Language"": ""en"", ""Text"": ""Team"" } ] } }", b);
-          ConnectedGame.SetField(b, "_userProfileWindow", window);
-          ConnectedGame.SetField(b, "_playerInfo", ConnectedGame.Template<BattleStatusPlayerHistory>());
+          GameFixture.SetField(b, "_userProfileWindow", window);
+          GameFixture.SetField(b, "_playerInfo", GameFixture.Template<BattleStatusPlayerHistory>());
         });
-        ConnectedGame.SetField(window, "_userBattleWindow", scoreboard);
+        GameFixture.SetField(window, "_userBattleWindow", scoreboard);
         window.ShowBattlesWindow();
-        Func<System.Collections.IList> battles = () => ConnectedGame.Field<System.Collections.IList>(window, "_userBattlesInfos");
+        Func<System.Collections.IList> battles = () => GameFixture.Field<System.Collections.IList>(window, "_userBattlesInfos");
         Assert.True(game.Run(() => battles().Count == 1));
         var battle = (UserBattleHistorySummary.UserBattleInfo)battles()[0];
         Assert.Equal(2, battle.MatchResult.playersResults.Count);
@@ -209,10 +209,10 @@ namespace Game.Tests
 
         // The scoreboard's rows pass the pressed player to the scoreboard, as its prefab wires them.
         window.OpenUserBattleWindow(battle);
-        var rows = ConnectedGame.Field<System.Collections.Generic.List<BattleStatusPlayerHistory>>(scoreboard, "_playersInfo");
-        foreach (var row in rows) ConnectedGame.Field<BattleStatusPlayerHistory.PlayerStatusSelectEvent>(row, "_playerSelected").AddListener(scoreboard.OpenProfileWindow);
+        var rows = GameFixture.Field<System.Collections.Generic.List<BattleStatusPlayerHistory>>(scoreboard, "_playersInfo");
+        foreach (var row in rows) GameFixture.Field<BattleStatusPlayerHistory.PlayerStatusSelectEvent>(row, "_playerSelected").AddListener(scoreboard.OpenProfileWindow);
         rows.Single(r => r.NameText.text == "Rival").OnClick();
-        var name = ConnectedGame.Field<UnityEngine.UI.Text>(profile, "_userName");
+        var name = GameFixture.Field<UnityEngine.UI.Text>(profile, "_userName");
         Assert.True(game.Run(() => name.text == "Rival"));
       }
     }
