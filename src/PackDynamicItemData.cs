@@ -63,7 +63,7 @@ public class PackDynamicItemData : PackItemData
         throw new NotSupportedException("PackDynamicItemData.Item should be created with parameters");
     }
 
-    public class DynamicItem : PackItemData.Item, IAckable
+    public class DynamicItem : PackItemData.Item, IAckable, IBuyable
 
     {
         private List<IClaimable> _dynamicClaimables;
@@ -78,8 +78,8 @@ public class PackDynamicItemData : PackItemData
         public new PackDynamicItemData Data { get; private set; }
 
         /// <summary>
-        /// This hides the base property with "new"; code holding a base-typed reference sees only
-        /// the static claimables.
+        /// Hides the base property with "new"; IBuyable is implemented again so the store and the
+        /// profile see the dynamic claimables too.
         /// </summary>
         public new IEnumerable<IClaimable> Claimables
         {

@@ -155,7 +155,10 @@ namespace UnityEngine
       Object asset;
       if (typeof(ScriptableObject).IsAssignableFrom(type))
       {
-        if (data == null || type.IsAbstract) return null;
+        if (data == null) return null;
+        Type script = ScriptType(text);
+        if (script != null && type.IsAssignableFrom(script)) type = script;
+        if (type.IsAbstract) return null;
         var so = ScriptableObject.CreateInstance(type);
         JsonUtility.FromJsonOverwrite(text, so);
         asset = so;
@@ -181,6 +184,31 @@ namespace UnityEngine
       }
       asset.name = name;
       return asset;
+    }
+
+    /// <summary>The class a data asset names in "m_Script" (as a Unity asset file names its script), when it is a
+    /// subclass of the type asked for.</summary>
+    private static Type ScriptType(string text)
+    {
+      string name;
+      try
+      {
+        using (var doc = System.Text.Json.JsonDocument.Parse(text))
+        {
+          if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !doc.RootElement.TryGetProperty("m_Script", out var script)) return null;
+          name = script.GetString();
+        }
+      }
+      catch (System.Text.Json.JsonException)
+      {
+        return null;
+      }
+      foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+      {
+        Type t = asm.GetType(name);
+        if (t != null) return t;
+      }
+      return null;
     }
 
     private static byte[] StripBom(byte[] data)
