@@ -125,10 +125,10 @@ public class SpecialOfferButton : MonoBehaviour
         if (_quantityText && _quantity && TotalQuantity > 0 && TotalTime > System.TimeSpan.Zero)
         {
             var quantity = 0;
-            // Skipping at zero avoids dividing by zero; an expired offer shows 0.
+            // An expired offer shows 0.
             if (time.TotalSeconds > 0.0)
             {
-                quantity = _quantity.GetAvailable(TotalQuantity, (float)(TotalTime.TotalSeconds / time.TotalSeconds));
+                quantity = _quantity.GetAvailable(TotalQuantity, (float)(time.TotalSeconds / TotalTime.TotalSeconds));
             }
 
             _quantityText.text = _quantityKey

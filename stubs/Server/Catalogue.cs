@@ -61,6 +61,8 @@ namespace Server
         public JsonObject InitialUser { get { return Section("initialUser"); } }
         public JsonObject Game { get { return Section("game"); } }
         public JsonObject PiggyBank { get { return Section("store", "piggyBank"); } }
+        public JsonObject DiscountCoupons { get { return Section("store", "iapCoupon"); } }
+        public JsonObject HcRewardCoupons { get { return Section("store", "hcVipReward"); } }
         public JsonObject DailyMissions { get { return Section("dailyMissions", "missions"); } }
         public JsonObject PowerUpCards { get { return Section("powerUpCards", "cards"); } }
 

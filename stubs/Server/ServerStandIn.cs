@@ -77,6 +77,7 @@ namespace Server
             new TournamentHandler(State, _options).Register(_pomelo);
             Purchases = new PurchaseHandler(State);
             Purchases.Register(_pomelo);
+            new CouponHandler(State).Register(_pomelo);
             new BattleHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 

@@ -14,6 +14,7 @@ namespace Server.Handlers
         readonly GameState _state;
         readonly Dictionary<string, Dictionary<string, int>> _seenOffers = new Dictionary<string, Dictionary<string, int>>();
         readonly Dictionary<string, int> _restores = new Dictionary<string, int>();
+        readonly Dictionary<string, int> _ackedBanks = new Dictionary<string, int>();
 
         public PurchaseHandler(GameState state)
         {
@@ -57,7 +58,26 @@ namespace Server.Handlers
             {
                 throw new HandlerException(403, "piggy bank not for sale");
             }
+            _ackedBanks[user.Id] = user.PiggyLoad;
             return new JsonObject();
+        }
+
+        /// <summary>The store's notice that the user's purchase was paid (its receipt): an acked piggy
+        /// bank pays the acked load into hard currency, and a new bank starts. False when none was acked.</summary>
+        public bool StorePaid(string userId)
+        {
+            int load;
+            if (!_ackedBanks.TryGetValue(userId, out load))
+            {
+                return false;
+            }
+            _ackedBanks.Remove(userId);
+            var user = _state.Users[userId];
+            user.HardCurrency += load;
+            user.PiggyLoad = 0;
+            user.PiggyExpiringDate = null;
+            user.ExpiredPiggyBanks++;
+            return true;
         }
 
         /// <summary>Counts the user's restore requests; the store's receipts follow.</summary>
@@ -77,7 +97,8 @@ namespace Server.Handlers
             return count;
         }
 
-        /// <summary>The offers running now for the user's country, highest priority first.</summary>
+        /// <summary>The offers running now for the user's country, highest priority first, with the assets
+        /// data (bundle catalogue) holding their prefabs, as the catalogue's root "remoteOffersAssetsDataId" names it.</summary>
         JsonNode GetActiveRemoteOffers(Session session, JsonObject body)
         {
             _state.User(body);
@@ -100,9 +121,20 @@ namespace Server.Handlers
             }
             return new JsonObject
             {
-                ["assetsDataId"] = new JsonObject { ["hash"] = _state.Catalogue.Shasum, ["crc"] = 0 },
+                ["assetsDataId"] = _state.Catalogue.Root["remoteOffersAssetsDataId"]?.DeepClone() ?? new JsonObject { ["hash"] = _state.Catalogue.Shasum, ["crc"] = 0 },
                 ["offers"] = offers
             };
+        }
+
+        public int Seen(string userId, string offerId)
+        {
+            Dictionary<string, int> seen;
+            int count = 0;
+            if (_seenOffers.TryGetValue(userId, out seen))
+            {
+                seen.TryGetValue(offerId, out count);
+            }
+            return count;
         }
 
         JsonNode SawRemoteOffer(Session session, JsonObject body)

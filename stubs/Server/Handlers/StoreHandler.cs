@@ -29,7 +29,7 @@ namespace Server.Handlers
 
         /// <summary>The client sends the balance it believes in; a different one means its state is
         /// stale and it must resync ("mismatch"). Either the value before or after the change is accepted.</summary>
-        static void CheckBalance(JsonObject body, string key, int before, int after)
+        internal static void CheckBalance(JsonObject body, string key, int before, int after)
         {
             int? claimed = Json.Int(body, key);
             if (claimed.HasValue && claimed.Value != before && claimed.Value != after)
@@ -291,6 +291,14 @@ namespace Server.Handlers
             user.Energy += Catalogue.Int(pack, "energy");
             user.VipPoints += Catalogue.Int(pack, "vipPoints");
             user.AvailableNicknameChanges += Catalogue.Int(pack, "nicknameChanges");
+            foreach (var coupon in Ids(pack, "coupons"))
+            {
+                user.DiscountCoupons.Add(coupon, CouponHandler.Hours(catalogue.DiscountCoupons), now);
+            }
+            foreach (var coupon in Ids(pack, "hcVipRewards"))
+            {
+                user.HcRewardCoupons.Add(coupon, CouponHandler.Hours(catalogue.HcRewardCoupons), now);
+            }
             int vipDays = Catalogue.Int(pack, "vipDays");
             if (vipDays > 0)
             {

@@ -118,6 +118,10 @@ namespace Server.State
         public int PiggyLoad;
         public DateTime? PiggyExpiringDate;
         public int ExpiredPiggyBanks;
+        /// <summary>Coupons: the running one and the ones queued after it, for discounts (iapCoupon) and
+        /// VIP hard-currency rewards (hcVipReward).</summary>
+        public CouponQueue DiscountCoupons = new CouponQueue();
+        public CouponQueue HcRewardCoupons = new CouponQueue();
         /// <summary>Linked social accounts: platform ("facebook", "gamecenter", "googleplay") → social id.</summary>
         public Dictionary<string, string> SocialIds = new Dictionary<string, string>();
 
@@ -276,8 +280,12 @@ namespace Server.State
                 ["cycleStartDate"] = Date(a.Value.CycleStartDate),
                 ["cycleCount"] = a.Value.CycleCount
             })));
-            json["pendingCouponsIds"] = new JsonArray();
-            json["pendingVipHcRewardsIds"] = new JsonArray();
+            json["activeCouponId"] = DiscountCoupons.ActiveId;
+            json["activeCouponExpiringDate"] = Date(DiscountCoupons.ActiveExpiringDate);
+            json["pendingCouponsIds"] = new JsonArray(DiscountCoupons.Pending.Select(id => (JsonNode)id).ToArray());
+            json["activeVipHcRewardId"] = HcRewardCoupons.ActiveId;
+            json["activeVipHcRewardExpiringDate"] = Date(HcRewardCoupons.ActiveExpiringDate);
+            json["pendingVipHcRewardsIds"] = new JsonArray(HcRewardCoupons.Pending.Select(id => (JsonNode)id).ToArray());
             return json;
         }
     }
