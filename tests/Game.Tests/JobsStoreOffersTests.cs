@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BRIBEVEL.Modules.IAPModule;
 using UnityEngine;
 using Xunit;
@@ -21,11 +20,9 @@ namespace Game.Tests
       _user = session.User;
     }
 
-    private static object Field(object target, string name, object value = null)
+    private void Run(Func<bool> condition)
     {
-      var field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-      if (value != null) field.SetValue(target, value);
-      return field.GetValue(target);
+      Assert.True(_session.Run(condition));
     }
 
     [Fact]
@@ -35,22 +32,21 @@ namespace Game.Tests
       _user.Paying = true;
       App.UserProfile.Paying = true;
       _user.PiggyLoad = 300;
-      var window = JobsStoreGameTests.Create<PiggyBankWindow>();
+      var window = GameFixture.Create<PiggyBankWindow>();
       // As the garage wires it, the window hears of each finished bank sync.
-      var proxyObject = new GameObject("PiggyBankEventProxy");
-      proxyObject.SetActive(false);
-      var proxy = proxyObject.AddComponent<PiggyBank.PiggyBankEventProxy>();
-      Field(proxy, "_piggySync", Field(window, "_piggySync"));
-      Field(proxy, "_receivers", new List<PiggyBank.PiggyBankEventProxy.Receiver> { new PiggyBank.PiggyBankEventProxy.Receiver { ReceiverObject = window.gameObject, Sync = true } });
-      proxyObject.SetActive(true);
+      GameFixture.Create<PiggyBank.PiggyBankEventProxy>(proxy =>
+      {
+        GameFixture.SetField(proxy, "_piggySync", GameFixture.Field<PiggyBank.PiggyBankGarageSync>(window, "_piggySync"));
+        GameFixture.SetField(proxy, "_receivers", new List<PiggyBank.PiggyBankEventProxy.Receiver> { new PiggyBank.PiggyBankEventProxy.Receiver { ReceiverObject = window.gameObject, Sync = true } });
+      });
       var sync = App.PiggyBankManager.PiggyBankServerSync();
-      JobsStoreGameTests.Run(() => sync.IsFinished);
+      Run(() => sync.IsFinished);
       window.Show();
       int hard = App.UserProfile.HardCurrency;
 
       // The store answers unpaid: the order ends without the bank's load.
       window.Buy();
-      JobsStoreGameTests.Run(() => !App.UserProfile.Orders.Any());
+      Run(() => !App.UserProfile.Orders.Any());
       Assert.Equal(hard, App.UserProfile.HardCurrency);
       Assert.Equal(300, App.PiggyBankManager.GetCurrentBankInfo().Value.BankLoad);
 
@@ -59,13 +55,13 @@ namespace Game.Tests
       AndroidBillingBinding.TestApproveNextPurchase();
       _session.Server.State.PiggyDeposit(_user, "battleDeposit");
       window.Buy();
-      var shownLoad = (UnityEngine.UI.Text)Field(window, "_bankLoad");
-      JobsStoreGameTests.Run(() => shownLoad.text == "310/500");
+      var shownLoad = GameFixture.Field<UnityEngine.UI.Text>(window, "_bankLoad");
+      Run(() => shownLoad.text == "310/500");
       Assert.Equal(hard, App.UserProfile.HardCurrency);
 
       // The approval is still unused: the acked purchase is paid and the bank's load credited.
       window.Buy();
-      JobsStoreGameTests.Run(() => App.UserProfile.HardCurrency == hard + 310);
+      Run(() => App.UserProfile.HardCurrency == hard + 310);
       Assert.False(App.UserProfile.Orders.Any());
       // The store's notice of the payment credits the acked load on the server too, and its bank starts anew.
       Assert.True(_session.Server.Purchases.StorePaid(_user.Id));
@@ -81,33 +77,30 @@ namespace Game.Tests
       int hard = _user.HardCurrency;
       int port = server.PomeloPort;
       server.Pomelo.Stop();
-      JobsStoreGameTests.Run(() => !App.IsMetagameConnected);
+      Run(() => !App.IsMetagameConnected);
 
-      var home = JobsStoreGameTests.Create<RightSideHomeWindow>();
-      Field(home, "_hardCurrencyAdPlacement", placement);
+      var home = GameFixture.Create<RightSideHomeWindow>();
+      GameFixture.SetField(home, "_hardCurrencyAdPlacement", placement);
       home.WatchAds();
       Engine.RunRealtime(1f);
       Assert.Equal(hard, _user.HardCurrency);
 
       server.Pomelo.Start(System.Net.IPAddress.Parse(server.Host), port);
-      JobsStoreGameTests.Run(() => _user.HardCurrency == hard + 2 && App.IsMetagameConnected);
+      Run(() => _user.HardCurrency == hard + 2 && App.IsMetagameConnected);
       Assert.Equal(1, _user.AdsStates[placement.UniqueId.ToString()].CycleCount);
-      JobsStoreGameTests.Run(() => App.UserProfile.HardCurrency == hard + 2);
+      Run(() => App.UserProfile.HardCurrency == hard + 2);
     }
 
     private const string HcReward = "c0a90000-0000-4000-8000-000000000001";
     private const string StarterPackCoupon = "c0a90000-0000-4000-8000-000000000011";
 
-    private static void Resync()
+    private void Resync()
     {
-      int syncs = 0;
-      Action synced = () => syncs++;
-      App.ServerSyncDone += synced;
-      // A connect's overlay ends two frames after its sync; a resync starts only after that.
-      Engine.RunFrames(3);
+      int syncs = _session.Syncs;
+      // A resync starts once the last connect's overlay is gone.
+      Assert.True(_session.Sync(syncs));
       App.ResyncServer();
-      JobsStoreGameTests.Run(() => syncs > 0);
-      App.ServerSyncDone -= synced;
+      Assert.True(_session.Sync(syncs + 1));
     }
 
     [Fact]
@@ -125,10 +118,10 @@ namespace Game.Tests
       int hard = _user.HardCurrency;
 
       // Collecting pays the coupon's 50 on both sides; the queued one starts at once, its 24 h from now.
-      var item = JobsStoreGameTests.Create<CouponRewardListItem>();
+      var item = GameFixture.Create<CouponRewardListItem>();
       item.Setup(coupon, true);
       item.Collect();
-      JobsStoreGameTests.Run(() => _user.HardCurrency == hard + 50 && App.UserProfile.HcRewardCoupon != coupon && App.UserProfile.HcRewardCoupon != null);
+      Run(() => _user.HardCurrency == hard + 50 && App.UserProfile.HcRewardCoupon != coupon && App.UserProfile.HcRewardCoupon != null);
       Assert.Equal(hard + 50, App.UserProfile.HardCurrency);
       Assert.Empty(_user.HcRewardCoupons.Pending);
       Assert.InRange(App.UserProfile.HcRewardCoupon.ExpireTime, DateTime.UtcNow.AddHours(23.9), DateTime.UtcNow.AddHours(24));
@@ -157,28 +150,28 @@ namespace Game.Tests
     public void Job14_TheRemoteOfferIsShownAtHomeSeenAndBoughtUntilItsUsesRunOut()
     {
       // The offers are fetched at each connect, with the assets data that holds their prefabs.
-      JobsStoreGameTests.Run(() => App.RemoteOffersManager.ContainsKey(new UniqueId(Offer)));
+      Run(() => App.RemoteOffersManager.ContainsKey(new UniqueId(Offer)));
       Assert.Equal("Weekend offer", App.RemoteOffersManager[new UniqueId(Offer)].Title);
 
       // The home screen's screen manager and offer slot, as the menus scene holds them.
-      var screens = JobsStoreGameTests.Create<GameScreen.ScreenManager>();
+      var screens = GameFixture.Create<GameScreen.ScreenManager>();
       screens.gameObject.tag = "ScreenManager";
-      var controller = JobsStoreGameTests.Create<SpecialOfferController>();
-      var buttonSlot = (Transform)Field(controller, "_buttonParent");
-      JobsStoreGameTests.Run(() => buttonSlot.GetComponentInChildren<SpecialOfferButton>() != null);
+      var controller = GameFixture.Create<SpecialOfferController>();
+      var buttonSlot = GameFixture.Field<Transform>(controller, "_buttonParent");
+      Run(() => buttonSlot.GetComponentInChildren<SpecialOfferButton>() != null);
       var button = buttonSlot.GetComponentInChildren<SpecialOfferButton>();
-      var popUp = ((Transform)Field(controller, "_popUpParent")).GetComponentInChildren<SpecialOfferPopupWindow>(true);
+      var popUp = GameFixture.Field<Transform>(controller, "_popUpParent").GetComponentInChildren<SpecialOfferPopupWindow>(true);
 
       button.OnClick.Invoke();
-      JobsStoreGameTests.Run(() => _session.Server.Purchases.Seen(_user.Id, Offer) == 1);
+      Run(() => _session.Server.Purchases.Seen(_user.Id, Offer) == 1);
 
       // 30 hard currency for 20 hard, 500 soft and a common chest (50-100 soft, 0-2 hard); one use only.
       int soft = _user.SoftCurrency;
       int hard = _user.HardCurrency;
       popUp.Accept();
-      JobsStoreGameTests.Run(() => _user.SoftCurrency >= soft + 550 && !button);
+      Run(() => _user.SoftCurrency >= soft + 550 && !button);
       Assert.InRange(_user.HardCurrency, hard - 10, hard - 8);
-      JobsStoreGameTests.Run(() => App.UserProfile.HardCurrency == _user.HardCurrency);
+      Run(() => App.UserProfile.HardCurrency == _user.HardCurrency);
       Assert.Equal(Store.OrderError.NotAvailable, App.Store.CanBuy(App.RemoteOffersManager[new UniqueId(Offer)].CreateRemoteOfferItem()));
       UnityEngine.Object.Destroy(controller.gameObject);
       UnityEngine.Object.Destroy(screens.gameObject);
@@ -186,10 +179,9 @@ namespace Game.Tests
 
     private OffersController AfterBattleOffers()
     {
-      var offers = JobsStoreGameTests.Create<OffersController>();
+      var offers = GameFixture.Create<OffersController>();
       var pack = App.Packs.Get(new UniqueId("ba6c0000-0000-4000-8000-000000000001"));
-      foreach (var name in new[] { "_offer1", "_offer2", "_offer3" }) Field(offers, name, pack);
-      Field(offers, "_expirationKey", ScriptableObject.CreateInstance<BRIBEVEL.Modules.LocalizationKey>());
+      foreach (var name in new[] { "_offer1", "_offer2", "_offer3" }) GameFixture.SetField(offers, name, pack);
       Engine.RunFrames(1);
       return offers;
     }
@@ -264,18 +256,19 @@ namespace Game.Tests
     public void AnOffersButtonShowsTheQuantityLeftForTheShareOfItsTimeLeft()
     {
       var quantity = ScriptableObject.CreateInstance<SpecialOfferQuantity>();
-      Field(quantity, "_curve", AnimationCurve.Linear(0, 0, 1, 1));
+      GameFixture.SetField(quantity, "_curve", AnimationCurve.Linear(0, 0, 1, 1));
       // 4.2 of 10 rounds up to 5; a share past the whole is clamped.
       Assert.Equal(5, quantity.GetAvailable(10, 0.42f));
       Assert.Equal(10, quantity.GetAvailable(10, 1.5f));
 
-      var button = JobsStoreGameTests.Create<SpecialOfferButton>();
-      Field(button, "_quantity", quantity);
+      var button = GameFixture.Create<SpecialOfferButton>();
+      GameFixture.SetField(button, "_quantity", quantity);
+      GameFixture.SetField(button, "_quantityKey", null);
       button.TotalQuantity = 10;
       button.TotalTime = TimeSpan.FromHours(10);
       button.ExpirationDate = DateTime.UtcNow.AddHours(4.2);
       Engine.RunFrames(1);
-      Assert.Equal("5", ((UnityEngine.UI.Text)Field(button, "_quantityText")).text);
+      Assert.Equal("5", GameFixture.Field<UnityEngine.UI.Text>(button, "_quantityText").text);
       UnityEngine.Object.Destroy(button.gameObject);
     }
   }
