@@ -2,7 +2,8 @@
 // {name, tag, active, position, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
 // Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
-// A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), and a UnityEvent field
+// A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), as may the elements
+// of a list or array of objects (or they are descriptions, built as children), and a UnityEvent field
 // {"calls": [{"ref": "Root/Child", "type": "OnboardingFlow", "method": "JoystickState", "argument": true}]}: persistent
 // calls to that component's (or, with type "GameObject", the object's) public method, "argument" optional. "layer": a number.
 using System;
@@ -15,7 +16,8 @@ namespace UnityEngine
 {
   public static class ObjectDescription
   {
-    private static readonly List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>> _references = new List<KeyValuePair<KeyValuePair<Component, FieldInfo>, string>>();
+    // A reference to resolve: what it is (for errors), the type it wants, the path, and where to put the object found.
+    private static readonly List<(string What, Type Type, string Path, Action<object> Set)> _references = new List<(string, Type, string, Action<object>)>();
     private static readonly List<KeyValuePair<Events.UnityEventBase, JsonElement>> _calls = new List<KeyValuePair<Events.UnityEventBase, JsonElement>>();
 
     /// <summary>Sets the fields given as {"ref": "Root/Child/..."} since the last call to the scene object at that path
@@ -24,9 +26,8 @@ namespace UnityEngine
     {
       foreach (var r in _references)
       {
-        Transform target = Find(roots, r.Value, r.Key.Key.GetType().Name + "." + r.Key.Value.Name);
-        FieldInfo f = r.Key.Value;
-        f.SetValue(r.Key.Key, f.FieldType == typeof(GameObject) ? (object)target.gameObject : target.GetComponent(f.FieldType));
+        Transform target = Find(roots, r.Path, r.What);
+        r.Set(r.Type == typeof(GameObject) ? (object)target.gameObject : target.GetComponent(r.Type));
       }
       _references.Clear();
       foreach (var e in _calls)
@@ -102,16 +103,21 @@ namespace UnityEngine
                   _calls.Add(new KeyValuePair<Events.UnityEventBase, JsonElement>((Events.UnityEventBase)f.GetValue(component), call.Clone()));
                 continue;
               }
-              if (fields.TryGetProperty(f.Name, out JsonElement d) && d.ValueKind == JsonValueKind.Object
-                && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)))
+              if (!fields.TryGetProperty(f.Name, out JsonElement d)) continue;
+              string what = type.Name + "." + f.Name;
+              if (d.ValueKind == JsonValueKind.Object && IsObjectType(f.FieldType))
+                Wire(d, f.FieldType, what, go, pending, settings, o => f.SetValue(component, o));
+              else if (d.ValueKind == JsonValueKind.Array && IsObjectType(SerializedFields.ElementType(f.FieldType)))
               {
-                if (d.TryGetProperty("ref", out JsonElement path))
+                // A list or array of objects: each element that is a description or a reference is wired in its place.
+                var list = (System.Collections.IList)f.GetValue(component);
+                int i = 0;
+                foreach (JsonElement item in d.EnumerateArray())
                 {
-                  _references.Add(new KeyValuePair<KeyValuePair<Component, FieldInfo>, string>(new KeyValuePair<Component, FieldInfo>(component, f), path.GetString()));
-                  continue;
+                  int index = i++;
+                  if (item.ValueKind == JsonValueKind.Object)
+                    Wire(item, SerializedFields.ElementType(f.FieldType), what + "[" + index + "]", go, pending, settings, o => list[index] = o);
                 }
-                GameObject child = Build(d, go.transform, pending, settings);
-                f.SetValue(component, f.FieldType == typeof(GameObject) ? (object)child : child.GetComponent(f.FieldType));
               }
             }
           }
@@ -120,6 +126,23 @@ namespace UnityEngine
       }
       if (o.TryGetProperty("children", out JsonElement children))
         foreach (JsonElement child in children.EnumerateArray()) Build(child, go.transform, pending, settings);
+    }
+
+    private static bool IsObjectType(Type type)
+    {
+      return type != null && (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type));
+    }
+
+    /// <summary>An object field's value: {"ref": path} is resolved with the scene, a description is built as a child.</summary>
+    private static void Wire(JsonElement d, Type type, string what, GameObject go, List<KeyValuePair<GameObject, bool>> pending, IDictionary<string, string> settings, Action<object> set)
+    {
+      if (d.TryGetProperty("ref", out JsonElement path))
+      {
+        _references.Add((what, type, path.GetString(), set));
+        return;
+      }
+      GameObject child = Build(d, go.transform, pending, settings);
+      set(type == typeof(GameObject) ? (object)child : child.GetComponent(type));
     }
 
     /// <summary>A prefab: an asset GameObject (in no scene) built from its description, its unwired references filled

@@ -49,6 +49,9 @@ namespace UnityEngine
       lock (_cache)
       {
         if (_cache.TryGetValue(key, out Object cached) && cached) return cached;
+        // One asset per path, as in Unity: an asset loaded before as another type is given again when it is of this type.
+        cached = _cache.Where(p => p.Key.Item1 == key.Item1 && p.Value && type.IsInstanceOfType(p.Value)).Select(p => p.Value).FirstOrDefault();
+        if (cached) return cached;
         string file = FindFile(key.Item1);
         Object asset = AssetFactory.Create(type, Path.GetFileName(key.Item1), file == null ? null : File.ReadAllBytes(file), file);
         if (asset != null) _cache[key] = asset;
@@ -155,7 +158,9 @@ namespace UnityEngine
       Object asset;
       if (typeof(ScriptableObject).IsAssignableFrom(type))
       {
-        if (data == null || type.IsAbstract) return null;
+        if (data == null) return null;
+        type = JsonUtility.ConcreteType(text, type);
+        if (type.IsAbstract) return null;
         var so = ScriptableObject.CreateInstance(type);
         JsonUtility.FromJsonOverwrite(text, so);
         asset = so;

@@ -1,7 +1,9 @@
 // Stand-in for Unity's UnityEngine.JsonUtility (System.Text.Json underneath): public and [SerializeField] fields of
 // [Serializable] classes and structs, arrays, List<T>, enums (numbers or names) and Unity's structs. A field typed as
 // an engine object takes a Resources path (string) or, for a ScriptableObject, an inline JSON object; a struct or
-// class with a (string) constructor (an id) may be given as that string.
+// class with a (string) constructor (an id) may be given as that string. A data asset's JSON (a file or an inline object)
+// may name its concrete class with "$type", as a Unity asset file records its script: that class is made when it is
+// assignable to the field's or asked type.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -138,13 +140,38 @@ namespace UnityEngine
     private static object ReadObjectReference(JsonElement e, Type type, int depth)
     {
       if (e.ValueKind == JsonValueKind.String) return Resources.Load(e.GetString(), type);
-      if (e.ValueKind == JsonValueKind.Object && typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
+      if (e.ValueKind == JsonValueKind.Object && typeof(ScriptableObject).IsAssignableFrom(type))
       {
+        type = ConcreteType(e, type);
+        if (type.IsAbstract) return null;
         ScriptableObject inline = ScriptableObject.CreateInstance(type);
         ReadObject(e, inline, type, depth);
         return inline;
       }
       return null;
+    }
+
+    /// <summary>The class a data asset's JSON names with "$type" (a full or plain class name), else the asked type;
+    /// a named class that is unknown or not assignable to the asked type is an error.</summary>
+    internal static Type ConcreteType(JsonElement e, Type requested)
+    {
+      if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("$type", out JsonElement name)) return requested;
+      string typeName = name.GetString();
+      foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+      {
+        Type type = assembly.GetType(typeName);
+        if (type == null)
+          foreach (Type t in assembly.GetTypes())
+            if (t.Name == typeName) { type = t; break; }
+        if (type != null && requested.IsAssignableFrom(type)) return type;
+      }
+      throw new ArgumentException("\"$type\": \"" + typeName + "\" is no class of type " + requested.Name);
+    }
+
+    internal static Type ConcreteType(string json, Type requested)
+    {
+      using (JsonDocument doc = Parse(json))
+        return ConcreteType(doc.RootElement, requested);
     }
 
     // ----- writing -----

@@ -129,9 +129,10 @@ namespace UnityEngine
   public class Collider : Component
   {
     private bool _enabled = true;
+    [SerializeField] private bool m_IsTrigger;
 
     public bool enabled { get { return _enabled; } set { _enabled = value; } }
-    public bool isTrigger { get; set; }
+    public bool isTrigger { get { return m_IsTrigger; } set { m_IsTrigger = value; } }
     public PhysicMaterial sharedMaterial { get; set; }
     public PhysicMaterial material { get { return sharedMaterial; } set { sharedMaterial = value; } }
     public float contactOffset { get; set; } = 0.01f;

@@ -144,8 +144,16 @@ namespace UnityEngine
 
     private static void Send((Collider, Collider) pair, string message)
     {
-      Engine.SendPhysicsMessage(pair.Item1.gameObject, message, pair.Item2);
-      if (pair.Item1 && pair.Item2) Engine.SendPhysicsMessage(pair.Item2.gameObject, message, pair.Item1);
+      SendTo(pair.Item1, message, pair.Item2);
+      if (pair.Item1 && pair.Item2) SendTo(pair.Item2, message, pair.Item1);
+    }
+
+    /// <summary>As Unity's: to the collider's object and to its body's object (a body with child colliders hears them).</summary>
+    private static void SendTo(Collider collider, string message, Collider other)
+    {
+      Rigidbody body = collider.attachedRigidbody;
+      Engine.SendPhysicsMessage(collider.gameObject, message, other);
+      if (body != null && body.gameObject != collider.gameObject && body && other) Engine.SendPhysicsMessage(body.gameObject, message, other);
     }
   }
 

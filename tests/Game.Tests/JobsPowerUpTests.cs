@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Server;
+using TankNetwork;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+  // Job 32: power-ups in battle, cards and map pickups, on the room server.
+  public class JobsPowerUpTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-powerup-" + Guid.NewGuid().ToString("N"));
+
+    public JobsPowerUpTests()
+    {
+      Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
+    }
+
+    public void Dispose()
+    {
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private static int FreePort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    private static MessageBase GameMessage(string name, params object[] args)
+    {
+      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
+    }
+
+    private static void Input(NetworkClient client, int tick, Vector2 direction)
+    {
+      var inputs = new NetworkMessageList<UserInput>();
+      inputs.Add(new UserInput { tick = tick, direction = direction, turretAngle = 0f });
+      client.Send(TankNetworkManager.ClientInputs, inputs);
+      Engine.RunRealtime(0.05f);
+    }
+
+    /// <summary>A room server match (the program started with a room server port) joined by the operator account's own
+    /// player over UNET; the client's copy of its tank (made by a spawn handler, the local player) is returned with the
+    /// server's.</summary>
+    private sealed class Match : IDisposable
+    {
+      public ServerStandIn Server;
+      public NetworkClient Client = new NetworkClient();
+      public Server.State.UserRecord Player;
+      public TankController ServerTank;
+      public TankController ClientTank;
+      public readonly List<PowerUpEvent> PickUps = new List<PowerUpEvent>();
+      public readonly List<WorldEvent> WorldEvents = new List<WorldEvent>();
+
+      public Match(string folder)
+      {
+        int roomPort = FreePort();
+        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomPort });
+        Server.Start();
+        Player = Server.State.CreateUser();
+        foreach (string tutorial in global::Server.State.UserRecord.Tutorials)
+          Player.TutorialFlags[tutorial] = true;
+        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(Player.Id);
+        var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = folder, GateUrl = Server.GateUrl, RoomServerPort = roomPort }, null);
+        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+
+        var tank = App.UserProfile.EquippedTank.Data;
+        ClientScene.RegisterSpawnHandler(tank.PrefabAssetId, (position, assetId) =>
+        {
+          ClientScene.UnregisterSpawnHandler(assetId);
+          var copy = (GameObject)UnityEngine.Object.Instantiate(tank.Prefab, position, Quaternion.identity);
+          copy.GetComponent<TankController>().SetVisual(new ServerTankVisual());
+          return copy;
+        }, go => UnityEngine.Object.Destroy(go));
+        bool accepted = false;
+        Client.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
+        Client.RegisterHandler(MsgType.Connect, msg => Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(Player.PublicId))));
+        Client.RegisterHandler(TankNetworkManager.TankPickUpItem, msg => PickUps.Add(msg.ReadMessage<PowerUpEvent>()));
+        Client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg =>
+        {
+          var list = msg.ReadMessage<NetworkMessageList<WorldEvent>>();
+          for (int i = 0; i < list.Count; i++)
+            WorldEvents.Add(list[i]);
+        });
+        Client.Connect("127.0.0.1", roomPort);
+        Engine.RunRealtime(20f, () => accepted);
+        Assert.True(accepted);
+        ClientScene.Ready(Client.connection);
+        ClientScene.AddPlayer(0);
+        Engine.RunRealtime(10f, () => ClientTank != null || (ClientTank = ClientScene.localPlayers.Select(p => p.gameObject ? p.gameObject.GetComponent<TankController>() : null).FirstOrDefault()) != null);
+        Assert.NotNull(ClientTank);
+        ServerTank = App.NetworkManager.SpawnedOnServer.Values.First(c => !c.IsBot && c.isValid).TankController;
+      }
+
+      public void Dispose()
+      {
+        Client.Shutdown();
+        NetworkServer.Shutdown();
+        Server.Dispose();
+      }
+    }
+
+    [Fact]
+    public void ShieldCardLeavesTheInventoryAndAbsorbsHalfTheDamageOnTheRoomServer()
+    {
+      using (var match = new Match(_folder))
+      {
+        var shield = Resources.Load<PowerUpCardData>("Data/PowerUpCards/Shield");
+        Assert.Equal(shield.UniqueId, App.UserProfile.GetPowerUpCardIdForSlot(0));
+        int cards = App.UserProfile.Inventory.GetAmount(shield.CreateItem());
+
+        match.ClientTank.ActivateCardPowerUp(0, match.ClientTank.transform.position);
+        Assert.Equal(cards - 1, App.UserProfile.Inventory.GetAmount(shield.CreateItem()));
+        Assert.Equal(UniqueId.Empty, App.UserProfile.GetPowerUpCardIdForSlot(0));
+
+        var me = match.ServerTank;
+        Engine.RunRealtime(5f, () => me.ActivePowerUpArmor > 0f);
+        Assert.Equal(((DefenseCardData)shield).ShieldProtection, me.ActivePowerUpArmor);
+        int energy = me.Energy;
+        var bot = App.NetworkManager.SpawnedOnServer.Values.First(c => c.IsBot && c.isValid).TankController;
+        me.ApplyDamage(10, bot);
+        Assert.Equal(energy - 5, me.Energy);
+      }
+    }
+
+    [Fact]
+    public void TankDrivenOntoAFixPackIsRepairedAndTheClientToldOfThePickUp()
+    {
+      using (var match = new Match(_folder))
+      {
+        var me = match.ServerTank;
+        me.ApplyDamage(me.Energy / 2, me);
+        int damaged = me.Energy;
+        // The map's pack point is put a few metres ahead of the player's tank, before the spawner's first drop.
+        var spawner = Utils.FindTypeTag<ItemsSpawner>();
+        Assert.False(spawner.Spawned.Any());
+        var item = me.transform.position + me.transform.forward * 8f;
+        spawner.transform.Find("ItemPoint1").position = item;
+        Engine.RunRealtime(10f, () => spawner.Spawned.Any());
+        Assert.True(FindPack(item));
+
+        // The stick is relative to the turret: the turret aims at the pack and the stick pushes straight ahead.
+        for (int tick = 1; tick < 200 && match.PickUps.Count == 0; tick++)
+        {
+          var toItem = item - me.transform.position;
+          var inputs = new NetworkMessageList<UserInput>();
+          inputs.Add(new UserInput { tick = tick, direction = new Vector2(0, 1), turretAngle = Mathf.Atan2(toItem.x, toItem.z) * Mathf.Rad2Deg });
+          match.Client.Send(TankNetworkManager.ClientInputs, inputs);
+          Engine.RunRealtime(0.05f);
+        }
+        Assert.Equal((short)2, Assert.Single(match.PickUps).powerUpType);
+        Assert.Equal(me.UserId, match.PickUps[0].whoId);
+        Assert.True(me.Energy > damaged);
+        Assert.Equal(me.Tank.TotalEnergy, me.Energy);
+        Assert.False(FindPack(item));
+      }
+    }
+
+    private static TankController Bot()
+    {
+      TankController bot = null;
+      Engine.RunRealtime(10f, () => (bot = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid).Select(c => c.TankController).FirstOrDefault()) != null);
+      Assert.NotNull(bot);
+      return bot;
+    }
+
+    [Fact]
+    public void ActivePickUpPowerUpsAndCardChangesMultiplyTheDamageOfAHit()
+    {
+      using (var match = new Match(_folder))
+      {
+        var me = match.ServerTank;
+        var bot = Bot();
+        Func<int> hit = () => bot.ServerRegisterUserReceiveHit(me, bot.transform.position, Vector3.up, TankController.TankArea.Front);
+        Func<int, int> front = damage => Mathf.CeilToInt(bot.Tank.FrontArmorMultiplier * damage);
+        int baseDamage = me.OriginalAtributes.BaseDamage;
+        Assert.Equal(front(baseDamage), hit());
+
+        // An active damage pick-up (x1.5) and an attack card's change (x2) multiply in, each floored; an inactive
+        // power-up (fire rate) and a deactivated one count for nothing.
+        me.ActivatePowerUp(Item.ItemType.DamagePowerUpItem);
+        Assert.Equal(front(Mathf.FloorToInt(baseDamage * 1.5f)), hit());
+        var doubleDamage = new TankData.AttributesChange(ScaleBias.One, ScaleBias.One, ScaleBias.One, ScaleBias.One, ScaleBias.One, ScaleBias.One, ScaleBias.One, ScaleBias.Scaled(2f));
+        me.CardPowerUpsAttributesChange.Add(7, doubleDamage);
+        Assert.Equal(front(Mathf.FloorToInt(Mathf.FloorToInt(baseDamage * 1.5f) * 2f)), hit());
+        me.TankRelatedPowerUps.First(p => p.PowerUpData.ItemType == Item.ItemType.DamagePowerUpItem).Deactivate();
+        Assert.Equal(front(baseDamage * 2), hit());
+      }
+    }
+
+    [Fact]
+    public void ShieldEndsSoonerForEachHitAndWithItsCastersDeath()
+    {
+      using (var match = new Match(_folder))
+      {
+        var me = match.ServerTank;
+        var bot = Bot();
+        var shield = (DefenseCardData)Resources.Load<PowerUpCardData>("Data/PowerUpCards/Shield");
+        App.NetworkManager.UsePowerUp(shield.UniqueId, me, me.transform.position);
+        var controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Single();
+        Assert.Equal(shield.ShieldProtection, me.ActivePowerUpArmor);
+
+        // Each hit takes 5 s off the shield's time: four hits use up 20 s at once.
+        me.ServerRegisterUserReceiveHit(bot, me.transform.position, Vector3.up, TankController.TankArea.Side);
+        Assert.True(controller.Timer >= 5f);
+        for (int i = 0; i < 3; i++)
+          me.ServerRegisterUserReceiveHit(bot, me.transform.position, Vector3.up, TankController.TankArea.Side);
+        Engine.RunUntil(() => !controller, 0.1f);
+        Assert.False(controller);
+        Assert.Equal(0f, me.ActivePowerUpArmor);
+
+        // A new shield ends with its caster.
+        App.NetworkManager.UsePowerUp(shield.UniqueId, me, me.transform.position);
+        controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Single();
+        App.NetworkManager.PowerUpHit(bot, me, 1000f, 0);
+        Assert.False(me.IsAlive);
+        Engine.RunUntil(() => !controller, 0.1f);
+        Assert.False(controller);
+      }
+    }
+
+    [Fact]
+    public void AirstrikeHitsTheTanksInsideItsRadiusAfterItsDelay()
+    {
+      using (var match = new Match(_folder))
+      {
+        var me = match.ServerTank;
+        var bot = Bot();
+        var airstrike = (AttackCardData)Resources.Load<PowerUpCardData>("Data/PowerUpCards/Airstrike");
+        var hits = new List<WorldEvent>();
+        match.Client.RegisterHandler(TankNetworkManager.ServerPowerUpHit, msg => hits.Add(msg.ReadMessage<WorldEvent>()));
+        int energy = me.Energy;
+        App.NetworkManager.UsePowerUp(airstrike.UniqueId, bot, me.transform.position + Vector3.right * (airstrike.AreaRadius + 0.5f));
+        App.NetworkManager.UsePowerUp(airstrike.UniqueId, bot, me.transform.position);
+        Engine.RunRealtime(airstrike.AnimDelay - 0.5f);
+        Assert.Empty(hits);
+        Engine.RunRealtime(2f, () => hits.Count > 0 && match.WorldEvents.Any(e => e.eventType == TankNetworkManager.WorldEventType_PowerUpHit && e.targetId == me.UserId));
+        Engine.RunRealtime(0.2f);
+
+        // Only the strike on the tank hit it, not the one just outside its radius: 1540 to its player, world event 3
+        // to all, the caster's base damage x2.
+        var hitMe = Assert.Single(hits);
+        Assert.Equal(bot.UserId, hitMe.whoId);
+        Assert.Contains(match.WorldEvents, e => e.eventType == TankNetworkManager.WorldEventType_PowerUpHit && e.whoId == bot.UserId && e.targetId == me.UserId);
+        Assert.Equal(energy - Mathf.CeilToInt(bot.OriginalAtributes.BaseDamage * airstrike.DamageMultiplier), me.Energy);
+      }
+    }
+
+    private static bool FindPack(Vector3 position)
+    {
+      return UnityEngine.Object.FindObjectsOfType<FixPackItem>().Any(i => (i.transform.position - position).magnitude < 0.01f);
+    }
+  }
+}
