@@ -157,14 +157,15 @@ namespace UnityEngine
     {
       if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("$type", out JsonElement name)) return requested;
       string typeName = name.GetString();
-      foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+      Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+      foreach (Assembly assembly in assemblies)
       {
         Type type = assembly.GetType(typeName);
-        if (type == null)
-          foreach (Type t in assembly.GetTypes())
-            if (t.Name == typeName) { type = t; break; }
         if (type != null && requested.IsAssignableFrom(type)) return type;
       }
+      foreach (Assembly assembly in assemblies)
+        foreach (Type type in assembly.GetTypes())
+          if (type.Name == typeName && requested.IsAssignableFrom(type)) return type;
       throw new ArgumentException("\"$type\": \"" + typeName + "\" is no class of type " + requested.Name);
     }
 
