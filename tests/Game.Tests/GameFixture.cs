@@ -36,12 +36,12 @@ namespace Game.Tests
     {
     }
 
-    private GameFixture(bool server, bool returning, Action<ServerStandIn, UserRecord> arrange)
+    private GameFixture(bool server, bool returning, Action<ServerStandIn, UserRecord> arrange, int roomServerPort = 0)
     {
-      var options = new HostOptions { DataFolder = Folder };
+      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort };
       if (server)
       {
-        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
+        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomServerPort > 0 ? roomServerPort : 7777 });
         Server.Start();
         options.GateUrl = Server.GateUrl;
       }
@@ -61,6 +61,12 @@ namespace Game.Tests
     public static GameFixture FirstLaunch(bool server = false)
     {
       return new GameFixture(server, false, null);
+    }
+
+    /// <summary>A returning launch as the room server on the port (--room-server), which matchmaking answers.</summary>
+    public static GameFixture RoomServer(int port)
+    {
+      return new GameFixture(true, true, null, port);
     }
 
     /// <summary>Runs simulated frames until the condition holds; each frame also gives the network threads a moment.</summary>

@@ -236,7 +236,8 @@ namespace Game.Tests
           Input(client, tick + 1, new Vector2(0, 1), false, 0f);
         Assert.True((me.transform.position - start).magnitude > 1f);
 
-        // Bots fill the match (and fire); the player aims at the nearest enemy and fires once aimed until it kills one (to
+        // Bots fill the match (and fire); the player aims at the nearest unshielded enemy (not one on its spawn point: a
+        // shot from inside a tank misses it) and fires once aimed until it kills one (to
         // keep the test short, the enemy is left one point from death when the gun is loaded and aimed; a killed player
         // asks for an instant respawn): its shots and hits reach the client as world events, the kill as ServerKilled.
         Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
@@ -244,7 +245,8 @@ namespace Game.Tests
         {
           if (!me.IsAlive)
             client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
-          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
+          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && c.TankController.ActivePowerUpArmor == 0f
+            && (c.TankController.transform.position - me.transform.position).magnitude > 5f && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
             .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).Select(c => c.TankController).FirstOrDefault();
           if (target == null)
           {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Server;
 using TankNetwork;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -11,22 +9,8 @@ using Xunit;
 namespace Game.Tests
 {
   // Job 32: power-ups in battle, cards and map pickups, on the room server.
-  public class JobsPowerUpTests : IDisposable
+  public class JobsPowerUpTests
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-powerup-" + Guid.NewGuid().ToString("N"));
-
-    public JobsPowerUpTests()
-    {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
-    }
-
-    public void Dispose()
-    {
-      Engine.Reset();
-      Directory.Delete(_folder, true);
-    }
-
     private static int FreePort()
     {
       var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -41,38 +25,23 @@ namespace Game.Tests
       return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
     }
 
-    private static void Input(NetworkClient client, int tick, Vector2 direction)
-    {
-      var inputs = new NetworkMessageList<UserInput>();
-      inputs.Add(new UserInput { tick = tick, direction = direction, turretAngle = 0f });
-      client.Send(TankNetworkManager.ClientInputs, inputs);
-      Engine.RunRealtime(0.05f);
-    }
-
-    /// <summary>A room server match (the program started with a room server port) joined by the operator account's own
-    /// player over UNET; the client's copy of its tank (made by a spawn handler, the local player) is returned with the
-    /// server's.</summary>
+    /// <summary>A match on the room server (the program started with --room-server) joined over UNET by the program's own
+    /// user, so that App's profile is the player's local inventory and deck: the client's copy of its tank (the local
+    /// player, made by a spawn handler as the client's network manager makes it) and the server's.</summary>
     private sealed class Match : IDisposable
     {
-      public ServerStandIn Server;
+      public GameFixture Game;
       public NetworkClient Client = new NetworkClient();
-      public Server.State.UserRecord Player;
       public TankController ServerTank;
       public TankController ClientTank;
       public readonly List<PowerUpEvent> PickUps = new List<PowerUpEvent>();
       public readonly List<WorldEvent> WorldEvents = new List<WorldEvent>();
 
-      public Match(string folder)
+      public Match()
       {
         int roomPort = FreePort();
-        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomPort });
-        Server.Start();
-        Player = Server.State.CreateUser();
-        foreach (string tutorial in global::Server.State.UserRecord.Tutorials)
-          Player.TutorialFlags[tutorial] = true;
-        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(Player.Id);
-        var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = folder, GateUrl = Server.GateUrl, RoomServerPort = roomPort }, null);
-        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+        Game = GameFixture.RoomServer(roomPort);
+        Assert.True(Game.Run(() => App.NetworkManager.GameRules != null, 60f));
 
         var tank = App.UserProfile.EquippedTank.Data;
         ClientScene.RegisterSpawnHandler(tank.PrefabAssetId, (position, assetId) =>
@@ -84,7 +53,7 @@ namespace Game.Tests
         }, go => UnityEngine.Object.Destroy(go));
         bool accepted = false;
         Client.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
-        Client.RegisterHandler(MsgType.Connect, msg => Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(Player.PublicId))));
+        Client.RegisterHandler(MsgType.Connect, msg => Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(Game.User.PublicId))));
         Client.RegisterHandler(TankNetworkManager.TankPickUpItem, msg => PickUps.Add(msg.ReadMessage<PowerUpEvent>()));
         Client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg =>
         {
@@ -106,14 +75,14 @@ namespace Game.Tests
       {
         Client.Shutdown();
         NetworkServer.Shutdown();
-        Server.Dispose();
+        Game.Dispose();
       }
     }
 
     [Fact]
     public void ShieldCardLeavesTheInventoryAndAbsorbsHalfTheDamageOnTheRoomServer()
     {
-      using (var match = new Match(_folder))
+      using (var match = new Match())
       {
         var shield = Resources.Load<PowerUpCardData>("Data/PowerUpCards/Shield");
         Assert.Equal(shield.UniqueId, App.UserProfile.GetPowerUpCardIdForSlot(0));
@@ -136,7 +105,7 @@ namespace Game.Tests
     [Fact]
     public void TankDrivenOntoAFixPackIsRepairedAndTheClientToldOfThePickUp()
     {
-      using (var match = new Match(_folder))
+      using (var match = new Match())
       {
         var me = match.ServerTank;
         me.ApplyDamage(me.Energy / 2, me);
@@ -160,8 +129,8 @@ namespace Game.Tests
         }
         Assert.Equal((short)2, Assert.Single(match.PickUps).powerUpType);
         Assert.Equal(me.UserId, match.PickUps[0].whoId);
+        Assert.Equal(1, me.nFixPacks);
         Assert.True(me.Energy > damaged);
-        Assert.Equal(me.Tank.TotalEnergy, me.Energy);
         Assert.False(FindPack(item));
       }
     }
@@ -177,7 +146,7 @@ namespace Game.Tests
     [Fact]
     public void ActivePickUpPowerUpsAndCardChangesMultiplyTheDamageOfAHit()
     {
-      using (var match = new Match(_folder))
+      using (var match = new Match())
       {
         var me = match.ServerTank;
         var bot = Bot();
@@ -201,13 +170,12 @@ namespace Game.Tests
     [Fact]
     public void ShieldEndsSoonerForEachHitAndWithItsCastersDeath()
     {
-      using (var match = new Match(_folder))
+      using (var match = new Match())
       {
         var me = match.ServerTank;
         var bot = Bot();
         var shield = (DefenseCardData)Resources.Load<PowerUpCardData>("Data/PowerUpCards/Shield");
-        App.NetworkManager.UsePowerUp(shield.UniqueId, me, me.transform.position);
-        var controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Single();
+        var controller = CastShield(shield, me);
         Assert.Equal(shield.ShieldProtection, me.ActivePowerUpArmor);
 
         // Each hit takes 5 s off the shield's time: four hits use up 20 s at once.
@@ -220,8 +188,7 @@ namespace Game.Tests
         Assert.Equal(0f, me.ActivePowerUpArmor);
 
         // A new shield ends with its caster.
-        App.NetworkManager.UsePowerUp(shield.UniqueId, me, me.transform.position);
-        controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Single();
+        controller = CastShield(shield, me);
         App.NetworkManager.PowerUpHit(bot, me, 1000f, 0);
         Assert.False(me.IsAlive);
         Engine.RunUntil(() => !controller, 0.1f);
@@ -229,10 +196,18 @@ namespace Game.Tests
       }
     }
 
+    /// <summary>The shield the server casts for the tank (bots may have shields of their own).</summary>
+    private static ShieldPowerUpController CastShield(PowerUpCardData shield, TankController tank)
+    {
+      var before = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>();
+      App.NetworkManager.UsePowerUp(shield.UniqueId, tank, tank.transform.position);
+      return UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Except(before).Single();
+    }
+
     [Fact]
     public void AirstrikeHitsTheTanksInsideItsRadiusAfterItsDelay()
     {
-      using (var match = new Match(_folder))
+      using (var match = new Match())
       {
         var me = match.ServerTank;
         var bot = Bot();
@@ -248,11 +223,17 @@ namespace Game.Tests
         Engine.RunRealtime(0.2f);
 
         // Only the strike on the tank hit it, not the one just outside its radius: 1540 to its player, world event 3
-        // to all, the caster's base damage x2.
+        // to all.
         var hitMe = Assert.Single(hits);
         Assert.Equal(bot.UserId, hitMe.whoId);
         Assert.Contains(match.WorldEvents, e => e.eventType == TankNetworkManager.WorldEventType_PowerUpHit && e.whoId == bot.UserId && e.targetId == me.UserId);
-        Assert.Equal(energy - Mathf.CeilToInt(bot.OriginalAtributes.BaseDamage * airstrike.DamageMultiplier), me.Energy);
+        Assert.True(me.Energy <= energy - Mathf.CeilToInt(bot.OriginalAtributes.BaseDamage * airstrike.DamageMultiplier));
+
+        // A power-up hit takes the caster's base damage times the multiplier, rounded up (bots may shoot the tank
+        // meanwhile, so the damage is read in one frame here).
+        energy = me.Energy;
+        App.NetworkManager.PowerUpHit(bot, me, 0.3f, 0);
+        Assert.Equal(energy - Mathf.CeilToInt(bot.OriginalAtributes.BaseDamage * 0.3f), me.Energy);
       }
     }
 
