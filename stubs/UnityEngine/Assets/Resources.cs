@@ -49,6 +49,9 @@ namespace UnityEngine
       lock (_cache)
       {
         if (_cache.TryGetValue(key, out Object cached) && cached) return cached;
+        // One asset per path, as in Unity: an asset loaded before as another type is given again when it is of this type.
+        cached = _cache.Where(p => p.Key.Item1 == key.Item1 && p.Value && type.IsInstanceOfType(p.Value)).Select(p => p.Value).FirstOrDefault();
+        if (cached) return cached;
         string file = FindFile(key.Item1);
         Object asset = AssetFactory.Create(type, Path.GetFileName(key.Item1), file == null ? null : File.ReadAllBytes(file), file);
         if (asset != null) _cache[key] = asset;
@@ -156,8 +159,7 @@ namespace UnityEngine
       if (typeof(ScriptableObject).IsAssignableFrom(type))
       {
         if (data == null) return null;
-        Type script = ScriptType(text);
-        if (script != null && type.IsAssignableFrom(script)) type = script;
+        type = JsonUtility.ConcreteType(text, type);
         if (type.IsAbstract) return null;
         var so = ScriptableObject.CreateInstance(type);
         JsonUtility.FromJsonOverwrite(text, so);
@@ -184,31 +186,6 @@ namespace UnityEngine
       }
       asset.name = name;
       return asset;
-    }
-
-    /// <summary>The class a data asset names in "m_Script" (as a Unity asset file names its script), when it is a
-    /// subclass of the type asked for.</summary>
-    private static Type ScriptType(string text)
-    {
-      string name;
-      try
-      {
-        using (var doc = System.Text.Json.JsonDocument.Parse(text))
-        {
-          if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !doc.RootElement.TryGetProperty("m_Script", out var script)) return null;
-          name = script.GetString();
-        }
-      }
-      catch (System.Text.Json.JsonException)
-      {
-        return null;
-      }
-      foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-      {
-        Type t = asm.GetType(name);
-        if (t != null) return t;
-      }
-      return null;
     }
 
     private static byte[] StripBom(byte[] data)
