@@ -1,39 +1,27 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Host;
-using Server;
 using SimpleJson;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
-  public class ConnectTests : IDisposable
+  public class ConnectTests
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "connect-tests-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-      Engine.Reset();
-      if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-    }
-
     [Fact]
     public void ResyncWithNoStoredUserCreatesOneThroughTheGateStoresItAndLoadsItOnTheServerClock()
     {
-      using (var server = new ServerStandIn(new ServerOptions()))
+      using (var game = GameFixture.FirstLaunch(true))
       {
-        server.Start();
         TimeSpan ahead = TimeSpan.FromHours(2);
-        server.State.Clock = () => DateTime.UtcNow + ahead;
-        Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder, GateUrl = server.GateUrl }, null);
+        game.Server.State.Clock = () => DateTime.UtcNow + ahead;
 
         App.ResyncServer();
 
-        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); return milestones.Reached(Milestones.ServerSyncDone); }, 30f));
-        var user = Assert.Single(server.State.Users.Values);
+        Assert.True(game.Run(() => game.Milestones.Reached(Milestones.ServerSyncDone)));
+        var user = Assert.Single(game.Server.State.Users.Values);
         Assert.Equal(user.Id, BRIBEVEL.Core.UserSpace.KeychainAccess.GetKeychainString());
         Assert.Equal(user.PublicId, App.UserProfile.PublicId.ToString());
         // Server times arrive moved to the local clock.
@@ -66,15 +54,17 @@ namespace Game.Tests
     [Fact]
     public void RetryDelaysGrowBySecondsUpToTenWithUpToFourOfJitter()
     {
-      Milestones milestones = MainScene.Build(new HostOptions { DataFolder = _folder }, null);
-      App app = UnityEngine.Object.FindObjectOfType<App>();
-      MethodInfo next = typeof(App).GetMethod("NextRetryDelay", BindingFlags.Instance | BindingFlags.NonPublic);
-
-      float[] delays = Enumerable.Range(0, 12).Select(_ => (float)next.Invoke(app, null)).ToArray();
-
-      for (int i = 0; i < delays.Length; i++)
+      using (GameFixture.FirstLaunch())
       {
-        Assert.InRange(delays[i], Math.Min(i + 1, 10), Math.Min(i + 1, 10) + 4f);
+        App app = UnityEngine.Object.FindObjectOfType<App>();
+        MethodInfo next = typeof(App).GetMethod("NextRetryDelay", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        float[] delays = Enumerable.Range(0, 12).Select(_ => (float)next.Invoke(app, null)).ToArray();
+
+        for (int i = 0; i < delays.Length; i++)
+        {
+          Assert.InRange(delays[i], Math.Min(i + 1, 10), Math.Min(i + 1, 10) + 4f);
+        }
       }
     }
   }

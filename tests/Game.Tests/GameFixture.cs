@@ -26,41 +26,54 @@ namespace Game.Tests
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
     public readonly ServerStandIn Server;
     public readonly UserRecord User;
-    public readonly Milestones Milestones;
+    public Milestones Milestones { get; private set; }
     /// <summary>The ServerSyncDone events since the launch.</summary>
     public int Syncs;
 
     /// <summary>A returning launch: the server started, a user who has played the tutorials (then arranged) in
-    /// the keychain, the game built; call Sync to wait until it is synced.</summary>
-    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null) : this(true, true, arrange)
+    /// the keychain, the game built; call Sync to wait until it is synced. Given a room server port, the program
+    /// also runs the room server there (as the operator's does) and the server stand-in sends players to it.</summary>
+    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null, int roomServerPort = 0)
+      : this(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomServerPort > 0 ? roomServerPort : 7777 })
     {
+      User = Server.State.CreateUser();
+      foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
+      if (arrange != null) arrange(Server, User);
+      Engine.Initialize(Folder);
+      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
+      Build(roomServerPort);
     }
 
-    private GameFixture(bool server, bool returning, Action<ServerStandIn, UserRecord> arrange)
+    private GameFixture(ServerOptions server)
     {
-      var options = new HostOptions { DataFolder = Folder };
-      if (server)
-      {
-        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
-        Server.Start();
-        options.GateUrl = Server.GateUrl;
-      }
-      if (returning)
-      {
-        User = Server.State.CreateUser();
-        foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
-        if (arrange != null) arrange(Server, User);
-        Engine.Initialize(Folder);
-        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
-      }
-      Milestones = MainScene.Build(options, null);
-      App.ServerSyncDone += () => Syncs++;
+      Directory.CreateDirectory(Folder);
+      if (server == null) return;
+      Server = new ServerStandIn(server);
+      Server.Start();
     }
 
     /// <summary>A first launch (no stored user: the offline tutorial), with or without the server stand-in.</summary>
     public static GameFixture FirstLaunch(bool server = false)
     {
-      return new GameFixture(server, false, null);
+      var game = new GameFixture(server ? new ServerOptions() : null);
+      game.Build(0);
+      return game;
+    }
+
+    /// <summary>The server stand-in started and the engine ready in the folder, the game not built.</summary>
+    public static GameFixture ServerOnly(ServerOptions options)
+    {
+      var game = new GameFixture(options);
+      Engine.Initialize(game.Folder, typeof(App).Assembly);
+      return game;
+    }
+
+    private void Build(int roomServerPort)
+    {
+      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort };
+      if (Server != null) options.GateUrl = Server.GateUrl;
+      Milestones = MainScene.Build(options, null);
+      App.ServerSyncDone += () => Syncs++;
     }
 
     /// <summary>Runs simulated frames until the condition holds; each frame also gives the network threads a moment.</summary>

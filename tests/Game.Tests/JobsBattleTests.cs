@@ -17,22 +17,17 @@ namespace Game.Tests
   {
     private const string Mode = "30de0000-0000-4000-8000-000000000001";
     private const string Level2Mode = "30de0000-0000-4000-8000-000000000002";
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-battle-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 17777 });
     private readonly ServerStandIn _server;
 
     public JobsBattleTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 17777 });
-      _server.Start();
+      _server = _game.Server;
     }
 
     public void Dispose()
     {
-      _server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private class Player : PomeloSession
@@ -185,16 +180,10 @@ namespace Game.Tests
     {
       int roomPort = FreePort();
       _server.Stop();
-      using (var server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomPort }))
+      Server.State.UserRecord player = null;
+      using (var game = new GameFixture((server, operatorAccount) => player = server.State.CreateUser(), roomPort))
       {
-        server.Start();
-        var operatorAccount = server.State.CreateUser();
-        foreach (string tutorial in Server.State.UserRecord.Tutorials)
-          operatorAccount.TutorialFlags[tutorial] = true;
-        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
-        var player = server.State.CreateUser();
-        var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = server.GateUrl, RoomServerPort = roomPort }, null);
-        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+        Assert.True(game.Run(() => App.NetworkManager.GameRules != null));
 
         var client = new NetworkClient();
         MessageBase reply = null;

@@ -18,22 +18,17 @@ namespace Game.Tests
   // game's own Pomelo client and read back into the game's response classes.
   public class JobsClanTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-clan-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
     private readonly ServerStandIn _server;
 
     public JobsClanTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder, typeof(App).Assembly);
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
-      _server.Start();
+      _server = _game.Server;
     }
 
     public void Dispose()
     {
-      _server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private class Player : PomeloSession
@@ -138,7 +133,7 @@ namespace Game.Tests
 
       // Invites: declined ones vanish, accepted ones make a member and appear in the profile's clans.
       Assert.True(Ok(owner.Call("metagame.clanHandler.inviteForMembership", "clanId", request, "inviteeId", invitee.PublicId)));
-      Assert.Contains(invitee.Pushes, p => p.Key == "clan.update");
+      Pump(() => invitee.Pushes.Any(p => p.Key == "clan.update"));
       var profile = invitee.Call("metagame.userHandler.getUser")["user"].DeserializeObject<HandlerResponses.UserProfile>();
       Assert.Equal(request, profile.clans.pendingInvites.Single().clanId.ToString());
       Assert.True(Ok(invitee.Call("metagame.clanHandler.approveOrDenyMembershipInvitation", "clanId", request, "action", "deny")));
@@ -176,7 +171,7 @@ namespace Game.Tests
 
       Assert.Equal(403L, b.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", a.PublicId)["code"]);
       Assert.True(Ok(a.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", b.PublicId)));
-      Assert.Contains(b.Pushes, p => p.Key == "clan.update");
+      Pump(() => b.Pushes.Any(p => p.Key == "clan.update"));
       Assert.Equal(b.PublicId, GetClan(owner, clanId).memberships.banned.Single().user.publicId.ToString());
       Assert.Equal(403L, b.Call("metagame.clanHandler.applyForMembership", "clanId", clanId)["code"]);
       Assert.Equal(403L, a.Call("metagame.clanHandler.kickMember", "clanId", clanId, "playerId", owner.PublicId)["code"]);

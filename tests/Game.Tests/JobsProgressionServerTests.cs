@@ -11,17 +11,14 @@ namespace Game.Tests
   // The server stand-in's progression routes (jobs 23-26, 29), driven over Pomelo as the client sends them.
   public class JobsProgressionServerTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs15-server-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
     private readonly ServerStandIn _server;
     private readonly PomeloSession _pomelo;
     private DateTime _now = new DateTime(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
 
     public JobsProgressionServerTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder);
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });
-      _server.Start();
+      _server = _game.Server;
       _server.State.Clock = () => _now;
       _pomelo = new PomeloSession(_server);
       _pomelo.CreateUser();
@@ -30,9 +27,7 @@ namespace Game.Tests
     public void Dispose()
     {
       _pomelo.Client.disconnect();
-      _server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private Server.State.UserRecord User { get { return _server.State.Users[_pomelo.UserId]; } }

@@ -12,25 +12,20 @@ namespace Game.Tests
   /// calls them, then the client's store rules through the game's own code.</summary>
   public class JobsStoreTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-store-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions());
     private readonly ServerStandIn _server;
     private DateTime _now = new DateTime(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
     private PomeloSession _pomelo;
 
     public JobsStoreTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder);
-      _server = new ServerStandIn(new ServerOptions());
-      _server.Start();
+      _server = _game.Server;
       _server.State.Clock = () => _now;
     }
 
     public void Dispose()
     {
-      _server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     /// <summary>A fresh user logged in over Pomelo, as MetagameHandlerClient connects.</summary>

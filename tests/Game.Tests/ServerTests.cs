@@ -17,24 +17,19 @@ namespace Game.Tests
 {
   public class ServerTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { HeartbeatSeconds = 1 });
     private readonly ServerStandIn _server;
     private readonly HttpClient _http = new HttpClient();
 
     public ServerTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder, typeof(MetagameHandlerClient).Assembly);
-      _server = new ServerStandIn(new ServerOptions { HeartbeatSeconds = 1 });
-      _server.Start();
+      _server = _game.Server;
     }
 
     public void Dispose()
     {
-      _server.Stop();
       _http.Dispose();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private JsonObject Gate(string version)
