@@ -82,7 +82,7 @@ namespace Game.Tests
       return Engine.RunUntil(() =>
       {
         System.Threading.Thread.Sleep(5);
-        Milestones.Poll();
+        if (Milestones != null) Milestones.Poll();
         return condition();
       }, seconds);
     }
@@ -271,6 +271,20 @@ namespace Game.Tests
     public string CreateUser()
     {
       return UserId = (string)Call("metagame.userHandler.createUser")["userId"];
+    }
+  }
+
+  /// <summary>A client of the server stand-in's chat broker, as the game's chat connects.</summary>
+  public class MqttSession
+  {
+    public readonly MqttLib.IMqtt Client;
+    public readonly System.Threading.ManualResetEventSlim Connected = new System.Threading.ManualResetEventSlim();
+
+    public MqttSession(ServerStandIn server, string clientId, string credential)
+    {
+      Client = MqttLib.MqttClientFactory.CreateClient(string.Empty, clientId, credential, credential, null);
+      Client.Connected += (sender, e) => Connected.Set();
+      Client.InitClient(server.Host, server.MqttPort, false, null, state => { });
     }
   }
 }

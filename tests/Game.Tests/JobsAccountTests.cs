@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Server;
 using Server.State;
@@ -18,7 +17,7 @@ namespace Game.Tests
 
     private static bool Shown(string screen)
     {
-      object field = typeof(App).GetField(screen, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Instance);
+      object field = Field<object>(Instance, screen);
       GameObject go = field is Component c ? c.gameObject : (GameObject)field;
       return go.activeInHierarchy;
     }

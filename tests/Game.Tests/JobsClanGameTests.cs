@@ -304,12 +304,9 @@ namespace Game.Tests
       string topic = "chat/battletanks/room/clanwar/" + App.ClanWar.chatId;
 
       // The rival spoke before the player opened the chat: it comes back from the broker's /history.
-      var client = MqttLib.MqttClientFactory.CreateClient(string.Empty, rival.PublicId, "battletanks:" + rival.Id, "battletanks:" + rival.Id, null);
-      var connected = new System.Threading.ManualResetEventSlim();
-      client.Connected += (sender, e) => connected.Set();
-      client.InitClient(_server.Host, _server.MqttPort, false, null, state => { });
-      Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
-      client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() + "\",\"timestamp\":\"" + DateTime.UtcNow.AddMinutes(-1).ToString("o") +
+      var client = new MqttSession(_server, rival.PublicId, "battletanks:" + rival.Id);
+      Assert.True(client.Connected.Wait(TimeSpan.FromSeconds(10)));
+      client.Client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() + "\",\"timestamp\":\"" + DateTime.UtcNow.AddMinutes(-1).ToString("o") +
         "\",\"type\":1,\"message\":\"ready?\",\"mentions\":[\"" + _user.PublicId + "\"],\"requestor\":{\"publicID\":\"" + rival.PublicId +
         "\",\"name\":\"Rival\",\"metadata\":{}}}");
 
@@ -336,7 +333,7 @@ namespace Game.Tests
       var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
       Assert.True(Realtime(() => muted.Count == 1));
       Assert.Equal("always", muted.Single().message);
-      client.Disconnect();
+      client.Client.Disconnect();
     }
   
 
@@ -404,9 +401,8 @@ namespace Game.Tests
       values["AnnouncementController"] = news;
 
       var mailbox = Create<MailboxWindow>(rect: true);
-      var invites = typeof(MailboxWindow).GetField("_clanInviteInfos", BindingFlags.Instance | BindingFlags.NonPublic);
-      Assert.True(_game.Run(() => invites.GetValue(mailbox) is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
-      var invite = ((List<ClanInviteItem.ClanInviteInfo>)invites.GetValue(mailbox)).Single();
+      Assert.True(_game.Run(() => Field<object>(mailbox, "_clanInviteInfos") is List<ClanInviteItem.ClanInviteInfo> list && list.Count == 1));
+      var invite = Field<List<ClanInviteItem.ClanInviteInfo>>(mailbox, "_clanInviteInfos").Single();
       Assert.Equal("Inviters", invite.name);
       Assert.True(Field<GameObject>(mailbox, "_inviteNotification").activeSelf);
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
-using MqttLib;
 using Server;
 using SimpleJson;
 using UnityEngine;
@@ -293,11 +291,11 @@ namespace Game.Tests
     public void ChatBrokerAdmitsPlayersByPrivateIdAndKeepsHistory()
     {
       var player = Login();
-      var refused = Mqtt(player.PublicId, "battletanks:" + Guid.NewGuid());
+      var refused = new MqttSession(_server, player.PublicId, "battletanks:" + Guid.NewGuid());
       Thread.Sleep(1000);
       Assert.False(refused.Client.IsConnected);
 
-      var chat = Mqtt(player.PublicId, "battletanks:" + player.UserId);
+      var chat = new MqttSession(_server, player.PublicId, "battletanks:" + player.UserId);
       Assert.True(chat.Connected.Wait(TimeSpan.FromSeconds(10)));
       string topic = "chat/battletanks/room/clanwar/" + Guid.NewGuid();
       var message = new JsonObject();
@@ -312,20 +310,6 @@ namespace Game.Tests
       Assert.Equal("hello @all", parsed.message);
       Assert.Equal(player.PublicId, MentionController.GetMentionsList(parsed.mentions).Single().ToString());
       chat.Client.Disconnect();
-    }
-
-    private class MqttSession
-    {
-      public IMqtt Client;
-      public ManualResetEventSlim Connected = new ManualResetEventSlim();
-    }
-
-    private MqttSession Mqtt(string clientId, string credential)
-    {
-      var session = new MqttSession { Client = MqttClientFactory.CreateClient(string.Empty, clientId, credential, credential, null) };
-      session.Client.Connected += (s, e) => session.Connected.Set();
-      session.Client.InitClient(_server.Host, _server.MqttPort, false, null, state => { });
-      return session;
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Server;
 using Server.Handlers;
 using SimpleJson;
