@@ -226,8 +226,7 @@ namespace Game.Tests
     /// <summary>Runs frames in real time until the condition holds (the replies come over sockets).</summary>
     public static void Pump(Func<bool> condition)
     {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
+      Assert.True(GameFixture.Realtime(condition, 10f));
     }
 
     /// <summary>A request body: the user id (if any), then the name/value pairs.</summary>
