@@ -26,47 +26,54 @@ namespace Game.Tests
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
     public readonly ServerStandIn Server;
     public readonly UserRecord User;
-    public readonly Milestones Milestones;
+    public Milestones Milestones { get; private set; }
     /// <summary>The ServerSyncDone events since the launch.</summary>
     public int Syncs;
 
     /// <summary>A returning launch: the server started, a user who has played the tutorials (then arranged) in
-    /// the keychain, the game built; call Sync to wait until it is synced.</summary>
-    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null) : this(true, true, arrange)
+    /// the keychain, the game built; call Sync to wait until it is synced. Given a room server port, the program
+    /// also runs the room server there (as the operator's does) and the server stand-in sends players to it.</summary>
+    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null, int roomServerPort = 0)
+      : this(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomServerPort > 0 ? roomServerPort : 7777 })
     {
+      User = Server.State.CreateUser();
+      foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
+      if (arrange != null) arrange(Server, User);
+      Engine.Initialize(Folder);
+      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
+      Build(roomServerPort);
     }
 
-    private GameFixture(bool server, bool returning, Action<ServerStandIn, UserRecord> arrange, int roomServerPort = 0)
+    private GameFixture(ServerOptions server)
     {
-      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort };
-      if (server)
-      {
-        Server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomServerPort > 0 ? roomServerPort : 7777 });
-        Server.Start();
-        options.GateUrl = Server.GateUrl;
-      }
-      if (returning)
-      {
-        User = Server.State.CreateUser();
-        foreach (string tutorial in UserRecord.Tutorials) User.TutorialFlags[tutorial] = true;
-        if (arrange != null) arrange(Server, User);
-        Engine.Initialize(Folder);
-        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
-      }
-      Milestones = MainScene.Build(options, null);
-      App.ServerSyncDone += () => Syncs++;
+      Directory.CreateDirectory(Folder);
+      if (server == null) return;
+      Server = new ServerStandIn(server);
+      Server.Start();
     }
 
     /// <summary>A first launch (no stored user: the offline tutorial), with or without the server stand-in.</summary>
     public static GameFixture FirstLaunch(bool server = false)
     {
-      return new GameFixture(server, false, null);
+      var game = new GameFixture(server ? new ServerOptions() : null);
+      game.Build(0);
+      return game;
     }
 
-    /// <summary>A returning launch as the room server on the port (--room-server), which matchmaking answers.</summary>
-    public static GameFixture RoomServer(int port)
+    /// <summary>The server stand-in started and the engine ready in the folder, the game not built.</summary>
+    public static GameFixture ServerOnly(ServerOptions options)
     {
-      return new GameFixture(true, true, null, port);
+      var game = new GameFixture(options);
+      Engine.Initialize(game.Folder, typeof(App).Assembly);
+      return game;
+    }
+
+    private void Build(int roomServerPort)
+    {
+      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort };
+      if (Server != null) options.GateUrl = Server.GateUrl;
+      Milestones = MainScene.Build(options, null);
+      App.ServerSyncDone += () => Syncs++;
     }
 
     /// <summary>Runs simulated frames until the condition holds; each frame also gives the network threads a moment.</summary>
@@ -75,7 +82,7 @@ namespace Game.Tests
       return Engine.RunUntil(() =>
       {
         System.Threading.Thread.Sleep(5);
-        Milestones.Poll();
+        if (Milestones != null) Milestones.Poll();
         return condition();
       }, seconds);
     }
@@ -219,8 +226,7 @@ namespace Game.Tests
     /// <summary>Runs frames in real time until the condition holds (the replies come over sockets).</summary>
     public static void Pump(Func<bool> condition)
     {
-      Engine.RunRealtime(10f, condition);
-      Assert.True(condition());
+      Assert.True(GameFixture.Realtime(condition, 10f));
     }
 
     /// <summary>A request body: the user id (if any), then the name/value pairs.</summary>
@@ -264,6 +270,20 @@ namespace Game.Tests
     public string CreateUser()
     {
       return UserId = (string)Call("metagame.userHandler.createUser")["userId"];
+    }
+  }
+
+  /// <summary>A client of the server stand-in's chat broker, as the game's chat connects.</summary>
+  public class MqttSession
+  {
+    public readonly MqttLib.IMqtt Client;
+    public readonly System.Threading.ManualResetEventSlim Connected = new System.Threading.ManualResetEventSlim();
+
+    public MqttSession(ServerStandIn server, string clientId, string credential)
+    {
+      Client = MqttLib.MqttClientFactory.CreateClient(string.Empty, clientId, credential, credential, null);
+      Client.Connected += (sender, e) => Connected.Set();
+      Client.InitClient(server.Host, server.MqttPort, false, null, state => { });
     }
   }
 }

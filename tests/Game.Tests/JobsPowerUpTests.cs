@@ -40,7 +40,7 @@ namespace Game.Tests
       public Match()
       {
         int roomPort = FreePort();
-        Game = GameFixture.RoomServer(roomPort);
+        Game = new GameFixture(null, roomPort);
         Assert.True(Game.Run(() => App.NetworkManager.GameRules != null, 60f));
 
         var tank = App.UserProfile.EquippedTank.Data;
