@@ -146,7 +146,8 @@ namespace Server
                 request.Query.TryGetValue("userId", out userId);
                 request.Query.TryGetValue("sku", out sku);
                 request.Query.TryGetValue("orderId", out orderId);
-                return _store.PurchasePaid(userId, sku, orderId) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
+                // A product with no catalogue pack is the piggy bank the user acked before buying it.
+                return _store.PurchasePaid(userId, sku, orderId) || (userId != null && Purchases.StorePaid(userId)) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
             }
             if (request.Path != "/")
             {

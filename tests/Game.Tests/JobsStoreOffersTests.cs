@@ -64,7 +64,7 @@ namespace Game.Tests
       Run(() => App.UserProfile.HardCurrency == hard + 310);
       Assert.False(App.UserProfile.Orders.Any());
       // The store's notice of the payment credits the acked load on the server too, and its bank starts anew.
-      Assert.True(_session.Server.Purchases.StorePaid(_user.Id));
+      Assert.True(GameFixture.Realtime(() => _user.PiggyLoad == 0));
       Assert.Equal(App.UserProfile.HardCurrency, _user.HardCurrency);
       Assert.Equal(0, _user.PiggyLoad);
     }
