@@ -129,6 +129,10 @@ namespace Server.Handlers
             var user = _state.User(body);
             string clanId = Json.RequireId(body, "clanId");
             CheckClan(user, clanId);
+            if (user.BotFlag)
+            {
+                throw new HandlerException(403, "bot check required", (int)ErrorCodes.BotFlag);
+            }
             if (_parties.Values.Any(p => p.Members.Contains(user)))
             {
                 throw new HandlerException(409, "already in a party");
