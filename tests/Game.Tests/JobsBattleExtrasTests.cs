@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Server;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 using Xunit;
 
@@ -105,6 +106,198 @@ namespace Game.Tests
         Assert.True(game.Run(() => banned.activeInHierarchy, 30f));
         Assert.False(captcha.gameObject.activeSelf);
         Assert.True(App.UserProfile.IsBanned);
+      }
+    }
+  }
+}
+
+namespace Game.Tests
+{
+  /// <summary>The program run as the dedicated room server (--room-server) in a process of its own, on the server
+  /// stand-in, with an operator account that has finished the tutorials.</summary>
+  internal sealed class RoomServerProcess : IDisposable
+  {
+    private readonly string _folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "room-server-" + Guid.NewGuid().ToString("N"));
+    private readonly System.Diagnostics.Process _process;
+    private readonly List<string> _output = new List<string>();
+    public readonly int Port;
+
+    public RoomServerProcess(ServerStandIn server, int port)
+    {
+      Port = port;
+      var operatorAccount = server.State.CreateUser();
+      foreach (string tutorial in Server.State.UserRecord.Tutorials) operatorAccount.TutorialFlags[tutorial] = true;
+      System.IO.Directory.CreateDirectory(_folder);
+      Engine.Initialize(_folder);
+      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
+      var start = new System.Diagnostics.ProcessStartInfo("dotnet")
+      {
+        RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+      };
+      foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", _folder, "--gate", server.GateUrl, "--room-server", port.ToString(), "--time-limit", "300" })
+        start.ArgumentList.Add(arg);
+      _process = System.Diagnostics.Process.Start(start);
+      _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
+      _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
+      _process.BeginOutputReadLine();
+      _process.BeginErrorReadLine();
+    }
+
+    public bool Printed(string text)
+    {
+      lock (_output) return _output.Any(line => line.Contains(text));
+    }
+
+    public string[] Lines(string text)
+    {
+      lock (_output) return _output.Where(line => line.Contains(text)).ToArray();
+    }
+
+    public void Dispose()
+    {
+      if (!_process.HasExited) _process.Kill();
+      _process.WaitForExit();
+      lock (_output) System.IO.File.WriteAllLines("/tmp/room-server-last.log", _output);
+      try { System.IO.Directory.Delete(_folder, true); } catch (System.IO.IOException) { }
+    }
+  }
+
+  /// <summary>A match on the room server process: the game, started as the host starts it, joins the room as it does once
+  /// matchmaking answers it (StartBattleController.Play), and a second player joins from a plain client.</summary>
+  internal sealed class RoomMatch : IDisposable
+  {
+    private readonly RoomServerProcess _room;
+    public readonly ConnectedGame Game;
+    public readonly Server.State.UserRecord OtherUser;
+    public readonly NetworkClient Other = new NetworkClient();
+    public readonly List<InGameChatController.InGameChatMessage> OtherReceived = new List<InGameChatController.InGameChatMessage>();
+    public readonly TankController Player;
+    public readonly TankController OtherTank;
+
+    /// <summary>The second player's request for its tank (UNET's AddPlayer: the player controller id).</summary>
+    private class AddPlayerRequest : MessageBase
+    {
+      public override void Serialize(NetworkWriter writer) { writer.Write((short)0); }
+    }
+
+    public RoomMatch()
+    {
+      RoomServerProcess room = null;
+      Server.State.UserRecord other = null;
+      Game = new ConnectedGame((server, user) =>
+      {
+        int port = FreePort();
+        var options = ConnectedGame.Field<ServerOptions>(server, "_options");
+        options.RoomHost = "127.0.0.1";
+        options.RoomPort = port;
+        user.TotalBattles = 5;
+        other = server.State.CreateUser();
+        room = new RoomServerProcess(server, port);
+      });
+      _room = room;
+      OtherUser = other;
+      Assert.True(Game.Sync());
+      Assert.True(Game.Run(() => _room.Printed("Server ready"), 60f));
+      ConnectedGame.Create<StartBattleController>().Play("127.0.0.1:" + _room.Port);
+      TankController player = null;
+      Assert.True(Game.Run(() => (player = App.NetworkManager.SpawnedOnClient?.FirstOrDefault(t => t.isLocalPlayer)) != null, 60f));
+      Player = player;
+
+      bool accepted = false;
+      Other.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
+      Other.RegisterHandler(MsgType.Connect, msg => Other.Send(TankNetworkManager.ClientToken,
+        (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType("NetworkUniqueIdMessage"), new UniqueId(OtherUser.PublicId))));
+      Other.RegisterHandler(InGameChatController.ServerMessageSent, msg => OtherReceived.Add(msg.ReadMessage<InGameChatController.InGameChatMessage>()));
+      Other.Connect("127.0.0.1", _room.Port);
+      // The other player's own program shows the match; here its objects are not made (this process's scene is the game's).
+      foreach (short type in new[] { MsgType.ObjectSpawn, MsgType.ObjectSpawnScene, MsgType.ObjectDestroy, MsgType.UpdateVars, MsgType.Owner })
+        Other.RegisterHandler(type, msg => { });
+      Assert.True(Game.Run(() => accepted, 20f));
+      Other.Send(MsgType.AddPlayer, new AddPlayerRequest());
+      TankController otherTank = null;
+      Assert.True(Game.Run(() => (otherTank = App.NetworkManager.SpawnedOnClient.FirstOrDefault(t => t.UserProfile != null && t.UserProfile.Nickname == OtherUser.Name)) != null, 20f));
+      OtherTank = otherTank;
+    }
+
+    private static int FreePort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    /// <summary>The other player says a phrase (ClientMessageSent, as its chat controller sends it).</summary>
+    public void OtherSays(InGameChatController.InGameChatMessageType type)
+    {
+      Other.SendByChannel(InGameChatController.ClientMessageSent, new InGameChatController.InGameChatMessage { networkId = OtherTank.UserId, messageType = type }, 2);
+    }
+
+    public void Dispose()
+    {
+      Other.Shutdown();
+      App.NetworkManager.StopClient();
+      Game.Dispose();
+      _room.Dispose();
+    }
+  }
+
+  // Job 33: the in-battle quick chat between two players of a match on the room server.
+  public class JobsBattleChatTests
+  {
+    private static InGameChatMessageItem Phrase(GameHud hud, InGameChatController.InGameChatMessageType type)
+    {
+      return ConnectedGame.Field<List<InGameChatMessageItem>>(hud, "_chatMessageItems").First(i => i.MsgType == type);
+    }
+
+    private static IEnumerable<string> Feed(GameHud hud)
+    {
+      return ConnectedGame.Field<TextFeed>(hud, "_chatFeed").GetComponentsInChildren<TextFeedLine>().Select(l => l.Text);
+    }
+
+    [Fact]
+    public void QuickChatPhraseReachesTheOtherPlayerAndTheirsShowsInTheFeed()
+    {
+      using (var match = new RoomMatch())
+      {
+        var hud = Utils.FindTypeTag<GameHud>();
+        Phrase(hud, InGameChatController.InGameChatMessageType.Nice_Shot).GetComponent<Button>().onClick.Invoke();
+        Assert.True(match.Game.Run(() => match.OtherReceived.Count == 1, 10f));
+        Assert.Equal(match.Player.UserId, match.OtherReceived[0].networkId);
+        Assert.Equal(InGameChatController.InGameChatMessageType.Nice_Shot, match.OtherReceived[0].messageType);
+        Assert.True(match.Game.Run(() => Feed(hud).Any(l => l.Contains(">" + App.UserProfile.Nickname + "</color>: <color=\"#ffffff\">Nice shot!")), 10f));
+
+        match.OtherSays(InGameChatController.InGameChatMessageType.Good_Game);
+        string colour = match.OtherTank.Team == match.Player.Team ? "0000ff" : "ff0000";
+        Assert.True(match.Game.Run(() => Feed(hud).Contains("<color=\"#" + colour + "\">" + match.OtherUser.Name + "</color>: <color=\"#ffffff\">Good game!</color>"), 10f));
+      }
+    }
+
+    [Fact]
+    public void QuickChatAllowsFivePhrasesAMinuteFromTheClientAndTheServerRelaysSix()
+    {
+      using (var match = new RoomMatch())
+      {
+        var hud = Utils.FindTypeTag<GameHud>();
+        var chat = UnityEngine.Object.FindObjectOfType<InGameChatController>();
+        var goodLuck = Phrase(hud, InGameChatController.InGameChatMessageType.Good_Luck).GetComponent<Button>();
+        for (int i = 0; i < 4; i++) goodLuck.onClick.Invoke();
+        Assert.Equal(0f, chat.TimeToNextMessage(match.Player.UserId));
+        Assert.True(ConnectedGame.Field<Button>(hud, "_chatButton").interactable);
+        goodLuck.onClick.Invoke();
+        Assert.InRange(chat.TimeToNextMessage(match.Player.UserId), 59f, 60f);
+        Assert.False(ConnectedGame.Field<Button>(hud, "_chatButton").interactable);
+        Assert.True(ConnectedGame.Field<Image>(hud, "_blockChatButton").gameObject.activeSelf);
+        goodLuck.onClick.Invoke();
+
+        // The other player's client has no limit of its own: the server relays six of its eight phrases.
+        for (int i = 0; i < 8; i++) match.OtherSays(InGameChatController.InGameChatMessageType.Well_Played);
+        Func<short, int> received = id => match.OtherReceived.Count(m => m.networkId == id);
+        Assert.True(match.Game.Run(() => received(match.Player.UserId) == 5 && received(match.OtherTank.UserId) == 6, 10f));
+        Engine.RunRealtime(1f, () => received(match.Player.UserId) > 5 || received(match.OtherTank.UserId) > 6);
+        Assert.Equal(5, received(match.Player.UserId));
+        Assert.Equal(6, received(match.OtherTank.UserId));
       }
     }
   }

@@ -1,7 +1,8 @@
 // Part of the engine stand-in: the one format for the objects of scene files and of prefabs (Resources/<path>.json):
 // {name, tag, active, position, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
-// Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
+// Component type (or a list of a Component type) may itself be such a description (a list of them): it is built as a child of the component's
+// object (a wired reference).
 // A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), and a UnityEvent field
 // {"calls": [{"ref": "Root/Child", "type": "OnboardingFlow", "method": "JoystickState", "argument": true}]}: persistent
 // calls to that component's (or, with type "GameObject", the object's) public method, "argument" optional. "layer": a number.
@@ -100,6 +101,16 @@ namespace UnityEngine
                 if (f.GetValue(component) == null) f.SetValue(component, Activator.CreateInstance(f.FieldType));
                 foreach (JsonElement call in calls.EnumerateArray())
                   _calls.Add(new KeyValuePair<Events.UnityEventBase, JsonElement>((Events.UnityEventBase)f.GetValue(component), call.Clone()));
+                continue;
+              }
+              if (fields.TryGetProperty(f.Name, out JsonElement l) && l.ValueKind == JsonValueKind.Array && f.FieldType.IsGenericType
+                && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && typeof(Component).IsAssignableFrom(f.FieldType.GetGenericArguments()[0])
+                && l.EnumerateArray().All(i => i.ValueKind == JsonValueKind.Object))
+              {
+                var items = (System.Collections.IList)Activator.CreateInstance(f.FieldType);
+                foreach (JsonElement i in l.EnumerateArray())
+                  items.Add(Build(i, go.transform, pending, settings).GetComponent(f.FieldType.GetGenericArguments()[0]));
+                f.SetValue(component, items);
                 continue;
               }
               if (fields.TryGetProperty(f.Name, out JsonElement d) && d.ValueKind == JsonValueKind.Object
