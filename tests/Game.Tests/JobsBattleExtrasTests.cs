@@ -302,3 +302,112 @@ namespace Game.Tests
     }
   }
 }
+
+namespace Game.Tests
+{
+  // Job 34: spectating after death and the kill cam, in a last-man-standing battle (no respawn). The first battle of a
+  // player is played offline against bots, where the game runs the match itself and its kills take the same path
+  // (TankNetworkManager.OnKilled) as a room server's.
+  public class JobsSpectatorKillCamTests
+  {
+    private static List<TankController> Bots
+    {
+      get { return App.NetworkManager.SpawnedOnClient.Where(t => !t.IsOfflineLocalPlayer).ToList(); }
+    }
+
+    private static TankController Player
+    {
+      get { return App.NetworkManager.SpawnedOnClient.First(t => t.IsOfflineLocalPlayer); }
+    }
+
+    /// <summary>A returning player's first battle, in last man standing against seven bots.</summary>
+    private static ConnectedGame LastManStanding()
+    {
+      var game = new ConnectedGame();
+      Assert.True(game.Sync());
+      var lastManStanding = Resources.Load<PlayData>("Data/PlayDatas/LastManStandingDesert");
+      // The play datas the battle is found in (the shipped list holds the respawn modes the room server picks from).
+      ConnectedGame.Field<List<PlayData>>(App.NetworkManager, "_playDatas").Add(lastManStanding);
+      ConnectedGame.SetField(App.NetworkManager, "_playDataList", null);
+      var start = ConnectedGame.Create<StartBattleController>(s => ConnectedGame.SetField(s, "_offlineBattle", lastManStanding));
+      // The connecting window is closed (the level screen's find-match shows it).
+      ConnectedGame.Field<JoinMatchWindow>(start, "_connectingWindow").gameObject.SetActive(false);
+      start.OnFindMatch(App.PlayingModes.PlayingModes.First());
+      Assert.True(game.Run(() => App.NetworkManager.GameRules != null && App.NetworkManager.SpawnedOnClient.Count == 8 && Utils.FindTypeTag<GameHud>().LocalPlayerId == Player.UserId, 60f));
+      Assert.Equal(TankNetwork.GameMode.LastManStanding, App.NetworkManager.GameRules.Mode);
+      return game;
+    }
+
+    [Fact]
+    public void LastKillOfTheMatchPlaysTheKillCam()
+    {
+      using (var game = LastManStanding())
+      {
+        var hud = Utils.FindTypeTag<GameHud>();
+        var canvas = ConnectedGame.Field<Canvas>(hud, "_canvas");
+        var player = Player;
+        // The last bot standing is one away from the player's spawn point.
+        var last = Bots.OrderByDescending(b => (b.transform.position - player.transform.position).magnitude).First();
+        // Power-up kills never play it: the six others fall to the player's power-ups.
+        foreach (var bot in Bots.Where(b => b != last)) App.NetworkManager.PowerUpHit(player, bot, 1000f, 0);
+        Assert.True(canvas.enabled);
+
+        // The last bot, one shell from death, falls to the player's gun: the camera follows the shell in slow motion.
+        last.ApplyDamage(last.Energy - 1, player);
+        var input = Utils.FindTypeTag<InputController>();
+        Assert.True(game.Run(() =>
+        {
+          Vector3 aim = last.transform.position - player.transform.position;
+          input.ForceInput(Quaternion.LookRotation(aim).eulerAngles.y - player.transform.eulerAngles.y);
+          input.FirePress(true);
+          return !canvas.enabled;
+        }, 30f));
+        input.FirePress(false);
+        Assert.False(last.IsAlive);
+        Assert.True(player.IsAlive);
+        Assert.True(Time.timeScale < 1f);
+        Assert.True(ConnectedGame.Field<GameObject>(Utils.FindTypeTag<NewKillCam>(), "_bulletObject").activeSelf);
+        Assert.False(Camera.main.GetComponent<GameCamera>().enabled);
+
+        // At its end the HUD is back at normal speed.
+        Assert.True(game.Run(() => canvas.enabled, 10f));
+        Assert.Equal(1f, Time.timeScale);
+      }
+    }
+
+    [Fact]
+    public void DeadPlayerSpectatesTheLivingAndCyclesThroughThem()
+    {
+      using (var game = LastManStanding())
+      {
+        var hud = Utils.FindTypeTag<GameHud>();
+        var bots = Bots;
+        App.NetworkManager.PowerUpHit(bots[0], Player, 1000f, 0);
+        Assert.False(Player.IsAlive);
+        Assert.True(Player.DontRespawn);
+
+        hud.SpectateGame();
+        var spectator = UnityEngine.Object.FindObjectOfType<SpectatorController>();
+        var watched = spectator.CurrentSpectator;
+        Assert.Same(App.NetworkManager.SpawnedOnClient.First(t => t.IsAlive), watched);
+        Assert.Equal(watched.UserProfile.Nickname, ConnectedGame.Field<Text>(hud, "_spectatingNickname").text);
+
+        // Next and previous skip the dead, and wrap round the list.
+        var living = App.NetworkManager.SpawnedOnClient.Where(t => t.IsAlive).ToList();
+        App.NetworkManager.PowerUpHit(bots[0], living[1], 1000f, 0);
+        hud.MoveToNextSpectator();
+        Assert.Same(living[2], spectator.CurrentSpectator);
+        hud.MoveToPrevSpectator();
+        Assert.Same(living[0], spectator.CurrentSpectator);
+        hud.MoveToPrevSpectator();
+        Assert.Same(living.Last(), spectator.CurrentSpectator);
+
+        // When the watched tank dies, the view moves on to the next living tank two seconds later.
+        App.NetworkManager.PowerUpHit(bots[0], living.Last(), 1000f, 0);
+        Assert.True(game.Run(() => spectator.CurrentSpectator != living.Last(), 5f));
+        Assert.Same(living[0], spectator.CurrentSpectator);
+        Assert.Equal(living[0].UserProfile.Nickname, ConnectedGame.Field<Text>(hud, "_spectatingNickname").text);
+      }
+    }
+  }
+}
