@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Server;
+using SimpleJson;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -15,52 +16,64 @@ namespace Game.Tests
     private const string TeamMode = "30de0000-0000-4000-8000-000000000001";
 
     /// <summary>A returning player, flagged as a bot, whose matchmaking answers the room server from its settings.</summary>
-    private static ConnectedGame FlaggedGame()
+    private static GameFixture FlaggedGame(bool clan = false)
     {
-      var game = new ConnectedGame((server, user) =>
+      var game = new GameFixture((server, user) =>
       {
-        var options = ConnectedGame.Field<ServerOptions>(server, "_options");
-        options.RoomHost = "127.0.0.1";
-        options.RoomPort = 17777;
         user.TotalBattles = 5;
         user.BotFlag = true;
+        if (clan)
+        {
+          var legion = new Server.State.ClanRecord
+          {
+            Id = server.State.NewId(), Name = "Bot Watch", OwnerId = user.Id, Pattern = "ba490000-0000-4000-8000-000000000001",
+            Background = "ba4b0000-0000-4000-8000-000000000001", MinimumRank = user.RankId
+          };
+          server.State.Clans.All[legion.Id] = legion;
+          server.State.Clans.Join(legion, user, Server.State.ClanRecord.OwnerLevel);
+        }
       });
       Assert.True(game.Sync());
       // The menus' screen manager, with the garage as its root screen.
-      var screens = ConnectedGame.ScreenManager();
-      ConnectedGame.SetField(screens, "_garageScreen", new GameObject("Garage").AddComponent<GameScreen.UIScreen>());
-      ConnectedGame.SetField(screens, "_showScreenEvent", new GameScreen.ShowScreenEvent());
-      ConnectedGame.SetField(screens, "_hideScreenEvent", new GameScreen.HideScreenEvent());
+      var screens = GameFixture.ScreenManager();
+      GameFixture.SetField(screens, "_garageScreen", new GameObject("Garage").AddComponent<GameScreen.UIScreen>());
+      GameFixture.SetField(screens, "_showScreenEvent", new GameScreen.ShowScreenEvent());
+      GameFixture.SetField(screens, "_hideScreenEvent", new GameScreen.HideScreenEvent());
       return game;
     }
 
     /// <summary>The find-match controller as the menus hold it, its captcha window wired to the bot detector as in the scene.</summary>
     private static StartBattleController FindMatchController(out CaptchaWindow captcha)
     {
-      var start = ConnectedGame.Create<StartBattleController>();
-      var detector = ConnectedGame.Field<BotDetectorController>(start, "_botDetector");
-      captcha = ConnectedGame.Field<CaptchaWindow>(detector, "_captchaWindow");
-      ConnectedGame.Field<CaptchaWindow.VerifyCaptchaEvent>(captcha, "_verifyAction").AddListener(detector.VerifyCaptcha);
-      captcha.gameObject.SetActive(false);
+      var start = GameFixture.Create<StartBattleController>();
+      captcha = Captcha(GameFixture.Field<BotDetectorController>(start, "_botDetector"));
       return start;
     }
 
-    /// <summary>What the player reads in the captcha image the window fetched: the code the server drew for it.</summary>
-    private static string CaptchaCode(ConnectedGame game)
+    private static CaptchaWindow Captcha(BotDetectorController detector)
     {
-      var captcha = ConnectedGame.Field<Server.Http.Captcha>(game.Server, "_captcha");
-      return ConnectedGame.Field<Dictionary<string, string>>(captcha, "_answers")[game.User.PublicId];
+      var captcha = GameFixture.Field<CaptchaWindow>(detector, "_captchaWindow");
+      GameFixture.Field<CaptchaWindow.VerifyCaptchaEvent>(captcha, "_verifyAction").AddListener(detector.VerifyCaptcha);
+      captcha.gameObject.SetActive(false);
+      return captcha;
+    }
+
+    /// <summary>What the player reads in the captcha image the window fetched: the code the server drew for it.</summary>
+    private static string CaptchaCode(GameFixture game)
+    {
+      var captcha = GameFixture.Field<Server.Http.Captcha>(game.Server, "_captcha");
+      return GameFixture.Field<Dictionary<string, string>>(captcha, "_answers")[game.User.PublicId];
     }
 
     private static void Answer(CaptchaWindow captcha, string answer)
     {
-      ConnectedGame.Field<InputField>(captcha, "_inputField").text = answer;
+      GameFixture.Field<InputField>(captcha, "_inputField").text = answer;
       captcha.Verify();
     }
 
     private static bool ImageShown(CaptchaWindow captcha)
     {
-      return captcha.gameObject.activeSelf && ConnectedGame.Field<Image>(captcha, "_captchaImage").sprite != null && ConnectedGame.Field<Button>(captcha, "_okButton").interactable;
+      return captcha.gameObject.activeSelf && GameFixture.Field<Image>(captcha, "_captchaImage").sprite != null && GameFixture.Field<Button>(captcha, "_okButton").interactable;
     }
 
     [Fact]
@@ -72,20 +85,40 @@ namespace Game.Tests
         var start = FindMatchController(out captcha);
         start.OnFindMatch(App.PlayingModes.PlayingModes.First(m => m.ModeData.UniqueId == new UniqueId(TeamMode)));
         Assert.True(game.Run(() => ImageShown(captcha), 20f));
-        var image = ConnectedGame.Field<Image>(captcha, "_captchaImage").sprite.texture;
+        var image = GameFixture.Field<Image>(captcha, "_captchaImage").sprite.texture;
         Assert.Equal(17 * 4, image.width);
 
         // A wrong answer: the flag stays, the error shows and a new image is fetched.
         string first = CaptchaCode(game);
         Answer(captcha, first == "0000" ? "1111" : "0000");
-        Assert.True(game.Run(() => ConnectedGame.Field<Text>(captcha, "_errorText").gameObject.activeSelf && ImageShown(captcha), 20f));
+        Assert.True(game.Run(() => GameFixture.Field<Text>(captcha, "_errorText").gameObject.activeSelf && ImageShown(captcha), 20f));
         Assert.True(game.User.BotFlag);
 
         Answer(captcha, CaptchaCode(game));
-        var joining = ConnectedGame.Field<JoinMatchWindow>(start, "_connectingWindow");
+        var joining = GameFixture.Field<JoinMatchWindow>(start, "_connectingWindow");
         Assert.True(game.Run(() => joining.ChosenMap != UniqueId.Empty, 20f));
         Assert.False(game.User.BotFlag);
         Assert.False(captcha.gameObject.activeSelf);
+      }
+    }
+
+    [Fact]
+    public void FlaggedPlayersPartyInviteWaitsForTheCaptcha()
+    {
+      using (var game = FlaggedGame(clan: true))
+      {
+        JsonObject partyUpdate = null;
+        App.PartyUpdated += json => partyUpdate = json;
+        var levels = GameFixture.Create<LevelSelectController>(l => GameFixture.SetField(l, "_defaultPartyMap", Resources.Load<PlayData>("Data/PlayDatas/TeamBattleDesert")));
+        var captcha = Captcha(GameFixture.Field<BotDetectorController>(levels, "_botDetector"));
+        levels.LevelSelect(App.PlayingModes.PlayingModes.First(m => m.ModeData.UniqueId == new UniqueId(TeamMode)));
+        levels.InviteParty();
+        Assert.True(game.Run(() => ImageShown(captcha), 20f));
+        Assert.Null(partyUpdate);
+
+        Answer(captcha, CaptchaCode(game));
+        Assert.True(game.Run(() => partyUpdate != null, 20f));
+        Assert.Equal(game.User.PublicId, FriendlyBattleParty.DeserializeParty(partyUpdate).members[0].publicId.ToString());
       }
     }
 
@@ -102,7 +135,7 @@ namespace Game.Tests
           Assert.True(game.Run(() => ImageShown(captcha), 20f));
           Answer(captcha, "x" + CaptchaCode(game));
         }
-        var banned = ConnectedGame.Field<GameObject>(Framework.Singleton<App>.Instance, "_banned");
+        var banned = GameFixture.Field<GameObject>(Framework.Singleton<App>.Instance, "_banned");
         Assert.True(game.Run(() => banned.activeInHierarchy, 30f));
         Assert.False(captcha.gameObject.activeSelf);
         Assert.True(App.UserProfile.IsBanned);
@@ -167,7 +200,7 @@ namespace Game.Tests
   internal sealed class RoomMatch : IDisposable
   {
     private readonly RoomServerProcess _room;
-    public readonly ConnectedGame Game;
+    public readonly GameFixture Game;
     public readonly Server.State.UserRecord OtherUser;
     public readonly NetworkClient Other = new NetworkClient();
     public readonly List<InGameChatController.InGameChatMessage> OtherReceived = new List<InGameChatController.InGameChatMessage>();
@@ -184,12 +217,10 @@ namespace Game.Tests
     {
       RoomServerProcess room = null;
       Server.State.UserRecord other = null;
-      Game = new ConnectedGame((server, user) =>
+      Game = new GameFixture((server, user) =>
       {
         int port = FreePort();
-        var options = ConnectedGame.Field<ServerOptions>(server, "_options");
-        options.RoomHost = "127.0.0.1";
-        options.RoomPort = port;
+        GameFixture.Field<ServerOptions>(server, "_options").RoomPort = port;
         user.TotalBattles = 5;
         other = server.State.CreateUser();
         room = new RoomServerProcess(server, port);
@@ -198,7 +229,7 @@ namespace Game.Tests
       OtherUser = other;
       Assert.True(Game.Sync());
       Assert.True(Game.Run(() => _room.Printed("Server ready"), 60f));
-      ConnectedGame.Create<StartBattleController>().Play("127.0.0.1:" + _room.Port);
+      GameFixture.Create<StartBattleController>().Play("127.0.0.1:" + _room.Port);
       TankController player = null;
       Assert.True(Game.Run(() => (player = App.NetworkManager.SpawnedOnClient?.FirstOrDefault(t => t.isLocalPlayer)) != null, 60f));
       Player = player;
@@ -248,12 +279,12 @@ namespace Game.Tests
   {
     private static InGameChatMessageItem Phrase(GameHud hud, InGameChatController.InGameChatMessageType type)
     {
-      return ConnectedGame.Field<List<InGameChatMessageItem>>(hud, "_chatMessageItems").First(i => i.MsgType == type);
+      return GameFixture.Field<List<InGameChatMessageItem>>(hud, "_chatMessageItems").First(i => i.MsgType == type);
     }
 
     private static IEnumerable<string> Feed(GameHud hud)
     {
-      return ConnectedGame.Field<TextFeed>(hud, "_chatFeed").GetComponentsInChildren<TextFeedLine>().Select(l => l.Text);
+      return GameFixture.Field<TextFeed>(hud, "_chatFeed").GetComponentsInChildren<TextFeedLine>().Select(l => l.Text);
     }
 
     [Fact]
@@ -284,11 +315,11 @@ namespace Game.Tests
         var goodLuck = Phrase(hud, InGameChatController.InGameChatMessageType.Good_Luck).GetComponent<Button>();
         for (int i = 0; i < 4; i++) goodLuck.onClick.Invoke();
         Assert.Equal(0f, chat.TimeToNextMessage(match.Player.UserId));
-        Assert.True(ConnectedGame.Field<Button>(hud, "_chatButton").interactable);
+        Assert.True(GameFixture.Field<Button>(hud, "_chatButton").interactable);
         goodLuck.onClick.Invoke();
         Assert.InRange(chat.TimeToNextMessage(match.Player.UserId), 59f, 60f);
-        Assert.False(ConnectedGame.Field<Button>(hud, "_chatButton").interactable);
-        Assert.True(ConnectedGame.Field<Image>(hud, "_blockChatButton").gameObject.activeSelf);
+        Assert.False(GameFixture.Field<Button>(hud, "_chatButton").interactable);
+        Assert.True(GameFixture.Field<Image>(hud, "_blockChatButton").gameObject.activeSelf);
         goodLuck.onClick.Invoke();
 
         // The other player's client has no limit of its own: the server relays six of its eight phrases.
@@ -321,17 +352,17 @@ namespace Game.Tests
     }
 
     /// <summary>A returning player's first battle, in last man standing against seven bots.</summary>
-    private static ConnectedGame LastManStanding()
+    private static GameFixture LastManStanding()
     {
-      var game = new ConnectedGame();
+      var game = new GameFixture();
       Assert.True(game.Sync());
       var lastManStanding = Resources.Load<PlayData>("Data/PlayDatas/LastManStandingDesert");
       // The play datas the battle is found in (the shipped list holds the respawn modes the room server picks from).
-      ConnectedGame.Field<List<PlayData>>(App.NetworkManager, "_playDatas").Add(lastManStanding);
-      ConnectedGame.SetField(App.NetworkManager, "_playDataList", null);
-      var start = ConnectedGame.Create<StartBattleController>(s => ConnectedGame.SetField(s, "_offlineBattle", lastManStanding));
+      GameFixture.Field<List<PlayData>>(App.NetworkManager, "_playDatas").Add(lastManStanding);
+      GameFixture.SetField(App.NetworkManager, "_playDataList", null);
+      var start = GameFixture.Create<StartBattleController>(s => GameFixture.SetField(s, "_offlineBattle", lastManStanding));
       // The connecting window is closed (the level screen's find-match shows it).
-      ConnectedGame.Field<JoinMatchWindow>(start, "_connectingWindow").gameObject.SetActive(false);
+      GameFixture.Field<JoinMatchWindow>(start, "_connectingWindow").gameObject.SetActive(false);
       start.OnFindMatch(App.PlayingModes.PlayingModes.First());
       Assert.True(game.Run(() => App.NetworkManager.GameRules != null && App.NetworkManager.SpawnedOnClient.Count == 8 && Utils.FindTypeTag<GameHud>().LocalPlayerId == Player.UserId, 60f));
       Assert.Equal(TankNetwork.GameMode.LastManStanding, App.NetworkManager.GameRules.Mode);
@@ -344,7 +375,7 @@ namespace Game.Tests
       using (var game = LastManStanding())
       {
         var hud = Utils.FindTypeTag<GameHud>();
-        var canvas = ConnectedGame.Field<Canvas>(hud, "_canvas");
+        var canvas = GameFixture.Field<Canvas>(hud, "_canvas");
         var player = Player;
         // The last bot standing is one away from the player's spawn point.
         var last = Bots.OrderByDescending(b => (b.transform.position - player.transform.position).magnitude).First();
@@ -366,7 +397,7 @@ namespace Game.Tests
         Assert.False(last.IsAlive);
         Assert.True(player.IsAlive);
         Assert.True(Time.timeScale < 1f);
-        Assert.True(ConnectedGame.Field<GameObject>(Utils.FindTypeTag<NewKillCam>(), "_bulletObject").activeSelf);
+        Assert.True(GameFixture.Field<GameObject>(Utils.FindTypeTag<NewKillCam>(), "_bulletObject").activeSelf);
         Assert.False(Camera.main.GetComponent<GameCamera>().enabled);
 
         // At its end the HUD is back at normal speed.
@@ -390,7 +421,7 @@ namespace Game.Tests
         var spectator = UnityEngine.Object.FindObjectOfType<SpectatorController>();
         var watched = spectator.CurrentSpectator;
         Assert.Same(App.NetworkManager.SpawnedOnClient.First(t => t.IsAlive), watched);
-        Assert.Equal(watched.UserProfile.Nickname, ConnectedGame.Field<Text>(hud, "_spectatingNickname").text);
+        Assert.Equal(watched.UserProfile.Nickname, GameFixture.Field<Text>(hud, "_spectatingNickname").text);
 
         // Next and previous skip the dead, and wrap round the list.
         var living = App.NetworkManager.SpawnedOnClient.Where(t => t.IsAlive).ToList();
@@ -406,7 +437,7 @@ namespace Game.Tests
         App.NetworkManager.PowerUpHit(bots[0], living.Last(), 1000f, 0);
         Assert.True(game.Run(() => spectator.CurrentSpectator != living.Last(), 5f));
         Assert.Same(living[0], spectator.CurrentSpectator);
-        Assert.Equal(living[0].UserProfile.Nickname, ConnectedGame.Field<Text>(hud, "_spectatingNickname").text);
+        Assert.Equal(living[0].UserProfile.Nickname, GameFixture.Field<Text>(hud, "_spectatingNickname").text);
       }
     }
   }
