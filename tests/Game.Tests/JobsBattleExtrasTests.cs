@@ -33,7 +33,11 @@ namespace Game.Tests
           server.State.Clans.Join(legion, user, Server.State.ClanRecord.OwnerLevel);
         }
       });
-      Assert.True(game.Sync());
+      if (!game.Sync())
+      {
+        game.Dispose();
+        Assert.Fail("no sync");
+      }
       // The menus' screen manager, with the garage as its root screen.
       var screens = GameFixture.ScreenManager();
       GameFixture.SetField(screens, "_garageScreen", new GameObject("Garage").AddComponent<GameScreen.UIScreen>());
@@ -167,7 +171,7 @@ namespace Game.Tests
       {
         RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
       };
-      foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", _folder, "--gate", server.GateUrl, "--room-server", port.ToString(), "--time-limit", "300" })
+      foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", _folder, "--gate", server.GateUrl, "--room-server", port.ToString(), "--time-limit", "120" })
         start.ArgumentList.Add(arg);
       _process = System.Diagnostics.Process.Start(start);
       _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
@@ -181,16 +185,10 @@ namespace Game.Tests
       lock (_output) return _output.Any(line => line.Contains(text));
     }
 
-    public string[] Lines(string text)
-    {
-      lock (_output) return _output.Where(line => line.Contains(text)).ToArray();
-    }
-
     public void Dispose()
     {
       if (!_process.HasExited) _process.Kill();
       _process.WaitForExit();
-      lock (_output) System.IO.File.WriteAllLines("/tmp/room-server-last.log", _output);
       try { System.IO.Directory.Delete(_folder, true); } catch (System.IO.IOException) { }
     }
   }
@@ -227,13 +225,32 @@ namespace Game.Tests
       });
       _room = room;
       OtherUser = other;
+      try
+      {
+        Player = Join();
+        OtherTank = JoinOther();
+      }
+      catch
+      {
+        Dispose();
+        throw;
+      }
+    }
+
+    /// <summary>The game, synced, joins the room once it is ready.</summary>
+    private TankController Join()
+    {
       Assert.True(Game.Sync());
       Assert.True(Game.Run(() => _room.Printed("Server ready"), 60f));
       GameFixture.Create<StartBattleController>().Play("127.0.0.1:" + _room.Port);
       TankController player = null;
       Assert.True(Game.Run(() => (player = App.NetworkManager.SpawnedOnClient?.FirstOrDefault(t => t.isLocalPlayer)) != null, 60f));
-      Player = player;
+      return player;
+    }
 
+    /// <summary>The second player joins with its token and asks for its tank; the game sees it spawn.</summary>
+    private TankController JoinOther()
+    {
       bool accepted = false;
       Other.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
       Other.RegisterHandler(MsgType.Connect, msg => Other.Send(TankNetworkManager.ClientToken,
@@ -247,7 +264,7 @@ namespace Game.Tests
       Other.Send(MsgType.AddPlayer, new AddPlayerRequest());
       TankController otherTank = null;
       Assert.True(Game.Run(() => (otherTank = App.NetworkManager.SpawnedOnClient.FirstOrDefault(t => t.UserProfile != null && t.UserProfile.Nickname == OtherUser.Name)) != null, 20f));
-      OtherTank = otherTank;
+      return otherTank;
     }
 
     private static int FreePort()
@@ -268,7 +285,7 @@ namespace Game.Tests
     public void Dispose()
     {
       Other.Shutdown();
-      App.NetworkManager.StopClient();
+      if (Framework.Singleton<App>.IsValid) App.NetworkManager.StopClient();
       Game.Dispose();
       _room.Dispose();
     }
@@ -355,6 +372,20 @@ namespace Game.Tests
     private static GameFixture LastManStanding()
     {
       var game = new GameFixture();
+      try
+      {
+        Start(game);
+      }
+      catch
+      {
+        game.Dispose();
+        throw;
+      }
+      return game;
+    }
+
+    private static void Start(GameFixture game)
+    {
       Assert.True(game.Sync());
       var lastManStanding = Resources.Load<PlayData>("Data/PlayDatas/LastManStandingDesert");
       // The play datas the battle is found in (the shipped list holds the respawn modes the room server picks from).
@@ -366,7 +397,6 @@ namespace Game.Tests
       start.OnFindMatch(App.PlayingModes.PlayingModes.First());
       Assert.True(game.Run(() => App.NetworkManager.GameRules != null && App.NetworkManager.SpawnedOnClient.Count == 8 && Utils.FindTypeTag<GameHud>().LocalPlayerId == Player.UserId, 60f));
       Assert.Equal(TankNetwork.GameMode.LastManStanding, App.NetworkManager.GameRules.Mode);
-      return game;
     }
 
     [Fact]
@@ -377,13 +407,14 @@ namespace Game.Tests
         var hud = Utils.FindTypeTag<GameHud>();
         var canvas = GameFixture.Field<Canvas>(hud, "_canvas");
         var player = Player;
-        // The last bot standing is one away from the player's spawn point.
-        var last = Bots.OrderByDescending(b => (b.transform.position - player.transform.position).magnitude).First();
+        var last = Bots.Last();
         // Power-up kills never play it: the six others fall to the player's power-ups.
         foreach (var bot in Bots.Where(b => b != last)) App.NetworkManager.PowerUpHit(player, bot, 1000f, 0);
         Assert.True(canvas.enabled);
 
-        // The last bot, one shell from death, falls to the player's gun: the camera follows the shell in slow motion.
+        // The last bot, out in the open clear of the wrecks on the spawn points and one shell from death, falls to the
+        // player's gun: the camera follows the shell in slow motion.
+        last.transform.position = Vector3.zero;
         last.ApplyDamage(last.Energy - 1, player);
         var input = Utils.FindTypeTag<InputController>();
         Assert.True(game.Run(() =>
