@@ -37,6 +37,8 @@ namespace Host
             }
             // The remote config's live values come from the gate's /remoteconfig.
             BRIBEVEL.Modules.RemoteConfig.ServerUrl = options.GateUrl.TrimEnd('/') + "/remoteconfig";
+            // The store app reports paid purchases to the game's server at its gate.
+            BRIBEVEL.Modules.IAPModule.AndroidBillingBinding.PurchaseNotificationUrl = options.GateUrl.TrimEnd('/') + "/store/purchases";
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();

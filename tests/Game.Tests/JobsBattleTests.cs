@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Server;
 using SimpleJson;
@@ -17,22 +16,17 @@ namespace Game.Tests
   {
     private const string Mode = "30de0000-0000-4000-8000-000000000001";
     private const string Level2Mode = "30de0000-0000-4000-8000-000000000002";
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-battle-" + Guid.NewGuid().ToString("N"));
+    private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 17777 });
     private readonly ServerStandIn _server;
 
     public JobsBattleTests()
     {
-      Directory.CreateDirectory(_folder);
-      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
-      _server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 17777 });
-      _server.Start();
+      _server = _game.Server;
     }
 
     public void Dispose()
     {
-      _server.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game.Dispose();
     }
 
     private class Player : PomeloSession
@@ -185,16 +179,10 @@ namespace Game.Tests
     {
       int roomPort = FreePort();
       _server.Stop();
-      using (var server = new ServerStandIn(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomPort }))
+      Server.State.UserRecord player = null;
+      using (var game = new GameFixture((server, operatorAccount) => player = server.State.CreateUser(), roomPort))
       {
-        server.Start();
-        var operatorAccount = server.State.CreateUser();
-        foreach (string tutorial in Server.State.UserRecord.Tutorials)
-          operatorAccount.TutorialFlags[tutorial] = true;
-        BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
-        var player = server.State.CreateUser();
-        var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = server.GateUrl, RoomServerPort = roomPort }, null);
-        Assert.True(Engine.RunUntil(() => { System.Threading.Thread.Sleep(1); milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+        Assert.True(game.Run(() => App.NetworkManager.GameRules != null));
 
         var client = new NetworkClient();
         MessageBase reply = null;
@@ -236,7 +224,8 @@ namespace Game.Tests
           Input(client, tick + 1, new Vector2(0, 1), false, 0f);
         Assert.True((me.transform.position - start).magnitude > 1f);
 
-        // Bots fill the match (and fire); the player aims at the nearest enemy and fires once aimed until it kills one (to
+        // Bots fill the match (and fire); the player aims at the nearest unshielded enemy (not one on its spawn point: a
+        // shot from inside a tank misses it) and fires once aimed until it kills one (to
         // keep the test short, the enemy is left one point from death when the gun is loaded and aimed; a killed player
         // asks for an instant respawn): its shots and hits reach the client as world events, the kill as ServerKilled.
         Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
@@ -244,7 +233,8 @@ namespace Game.Tests
         {
           if (!me.IsAlive)
             client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
-          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
+          var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && c.TankController.ActivePowerUpArmor == 0f
+            && (c.TankController.transform.position - me.transform.position).magnitude > 5f && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
             .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).Select(c => c.TankController).FirstOrDefault();
           if (target == null)
           {
