@@ -13,15 +13,17 @@ namespace Host
         public string DataFolder = Path.Combine(Environment.CurrentDirectory, "data");
         public float TimeLimitSeconds;
         public int RoomServerPort;
+        public string RoomPlayData;
         public bool Resync;
 
         public static string Usage
         {
             get
             {
-                return "usage: Host [--gate URL] [--asset-url URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT] [--resync]\n" +
+                return "usage: Host [--gate URL] [--asset-url URL] [--data DIR] [--time-limit SECONDS] [--room-server PORT [--room-play-data PATH]] [--resync]\n" +
                        "--gate defaults to http://127.0.0.1:" + DefaultGatePort + " (the game adds /?v=...); --asset-url (where asset bundles are downloaded from) to the gate's /bundles/;\n" +
                        "--data (PlayerPrefs and keychain) to ./data.\n" +
+                       "--room-play-data (a Resources path, e.g. Data/PlayDatas/CaptureTheFlagDesert) is the play data the room server runs (default: one at random).\n" +
                        "--resync runs App's \"Resync With Server\" at start, as from the editor: with no stored user, one is created and stored.";
             }
         }
@@ -48,6 +50,7 @@ namespace Host
                     case "--data": options.DataFolder = Path.GetFullPath(value); break;
                     case "--time-limit": options.TimeLimitSeconds = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
                     case "--room-server": options.RoomServerPort = int.Parse(value); break;
+                    case "--room-play-data": options.RoomPlayData = value; break;
                     default: throw new ArgumentException("unknown option " + args[i - 1]);
                 }
             }

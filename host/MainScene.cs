@@ -33,7 +33,9 @@ namespace Host
             };
             if (options.RoomServerPort > 0)
             {
-                settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
+                // The room server runs the given play data, or one of TankNetworkManager's play datas at random.
+                settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort +
+                    (options.RoomPlayData == null ? "" : ",\"_serverPlayData\":" + System.Text.Json.JsonSerializer.Serialize(options.RoomPlayData)) + "}";
             }
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);

@@ -35,6 +35,9 @@ public class TankNetworkManager : NetworkManager
     private PlayData _onboardingMap;
     [SerializeField]
     private PlayData _onboardingArenaMap;
+    /// <summary>The play data a room server runs; none: one of the play datas at random.</summary>
+    [SerializeField]
+    private PlayData _serverPlayData;
     [SerializeField]
     private float _respawnTimeSeconds;
     [SerializeField]
@@ -1571,12 +1574,12 @@ public class TankNetworkManager : NetworkManager
     }
 
     /// <summary>
-    /// Loads a battle on one of the play datas. Tokens are refused as not ready until the scene
+    /// Loads a battle on the server's play data, or one of the play datas. Tokens are refused as not ready until the scene
     /// and the rules are in place.
     /// </summary>
     IEnumerator StartServerMatch()
     {
-        var playData = _playDatas[UnityEngine.Random.Range(0, _playDatas.Count)];
+        var playData = _serverPlayData != null ? _serverPlayData : _playDatas[UnityEngine.Random.Range(0, _playDatas.Count)];
 
         yield return App.GotoBattle(playData);
 

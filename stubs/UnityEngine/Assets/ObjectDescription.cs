@@ -1,5 +1,5 @@
 // Part of the engine stand-in: the one format for the objects of scene files and of prefabs (Resources/<path>.json):
-// {name, tag, active, position, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
+// {name, tag, active, position, scale, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
 // Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
 // A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), and a UnityEvent field
@@ -83,6 +83,7 @@ namespace UnityEngine
       if (o.TryGetProperty("tag", out JsonElement tag)) go.tag = tag.GetString();
       if (o.TryGetProperty("layer", out JsonElement layer)) go.layer = layer.GetInt32();
       if (o.TryGetProperty("position", out JsonElement position)) go.transform.localPosition = JsonUtility.FromJson<Vector3>(position.GetRawText());
+      if (o.TryGetProperty("scale", out JsonElement scale)) go.transform.localScale = JsonUtility.FromJson<Vector3>(scale.GetRawText());
       if (o.TryGetProperty("components", out JsonElement components))
       {
         foreach (JsonElement c in components.EnumerateArray())

@@ -1,0 +1,398 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Server;
+using TankNetwork;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+  // Job 31: a player joins the room server and plays each mode's rules (the room server is the game started with
+  // --room-server and --room-play-data); then the room server's rules.
+  public class JobsBattleModesTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-modes-" + Guid.NewGuid().ToString("N"));
+    private ServerStandIn _server;
+    private Room _room;
+
+    public JobsBattleModesTests()
+    {
+      Directory.CreateDirectory(_folder);
+    }
+
+    public void Dispose()
+    {
+      _room?.Client.Shutdown();
+      NetworkServer.Shutdown();
+      _server?.Stop();
+      Engine.Reset();
+      Directory.Delete(_folder, true);
+    }
+
+    private static int FreePort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    private static MessageBase GameMessage(string name, params object[] args)
+    {
+      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
+    }
+
+    /// <summary>A player's client in the room: what the server sent it, and its tank on the server.</summary>
+    private class Room
+    {
+      public NetworkClient Client = new NetworkClient();
+      public UniqueId PublicId;
+      public TankController Me;
+      public GameStatus.FinalScore FinalScore;
+      public List<KillEvent> Kills = new List<KillEvent>();
+      public int Tick;
+
+      public TankNetworkManager Manager { get { return App.NetworkManager; } }
+
+      public IEnumerable<TankController> Bots(bool enemies)
+      {
+        return Manager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!enemies || !Manager.GameRules.isTeams || c.TankController.Team != Me.Team)).Select(c => c.TankController);
+      }
+
+      /// <summary>One input tick per simulated frame (the server's budget is 30 ticks a second of its time).</summary>
+      public void Input(Vector2 direction, bool fire, float turretAngle)
+      {
+        var inputs = new NetworkMessageList<UserInput>();
+        inputs.Add(new UserInput { tick = ++Tick, direction = direction, fire = fire, turretAngle = turretAngle });
+        Client.Send(TankNetworkManager.ClientInputs, inputs);
+      }
+
+      public static float Bearing(Vector3 from, Vector3 to)
+      {
+        return Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
+      }
+
+      /// <summary>One tick towards a point, the stick in the hull's frame (the turret kept on the hull): it turns towards
+      /// the point and drives once facing it, easing off near it (tanks turn slowly, so this keeps them off wide circles). A dead tank asks for an instant respawn.</summary>
+      public void Steer(Vector3 point)
+      {
+        if (!Me.IsAlive)
+          Client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", PublicId));
+        // A point behind is reached backing up.
+        float heading = Me.transform.eulerAngles.y;
+        float error = Mathf.DeltaAngle(heading, Bearing(Me.transform.position, point));
+        float gear = Mathf.Abs(error) > 90f ? -1f : 1f;
+        if (gear < 0f)
+          error = Mathf.DeltaAngle(heading + 180f, Bearing(Me.transform.position, point));
+        float distance = new Vector2(point.x - Me.transform.position.x, point.z - Me.transform.position.z).magnitude;
+        Input(new Vector2(Mathf.Clamp(error / 20f, -1f, 1f), Mathf.Abs(error) < 20f ? gear * Mathf.Clamp(distance / 30f, 0.1f, 1f) : 0f), false, heading);
+      }
+
+      /// <summary>One tick aiming at the tank, firing once aimed (the tank is left one point from death when the gun is
+      /// loaded and aimed, to keep the test short).</summary>
+      public void FireAt(TankController target)
+      {
+        var toTarget = target.transform.position - Me.transform.position;
+        bool aimed = Vector3.Angle(Me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
+        if (aimed && Me.CanFire && target.Energy > 1)
+          target.ApplyDamage(target.Energy - 1, Me);
+        Input(Vector2.zero, aimed, Bearing(Me.transform.position, target.transform.position));
+      }
+
+      public bool Kill(TankController target)
+      {
+        return Run(() =>
+        {
+          FireAt(target);
+          return !target.IsAlive;
+        }, 30f);
+      }
+
+      public void EndMatch()
+      {
+        Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
+        Assert.True(Run(() => FinalScore != null, 10f));
+      }
+
+      /// <summary>Simulated frames, each giving the sockets a moment of real time.</summary>
+      public static bool Run(Func<bool> condition, float seconds)
+      {
+        return Engine.RunUntil(() =>
+        {
+          Thread.Sleep(1);
+          return condition();
+        }, seconds);
+      }
+    }
+
+    private static MessageBase TokenReply(NetworkMessage msg)
+    {
+      var reply = (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType("NetworkResponseMessage`1").MakeGenericType(typeof(ConnectionResponse)));
+      reply.Deserialize(msg.reader);
+      return reply;
+    }
+
+    /// <summary>Starts the room server on the play data and joins it as a player: token, ready, add player.</summary>
+    private Room Join(string playData)
+    {
+      _server = new ServerStandIn(new ServerOptions());
+      _server.Start();
+      int roomPort = FreePort();
+      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
+      var operatorAccount = _server.State.CreateUser();
+      foreach (string tutorial in Server.State.UserRecord.Tutorials)
+        operatorAccount.TutorialFlags[tutorial] = true;
+      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
+      var player = _server.State.CreateUser();
+      var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl, RoomServerPort = roomPort, RoomPlayData = playData }, null);
+      Assert.True(Room.Run(() => { milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+
+      var room = _room = new Room { PublicId = new UniqueId(player.PublicId) };
+      MessageBase reply = null;
+      room.Client.RegisterHandler(TankNetworkManager.ClientToken, msg => reply = TokenReply(msg));
+      room.Client.RegisterHandler(MsgType.Connect, msg => room.Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", room.PublicId)));
+      room.Client.RegisterHandler(TankNetworkManager.BattleFinished, msg => room.FinalScore = msg.ReadMessage<GameStatus.FinalScore>());
+      room.Client.RegisterHandler(TankNetworkManager.ServerKilled, msg => room.Kills.Add(msg.ReadMessage<KillEvent>()));
+      room.Client.Connect("127.0.0.1", roomPort);
+      Assert.True(Room.Run(() => reply != null, 20f));
+      Assert.Equal(TankNetworkManager.ErrorNone, (short)reply.GetType().GetProperty("ErrorCode").GetValue(reply));
+      var match = ((ConnectionResponse)reply.GetType().GetProperty("Data").GetValue(reply)).MatchInfo;
+      Assert.Equal(App.NetworkManager.PlayDatas.First(p => p.name == Path.GetFileName(playData)).UniqueId, match.playDataId);
+
+      ClientScene.Ready(room.Client.connection);
+      ClientScene.AddPlayer(0);
+      TankNetworkManager.Client joined = null;
+      Assert.True(Room.Run(() => (joined = App.NetworkManager.SpawnedOnServer.Values.FirstOrDefault(c => !c.IsBot && c.isValid)) != null, 10f));
+      room.Me = joined.TankController;
+      return room;
+    }
+
+    [Fact]
+    public void CaptureTheFlagScoresAFlagTakenAndBroughtHome()
+    {
+      var room = Join("Data/PlayDatas/CaptureTheFlagDesert");
+      Assert.Equal(GameMode.CaptureTheFlag, room.Manager.GameRules.Mode);
+      // Two a side keeps the test short.
+      SetRoomSize(room, 4);
+      Assert.Equal(GameTeam.A, room.Me.Team);
+
+      // The player drives to the enemy flag, takes it and brings it to its own flag, which must be at home: a stolen one
+      // is shot from its carrier and a dropped one recovered first. The team scores one capture.
+      var ctf = Utils.FindTypeTag<CaptureTheFlagController>();
+      FlagController own = ctf.FlagA, enemy = ctf.FlagB;
+      int carrying = -1;
+      Assert.True(Room.Run(() =>
+      {
+        if (enemy.CapturedBy == room.Me)
+          carrying = room.Manager.TeamScores[GameTeam.A];
+        else if (carrying >= 0 && room.Manager.TeamScores[GameTeam.A] > carrying)
+          return true;
+        else
+          carrying = -1;
+        if (own.CapturedBy != null && (own.CapturedBy.transform.position - room.Me.transform.position).magnitude < 40f)
+          room.FireAt(own.CapturedBy);
+        else
+          room.Steer(own.State != FlagController.FlagState.InSpawn ? own.transform.position : enemy.CapturedBy == room.Me ? own.Spawn.position : enemy.transform.position);
+        return false;
+      }, 180f));
+      Assert.True(room.Me.UserProfile.Score >= ScoresMath.StealFlag() + ScoresMath.CaptureFlag());
+      Assert.Equal(FlagController.FlagState.InSpawn, enemy.State);
+
+      room.EndMatch();
+      Assert.Equal(room.Manager.TeamScores[GameTeam.A], room.FinalScore.teamA);
+      var scores = room.FinalScore.finalScores;
+      Assert.Contains(Enumerable.Range(0, scores.Count), i => scores[i].PlayerId == room.Me.UserId && scores[i].score == room.Me.UserProfile.Score);
+    }
+
+    [Fact]
+    public void ConquestScoresTheTeamHoldingTheZone()
+    {
+      var room = Join("Data/PlayDatas/ConquestDesert");
+      var zone = Utils.FindTypeTag<ConquestController>();
+      float radius = zone.transform.localScale.x * 0.5f;
+      Func<TankController, bool> inZone = t => t.IsAlive && (t.transform.position - zone.transform.position).magnitude < radius;
+      // The player drives into the zone and shoots the enemies in it; once its team alone holds the zone, the team
+      // scores (kills don't count in Conquest).
+      int holdingScore = -1;
+      Assert.True(Room.Run(() =>
+      {
+        var enemy = room.Bots(true).Where(inZone).FirstOrDefault();
+        if (!inZone(room.Me))
+          room.Steer(zone.transform.position);
+        else if (enemy != null)
+          room.FireAt(enemy);
+        else
+          room.Input(Vector2.zero, false, 0f);
+        if (!inZone(room.Me) || zone.ScoringTeam != room.Me.Team)
+          holdingScore = -1;
+        else if (holdingScore < 0)
+          holdingScore = room.Manager.TeamScores[room.Me.Team];
+        return holdingScore >= 0 && room.Manager.TeamScores[room.Me.Team] > holdingScore;
+      }, 90f));
+
+      room.EndMatch();
+      Assert.Equal(room.Manager.TeamScores[GameTeam.A], room.FinalScore.teamA);
+      Assert.Equal(room.Manager.TeamScores[GameTeam.B], room.FinalScore.teamB);
+      Assert.True(room.FinalScore.teamA + room.FinalScore.teamB > 0);
+    }
+
+    [Theory]
+    [InlineData("Data/PlayDatas/LastManStandingDesert", GameMode.LastManStanding)]
+    [InlineData("Data/PlayDatas/HardcoreDeathMatchDesert", GameMode.HardcoreDeathMatch)]
+    public void OneLifeModeEndsWhenTheLastEnemyFalls(string playData, GameMode mode)
+    {
+      var room = Join(playData);
+      Assert.Equal(mode, room.Manager.GameRules.Mode);
+      Assert.True(Room.Run(() => room.Manager.StatsController.PlayerList.Count == 8, 30f));
+      var enemies = room.Bots(true).ToList();
+      Assert.Equal(mode == GameMode.LastManStanding ? 7 : 4, enemies.Count);
+
+      // Power-ups of the player destroy all enemies but the nearest, which the player shoots: a destroyed tank stays dead.
+      var last = enemies.Where(e => e.IsAlive).OrderBy(e => (e.transform.position - room.Me.transform.position).magnitude).First();
+      foreach (var enemy in enemies.Where(e => e.IsAlive && e != last))
+        room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
+      Assert.True(room.Kill(last));
+      Assert.True(Room.Run(() => room.Kills.Any(k => k.targetId == last.UserId), 5f));
+      Assert.True(room.Kills.Last(k => k.targetId == last.UserId).isKillCam);
+      Assert.True(Room.Run(() => room.FinalScore != null, 10f));
+      Assert.All(enemies, e => Assert.False(e.IsAlive));
+      Assert.Equal(8, room.FinalScore.finalScores.Count);
+      Assert.Equal(room.Me.UserId, room.FinalScore.finalScores[0].PlayerId);
+      Assert.Equal(room.Me.UserProfile.Kills, room.FinalScore.finalScores[0].kills);
+      if (mode == GameMode.HardcoreDeathMatch)
+        Assert.Equal(0, room.FinalScore.teamB);
+
+      // Spawn points of the player's team only (no team: the neutral points; HardcoreDeathMatch leaves the neutral points
+      // out). Once none of team A's was taken for over 5 s (the bots wander to neutral ones), each pick takes a point no
+      // earlier pick holds.
+      Room.Run(() => false, 1f);
+      var picks = Enumerable.Range(0, 4).Select(i => room.Manager.SelectSpawnPoint(room.Me.Team).GetComponent<TankSpawnPoint>()).ToList();
+      Assert.All(picks, p => Assert.Equal(room.Me.Team, p.Team));
+      if (mode == GameMode.HardcoreDeathMatch)
+        Assert.Equal(4, picks.Distinct().Count());
+    }
+
+    [Fact]
+    public void FreeForAllHasNoTeamsAndEndsWithTheRanking()
+    {
+      var room = Join("Data/PlayDatas/FreeForAllDesert");
+      Assert.True(Room.Run(() => room.Manager.SpawnedOnServer.Count == 8, 30f));
+      Assert.All(room.Manager.SpawnedOnServer.Values, c => Assert.Equal(GameTeam.None, c.TankController.Team));
+      Assert.True(room.Kill(room.Bots(true).First()));
+
+      room.EndMatch();
+      var scores = room.FinalScore.finalScores;
+      Assert.Equal(0, room.FinalScore.teamA + room.FinalScore.teamB);
+      Assert.Equal(8, scores.Count);
+      Assert.All(Enumerable.Range(1, 7), i => Assert.True(scores[i - 1].score >= scores[i].score));
+    }
+
+    private class ShortMessage : MessageBase
+    {
+      public short Value;
+
+      public override void Deserialize(NetworkReader reader) { Value = reader.ReadInt16(); }
+
+      public override void Serialize(NetworkWriter writer) { writer.Write(Value); }
+    }
+
+    /// <summary>The room's size, as its scene sets it.</summary>
+    private static void SetRoomSize(Room room, int players)
+    {
+      typeof(TankNetworkManager).GetField("_maxPlayers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(room.Manager, players);
+    }
+
+    private static NetworkMessageList<UserInput> Inputs(int count)
+    {
+      var inputs = new NetworkMessageList<UserInput>();
+      for (int i = 1; i <= count; i++)
+        inputs.Add(new UserInput { tick = i, direction = Vector2.up });
+      return inputs;
+    }
+
+    [Fact]
+    public void RoomServerBalancesTeamsPicksSpawnPointsAndRefusesOverflow()
+    {
+      var room = Join("Data/PlayDatas/TeamBattleDesert");
+      // The bots fill the room on the smaller team (the first on ties): the player on A, four a side.
+      Assert.True(Room.Run(() => room.Manager.SpawnedOnServer.Count == 8, 30f));
+      Assert.Equal(GameTeam.A, room.Me.Team);
+      Assert.Equal(4, room.Manager.SpawnedOnServer.Values.Count(c => c.TankController.Team == GameTeam.B));
+
+      // Outside HardcoreDeathMatch a team spawns on its own and the neutral points.
+      var picks = Enumerable.Range(0, 12).Select(i => room.Manager.SelectSpawnPoint(GameTeam.B).GetComponent<TankSpawnPoint>()).ToList();
+      Assert.All(picks, p => Assert.NotEqual(GameTeam.A, p.Team));
+      Assert.Contains(picks, p => p.Team == GameTeam.None);
+
+      // Inputs cost 1/30 s each from a budget that grows with the server's time, up to 2 s; a packet over the budget
+      // is dropped whole. A packet holds at most 20 inputs (2/3 s): after 3 s three full packets pass, a fourth doesn't.
+      var me = room.Me;
+      me.ServerRegisterUserInput(Inputs(1));
+      int skipped = me.SkipPacketCount;
+      me.ServerRegisterUserInput(Inputs(1));
+      Assert.Equal(skipped + 1, me.SkipPacketCount);
+      Room.Run(() => false, 3f);
+      for (int i = 0; i < 3; i++)
+        me.ServerRegisterUserInput(Inputs(20));
+      Assert.Equal(skipped + 1, me.SkipPacketCount);
+      me.ServerRegisterUserInput(Inputs(20));
+      Assert.Equal(skipped + 2, me.SkipPacketCount);
+
+      // A room of one is full: a second player is let in with its token but refused a tank, and disconnected.
+      SetRoomSize(room, 1);
+      var second = new NetworkClient();
+      var secondId = new UniqueId(_server.State.CreateUser().PublicId);
+      MessageBase reply = null;
+      bool disconnected = false;
+      second.RegisterHandler(MsgType.Connect, msg => second.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", secondId)));
+      second.RegisterHandler(TankNetworkManager.ClientToken, msg => reply = TokenReply(msg));
+      second.RegisterHandler(MsgType.Disconnect, msg => disconnected = true);
+      second.Connect("127.0.0.1", room.Manager.networkPort);
+      Assert.True(Room.Run(() => reply != null, 10f));
+      Assert.Equal(TankNetworkManager.ErrorNone, (short)reply.GetType().GetProperty("ErrorCode").GetValue(reply));
+      second.Send(MsgType.AddPlayer, new ShortMessage());
+      Assert.True(Room.Run(() => disconnected, 10f));
+      Assert.Single(room.Manager.SpawnedOnServer.Values, c => !c.IsBot);
+      second.Shutdown();
+    }
+
+    [Fact]
+    public void PlayConnectsToTheRoomAddressGivenAsIpPortAndHttpPort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      try
+      {
+        Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder }, null);
+        var start = new GameObject("StartBattleController").AddComponent<StartBattleController>();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        var accept = listener.AcceptTcpClientAsync();
+        start.Play("127.0.0.1:" + port + ":8080");
+        Assert.Equal("127.0.0.1", App.NetworkManager.networkAddress);
+        Assert.Equal(port, App.NetworkManager.networkPort);
+        Assert.True(accept.Wait(5000));
+        accept.Result.Dispose();
+        App.NetworkManager.StopClient();
+
+        // A port that isn't a number is the default room port; empty pieces are dropped, so "::localhost" names the
+        // host and no port.
+        start.Play("127.0.0.1:x");
+        Assert.Equal(7777, App.NetworkManager.networkPort);
+        App.NetworkManager.StopClient();
+        start.Play("::localhost");
+        Assert.Equal("localhost", App.NetworkManager.networkAddress);
+        Assert.Equal(0, App.NetworkManager.networkPort);
+        App.NetworkManager.StopClient();
+      }
+      finally
+      {
+        listener.Stop();
+      }
+    }
+  }
+}
