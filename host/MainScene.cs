@@ -37,6 +37,8 @@ namespace Host
                 settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort +
                     (options.RoomPlayData == null ? "" : ",\"_serverPlayData\":" + System.Text.Json.JsonSerializer.Serialize(options.RoomPlayData)) + "}";
             }
+            // The remote config's live values come from the gate's /remoteconfig.
+            BRIBEVEL.Modules.RemoteConfig.ServerUrl = options.GateUrl.TrimEnd('/') + "/remoteconfig";
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();
