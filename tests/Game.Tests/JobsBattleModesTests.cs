@@ -59,9 +59,9 @@ namespace Game.Tests
 
       public TankNetworkManager Manager { get { return App.NetworkManager; } }
 
-      public IEnumerable<TankController> Bots(bool enemies)
+      public IEnumerable<TankController> Enemies()
       {
-        return Manager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!enemies || !Manager.GameRules.isTeams || c.TankController.Team != Me.Team)).Select(c => c.TankController);
+        return Manager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!Manager.GameRules.isTeams || c.TankController.Team != Me.Team)).Select(c => c.TankController);
       }
 
       /// <summary>One input tick per simulated frame (the server's budget is 30 ticks a second of its time).</summary>
@@ -78,7 +78,8 @@ namespace Game.Tests
       }
 
       /// <summary>One tick towards a point, the stick in the hull's frame (the turret kept on the hull): it turns towards
-      /// the point and drives once facing it, easing off near it (tanks turn slowly, so this keeps them off wide circles). A dead tank asks for an instant respawn.</summary>
+      /// the point and drives once facing it, easing off near it (tanks turn slowly: this keeps them off wide circles). A
+      /// dead tank asks for an instant respawn.</summary>
       public void Steer(Vector3 point)
       {
         if (!Me.IsAlive)
@@ -178,7 +179,7 @@ namespace Game.Tests
       var room = Join("Data/PlayDatas/CaptureTheFlagDesert");
       Assert.Equal(GameMode.CaptureTheFlag, room.Manager.GameRules.Mode);
       // Two a side keeps the test short.
-      SetRoomSize(room, 4);
+      GameFixture.SetField(room.Manager, "_maxPlayers", 4);
       Assert.Equal(GameTeam.A, room.Me.Team);
 
       // The player drives to the enemy flag, takes it and brings it to its own flag, which must be at home: a stolen one
@@ -221,7 +222,7 @@ namespace Game.Tests
       int holdingScore = -1;
       Assert.True(Room.Run(() =>
       {
-        var enemy = room.Bots(true).Where(inZone).FirstOrDefault();
+        var enemy = room.Enemies().Where(inZone).FirstOrDefault();
         if (!inZone(room.Me))
           room.Steer(zone.transform.position);
         else if (enemy != null)
@@ -249,7 +250,7 @@ namespace Game.Tests
       var room = Join(playData);
       Assert.Equal(mode, room.Manager.GameRules.Mode);
       Assert.True(Room.Run(() => room.Manager.StatsController.PlayerList.Count == 8, 30f));
-      var enemies = room.Bots(true).ToList();
+      var enemies = room.Enemies().ToList();
       Assert.Equal(mode == GameMode.LastManStanding ? 7 : 4, enemies.Count);
 
       // Power-ups of the player destroy all enemies but the nearest, which the player shoots: a destroyed tank stays dead.
@@ -283,7 +284,7 @@ namespace Game.Tests
       var room = Join("Data/PlayDatas/FreeForAllDesert");
       Assert.True(Room.Run(() => room.Manager.SpawnedOnServer.Count == 8, 30f));
       Assert.All(room.Manager.SpawnedOnServer.Values, c => Assert.Equal(GameTeam.None, c.TankController.Team));
-      Assert.True(room.Kill(room.Bots(true).First()));
+      Assert.True(room.Kill(room.Enemies().First()));
 
       room.EndMatch();
       var scores = room.FinalScore.finalScores;
@@ -299,12 +300,6 @@ namespace Game.Tests
       public override void Deserialize(NetworkReader reader) { Value = reader.ReadInt16(); }
 
       public override void Serialize(NetworkWriter writer) { writer.Write(Value); }
-    }
-
-    /// <summary>The room's size, as its scene sets it.</summary>
-    private static void SetRoomSize(Room room, int players)
-    {
-      typeof(TankNetworkManager).GetField("_maxPlayers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(room.Manager, players);
     }
 
     private static NetworkMessageList<UserInput> Inputs(int count)
@@ -344,7 +339,7 @@ namespace Game.Tests
       Assert.Equal(skipped + 2, me.SkipPacketCount);
 
       // A room of one is full: a second player is let in with its token but refused a tank, and disconnected.
-      SetRoomSize(room, 1);
+      GameFixture.SetField(room.Manager, "_maxPlayers", 1);
       var second = new NetworkClient();
       var secondId = new UniqueId(_server.State.CreateUser().PublicId);
       MessageBase reply = null;
@@ -366,10 +361,9 @@ namespace Game.Tests
     {
       var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
       listener.Start();
-      try
+      using (GameFixture.FirstLaunch())
       {
-        Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder }, null);
-        var start = new GameObject("StartBattleController").AddComponent<StartBattleController>();
+        var start = GameFixture.Create<StartBattleController>();
         int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         var accept = listener.AcceptTcpClientAsync();
         start.Play("127.0.0.1:" + port + ":8080");
@@ -377,6 +371,7 @@ namespace Game.Tests
         Assert.Equal(port, App.NetworkManager.networkPort);
         Assert.True(accept.Wait(5000));
         accept.Result.Dispose();
+        listener.Stop();
         App.NetworkManager.StopClient();
 
         // A port that isn't a number is the default room port; empty pieces are dropped, so "::localhost" names the
@@ -388,10 +383,6 @@ namespace Game.Tests
         Assert.Equal("localhost", App.NetworkManager.networkAddress);
         Assert.Equal(0, App.NetworkManager.networkPort);
         App.NetworkManager.StopClient();
-      }
-      finally
-      {
-        listener.Stop();
       }
     }
   }
