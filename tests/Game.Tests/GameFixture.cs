@@ -32,8 +32,9 @@ namespace Game.Tests
 
     /// <summary>A returning launch: the server started, a user who has played the tutorials (then arranged) in
     /// the keychain, the game built; call Sync to wait until it is synced. Given a room server port, the program
-    /// also runs the room server there (as the operator's does) and the server stand-in sends players to it.</summary>
-    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null, int roomServerPort = 0)
+    /// also runs the room server there (as the operator's does; on the given play data, the team battle by default)
+    /// and the server stand-in sends players to it.</summary>
+    public GameFixture(Action<ServerStandIn, UserRecord> arrange = null, int roomServerPort = 0, string roomPlayData = "Data/PlayDatas/TeamBattleDesert")
       : this(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = roomServerPort > 0 ? roomServerPort : 7777 })
     {
       User = Server.State.CreateUser();
@@ -41,7 +42,7 @@ namespace Game.Tests
       if (arrange != null) arrange(Server, User);
       Engine.Initialize(Folder);
       BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(User.Id);
-      Build(roomServerPort);
+      Build(roomServerPort, roomPlayData);
     }
 
     private GameFixture(ServerOptions server)
@@ -56,7 +57,7 @@ namespace Game.Tests
     public static GameFixture FirstLaunch(bool server = false)
     {
       var game = new GameFixture(server ? new ServerOptions() : null);
-      game.Build(0);
+      game.Build(0, null);
       return game;
     }
 
@@ -68,9 +69,9 @@ namespace Game.Tests
       return game;
     }
 
-    private void Build(int roomServerPort)
+    private void Build(int roomServerPort, string roomPlayData)
     {
-      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort };
+      var options = new HostOptions { DataFolder = Folder, RoomServerPort = roomServerPort, RoomPlayData = roomPlayData };
       if (Server != null) options.GateUrl = Server.GateUrl;
       Milestones = MainScene.Build(options, null);
       App.ServerSyncDone += () => Syncs++;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Server;
 using TankNetwork;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -15,22 +14,14 @@ namespace Game.Tests
   // --room-server and --room-play-data); then the room server's rules.
   public class JobsBattleModesTests : IDisposable
   {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "jobs-modes-" + Guid.NewGuid().ToString("N"));
-    private ServerStandIn _server;
+    private GameFixture _game;
     private Room _room;
-
-    public JobsBattleModesTests()
-    {
-      Directory.CreateDirectory(_folder);
-    }
 
     public void Dispose()
     {
       _room?.Client.Shutdown();
       NetworkServer.Shutdown();
-      _server?.Stop();
-      Engine.Reset();
-      Directory.Delete(_folder, true);
+      _game?.Dispose();
     }
 
     private static int FreePort()
@@ -64,6 +55,12 @@ namespace Game.Tests
         return Manager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && (!Manager.GameRules.isTeams || c.TankController.Team != Me.Team)).Select(c => c.TankController);
       }
 
+      /// <summary>The nearest living enemy off the player's spot (a shot from inside a tank misses it).</summary>
+      public TankController Target()
+      {
+        return Enemies().Where(e => e.IsAlive && (e.transform.position - Me.transform.position).magnitude > 5f).OrderBy(e => (e.transform.position - Me.transform.position).magnitude).First();
+      }
+
       /// <summary>One input tick per simulated frame (the server's budget is 30 ticks a second of its time).</summary>
       public void Input(Vector2 direction, bool fire, float turretAngle)
       {
@@ -95,12 +92,12 @@ namespace Game.Tests
       }
 
       /// <summary>One tick aiming at the tank, firing once aimed (the tank is left one point from death when the gun is
-      /// loaded and aimed, to keep the test short).</summary>
+      /// loaded and aimed and its respawn shield is gone, to keep the test short).</summary>
       public void FireAt(TankController target)
       {
         var toTarget = target.transform.position - Me.transform.position;
         bool aimed = Vector3.Angle(Me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
-        if (aimed && Me.CanFire && target.Energy > 1)
+        if (aimed && Me.CanFire && target.Energy > 1 && target.ActivePowerUpArmor == 0f)
           target.ApplyDamage(target.Energy - 1, Me);
         Input(Vector2.zero, aimed, Bearing(Me.transform.position, target.transform.position));
       }
@@ -141,17 +138,10 @@ namespace Game.Tests
     /// <summary>Starts the room server on the play data and joins it as a player: token, ready, add player.</summary>
     private Room Join(string playData)
     {
-      _server = new ServerStandIn(new ServerOptions());
-      _server.Start();
+      Server.State.UserRecord player = null;
       int roomPort = FreePort();
-      Engine.Initialize(_folder, new[] { typeof(App).Assembly });
-      var operatorAccount = _server.State.CreateUser();
-      foreach (string tutorial in Server.State.UserRecord.Tutorials)
-        operatorAccount.TutorialFlags[tutorial] = true;
-      BRIBEVEL.Core.UserSpace.KeychainAccess.SaveKeychainString(operatorAccount.Id);
-      var player = _server.State.CreateUser();
-      var milestones = Host.MainScene.Build(new Host.HostOptions { DataFolder = _folder, GateUrl = _server.GateUrl, RoomServerPort = roomPort, RoomPlayData = playData }, null);
-      Assert.True(Room.Run(() => { milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
+      _game = new GameFixture((server, operatorAccount) => player = server.State.CreateUser(), roomPort, playData);
+      Assert.True(Room.Run(() => { _game.Milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
 
       var room = _room = new Room { PublicId = new UniqueId(player.PublicId) };
       MessageBase reply = null;
@@ -254,7 +244,7 @@ namespace Game.Tests
       Assert.Equal(mode == GameMode.LastManStanding ? 7 : 4, enemies.Count);
 
       // Power-ups of the player destroy all enemies but the nearest, which the player shoots: a destroyed tank stays dead.
-      var last = enemies.Where(e => e.IsAlive).OrderBy(e => (e.transform.position - room.Me.transform.position).magnitude).First();
+      var last = room.Target();
       foreach (var enemy in enemies.Where(e => e.IsAlive && e != last))
         room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
       Assert.True(room.Kill(last));
@@ -284,7 +274,7 @@ namespace Game.Tests
       var room = Join("Data/PlayDatas/FreeForAllDesert");
       Assert.True(Room.Run(() => room.Manager.SpawnedOnServer.Count == 8, 30f));
       Assert.All(room.Manager.SpawnedOnServer.Values, c => Assert.Equal(GameTeam.None, c.TankController.Team));
-      Assert.True(room.Kill(room.Enemies().First()));
+      Assert.True(room.Kill(room.Target()));
 
       room.EndMatch();
       var scores = room.FinalScore.finalScores;
@@ -341,7 +331,7 @@ namespace Game.Tests
       // A room of one is full: a second player is let in with its token but refused a tank, and disconnected.
       GameFixture.SetField(room.Manager, "_maxPlayers", 1);
       var second = new NetworkClient();
-      var secondId = new UniqueId(_server.State.CreateUser().PublicId);
+      var secondId = new UniqueId(_game.Server.State.CreateUser().PublicId);
       MessageBase reply = null;
       bool disconnected = false;
       second.RegisterHandler(MsgType.Connect, msg => second.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", secondId)));
