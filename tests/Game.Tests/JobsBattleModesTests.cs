@@ -316,17 +316,18 @@ namespace Game.Tests
 
       // Inputs cost 1/30 s each from a budget that grows with the server's time, up to 2 s; a packet over the budget
       // is dropped whole. A packet holds at most 20 inputs (2/3 s): after 3 s three full packets pass, a fourth doesn't.
-      var me = room.Me;
-      me.ServerRegisterUserInput(Inputs(1));
-      int skipped = me.SkipPacketCount;
-      me.ServerRegisterUserInput(Inputs(1));
-      Assert.Equal(skipped + 1, me.SkipPacketCount);
+      // (On a bot's tank: no client sends it inputs.)
+      var tank = room.Enemies().First();
+      tank.ServerRegisterUserInput(Inputs(1));
+      int skipped = tank.SkipPacketCount;
+      tank.ServerRegisterUserInput(Inputs(1));
+      Assert.Equal(skipped + 1, tank.SkipPacketCount);
       Room.Run(() => false, 3f);
       for (int i = 0; i < 3; i++)
-        me.ServerRegisterUserInput(Inputs(20));
-      Assert.Equal(skipped + 1, me.SkipPacketCount);
-      me.ServerRegisterUserInput(Inputs(20));
-      Assert.Equal(skipped + 2, me.SkipPacketCount);
+        tank.ServerRegisterUserInput(Inputs(20));
+      Assert.Equal(skipped + 1, tank.SkipPacketCount);
+      tank.ServerRegisterUserInput(Inputs(20));
+      Assert.Equal(skipped + 2, tank.SkipPacketCount);
 
       // A room of one is full: a second player is let in with its token but refused a tank, and disconnected.
       GameFixture.SetField(room.Manager, "_maxPlayers", 1);
