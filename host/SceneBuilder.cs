@@ -1,6 +1,8 @@
 // Plays the part of Unity's scene files: a scene is a JSON file in Resources/Scenes/<name>.json listing its objects
 // in the engine's ObjectDescription format (name, tag, position, children, components by type name with their fields);
 // a field given as {"ref": "Path/To/Object"} references that object of the scene (or its component of the field's type).
+// "base": another scene whose objects come first (a mode's battle scene is the battle scene plus the mode's objects); an
+// object of the same name replaces the base's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,11 +27,12 @@ namespace Host
             {
                 return roots;
             }
-            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), ObjectDescription.Options))
+            var docs = new List<JsonDocument>();
+            try
             {
                 // Every object is built inactive and filled before any of them wakes, as a loaded scene is.
                 var pending = new List<KeyValuePair<GameObject, bool>>();
-                foreach (JsonElement o in doc.RootElement.GetProperty("objects").EnumerateArray())
+                foreach (JsonElement o in Objects(file, docs))
                 {
                     GameObject go = ObjectDescription.Build(o, null, pending, settings);
                     if (scene.IsValid() && scene != SceneManager.GetActiveScene())
@@ -54,7 +57,37 @@ namespace Host
                     p.Key.SetActive(p.Value);
                 }
             }
+            finally
+            {
+                docs.ForEach(d => d.Dispose());
+            }
             return roots;
+        }
+
+        /// <summary>The scene file's objects after its base scene's, those of the same name replacing the base's.</summary>
+        private static List<JsonElement> Objects(string file, List<JsonDocument> docs)
+        {
+            JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), ObjectDescription.Options);
+            docs.Add(doc);
+            var objects = new List<JsonElement>();
+            if (doc.RootElement.TryGetProperty("base", out JsonElement baseScene))
+            {
+                objects = Objects(Path.Combine(Path.GetDirectoryName(file), baseScene.GetString() + ".json"), docs);
+            }
+            foreach (JsonElement o in doc.RootElement.GetProperty("objects").EnumerateArray())
+            {
+                string name = o.GetProperty("name").GetString();
+                int index = objects.FindIndex(b => b.GetProperty("name").GetString() == name);
+                if (index >= 0)
+                {
+                    objects[index] = o;
+                }
+                else
+                {
+                    objects.Add(o);
+                }
+            }
+            return objects;
         }
 
         /// <summary>A component type by its name, as a scene file names it (the game's, then the engine's).</summary>
