@@ -1829,9 +1829,7 @@ public class TankNetworkManager : NetworkManager
                         for (var i = 0; i < teamABots.Count; i++) {
                             teamBBots[0].userProfile.Kills++;
                             teamABots[i].userProfile.Deaths++;
-                            // The tier here is read from teamBBots at index i while this loop
-                            // walks teamABots.
-                            var tier = teamBBots[i].tankControllerStats.tier;
+                            var tier = teamABots[i].tankControllerStats.tier;
                             teamBBots[0].userProfile.Score += (ScoresMath.Kill(tier) + ScoresMath.Combo(i));
                             _playerStatsController.PlayerDied(_spawnedOnServer.Values.FirstOrDefault(x => x.TankController.UserId == teamABots[i].tankControllerStats.userId));
                             foreach (var player in _playerStatsController.PlayerList.FindAll(x => x.tankControllerStats.Team == TankNetwork.GameTeam.B)) {
