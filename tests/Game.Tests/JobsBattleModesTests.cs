@@ -39,7 +39,7 @@ namespace Game.Tests
     }
 
     /// <summary>A player's client in the room: what the server sent it, and its tank on the server.</summary>
-    private class Room
+    internal class Room
     {
       public NetworkClient Client = new NetworkClient();
       public UniqueId PublicId;
@@ -136,7 +136,7 @@ namespace Game.Tests
     }
 
     /// <summary>Starts the room server on the play data and joins it as a player: token, ready, add player.</summary>
-    private Room Join(string playData)
+    internal Room Join(string playData)
     {
       Server.State.UserRecord player = null;
       int roomPort = FreePort();
