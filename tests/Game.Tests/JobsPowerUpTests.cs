@@ -110,12 +110,13 @@ namespace Game.Tests
         var me = match.ServerTank;
         me.ApplyDamage(me.Energy / 2, me);
         int damaged = me.Energy;
-        // The map's pack point is put a few metres ahead of the player's tank, before the spawner's first drop.
+        // The map's pack point is put a few metres ahead of the player's tank, before the spawner's first drop (a bot
+        // may take a pack first: the spawner drops another 10 s later).
         var spawner = Utils.FindTypeTag<ItemsSpawner>();
         Assert.False(spawner.Spawned.Any());
-        var item = me.transform.position + me.transform.forward * 8f;
+        var item = me.transform.position + me.transform.forward * 5f;
         spawner.transform.Find("ItemPoint1").position = item;
-        Engine.RunRealtime(10f, () => spawner.Spawned.Any());
+        Engine.RunRealtime(25f, () => FindPack(item));
         Assert.True(FindPack(item));
 
         // The stick is relative to the turret: the turret aims at the pack and the stick pushes straight ahead.
