@@ -33,8 +33,14 @@ namespace Host
             };
             if (options.RoomServerPort > 0)
             {
-                settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort + "}";
+                // The room server runs the given play data, or one of TankNetworkManager's play datas at random.
+                settings["TankNetworkManager"] = "{\"networkPort\":" + options.RoomServerPort +
+                    (options.RoomPlayData == null ? "" : ",\"_serverPlayData\":" + System.Text.Json.JsonSerializer.Serialize(options.RoomPlayData)) + "}";
             }
+            // The remote config's live values come from the gate's /remoteconfig.
+            BRIBEVEL.Modules.RemoteConfig.ServerUrl = options.GateUrl.TrimEnd('/') + "/remoteconfig";
+            // The store app reports paid purchases to the game's server at its gate.
+            BRIBEVEL.Modules.IAPModule.AndroidBillingBinding.PurchaseNotificationUrl = options.GateUrl.TrimEnd('/') + "/store/purchases";
             var milestones = new Milestones(options, print);
             SceneBuilder.BuildScene("Main", SceneManager.GetActiveScene(), settings);
             milestones.Watch();

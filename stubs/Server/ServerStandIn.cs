@@ -20,6 +20,7 @@ namespace Server
         readonly ServerOptions _options;
         PomeloServer _pomelo;
         MiniHttpServer _gate;
+        StoreHandler _store;
         MiniHttpServer _http;
         ChatBroker _chat;
         Captcha _captcha;
@@ -27,6 +28,7 @@ namespace Server
         public GameState State { get; private set; }
         public PurchaseHandler Purchases { get; private set; }
         public PomeloServer Pomelo { get { return _pomelo; } }
+        public RemoteConfig RemoteConfig { get; private set; }
 
         public ServerStandIn(ServerOptions options)
         {
@@ -46,6 +48,7 @@ namespace Server
             string path = _options.MetadataPath ?? Path.Combine(AppContext.BaseDirectory, "metadata.json");
             State = new GameState(Catalogue.Load(path));
             _captcha = new Captcha(State.Random);
+            RemoteConfig = new RemoteConfig(Path.Combine(AppContext.BaseDirectory, "remoteconfig.json"));
             var address = IPAddress.Parse(_options.Host);
 
             _pomelo = new PomeloServer(_lock) { HeartbeatSeconds = _options.HeartbeatSeconds };
@@ -65,7 +68,7 @@ namespace Server
             new RankingHandler(State).Register(_pomelo);
             new MetagameHandler(State, _options).Register(_pomelo);
             new BotHandler(State, _captcha).Register(_pomelo);
-            var store = new StoreHandler(State);
+            var store = _store = new StoreHandler(State);
             store.Register(_pomelo);
             new ChestHandler(State, store).Register(_pomelo);
             new MissionsHandler(State).Register(_pomelo);
@@ -77,6 +80,7 @@ namespace Server
             new TournamentHandler(State, _options).Register(_pomelo);
             Purchases = new PurchaseHandler(State);
             Purchases.Register(_pomelo);
+            new CouponHandler(State).Register(_pomelo);
             new BattleHandler(State, _options).Register(_pomelo);
             _pomelo.Start(address, _options.PomeloPort);
 
@@ -124,12 +128,26 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles.</summary>
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and the remote config,
+        /// and takes the store app's purchase notices.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
             if (request.Path.StartsWith(Bundles.Prefix))
             {
                 return Bundles.Serve(request);
+            }
+            if (request.Path == RemoteConfig.Path)
+            {
+                return RemoteConfig.Serve();
+            }
+            if (request.Path == "/store/purchases")
+            {
+                string userId, sku, orderId;
+                request.Query.TryGetValue("userId", out userId);
+                request.Query.TryGetValue("sku", out sku);
+                request.Query.TryGetValue("orderId", out orderId);
+                // A product with no catalogue pack is the piggy bank the user acked before buying it.
+                return _store.PurchasePaid(userId, sku, orderId) || (userId != null && Purchases.StorePaid(userId)) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
             }
             if (request.Path != "/")
             {
