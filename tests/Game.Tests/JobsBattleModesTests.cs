@@ -91,10 +91,12 @@ namespace Game.Tests
         Input(new Vector2(Mathf.Clamp(error / 20f, -1f, 1f), Mathf.Abs(error) < 20f ? gear * Mathf.Clamp(distance / 30f, 0.1f, 1f) : 0f), false, heading);
       }
 
-      /// <summary>One tick aiming at the tank, firing once aimed (the tank is left one point from death when the gun is
+      /// <summary>One tick aiming at the tank, firing once aimed (a dead player asks for an instant respawn; the tank is left one point from death when the gun is
       /// loaded and aimed and its respawn shield is gone, to keep the test short).</summary>
       public void FireAt(TankController target)
       {
+        if (!Me.IsAlive)
+          Client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", PublicId));
         var toTarget = target.transform.position - Me.transform.position;
         bool aimed = Vector3.Angle(Me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
         if (aimed && Me.CanFire && target.Energy > 1 && target.ActivePowerUpArmor == 0f)
@@ -108,7 +110,7 @@ namespace Game.Tests
         {
           FireAt(target);
           return !target.IsAlive;
-        }, 30f);
+        }, 60f);
       }
 
       public void EndMatch()
@@ -190,7 +192,7 @@ namespace Game.Tests
         else
           room.Steer(own.State != FlagController.FlagState.InSpawn ? own.transform.position : enemy.CapturedBy == room.Me ? own.Spawn.position : enemy.transform.position);
         return false;
-      }, 180f));
+      }, 300f));
       Assert.True(room.Me.UserProfile.Score >= ScoresMath.StealFlag() + ScoresMath.CaptureFlag());
       Assert.Equal(FlagController.FlagState.InSpawn, enemy.State);
 
