@@ -245,10 +245,15 @@ namespace Game.Tests
       var enemies = room.Enemies().ToList();
       Assert.Equal(mode == GameMode.LastManStanding ? 7 : 4, enemies.Count);
 
-      // Power-ups of the player destroy all enemies but the nearest, which the player shoots: a destroyed tank stays dead.
+      // Power-ups of the player destroy all enemies but the nearest (hit again while a shield holds), which the player
+      // shoots: a destroyed tank stays dead.
       var last = room.Target();
-      foreach (var enemy in enemies.Where(e => e.IsAlive && e != last))
-        room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
+      Assert.True(Room.Run(() =>
+      {
+        foreach (var enemy in enemies.Where(e => e.IsAlive && e != last))
+          room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
+        return enemies.All(e => e == last || !e.IsAlive);
+      }, 30f));
       Assert.True(room.Kill(last));
       Assert.True(Room.Run(() => room.Kills.Any(k => k.targetId == last.UserId), 5f));
       Assert.True(room.Kills.Last(k => k.targetId == last.UserId).isKillCam);
