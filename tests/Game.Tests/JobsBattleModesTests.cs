@@ -254,7 +254,13 @@ namespace Game.Tests
           room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
         return enemies.All(e => e == last || !e.IsAlive);
       }, 30f));
-      Assert.True(room.Kill(last));
+      // The player, who has one life here, is kept at full energy while it aims at the last enemy.
+      Assert.True(Room.Run(() =>
+      {
+        room.Me.Energy = room.Me.Tank.TotalEnergy;
+        room.FireAt(last);
+        return !last.IsAlive;
+      }, 60f));
       Assert.True(Room.Run(() => room.Kills.Any(k => k.targetId == last.UserId), 5f));
       Assert.True(room.Kills.Last(k => k.targetId == last.UserId).isKillCam);
       Assert.True(Room.Run(() => room.FinalScore != null, 10f));
