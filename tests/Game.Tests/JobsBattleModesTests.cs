@@ -254,7 +254,9 @@ namespace Game.Tests
           room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
         return enemies.All(e => e == last || !e.IsAlive);
       }, 30f));
-      // The player, who has one life here, is kept at full energy while it aims at the last enemy.
+      // The player, who has one life here, is kept at full energy while it aims at the last enemy, out in the open at the
+      // map's centre, clear of the wrecks on the spawn points.
+      last.transform.position = Vector3.zero;
       Assert.True(Room.Run(() =>
       {
         room.Me.Energy = room.Me.Tank.TotalEnergy;
