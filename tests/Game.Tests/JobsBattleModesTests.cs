@@ -245,26 +245,17 @@ namespace Game.Tests
       var enemies = room.Enemies().ToList();
       Assert.Equal(mode == GameMode.LastManStanding ? 7 : 4, enemies.Count);
 
-      // Power-ups of the player destroy all enemies but the nearest (hit again while a shield holds), which the player
-      // shoots: a destroyed tank stays dead.
+      // Power-ups of the player destroy all enemies, the nearest last (each hit again while a shield holds): a destroyed
+      // tank stays dead. A power-up kill plays no kill cam (the gun's last kill and its kill cam: JobsSpectatorKillCamTests).
       var last = room.Target();
       Assert.True(Room.Run(() =>
       {
-        foreach (var enemy in enemies.Where(e => e.IsAlive && e != last))
+        foreach (var enemy in enemies.Where(e => e.IsAlive).OrderBy(e => e == last))
           room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
-        return enemies.All(e => e == last || !e.IsAlive);
+        return enemies.All(e => !e.IsAlive);
       }, 30f));
-      // The player, who has one life here, is kept at full energy while it aims at the last enemy, out in the open at the
-      // map's centre, clear of the wrecks on the spawn points.
-      last.transform.position = Vector3.zero;
-      Assert.True(Room.Run(() =>
-      {
-        room.Me.Energy = room.Me.Tank.TotalEnergy;
-        room.FireAt(last);
-        return !last.IsAlive;
-      }, 60f));
       Assert.True(Room.Run(() => room.Kills.Any(k => k.targetId == last.UserId), 5f));
-      Assert.True(room.Kills.Last(k => k.targetId == last.UserId).isKillCam);
+      Assert.False(room.Kills.Last(k => k.targetId == last.UserId).isKillCam);
       Assert.True(Room.Run(() => room.FinalScore != null, 10f));
       Assert.All(enemies, e => Assert.False(e.IsAlive));
       Assert.Equal(8, room.FinalScore.finalScores.Count);
