@@ -11,6 +11,7 @@ using Server;
 using Server.State;
 using SimpleJson;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace Game.Tests
@@ -93,6 +94,22 @@ namespace Game.Tests
     {
       var connecting = Field<Connecting>(Framework.Singleton<App>.Instance, "_connecting");
       return Run(() => Syncs >= count && connecting.Step() == 0, 150f);
+    }
+
+    /// <summary>A loopback port free at the time of asking.</summary>
+    public static int FreePort()
+    {
+      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    /// <summary>One of the game's own network messages (its types are internal to the game's assembly), by type name.</summary>
+    public static MessageBase GameMessage(string name, params object[] args)
+    {
+      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
     }
 
     /// <summary>Runs frames paced in real time (the server's replies come over sockets) until the condition holds.</summary>

@@ -217,7 +217,7 @@ namespace Game.Tests
       Server.State.UserRecord other = null;
       Game = new GameFixture((server, user) =>
       {
-        int port = FreePort();
+        int port = GameFixture.FreePort();
         GameFixture.Field<ServerOptions>(server, "_options").RoomPort = port;
         user.TotalBattles = 5;
         other = server.State.CreateUser();
@@ -265,15 +265,6 @@ namespace Game.Tests
       TankController otherTank = null;
       Assert.True(Game.Run(() => (otherTank = App.NetworkManager.SpawnedOnClient.FirstOrDefault(t => t.UserProfile != null && t.UserProfile.Nickname == OtherUser.Name)) != null, 20f));
       return otherTank;
-    }
-
-    private static int FreePort()
-    {
-      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
     }
 
     /// <summary>The other player says a phrase (ClientMessageSent, as its chat controller sends it).</summary>

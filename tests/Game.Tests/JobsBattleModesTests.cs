@@ -24,20 +24,6 @@ namespace Game.Tests
       _game?.Dispose();
     }
 
-    private static int FreePort()
-    {
-      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
-    }
-
-    private static MessageBase GameMessage(string name, params object[] args)
-    {
-      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
-    }
-
     /// <summary>A player's client in the room: what the server sent it, and its tank on the server.</summary>
     internal class Room
     {
@@ -80,7 +66,7 @@ namespace Game.Tests
       public void Steer(Vector3 point)
       {
         if (!Me.IsAlive)
-          Client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", PublicId));
+          Client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", PublicId));
         // A point behind is reached backing up.
         float heading = Me.transform.eulerAngles.y;
         float error = Mathf.DeltaAngle(heading, Bearing(Me.transform.position, point));
@@ -96,7 +82,7 @@ namespace Game.Tests
       public void FireAt(TankController target)
       {
         if (!Me.IsAlive)
-          Client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", PublicId));
+          Client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", PublicId));
         var toTarget = target.transform.position - Me.transform.position;
         bool aimed = Vector3.Angle(Me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
         if (aimed && Me.CanFire && target.Energy > 1 && target.ActivePowerUpArmor == 0f)
@@ -141,14 +127,14 @@ namespace Game.Tests
     internal Room Join(string playData)
     {
       Server.State.UserRecord player = null;
-      int roomPort = FreePort();
+      int roomPort = GameFixture.FreePort();
       _game = new GameFixture((server, operatorAccount) => player = server.State.CreateUser(), roomPort, playData);
       Assert.True(Room.Run(() => { _game.Milestones.Poll(); return App.NetworkManager.GameRules != null; }, 60f));
 
       var room = _room = new Room { PublicId = new UniqueId(player.PublicId) };
       MessageBase reply = null;
       room.Client.RegisterHandler(TankNetworkManager.ClientToken, msg => reply = TokenReply(msg));
-      room.Client.RegisterHandler(MsgType.Connect, msg => room.Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", room.PublicId)));
+      room.Client.RegisterHandler(MsgType.Connect, msg => room.Client.Send(TankNetworkManager.ClientToken, GameFixture.GameMessage("NetworkUniqueIdMessage", room.PublicId)));
       room.Client.RegisterHandler(TankNetworkManager.BattleFinished, msg => room.FinalScore = msg.ReadMessage<GameStatus.FinalScore>());
       room.Client.RegisterHandler(TankNetworkManager.ServerKilled, msg => room.Kills.Add(msg.ReadMessage<KillEvent>()));
       room.Client.Connect("127.0.0.1", roomPort);
@@ -341,7 +327,7 @@ namespace Game.Tests
       var secondId = new UniqueId(_game.Server.State.CreateUser().PublicId);
       MessageBase reply = null;
       bool disconnected = false;
-      second.RegisterHandler(MsgType.Connect, msg => second.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", secondId)));
+      second.RegisterHandler(MsgType.Connect, msg => second.Send(TankNetworkManager.ClientToken, GameFixture.GameMessage("NetworkUniqueIdMessage", secondId)));
       second.RegisterHandler(TankNetworkManager.ClientToken, msg => reply = TokenReply(msg));
       second.RegisterHandler(MsgType.Disconnect, msg => disconnected = true);
       second.Connect("127.0.0.1", room.Manager.networkPort);

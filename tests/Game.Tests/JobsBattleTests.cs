@@ -152,11 +152,6 @@ namespace Game.Tests
       }
     }
 
-    private static MessageBase GameMessage(string name, params object[] args)
-    {
-      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
-    }
-
     private static void Input(NetworkClient client, int tick, Vector2 direction, bool fire, float turretAngle)
     {
       var inputs = new NetworkMessageList<UserInput>();
@@ -165,19 +160,10 @@ namespace Game.Tests
       Engine.RunRealtime(0.05f);
     }
 
-    private static int FreePort()
-    {
-      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
-    }
-
     [Fact]
     public void RoomServerFillsTheMatchWithBotsPlaysItAndEndsIt()
     {
-      int roomPort = FreePort();
+      int roomPort = GameFixture.FreePort();
       _server.Stop();
       Server.State.UserRecord player = null;
       using (var game = new GameFixture((server, operatorAccount) => player = server.State.CreateUser(), roomPort))
@@ -194,7 +180,7 @@ namespace Game.Tests
           reply = (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType("NetworkResponseMessage`1").MakeGenericType(typeof(ConnectionResponse)));
           reply.Deserialize(msg.reader);
         });
-        client.RegisterHandler(MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId))));
+        client.RegisterHandler(MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameFixture.GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId))));
         client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg =>
         {
           var list = msg.ReadMessage<NetworkMessageList<TankNetwork.WorldEvent>>();
@@ -232,7 +218,7 @@ namespace Game.Tests
         while (!kills.Any(k => k.whoId == me.UserId) && tick < 400)
         {
           if (!me.IsAlive)
-            client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
+            client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
           var target = App.NetworkManager.SpawnedOnServer.Values.Where(c => c.IsBot && c.isValid && c.TankController.IsAlive && c.TankController.ActivePowerUpArmor == 0f
             && (c.TankController.transform.position - me.transform.position).magnitude > 5f && (!App.NetworkManager.GameRules.isTeams || c.TankController.Team != me.Team))
             .OrderBy(c => (c.TankController.transform.position - me.transform.position).magnitude).Select(c => c.TankController).FirstOrDefault();
@@ -256,7 +242,7 @@ namespace Game.Tests
         var bot = App.NetworkManager.SpawnedOnServer.Values.First(c => c.IsBot && c.isValid).TankController;
         App.NetworkManager.PowerUpHit(bot, me, 1000f, 0);
         Assert.False(me.IsAlive);
-        client.Send(TankNetworkManager.ClientInstantRespawn, GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
+        client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
         Engine.RunRealtime(App.NetworkManager.RespawnTimeSeconds / 4, () => me.IsAlive);
         Assert.True(me.IsAlive);
 

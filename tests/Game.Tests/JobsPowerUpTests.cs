@@ -11,20 +11,6 @@ namespace Game.Tests
   // Job 32: power-ups in battle, cards and map pickups, on the room server.
   public class JobsPowerUpTests
   {
-    private static int FreePort()
-    {
-      var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
-    }
-
-    private static MessageBase GameMessage(string name, params object[] args)
-    {
-      return (MessageBase)Activator.CreateInstance(typeof(App).Assembly.GetType(name), args);
-    }
-
     /// <summary>A match on the room server (the program started with --room-server) joined over UNET by the program's own
     /// user, so that App's profile is the player's local inventory and deck: the client's copy of its tank (the local
     /// player, made by a spawn handler as the client's network manager makes it) and the server's.</summary>
@@ -39,7 +25,7 @@ namespace Game.Tests
 
       public Match()
       {
-        int roomPort = FreePort();
+        int roomPort = GameFixture.FreePort();
         Game = new GameFixture(null, roomPort);
         Assert.True(Game.Run(() => App.NetworkManager.GameRules != null, 60f));
 
@@ -53,7 +39,7 @@ namespace Game.Tests
         }, go => UnityEngine.Object.Destroy(go));
         bool accepted = false;
         Client.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
-        Client.RegisterHandler(MsgType.Connect, msg => Client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(Game.User.PublicId))));
+        Client.RegisterHandler(MsgType.Connect, msg => Client.Send(TankNetworkManager.ClientToken, GameFixture.GameMessage("NetworkUniqueIdMessage", new UniqueId(Game.User.PublicId))));
         Client.RegisterHandler(TankNetworkManager.TankPickUpItem, msg => PickUps.Add(msg.ReadMessage<PowerUpEvent>()));
         Client.RegisterHandler(TankNetworkManager.ServerWorldEvents, msg =>
         {

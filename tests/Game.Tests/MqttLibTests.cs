@@ -10,19 +10,10 @@ namespace Game.Tests
 {
   public class MqttLibTests
   {
-    private static int FreePort()
-    {
-      var listener = new TcpListener(IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
-    }
-
     [Fact]
     public async System.Threading.Tasks.Task ConnectsSubscribesPublishesAndReceives()
     {
-      int port = FreePort();
+      int port = GameFixture.FreePort();
       var options = new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build();
       using (MqttServer server = new MqttServerFactory().CreateMqttServer(options))
       {
@@ -64,7 +55,7 @@ namespace Game.Tests
       var lost = new ManualResetEventSlim();
       client.ConnectionLost += (s, e) => lost.Set();
 
-      client.InitClient("127.0.0.1", FreePort(), false, null, state => { });
+      client.InitClient("127.0.0.1", GameFixture.FreePort(), false, null, state => { });
 
       Assert.True(lost.Wait(TimeSpan.FromSeconds(20)));
       Assert.False(client.IsConnected);
