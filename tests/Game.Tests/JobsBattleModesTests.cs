@@ -90,15 +90,6 @@ namespace Game.Tests
         Input(Vector2.zero, aimed, Bearing(Me.transform.position, target.transform.position));
       }
 
-      public bool Kill(TankController target)
-      {
-        return Run(() =>
-        {
-          FireAt(target);
-          return !target.IsAlive;
-        }, 60f);
-      }
-
       public void EndMatch()
       {
         Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
@@ -266,7 +257,13 @@ namespace Game.Tests
       var room = Join("Data/PlayDatas/FreeForAllDesert");
       Assert.True(Room.Run(() => room.Manager.SpawnedOnServer.Count == 8, 30f));
       Assert.All(room.Manager.SpawnedOnServer.Values, c => Assert.Equal(GameTeam.None, c.TankController.Team));
-      Assert.True(room.Kill(room.Target()));
+      // A power-up kill of the player (the gun's kills: the offline spectator/kill-cam tests) puts it ahead of the rest.
+      var target = room.Target();
+      Assert.True(Room.Run(() =>
+      {
+        room.Manager.PowerUpHit(room.Me, target, 1000f, 0);
+        return !target.IsAlive;
+      }, 10f));
 
       room.EndMatch();
       var scores = room.FinalScore.finalScores;
