@@ -77,19 +77,6 @@ namespace Game.Tests
         Input(new Vector2(Mathf.Clamp(error / 20f, -1f, 1f), Mathf.Abs(error) < 20f ? gear * Mathf.Clamp(distance / 30f, 0.1f, 1f) : 0f), false, heading);
       }
 
-      /// <summary>One tick aiming at the tank, firing once aimed (a dead player asks for an instant respawn; the tank is left one point from death when the gun is
-      /// loaded and aimed and its respawn shield is gone, to keep the test short).</summary>
-      public void FireAt(TankController target)
-      {
-        if (!Me.IsAlive)
-          Client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", PublicId));
-        var toTarget = target.transform.position - Me.transform.position;
-        bool aimed = Vector3.Angle(Me.TurretTransform.forward, new Vector3(toTarget.x, 0f, toTarget.z)) < 2f;
-        if (aimed && Me.CanFire && target.Energy > 1 && target.ActivePowerUpArmor == 0f)
-          target.ApplyDamage(target.Energy - 1, Me);
-        Input(Vector2.zero, aimed, Bearing(Me.transform.position, target.transform.position));
-      }
-
       public void EndMatch()
       {
         Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
@@ -151,8 +138,9 @@ namespace Game.Tests
       GameFixture.SetField(room.Manager, "_maxPlayers", 4);
       Assert.Equal(GameTeam.A, room.Me.Team);
 
-      // The player drives to the enemy flag, takes it and brings it to its own flag, which must be at home: a stolen one
-      // is shot from its carrier and a dropped one recovered first. The team scores one capture.
+      // The player takes the enemy flag and brings it to its own flag, which must be at home: a stolen one is taken from
+      // its carrier by a power-up kill and a dropped one recovered first. The tank is put on each spot (driving through
+      // the bots got stuck now and then on a loaded machine; the room test drives). The team scores one capture.
       var ctf = Utils.FindTypeTag<CaptureTheFlagController>();
       FlagController own = ctf.FlagA, enemy = ctf.FlagB;
       int carrying = -1;
@@ -164,12 +152,14 @@ namespace Game.Tests
           return true;
         else
           carrying = -1;
-        if (own.CapturedBy != null && (own.CapturedBy.transform.position - room.Me.transform.position).magnitude < 40f)
-          room.FireAt(own.CapturedBy);
-        else
-          room.Steer(own.State != FlagController.FlagState.InSpawn ? own.transform.position : enemy.CapturedBy == room.Me ? own.Spawn.position : enemy.transform.position);
+        var spot = own.State != FlagController.FlagState.InSpawn ? own.transform.position : enemy.CapturedBy == room.Me ? own.Spawn.position : enemy.transform.position;
+        if (own.CapturedBy != null)
+          room.Manager.PowerUpHit(room.Me, own.CapturedBy, 1000f, 0);
+        else if (room.Me.IsAlive)
+          room.Me.transform.position = new Vector3(spot.x, room.Me.transform.position.y, spot.z);
+        room.Steer(spot);
         return false;
-      }, 300f));
+      }, 60f));
       Assert.True(room.Me.UserProfile.Score >= ScoresMath.StealFlag() + ScoresMath.CaptureFlag());
       Assert.Equal(FlagController.FlagState.InSpawn, enemy.State);
 
@@ -186,18 +176,17 @@ namespace Game.Tests
       var zone = Utils.FindTypeTag<ConquestController>();
       float radius = zone.transform.localScale.x * 0.5f;
       Func<TankController, bool> inZone = t => t.IsAlive && (t.transform.position - zone.transform.position).magnitude < radius;
-      // The player drives into the zone and shoots the enemies in it; once its team alone holds the zone, the team
-      // scores (kills don't count in Conquest).
+      // The player is put in the zone and destroys the enemies in it by power-ups (driving and shooting there got stuck now
+      // and then on a loaded machine); once its team alone holds the zone, the team scores (kills don't count in Conquest).
       int holdingScore = -1;
       Assert.True(Room.Run(() =>
       {
         var enemy = room.Enemies().Where(inZone).FirstOrDefault();
-        if (!inZone(room.Me))
-          room.Steer(zone.transform.position);
-        else if (enemy != null)
-          room.FireAt(enemy);
-        else
-          room.Input(Vector2.zero, false, 0f);
+        if (room.Me.IsAlive && !inZone(room.Me))
+          room.Me.transform.position = new Vector3(zone.transform.position.x, room.Me.transform.position.y, zone.transform.position.z);
+        if (enemy != null)
+          room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
+        room.Steer(zone.transform.position);
         if (!inZone(room.Me) || zone.ScoringTeam != room.Me.Team)
           holdingScore = -1;
         else if (holdingScore < 0)

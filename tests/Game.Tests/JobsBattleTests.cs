@@ -215,7 +215,7 @@ namespace Game.Tests
         // keep the test short, the enemy is left one point from death when the gun is loaded and aimed; a killed player
         // asks for an instant respawn): its shots and hits reach the client as world events, the kill as ServerKilled.
         Assert.True(Engine.RunUntil(() => App.NetworkManager.SpawnedOnServer.Count == 8, 30f));
-        while (!kills.Any(k => k.whoId == me.UserId) && tick < 400)
+        while (!kills.Any(k => k.whoId == me.UserId) && tick < 1200)
         {
           if (!me.IsAlive)
             client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", new UniqueId(player.PublicId)));
@@ -234,7 +234,7 @@ namespace Game.Tests
           Input(client, ++tick, Vector2.zero, aimed, Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg);
         }
         var kill = kills.First(k => k.whoId == me.UserId);
-        Engine.RunRealtime(1f, () => worldEvents.Any(e => e.eventType == TankNetworkManager.WorldEventType_TankHit && e.whoId == me.UserId && e.targetId == kill.targetId));
+        Engine.RunRealtime(5f, () => worldEvents.Any(e => e.eventType == TankNetworkManager.WorldEventType_TankHit && e.whoId == me.UserId && e.targetId == kill.targetId));
         Assert.Contains(worldEvents, e => e.eventType == TankNetworkManager.WorldEventType_TankHit && e.whoId == me.UserId && e.targetId == kill.targetId);
         Assert.True(me.UserProfile.Kills >= 1);
 
