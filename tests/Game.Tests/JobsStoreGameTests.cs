@@ -32,23 +32,30 @@ namespace Game.Tests
     }
   }
 
-  /// <summary>Issue 14 jobs run from the program's start: the game's own classes driven as the
-  /// player drives them, against the server stand-in.</summary>
-  public class JobsStoreGameTests : IClassFixture<StoreSession>
+  /// <summary>A test class on one StoreSession: its player and a run that must reach its condition.</summary>
+  public abstract class StoreSessionTests : IClassFixture<StoreSession>
   {
-    private readonly StoreSession _session;
-    private readonly Server.State.UserRecord _user;
+    protected readonly StoreSession _session;
+    protected readonly Server.State.UserRecord _user;
 
-    public JobsStoreGameTests(StoreSession session)
+    protected StoreSessionTests(StoreSession session)
     {
       _session = session;
       _user = session.User;
     }
 
-
-    private void Run(Func<bool> condition)
+    protected void Run(Func<bool> condition)
     {
       Assert.True(_session.Run(condition));
+    }
+  }
+
+  /// <summary>Issue 14 jobs run from the program's start: the game's own classes driven as the
+  /// player drives them, against the server stand-in.</summary>
+  public class JobsStoreGameTests : StoreSessionTests
+  {
+    public JobsStoreGameTests(StoreSession session) : base(session)
+    {
     }
 
     private const string Tank2 = "7a4c0000-0000-4000-8000-000000000002";

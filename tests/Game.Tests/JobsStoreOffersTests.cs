@@ -9,20 +9,10 @@ namespace Game.Tests
 {
   /// <summary>Jobs 14, 17, 19 and 22 run from the program's start against the server stand-in, in one
   /// returning player's game (StoreSession).</summary>
-  public class JobsStoreOffersTests : IClassFixture<StoreSession>
+  public class JobsStoreOffersTests : StoreSessionTests
   {
-    private readonly StoreSession _session;
-    private readonly Server.State.UserRecord _user;
-
-    public JobsStoreOffersTests(StoreSession session)
+    public JobsStoreOffersTests(StoreSession session) : base(session)
     {
-      _session = session;
-      _user = session.User;
-    }
-
-    private void Run(Func<bool> condition)
-    {
-      Assert.True(_session.Run(condition));
     }
 
     [Fact]
