@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Security;
 using System.Reflection;
+using Nodes = System.Text.Json.Nodes;
 using BRIBEVEL.Modules;
 using Host;
 using Pomelo.DotNetClient;
@@ -151,6 +152,34 @@ namespace Game.Tests
 
     /// <summary>A component on a new object as its scene holds it: wired fields first, then blank placeholders for
     /// the other serialized references and keys without texts for its localization keys, then Awake/Start.</summary>
+    /// <summary>One team battle in the server's history: the user's team won 3 to 2 against a new player, "Rival", who
+    /// is returned (botsResults left out where a test takes the missing-bots branch).</summary>
+    public static UserRecord AddBattle(ServerStandIn server, UserRecord user, bool botsResults = true)
+    {
+      var rival = server.State.CreateUser();
+      rival.Name = "Rival";
+      Func<UserRecord, int, Nodes.JsonObject> result = (u, team) => new Nodes.JsonObject
+      {
+        ["publicId"] = u.PublicId,
+        ["result"] = new Nodes.JsonObject { ["battlefieldRank"] = team + 1, ["kills"] = 3 - team, ["team"] = team, ["nickname"] = u.Name }
+      };
+      var matchResults = new Nodes.JsonObject
+      {
+        ["playersResults"] = new Nodes.JsonArray(result(user, 0), result(rival, 1)),
+        ["teamsScores"] = new Nodes.JsonObject { ["0"] = 3, ["1"] = 2 }
+      };
+      if (botsResults)
+        matchResults["botsResults"] = new Nodes.JsonArray();
+      server.State.BattleHistory.Add(new Nodes.JsonObject
+      {
+        ["modeId"] = "30de0000-0000-4000-8000-000000000001",
+        ["mapId"] = "9a7d0000-0000-4000-8000-000000000001",
+        ["matchResults"] = matchResults,
+        ["matchEndDate"] = global::Server.Json.Date(DateTime.UtcNow)
+      });
+      return rival;
+    }
+
     public static T Create<T>(Action<T> wire = null, bool rect = false) where T : Component
     {
       var go = new GameObject(typeof(T).Name);

@@ -257,28 +257,7 @@ namespace Game.Tests
     public void PublicProfileBattleHistoryAndAbuseReport()
     {
       UserRecord rival = null;
-      using (var game = new GameFixture((server, user) =>
-      {
-        rival = server.State.CreateUser();
-        rival.Name = "Rival";
-        Func<UserRecord, int, JsonObject> result = (u, team) => new JsonObject
-        {
-          ["publicId"] = u.PublicId,
-          ["result"] = new JsonObject { ["battlefieldRank"] = team + 1, ["kills"] = 3 - team, ["team"] = team, ["nickname"] = u.Name }
-        };
-        server.State.BattleHistory.Add(new JsonObject
-        {
-          ["modeId"] = "30de0000-0000-4000-8000-000000000001",
-          ["mapId"] = "9a7d0000-0000-4000-8000-000000000001",
-          ["matchResults"] = new JsonObject
-          {
-            ["playersResults"] = new JsonArray(result(user, 0), result(rival, 1)),
-            ["botsResults"] = new JsonArray(),
-            ["teamsScores"] = new JsonObject { ["0"] = 3, ["1"] = 2 }
-          },
-          ["matchEndDate"] = Server.Json.Date(DateTime.UtcNow)
-        });
-      }))
+      using (var game = new GameFixture((server, user) => rival = AddBattle(server, user)))
       {
         Assert.True(game.Sync());
         var profile = App.GetPublicUserProfile(new UniqueId(rival.PublicId));
