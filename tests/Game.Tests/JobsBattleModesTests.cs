@@ -55,26 +55,12 @@ namespace Game.Tests
         Client.Send(TankNetworkManager.ClientInputs, inputs);
       }
 
-      public static float Bearing(Vector3 from, Vector3 to)
-      {
-        return Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
-      }
-
-      /// <summary>One tick towards a point, the stick in the hull's frame (the turret kept on the hull): it turns towards
-      /// the point and drives once facing it, easing off near it (tanks turn slowly: this keeps them off wide circles). A
-      /// dead tank asks for an instant respawn.</summary>
-      public void Steer(Vector3 point)
+      /// <summary>One tick standing still; a dead tank asks for an instant respawn.</summary>
+      public void Stay()
       {
         if (!Me.IsAlive)
           Client.Send(TankNetworkManager.ClientInstantRespawn, GameFixture.GameMessage("NetworkUniqueIdMessage", PublicId));
-        // A point behind is reached backing up.
-        float heading = Me.transform.eulerAngles.y;
-        float error = Mathf.DeltaAngle(heading, Bearing(Me.transform.position, point));
-        float gear = Mathf.Abs(error) > 90f ? -1f : 1f;
-        if (gear < 0f)
-          error = Mathf.DeltaAngle(heading + 180f, Bearing(Me.transform.position, point));
-        float distance = new Vector2(point.x - Me.transform.position.x, point.z - Me.transform.position.z).magnitude;
-        Input(new Vector2(Mathf.Clamp(error / 20f, -1f, 1f), Mathf.Abs(error) < 20f ? gear * Mathf.Clamp(distance / 30f, 0.1f, 1f) : 0f), false, heading);
+        Input(Vector2.zero, false, 0f);
       }
 
       public void EndMatch()
@@ -157,7 +143,7 @@ namespace Game.Tests
           room.Manager.PowerUpHit(room.Me, own.CapturedBy, 1000f, 0);
         else if (room.Me.IsAlive)
           room.Me.transform.position = new Vector3(spot.x, room.Me.transform.position.y, spot.z);
-        room.Steer(spot);
+        room.Stay();
         return false;
       }, 60f));
       Assert.True(room.Me.UserProfile.Score >= ScoresMath.StealFlag() + ScoresMath.CaptureFlag());
@@ -186,7 +172,7 @@ namespace Game.Tests
           room.Me.transform.position = new Vector3(zone.transform.position.x, room.Me.transform.position.y, zone.transform.position.z);
         if (enemy != null)
           room.Manager.PowerUpHit(room.Me, enemy, 1000f, 0);
-        room.Steer(zone.transform.position);
+        room.Stay();
         if (!inZone(room.Me) || zone.ScoringTeam != room.Me.Team)
           holdingScore = -1;
         else if (holdingScore < 0)
