@@ -23,10 +23,10 @@ namespace Game.Tests
       public readonly List<PowerUpEvent> PickUps = new List<PowerUpEvent>();
       public readonly List<WorldEvent> WorldEvents = new List<WorldEvent>();
 
-      public Match()
+      public Match(Action<Server.ServerStandIn, Server.State.UserRecord> arrange = null)
       {
         int roomPort = GameFixture.FreePort();
-        Game = new GameFixture(null, roomPort);
+        Game = new GameFixture(arrange, roomPort);
         Assert.True(Game.Run(() => App.NetworkManager.GameRules != null, 60f));
 
         var tank = App.UserProfile.EquippedTank.Data;
@@ -221,6 +221,73 @@ namespace Game.Tests
         energy = me.Energy;
         App.NetworkManager.PowerUpHit(bot, me, 0.3f, 0);
         Assert.Equal(energy - Mathf.CeilToInt(bot.OriginalAtributes.BaseDamage * 0.3f), me.Energy);
+      }
+    }
+
+    /// <summary>Each of the twelve cards, first in the player's battle deck, played by the player (1520 → InitPowerUp on
+    /// the room server) reaches its effect. An enemy bot is held 8 m ahead of the player; placed cards go between them.</summary>
+    [Theory]
+    [InlineData("Area")]
+    [InlineData("Drone")]
+    [InlineData("Emp")]
+    [InlineData("Extermination")]
+    [InlineData("Helicopter")]
+    [InlineData("InstantRecover")]
+    [InlineData("Penetration")]
+    [InlineData("RandomDrop")]
+    [InlineData("Seeker")]
+    [InlineData("TeamInstantRecover")]
+    [InlineData("Turret")]
+    [InlineData("Uav")]
+    public void EachCardPlayedFromTheDeckReachesItsEffect(string name)
+    {
+      var card = Resources.Load<PowerUpCardData>("Data/PowerUpCards/" + name);
+      using (var match = new Match((server, user) => user.CardCollection[user.BattleDeck[0] = card.UniqueId.ToString()] = 1))
+      {
+        // The client's network manager registers the power-ups and lists the tanks it knows (its own copy here).
+        foreach (var prefab in App.NetworkManager.spawnPrefabs)
+          ClientScene.RegisterPrefab(prefab);
+        var onClient = new List<TankController> { match.ClientTank };
+        GameFixture.SetField(App.NetworkManager, "_spawnedOnClient", onClient);
+        var me = match.ServerTank;
+        var enemy = App.NetworkManager.SpawnedOnServer.Values.First(c => c.IsBot && c.isValid && c.TankController.Team != me.Team).TankController;
+        var spot = me.transform.position + me.transform.forward * 8f;
+        me.ApplyDamage(me.Energy / 2, me);
+        int energy = me.Energy;
+        Func<bool> effect = () => match.WorldEvents.Any(e => e.eventType == TankNetworkManager.WorldEventType_PowerUpHit && e.whoId == me.UserId && e.targetId == enemy.UserId);
+        if (name == "Area" || name == "Penetration")
+          effect = () => me.CurrentAtributes.BaseDamage > me.OriginalAtributes.BaseDamage;
+        else if (name.EndsWith("InstantRecover"))
+          effect = () => me.Energy > energy;
+        else if (name == "RandomDrop")
+          effect = () => match.PickUps.Any(p => p.whoId == me.UserId);
+        else if (name == "Uav")
+          effect = () => match.ClientTank.UAV == 1;
+        else if (name == "Emp")
+        {
+          // The jam is on the other team's clients: the player's EMP reaches its client and leaves it clear; then an
+          // enemy's, played as bots play cards (its tank known to the client), jams it.
+          effect = () =>
+          {
+            if (onClient.Contains(enemy))
+              return match.ClientTank.EMP == 1;
+            if (!UnityEngine.Object.FindObjectsOfType<EmpPowerUpController>().Any(e => e.isClient) || match.ClientTank.EMP != 0)
+              return false;
+            onClient.Add(enemy);
+            App.NetworkManager.UsePowerUp(card.UniqueId, enemy, spot);
+            return false;
+          };
+        }
+
+        match.ClientTank.ActivateCardPowerUp(0, card.RequiresPosition ? (me.transform.position + spot) / 2f : me.transform.position);
+        Assert.Null(App.UserProfile.BattleDeck[0]);
+        bool done = false;
+        Engine.RunRealtime(20f, () =>
+        {
+          enemy.transform.position = spot;
+          return done = effect();
+        });
+        Assert.True(done);
       }
     }
 
