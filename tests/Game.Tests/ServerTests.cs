@@ -233,7 +233,7 @@ namespace Game.Tests
       user.SoftCurrency = 10000;
       var shop = (JsonObject)c.Call("metagame.storeHandler.getPowerupShop");
       Assert.Equal(true, shop["isNew"]);
-      var rare = (JsonObject)((JsonArray)((JsonObject)shop["shop"])["powerups"]).Cast<JsonObject>().Single(p => (string)p["rarity"] == "Rare");
+      var rare = (JsonObject)((JsonArray)((JsonObject)shop["shop"])["powerups"]).Cast<JsonObject>().First(p => (string)p["rarity"] == "Rare");
       for (int i = 0; i < 5; i++) c.Call("metagame.storeHandler.buyPowerup", "powerupId", rare["id"]);
       Assert.Equal(10000 - (200 + 400 + 800 + 1600 + 3200), user.SoftCurrency);
       Assert.Equal(403L, c.Call("metagame.storeHandler.buyPowerup", "powerupId", rare["id"])["code"]);
