@@ -2549,6 +2549,29 @@ public class MetagameHandlerClient : UnityEngine.MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Notify the server, as the room server, that an online match has finished: every player's result,
+	/// the bots' user ids and the team scores.
+	/// </summary>
+	public Task<bool> MatchEnd(PlayData playData, List<TankNetwork.MatchEndBattleHistoryInfo> results, List<UniqueId> botsUserId, JsonObject teamsScores)
+	{
+		return this.StartNetworkTask<bool>(MatchEndTask(playData, results, botsUserId, teamsScores));
+	}
+
+	IEnumerator MatchEndTask(PlayData playData, List<TankNetwork.MatchEndBattleHistoryInfo> results, List<UniqueId> botsUserId, JsonObject teamsScores)
+	{
+		var msg = CreateMessage();
+		msg["mapId"] = playData.UniqueId;
+		msg["modeId"] = playData.ModeId;
+		msg["results"] = results.Select(r => r.CreatePlayerJson()).ToList();
+		msg["botsUserId"] = botsUserId;
+		msg["teamsScores"] = teamsScores;
+		var task = new ActionTask<JsonObject>();
+		_client.request("metagame.metagameHandler.matchEnded", msg, task.Complete);
+		yield return task;
+		yield return Succeeded(task.Result);
+	}
+
     #region Clans
     public class ClanArguments
     {

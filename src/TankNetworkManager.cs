@@ -955,6 +955,7 @@ public class TankNetworkManager : NetworkManager
             }
             Debug.Log("result list ok");
 
+            GetComponent<MetagameHandlerClient>().MatchEnd(PlayDatas[MatchInfo.playDataId], matchEndInfoList, botsUserId, jsonObject);
             Debug.Log("result sent");
 
             Invoke("DisconnectAll", 8f);

@@ -252,6 +252,21 @@ namespace Game.Tests
         Assert.Equal(8, finalScore.finalScores.Count);
         Assert.Contains(Enumerable.Range(0, 8), i => finalScore.finalScores[i].PlayerId == me.UserId && finalScore.finalScores[i].shotsFired == me.UserProfile.ShotsFired);
         Assert.True(disconnected);
+
+        // The room sent the results to the metagame (matchEnded): the player's resync (getUser) shows the battle paid
+        // from the league (win 100 or lose 40, 10 a soft pack), the mode's 5 energy charged (1 back a gas pack) and
+        // the league score; the history holds the battle with the team scores.
+        var session = new PomeloSession(game.Server) { UserId = player.Id };
+        Assert.True(GameFixture.Realtime(() => player.TotalBattles == 1, 10f));
+        var profile = session.Call("metagame.userHandler.getUser")["user"].DeserializeObject<HandlerResponses.UserProfile>();
+        bool won = finalScore.teamA != finalScore.teamB && (finalScore.teamA > finalScore.teamB) == (me.Team == GameTeam.A);
+        Assert.Equal((won ? 100 : 40) + 10 * me.nSoftPacks, profile.softCurrency);
+        Assert.Equal(30 - 5 + me.nGasPack, profile.energy);
+        Assert.Equal(me.UserProfile.Score.ToString(), profile.leagueScore);
+        var battle = session.Call("metagame.metagameHandler.getBattleHistory", "userPublicId", player.PublicId).DeserializeObject<HandlerResponses.UserBattleHistory>().battleHistories.Single();
+        Assert.Equal(me.UserProfile.Kills, battle.matchResults.playersResults.Single().result.kills);
+        Assert.Equal(7, battle.matchResults.botsResults.Count);
+        Assert.Equal(finalScore.teamA, battle.matchResults.teamsScores["0"]);
         client.Shutdown();
         NetworkServer.Shutdown();
       }

@@ -1,5 +1,5 @@
 // Stand-in for the metagame's battleHandler: clan friendly-battle parties (pushed to the clan as party.update, started
-// with party.startBattle) and the offline match result (metagameHandler.offlineMatchEnded).
+// with party.startBattle) and the match results (metagameHandler.offlineMatchEnded, and matchEnded from the room server).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +47,7 @@ namespace Server.Handlers
             pomelo.Register(Prefix + "getPartiesForClan", GetPartiesForClan);
             pomelo.Register(Prefix + "getRoomServer", GetRoomServer);
             pomelo.Register("metagame.metagameHandler.offlineMatchEnded", OfflineMatchEnded);
+            pomelo.Register("metagame.metagameHandler.matchEnded", MatchEnded);
         }
 
         /// <summary>The mode (and map, when given) must exist and be unlocked by the user's level.</summary>
@@ -295,15 +296,87 @@ namespace Server.Handlers
             return room;
         }
 
-        /// <summary>The first battle, played offline: the result is added to the stats and paid from
-        /// the user's league like an online battle (win or lose reward, picked-up packs, league score,
-        /// piggy bank).</summary>
+        /// <summary>The first battle, played offline: the result, capped, is applied like an online one.</summary>
         JsonNode OfflineMatchEnded(Session session, JsonObject body)
         {
             var result = body["result"] as JsonObject;
             var user = _state.User(result ?? new JsonObject(), "playerId");
-            var results = result["results"] as JsonObject ?? new JsonObject();
+            ApplyResult(user, result["results"] as JsonObject ?? new JsonObject(), true);
+            return new JsonObject();
+        }
+
+        /// <summary>An online match's end, from the room server. Each player's result is applied; the mode's
+        /// energy is charged as the client charges it (less the VIP discount); the score counts for the clan
+        /// war, the kills for the clan mission; a tournament match is counted; the daily missions progress by
+        /// the result they count; the battle goes into the history.</summary>
+        JsonNode MatchEnded(Session session, JsonObject body)
+        {
+            var mode = Catalogue.Get(_state.Catalogue.Root["battle"]["gameModes"] as JsonObject ?? new JsonObject(), Json.RequireId(body, "modeId"));
+            var players = new JsonArray();
+            var bots = new JsonArray();
+            foreach (var result in (body["results"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                var results = result["results"] as JsonObject ?? new JsonObject();
+                var entry = (JsonObject)results.DeepClone();
+                entry["isBot"] = Json.Bool(result, "isBot");
+                if (Json.Bool(result, "isBot"))
+                {
+                    bots.Add(new JsonObject { ["publicId"] = Json.Id(result, "playerPublicId"), ["result"] = entry });
+                    continue;
+                }
+                var found = _state.UserByPublicId(Json.Id(result, "playerPublicId"));
+                if (found == null)
+                {
+                    continue;
+                }
+                var user = _state.User(new JsonObject { ["userId"] = found.Id });
+                ApplyResult(user, results, false);
+                int cost = Catalogue.Int(mode, "energyCost");
+                user.Energy -= cost - Math.Min(cost, (int)Vip.Level(_state.Catalogue, user, _state.Now, "energyDiscountPerBattle", 0));
+                _state.Clans.Contribute(_state, user, Count(results, "battleHistoryScore", 0, int.MaxValue));
+                ClanMissionHandler.Contribute(_state, user, Count(results, "kills", 0, int.MaxValue));
+                if (Json.Id(results, "tournamentId") != null)
+                {
+                    TournamentHandler.MatchEnded(_state, user, Json.Id(results, "tournamentId"), Count(results, "winChallengeBattle", 0, 1) == 1);
+                }
+                foreach (var mission in user.DailyMissions)
+                {
+                    string counted = (string)Catalogue.Get(_state.Catalogue.DailyMissions, mission.MissionId)?["result"];
+                    if (counted != null)
+                    {
+                        mission.Progress = Math.Min(mission.TargetValue, mission.Progress + (Json.Bool(results, counted) ? 1 : Count(results, counted, 0, int.MaxValue)));
+                    }
+                }
+                entry["nickname"] = user.Name;
+                entry["flagId"] = user.CountryFlagId;
+                entry["rankId"] = user.RankId;
+                entry["clanName"] = user.ClanName;
+                players.Add(new JsonObject { ["publicId"] = user.PublicId, ["result"] = entry });
+            }
+            // The room names the teams (A, B); the history keys their scores by team number.
+            var teamsScores = new JsonObject();
+            foreach (var team in body["teamsScores"] as JsonObject ?? new JsonObject())
+            {
+                teamsScores["ABCD".IndexOf(team.Key).ToString()] = team.Value?.DeepClone();
+            }
+            _state.BattleHistory.Add(new JsonObject
+            {
+                ["modeId"] = Json.Id(body, "modeId"),
+                ["mapId"] = Json.Id(body, "mapId"),
+                ["matchResults"] = new JsonObject { ["playersResults"] = players, ["botsResults"] = bots, ["teamsScores"] = teamsScores },
+                ["matchEndDate"] = Json.Date(_state.Now)
+            });
+            return new JsonObject();
+        }
+
+        /// <summary>A player's result added to the stats and paid from the user's league as the client pays it
+        /// (win or lose reward and picked-up packs, soft currency times the VIP battle reward multiplier; league
+        /// score; piggy bank). An offline result is capped as the client caps it.</summary>
+        void ApplyResult(UserRecord user, JsonObject results, bool offline)
+        {
+            Func<string, int, int> count = (key, cap) => Count(results, key, 0, offline ? cap : int.MaxValue);
             var league = Catalogue.Get(_state.Catalogue.Leagues, user.LeagueId);
+            double vip = Vip.Level(_state.Catalogue, user, _state.Now, "battleRewardMultiplier", 1);
             bool win = results["win"] != null && (bool)results["win"];
             int score = Count(results, "battleHistoryScore", 0, int.MaxValue);
             user.TotalBattles++;
@@ -315,19 +388,18 @@ namespace Server.Handlers
             {
                 user.TotalLoses++;
             }
-            user.TotalKills += Count(results, "kills", 0, 10);
-            user.TotalDeaths += Count(results, "deaths", 0, 10);
+            user.TotalKills += count("kills", 10);
+            user.TotalDeaths += count("deaths", 10);
             user.TotalScore += score;
             user.LeagueScore += score;
-            user.ShotsFired += Count(results, "shotsFired", 0, 45);
-            user.ShotsOnTarget += Count(results, "shotsOnTarget", 0, 45);
-            user.DistanceDriven += Count(results, "distanceDriven", 0, 1000);
-            user.SoftCurrency += Catalogue.Int(league, win ? "rewardWin" : "rewardLose") +
-                                 Count(results, "softPacks", 0, 6) * Catalogue.Int(league, "rewardDropSoft");
-            user.HardCurrency += Count(results, "hardPacks", 0, 6) * Catalogue.Int(league, "rewardDropHard");
-            user.Energy += Count(results, "gasPacks", 0, 6) * Catalogue.Int(league, "rewardDropGas");
+            user.ShotsFired += count("shotsFired", 45);
+            user.ShotsOnTarget += count("shotsOnTarget", 45);
+            user.DistanceDriven += count("distanceDriven", 1000);
+            user.SoftCurrency += (int)Math.Round(Catalogue.Int(league, win ? "rewardWin" : "rewardLose") * vip) +
+                                 (int)Math.Round(count("softPacks", 6) * Catalogue.Int(league, "rewardDropSoft") * vip);
+            user.HardCurrency += count("hardPacks", 6) * Catalogue.Int(league, "rewardDropHard");
+            user.Energy += count("gasPacks", 6) * Catalogue.Int(league, "rewardDropGas");
             _state.PiggyDeposit(user, "battleDeposit");
-            return new JsonObject();
         }
 
         static int Count(JsonObject results, string key, int min, int max)
