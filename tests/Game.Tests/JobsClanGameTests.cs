@@ -163,24 +163,33 @@ namespace Game.Tests
         stranger = _server.State.CreateUser();
       });
       clan = ServerClan(_user, "Steel Rain", 0);
-      _server.State.Clans.Join(clan, member, 1);
+      _server.State.Clans.Join(clan, member, 3);
       App.UpdatePlayerClan();
       Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
 
       var window = Create<UserProfileWindow>();
       window.Setup(Wait(App.GetPublicUserProfile(new UniqueId(member.PublicId))).Create(App.UserProfileData));
+      Func<string, bool> shown = name => Field<UnityEngine.UI.Button>(window, name).gameObject.activeSelf;
+      Assert.True(shown("_kickOut") && shown("_promote") && shown("_demote") && !shown("_invite") && !shown("_viewClan"));
       window.PromotePlayer();
-      Assert.True(_game.Run(() => clan.Level(member.Id) == 2));
+      Assert.True(_game.Run(() => clan.Level(member.Id) == 4));
       window.DemotePlayer();
-      Assert.True(_game.Run(() => clan.Level(member.Id) == 1));
+      Assert.True(_game.Run(() => clan.Level(member.Id) == 3));
       window.KickPlayer();
       Assert.True(_game.Run(() => clan.Members.Count == 1));
       Assert.True(clan.Banned.ContainsKey(member.Id));
       Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan.members.Count == 1));
 
       window.Setup(Wait(App.GetPublicUserProfile(new UniqueId(stranger.PublicId))).Create(App.UserProfileData));
+      Assert.True(shown("_invite") && !shown("_viewClan"));
       window.InvitePlayer();
       Assert.True(_game.Run(() => clan.Invites.Contains(stranger.Id)));
+
+      // Another clan's member: the view-clan button leads to that clan.
+      var rival = OtherUser();
+      ServerClan(rival, "Far Shore", 0);
+      window.Setup(Wait(App.GetPublicUserProfile(new UniqueId(rival.PublicId))).Create(App.UserProfileData));
+      Assert.True(shown("_viewClan") && !shown("_invite") && !shown("_kickOut"));
     }
   
 

@@ -91,7 +91,9 @@ namespace Server.Handlers
         JsonNode GetUserPublicProfile(Session session, JsonObject body)
         {
             var user = _state.RequirePublicUser(body, "publicUid");
-            return new JsonObject { ["user"] = user.PublicJson() };
+            var profile = user.PublicJson();
+            profile["clans"] = _clans.ProfileClansJson(user);
+            return new JsonObject { ["user"] = profile };
         }
 
         JsonNode SetUserNickname(Session session, JsonObject body)
