@@ -11,7 +11,7 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  // Jobs 37-44 through the game: a returning launch synced with the server stand-in (App as the host
+  // Job 36's party and jobs 37-44 through the game: a returning launch synced with the server stand-in (App as the host
   // builds it), then each job's windows and App calls driven as the player drives them.
   public class JobsClanGameTests : IDisposable
   {
@@ -192,6 +192,41 @@ namespace Game.Tests
       Assert.True(shown("_viewClan") && !shown("_invite") && !shown("_kickOut"));
     }
   
+
+    [Fact]
+    public void Job36LeaderStartsTheFriendlyBattleOnceTheMemberIsReady()
+    {
+      Launch();
+      var clan = ServerClan(_user, "Convoy", 0);
+      var mate = OtherUser();
+      _server.State.Clans.Join(clan, mate, 1);
+      App.UpdatePlayerClan();
+      Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
+      var screens = GameFixture.ScreenManager();
+      Engine.AssignPlaceholders(screens);
+      screens.ShowScreen(Field<GameScreen.UIScreen>(screens, "_levelScreen"));
+      var levels = Create<LevelSelectController>(l => SetField(l, "_defaultPartyMap", Resources.Load<PlayData>("Data/PlayDatas/TeamBattleDesert")));
+      bool refused = false;
+      Field<UnityEngine.Events.UnityEvent>(levels, "_notAllMembersReady").AddListener(() => refused = true);
+      levels.LevelSelect(App.PlayingModes.PlayingModes.First(m => m.ModeData.UniqueId == new UniqueId("30de0000-0000-4000-8000-000000000001")));
+      levels.InviteParty();
+      Assert.True(_game.Run(() => App.UserProfile.CurrentParty != null));
+
+      // The clan mate joins from the invite and readies up.
+      var member = new PomeloSession(_server) { UserId = mate.Id };
+      member.Call("metagame.userHandler.getUser");
+      string party = App.UserProfile.CurrentParty.party.ToString();
+      member.Call("metagame.battleHandler.joinParty", "partyId", party, "clanId", clan.Id);
+      member.Call("metagame.battleHandler.changeStateOnParty", "partyId", party, "ready", true, "expectedEnergy", mate.Energy);
+      Assert.True(_game.Run(() => App.UserProfile.CurrentParty.members.Count == 2 && App.UserProfile.CurrentParty.members[1].ready));
+
+      SimpleJson.JsonObject start = null;
+      member.Client.on("party.startBattle", json => start = json);
+      levels.StartBattle();
+      Assert.False(refused);
+      Assert.True(_game.Run(() => start != null && App.NetworkManager.PartyMembers == 2));
+      Assert.Equal(7777, App.NetworkManager.networkPort);
+    }
 
     /// <summary>The player owns a clan; an opponent clan waits for a war.</summary>
     private ClanRecord LaunchInClan(out ClanRecord opponent)

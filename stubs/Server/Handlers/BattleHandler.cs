@@ -351,7 +351,7 @@ namespace Server.Handlers
                     ["countryFlagId"] = m.CountryFlagId,
                     ["rankId"] = m.RankId,
                     ["levelId"] = m.LevelId,
-                    ["ready"] = party.Ready.Contains(m.Id),
+                    ["ready"] = m == party.Members[0] || party.Ready.Contains(m.Id),
                     ["isAllMapsUnlocked"] = Catalogue.Int(Catalogue.Get(_state.Catalogue.PlayerLevels, m.LevelId), "level") >= topLevel,
                     ["battleDeck"] = new JsonArray(m.BattleDeck.Select(c => (JsonNode)c).ToArray())
                 }).ToArray())
