@@ -142,12 +142,13 @@ namespace Server
             }
             if (request.Path == "/store/purchases")
             {
-                string userId, sku, orderId;
+                string userId, sku, orderId, expiry;
                 request.Query.TryGetValue("userId", out userId);
                 request.Query.TryGetValue("sku", out sku);
                 request.Query.TryGetValue("orderId", out orderId);
-                // A product with no catalogue pack is the piggy bank the user acked before buying it.
-                return _store.PurchasePaid(userId, sku, orderId) || (userId != null && Purchases.StorePaid(userId)) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
+                request.Query.TryGetValue("expiry", out expiry);
+                // A product with no catalogue pack is a subscription (the store gives its expiry) or the piggy bank the user acked before buying it.
+                return _store.PurchasePaid(userId, sku, orderId, Json.Time(new JsonObject { ["expiry"] = expiry }, "expiry")) || (userId != null && Purchases.StorePaid(userId)) ? HttpResponse.Json("{}") : HttpResponse.NotFound();
             }
             if (request.Path != "/")
             {

@@ -430,7 +430,7 @@ namespace Game.Tests
       // The store console lists the product (an earlier test may have started billing with others).
       if (AndroidBillingBinding.GetProduct(sku) == null) AndroidBillingBinding.Initialize(IapData.Data.AndroidPublicKey, null, new[] { sku });
       Create<SubscriptionManager>();
-      var popup = Create<SubscriptionOfferPopUp>();
+      var popup = Create<SubscriptionOfferPopUp>(p => SetField(p, "_screenManager", ScreenManager()));
       SetField(popup, "_subscriptionOffer", Resources.Load<BuyablePackData>("Data/Packs/VipSubscription"));
       var vipEnd = App.UserProfile.VipEndingDate;
       popup.Buy();
@@ -442,6 +442,17 @@ namespace Game.Tests
       popup.Buy();
       Assert.True(_session.Run(() => App.UserProfile.HasVip));
       Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
+
+      // The store's notice has the server keep the end date: a resync leaves VIP on.
+      var user = _session.User;
+      Assert.True(_session.Run(() => user.VipEndingDate.HasValue));
+      Assert.Equal(App.UserProfile.VipEndingDate, user.VipEndingDate.Value, TimeSpan.FromSeconds(1));
+      int syncs = _session.Syncs;
+      Assert.True(_session.Sync(syncs));
+      App.ResyncServer();
+      Assert.True(_session.Sync(syncs + 1));
+      Assert.True(App.UserProfile.HasVip);
+      Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
     }
   }
 }

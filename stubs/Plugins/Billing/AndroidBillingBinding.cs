@@ -142,15 +142,15 @@ namespace BRIBEVEL.Modules.IAPModule
 
     public static void MarkAsPayingUser() { _payingUser = true; }
 
-    /// <summary>Sends the paid product, its order id and the payload's user id to the game's server, as the store
-    /// does on its own, apart from the game; the outcome is logged.</summary>
-    private static void NotifyServer(PurchaseInfo info)
+    /// <summary>Sends the paid product, its order id and the payload's user id (and a subscription's expiry) to the
+    /// game's server, as the store does on its own, apart from the game; the outcome is logged.</summary>
+    private static void NotifyServer(PurchaseInfo info, DateTime? expiry)
     {
       if (string.IsNullOrEmpty(PurchaseNotificationUrl)) return;
       object userId = null;
       if (_payload != null) _payload.TryGetValue("userId", out userId);
       string url = PurchaseNotificationUrl + "?sku=" + Uri.EscapeDataString(info.Sku) + "&orderId=" + Uri.EscapeDataString(info.OrderId) +
-        "&userId=" + Uri.EscapeDataString(userId as string ?? string.Empty);
+        "&userId=" + Uri.EscapeDataString(userId as string ?? string.Empty) + (expiry.HasValue ? "&expiry=" + expiry.Value.ToString("o") : string.Empty);
       var http = new System.Net.Http.HttpClient();
       http.GetAsync(url).ContinueWith(t =>
       {
@@ -181,7 +181,7 @@ namespace BRIBEVEL.Modules.IAPModule
         info.OrderId = "GPA." + Guid.NewGuid().ToString("N");
         info.PurchaseTime = DateTime.UtcNow;
         _purchases[sku] = info;
-        NotifyServer(info);
+        NotifyServer(info, subscription ? info.PurchaseTime + SubscriptionPeriod : (DateTime?)null);
       }
       Debug.Log("AndroidBillingBinding: purchase of " + sku + " (" + placement + ", player " + _playerId + ", " +
         (_payload == null ? 0 : _payload.Count) + " payload values): " + result);

@@ -248,13 +248,14 @@ namespace Server.Handlers
         }
 
         /// <summary>The store app's notice that a product was paid (its order id, and the user id the game put in the
-        /// purchase payload): the catalogue pack sold for that product is opened for the user, once per order. The
-        /// first paid pack makes the user a paying one: the paying energy cap, filled, and the first purchase bonus.</summary>
-        public bool PurchasePaid(string userId, string sku, string orderId)
+        /// purchase payload): the catalogue pack sold for that product is opened for the user, once per order; a
+        /// subscription (with the store's expiry) runs VIP to that expiry. The first paid purchase makes the user a
+        /// paying one: the paying energy cap, filled, and the first purchase bonus.</summary>
+        public bool PurchasePaid(string userId, string sku, string orderId, DateTime? expiry)
         {
             UserRecord user;
             var pack = _state.Catalogue.Packs.Select(p => p.Value).FirstOrDefault(p => (Catalogue.ReadPrice(p) ?? new Price()).Iap == sku);
-            if (pack == null || string.IsNullOrEmpty(orderId) || userId == null || !_state.Users.TryGetValue(userId, out user))
+            if ((pack == null && !expiry.HasValue) || string.IsNullOrEmpty(orderId) || userId == null || !_state.Users.TryGetValue(userId, out user))
             {
                 return false;
             }
@@ -271,7 +272,14 @@ namespace Server.Handlers
                     user.HardCurrency += Catalogue.Int(bonus, "hardCurrency");
                     AddCustom(user.Patterns, pattern, Catalogue.Get(_state.Catalogue.Patterns, pattern), _state.Now);
                 }
-                OpenPack(user, pack, _state.Now);
+                if (pack != null)
+                {
+                    OpenPack(user, pack, _state.Now);
+                }
+                if (expiry.HasValue && !(user.VipEndingDate >= expiry))
+                {
+                    user.VipEndingDate = expiry;
+                }
             }
             return true;
         }
