@@ -381,6 +381,25 @@ namespace Game.Tests
       bank.UpgradeDeposit(now);
       Assert.Equal(500, bank.GetCurrentBankInfo().Value.BankLoad);
     }
+
+    [Fact]
+    public void Job21_TheDaysPowerUpShopIsShownAndACardBoughtThereReachesTheServer()
+    {
+      var manager = App.PowerupShopManager;
+      Run(() => manager.PowerupShop != null);
+      var shown = manager.PowerupShop.shop.powerups;
+      Assert.Equal(_user.PowerupShop.Keys.OrderBy(id => id), shown.Select(p => p.id.ToString()).OrderBy(id => id));
+
+      var item = shown.First(manager.CanBuy);
+      string card = item.id.ToString();
+      int soft = App.UserProfile.SoftCurrency, price = manager.GetPrice(item), owned;
+      _user.CardCollection.TryGetValue(card, out owned);
+      manager.Buy(item);
+      Assert.Equal(soft - price, App.UserProfile.SoftCurrency);
+      Run(() => _user.PowerupShop[card] == 1);
+      Assert.Equal(App.UserProfile.SoftCurrency, _user.SoftCurrency);
+      Assert.Equal(owned + 1, _user.CardCollection[card]);
+    }
   }
 
   /// <summary>A player still at the lowest rank, for whom energy refills are free.</summary>
