@@ -328,29 +328,23 @@ namespace Game.Tests
     [Fact]
     public void EachRankReachedUnlocksItsGooglePlayAchievement()
     {
+      // The main scene's AchievementManager reports the ranks reached at the sync; a rank-up reports the new one.
+      DateTime since = DateTime.UtcNow;
       Launch(6);
-      Create<AccountPlatformLoader>(loader => JsonUtility.FromJsonOverwrite(
-        "{\"_linkInfo\":{\"id\":\"link.info\",\"Translations\":[{\"Language\":\"en\",\"Text\":\"Link\"}]}}", loader));
-      Assert.True(Realtime(() => GooglePlayGames.PlayGamesPlatform.Instance.localUser.authenticated));
-      var achievements = Create<Social.AchievementManager>(m => JsonUtility.FromJsonOverwrite(
-        "{\"_rankAchievements\":[{\"_unlockedRank\":\"Data/Ranks/Rank2\",\"_IdGooglePlay\":\"ach.rank2\"},{\"_unlockedRank\":\"Data/Ranks/Rank1\",\"_IdGooglePlay\":\"ach.rank1\"}]}", m));
-
-      // Hooked at the next sync (asked once the connecting overlay has closed), it reports the ranks
-      // already reached; a rank-up reports the new one.
-      Engine.RunRealtime(0.5f);
-      App.ResyncServer();
-      Assert.True(Realtime(() => Achieved().Contains("ach.rank1")));
-      Assert.DoesNotContain("ach.rank2", Achieved());
+      Assert.True(Realtime(() => Achieved(since).Contains("achievement.rank.recruit")));
+      Assert.DoesNotContain("achievement.rank.private", Achieved(since));
       var stats = App.UserProfile.Stats;
       stats.Score = 500;
       App.UserProfile.Stats = stats;
-      Assert.Contains("ach.rank2", Achieved());
+      Assert.Contains("achievement.rank.private", Achieved(since));
+      Assert.DoesNotContain("achievement.rank.corporal", Achieved(since));
     }
 
-    private static string[] Achieved()
+    /// <summary>The Google Play achievements completed by reports since the given time (the stand-in keeps them per process).</summary>
+    private static string[] Achieved(DateTime since)
     {
       string[] ids = null;
-      GooglePlayGames.PlayGamesPlatform.Instance.LoadAchievements(a => ids = a.Where(x => x.completed).Select(x => x.id).ToArray());
+      GooglePlayGames.PlayGamesPlatform.Instance.LoadAchievements(a => ids = a.Where(x => x.completed && x.lastReportedDate >= since).Select(x => x.id).ToArray());
       return ids;
     }
   }
