@@ -301,16 +301,21 @@ namespace Game.Tests
       Create<ClanWarController>();
       Assert.True(_game.Run(() => App.ClanWar != null));
       var rival = _server.State.Users[opponent.OwnerId];
+      var ally = OtherUser();
       string topic = "chat/battletanks/room/clanwar/" + App.ClanWar.chatId;
 
-      // The rival spoke before the player opened the chat: it comes back from the broker's /history.
+      // Others' lines go over one broker connection (so in order), stamped as a synced game stamps them.
       var client = new MqttSession(_server, rival.PublicId, "battletanks:" + rival.Id);
       Assert.True(client.Connected.Wait(TimeSpan.FromSeconds(10)));
-      client.Client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() + "\",\"timestamp\":\"" + DateTime.UtcNow.AddMinutes(-1).ToString("o") +
-        "\",\"type\":1,\"message\":\"ready?\",\"mentions\":[\"" + _user.PublicId + "\"],\"requestor\":{\"publicID\":\"" + rival.PublicId +
-        "\",\"name\":\"Rival\",\"metadata\":{}}}");
+      Action<UserRecord, string, DateTime> say = (from, text, time) => client.Client.Publish(topic, "{\"id\":\"" + Guid.NewGuid() +
+        "\",\"timestamp\":\"" + time.ToString("o") + "\",\"type\":1,\"message\":\"" + text + "\",\"mentions\":[\"" + _user.PublicId +
+        "\"],\"requestor\":{\"publicID\":\"" + from.PublicId + "\",\"name\":\"" + from.Name + "\",\"metadata\":{}}}");
 
-      Action<ClanWarChat> cache = c => SetField(c, "_maxMessages", 50);
+      // The rival spoke before the player opened the chat: it comes back from the broker's /history.
+      say(rival, "ready?", DateTime.UtcNow.AddMinutes(-1));
+      var row = Template<MessageItem>();
+      row.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+      Action<ClanWarChat> cache = c => { SetField(c, "_maxMessages", 50); SetField(c, "_messageItemClan", row); };
       var chat = Create(cache);
       var messages = Field<List<MessageItem.MessageInfo>>(chat, "_messages");
       Assert.True(Realtime(() => messages.Count == 1));
@@ -322,17 +327,26 @@ namespace Game.Tests
       Assert.Equal("always", messages[0].message);
       Assert.Equal(App.UserProfile.PublicId, messages[0].requestorPublicID);
 
-      // Reporting the rival sends the report; muting keeps the rival's messages out of the next chat.
+      // The rival speaks in the open chat: the line comes in live.
+      say(rival, "go!", App.ServerTime);
+      Assert.True(Realtime(() => messages.Count == 3));
+      Assert.Equal(new UniqueId(rival.PublicId), messages[0].requestorPublicID);
+
+      // Reporting the rival (as the chat's report button does, with its mute list) sends the report; muting keeps the
+      // rival's live lines out of the open chat and the rival's lines out of the next chat.
       var report = Create<ReportAbuseWindow>();
-      var bans = new PlayerBanList();
-      report.Setup(new UniqueId(rival.PublicId), "ready?", bans);
+      report.Setup(new UniqueId(rival.PublicId), "ready?", Field<PlayerBanList>(chat, "_banList"));
       report.ReportAbuse();
       Assert.True(_game.Run(() => _server.State.AbuseReports.Count == 1));
       Assert.Equal(rival.PublicId, (string)_server.State.AbuseReports[0]["offenderPublicId"]);
       report.MuteUser(1);
+      say(rival, "again", App.ServerTime);
+      say(ally, "gg", App.ServerTime);
+      Assert.True(Realtime(() => messages[0].message == "gg"));
+      Assert.Equal(new[] { "gg", "go!", "always", "ready?" }, messages.Select(m => m.message));
       var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
-      Assert.True(Realtime(() => muted.Count == 1));
-      Assert.Equal("always", muted.Single().message);
+      Assert.True(Realtime(() => muted.Count == 2));
+      Assert.Equal(new[] { "gg", "always" }, muted.Select(m => m.message));
       client.Client.Disconnect();
     }
   
@@ -353,6 +367,7 @@ namespace Game.Tests
           others.Add(other);
         }
       });
+      others[0].CountryFlagId = App.Flags[1].UniqueId.ToString();
       ServerClan(others[0], "Top Dogs", 0).Medals = 900;
       ServerClan(_user, "Mine", 0);
       ServerClan(others[1], "Third", 0).Medals = 50;
@@ -379,6 +394,7 @@ namespace Game.Tests
       Assert.True(_game.Run(() => Field<bool>(bar, "_topPlayersLoaded") && Field<bool>(bar, "_topClansLoaded")));
       var top = Field<TopPlayerBarItem[]>(bar, "_topPlayers");
       Assert.Equal(new[] { others[0].Name, others[2].Name, _user.Name }, top.Select(t => Field<UnityEngine.UI.Text>(t, "_playerName").text));
+      Assert.Equal(App.Flags[1].Sprite, Field<UnityEngine.UI.Image>(top[0], "_flagSprite").sprite);
       Assert.Equal("Mine", Field<UnityEngine.UI.Text>(Field<TopPlayerBarItem[]>(bar, "_topLegions")[1], "_playerName").text);
     }
   
