@@ -333,7 +333,7 @@ namespace Game.Tests
       Assert.Equal(new UniqueId(rival.PublicId), messages[0].requestorPublicID);
 
       // Reporting the rival (as the chat's report button does, with its mute list) sends the report; muting keeps the
-      // rival's live lines out of the open chat and the rival's lines out of the next chat.
+      // rival's live lines out of the open chat and, once it is closed, the rival's lines out of the next chat.
       var report = Create<ReportAbuseWindow>();
       report.Setup(new UniqueId(rival.PublicId), "ready?", Field<PlayerBanList>(chat, "_banList"));
       report.ReportAbuse();
@@ -344,6 +344,7 @@ namespace Game.Tests
       say(ally, "gg", App.ServerTime);
       Assert.True(Realtime(() => messages[0].message == "gg"));
       Assert.Equal(new[] { "gg", "go!", "always", "ready?" }, messages.Select(m => m.message));
+      UnityEngine.Object.DestroyImmediate(chat.gameObject);
       var muted = Field<List<MessageItem.MessageInfo>>(Create(cache), "_messages");
       Assert.True(Realtime(() => muted.Count == 2));
       Assert.Equal(new[] { "gg", "always" }, muted.Select(m => m.message));
