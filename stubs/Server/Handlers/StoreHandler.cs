@@ -127,6 +127,19 @@ namespace Server.Handlers
                     if (price.Iap == null) throw new HandlerException(403, "no currency given");
                     throw new HandlerException(402, "payment required");
             }
+            var now = _state.Now;
+            // A pack that a discount coupon maps another to is sold only with that coupon running, to a VIP; it uses the coupon up.
+            var coupons = _state.Catalogue.DiscountCoupons;
+            string coupon = type != "pack" ? null : coupons.Where(c => (c.Value["couponerizingMap"] as JsonObject ?? new JsonObject())
+                .Any(m => string.Equals((string)m.Value, itemId, StringComparison.OrdinalIgnoreCase))).Select(c => c.Key).FirstOrDefault();
+            if (coupon != null)
+            {
+                user.DiscountCoupons.Update(CouponHandler.Hours(coupons), now);
+                if (!string.Equals(user.DiscountCoupons.ActiveId, coupon, StringComparison.OrdinalIgnoreCase) || !(user.VipEndingDate > now))
+                {
+                    throw new HandlerException(403, "no running coupon " + coupon + " for a VIP");
+                }
+            }
             CheckBalance(body, "softCurrency", user.SoftCurrency, user.SoftCurrency - soft);
             CheckBalance(body, "hardCurrency", user.HardCurrency, user.HardCurrency - hard);
             if (user.SoftCurrency < soft || user.HardCurrency < hard)
@@ -135,8 +148,11 @@ namespace Server.Handlers
             }
             user.SoftCurrency -= soft;
             user.HardCurrency -= hard;
+            if (coupon != null)
+            {
+                user.DiscountCoupons.Finish(CouponHandler.Hours(coupons), now);
+            }
 
-            var now = _state.Now;
             double speed = type == "upgrade" ? Vip.Level(_state.Catalogue, user, now, "upgradeSpeedMultiplier", 1) : 1;
             var order = new OrderRecord
             {
@@ -319,7 +335,10 @@ namespace Server.Handlers
             }
             user.SoftCurrency += Catalogue.Int(pack, "soft");
             user.HardCurrency += Catalogue.Int(pack, "hard");
-            user.Energy += Catalogue.Int(pack, "energy");
+            // As the game applies it: a grant of at least the paying player's cap fills the tank, no grant fills it past its cap.
+            int energy = Catalogue.Int(pack, "energy");
+            int full = energy >= Catalogue.Int(catalogue.Game["maxEnergy"], "payingPlayer", int.MaxValue) ? user.MaxEnergy : user.Energy + energy;
+            user.Energy = Math.Max(user.Energy, Math.Min(full, user.MaxEnergy));
             user.VipPoints += Catalogue.Int(pack, "vipPoints");
             user.AvailableNicknameChanges += Catalogue.Int(pack, "nicknameChanges");
             foreach (var coupon in Ids(pack, "coupons"))
