@@ -122,13 +122,19 @@ namespace Game.Tests
 
     public void Dispose()
     {
-      // Windows go first, while App lives: they leave App's static events as they do when closed.
-      foreach (GameObject go in Created) UnityEngine.Object.DestroyImmediate(go);
-      Created.Clear();
+      DestroyCreated();
       RemoteConfigValues.SetValue(null, null);
       Engine.Reset();
       if (Server != null) Server.Dispose();
       try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+
+    /// <summary>Destroys what Create made. Windows go first, while App lives: they leave App's static events as they do
+    /// when closed.</summary>
+    public static void DestroyCreated()
+    {
+      foreach (GameObject go in Created) UnityEngine.Object.DestroyImmediate(go);
+      Created.Clear();
     }
 
     private static FieldInfo FieldOf(object owner, string name)
@@ -228,6 +234,37 @@ namespace Game.Tests
     {
       var go = new GameObject("ScreenManager") { tag = "ScreenManager" };
       return go.AddComponent<GameScreen.ScreenManager>();
+    }
+
+    /// <summary>The menus' screen manager with its chest reward pop-ups (clan war, holiday, check-in) hidden as the scene
+    /// holds them, each with its card row.</summary>
+    public static GameScreen.ScreenManager RewardScreens()
+    {
+      Func<ClanWarClaimRewardPopUp> popUp = () =>
+      {
+        var p = Template<ClanWarClaimRewardPopUp>().GetComponent<ClanWarClaimRewardPopUp>();
+        SetField(p, "_cardItem", Create<PowerUpCardRewardItem>(null, true).gameObject);
+        return p;
+      };
+      return Create<GameScreen.ScreenManager>(s =>
+      {
+        foreach (string name in new[] { "_clanWarClaimRewardsPopUp", "_clanWarXmasRewardsPopUp", "_clanWarCheckInRewardsPopUp" })
+          SetField(s, name, popUp());
+      });
+    }
+
+    /// <summary>Opens the given number of chests the reward pop-up shows, one after another, with its open and next
+    /// buttons; each one's contents are credited as its opening ends.</summary>
+    public void OpenChests(ClanWarClaimRewardPopUp popUp, int count)
+    {
+      var opened = Field<GameObject>(popUp, "_rewardsContainer");
+      Assert.True(Run(() => popUp.gameObject.activeInHierarchy && Field<ChestOpener>(popUp, "_chestOpener") != null));
+      for (int i = 0; i < count; i++)
+      {
+        if (i > 0) popUp.PressedNext();
+        popUp.OpenChest();
+        Assert.True(Run(() => opened.activeSelf));
+      }
     }
 
     public static GameObject Inactive(string name)

@@ -230,12 +230,16 @@ namespace Game.Tests
       Assert.True(_game.Run(() => App.ClanWarRewards != null && App.ClanWarRewards.enoughContribution));
       Assert.Equal(3, App.ClanWarRewards.chests.Count);
       // The results pop-up's claim button hands the rewards to the claim pop-up.
-      var screens = Create<GameScreen.ScreenManager>();
-      var results = Create<ClanWarResultsPopUp>(popUp => SetField(popUp, "_chests", Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>()).ToArray()));
+      var screens = RewardScreens();
+      var results = Create<ClanWarResultsPopUp>(popUp => SetField(popUp, "_chests", Enumerable.Range(0, 3).Select(i => Create<ClanWarChestDetails>(null, true)).ToArray()));
+      Assert.All(Field<ClanWarChestDetails[]>(results, "_chests"), chest => Assert.NotNull(Field<GameObject>(chest, "_3dChest")));
       results.ClaimRewards();
       Assert.True(_game.Run(() => App.ClanWarRewards == null));
       Assert.Contains(_user.Id, war.RewardsClaimed);
       Assert.Equal(3, Field<List<HandlerResponses.ChestRewards>>(screens.ClanWarClaimRewardPopUp, "_chestRewards").Count);
+      _game.OpenChests(screens.ClanWarClaimRewardPopUp, 3);
+      Assert.Equal(_user.SoftCurrency, App.UserProfile.SoftCurrency);
+      Assert.Equal(_user.HardCurrency, App.UserProfile.HardCurrency);
 
       var history = Wait(App.GetLastClanWarsResults(id)).clanWarBattles.Single();
       Assert.Equal(3000, history.clanScore);

@@ -77,9 +77,31 @@ namespace Game.Tests
     }
 
     [Fact]
+    public void CheckInCrateIsOpenedAndItsChestCreditedAsTheServerPaidIt()
+    {
+      Launch(6, u => u.CheckInsCollected = 2);
+      var screens = RewardScreens();
+      var window = Create<CheckInRewardsWindow>(w =>
+      {
+        SetField(w, "_baseCheckinCell", Create<CheckInRewardCell>().gameObject);
+        SetField(w, "_screenManager", screens);
+      });
+      Create<CheckInRewardsManager>(m => SetField(m, "_window", window));
+      Assert.True(Realtime(() => window.CheckInReward != null));
+
+      // Day 3 is a bronze crate, a common chest (50-100 soft) the server opens at the claim.
+      window.ApplyReward();
+      _game.OpenChests(screens.CheckInClaimRewardPopUp, 1);
+      Assert.InRange(_user.SoftCurrency, 50, 100);
+      Assert.Equal(_user.SoftCurrency, App.UserProfile.SoftCurrency);
+      Assert.Equal(_user.HardCurrency, App.UserProfile.HardCurrency);
+    }
+
+    [Fact]
     public void HolidayBigRewardIsCollectedOnceEnoughCheckIns()
     {
       Launch(6, u => { u.XmasCheckIns = 2; u.XmasLastDate = DateTime.UtcNow.AddDays(-1); });
+      var screens = RewardScreens();
       var window = Create<XmasEventWindow>(w =>
       {
         SetField(w, "_baseDailyCell", Create<XmasEventCell>().gameObject);
@@ -93,6 +115,10 @@ namespace Game.Tests
 
       Assert.True(Realtime(() => window.Data.collectedRewards.Contains("0")));
       Assert.Equal(new[] { "0" }, _user.XmasCollected);
+      // The claim opens today's bronze crate and the big reward's gold crate; the pop-up credits both.
+      _game.OpenChests(screens.XmasClaimRewardPopUp, 2);
+      Assert.Equal(_user.SoftCurrency, App.UserProfile.SoftCurrency);
+      Assert.Equal(_user.HardCurrency, App.UserProfile.HardCurrency);
     }
 
     [Fact]
@@ -124,6 +150,34 @@ namespace Game.Tests
       Assert.True(Realtime(() => App.UserProfile.SoftCurrency == 500));
       Assert.Contains(App.UserProfile.Medals, m => m != null && m.UniqueId == App.Tournaments.Get(cup).Medal.UniqueId);
       Assert.Equal(500, _user.SoftCurrency);
+    }
+
+    [Fact]
+    public void TournamentEntryWithTooFewDiamondsOffersTheDiamondPackAndChargesNothing()
+    {
+      const string cup = "70c40000-0000-4000-8000-000000000001";
+      // Today's free entry is used: the next costs 10 diamonds, and the player has none.
+      Launch(6, u => u.Tournaments[cup] = new TournamentRecord { TournamentId = cup, LastFreeTournamentPlayedDate = DateTime.UtcNow });
+      var popUp = Create<AlertPopupWindow>(p => SetField(p, "_storeListItems", Enumerable.Range(0, 3).Select(i => Create<StoreListItem>()).ToArray()));
+      var panel = Create<TournamentPanel>(p =>
+      {
+        SetField(p, "_currecyPopUp", popUp);
+        SetField(p, "_wins", ProgressBar());
+        SetField(p, "_loses", ProgressBar());
+        Keys(p);
+      });
+      int failed = 0;
+      Field<UnityEngine.Events.UnityEvent>(panel, "_purchaseFail").AddListener(() => failed++);
+      App.UpdateTournaments();
+      Assert.True(Realtime(() => App.UserProfile.Tournaments != null));
+      panel.Setup(UniqueId.Parse(cup));
+
+      panel.ButtonPressed();
+      Assert.Equal(1, failed);
+      Assert.Equal("ba6c0000-0000-4000-8000-000000000011", Field<StoreListItem[]>(popUp, "_storeListItems")[1].Item.Data.UniqueId.ToString());
+      Assert.Equal(0, App.UserProfile.HardCurrency);
+      Assert.Equal(0, _user.HardCurrency);
+      Assert.False(_user.Tournaments[cup].IsInTournament);
     }
 
     [Fact]

@@ -33,7 +33,7 @@ namespace Game.Tests
   }
 
   /// <summary>A test class on one StoreSession: its player and a run that must reach its condition.</summary>
-  public abstract class StoreSessionTests : IClassFixture<StoreSession>
+  public abstract class StoreSessionTests : IClassFixture<StoreSession>, IDisposable
   {
     protected readonly StoreSession _session;
     protected readonly Server.State.UserRecord _user;
@@ -47,6 +47,21 @@ namespace Game.Tests
     protected void Run(Func<bool> condition)
     {
       Assert.True(_session.Run(condition));
+    }
+
+    /// <summary>The windows a test made close at its end: the later tests' syncs and purchases reach only their own.</summary>
+    public void Dispose()
+    {
+      GameFixture.DestroyCreated();
+    }
+
+    protected void Resync()
+    {
+      int syncs = _session.Syncs;
+      // A resync starts once the last connect's overlay is gone.
+      Assert.True(_session.Sync(syncs));
+      App.ResyncServer();
+      Assert.True(_session.Sync(syncs + 1));
     }
   }
 

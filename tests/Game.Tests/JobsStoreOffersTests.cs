@@ -84,15 +84,6 @@ namespace Game.Tests
     private const string HcReward = "c0a90000-0000-4000-8000-000000000001";
     private const string StarterPackCoupon = "c0a90000-0000-4000-8000-000000000011";
 
-    private void Resync()
-    {
-      int syncs = _session.Syncs;
-      // A resync starts once the last connect's overlay is gone.
-      Assert.True(_session.Sync(syncs));
-      App.ResyncServer();
-      Assert.True(_session.Sync(syncs + 1));
-    }
-
     [Fact]
     public void Job17_AVipPlayerClaimsHisRewardCouponsOneAfterAnotherAndDiscountCouponsApplyOnlyWithVip()
     {
