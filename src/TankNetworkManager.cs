@@ -35,7 +35,7 @@ public class TankNetworkManager : NetworkManager
     private PlayData _onboardingMap;
     [SerializeField]
     private PlayData _onboardingArenaMap;
-    /// <summary>The play data a room server runs; none: one of the play datas at random.</summary>
+    /// <summary>The play data a room server runs; none: one of the play datas (not a tournament's) at random.</summary>
     [SerializeField]
     private PlayData _serverPlayData;
     [SerializeField]
@@ -1579,7 +1579,9 @@ public class TankNetworkManager : NetworkManager
     /// </summary>
     IEnumerator StartServerMatch()
     {
-        var playData = _serverPlayData != null ? _serverPlayData : _playDatas[UnityEngine.Random.Range(0, _playDatas.Count)];
+        // A tournament's play data is run only when given: its players come from the tournament.
+        var playDatas = _playDatas.FindAll(p => p.Mode.Tournament == null);
+        var playData = _serverPlayData != null ? _serverPlayData : playDatas[UnityEngine.Random.Range(0, playDatas.Count)];
 
         yield return App.GotoBattle(playData);
 

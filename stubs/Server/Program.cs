@@ -27,6 +27,10 @@ namespace Server
                 Console.WriteLine("http     " + server.HttpUrl + " (/metadata, /cdn/<shasum>, /captcha/<publicId>, /history/<topic>)");
                 Console.WriteLine("chat     mqtt://" + server.Host + ":" + server.MqttPort);
                 Console.WriteLine("room     " + (string.IsNullOrEmpty(options.RoomHost) ? "(none)" : options.RoomHost + ":" + options.RoomPort));
+                foreach (var room in options.ModeRooms)
+                {
+                    Console.WriteLine("room     " + room.Value.Host + ":" + room.Value.Port + " (mode " + room.Key + ")");
+                }
                 Console.WriteLine("metadata shasum " + server.State.Catalogue.Shasum);
                 Console.WriteLine("ready");
                 var stop = new ManualResetEventSlim();

@@ -1,5 +1,6 @@
 // Stand-in servers' settings: the address and ports from the command line (0 = a free port).
 using System;
+using System.Collections.Generic;
 
 namespace Server
 {
@@ -16,6 +17,8 @@ namespace Server
         /// <summary>The dedicated room server that getRoomServer answers (empty: none).</summary>
         public string RoomHost;
         public int RoomPort;
+        /// <summary>Room servers that each run one mode (--room-server host:port=MODE): mode id to address.</summary>
+        public readonly Dictionary<string, (string Host, int Port)> ModeRooms = new Dictionary<string, (string Host, int Port)>(StringComparer.OrdinalIgnoreCase);
         public string Region = "europe";
         public string MetadataPath;
 
@@ -24,8 +27,9 @@ namespace Server
             get
             {
                 return "usage: Server [--host 127.0.0.1] [--gate-port N] [--pomelo-port N] [--http-port N] [--mqtt-port N]\n" +
-                       "              [--room-server host:port] [--region NAME] [--heartbeat SECONDS] [--metadata FILE] [--ssl]\n" +
-                       "A port of 0 (the default) takes a free port.";
+                       "              [--room-server host:port[=MODE]]... [--region NAME] [--heartbeat SECONDS] [--metadata FILE] [--ssl]\n" +
+                       "A port of 0 (the default) takes a free port. A room server given a mode id gets the players of that mode;\n" +
+                       "the one without takes the other modes.";
             }
         }
 
@@ -56,19 +60,36 @@ namespace Server
                     case "--region": options.Region = value; break;
                     case "--metadata": options.MetadataPath = value; break;
                     case "--room-server":
-                        int colon = value.LastIndexOf(':');
-                        if (colon <= 0)
+                        string[] room = value.Split('=');
+                        int colon = room[0].LastIndexOf(':');
+                        if (colon <= 0 || room.Length > 2)
                         {
-                            throw new ArgumentException("--room-server wants host:port");
+                            throw new ArgumentException("--room-server wants host:port[=MODE]");
                         }
-                        options.RoomHost = value.Substring(0, colon);
-                        options.RoomPort = int.Parse(value.Substring(colon + 1));
+                        if (room.Length == 2)
+                        {
+                            options.ModeRooms[room[1]] = (room[0].Substring(0, colon), int.Parse(room[0].Substring(colon + 1)));
+                            break;
+                        }
+                        options.RoomHost = room[0].Substring(0, colon);
+                        options.RoomPort = int.Parse(room[0].Substring(colon + 1));
                         break;
                     default:
                         throw new ArgumentException("unknown option " + arg);
                 }
             }
             return options;
+        }
+
+        /// <summary>The room server for a mode: its own, else the one for every mode (null: none).</summary>
+        public (string Host, int Port)? Room(string modeId)
+        {
+            (string Host, int Port) room;
+            if (ModeRooms.TryGetValue(modeId, out room))
+            {
+                return room;
+            }
+            return string.IsNullOrEmpty(RoomHost) ? null : (RoomHost, RoomPort);
         }
     }
 }

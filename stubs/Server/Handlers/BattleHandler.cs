@@ -268,7 +268,8 @@ namespace Server.Handlers
                     throw new HandlerException(403, member.Name + " has not enough energy");
                 }
             }
-            if (string.IsNullOrEmpty(_options.RoomHost))
+            var server = _options.Room(party.ModeId);
+            if (server == null)
             {
                 throw new HandlerException(503, "no room server");
             }
@@ -280,8 +281,8 @@ namespace Server.Handlers
             }
             var room = new JsonObject
             {
-                ["host"] = _options.RoomHost,
-                ["port"] = _options.RoomPort,
+                ["host"] = server.Value.Host,
+                ["port"] = server.Value.Port,
                 ["mapId"] = mapId,
                 ["modeId"] = party.ModeId
             };

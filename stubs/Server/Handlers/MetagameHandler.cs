@@ -39,7 +39,7 @@ namespace Server.Handlers
             return new JsonObject { ["shasum"] = _state.Catalogue.Shasum };
         }
 
-        /// <summary>Matchmaking: checks the mode and the player's energy, then answers the room
+        /// <summary>Matchmaking: checks the mode and the player's energy, then answers the mode's room
         /// server from the command line.</summary>
         JsonNode GetRoomServer(Session session, JsonObject body)
         {
@@ -59,7 +59,8 @@ namespace Server.Handlers
             {
                 throw new HandlerException(403, "not enough energy");
             }
-            if (string.IsNullOrEmpty(_options.RoomHost))
+            var room = _options.Room(modeId);
+            if (room == null)
             {
                 throw new HandlerException(503, "no room server");
             }
@@ -71,8 +72,8 @@ namespace Server.Handlers
             }
             return new JsonObject
             {
-                ["host"] = _options.RoomHost,
-                ["port"] = _options.RoomPort,
+                ["host"] = room.Value.Host,
+                ["port"] = room.Value.Port,
                 ["mapId"] = mapId,
                 ["modeId"] = modeId
             };

@@ -194,8 +194,8 @@ namespace Server.Handlers
             return new JsonObject { ["chestRewards"] = rewards };
         }
 
-        /// <summary>Matchmaking for a running tournament: its mode, the energy it costs, then the room
-        /// server from the command line.</summary>
+        /// <summary>Matchmaking for a running tournament: its mode, the energy it costs, then the mode's
+        /// room server from the command line.</summary>
         JsonNode GetRoomServer(Session session, JsonObject body)
         {
             var user = _state.User(body, "uid");
@@ -215,7 +215,8 @@ namespace Server.Handlers
             {
                 throw new HandlerException(403, "not enough energy");
             }
-            if (string.IsNullOrEmpty(_options.RoomHost))
+            var room = _options.Room(mode.Key);
+            if (room == null)
             {
                 throw new HandlerException(503, "no room server");
             }
@@ -223,8 +224,8 @@ namespace Server.Handlers
             record.MatchesStarted++;
             return new JsonObject
             {
-                ["host"] = _options.RoomHost,
-                ["port"] = _options.RoomPort,
+                ["host"] = room.Value.Host,
+                ["port"] = room.Value.Port,
                 ["mapId"] = maps != null && maps.Count > 0 ? ((string)maps[_state.Random.Next(maps.Count)]).ToLowerInvariant() : null,
                 ["modeId"] = mode.Key.ToLowerInvariant()
             };
