@@ -498,6 +498,7 @@ public class StartBattleController : MonoBehaviour
                     {
                          yield return null;
                     }
+                    tries = 0;
                     Analytics.MatchFound(playData != null ? playData.UniqueId : UniqueId.Empty, 0, App.Tournaments.Get(tournament));
                     Analytics.StartedTournamentBattle(App.Tournaments.Get(tournament), 
                         App.UserProfile.Tournaments.tournaments.Find(x =>
