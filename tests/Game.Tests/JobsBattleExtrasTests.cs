@@ -150,8 +150,8 @@ namespace Game.Tests
 
 namespace Game.Tests
 {
-  /// <summary>The program run as the dedicated room server (--room-server) in a process of its own, on the server
-  /// stand-in, with an operator account that has finished the tutorials.</summary>
+  /// <summary>The program run as the dedicated room server (--room-server, and --room-play-data when given a play data)
+  /// in a process of its own, on the server stand-in, with an operator account that has finished the tutorials.</summary>
   internal sealed class RoomServerProcess : IDisposable
   {
     private readonly string _folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "room-server-" + Guid.NewGuid().ToString("N"));
@@ -159,7 +159,7 @@ namespace Game.Tests
     private readonly List<string> _output = new List<string>();
     public readonly int Port;
 
-    public RoomServerProcess(ServerStandIn server, int port)
+    public RoomServerProcess(ServerStandIn server, int port, string playData = null)
     {
       Port = port;
       var operatorAccount = server.State.CreateUser();
@@ -173,6 +173,9 @@ namespace Game.Tests
       };
       foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", _folder, "--gate", server.GateUrl, "--room-server", port.ToString(), "--time-limit", "120" })
         start.ArgumentList.Add(arg);
+      if (playData != null)
+        foreach (string arg in new[] { "--room-play-data", playData })
+          start.ArgumentList.Add(arg);
       _process = System.Diagnostics.Process.Start(start);
       _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
       _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };

@@ -37,7 +37,7 @@ namespace Game.Tests
     }
 
     /// <summary>A tournament progress bar with its tick prefab (a UI object with its flag child).</summary>
-    private static DynamicTournamentProgress ProgressBar()
+    internal static DynamicTournamentProgress ProgressBar()
     {
       var tick = new GameObject("tick", typeof(RectTransform));
       new GameObject("flag", typeof(RectTransform)).transform.SetParent(tick.transform);
