@@ -72,7 +72,7 @@ namespace Game.Tests
       var state = _session.Server.State;
       _user.VipEndingDate = state.Now.AddDays(10);
       _user.DiscountCoupons.Add("c0a90000-0000-4000-8000-000000000011", Server.Handlers.CouponHandler.Hours(state.Catalogue.DiscountCoupons), state.Now);
-      Resync();
+      _session.Resync();
       int soft = _user.SoftCurrency;
       int hard = _user.HardCurrency;
       var item = Create<StoreListItem>();

@@ -30,6 +30,15 @@ namespace Game.Tests
     {
       Assert.True(Sync());
     }
+
+    public void Resync()
+    {
+      int syncs = Syncs;
+      // A resync starts once the last connect's overlay is gone.
+      Assert.True(Sync(syncs));
+      App.ResyncServer();
+      Assert.True(Sync(syncs + 1));
+    }
   }
 
   /// <summary>A test class on one StoreSession: its player and a run that must reach its condition.</summary>
@@ -53,15 +62,6 @@ namespace Game.Tests
     public void Dispose()
     {
       GameFixture.DestroyCreated();
-    }
-
-    protected void Resync()
-    {
-      int syncs = _session.Syncs;
-      // A resync starts once the last connect's overlay is gone.
-      Assert.True(_session.Sync(syncs));
-      App.ResyncServer();
-      Assert.True(_session.Sync(syncs + 1));
     }
   }
 
@@ -481,10 +481,7 @@ namespace Game.Tests
       var user = _session.User;
       Assert.True(_session.Run(() => user.VipEndingDate.HasValue));
       Assert.Equal(App.UserProfile.VipEndingDate, user.VipEndingDate.Value, TimeSpan.FromSeconds(1));
-      int syncs = _session.Syncs;
-      Assert.True(_session.Sync(syncs));
-      App.ResyncServer();
-      Assert.True(_session.Sync(syncs + 1));
+      _session.Resync();
       Assert.True(App.UserProfile.HasVip);
       Assert.Equal(user.HardCurrency, App.UserProfile.HardCurrency);
     }

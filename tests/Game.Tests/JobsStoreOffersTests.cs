@@ -93,7 +93,7 @@ namespace Game.Tests
       _user.HcRewardCoupons.Add(HcReward, Server.Handlers.CouponHandler.Hours(state.Catalogue.HcRewardCoupons), now);
       _user.HcRewardCoupons.Add(HcReward, Server.Handlers.CouponHandler.Hours(state.Catalogue.HcRewardCoupons), now);
       _user.DiscountCoupons.Add(StarterPackCoupon, Server.Handlers.CouponHandler.Hours(state.Catalogue.DiscountCoupons), now);
-      Resync();
+      _session.Resync();
       var coupon = App.UserProfile.HcRewardCoupon;
       Assert.Equal(new UniqueId(HcReward), coupon.Data.UniqueId);
       int hard = _user.HardCurrency;
