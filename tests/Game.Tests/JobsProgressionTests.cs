@@ -394,6 +394,59 @@ namespace Game.Tests
       Assert.DoesNotContain("achievement.rank.corporal", Achieved(since));
     }
 
+    [Fact]
+    public void OnlineMatchRanksAndLevelsUpOnTheServerAsInTheGameAndOpensALevel2Mode()
+    {
+      // Two battles and 420 points: one match scoring 80 reaches level 2 (3 battles, +5) and Private (500, +10). The
+      // program's own user plays on the room server the program runs, from a plain client (as JobsPowerUpTests' match).
+      const string clan = "c1a40000-0000-4000-8000-00000000cccc", freeForAll = "30de0000-0000-4000-8000-000000000002";
+      int roomPort = FreePort();
+      _game = new GameFixture((server, user) => { _server = server; _user = user; user.TotalBattles = 2; user.TotalScore = 420; user.ClanId = clan; }, roomPort);
+      Assert.True(_game.Run(() => App.NetworkManager.GameRules != null, 60f));
+      int hard = App.UserProfile.HardCurrency;
+      var client = new UnityEngine.Networking.NetworkClient();
+      client.RegisterHandler(UnityEngine.Networking.MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(_user.PublicId))));
+      bool accepted = false;
+      client.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
+      client.Connect("127.0.0.1", roomPort);
+      Assert.True(Realtime(() => accepted, 20f));
+      UnityEngine.Networking.ClientScene.Ready(client.connection);
+      UnityEngine.Networking.ClientScene.AddPlayer(0);
+      TankController me = null;
+      Assert.True(Realtime(() => (me = App.NetworkManager.SpawnedOnServer.Values.FirstOrDefault(c => !c.IsBot && c.isValid)?.TankController) != null, 10f));
+      App.NetworkManager.UpdatePlayerServerTeamScore(me, 80);
+      Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
+      Assert.True(Realtime(() => _user.TotalBattles == 3, 20f));
+      client.Shutdown();
+      UnityEngine.Networking.NetworkServer.Shutdown();
+
+      // The room program is in battle and resyncs no more; the player's next launch (as the host starts it) syncs and
+      // shows the server's values: the rank and level the game reaches, each reward paid once, the tank full (the
+      // match's 5 charged first, as the game charges it at the start).
+      Host.MainScene.Build(new Host.HostOptions { DataFolder = _game.Folder, GateUrl = _server.GateUrl }, null);
+      bool synced = false;
+      App.ServerSyncDone += () => synced = true;
+      Assert.True(_game.Run(() => synced));
+      Assert.Equal("4a4c0000-0000-4000-8000-000000000002", _user.RankId);
+      Assert.Equal("1e7e0000-0000-4000-8000-000000000002", _user.LevelId);
+      Assert.Equal(new UniqueId(_user.RankId), App.UserProfile.Rank.UniqueId);
+      Assert.Equal(new UniqueId(_user.LevelId), App.UserProfile.PlayerLevel.UniqueId);
+      Assert.Equal(hard + 10 + 5 + me.nHardPacks, _user.HardCurrency);
+      Assert.Equal(_user.HardCurrency, App.UserProfile.HardCurrency);
+      Assert.Equal(App.UserProfile.MaxEnergy, _user.Energy);
+      Assert.Equal(_user.Energy, App.UserProfile.Energy);
+
+      // Free for all opens at level 2: the party's matchmaking answers the room.
+      SimpleJson.JsonObject update = null;
+      App.PartyUpdated += json => update = json;
+      var created = App.CreateFriendlyBattleParty(new UniqueId(clan), new UniqueId(freeForAll), UniqueId.Empty);
+      Assert.True(_game.Run(() => created.IsFinished && update != null, 20f));
+      var room = App.FindPartyMatch(FriendlyBattleParty.DeserializeParty(update).party, new UniqueId(clan));
+      Assert.True(_game.Run(() => room.IsFinished, 20f));
+      Assert.Equal(roomPort, room.Result.Port);
+      Assert.Equal(new UniqueId(freeForAll), room.Result.ModeId);
+    }
+
     /// <summary>The Google Play achievements completed by reports since the given time (the stand-in keeps them per process).</summary>
     private static string[] Achieved(DateTime since)
     {

@@ -306,10 +306,10 @@ namespace Server.Handlers
             return new JsonObject();
         }
 
-        /// <summary>An online match's end, from the room server. Each player's result is applied; the mode's
-        /// energy is charged as the client charges it (less the VIP discount); the score counts for the clan
-        /// war, the kills for the clan mission; a tournament match is counted; the daily missions progress by
-        /// the result they count; the battle goes into the history.</summary>
+        /// <summary>An online match's end, from the room server. The mode's energy is charged as the client charges
+        /// it, at the match's start (less the VIP discount), then each player's result is applied; the score counts
+        /// for the clan war, the kills for the clan mission; a tournament match is counted; the daily missions
+        /// progress by the result they count; the battle goes into the history.</summary>
         JsonNode MatchEnded(Session session, JsonObject body)
         {
             var mode = Catalogue.Get(_state.Catalogue.Root["battle"]["gameModes"] as JsonObject ?? new JsonObject(), Json.RequireId(body, "modeId"));
@@ -331,9 +331,9 @@ namespace Server.Handlers
                     continue;
                 }
                 var user = _state.User(new JsonObject { ["userId"] = found.Id });
-                ApplyResult(user, results, false);
                 int cost = Catalogue.Int(mode, "energyCost");
                 user.Energy -= cost - Math.Min(cost, (int)Vip.Level(_state.Catalogue, user, _state.Now, "energyDiscountPerBattle", 0));
+                ApplyResult(user, results, false);
                 _state.Clans.Contribute(_state, user, Count(results, "battleHistoryScore", 0, int.MaxValue));
                 ClanMissionHandler.Contribute(_state, user, Count(results, "kills", 0, int.MaxValue));
                 if (Json.Id(results, "tournamentId") != null)
@@ -372,7 +372,7 @@ namespace Server.Handlers
 
         /// <summary>A player's result added to the stats and paid from the user's league as the client pays it
         /// (win or lose reward and picked-up packs, soft currency times the VIP battle reward multiplier; league
-        /// score; piggy bank). An offline result is capped as the client caps it.</summary>
+        /// score; rank and level reached; piggy bank). An offline result is capped as the client caps it.</summary>
         void ApplyResult(UserRecord user, JsonObject results, bool offline)
         {
             Func<string, int, int> count = (key, cap) => Count(results, key, 0, offline ? cap : int.MaxValue);
@@ -400,7 +400,26 @@ namespace Server.Handlers
                                  (int)Math.Round(count("softPacks", 6) * Catalogue.Int(league, "rewardDropSoft") * vip);
             user.HardCurrency += count("hardPacks", 6) * Catalogue.Int(league, "rewardDropHard");
             user.Energy += count("gasPacks", 6) * Catalogue.Int(league, "rewardDropGas");
+            user.RankId = Reach(user, _state.Catalogue.Ranks, "scoreNeeded", user.TotalScore, user.RankId);
+            user.LevelId = Reach(user, _state.Catalogue.PlayerLevels, "battlesNeeded", user.TotalBattles, user.LevelId);
             _state.PiggyDeposit(user, "battleDeposit");
+        }
+
+        /// <summary>The rank or level the total reaches (the last, in the field's order, whose need it meets), as the
+        /// client's GetByScore/GetByBattles. Each one passed pays as the client's Rewards do: its hardCurrencyReward,
+        /// and the tank filled (EnergyChange(true)).</summary>
+        string Reach(UserRecord user, JsonObject section, string field, int total, string current)
+        {
+            var ids = section.OrderBy(p => Catalogue.Int(p.Value, field)).Select(p => p.Key).ToList();
+            int from = ids.FindIndex(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase));
+            int to = ids.FindLastIndex(id => total >= Catalogue.Int(section[id], field));
+            for (int i = from + 1; i <= to; i++)
+            {
+                user.HardCurrency += Catalogue.Int(section[ids[i]], "hardCurrencyReward");
+                user.Energy = user.MaxEnergy;
+                user.NextEnergy = null;
+            }
+            return to < 0 ? current : ids[to];
         }
 
         static int Count(JsonObject results, string key, int min, int max)
