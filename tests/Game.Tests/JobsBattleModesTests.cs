@@ -149,10 +149,14 @@ namespace Game.Tests
       Assert.True(room.Me.UserProfile.Score >= ScoresMath.StealFlag() + ScoresMath.CaptureFlag());
       Assert.Equal(FlagController.FlagState.InSpawn, enemy.State);
 
+      // The day's missions asked for, the match counts for daily mission 3 (team battles played) once the room reports it.
+      var user = _game.Server.State.UserByPublicId(room.PublicId.ToString());
+      new PomeloSession(_game.Server) { UserId = user.Id }.Call("metagame.metagameHandler.getMissions");
       room.EndMatch();
       Assert.Equal(room.Manager.TeamScores[GameTeam.A], room.FinalScore.teamA);
       var scores = room.FinalScore.finalScores;
       Assert.Contains(Enumerable.Range(0, scores.Count), i => scores[i].PlayerId == room.Me.UserId && scores[i].score == room.Me.UserProfile.Score);
+      Assert.True(GameFixture.Realtime(() => user.DailyMissions.Single(m => m.MissionId == "d1550000-0000-4000-8000-000000000003").Progress == 1, 10f));
     }
 
     [Fact]

@@ -61,6 +61,7 @@ namespace UnityEngine
       Input.Reset();
       Resources.ClearCache();
       SceneManagement.SceneManager.Reset();
+      Networking.ClientScene.Reset();
       _mainThread = Thread.CurrentThread;
     }
 

@@ -117,6 +117,14 @@ namespace UnityEngine.Networking
       _localPlayers.Clear();
     }
 
+    /// <summary>A new run registers its own prefabs and spawn handlers (Engine.Reset).</summary>
+    internal static void Reset()
+    {
+      _prefabs.Clear();
+      _spawnHandlers.Clear();
+      _unspawnHandlers.Clear();
+    }
+
     internal static void RegisterSystemHandlers(NetworkClient client)
     {
       client.RegisterHandler(MsgType.ObjectSpawn, OnObjectSpawn);
