@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TankNetwork;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using Xunit;
 
@@ -85,6 +86,31 @@ namespace Game.Tests
         var bot = App.NetworkManager.SpawnedOnServer.Values.First(c => c.IsBot && c.isValid).TankController;
         me.ApplyDamage(10, bot);
         Assert.Equal(energy - 5, me.Energy);
+      }
+    }
+
+    /// <summary>In an online battle (the game joined to the room server process), the shield card pressed on the HUD's
+    /// deck, its button and then the card, leaves the inventory and its slot, and the room spawns the shield for the player.</summary>
+    [Fact]
+    public void ShieldCardPressedOnTheHudDeckIsPlayedInTheRoom()
+    {
+      using (var match = new RoomMatch())
+      {
+        var shield = Resources.Load<PowerUpCardData>("Data/PowerUpCards/Shield");
+        int cards = App.UserProfile.Inventory.GetAmount(shield.CreateItem());
+        var hud = Utils.FindTypeTag<GameHud>();
+        var deck = GameFixture.Field<GameplayBattleDeck>(hud, "_battleDeck");
+        var card = GameFixture.Field<List<PowerUpCardButton>>(hud, "_powerUpCardButtons")[0];
+        Action<Component> press = button => ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        // The deck shows its cards as the battle starts and folds them 3 s later.
+        Assert.True(match.Game.Run(() => deck.Opened, 30f));
+        Assert.True(match.Game.Run(() => !deck.Opened, 10f));
+        press(GameFixture.Field<GameScreen.Window>(deck, "_openButton"));
+        Assert.True(card.Interactable);
+        press(card);
+        Assert.Equal(cards - 1, App.UserProfile.Inventory.GetAmount(shield.CreateItem()));
+        Assert.Equal(UniqueId.Empty, App.UserProfile.GetPowerUpCardIdForSlot(0));
+        Assert.True(match.Game.Run(() => UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Any(s => GameFixture.Field<TankController>(s, "_caster") == match.Player), 20f));
       }
     }
 

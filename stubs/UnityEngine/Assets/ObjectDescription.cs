@@ -3,7 +3,7 @@
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
 // Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
 // A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), as may the elements
-// of a list or array of objects (or they are descriptions, built as children), and a UnityEvent field
+// of a list or array of objects (or they are descriptions, built as children) and the object fields of its entries, and a UnityEvent field
 // {"calls": [{"ref": "Root/Child", "type": "OnboardingFlow", "method": "JoystickState", "argument": true}]}: persistent
 // calls to that component's (or, with type "GameObject", the object's) public method, "argument" optional. "layer": a number.
 using System;
@@ -118,6 +118,20 @@ namespace UnityEngine
                   int index = i++;
                   if (item.ValueKind == JsonValueKind.Object)
                     Wire(item, SerializedFields.ElementType(f.FieldType), what + "[" + index + "]", go, pending, settings, o => list[index] = o);
+                }
+              }
+              else if (d.ValueKind == JsonValueKind.Array && SerializedFields.ElementType(f.FieldType) is Type entry && !IsObjectType(entry))
+              {
+                // A list or array of entries (a [Serializable] struct or class): an entry's object field is wired the same way.
+                var list = (System.Collections.IList)f.GetValue(component);
+                int i = 0;
+                foreach (JsonElement item in d.EnumerateArray())
+                {
+                  int index = i++;
+                  if (item.ValueKind != JsonValueKind.Object) continue;
+                  foreach (FieldInfo g in SerializedFields.Of(entry))
+                    if (IsObjectType(g.FieldType) && item.TryGetProperty(g.Name, out JsonElement v) && v.ValueKind == JsonValueKind.Object)
+                      Wire(v, g.FieldType, what + "[" + index + "]." + g.Name, go, pending, settings, o => { object boxed = list[index]; g.SetValue(boxed, o); list[index] = boxed; });
                 }
               }
             }
