@@ -15,7 +15,7 @@ namespace Game.Tests
     /// <summary>A match on the room server (the program started with --room-server) joined over UNET by the program's own
     /// user, so that App's profile is the player's local inventory and deck: the client's copy of its tank (the local
     /// player, made by a spawn handler as the client's network manager makes it) and the server's.</summary>
-    private sealed class Match : IDisposable
+    internal sealed class Match : IDisposable
     {
       public GameFixture Game;
       public NetworkClient Client = new NetworkClient();

@@ -398,26 +398,16 @@ namespace Game.Tests
     public void OnlineMatchRanksAndLevelsUpOnTheServerAsInTheGameAndOpensALevel2Mode()
     {
       // Two battles and 420 points: one match scoring 80 reaches level 2 (3 battles, +5) and Private (500, +10). The
-      // program's own user plays on the room server the program runs, from a plain client (as JobsPowerUpTests' match).
+      // program's own user plays on the room server the program runs (JobsPowerUpTests' match).
       const string clan = "c1a40000-0000-4000-8000-00000000cccc", freeForAll = "30de0000-0000-4000-8000-000000000002";
-      int roomPort = FreePort();
-      _game = new GameFixture((server, user) => { _server = server; _user = user; user.TotalBattles = 2; user.TotalScore = 420; user.ClanId = clan; }, roomPort);
-      Assert.True(_game.Run(() => App.NetworkManager.GameRules != null, 60f));
+      var match = new JobsPowerUpTests.Match((server, user) => { _server = server; _user = user; user.TotalBattles = 2; user.TotalScore = 420; user.ClanId = clan; });
+      _game = match.Game;
       int hard = App.UserProfile.HardCurrency;
-      var client = new UnityEngine.Networking.NetworkClient();
-      client.RegisterHandler(UnityEngine.Networking.MsgType.Connect, msg => client.Send(TankNetworkManager.ClientToken, GameMessage("NetworkUniqueIdMessage", new UniqueId(_user.PublicId))));
-      bool accepted = false;
-      client.RegisterHandler(TankNetworkManager.ClientToken, msg => accepted = true);
-      client.Connect("127.0.0.1", roomPort);
-      Assert.True(Realtime(() => accepted, 20f));
-      UnityEngine.Networking.ClientScene.Ready(client.connection);
-      UnityEngine.Networking.ClientScene.AddPlayer(0);
-      TankController me = null;
-      Assert.True(Realtime(() => (me = App.NetworkManager.SpawnedOnServer.Values.FirstOrDefault(c => !c.IsBot && c.isValid)?.TankController) != null, 10f));
+      var me = match.ServerTank;
       App.NetworkManager.UpdatePlayerServerTeamScore(me, 80);
       Utils.FindTypeTag<GameStatus>().GameTime = 0.5f;
       Assert.True(Realtime(() => _user.TotalBattles == 3, 20f));
-      client.Shutdown();
+      match.Client.Shutdown();
       UnityEngine.Networking.NetworkServer.Shutdown();
 
       // The room program is in battle and resyncs no more; the player's next launch (as the host starts it) syncs and
@@ -443,7 +433,7 @@ namespace Game.Tests
       Assert.True(_game.Run(() => created.IsFinished && update != null, 20f));
       var room = App.FindPartyMatch(FriendlyBattleParty.DeserializeParty(update).party, new UniqueId(clan));
       Assert.True(_game.Run(() => room.IsFinished, 20f));
-      Assert.Equal(roomPort, room.Result.Port);
+      Assert.Equal(Field<ServerOptions>(_server, "_options").RoomPort, room.Result.Port);
       Assert.Equal(new UniqueId(freeForAll), room.Result.ModeId);
     }
 
