@@ -1,5 +1,6 @@
 // Stand-in for Unity's animation types: AnimationCurve evaluates for real (Hermite keys); Animator and the legacy
-// Animation keep state and time (Animation fires its clips' AnimationEvents); ParticleSystem is a data holder.
+// Animation keep state and time and fire their clips' AnimationEvents (a clip's and a controller's data are JSON files
+// under Resources); ParticleSystem is a data holder.
 using System;
 using System.Collections.Generic;
 
@@ -124,28 +125,30 @@ namespace UnityEngine
     }
   }
 
+  /// <summary>A call at a time of a clip; a clip's data file lists them (time, functionName, stringParameter).</summary>
+  [Serializable]
   public sealed class AnimationEvent
   {
-    public string functionName { get; set; } = "";
-    public float time { get; set; }
-    public string stringParameter { get; set; } = "";
-    public float floatParameter { get; set; }
-    public int intParameter { get; set; }
-    public Object objectReferenceParameter { get; set; }
+    public string functionName = "";
+    public float time;
+    public string stringParameter = "";
+    public float floatParameter;
+    public int intParameter;
+    public Object objectReferenceParameter;
   }
 
   public sealed class AnimationClip : Object
   {
     [SerializeField] private float m_Length;
-    private readonly List<AnimationEvent> _events = new List<AnimationEvent>();
+    [SerializeField] private List<AnimationEvent> m_Events = new List<AnimationEvent>();
 
     public float length { get { return m_Length; } }
     public float frameRate { get; set; } = 60f;
     public bool legacy { get; set; }
     public WrapMode wrapMode { get; set; }
-    public AnimationEvent[] events { get { return _events.ToArray(); } set { _events.Clear(); if (value != null) _events.AddRange(value); } }
+    public AnimationEvent[] events { get { return m_Events.ToArray(); } set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
 
-    public void AddEvent(AnimationEvent evt) { _events.Add(evt); }
+    public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); }
 
     public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
     {
@@ -252,21 +255,29 @@ namespace UnityEngine
     public bool loop { get { return false; } }
   }
 
+  /// <summary>A controller's states are its clips (a data file lists them by Resources path); the first is the default state.</summary>
   public class RuntimeAnimatorController : Object
   {
-    public AnimationClip[] animationClips { get { return new AnimationClip[0]; } }
+    [SerializeField] private AnimationClip[] m_AnimationClips = new AnimationClip[0];
+
+    public AnimationClip[] animationClips { get { return (AnimationClip[])m_AnimationClips.Clone(); } }
   }
 
-  /// <summary>The Animator keeps its parameters and the state last played; with no controller asset a state
-  /// lasts one second, so normalizedTime is the seconds since Play (times speed).</summary>
+  /// <summary>The Animator keeps its parameters and the state last played. A state that is a clip of its controller
+  /// lasts the clip's length and sends the clip's AnimationEvents at their times, as the legacy Animation does; the
+  /// default clip plays when the object is enabled. A state with no clip lasts one second, so normalizedTime is the
+  /// seconds since Play (times speed).</summary>
   public class Animator : Behaviour
   {
     private const float StateLength = 1f;
     private readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();
+    [SerializeField] private RuntimeAnimatorController m_Controller;
     private int _stateHash;
     private float _stateStart;
+    private AnimationClip _clip;
+    private float _lastTime;
 
-    public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+    public RuntimeAnimatorController runtimeAnimatorController { get { return m_Controller; } set { m_Controller = value; } }
     public float speed { get; set; } = 1f;
     public bool applyRootMotion { get; set; }
     public int layerCount { get { return 1; } }
@@ -293,7 +304,33 @@ namespace UnityEngine
     public void Play(int stateNameHash, int layer, float normalizedTime)
     {
       _stateHash = stateNameHash;
-      _stateStart = Time.time - (float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime) * StateLength / (speed == 0f ? 1f : speed);
+      _clip = m_Controller == null ? null : Array.Find(m_Controller.animationClips, c => c != null && StringToHash(c.name) == stateNameHash);
+      float start = (float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime) * Length;
+      _stateStart = Time.time - start / (speed == 0f ? 1f : speed);
+      _lastTime = start > 0f ? start : -1f;
+    }
+
+    private float Length { get { return _clip != null && _clip.length > 0f ? _clip.length : StateLength; } }
+
+    private void OnEnable()
+    {
+      AnimationClip[] clips = m_Controller == null ? new AnimationClip[0] : m_Controller.animationClips;
+      if (clips.Length > 0 && clips[0] != null) Play(StringToHash(clips[0].name), -1, 0f);
+    }
+
+    /// <summary>Sends the events of the playing clip that its time has passed since the last frame.</summary>
+    private void Update()
+    {
+      AnimationClip c = _clip;
+      if (c == null) return;
+      float t = (Time.time - _stateStart) * speed;
+      foreach (AnimationEvent e in c.events)
+      {
+        if (e.time > _lastTime && e.time <= t)
+          gameObject.SendMessage(e.functionName, e.stringParameter.Length > 0 ? (object)e.stringParameter : null, SendMessageOptions.DontRequireReceiver);
+        if (_clip != c) return;
+      }
+      _lastTime = t;
     }
 
     public void CrossFade(string stateName, float normalizedTransitionDuration) { Play(stateName); }
@@ -304,8 +341,8 @@ namespace UnityEngine
       return new AnimatorStateInfo
       {
         _nameHash = _stateHash,
-        _normalizedTime = (Time.time - _stateStart) * speed / StateLength,
-        _length = StateLength
+        _normalizedTime = (Time.time - _stateStart) * speed / Length,
+        _length = Length
       };
     }
 

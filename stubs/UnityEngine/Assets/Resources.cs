@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.Resources and TextAsset: assets are files in the Resources folder beside the
 // program (<path>.json/.txt/.bytes/...); data assets are filled from JSON, prefabs are built from a JSON object
-// description (ObjectDescription), and art that doesn't exist outside the editor comes back as a blank placeholder.
+// description (ObjectDescription), and art that doesn't exist outside the editor comes back as a blank placeholder
+// (an engine asset with a JSON file, such as an animation clip or an animator controller, is filled from it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -183,6 +184,8 @@ namespace UnityEngine
       {
         asset = Placeholder(type, name, data);
         if (asset == null) return null;
+        // An engine asset that has a data file (an animation clip with its events, a controller with its clips) is filled from it.
+        if (text != null && fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) JsonUtility.FromJsonOverwrite(text, asset);
       }
       asset.name = name;
       return asset;
