@@ -90,7 +90,9 @@ namespace Game.Tests
     }
 
     /// <summary>In an online battle (the game joined to the room server process), the shield card pressed on the HUD's
-    /// deck, its button and then the card, leaves the inventory and its slot, and the room spawns the shield for the player.</summary>
+    /// deck, its button and then the card, leaves the inventory and its slot, and the room spawns the shield for the player.
+    /// The card shows its active background and its activate clip folds the deck, the card staying while its shield runs;
+    /// a hit flashes the shield on the client until the flash's end. The client shows the room's fix pack, none of its own.</summary>
     [Fact]
     public void ShieldCardPressedOnTheHudDeckIsPlayedInTheRoom()
     {
@@ -101,16 +103,32 @@ namespace Game.Tests
         var hud = Utils.FindTypeTag<GameHud>();
         var deck = GameFixture.Field<GameplayBattleDeck>(hud, "_battleDeck");
         var card = GameFixture.Field<List<PowerUpCardButton>>(hud, "_powerUpCardButtons")[0];
+        var activeBackground = GameFixture.Field<UnityEngine.UI.Image>(card, "_activeBG").gameObject;
         Action<Component> press = button => ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
         // The deck shows its cards as the battle starts and folds them 3 s later.
         Assert.True(match.Game.Run(() => deck.Opened, 30f));
         Assert.True(match.Game.Run(() => !deck.Opened, 10f));
         press(GameFixture.Field<GameScreen.Window>(deck, "_openButton"));
-        Assert.True(card.Interactable);
+        Assert.True(match.Game.Run(() => card.Interactable, 2f));
+        Assert.False(activeBackground.activeSelf);
         press(card);
         Assert.Equal(cards - 1, App.UserProfile.Inventory.GetAmount(shield.CreateItem()));
         Assert.Equal(UniqueId.Empty, App.UserProfile.GetPowerUpCardIdForSlot(0));
-        Assert.True(match.Game.Run(() => UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().Any(s => GameFixture.Field<TankController>(s, "_caster") == match.Player), 20f));
+        Assert.True(activeBackground.activeSelf);
+        Assert.True(match.Game.Run(() => !deck.Opened, 2f));
+        ShieldPowerUpController controller = null;
+        Assert.True(match.Game.Run(() => (controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().FirstOrDefault(s => GameFixture.Field<TankController>(s, "_caster") == match.Player)) != null, 20f));
+        Assert.True(card.gameObject.activeSelf && card.Activated);
+
+        // The room's hit message on the shielded tank (the client's ClientReceiveHit) flashes the shield for its curve's time.
+        match.Player.ClientReceiveHit(match.OtherTank, match.Player.transform.position, Vector3.up, TankController.TankArea.Front);
+        var material = GameFixture.Field<Renderer>(controller, "_renderer").material;
+        Assert.True(match.Game.Run(() => material.GetFloat("_AlphaMin") > 0f, 1f));
+        Assert.True(match.Game.Run(() => !GameFixture.Field<bool>(controller, "_wasHit"), 2f));
+        Assert.Equal(0f, material.GetFloat("_AlphaMin"));
+
+        Assert.True(GameFixture.Realtime(() => UnityEngine.Object.FindObjectsOfType<FixPackItem>().Any(), 15f));
+        Assert.All(UnityEngine.Object.FindObjectsOfType<FixPackItem>(), pack => Assert.True(pack.GetComponent<NetworkIdentity>().isClient));
       }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's animation types: AnimationCurve evaluates for real (Hermite keys); Animator and the legacy
 // Animation keep state and time and fire their clips' AnimationEvents (a clip's and a controller's data are JSON files
-// under Resources); ParticleSystem is a data holder.
+// under Resources; a controller's transitions on bool parameters play its states); ParticleSystem is a data holder.
 using System;
 using System.Collections.Generic;
 
@@ -255,18 +255,30 @@ namespace UnityEngine
     public bool loop { get { return false; } }
   }
 
-  /// <summary>A controller's states are its clips (a data file lists them by Resources path); the first is the default state.</summary>
+  /// <summary>A controller's states are its clips (a data file lists them by Resources path); the first is the default state.
+  /// Its transitions (the data file's too) each name a bool parameter, a value and the state that value leads to.</summary>
   public class RuntimeAnimatorController : Object
   {
+    [Serializable]
+    public class Transition { public string parameter = ""; public bool value; public string state = ""; }
+
     [SerializeField] private AnimationClip[] m_AnimationClips = new AnimationClip[0];
+    [SerializeField] private Transition[] m_Transitions = new Transition[0];
 
     public AnimationClip[] animationClips { get { return (AnimationClip[])m_AnimationClips.Clone(); } }
+
+    internal string StateFor(int parameter, bool value)
+    {
+      Transition t = Array.Find(m_Transitions, x => Animator.StringToHash(x.parameter) == parameter && x.value == value);
+      return t == null ? null : t.state;
+    }
   }
 
   /// <summary>The Animator keeps its parameters and the state last played. A state that is a clip of its controller
   /// lasts the clip's length and sends the clip's AnimationEvents at their times, as the legacy Animation does; the
-  /// default clip plays when the object is enabled. A state with no clip lasts one second, so normalizedTime is the
-  /// seconds since Play (times speed).</summary>
+  /// default clip plays when the object is enabled. A bool set to a value that a transition of the controller names plays
+  /// that transition's state (unless it is the state playing). A state with no clip lasts one second, so normalizedTime
+  /// is the seconds since Play (times speed).</summary>
   public class Animator : Behaviour
   {
     private const float StateLength = 1f;
@@ -351,8 +363,15 @@ namespace UnityEngine
     public void Rebind() { _parameters.Clear(); }
     public void Update(float deltaTime) { _stateStart -= deltaTime; }
 
-    public void SetBool(string name, bool value) { _parameters[StringToHash(name)] = value; }
-    public void SetBool(int id, bool value) { _parameters[id] = value; }
+    public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
+
+    public void SetBool(int id, bool value)
+    {
+      _parameters[id] = value;
+      string state = m_Controller == null ? null : m_Controller.StateFor(id, value);
+      if (state != null && StringToHash(state) != _stateHash) Play(state);
+    }
+
     public bool GetBool(string name) { return GetBool(StringToHash(name)); }
     public bool GetBool(int id) { return _parameters.TryGetValue(id, out object v) && v is bool b && b; }
     public void SetFloat(string name, float value) { _parameters[StringToHash(name)] = value; }

@@ -1,11 +1,12 @@
 // Part of the engine stand-in: the one format for the objects of scene files and of prefabs (Resources/<path>.json):
-// {name, tag, active, position, scale, prefab, components: [{type, fields}], children: [...]}; "prefab" (a Resources path) builds
+// {name, tag, active, position, scale, prefab, components: [{type, enabled, fields}], children: [...]}; "prefab" (a Resources path) builds
 // that prefab's description into the object first, the object's own components and fields coming on top. A component's field of a GameObject or
 // Component type may itself be such a description: it is built as a child of the component's object (a wired reference).
 // A scene's field may be {"ref": "Root/Child"} (that object, or its component of the field's type), as may the elements
 // of a list or array of objects (or they are descriptions, built as children) and the object fields of its entries, and a UnityEvent field
 // {"calls": [{"ref": "Root/Child", "type": "OnboardingFlow", "method": "JoystickState", "argument": true}]}: persistent
 // calls to that component's (or, with type "GameObject", the object's) public method, "argument" optional. "layer": a number.
+// A component's "enabled": false starts that Behaviour disabled (true when not given).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +92,7 @@ namespace UnityEngine
         {
           Type type = FindComponentType(c.GetProperty("type").GetString());
           Component component = go.GetComponent(type) ?? go.AddComponent(type);
+          if (c.TryGetProperty("enabled", out JsonElement enabled)) ((Behaviour)component).enabled = enabled.GetBoolean();
           if (c.TryGetProperty("fields", out JsonElement fields))
           {
             JsonUtility.FromJsonOverwrite(fields.GetRawText(), component);

@@ -1,4 +1,5 @@
-// Stand-in for Unity's renderers, materials, shaders, meshes and textures: data holders that keep what is set.
+// Stand-in for Unity's renderers, materials, shaders, meshes and textures: data holders that keep what is set (a renderer's
+// materials may be given in data: m_Materials, Resources paths).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -14,7 +15,7 @@ namespace UnityEngine
   public class Renderer : Component
   {
     private bool _enabled = true;
-    private Material[] _sharedMaterials = new Material[0];
+    [SerializeField] private Material[] m_Materials = new Material[0];
     private bool _instanced;
 
     public bool enabled { get { return _enabled; } set { _enabled = value; } }
@@ -29,16 +30,16 @@ namespace UnityEngine
 
     public Material sharedMaterial
     {
-      get { return _sharedMaterials.Length > 0 ? _sharedMaterials[0] : null; }
-      set { if (_sharedMaterials.Length == 0) _sharedMaterials = new Material[1]; _sharedMaterials[0] = value; }
+      get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
+      set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
     }
 
-    public Material[] sharedMaterials { get { return (Material[])_sharedMaterials.Clone(); } set { _sharedMaterials = value ?? new Material[0]; } }
+    public Material[] sharedMaterials { get { return (Material[])m_Materials.Clone(); } set { m_Materials = value ?? new Material[0]; } }
 
     /// <summary>The renderer's own copy of its materials, made on first use as Unity does.</summary>
     public Material material
     {
-      get { return materials.Length > 0 ? _sharedMaterials[0] : null; }
+      get { return materials.Length > 0 ? m_Materials[0] : null; }
       set { sharedMaterial = value; _instanced = true; }
     }
 
@@ -48,13 +49,13 @@ namespace UnityEngine
       {
         if (!_instanced)
         {
-          for (int i = 0; i < _sharedMaterials.Length; i++)
-            if (_sharedMaterials[i] != null) _sharedMaterials[i] = new Material(_sharedMaterials[i]);
+          for (int i = 0; i < m_Materials.Length; i++)
+            if (m_Materials[i] != null) m_Materials[i] = new Material(m_Materials[i]);
           _instanced = true;
         }
-        return (Material[])_sharedMaterials.Clone();
+        return (Material[])m_Materials.Clone();
       }
-      set { _sharedMaterials = value ?? new Material[0]; _instanced = true; }
+      set { m_Materials = value ?? new Material[0]; _instanced = true; }
     }
 
     public void GetPropertyBlock(MaterialPropertyBlock properties) { }
