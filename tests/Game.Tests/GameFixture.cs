@@ -120,6 +120,12 @@ namespace Game.Tests
       return condition();
     }
 
+    /// <summary>Clicks the button on the object as a user's tap does (through the EventSystem's click handlers).</summary>
+    public static void Press(Component button)
+    {
+      UnityEngine.EventSystems.ExecuteEvents.Execute(button.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+    }
+
     public void Dispose()
     {
       DestroyCreated();

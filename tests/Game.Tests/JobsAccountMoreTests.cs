@@ -88,6 +88,17 @@ namespace Game.Tests
         Input.SetTouches();
         Assert.All(bots, b => Assert.True(Holds(b)));
 
+        // The scores board opens on the respawn countdown; its respawn button (free at the first rank) brings the tank
+        // back at once, and the board closes.
+        var scores = GameFixture.Field<ScoresWindow>(Utils.FindTypeTag<GameHud>(), "_scoresWindow");
+        var respawn = GameFixture.Field<UnityEngine.UI.Button>(scores, "_respawnButton");
+        Assert.True(Engine.RunUntil(() => respawn.gameObject.activeInHierarchy && scores.IsOpen, 2f));
+        int diamonds = App.UserProfile.HardCurrency;
+        GameFixture.Press(respawn);
+        Assert.True(Engine.RunUntil(() => player.IsAlive, 0.5f));
+        Assert.Equal(diamonds, App.UserProfile.HardCurrency);
+        Assert.True(Engine.RunUntil(() => !scores.IsOpen, 5f));
+
         Assert.True(Engine.RunUntil(() => fight(true) || App.UserProfile.Stats.Battles == 1, 200f));
 
         // The result is capped before it is applied: shots at 45, the kill score (no score packs here) at 200.

@@ -304,7 +304,14 @@ namespace Game.Tests
       using (var match = new RoomMatch())
       {
         var hud = Utils.FindTypeTag<GameHud>();
-        Phrase(hud, InGameChatController.InGameChatMessageType.Nice_Shot).GetComponent<Button>().onClick.Invoke();
+        // The chat button opens the phrase panel, and closes it again once a phrase is said (its leave clip's end).
+        var chatButton = GameFixture.Field<Button>(hud, "_chatButton");
+        var panel = GameFixture.Field<ChatPanelWindow>(hud, "_chatPanelWindow");
+        GameFixture.Press(chatButton);
+        Assert.True(panel.IsOpen);
+        GameFixture.Press(Phrase(hud, InGameChatController.InGameChatMessageType.Nice_Shot));
+        GameFixture.Press(chatButton);
+        Assert.True(match.Game.Run(() => !panel.IsOpen, 2f));
         Assert.True(match.Game.Run(() => match.OtherReceived.Count == 1, 10f));
         Assert.Equal(match.Player.UserId, match.OtherReceived[0].networkId);
         Assert.Equal(InGameChatController.InGameChatMessageType.Nice_Shot, match.OtherReceived[0].messageType);
@@ -313,6 +320,13 @@ namespace Game.Tests
         match.OtherSays(InGameChatController.InGameChatMessageType.Good_Game);
         string colour = match.OtherTank.Team == match.Player.Team ? "0000ff" : "ff0000";
         Assert.True(match.Game.Run(() => Feed(hud).Contains("<color=\"#" + colour + "\">" + match.OtherUser.Name + "</color>: <color=\"#ffffff\">Good game!</color>"), 10f));
+
+        // The HUD's score button opens the scores board; its close button closes it (after its minimum open time).
+        var scores = GameFixture.Field<ScoresWindow>(hud, "_scoresWindow");
+        GameFixture.Press(GameFixture.Field<GameObject>(hud, "_scoreButton").transform);
+        Assert.True(scores.IsOpen);
+        GameFixture.Press(GameFixture.Field<GameObject>(scores, "_closeButton").transform);
+        Assert.True(match.Game.Run(() => !scores.IsOpen, 5f));
       }
     }
 
@@ -363,9 +377,9 @@ namespace Game.Tests
     }
 
     /// <summary>A returning player's first battle, in last man standing against seven bots.</summary>
-    private static GameFixture LastManStanding()
+    private static GameFixture LastManStanding(Action<Server.ServerStandIn, Server.State.UserRecord> arrange = null)
     {
-      var game = new GameFixture();
+      var game = new GameFixture(arrange);
       try
       {
         Start(game);
@@ -394,9 +408,10 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void LastKillOfTheMatchPlaysTheKillCam()
+    public void LastKillOfTheMatchPlaysTheKillCamAndItsResultsLeadBackToTheMenus()
     {
-      using (var game = LastManStanding())
+      // 450 points: the match's kills make the player a Private.
+      using (var game = LastManStanding((server, user) => user.TotalScore = 450))
       {
         var hud = Utils.FindTypeTag<GameHud>();
         var canvas = GameFixture.Field<Canvas>(hud, "_canvas");
@@ -428,6 +443,23 @@ namespace Game.Tests
         // At its end the HUD is back at normal speed.
         Assert.True(game.Run(() => canvas.enabled, 10f));
         Assert.Equal(1f, Time.timeScale);
+
+        // The match is over: the result board's continue opens the results window, whose open clip counts the level
+        // slider to the battle; the rank reached shows its pop-up, then Continue goes back to the menus.
+        var timeout = GameFixture.Field<MachResultScreen>(hud, "_timeoutScreen");
+        Assert.True(game.Run(() => timeout.gameObject.activeInHierarchy, 10f));
+        var results = GameFixture.Field<BattleResultsWindow>(hud, "_battleRewardWindow");
+        GameFixture.Press(timeout.GetComponentInChildren<Button>());
+        Assert.True(results.gameObject.activeInHierarchy);
+        var rankUp = GameFixture.Field<GameObject>(GameFixture.Field<RankUpWindow>(results, "_rankUpWindow"), "_content");
+        Assert.True(game.Run(() => rankUp.activeInHierarchy, 5f));
+        Assert.Equal(100f, GameFixture.Field<Slider>(results, "_levelSlider").value);
+        var continueButton = GameFixture.Field<Button>(results, "_continueButton");
+        Assert.False(continueButton.gameObject.activeSelf);
+        GameFixture.Press(rankUp.GetComponentInChildren<Button>());
+        Assert.True(game.Run(() => continueButton.gameObject.activeInHierarchy, 5f));
+        GameFixture.Press(continueButton);
+        Assert.True(game.Run(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menus", 20f));
       }
     }
 
@@ -442,7 +474,10 @@ namespace Game.Tests
         Assert.False(Player.IsAlive);
         Assert.True(Player.DontRespawn);
 
-        hud.SpectateGame();
+        // The board opens on the death with its spectate button.
+        var spectate = GameFixture.Field<GameObject>(GameFixture.Field<ScoresWindow>(hud, "_scoresWindow"), "_spectateVisualObject").GetComponentInChildren<Button>(true);
+        Assert.True(game.Run(() => spectate.gameObject.activeInHierarchy, 2f));
+        GameFixture.Press(spectate);
         var spectator = UnityEngine.Object.FindObjectOfType<SpectatorController>();
         var watched = spectator.CurrentSpectator;
         Assert.Same(App.NetworkManager.SpawnedOnClient.First(t => t.IsAlive), watched);
@@ -451,11 +486,13 @@ namespace Game.Tests
         // Next and previous skip the dead, and wrap round the list.
         var living = App.NetworkManager.SpawnedOnClient.Where(t => t.IsAlive).ToList();
         App.NetworkManager.PowerUpHit(bots[0], living[1], 1000f, 0);
-        hud.MoveToNextSpectator();
+        var next = GameFixture.Field<GameObject>(hud, "_nextSpectatorButton").transform;
+        var prev = GameFixture.Field<GameObject>(hud, "_prevSpectatorButton").transform;
+        GameFixture.Press(next);
         Assert.Same(living[2], spectator.CurrentSpectator);
-        hud.MoveToPrevSpectator();
+        GameFixture.Press(prev);
         Assert.Same(living[0], spectator.CurrentSpectator);
-        hud.MoveToPrevSpectator();
+        GameFixture.Press(prev);
         Assert.Same(living.Last(), spectator.CurrentSpectator);
 
         // When the watched tank dies, the view moves on to the next living tank two seconds later.
