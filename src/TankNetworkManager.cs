@@ -713,7 +713,7 @@ public class TankNetworkManager : NetworkManager
 
         _inGamePowerUpCardController = Utils.FindTypeTag<InGamePowerUpCardController>();
         _gameHud.SetGameRules(GameRules);
-        _gameHud.BattleLogStatus(null);
+        _gameHud.BattleLogStatus(_spawnedOnClient);
         _gameHud.ShowAccolade(AccoladesManager.KillAccolades.BattleObjective, 0, PlayDatas.Get(MatchInfo.playDataId).BattleObjectiveMessage);
 
         ClientScene.Ready(conn);
