@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TankNetwork;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using Xunit;
 
@@ -104,14 +103,13 @@ namespace Game.Tests
         var deck = GameFixture.Field<GameplayBattleDeck>(hud, "_battleDeck");
         var card = GameFixture.Field<List<PowerUpCardButton>>(hud, "_powerUpCardButtons")[0];
         var activeBackground = GameFixture.Field<UnityEngine.UI.Image>(card, "_activeBG").gameObject;
-        Action<Component> press = button => ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
         // The deck shows its cards as the battle starts and folds them 3 s later.
         Assert.True(match.Game.Run(() => deck.Opened, 30f));
         Assert.True(match.Game.Run(() => !deck.Opened, 10f));
-        press(GameFixture.Field<GameScreen.Window>(deck, "_openButton"));
+        GameFixture.Press(GameFixture.Field<GameScreen.Window>(deck, "_openButton"));
         Assert.True(match.Game.Run(() => card.Interactable, 2f));
         Assert.False(activeBackground.activeSelf);
-        press(card);
+        GameFixture.Press(card);
         Assert.Equal(cards - 1, App.UserProfile.Inventory.GetAmount(shield.CreateItem()));
         Assert.Equal(UniqueId.Empty, App.UserProfile.GetPowerUpCardIdForSlot(0));
         Assert.True(activeBackground.activeSelf);

@@ -1,5 +1,5 @@
 // The engine stand-in's player loop: the one public entry that a host or a test calls to run frames.
-// A frame: Start for new components, FixedUpdate steps (then WaitForFixedUpdate), Update, Invoke timers,
+// A frame: Start for new components (and those their Starts make), FixedUpdate steps (then WaitForFixedUpdate), Update, Invoke timers,
 // coroutines, LateUpdate, end of frame (WaitForEndOfFrame, deferred destroys). Unity messages are found
 // by reflection. Work posted from other threads (web requests, sockets) runs at the start of a frame.
 using System;
@@ -337,14 +337,19 @@ namespace UnityEngine
       c.gameObject.RemoveComponentInternal(c);
     }
 
+    /// <summary>Start for every new component, including those made by another's Start, before the frame's updates.</summary>
     private static void RunStarts()
     {
-      foreach (Component c in AllComponents().ToArray())
+      for (bool started = true; started;)
       {
-        if (c._started || !c._awoken || c._destroyed || !c.gameObject.activeInHierarchy || !IsEnabled(c)) continue;
-        c._started = true;
-        object result = CallMessage(c, "Start");
-        if (result is IEnumerator routine && c is MonoBehaviour mb) StartCoroutine(mb, routine, "Start");
+        started = false;
+        foreach (Component c in AllComponents().ToArray())
+        {
+          if (c._started || !c._awoken || c._destroyed || !c.gameObject.activeInHierarchy || !IsEnabled(c)) continue;
+          c._started = started = true;
+          object result = CallMessage(c, "Start");
+          if (result is IEnumerator routine && c is MonoBehaviour mb) StartCoroutine(mb, routine, "Start");
+        }
       }
     }
 
