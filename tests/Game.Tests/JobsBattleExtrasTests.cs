@@ -407,12 +407,21 @@ namespace Game.Tests
       Assert.Equal(TankNetwork.GameMode.LastManStanding, App.NetworkManager.GameRules.Mode);
     }
 
+    private static void SetBattles(int battles)
+    {
+      var stats = App.UserProfile.Stats;
+      stats.Battles = battles;
+      App.UserProfile.Stats = stats;
+    }
+
     [Fact]
     public void LastKillOfTheMatchPlaysTheKillCamAndItsResultsLeadBackToTheMenus()
     {
-      // 450 points: the match's kills make the player a Private.
+      // 450 points: the match's kills make the player a Private. Two battles before (counted once the first battle has
+      // started offline): this third one reaches level 2, and the first after-battle offer is due.
       using (var game = LastManStanding((server, user) => user.TotalScore = 450))
       {
+        SetBattles(2);
         var hud = Utils.FindTypeTag<GameHud>();
         var canvas = GameFixture.Field<Canvas>(hud, "_canvas");
         var player = Player;
@@ -445,29 +454,43 @@ namespace Game.Tests
         Assert.Equal(1f, Time.timeScale);
 
         // The match is over: the result board's continue opens the results window, whose open clip counts the level
-        // slider to the battle; the rank reached shows its pop-up, then Continue goes back to the menus.
+        // slider to the battle; the level, then the rank reached show their pop-ups, then Continue.
         var timeout = GameFixture.Field<MachResultScreen>(hud, "_timeoutScreen");
         Assert.True(game.Run(() => timeout.gameObject.activeInHierarchy, 10f));
         var results = GameFixture.Field<BattleResultsWindow>(hud, "_battleRewardWindow");
         GameFixture.Press(timeout.GetComponentInChildren<Button>());
         Assert.True(results.gameObject.activeInHierarchy);
         var rankUp = GameFixture.Field<GameObject>(GameFixture.Field<RankUpWindow>(results, "_rankUpWindow"), "_content");
-        Assert.True(game.Run(() => rankUp.activeInHierarchy, 5f));
-        Assert.Equal(100f, GameFixture.Field<Slider>(results, "_levelSlider").value);
+        var levelUp = GameFixture.Field<GameObject>(results, "_rewardLevelUp");
+        Assert.True(game.Run(() => GameFixture.Field<Slider>(results, "_levelSlider").value == 300f, 5f));
+        Assert.True(game.Run(() => levelUp.activeSelf, 5f));
         var continueButton = GameFixture.Field<Button>(results, "_continueButton");
         Assert.False(continueButton.gameObject.activeSelf);
+        GameFixture.Press(levelUp.GetComponentInChildren<Button>());
+        Assert.True(game.Run(() => rankUp.activeInHierarchy, 5f));
         GameFixture.Press(rankUp.GetComponentInChildren<Button>());
         Assert.True(game.Run(() => continueButton.gameObject.activeInHierarchy, 5f));
+
+        // Continue first shows the offer, the tank pack; bought (the store approves the payment), the pack is delivered
+        // on the server and the panel closes, and Continue goes back to the menus.
+        var offer = GameFixture.Field<GameObject>(GameFixture.Field<OffersController>(results, "_offersController"), "_offer");
+        GameFixture.Press(continueButton);
+        Assert.True(offer.activeInHierarchy);
+        BRIBEVEL.Modules.IAPModule.AndroidBillingBinding.TestApproveNextPurchase();
+        GameFixture.Press(offer.transform.Find("Buy"));
+        Assert.True(game.Run(() => !offer.activeSelf && game.User.Tanks.ContainsKey("7a4c0000-0000-4000-8000-000000000002"), 20f));
         GameFixture.Press(continueButton);
         Assert.True(game.Run(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menus", 20f));
       }
     }
 
     [Fact]
-    public void DeadPlayerSpectatesTheLivingAndCyclesThroughThem()
+    public void DeadPlayerSpectatesTheLivingCyclesThroughThemAndDeclinesTheOfferAtTheEnd()
     {
       using (var game = LastManStanding())
       {
+        // Two battles before: the first after-battle offer is due at this one's end.
+        SetBattles(2);
         var hud = Utils.FindTypeTag<GameHud>();
         var bots = Bots;
         App.NetworkManager.PowerUpHit(bots[0], Player, 1000f, 0);
@@ -500,6 +523,27 @@ namespace Game.Tests
         Assert.True(game.Run(() => spectator.CurrentSpectator != living.Last(), 5f));
         Assert.Same(living[0], spectator.CurrentSpectator);
         Assert.Equal(living[0].UserProfile.Nickname, GameFixture.Field<Text>(hud, "_spectatingNickname").text);
+
+        // The last bots fall and the match ends: past the level-up, Continue shows the offer, whose close button comes
+        // after five seconds, declines it and goes back to the menus.
+        foreach (var bot in App.NetworkManager.SpawnedOnClient.Where(t => t.IsAlive && t != bots[0]).ToList()) App.NetworkManager.PowerUpHit(bots[0], bot, 1000f, 0);
+        var timeout = GameFixture.Field<MachResultScreen>(hud, "_timeoutScreen");
+        Assert.True(game.Run(() => timeout.gameObject.activeInHierarchy, 15f));
+        GameFixture.Press(timeout.GetComponentInChildren<Button>());
+        var results = GameFixture.Field<BattleResultsWindow>(hud, "_battleRewardWindow");
+        var levelUp = GameFixture.Field<GameObject>(results, "_rewardLevelUp");
+        Assert.True(game.Run(() => levelUp.activeSelf, 5f));
+        GameFixture.Press(levelUp.GetComponentInChildren<Button>());
+        var continueButton = GameFixture.Field<Button>(results, "_continueButton");
+        Assert.True(game.Run(() => continueButton.gameObject.activeInHierarchy, 5f));
+        var offers = GameFixture.Field<OffersController>(results, "_offersController");
+        var close = GameFixture.Field<GameObject>(offers, "_closeButton");
+        GameFixture.Press(continueButton);
+        Assert.True(GameFixture.Field<GameObject>(offers, "_offer").activeInHierarchy);
+        Assert.False(close.activeSelf);
+        Assert.True(game.Run(() => close.activeInHierarchy, 6f));
+        GameFixture.Press(close.transform);
+        Assert.True(game.Run(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menus", 20f));
       }
     }
   }
