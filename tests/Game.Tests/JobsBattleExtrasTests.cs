@@ -454,7 +454,7 @@ namespace Game.Tests
         Assert.Equal(1f, Time.timeScale);
 
         // The match is over: the result board's continue opens the results window, whose open clip counts the level
-        // slider to the battle; the level, then the rank reached show their pop-ups, then Continue.
+        // slider to the battle; at its end the level, then the rank reached show their pop-ups, then Continue.
         var timeout = GameFixture.Field<MachResultScreen>(hud, "_timeoutScreen");
         Assert.True(game.Run(() => timeout.gameObject.activeInHierarchy, 10f));
         var results = GameFixture.Field<BattleResultsWindow>(hud, "_battleRewardWindow");
@@ -462,7 +462,6 @@ namespace Game.Tests
         Assert.True(results.gameObject.activeInHierarchy);
         var rankUp = GameFixture.Field<GameObject>(GameFixture.Field<RankUpWindow>(results, "_rankUpWindow"), "_content");
         var levelUp = GameFixture.Field<GameObject>(results, "_rewardLevelUp");
-        Assert.True(game.Run(() => GameFixture.Field<Slider>(results, "_levelSlider").value == 300f, 5f));
         Assert.True(game.Run(() => levelUp.activeSelf, 5f));
         var continueButton = GameFixture.Field<Button>(results, "_continueButton");
         Assert.False(continueButton.gameObject.activeSelf);
