@@ -236,9 +236,9 @@ namespace Game.Tests
       Assert.Equal(403L, teamA[1].Call("metagame.battleHandler.joinSyncBattleLobby", "region", "europe")["code"]);
       Assert.True(Ok(teamA[0].Call("metagame.battleHandler.setSyncBattleParticipation", "ready", true)));
       teamB[0].Call("metagame.battleHandler.setSyncBattleParticipation", "ready", true);
-      Pump(() => teamB[2].Pushes.Any(p => p.Key == "syncbattle.update"));
-      var update = teamB[2].Pushes.Last(p => p.Key == "syncbattle.update").Value["action"].DeserializeObject<HandlerResponses.UserProfile.ClanWarSyncBattleState>();
-      Assert.True(update.joinStates.All(j => j.ready));
+      // Each clan's ready is pushed to both clans: the first update has only clan A ready, the second both.
+      Pump(() => teamB[2].Pushes.Any(p => p.Key == "syncbattle.update"
+        && p.Value["action"].DeserializeObject<HandlerResponses.UserProfile.ClanWarSyncBattleState>().joinStates.All(j => j.ready)));
 
       foreach (var p in teamA.Concat(teamB.Take(2))) Assert.True(Ok(p.Call("metagame.battleHandler.joinSyncBattleLobby", "region", "europe")));
       teamB[1].Call("metagame.battleHandler.leaveSyncBattleLobby");

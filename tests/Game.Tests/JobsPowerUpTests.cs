@@ -115,7 +115,8 @@ namespace Game.Tests
         Assert.True(activeBackground.activeSelf);
         Assert.True(match.Game.Run(() => !deck.Opened, 2f));
         ShieldPowerUpController controller = null;
-        Assert.True(match.Game.Run(() => (controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().FirstOrDefault(s => GameFixture.Field<TankController>(s, "_caster") == match.Player)) != null, 20f));
+        // The shield is the room's (another process): its spawn is waited for in real time, as the fix pack's below.
+        Assert.True(GameFixture.Realtime(() => (controller = UnityEngine.Object.FindObjectsOfType<ShieldPowerUpController>().FirstOrDefault(s => GameFixture.Field<TankController>(s, "_caster") == match.Player)) != null, 20f));
         Assert.True(card.gameObject.activeSelf && card.Activated);
 
         // The room's hit message on the shielded tank (the client's ClientReceiveHit) flashes the shield for its curve's time.
