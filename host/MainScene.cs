@@ -30,6 +30,7 @@ namespace Host
             {
                 { "MetagameHandlerClient", "{\"_productionGateUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.GateUrl) + "}" },
                 { "AssetManager", "{\"_productionBaseUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.AssetUrl ?? options.GateUrl.TrimEnd('/') + "/bundles/") + "}" },
+                { "MetagameCDN", "{\"BaseUrl\":" + System.Text.Json.JsonSerializer.Serialize(options.GateUrl.TrimEnd('/') + "/cdn/") + "}" },
             };
             if (options.RoomServerPort > 0)
             {

@@ -128,13 +128,17 @@ namespace Server
         }
 
         /// <summary>The gate: checks the client's version against the catalogue and hands out the
-        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles and the remote config,
+        /// metagame, HTTP and chat addresses with a fresh access token; also serves the asset bundles, the catalogue's CDN and the remote config,
         /// and takes the store app's purchase notices.</summary>
         HttpResponse HandleGate(HttpRequest request)
         {
             if (request.Path.StartsWith(Bundles.Prefix))
             {
                 return Bundles.Serve(request);
+            }
+            if (request.Path.StartsWith("/cdn/"))
+            {
+                return HandleHttp(request);
             }
             if (request.Path == RemoteConfig.Path)
             {

@@ -17,10 +17,16 @@ namespace Game.Tests
       {
         TimeSpan ahead = TimeSpan.FromHours(2);
         game.Server.State.Clock = () => DateTime.UtcNow + ahead;
+        var warnings = new System.Collections.Generic.List<string>();
+        Application.LogCallback log = (text, stack, type) => { if (type == LogType.Warning) warnings.Add(text); };
+        Application.logMessageReceived += log;
 
         App.ResyncServer();
 
         Assert.True(game.Run(() => game.Milestones.Reached(Milestones.ServerSyncDone)));
+        Application.logMessageReceived -= log;
+        // The catalogue came from the CDN at the gate, not from the fallback.
+        Assert.DoesNotContain(warnings, w => w.Contains("CDN download failed"));
         var user = Assert.Single(game.Server.State.Users.Values);
         Assert.Equal(user.Id, BRIBEVEL.Core.UserSpace.KeychainAccess.GetKeychainString());
         Assert.Equal(user.PublicId, App.UserProfile.PublicId.ToString());
