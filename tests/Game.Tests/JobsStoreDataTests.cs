@@ -79,7 +79,8 @@ namespace Game.Tests
       item.Setup(Pack("01").CreatePackItem());
       item.Buy();
       // 60 instead of 100 for 50 hard, 1000 soft, a decal and a common chest (50-100 soft, 0-2 hard).
-      Run(() => _user.DiscountCoupons.ActiveId == null && App.UserProfile.SoftCurrency == _user.SoftCurrency);
+      // The game adds the chest's soft once the server's reply is in: before that, the server's request may be half done.
+      Run(() => _user.DiscountCoupons.ActiveId == null && App.UserProfile.SoftCurrency > soft + 1000 && App.UserProfile.SoftCurrency == _user.SoftCurrency);
       Assert.InRange(_user.SoftCurrency, soft + 1050, soft + 1100);
       Assert.InRange(_user.HardCurrency, hard - 10, hard - 8);
       AssertSameCurrency();
