@@ -182,9 +182,9 @@ public class AIController : Controller
         LookForOponents();
         UserPowerUps();
 
-        // Speed is the random roam factor added to the tank's max speed. For example 0.6 + 10
-        // gives 10.6.
-        _input.direction = _direction * (_speed + _controller.MaxSpeed);
+        // Speed is the random roam factor scaling the stick input, whose magnitude ApplyInput
+        // clamps to 1, so 0.6 drives at 60 % of the tank's max speed.
+        _input.direction = _direction * _speed;
         _input.turretAngle = _turretRotation;
         _input.fire = _fireState;
     }
@@ -288,9 +288,9 @@ public class AIController : Controller
             _elapsedTarget = 18;
             Vector3 direction = closeTank.transform.position - position;
             _turretRotation = Quaternion.LookRotation(direction).eulerAngles.y;
-            // Fires only once the actual turret is within 15° of the wanted yaw. Values near the
-            // 0/360 wrap can fail this test.
-            _fireState = Mathf.Abs(_controller.Turret.rotation.eulerAngles.y - _turretRotation) < 15;
+            // Fires only once the actual turret is within 15° of the wanted yaw. The difference is
+            // taken across the 0/360 wrap.
+            _fireState = Mathf.Abs(Mathf.DeltaAngle(_controller.Turret.rotation.eulerAngles.y, _turretRotation)) < 15;
 
             return true;
         }
