@@ -261,9 +261,9 @@ public class AIControllerConquest : Controller
 			bool distance_break = real_distance > break_distance && Vector3.Distance(position, this._target) > break_distance;
 			_moving = _moving && distance_break;
 
-			// Above the 2-second limit here, so the next Process call picks a new destination
-			// right after any sighting.
-			_elapsedTarget = 18;
+			// Restart the 2-second timer, so a new destination is picked 2 seconds after the
+			// last sighting.
+			_elapsedTarget = 0;
 
 			Vector3 lookAtDir2 = target.transform.position - position;
 			_turretRotation = Quaternion.LookRotation(lookAtDir2).eulerAngles.y;
