@@ -93,7 +93,8 @@ public class AccoladesManager : MonoBehaviour
 		    ||  message.accolade == KillAccolades.CoinPickUp
 		  )
 		{
-			killAccolade.SetText(message.score.ToString());
+			if(killAccolade != null)
+				killAccolade.SetText(message.score.ToString());
 		}
 
 		if(	message.accolade == KillAccolades.BattleObjective
@@ -103,7 +104,8 @@ public class AccoladesManager : MonoBehaviour
 		    ||  message.accolade == KillAccolades.FlagCaptured
 		  )
 		{
-			killAccolade.SetText(message.message);
+			if(killAccolade != null)
+				killAccolade.SetText(message.message);
 		}
 
 
