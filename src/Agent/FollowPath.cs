@@ -214,6 +214,7 @@ namespace Agent
                     else if (_playMode == PlayMode.Loop)
                     {
                         transform.position = _startPosition;
+                        _targetPosition = _startPosition;
                         _currentPoint = 0;
                     }
                     else if (_playMode == PlayMode.PingPong)
