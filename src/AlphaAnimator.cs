@@ -41,7 +41,7 @@ public class AlphaAnimator : MonoBehaviour {
 	// Use this for initialization
 	void Start () {
 		GetRenderers();
-		if(!_onEnable.enable)
+		if(!_onEnable.enable && _onLoop.enable)
 			_currentState = 1;
 	}
 
