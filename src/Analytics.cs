@@ -1052,19 +1052,18 @@ public class Analytics
 
 	/// <summary>
 	/// Logs each configured cost as a negative delta. A buyable with both a hard and a soft cost
-	/// produces two events. Both use the order's currency label, but each is paired with its own
-	/// balance.
+	/// produces two events. Each uses its own currency label and is paired with its own balance.
 	/// </summary>
 	public static void LogCurrencyVariationBuyable(string kind, Store.Currency currency, Store.IBuyable storeItem)
 	{
 		var info = App.Store.GetBuyableInfo(storeItem);
 		if (info.HardCurrencyCost.HasValue && info.HardCurrencyCost > 0)
 		{
-			CurrencyVariation(currency, kind, -info.HardCurrencyCost.Value, App.UserProfile.HardCurrency);
+			CurrencyVariation(Store.Currency.Hard, kind, -info.HardCurrencyCost.Value, App.UserProfile.HardCurrency);
 		}
 		if (info.SoftCurrencyCost.HasValue && info.SoftCurrencyCost > 0)
 		{
-			CurrencyVariation(currency, kind, -info.SoftCurrencyCost.Value, App.UserProfile.SoftCurrency);
+			CurrencyVariation(Store.Currency.Soft, kind, -info.SoftCurrencyCost.Value, App.UserProfile.SoftCurrency);
 		}
 	}
 
@@ -1700,10 +1699,10 @@ public class Analytics
 		eventParams.Add("ChallengeId", data.UniqueId);
 		eventParams.Add("IsFree", isFree);
 		BRIBEVEL.Modules.Analytics.LogEvent("EnteredChallenge", eventParams, false);
-		// A currency event is logged only for paid entries. The price is passed unchanged as the
+		// A currency event is logged only for paid entries. The price is passed as a negative
 		// delta.
 		if (!isFree)
-			CurrencyVariation(Store.Currency.Hard, "ChallengeEntry", price, App.UserProfile.HardCurrency);
+			CurrencyVariation(Store.Currency.Hard, "ChallengeEntry", -price, App.UserProfile.HardCurrency);
 	}
 
 	public static void StartedTournamentBattle(TournamentData data, HandlerResponses.UserTournament tournament)
