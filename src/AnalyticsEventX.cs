@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using com.adjust.sdk;
 using BRIBEVEL.Modules;
@@ -81,7 +82,7 @@ public static class AnalyticsEventX
         CurrentUser = new User
         {
             Id = userId,
-            InstallDate = DateTime.Parse(PlayerPrefs.GetString(prefsKeyId, App.UserProfile.UtcNow.ToString("O"))),
+            InstallDate = DateTime.Parse(PlayerPrefs.GetString(prefsKeyId, App.UserProfile.UtcNow.ToString("O")), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
             Converted = PlayerPrefs.GetInt(MakePrefsKey(PrefsKey.Converted), 0) != 0,
             IsUnitedStates = String.Equals(BRIBEVEL.Region.Id, "us", StringComparison.InvariantCultureIgnoreCase),
             NumUpgrades = ComputeNumUpgrades(),
