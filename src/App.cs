@@ -4581,9 +4581,9 @@ public class App : AppBase<App>
 			}
             else
             {
-                // After a short pause the time added to the total at pause is taken back out
-                // again, corrected by the pause timestamp, because the session continues.
-                PlayerPrefs.SetFloat("TotalSessionTimes", PlayerPrefs.GetFloat("TotalSessionTimes", 0) - App.SessionLength + _pauseTime);
+                // After a short pause the session length that was added to the total at pause is
+                // taken back out again, because the session continues.
+                PlayerPrefs.SetFloat("TotalSessionTimes", PlayerPrefs.GetFloat("TotalSessionTimes", 0) - (_pauseTime - _sessionStartTime));
             }
 
 			if (State == AppState.Menus)
