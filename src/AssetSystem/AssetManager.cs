@@ -1123,7 +1123,7 @@ namespace AssetSystem
 
                         // Check if unloading any asset bundle that's being used by any another asset data
                         HashSet<AssetBundleState> inUsedStates = new HashSet<AssetBundleState>(BundlesLoadTasks
-                            .Where(t => !t.IsDisposed)
+                            .Where(t => !t.IsDisposed && t.Bundles != null)
                             .SelectMany(t => t.Bundles)
                             .Where(b => b.IsLoaded));
                         // These are the existing bundles that the new catalogue would replace:
