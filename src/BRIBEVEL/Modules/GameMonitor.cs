@@ -82,6 +82,7 @@ namespace BRIBEVEL.Modules
                 if (CodeStage.AdvancedFPSCounter.AFPSCounter.Instance == null)
                 {
                     yield return null;
+                    continue;
                 }
                 CodeStage.AdvancedFPSCounter.AFPSCounter.Instance.fpsCounter.Refresh();
                 CodeStage.AdvancedFPSCounter.AFPSCounter.Instance.memoryCounter.Refresh();
