@@ -154,6 +154,7 @@ public class BattleRewardWindow : MonoBehaviour
             yield return null;
         }
 
+        _rankedUp = false;
         _rankUpWindow.Init(App.UserProfile.Rank);
     }
 
@@ -179,6 +180,11 @@ public class BattleRewardWindow : MonoBehaviour
         {
             // Without a level-up the bar goes straight to the current battle count.
             _levelSlider.value = App.UserProfile.Stats.Battles * 100;
+        }
+
+        if (_rankedUp)
+        {
+            StartCoroutine(ShowRankUpWindow());
         }
     }
 
