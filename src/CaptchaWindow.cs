@@ -48,6 +48,11 @@ public class CaptchaWindow : GameScreen.Window
     /// </summary>
     private CaptchaUrl _captchaBuilder;
 
+    /// <summary>
+    /// Raised on each refresh so that older fetches and their retries stop on their own.
+    /// </summary>
+    private int _fetchId;
+
     public void Update()
     {
         // It's assumed that the window stays on top of everything
@@ -81,6 +86,7 @@ public class CaptchaWindow : GameScreen.Window
         // OK stays disabled until an image has loaded, so no answer can be sent for a stale or
         // missing image.
         _okButton.interactable = false;
+        _fetchId++;
         StartCoroutine(FetchImageTask());
     }
 
@@ -108,7 +114,12 @@ public class CaptchaWindow : GameScreen.Window
 
     private IEnumerator RetryTask(float time)
     {
+        int id = _fetchId;
         yield return new WaitForSeconds(time);
+        if (id != _fetchId)
+        {
+            yield break;
+        }
         StartCoroutine(FetchImageTask());
     }
 
@@ -117,11 +128,17 @@ public class CaptchaWindow : GameScreen.Window
     /// </summary>
     private IEnumerator FetchImageTask()
     {
+        int id = _fetchId;
         string url = _captchaBuilder();
 
         using (WWW task = new WWW(url))
         {
             yield return task;
+
+            if (id != _fetchId)
+            {
+                yield break;
+            }
 
             if (task.error != null)
             {
