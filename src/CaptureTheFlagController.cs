@@ -21,6 +21,7 @@ public class CaptureTheFlagController : MonoBehaviour
     private FlagController _flagB = null;
 
     private bool _isClient;
+    private bool _teamColorsApplied;
 
     public Vector3 SpawnAPosition
     {
@@ -121,7 +122,7 @@ public class CaptureTheFlagController : MonoBehaviour
     {
         if (_isClient)
         {
-            if (_flagA == null || _flagB == null)
+            if (_flagA == null || _flagB == null || !_teamColorsApplied)
             {
 
                 FlagController[] flags = FindObjectsOfType<FlagController>();
@@ -157,10 +158,11 @@ public class CaptureTheFlagController : MonoBehaviour
 
                     // Team colors are relative to the local player, so _effectsTeamA shows the
                     // "own team" color when the local tank is on team A. This runs once per flag
-                    // found, until both flags are known.
+                    // found, until both flags are known and the colors have been set.
                     TankController localTank = App.NetworkManager.SpawnedOnClient.Find(x => x && x.isLocalPlayer);
                     if (localTank)
                     {
+                        _teamColorsApplied = true;
                         foreach (var t in _effectsTeamA)
                         {
                             t.material.color = localTank.Team == GameTeam.A ? _teamAColor : _teamBColor;
