@@ -294,6 +294,7 @@ public class ChatController : MonoBehaviour
 		ConnectionState = MqttConnectionState.Connecting;
 		while (result == NetWorkState.Fail)
 		{
+			ConnectionState = MqttConnectionState.Connecting;
 			Debug.Log("Start chat connect task");
 
 			CoroutineTask<NetWorkState> connect = this.StartTask<NetWorkState>(ConnectTask());
