@@ -90,6 +90,7 @@ public class ChestOpeningPopUp : GameScreen.Window
 		_readyToOpenText.SetActive(false);
 
 		_isTutorial = isTutorial;
+		_readyToOpen = false;
 		this._openingContainer.SetActive(true);
 		this._rewardsContainer.SetActive(false);
 
