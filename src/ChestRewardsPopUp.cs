@@ -81,6 +81,8 @@ public class ChestRewardsPopUp : GameScreen.Window
 	public void Failed()
 	{
 		EnableBacks();
+		_loadingRewards.SetActive(false);
+		_openingContainer.SetActive(true);
 	}
 
 	void SetLayerRecursively(GameObject obj, int newLayer)

@@ -117,6 +117,16 @@ namespace Game.Tests
       Assert.InRange(_user.HardCurrency, hard - 58, hard - 50);
       Assert.Equal(cards + 6, _user.CardCollection.Values.Sum());
       AssertSameCurrency();
+
+      // With less than the price the purchase fails, and the pop-up goes back from loading to its buy panel.
+      int had = App.UserProfile.HardCurrency;
+      App.UserProfile.HardCurrency = 59;
+      popUp.Init(item);
+      popUp.BuyItem();
+      Run(() => Field<GameObject>(popUp, "_openingContainer").activeSelf);
+      Assert.False(Field<GameObject>(popUp, "_loadingRewards").activeSelf);
+      App.UserProfile.HardCurrency = had;
+      AssertSameCurrency();
     }
   }
 }
