@@ -61,8 +61,8 @@ public class ClanItem : EnhancedScrollerCellView
     {
         _info = info;
 
-        // A reused cell that was once an offset row is never turned back on here, because this
-        // branch only switches things off.
+        // A reused cell that was once an offset row is turned back on in the else branch, because
+        // this branch only switches things off.
         if(_info.isOffsetItem)
         {
             _itemBg.enabled = false;
@@ -71,6 +71,10 @@ public class ClanItem : EnhancedScrollerCellView
         }
         else
         {
+            _itemBg.enabled = true;
+            foreach(GameObject go in _allChildren)
+                go.SetActive(true);
+
             // Ranking rows show the position in the members field; other rows show "members/max",
             // such as "12/50".
             if(info.isRank)
