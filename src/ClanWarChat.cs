@@ -116,7 +116,7 @@ public class ClanWarChat : MonoBehaviour
         var orderedMessages = messages.OrderByDescending(m => m.Message.timestamp);
         foreach (var message in orderedMessages)
         {
-            if (AddToList(_messages, message, true))
+            if (AddToList(_messages, message, true) && _messages.Count == _newMessagesCount + 1)
             {
                 _newMessagesCount++;
             }
@@ -389,8 +389,9 @@ public class ClanWarChat : MonoBehaviour
 
     private void RemoveOldUIMessages(List<MessageItem.MessageInfo> messages, RectTransform messagePanel)
     {
-        foreach(Transform message in messagePanel.transform)
+        for (var i = messagePanel.transform.childCount - 1; i >= 0; i--)
         {
+            var message = messagePanel.transform.GetChild(i);
             var currMessageInfo = message.gameObject.GetComponent<MessageItem>().Info;
             if (!messages.Contains(currMessageInfo))
             {
