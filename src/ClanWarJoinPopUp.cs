@@ -79,9 +79,10 @@ public class ClanWarJoinPopUp : GameScreen.Window
         if (App.UserProfile != null)
             Setup();
         App.ServerSyncDone += Setup;
-        // Dereferences UserProfile without the null check used just above.
-        App.UserProfile.ClanUpdated += Setup;
         App.ClanWarParticipationUpdated += Setup;
+        // Clan updates are only available once a profile has been loaded.
+        if (App.UserProfile != null)
+            App.UserProfile.ClanUpdated += Setup;
     }
 
     void OnEnable()
@@ -97,7 +98,8 @@ public class ClanWarJoinPopUp : GameScreen.Window
         if(Framework.Singleton<App>.IsValid)
         {
             App.ServerSyncDone -= Setup;
-            App.UserProfile.ClanUpdated -= Setup;
+            if (App.UserProfile != null)
+                App.UserProfile.ClanUpdated -= Setup;
             App.ClanWarParticipationUpdated -= Setup;
         }
     }
