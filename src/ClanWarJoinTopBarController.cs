@@ -73,9 +73,11 @@ public class ClanWarJoinTopBarController : MonoBehaviour
         }
 
         App.ServerSyncDone += Setup;
-        // Assumes the profile exists by Start, because it is dereferenced here without a null
-        // check.
-        App.UserProfile.ClanUpdated += Setup;
+        // The profile may not exist yet at Start, so the clan subscription is only made when it does.
+        if (App.UserProfile != null)
+        {
+            App.UserProfile.ClanUpdated += Setup;
+        }
     }
 
     private void OnDestroy()
@@ -83,7 +85,10 @@ public class ClanWarJoinTopBarController : MonoBehaviour
         if (Framework.Singleton<App>.IsValid)
         {
             App.ServerSyncDone -= Setup;
-            App.UserProfile.ClanUpdated -= Setup;
+            if (App.UserProfile != null)
+            {
+                App.UserProfile.ClanUpdated -= Setup;
+            }
         }
     }
 
