@@ -37,7 +37,7 @@ public class ClanWarResultsPopUp : GameScreen.Window
 
     HandlerResponses.Metagame.ClanWarChestReward rewardsByScore = null;
     // Assumes ClanWarChestRewards is sorted by ascending minScore; the last tier reached wins. If
-    // clanScore is below the first tier, rewardsByScore stays null and the next line throws.
+    // clanScore is below the first tier, rewardsByScore stays null and the level defaults to 0.
     for (int i = 0; i < App.ClanWarChestRewards.Length; i++)
     {
       var rewardData = App.ClanWarChestRewards[i];
@@ -47,7 +47,7 @@ public class ClanWarResultsPopUp : GameScreen.Window
       rewardsByScore = App.ClanWarChestRewards[i];
     }
 
-    _warLevel = rewardsByScore.level;
+    _warLevel = rewardsByScore != null ? rewardsByScore.level : 0;
 
     //Chests
     for (var i = 0; i < _chests.Length; ++i)
@@ -113,6 +113,7 @@ public class ClanWarResultsPopUp : GameScreen.Window
 
     var curve = AnimationCurve.EaseInOut(0, startingValue, duration, result);
     var stepDuration = duration / nSteps;
+    int rewardChestCount = App.ClanWarRewards.chests.Count;
 
     for (int i = 0; i < nSteps; ++i)
     {
@@ -121,9 +122,9 @@ public class ClanWarResultsPopUp : GameScreen.Window
       var currentPercent = curve.Evaluate(i * stepDuration);
       _statusBar.UpdateStatusBar(currentPercent);
 
-      _chests[0].gameObject.SetActive(currentPercent > 0.33333334f);
-      _chests[1].gameObject.SetActive(currentPercent > 0.5f);
-      _chests[2].gameObject.SetActive(currentPercent > 0.6666667f);
+      _chests[0].gameObject.SetActive(currentPercent > 0.33333334f && 0 < rewardChestCount);
+      _chests[1].gameObject.SetActive(currentPercent > 0.5f && 1 < rewardChestCount);
+      _chests[2].gameObject.SetActive(currentPercent > 0.6666667f && 2 < rewardChestCount);
 
       yield return new WaitForSeconds(stepDuration);
     }
