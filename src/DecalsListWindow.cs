@@ -52,9 +52,9 @@ public class DecalsListWindow : CustomsListWindow, IAdvisable<TankDecalData>
     {
         base.OnEnable();
         _scrollSelection.EventTankSelected += CustomSelected;
-        // FindIndex returns -1 when the equipped decal is not listed, and indexing with -1 throws.
+        // FindIndex returns -1 when the equipped decal is not listed; then no row is clicked.
         var index = FindIndex(App.UserProfile.EquippedDecal);
-        var target = _listItems[index];
+        var target = index >= 0 ? _listItems[index] : null;
         // SetUp runs before the click so the scroll selection is built before the target item is
         // selected.
         SetUp();
@@ -88,15 +88,16 @@ public class DecalsListWindow : CustomsListWindow, IAdvisable<TankDecalData>
             toEquip = App.UserProfile.EquippedDecal;
         }
         int selectedIndex = FindIndex(toEquip);
+        // An equipped decal that is not in the list falls back to the first row.
+        if(selectedIndex < 0) { selectedIndex = 0; }
         CustomSelected(selectedIndex);
         _scrollSelection.SetUp(_listItemsRects, selectedIndex);
     }
 
     int FindIndex(TankDecalData data)
     {
-        // A null decal maps to index 1, the first real decal after the empty row, not to the empty
-        // row itself.
-        if(data == null) { return 1; }
+        // A null decal maps to the empty row at index 0.
+        if(data == null) { return 0; }
         int equippedIndex = -1;
         for (int i = 0; i < _listItems.Count; i++)
         {
@@ -114,7 +115,7 @@ public class DecalsListWindow : CustomsListWindow, IAdvisable<TankDecalData>
 
     int FindIndex(TankDecalData.Item decal)
     {
-        if(decal == null) { return 1; }
+        if(decal == null) { return 0; }
         int equippedIndex = -1;
         for (int i = 0; i < _listItems.Count; i++)
         {
