@@ -172,7 +172,7 @@ public partial class DronePowerUpController : PowerUpControllerBase
                     // target, so the next frame searches again.
                     if (_shootTimer >= 1)
                     {
-                        if (_target.IsAlive || !CheckIfTargetHittable(_target))
+                        if (_target.IsAlive && CheckIfTargetHittable(_target))
                         {
                             ShootTarget();
                         }
@@ -196,8 +196,11 @@ public partial class DronePowerUpController : PowerUpControllerBase
         // Blends from the start offset to the hover point over 3 seconds (_timer / 3 reaches 1 at
         // 3 s). With _delay at its default of 3, the handover to normal movement happens as the
         // blend completes.
-        _drone.transform.position = Vector3.Lerp(_caster.transform.position + _startOffset, (_caster.transform.position + _finalOffset + _caster.transform.forward * 2 + _caster.transform.right * _droneCurve.Evaluate(_timer / _time)), _timer / 3);
-        _drone.transform.forward = _caster.transform.forward;
+        if (_caster)
+        {
+            _drone.transform.position = Vector3.Lerp(_caster.transform.position + _startOffset, (_caster.transform.position + _finalOffset + _caster.transform.forward * 2 + _caster.transform.right * _droneCurve.Evaluate(_timer / _time)), _timer / 3);
+            _drone.transform.forward = _caster.transform.forward;
+        }
         if (_timer >= _delay)
         {
             _startBehavior = true;
