@@ -32,8 +32,8 @@ public class DynamicTournamentProgress : MonoBehaviour
     public void Init(int total, List<int> prizes)
     {
         // DestroyImmediate lets the context-menu entries rebuild the ticks in the editor.
-        foreach (Transform item in _background.transform)
-            DestroyImmediate(item.gameObject);
+        for (int i = _background.childCount - 1; i >= 0; i--)
+            DestroyImmediate(_background.GetChild(i).gameObject);
 
         _total = total;
         _prizes = prizes;
