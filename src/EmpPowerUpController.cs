@@ -13,6 +13,7 @@ public class EmpPowerUpController : PowerUpControllerBase
     private float _time;
     private UniqueId _cardId;
     private TankController _caster;
+    private bool _empApplied;
 
     public override void Activate(PowerUpCardData cardData, TankController caster, Vector3 position, short id)
     {
@@ -40,19 +41,15 @@ public class EmpPowerUpController : PowerUpControllerBase
     }
 
     /// <summary>
-    /// Mirrors the increment in OnDeserialize with the same team test, so each jam adds and removes
+    /// Undoes the increment in OnDeserialize if it was applied, so each jam adds and removes
     /// exactly one EMP count.
     /// </summary>
     private void OnDestroy()
     {
-        if(_localTank && _caster)
+        if(_localTank && _empApplied)
         {
-            // Free-for-all (no team): everyone except the caster is hit. Otherwise, only other
-            // teams are hit.
-            if((_localTank.Team == GameTeam.None && _localTank != _caster) || (_localTank. Team != GameTeam.None && _localTank.Team != _caster.Team))
-            {
-                _localTank.EMP--;
-            }
+            _empApplied = false;
+            _localTank.EMP--;
         }
     }
 
@@ -92,6 +89,7 @@ public class EmpPowerUpController : PowerUpControllerBase
                     if ((_localTank.Team == GameTeam.None && _localTank != _caster) || (_localTank.Team != GameTeam.None && _localTank.Team != _caster.Team))
                     {
                         _localTank.EMP++;
+                        _empApplied = true;
                     }
                     // Shown only after the caster is found.
                     App.NetworkManager.ActivatePowerUpCardEnergyIcon(_casterId, _cardId, this.gameObject);
