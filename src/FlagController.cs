@@ -153,8 +153,12 @@ public class FlagController : NetworkBehaviour
                 {
                     if (controller.isValid && IsInsideArea(controller.TankController))
                     {
+                        FlagState stateBefore = _flagState;
                         CollidedWith(controller.TankController);
-                        break;
+                        if (_flagState != stateBefore)
+                        {
+                            break;
+                        }
                     }
                 }
             }
