@@ -82,10 +82,18 @@ public class FlagsListsController : GameScreen.Window
 
     private void SetUp()
     {
-        // If the data count has changed since the items were built, InstantiateItems runs again
-        // and appends rows for the whole catalogue.
+        // If the data count has changed since the items were built, the old rows are removed and
+        // InstantiateItems builds rows for the whole catalogue again.
         if (_backgroundListItems.Count != App.ClanBadgeBackgrounds.Count)
         {
+            foreach (ClanBadgeBackgroundItem item in _backgroundListItems)
+                DestroyImmediate(item.gameObject);
+            foreach (ClanBadgePatternItem item in _patternListItems)
+                DestroyImmediate(item.gameObject);
+            _backgroundListItems.Clear();
+            _backgroundListItemsRects.Clear();
+            _patternListItems.Clear();
+            _patternListItemsRects.Clear();
             InstantiateItems();
         }
 
@@ -104,12 +112,10 @@ public class FlagsListsController : GameScreen.Window
         _currentBackground = App.ClanBadgeBackgrounds.IndexOf(_createLegion.BackgroundData);
         _currentPattern = App.ClanBadgePatterns.IndexOf(_createLegion.PatternData); 
 
-        // Items are read before SetUp, so they come from the lists as they were before any
-        // rebuild.
+        SetUp(); // regenerating NEW items when showing updated packs
+        // Items are read after SetUp, so they come from the rebuilt lists.
         var backgroundData = _backgroundListItems[_currentBackground];
         var patternData = _patternListItems[_currentPattern];
-
-        SetUp(); // regenerating NEW items when showing updated packs
         if(backgroundData != null)
             BackgroundSelectedOnClick(backgroundData);
         if(patternData != null)
