@@ -331,9 +331,8 @@ public partial class FlyPath : MonoBehaviour {
 
         transform.rotation = Quaternion.Lerp(transform.rotation, _targetRotation, _lookAcceleration * Time.fixedDeltaTime);
 
-        // The finished event fires once the body has settled on the target. This can also happen
-        // while paused at a node, not only at the path end.
-        if ((_targetPosition - transform.position).magnitude < 0.01f && Quaternion.Angle(transform.rotation, _targetRotation) < 0.1f) {
+        // The finished event fires once the body has settled on the target at the path end.
+        if (!_running && (_targetPosition - transform.position).magnitude < 0.01f && Quaternion.Angle(transform.rotation, _targetRotation) < 0.1f) {
             if (EventFinishedPath != null) {
                 EventFinishedPath();
             }
