@@ -240,7 +240,7 @@ public class FollowPathTankController : Controller
     public void TurretToTransform(Transform target)
     {
         _turretLookTransform = null;
-        TurretToDirection((target.position - transform.position));                
+        TurretToAngle(Quaternion.LookRotation(target.position - transform.position).eulerAngles.y);
     }
 
     public void TurretFollow(Transform target)
