@@ -92,14 +92,13 @@ namespace Framework
         /// <param name="volume">The volume to play the clip at.</param>
         public static void Play(AudioClip clip, float volume)
         {
-            // The 0.3 adjustment is applied once here and again in each overload this calls, so it
-            // compounds; for example, a volume of 1 becomes 0.09 at PlayInternal.
-            Play(clip, volume * _volumeAdjust, 1f, 0f);
+            // The 0.3 adjustment is applied once, by the overload this calls.
+            Play(clip, volume, 1f, 0f);
         }
 
         public static void Play(AudioClip clip, float volume, float fadeDuration)
         {
-            Play(clip, volume * _volumeAdjust, fadeDuration, 0f);
+            Play(clip, volume, fadeDuration, 0f);
         }
 
         public static void Play(AudioClip clip, float volume, float fadeDuration, float delay)
@@ -113,19 +112,18 @@ namespace Framework
         /// <param name="clipInfo">Clip info.</param>
         public static void Play(AudioClipInfo clipInfo)
         {
-            // This passes an already adjusted volume into an overload that adjusts again, so the
-            // info's volume is scaled by 0.3 three times.
-            Play(clipInfo.Clip, clipInfo.Volume * _volumeAdjust);
+            // The info's volume is scaled by 0.3 once, by the overload this calls.
+            Play(clipInfo.Clip, clipInfo.Volume);
         }
 
         public static void Play(AudioClipInfo clipInfo, float fadeDuration)
         {
-            Play(clipInfo.Clip, clipInfo.Volume * _volumeAdjust, fadeDuration);
+            Play(clipInfo.Clip, clipInfo.Volume, fadeDuration);
         }
 
         public static void Play(AudioClipInfo clipInfo, float fadeDuration, float delay)
         {
-            Play(clipInfo.Clip, clipInfo.Volume * _volumeAdjust, fadeDuration, delay);
+            Play(clipInfo.Clip, clipInfo.Volume, fadeDuration, delay);
         }
 
         /// <summary>
@@ -227,11 +225,10 @@ namespace Framework
                 // Apply the scale to all the sources
                 foreach (var source in _sources)
                 {
-                    // If there is no current volume, change it to the new value immediately
-                    if (Mathf.Approximately(source.volume, 0f))
+                    // If the old scale was zero, change it to the new value immediately
+                    if (Mathf.Approximately(source.volume, 0f) && Mathf.Approximately(_volume, 0f))
                     {
-                        // A silent source is set to the ratio itself, so a source that should stay
-                        // quiet can become audible.
+                        // Every source was silenced by the zero scale, so it is set to the ratio itself.
                         source.volume = ratio;
                     }
                     // Otherwise, scale the volume
@@ -291,12 +288,12 @@ namespace Framework
                 // Check if the source is playing
                 if (source.isPlaying)
                 {
-                    // If there is no fade, stop the audio source, clear out the clip for good measure and finish
+                    // If there is no fade, stop the audio source, clear out the clip for good measure and move on
                     if (fadeDuration == 0d)
                     {
                         source.Stop();
                         source.clip = null;
-                        return;
+                        continue;
                     }
                     // Otherwise, check the fade and delay and schedule the fade if possible, the end of the audio
                     // finishing when the fade and delay are over
@@ -335,7 +332,7 @@ namespace Framework
             // Take another initial time after the delay
             time = AudioSettings.dspTime;
             // Cache the initial volume
-            var initialVolume = source.volume;
+            var initialVolume = Mathf.Approximately(_volume, 0f) ? 0f : source.volume / _volume;
             // Adjust the volume
             while (AudioSettings.dspTime - time < duration)
             {
