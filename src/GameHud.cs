@@ -354,10 +354,12 @@ public class GameHud : MonoBehaviour
 
             StartCoroutine(CheckLoadingCompleted());
 
-            // This runs after the card check and sets the deck's visibility again from the chests
-            // tutorial flag alone, so a deck hidden above is shown again once that tutorial is
-            // done.
-            _battleDeck.gameObject.SetActive(App.UserProfile.ChestsTutorialDone);
+            // This runs after the card check and also hides the deck while the chests tutorial is
+            // not done, so a deck hidden above stays hidden.
+            if (!App.UserProfile.ChestsTutorialDone)
+            {
+                _battleDeck.gameObject.SetActive(false);
+            }
         }
 
         _minimapIcons = new List<PowerUpMinimapIcon.PowerUpMinimapIconData>();
