@@ -46,6 +46,7 @@ namespace GameScreen
             //Prepare tabs collection by polling every tab into its initialized state.
             foreach ( Window window in _windows )
             {
+                window.EventOnOpenTransitionFinished -= Opened;
                 window.EventOnOpenTransitionFinished += Opened;
                 window.Show();
                 window.MoveToFront();
