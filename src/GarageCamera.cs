@@ -105,10 +105,9 @@ public class GarageCamera : Orbitable
                 var intensity = (_touchDrag.Fingers[0].LastPosition + _touchDrag.Fingers[0].InputDelta) - (_touchDrag.Fingers[1].LastPosition + _touchDrag.Fingers[1].InputDelta);
                 var newDistance = intensity.magnitude;
                 var distanceDifferences = oldDistance - newDistance;
-                // The zoom step is scaled by the distance of _fov from _fovDelta. For example, a
-                // range of 30 to 60 gives _fovDelta 30, and at _fov 45 the step is 15/60 = 0.25
-                // per pixel.
-                var percent = Mathf.Abs(_fovDelta - _fov) / (_fovDelta * 2);
+                // The zoom step is scaled by _fov itself. For example, a range of 30 to 60 gives
+                // _fovDelta 30, and at _fov 45 the step is 45/60 = 0.75 per pixel.
+                var percent = Mathf.Abs(_fov) / (_fovDelta * 2);
                 _fov += (distanceDifferences * percent);
                 _fov = Mathf.Clamp(_fov, _fovMin, _fovMax);
                 _camera.fieldOfView = _fov;
