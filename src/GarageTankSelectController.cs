@@ -115,9 +115,12 @@ public class GarageTankSelectController : MonoBehaviour
         {
             if(_selectTankTask != null)
                 _selectTankTask.Dispose();
+            _selectTankTask = null;
 
             _downloadWindow.Dismiss();
             _buyRegion.ContentActive(true);
+            _selected = null;
+            SpawnCurrent();
         }
     }
 
@@ -301,8 +304,7 @@ public class GarageTankSelectController : MonoBehaviour
             Destroy(_instance);
         }
 
-        // Component lookups may return null. Customs and highlight calls check for that, except
-        // HideAll at the end.
+        // Component lookups may return null. Customs and highlight calls check for that.
         _instance = Instantiate(prefab, _spawnPoint.position, _spawnPoint.rotation) as GameObject;
         _visualCustoms = _instance.GetComponent<TankVisualCustoms>();
         _partHighlight = _instance.GetComponent<PartHightlightController>();
@@ -325,7 +327,10 @@ public class GarageTankSelectController : MonoBehaviour
             _garageCamera.ResetFov();
         }
 
-        _partHighlight.HideAll();
+        if (_partHighlight != null)
+        {
+            _partHighlight.HideAll();
+        }
     }
 
     /// <summary>
