@@ -158,9 +158,9 @@ public class GasBar : MonoBehaviour
                 // while time is paused; a long frame can run several steps.
                 while (_energyDelay >= _rechargeTimePerEnergy)
                 {
-                    // The direction comes from the fill at frame start, so every step in this
-                    // frame moves the same way.
-                    _energyFill.fillAmount += Mathf.Sign(_targetEnergy - fillAmount) * fillPerStep;
+                    // Each step moves toward the target and stops on it, so a long frame cannot
+                    // overshoot.
+                    _energyFill.fillAmount = Mathf.MoveTowards(_energyFill.fillAmount, _targetEnergy, fillPerStep);
                     _energyDelay -= _rechargeTimePerEnergy;
                 }
             }
@@ -185,7 +185,7 @@ public class GasBar : MonoBehaviour
                 _timeForNextEnergy.text = string.Format(
                     (App.UserProfile.TimeToNextEnergy.Minutes < 10 ? "0" : string.Empty) + "{0}:" +
                     (App.UserProfile.TimeToNextEnergy.Seconds < 10 ? "0" : string.Empty) + "{1}",
-                    App.UserProfile.TimeToNextEnergy.Minutes, App.UserProfile.GetTimeToRechargeEnergy(3).Seconds);
+                    App.UserProfile.TimeToNextEnergy.Minutes, App.UserProfile.TimeToNextEnergy.Seconds);
             }
         }
     }
