@@ -20,7 +20,7 @@ namespace Gesture {
             if (size < 1) { size = 1; }
 
             _newest = 0;
-            _oldest = size - 1;
+            _oldest = 1 % size;
             _size = size;
 
             _initialFingerPosition = initial.Position;
