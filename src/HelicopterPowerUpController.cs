@@ -292,7 +292,7 @@ public class HelicopterPowerUpController : PowerUpControllerBase
             if (tankHit != null)
             {
                 _target = tankHit;
-                _lookAtTarget.position = _target.transform.position;
+                _lookAtTarget = _target.transform;
                 Instantiate(_explosion, tankHit.transform.position, tankHit.transform.rotation);
             }
         }
