@@ -28,7 +28,7 @@ public class HostessWindow : Window
     [SerializeField]
 	private List<TutorialMessage> _tutorialMessages;
 
-    private List<string> _messagesSequence;
+    private List<string> _messagesSequence = new List<string>();
     private int _currentMessage;
     private bool _hasMessagesShow;
 
@@ -70,20 +70,20 @@ public class HostessWindow : Window
         }
 
         List<string> messages;
-        // A phase with no entry leaves the sequence null.
+        // A phase with no entry leaves the sequence empty.
         _messages.TryGetValue(phase, out messages);
         SetMessages(messages);
     }
 
     private void SetMessages(List<string> messages)
     {
-        _messagesSequence = messages;
+        _messagesSequence = messages ?? new List<string>();
         _hasMessagesShow = true;
     }
 
     /// <summary>
-    /// Show always restarts from the first message. It only warns, and does not stop, when no
-    /// messages were set.
+    /// Show always restarts from the first message. It warns when no messages were set, and the
+    /// window stays closed when there are none.
     /// </summary>
     public override void Show()
     {
@@ -93,6 +93,12 @@ public class HostessWindow : Window
         }
 
         _currentMessage = 0;
+        // With no messages to page through the window stays closed, so callers waiting on Active
+        // go on.
+        if (_messagesSequence.Count == 0)
+        {
+            return;
+        }
         UpdateWindow();
         base.Show();
     }
