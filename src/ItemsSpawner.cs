@@ -65,6 +65,10 @@ public class ItemsSpawner : MonoBehaviour {
             avaiableSpawnPoints.Add(t);
         }
 
+        if (avaiableSpawnPoints.Count == 0) {
+            return;
+        }
+
         int currentAvaiablePoint = UnityEngine.Random.Range(0, avaiableSpawnPoints.Count);
         this._currentPoint = _spawnPoints.FindIndex(x => x == avaiableSpawnPoints[currentAvaiablePoint]);
     }
