@@ -212,6 +212,10 @@ public partial class KillCam : MonoBehaviour
         _target = target;
         _hitPoint = hitPoint;
         _running = true;
+        _death = false;
+        _deathCurrentTime = 0f;
+        _deathLookTime = 0f;
+        _restoreTime = 0f;
         _velocity = Vector3.zero;
         _camOffsetVelocity = _startOffsetVelocity * _camSideSpeed;
         _camOffset = new Vector3(_camSideAmplitude.x, _camSideAmplitude.y, 0);
