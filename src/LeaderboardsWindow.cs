@@ -784,9 +784,9 @@ public class LeaderboardsWindow : Window, IEnhancedScrollerDelegate
 					yield return playerTask;
 
 					// The flag is cleared before the lookup and set again only when the call did
-					// not fault. Update shows the pinned clan row only while it is true.
+					// not fault and returned a clan. Update shows the pinned clan row only while it is true.
 					_foundPlayerClan = false;
-					if (!playerTask.IsFaulted)
+					if (!playerTask.IsFaulted && playerTask.Result != null)
 					{
 						_foundPlayerClan = true;
 						HandlerResponses.RankingWrapper.LegionInfoInRank clanRankObject = playerTask.Result;
