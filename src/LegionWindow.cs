@@ -119,6 +119,7 @@ public class LegionWindow : Window, IEnhancedScrollerDelegate
     private UniqueId _clanId;
     private ClanWrapper.ClanWarResults _clanWarResults;
     private Tab _currentTab;
+    private bool _clanWarResultsLoaded;
 
     void Start()
     {
@@ -188,6 +189,7 @@ public class LegionWindow : Window, IEnhancedScrollerDelegate
         // from a previously shown clan stay visible while loading.
         _memberInfos = new List<PlayerLeaderboardItem.PlayerLeaderboardInfo>();
         _clanWarResults = new ClanWrapper.ClanWarResults();
+        _clanWarResultsLoaded = false;
         _clanWarResults.clanWarBattles = new List<ClanWrapper.ClanWarResult>();
         _playersScroller.ReloadData();
         _clanId = clanId;
@@ -280,6 +282,7 @@ public class LegionWindow : Window, IEnhancedScrollerDelegate
         if (!response.IsFaulted && response.Result != null)
         {
             _clanWarResults = response.Result;
+            _clanWarResultsLoaded = true;
 
             if (_currentTab == Tab.CLAN_WARS)
             {
@@ -459,7 +462,7 @@ public class LegionWindow : Window, IEnhancedScrollerDelegate
         }
         // This runs even when the fetch failed, so the loading icon is cleared and the scroller
         // shows whatever was already there.
-        if (_currentTab == Tab.MEMBERS)
+        if (_currentTab == Tab.MEMBERS || _clanWarResultsLoaded)
         {
             _playersScroller.ReloadData();
             _loadingIcon.SetActive(false);
