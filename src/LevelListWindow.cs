@@ -179,6 +179,12 @@ public class LevelListWindow : MonoBehaviour
 
 	void SetSelected( CurrentPlayingModes.PlayingMode mode, bool party = true )
 	{
+		// An empty or inactivated slot has no mode to select.
+		if ( mode == null || mode.ModeData == null )
+		{
+			return;
+		}
+
 		if ( party )
 		{
 			switch ( mode.ModeData.GameMode )
