@@ -146,13 +146,15 @@ public class LevelSelectController : MonoBehaviour
 
         // The lock overlay is only shown when the remote flag is on; otherwise the button stays
         // clickable and StartBattle offers the subscription popup instead.
-        var isLocked = HideSubscriptionPopupEarly && !App.UserProfile.IsPlayerLevelUnlocked(_playMode.ModeData);
+        var isLocked = HideSubscriptionPopupEarly && (!App.UserProfile.IsPlayerLevelUnlocked(_playMode.ModeData) ||
+            (_playMode.PlayData != null && _playMode.PlayData.MapSceneData != null && !App.UserProfile.IsPlayerLevelUnlocked(_playMode.PlayData.MapSceneData)));
 
         _battleButton.interactable = !isLocked;
         _battleButtonLocked.gameObject.SetActive(isLocked);
 
         if (isLocked)
-            _battleButtonLvlToUnlock.text = string.Format(_lvlToUnlockKey.GetLocalized(), _playMode.ModeData.UnlockedLevel.Title);
+            _battleButtonLvlToUnlock.text = string.Format(_lvlToUnlockKey.GetLocalized(), App.UserProfile.IsPlayerLevelUnlocked(_playMode.ModeData)
+                ? _playMode.PlayData.MapSceneData.UnlockedLevel.Title : _playMode.ModeData.UnlockedLevel.Title);
 
         _energyCost.gameObject.SetActive(true);
         // The cost label is hidden before the first battle and while energy is free; FindMatchNow
@@ -691,7 +693,7 @@ public class LevelSelectController : MonoBehaviour
             return;
         }
 
-        if (App.UserProfile.Energy < _playMode.ModeData.EnergyCost)
+        if (App.UserProfile.Energy < _playMode.ModeData.EnergyCost && !App.UserProfile.HasFreeEnergy)
         {
             var gameScreenScreenManager = Utils.FindTypeTag<ScreenManager>();
             _outOfEnergyPopUp.OneBar = false;
