@@ -488,7 +488,10 @@ public class LocalUserProfileWindow : UserProfileWindow, IEnhancedScrollerDelega
     {
         // The clan tutorial counts as done once the player reaches either the join or the create
         // level.
-        App.UserProfile.LegionTutorialDone = App.UserProfile.PlayerLevel.Level >= App.Clan.MinLevelToJoinClan || App.UserProfile.PlayerLevel.Level >= App.Clan.MinLevelToCreateClan;
+        if (App.Clan != null)
+        {
+            App.UserProfile.LegionTutorialDone = App.UserProfile.PlayerLevel.Level >= App.Clan.MinLevelToJoinClan || App.UserProfile.PlayerLevel.Level >= App.Clan.MinLevelToCreateClan;
+        }
         CurrentWindow = LocalUserProfileWindows.Legion;
         _individualPanel.SetActive(false);
         _legionPanel.SetActive(true);
@@ -764,7 +767,7 @@ public class LocalUserProfileWindow : UserProfileWindow, IEnhancedScrollerDelega
             foreach (var suggested in json.clans)
             {
                 // The player's own clan is left out of the suggestions.
-                if (App.UserProfile.PlayerClan.Clan != null && App.UserProfile.PlayerClan.Clan.publicId == suggested.publicId)
+                if (App.UserProfile.PlayerClan != null && App.UserProfile.PlayerClan.Clan != null && App.UserProfile.PlayerClan.Clan.publicId == suggested.publicId)
                 {
                     continue;
                 }
