@@ -79,6 +79,10 @@ public class MailboxWindow : Window, IEnhancedScrollerDelegate
 
         _currentTab = _initialTab;
 
+        // Set before the first tab is shown; until then UpdateInvitesList and ShowWhatsNew return
+        // early, so calls that come from OnEnable before Start do nothing.
+        ready = true;
+
         // Sends a synthetic click to the matching tab button so that its visual state agrees with
         // the tab that is shown at start.
         if (_initialTab == Tab.News)
@@ -91,10 +95,6 @@ public class MailboxWindow : Window, IEnhancedScrollerDelegate
             ExecuteEvents.Execute(_clanInivtesOff.gameObject, pointerEventData, ExecuteEvents.pointerClickHandler);
             ShowClanInvites();
         }
-
-        // Set last; until then UpdateInvitesList and ShowWhatsNew return early, so calls that come
-        // from OnEnable before Start do nothing.
-        ready = true;
     }
 
     /// <summary>
@@ -277,6 +277,7 @@ public class MailboxWindow : Window, IEnhancedScrollerDelegate
         _loadingIcon.gameObject.SetActive(true);
         Framework.Task response = App.ApproveOrDenyMembershipInvitation(clanId, true);
         yield return response;
+        _loadingIcon.gameObject.SetActive(false);
         if (!response.IsFaulted)
         {
             App.UpdatePlayerClan();
@@ -300,9 +301,9 @@ public class MailboxWindow : Window, IEnhancedScrollerDelegate
             // nothing.
             _clanInviteInfos.Remove(_clanInviteInfos.Find(x => x.clanId == clanId));
             _clanInvitesScroller.ReloadData();
-            _loadingIcon.gameObject.SetActive(false);
             App.UpdatePlayerClan();
         }
+        _loadingIcon.gameObject.SetActive(false);
     }
 
     void LegionButtonPressed(UniqueId clanId)

@@ -476,6 +476,8 @@ namespace Game.Tests
       Assert.True(_game.Run(() => App.UserProfile.PlayerClan.Clan != null));
       Assert.Equal("Inviters", App.UserProfile.PlayerClan.Clan.name);
       Assert.Equal(2, inviting.Members.Count);
+      // The loading icon shown while the answer was sent is gone once it came back.
+      Assert.False(Field<GameObject>(mailbox, "_loadingIcon").activeSelf);
 
       mailbox.ShowWhatsNew();
       var scroller = Field<EnhancedUI.EnhancedScroller.EnhancedScroller>(mailbox, "_clanInvitesScroller");
