@@ -104,7 +104,7 @@ public partial class MeshAnimation : MonoBehaviour
 
     if(_mode == Mode.PingPong && currentFrame >= _frames.Length)
       currentFrame = _frames.Length - 1;
-    if(_mode == Mode.PingPong && nextFrame >= _frames.Length)
+    if((_mode == Mode.PingPong || _mode == Mode.Once) && nextFrame >= _frames.Length)
       nextFrame = _frames.Length - 1;
 
     // Below zero, PingPong reflects to frame 1, not to the last frame.
