@@ -45,6 +45,8 @@ public class MessageSequenceWindow : GameScreen.Window {
 
     private int _current;
 
+    private int _processId;
+
     #endregion Non-editable attributes.
 
     #region Methods.
@@ -66,6 +68,7 @@ public class MessageSequenceWindow : GameScreen.Window {
     /// others wait for Next or Previous.
     /// </summary>
     IEnumerator ProcessMessage() {
+        int id = ++_processId;
         if (_messages.Count > 0 && _messages.Count > _current) {
             InfoMessage m = _messages[_current];
             if (m.Animate) {
@@ -83,7 +86,9 @@ public class MessageSequenceWindow : GameScreen.Window {
 
             if (m.Auto) {
                 yield return new WaitForSeconds(m.DisplayTime);
-                Next();
+                if (id == _processId) {
+                    Next();
+                }
             }
         }
     }
@@ -92,8 +97,8 @@ public class MessageSequenceWindow : GameScreen.Window {
         // The clamp allows _current == Count, which shows nothing; Previous then returns to the
         // last message.
         _current = Mathf.Clamp(_current + 1, 0, _messages.Count);
-        // Earlier coroutines are not stopped, so a pending auto-advance can still fire after a
-        // manual Next.
+        // Earlier coroutines are not stopped, but a pending auto-advance is ignored once a newer
+        // message has been processed.
         StartCoroutine(ProcessMessage());
     }
 
