@@ -360,8 +360,8 @@ public class MissionsManager : MonoBehaviour
 		if ( !mission.IsFaulted )
 		{
     		bool collected = false;
-    		// valid is true without a clan, but ClaimClanMission then returns false when there is
-    		// no current item, so the claim retries.
+    		// valid is true without a clan, and ClaimClanMission then returns true when there is
+    		// no current item, so the claim does not retry.
     		var valid = IsValidClanMissionWrapper(mission.Result);
             if (valid)
             {
@@ -423,7 +423,11 @@ public class MissionsManager : MonoBehaviour
     {
         if (_clanMissionHelper.CurrentItem == null)
         {
-            return false;
+            return !UserHasClan();
+        }
+        if (_clanMissionHelper.CurrentItem.RewardCollected)
+        {
+            return true;
         }
         var answer = false;
 
