@@ -97,7 +97,8 @@ public partial class NewKillCam : MonoBehaviour
         // lower levels skip it.
         if(QualitySettings.GetQualityLevel() > 1)
         {
-            _motionBlur = _mainCam.gameObject.AddComponent<MotionBlur>();
+            if (_motionBlur == null)
+                _motionBlur = _mainCam.gameObject.AddComponent<MotionBlur>();
             _motionBlur.shader = _blurShader;
             _motionBlur.blurAmount = 0;
         }
@@ -180,6 +181,12 @@ public partial class NewKillCam : MonoBehaviour
         
         // Restored before _OnFinish so listeners run at normal speed.
         Time.timeScale = 1.0f;
+
+        if (_motionBlur != null)
+        {
+            Destroy(_motionBlur);
+            _motionBlur = null;
+        }
 
         _OnFinish.Invoke();
 
