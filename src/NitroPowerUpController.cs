@@ -39,6 +39,11 @@ public class NitroPowerUpController : PowerUpControllerBase
         {
             _timer += Time.deltaTime;
 
+            if (_caster && _timer >= _time)
+            {
+                _caster.PowerUpMovementIncrease.Remove(_id);
+            }
+
             // The server keeps the object one second past the boost so clients, which remove the
             // boost at _time, get the last timer updates.
             if (_timer >= _time + 1f 
