@@ -356,7 +356,7 @@ public class NotificationManager : MonoBehaviour
         {
             var leagueRemaining4H = new GameNotification();
             leagueRemaining4H.message = _leagueRemaning4H[UnityEngine.Random.Range(0, _leagueRemaning4H.Length)].GetLocalized();
-            leagueRemaining4H.fireUTCDate = nextLeague.ToLocalTime().AddHours(-4);
+            leagueRemaining4H.fireUTCDate = nextLeague.AddHours(-4);
             leagueRemaining4H.analyticsId = string.Format("{0}{1}{2}", "League", "FourHoursForReset", "ThisWeek");
             schedule.Add(leagueRemaining4H);
         }
@@ -364,7 +364,7 @@ public class NotificationManager : MonoBehaviour
         // Next week's warning is always added, 7 days after this week's.
         var leagueRemaining4Hnext = new GameNotification();        
         leagueRemaining4Hnext.message = _leagueRemaning4H[UnityEngine.Random.Range(0, _leagueRemaning4H.Length)].GetLocalized();
-        leagueRemaining4Hnext.fireUTCDate = nextLeague.ToLocalTime().AddHours(-4).AddDays(7);
+        leagueRemaining4Hnext.fireUTCDate = nextLeague.AddHours(-4).AddDays(7);
         leagueRemaining4Hnext.analyticsId = string.Format("{0}{1}{2}", "League", "FourHoursForReset", "NextWeek");
         schedule.Add(leagueRemaining4Hnext);
 
