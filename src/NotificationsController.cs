@@ -166,6 +166,7 @@ public class NotificationsController : MonoBehaviour
 	void ShowNotification()
 	{
 		_animator.SetBool(_openParameterId, true);
+		_dismissing = false;
 		
 		_messagePanel3.text = _messagePanel1.text = _messagePanel2.text = _notifications[0].message;			
 
