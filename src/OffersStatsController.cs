@@ -371,7 +371,7 @@ public class OffersStatsController : MonoBehaviour
     {
         // Only offers that have not expired, can be bought and are unlocked are returned, each as
         // a fresh pack item.
-        var listAvaiable = Offers.FindAll(x => !x.HasExpired() && x.CanBuy() && App.UserProfile.IsRankUnlocked(x as RankData.IUnlockable)
+        var listAvaiable = Offers.FindAll(x => !x.HasExpired() && x.CanBuy() && App.UserProfile.IsRankUnlocked(x.packItemData)
             && App.UserProfile.IsPackUnlockedTournamentMedal(x.packItemData.CreatePackItem()));
 
         var itemsAvaiable = new List<PackItemData.Item>();
