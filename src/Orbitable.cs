@@ -274,7 +274,7 @@ public abstract partial class Orbitable : MonoBehaviour
         // margin clear of what was hit; MinDistance still wins if the hit is closer.
         if (Physics.Raycast(_target.position, dir, out hit, _distance + offsetFix, IgnoreMask))
         {
-            _distance = Mathf.Clamp(_distance, _distanceMin, hit.distance - offsetFix);
+            _distance = Mathf.Clamp(_distance, _distanceMin, Mathf.Max(_distanceMin, hit.distance - offsetFix));
         }
 
         SetRotation(_currentRotationX, _currentRotationY, _distance);
