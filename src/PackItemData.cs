@@ -157,8 +157,8 @@ public class PackItemData : BuyablePackData
             // Only the VIP points are swapped for those of the discount pack, e.g. the original's
             // VIP points are removed and the discount pack's VIP points are added instead.
             _originalClaimables.RemoveAll(c => c is VipPointsFactoryData.Item);
-            // If the discount pack has no VIP claimable, this adds a null entry to the list.
-            _originalClaimables.Add(base.Claimables.FirstOrDefault(c => c is VipPointsFactoryData.Item));
+            // If the discount pack has no VIP claimable, nothing is added to the list.
+            _originalClaimables.AddRange(base.Claimables.Where(c => c is VipPointsFactoryData.Item).Take(1));
 
             Couponified = true;
         }
