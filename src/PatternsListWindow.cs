@@ -56,9 +56,11 @@ public class PatternsListWindow : CustomsListWindow, IAdvisable<TankPatternData>
 
         _scrollSelection.EventTankSelected += CustomSelected;
 
-        // FindIndex returns 1 for a null pattern and -1 when not found, so _listItems[-1] throws
-        // if the equipped pattern is not in the list.
+        // FindIndex returns 0 for a null pattern and -1 when not found; an equipped pattern that
+        // is not in the list falls back to row 0.
         int index = FindIndex(App.UserProfile.EquippedPattern);
+
+        if (index < 0) index = 0;
 
         CustomsListItem listItem = _listItems[index];
 
@@ -100,6 +102,8 @@ public class PatternsListWindow : CustomsListWindow, IAdvisable<TankPatternData>
 
         int i = FindIndex(patternData);
 
+        if (i < 0) i = 0;
+
         CustomSelected(i);
 
         _scrollSelection.SetUp(_listItemsRects, i);
@@ -107,8 +111,8 @@ public class PatternsListWindow : CustomsListWindow, IAdvisable<TankPatternData>
 
     private int FindIndex(TankPatternData data)
     {
-        // A null pattern maps to index 1, not to the empty row at index 0.
-        if (data == null) return 1;
+        // A null pattern maps to the empty row at index 0.
+        if (data == null) return 0;
 
         int index = -1;
 
@@ -132,7 +136,7 @@ public class PatternsListWindow : CustomsListWindow, IAdvisable<TankPatternData>
 
     private int FindIndex(TankPatternData.Item pattern)
     {
-        if (pattern == null) return 1;
+        if (pattern == null) return 0;
 
         int index = -1;
 
