@@ -18,6 +18,9 @@ public class Plane : MonoBehaviour {
 	// Use this for initialization
 	void Start () {
 		// At the clip's end, the animation calls FinishedAnimation on this object.
+		foreach (AnimationEvent existing in _clip.events) {
+			if (existing.functionName == "FinishedAnimation") return;
+		}
 		AnimationEvent functionCall = new AnimationEvent();
 		functionCall.functionName = "FinishedAnimation";
 		functionCall.time = _clip.length;
