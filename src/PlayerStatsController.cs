@@ -120,6 +120,9 @@ public class PlayerStatsController : MonoBehaviour {
 
     public void PlayerDied(TankNetworkManager.Client client) {
         this.deathOrder++;
+        if (this.deathOrder == 10) {
+            this.deathOrder++;
+        }
 
         PlayerStats stats = _playersList.Find(x => x.tankControllerStats.userId == client.TankController.UserId);
         if (stats != null) {
