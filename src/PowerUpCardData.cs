@@ -140,8 +140,8 @@ public class PowerUpCardData : ScriptableObject, IItemData<PowerUpCardData, Powe
     {
         get
         {
-            // Reads only the override, never _rarity; it stays at Common until a value is set.
-            return _overrides.CardRarity;
+            // Null override falls back to the serialized rarity.
+            return _overrides.CardRarity ?? _rarity;
         }
         set
         {
@@ -235,7 +235,7 @@ public class PowerUpCardData : ScriptableObject, IItemData<PowerUpCardData, Powe
         public RankData UnlockedRank;
         public bool UnlockedRankOverriden;
 
-        public Rarity CardRarity;
+        public Rarity? CardRarity;
 
         public int? Tier;
     }
