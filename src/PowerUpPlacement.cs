@@ -109,6 +109,10 @@ public partial class PowerUpPlacement : MonoBehaviour
     /// </summary>
     private void Update ()
 	{
+		if (_tanks == null)
+		{
+			return;
+		}
 		_tanks.Clear ();
 
 		if(_tankNetworkManager.SpawnedOnClient != null)
