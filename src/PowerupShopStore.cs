@@ -142,11 +142,11 @@ public class PowerupShopStore : MonoBehaviour {
 			if(item > powerupsToAddToCard)
 			{
 				var itemsToRemove = item - powerupsToAddToCard;
-				foreach(Transform child in card.transform)
+				for(var c = card.transform.childCount - 1; c >= 0; --c)
 				{
 					// Destroy is deferred to the end of the frame, so childCount stays the same
 					// during this Setup.
-					Destroy(child.gameObject);
+					Destroy(card.transform.GetChild(c).gameObject);
 					if((--itemsToRemove) <= 0)
 						break;
 				}
