@@ -152,9 +152,9 @@ public class SeekerPowerUpController : PowerUpControllerBase
                 }
             }
 
-            // When not following a path, the heading is the target's raw world position rather
-            // than a direction to it.
-            var heading = _moving ? _points[_current] - _seeker.transform.position : _target.transform.position;
+            // When not following a path, the heading points straight from the mine to the
+            // target.
+            var heading = _moving ? _points[_current] - _seeker.transform.position : _target.transform.position - _seeker.transform.position;
             var dir = heading.normalized;
 
             // Speed ramps up by 5 per second and is capped at 15. The last factor slows the mine
