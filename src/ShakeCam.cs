@@ -49,9 +49,8 @@ public class ShakeCam
     public void Shake(float duration, float amplitude, float frequency, bool loop = false)
     {
         _shakeLoop = loop;
-        // Stored per step, but Shake is called again with it when looping, so each loop divides by
-        // frequency once more.
-        _duration = duration / frequency;
+        // Stored as given, since Shake is called again with it when looping.
+        _duration = duration;
         _amplitude = amplitude;
         _frequency = frequency;
 
