@@ -55,9 +55,9 @@ public class ARSnapshotController : MonoBehaviour {
 
     void OnPlaneAdded(UnityEngine.XR.iOS.ARPlaneAnchorGameObject arpag) {
         _planes.Add(arpag);
-        if (_addingFirstPlane) {
-            // The tank is spawned at one tenth scale on the plane.
-            _snapshotController.SpawnTank(arpag.gameObject.transform.position, 0.1f);
+        // The tank is spawned at one tenth scale on the plane; a plane seen before the tank has
+        // loaded is not used up.
+        if (_addingFirstPlane && _snapshotController.SpawnTank(arpag.gameObject.transform.position, 0.1f)) {
             _addingFirstPlane = false;
             _findinPlaneUI.SetActive(false);
         }

@@ -89,11 +89,22 @@ public class SnapshotController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Called once at stage start and again from the first AR plane.
+    /// Called once at stage start and again from the first AR plane. Returns false, spawning
+    /// nothing, while the tank asset is still loading.
     /// </summary>
-    public void SpawnTank(Vector3 spawnPosition, float scale) {
+    public bool SpawnTank(Vector3 spawnPosition, float scale) {
+        if (!_loadedTankAsset) {
+            return false;
+        }
+        if (_tankController) {
+            Destroy(_tankController.gameObject);
+        }
+        if (_tankBody) {
+            Destroy(_tankBody.gameObject);
+        }
 		_vsshareController.ShowHiddenUI(true);
         var tankBody = SpawnTankVisual(_loadedTankAsset, spawnPosition);
+        _tankBody = tankBody;
 
         var tankControllerObj = Instantiate(_tankControllerAsset, spawnPosition, Quaternion.identity) as GameObject;
         var tankController = tankControllerObj.GetComponent<SnapshotTankController>();
@@ -110,6 +121,7 @@ public class SnapshotController : MonoBehaviour {
         if (TankSpawned != null) {
             TankSpawned(tankController);
         }
+        return true;
     }
    
     TankBody SpawnTankVisual(UnityEngine.Object prefab, Vector3 spawnPosition) {
