@@ -103,9 +103,9 @@ public class SpecialOfferController : MonoBehaviour
         {
             yield return bundleTask;
 
-            // If the bundle fails, nothing is instantiated and the task ends normally.
+            // If the bundle fails, nothing is instantiated and the task ends faulted.
             if (!bundleTask.IsSucceed)
-                yield break;
+                throw new System.Exception("Special offer button bundle failed to load.");
 
             var button = (GameObject.Instantiate(Assets.Prefabs.SpecialOfferButton.Get()) as GameObject).GetComponent<SpecialOfferButton>();
             var popUpWindow = (GameObject.Instantiate(Assets.Prefabs.SpecialOfferPopup.Get()) as GameObject).GetComponent<SpecialOfferPopupWindow>();
