@@ -55,8 +55,11 @@ public class SpectatorController : MonoBehaviour {
 	public void InitSpectator() {
 		_networkManager = App.NetworkManager;
 		_camera = Camera.main.GetComponent<GameCamera>();
-		// FindIndex returns -1 when no one is alive, and the next line then throws.
+		// FindIndex returns -1 when no one is alive, and spectating does not start then.
 		_selected = _networkManager.SpawnedOnClient.FindIndex(x => x && x.IsAlive);
+		if (_selected < 0) {
+			return;
+		}
 		_currentSpectator = _networkManager.SpawnedOnClient[_selected];
 		_camera.SwitchTarget(_networkManager.SpawnedOnClient[_selected].Turret);
 		_spectating = true;
@@ -77,7 +80,7 @@ public class SpectatorController : MonoBehaviour {
 		if (!_spectating || _networkManager == null || _networkManager.SpawnedOnClient == null || _networkManager.SpawnedOnClient.Count == 0) {
 	        return;
 	    }
-	    int currentIndex = _selected;
+	    int currentIndex = Math.Min(_selected, _networkManager.SpawnedOnClient.Count - 1);
 	    // The guard is the start index, so one full lap with nobody alive stops the loop and
 	    // leaves the selection as it was.
 	    int guard = currentIndex;
@@ -114,7 +117,7 @@ public class SpectatorController : MonoBehaviour {
 	    if (!_spectating || _networkManager == null || _networkManager.SpawnedOnClient == null || _networkManager.SpawnedOnClient.Count == 0) {
 	        return;
 	    }
-	    int currentIndex = _selected;
+	    int currentIndex = Math.Min(_selected, _networkManager.SpawnedOnClient.Count - 1);
 	    // Same lap guard as MoveToNext, walking backwards.
 	    int guard = currentIndex;
 	    while(_spectating && _networkManager != null &&  _networkManager.SpawnedOnClient != null && _networkManager.SpawnedOnClient.Count != 0) {
