@@ -65,9 +65,8 @@ public class SplineUtils
 
                 points.Add(final);
 
-                // With a zero derivative, scale is 0 and the step becomes infinite, which ends the
-                // segment at once.
-                t += step / scale;
+                // With a zero derivative, scale is 0 and the segment ends at once.
+                t = scale > 0 ? t + step / scale : 1.0f;
             }
         }
 
