@@ -74,7 +74,14 @@ public class StartBattleController : MonoBehaviour
     {
         if (_retryAfterSync)
         {
-            OnFindMatch(_playMode);
+            if (_networkManager.SpectatorMode)
+            {
+                OnSpectatorMode(_playMode);
+            }
+            else
+            {
+                OnFindMatch(_playMode);
+            }
         }
         _retryAfterSync = false;
     }
@@ -466,10 +473,10 @@ public class StartBattleController : MonoBehaviour
             {
                 yield return new WaitForSeconds(1);
                 _connectingWindow.ChosenMap = findMatchTask.Result.MapId;
-                // Unlike the other searches, this matches only on mode, so the first PlayData of
-                // that mode is used whatever map the server chose.
+                // Matches on both the mode and the map the server chose.
                 PlayData playData = App.NetworkManager.PlayDatas.FirstOrDefault(x =>
-                    x.Mode.UniqueId == findMatchTask.Result.ModeId);
+                    x.Mode.UniqueId == findMatchTask.Result.ModeId &&
+                    x.MapSceneId == findMatchTask.Result.MapId);
                 var downloadNeeded = !AssetManager.AreAssetIdsAvailable(playData.SceneToDownload);
                 if (downloadNeeded)
                 {
