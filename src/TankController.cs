@@ -1070,11 +1070,13 @@ public partial class TankController : NetworkBehaviour, Controllable, ILogicSync
                             break;
                         case Item.ItemType.SoftCurrencyItem:
                             pickUpEvent.powerUpType = 0;
-                            nSoftPacks++;
+                            if (!_offlinePlay)
+                                nSoftPacks++;
                             break;
                         case Item.ItemType.HardCurrencyItem:
                             pickUpEvent.powerUpType = 1;
-                            nHardPacks++;
+                            if (!_offlinePlay)
+                                nHardPacks++;
                             break;
                         case Item.ItemType.DamagePowerUpItem:
                             pickUpEvent.powerUpType = 3;
@@ -1091,11 +1093,13 @@ public partial class TankController : NetworkBehaviour, Controllable, ILogicSync
                             UserProfile.Score += rewardDropScore;
                             if (_tankNetworkManager != null)
                                 _tankNetworkManager.UpdateServerTeamScore(TankNetwork.GameMode.DeathMatch, Team, rewardDropScore);
-                            nScorePack++;
+                            if (!_offlinePlay)
+                                nScorePack++;
                             break;
                         case Item.ItemType.GasItem:
                             pickUpEvent.powerUpType = 6;
-                            nGasPack++;
+                            if (!_offlinePlay)
+                                nGasPack++;
                             break;
                     }
 
@@ -1615,7 +1619,7 @@ public partial class TankController : NetworkBehaviour, Controllable, ILogicSync
     {
         _stateSnapshot.position = _rigidbody.position;
         _stateSnapshot.rotation = _rotation;
-        _rewindbufferStateNode = _bufferStateNode;
+        _rewindbufferStateNode = _bufferStateNode != null ? _bufferStateNode.Previous : null;
     }
 
     public void Rewind()
