@@ -57,6 +57,12 @@ public class TankListWindow : GameScreen.Window, IAdvisable<TankData>
     {
         foreach (TankData tank in tanksList)
         {
+            // Tanks already in the list are not added again.
+            if (FindIndex(tank) >= 0)
+            {
+                continue;
+            }
+
             TankData.Item item = App.UserProfile.Inventory.FirstOrCreate(tank);
 
             // Tanks whose price currency is unavailable are skipped, so the list can hold fewer
@@ -117,6 +123,8 @@ public class TankListWindow : GameScreen.Window, IAdvisable<TankData>
 
         // FindIndex returns 0 for a null tank and -1 when no item matches.
         _currentTank = FindIndex(tank);
+        if (_currentTank < 0)
+            _currentTank = 0;
 
         _scrollSelection.SetUp(_listItemsRects, _currentTank);
     }
@@ -152,7 +160,7 @@ public class TankListWindow : GameScreen.Window, IAdvisable<TankData>
 
         SetUp();
 
-        // _currentTank comes from SetUp, so a tank missing from the list makes this index -1.
+        // _currentTank comes from SetUp, which falls back to the first item when the tank is missing.
         TankItemList itemList = _listItems[_currentTank];
         if (itemList != null)
         {
@@ -182,10 +190,13 @@ public class TankListWindow : GameScreen.Window, IAdvisable<TankData>
         {
             tank = avalaibleTanks.First() as TankData.Item;
         }
-        _currentTank = FindIndex(tank);
-        var selector = _listItems[_currentTank];
+        int index = FindIndex(tank);
+        var selector = index >= 0 ? _listItems[index] : null;
         if (selector != null)
+        {
+            _currentTank = index;
             _scrollSelection.SetUp(_listItemsRects, _currentTank);
+        }
         foreach (TankItemList il in _listItems)
         {
             il.Refresh();
@@ -200,7 +211,8 @@ public class TankListWindow : GameScreen.Window, IAdvisable<TankData>
         {
             // Scrolls back to the equipped tank so the list opens on it the next time.
             int goTo = FindIndex(App.UserProfile.EquippedTank);
-            _scrollSelection.InstantScrollTo(_listItemsRects[goTo]);
+            if (goTo >= 0)
+                _scrollSelection.InstantScrollTo(_listItemsRects[goTo]);
             App.ServerSyncDone -= RefreshList;
         }
         _advised = null;
