@@ -458,6 +458,7 @@ public class TankNetworkManager : NetworkManager
 
         _spawnedOnClient = new List<TankController>(8);
         _teamScores = new Dictionary<TankNetwork.GameTeam, int>();
+        ResetTeamScores();
         
         foreach (var currentTank in _tanks)
             ClientScene.RegisterSpawnHandler(currentTank.PrefabAssetId, SpawnHandler, UnspawnHandler);
@@ -2294,9 +2295,12 @@ public class TankNetworkManager : NetworkManager
             }
         
 
-            // The key uses the bot count before it is incremented, so bots take keys 100, 101, …
-            // in order.
-            _spawnedOnServer[100 + _numBots] = new Client(botUserProfile, UniqueId.Empty, UniqueId.Empty, controller, true);
+            // The key is the lowest free one from 100, so bots take keys 100, 101, … and fill
+            // any gap left by team removal.
+            var botKey = 100;
+            while (_spawnedOnServer.ContainsKey(botKey))
+                botKey++;
+            _spawnedOnServer[botKey] = new Client(botUserProfile, UniqueId.Empty, UniqueId.Empty, controller, true);
             
             _numBots ++;
 
