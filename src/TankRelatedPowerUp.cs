@@ -50,8 +50,8 @@ public class TankRelatedPowerUp : MonoBehaviour
             // One time event like PowerUp item pick up sound effect
         }
         // Evert frame event like show HUD feedback
-        if ((_gameHud != null && _tankController.isLocalPlayer && _tankController.isClient) ||
-            _tankController.IsOfflineLocalPlayer)
+        if (_gameHud != null && ((_tankController.isLocalPlayer && _tankController.isClient) ||
+            _tankController.IsOfflineLocalPlayer))
         {
             _gameHud.UpdatePowerUpPanel(_powerUpData, true);
         }
@@ -65,8 +65,8 @@ public class TankRelatedPowerUp : MonoBehaviour
     public void Deactivate()
     {
             // Always clears the HUD entry and timer, even if the power-up was not active.
-            if ((_gameHud != null && _tankController.isLocalPlayer && _tankController.isClient)||
-                _tankController.IsOfflineLocalPlayer)
+            if (_gameHud != null && ((_tankController.isLocalPlayer && _tankController.isClient)||
+                _tankController.IsOfflineLocalPlayer))
             {
                 _gameHud.UpdatePowerUpPanel(_powerUpData, false);
             }
