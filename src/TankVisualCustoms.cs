@@ -126,6 +126,8 @@ public class TankVisualCustoms : MonoBehaviour
         // empty. Assigning .material instances per renderer, so all renderers get the same copy
         // explicitly.
         _material = new Material(_renderers[0].sharedMaterial);
+        _originalRimIntensity = _material.GetFloat("_RimIntensity");
+        _originalRimHardness = _material.GetFloat("_RimHardness");
         foreach (Renderer renderer in _renderers)
         {
             renderer.material = _material;
