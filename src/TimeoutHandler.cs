@@ -13,7 +13,7 @@ public class TimeoutHandler : MonoBehaviour
     [SerializeField]
     private float _timeOut = 5;
 
-    private DateTime _pausedTime;
+    private DateTime _pausedTime = DateTime.MaxValue;
 
     void Start ()
     {
