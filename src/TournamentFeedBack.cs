@@ -93,10 +93,9 @@ public class TournamentFeedBack : MonoBehaviour
 		{
 			_loseLerp.enabled = true;
 		}
-		// Reads tourneyUserInfo without a null check, so the user must already have an entry for
-		// this tournament. For example, 3 stored wins plus a victory gives a shown value of 4 out
-		// of WinsNeeded.
-		_val = ((!_victory) ? (tourneyUserInfo.currentLoses + 1) : (tourneyUserInfo.currentWins + 1));
+		// With no entry for this tournament the stored counts are taken as zero. For example, 3
+		// stored wins plus a victory gives a shown value of 4 out of WinsNeeded.
+		_val = ((!_victory) ? (((tourneyUserInfo != null) ? tourneyUserInfo.currentLoses : 0) + 1) : (((tourneyUserInfo != null) ? tourneyUserInfo.currentWins : 0) + 1));
 		_total = ((!_victory) ? tournamentData.MaxLoses : tournamentData.WinsNeeded);
 	}
 
