@@ -662,6 +662,13 @@ public class TournamentPanel : MonoBehaviour
 
         // Cards are listed by rarity, highest first.
         var newCards = rewards.cards.OrderByDescending(x => App.NetworkManager.GetPowerUpCardData(x.Key).CardRarity);
+        foreach (Transform child in _rewardCardsContainer)
+        {
+            if (child.gameObject != _cardItem)
+            {
+                Destroy(child.gameObject);
+            }
+        }
         foreach (var pair in newCards)
         {
             var item = Instantiate(_cardItem).GetComponent<PowerUpCardRewardItem>();
