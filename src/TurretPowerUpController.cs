@@ -157,7 +157,7 @@ public class TurretPowerUpController : PowerUpControllerBase
                 // so the next cycle picks a target again.
                 if (_shootTimer >= 1)
                 {
-                    if (_target.IsAlive || !CheckIfTargetHittable(_target))
+                    if (_target.IsAlive && CheckIfTargetHittable(_target))
                     {
                         ShootTarget();
                     }
