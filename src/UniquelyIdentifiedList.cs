@@ -205,13 +205,19 @@ public class UniquelyIdentifiedList<T> : IList<T> where T : IUniquelyIdentified
     {
       return _list[index];
     }
-    // The old key is removed before the new one is added, so replacing an item with one of the
+    // Only the other elements are checked for the new id, so replacing an item with one of the
     // same id does not count as a duplicate.
     set
     {
+      var existing = IndexOf(value.UniqueId);
+      if (existing != -1 && existing != index)
+        throw GetDuplicatedKeyException(value);
       RemoveKey(_list[index]);
-      AddKey(value, index);
       _list[index] = value;
+      if (_dict != null)
+        _dict[value.UniqueId] = index;
+      else
+        _keyCount++;
     }
   }
 
