@@ -22,8 +22,8 @@ namespace UnityEngine.UI
 		/// </summary>
 		public override void ModifyMesh(VertexHelper vh)
 		{
-			float leftCenterOffset = graphic.rectTransform.sizeDelta.x*(graphic.rectTransform.pivot.x - 0.5f);
-			float topCenterOffset = graphic.rectTransform.sizeDelta.y*(graphic.rectTransform.pivot.y - 0.5f);
+			float leftCenterOffset = graphic.rectTransform.rect.width*(graphic.rectTransform.pivot.x - 0.5f);
+			float topCenterOffset = graphic.rectTransform.rect.height*(graphic.rectTransform.pivot.y - 0.5f);
 
 			UIVertex vertex = new UIVertex();
 			for (int i = 0; i < vh.currentVertCount; i++)
