@@ -13,6 +13,7 @@ public partial class UpgradeCamera : MonoBehaviour
     private GameObject _viewPositions;
     private Dictionary<string, Transform> _partsPos;
     private TankData.PartName _currentUpgradeType;
+    private bool _forceMove;
 
     private IEnumerator _moveCameraCoroutine;
 
@@ -63,8 +64,8 @@ public partial class UpgradeCamera : MonoBehaviour
         TankData.PartName[] partNames =
             (TankData.PartName[]) System.Enum.GetValues(typeof(TankData.PartName));
 
-        // Advances the stored part by one, wrapping to the first value, so it never equals
-        // whatever part was last shown and the next SetPartView call always moves the camera.
+        // Advances the stored part by one, wrapping to the first value; _forceMove, set below,
+        // makes the next SetPartView call always move the camera.
         for (var i = 0; i < partNames.Length; i++)
         {
             if (_currentUpgradeType == partNames[i])
@@ -75,6 +76,7 @@ public partial class UpgradeCamera : MonoBehaviour
 
         }
 
+        _forceMove = true;
         StartCoroutine(ChangeVisualState(Vector3.zero, _visualOffset));
     }
 
@@ -85,10 +87,11 @@ public partial class UpgradeCamera : MonoBehaviour
             Init();
         }
 
-        // Moves only when the view positions were found and the part really changed, so repeated
-        // selection of the same part does not restart the move.
-        if (_viewPositions && _currentUpgradeType != partName)
+        // Moves only when the view positions were found and the part really changed (or this is the
+        // first selection since enabling), so repeated selection of the same part does not restart the move.
+        if (_viewPositions && (_forceMove || _currentUpgradeType != partName))
         {
+            _forceMove = false;
             _currentUpgradeType = partName;
             StartMovingCamera(_currentUpgradeType);
         }
