@@ -67,9 +67,9 @@ public class UserBattleHistorySummary : EnhancedScrollerCellView
 		_mapModeText.text = text;
 		_mapSprite.sprite = info.PlayData.Thumbnail;
 		_playerScoreText.text = result.result.battleHistoryScore.ToString();
-		// Only the time is converted to local time. The date comes from the unconverted value, so
-		// near midnight the two can differ by one day.
-		_matchEndDateText.text = $"{info.MatchEndDate.ToShortDateString()} {info.MatchEndDate.ToLocalTime().ToShortTimeString()}";
+		// Both the date and the time are converted to local time. The date therefore matches the
+		// shown time, even near midnight.
+		_matchEndDateText.text = $"{info.MatchEndDate.ToLocalTime().ToShortDateString()} {info.MatchEndDate.ToLocalTime().ToShortTimeString()}";
 		bool flag = info.PlayData.Mode.IsTeam && info.MatchResult.teamsScores != null;
 		if (flag)
 		{
