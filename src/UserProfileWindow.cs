@@ -94,10 +94,14 @@ public class UserProfileWindow : Window
         _rankName.text = userProfile.Rank.Title;
 
         // Medals are built only when viewing someone else's profile. On the local player's own
-        // profile, medalsPanel keeps whatever it already holds.
+        // profile, medalsPanel is cleared.
         if (App.UserProfile.PublicId != userProfile.PublicId)
         {
             SetUpMedals(userProfile.Medals);
+        }
+        else
+        {
+            SetUpMedals(new List<MedalData>());
         }
 
         SetUserStats(userProfile.Stats);
