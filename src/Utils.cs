@@ -638,17 +638,21 @@ public static partial class Utils
     }
 
     /// <summary>
-    /// A mask of 0 means every layer. The bounds start at the origin, so the origin is always
-    /// included.
+    /// A mask of 0 means every layer. With no matching renderer, an empty box at the origin is
+    /// returned.
     /// </summary>
     public static Bounds GetBounds(this GameObject value, LayerMask layermask = default (LayerMask))
     {
         var bounds = new Bounds();
+        var hasBounds = false;
 
         if(value.GetComponent<Renderer>() != null)
         {
             if (layermask.value == 0 || ContainsLayer(layermask, value.layer))
-                bounds.Encapsulate(value.GetComponent<Renderer>().bounds);
+            {
+                bounds = value.GetComponent<Renderer>().bounds;
+                hasBounds = true;
+            }
         }
 
         // GetComponentsInChildren also returns this object's own renderer, so that renderer is
@@ -656,12 +660,16 @@ public static partial class Utils
         foreach(var childRenderer in value.GetComponentsInChildren<Renderer>())
         {
             if (layermask.value == 0 || ContainsLayer(layermask, childRenderer.gameObject.layer))
-                bounds.Encapsulate(childRenderer.bounds);
+            {
+                if (hasBounds)
+                    bounds.Encapsulate(childRenderer.bounds);
+                else
+                    bounds = childRenderer.bounds;
+                hasBounds = true;
+            }
         }
 
-        // Renderer bounds are already in world space. Here the center is transformed once more
-        // through this object's transform.
-        bounds.center = value.transform.TransformPoint(bounds.center);
+        // Renderer bounds are already in world space, so they are returned as they are.
         return bounds;
     }
 
