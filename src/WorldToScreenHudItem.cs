@@ -85,6 +85,7 @@ public partial class WorldToScreenHudItem : MonoBehaviour
 
         if(delay)
         {
+            _cancelShowDelay = false;
             StartCoroutine(ShowDelay());
         }
         else
@@ -101,8 +102,7 @@ public partial class WorldToScreenHudItem : MonoBehaviour
     public void Hide()
     {
         _visible = false;
-        // Cancels any pending delayed show, but the flag is never reset, so a later SetTarget with
-        // delay never shows.
+        // Cancels any pending delayed show; a later SetTarget with delay resets the flag.
         _cancelShowDelay = true;
         _visual.SetActive(false);
     }
