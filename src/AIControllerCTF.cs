@@ -319,9 +319,9 @@ public partial class AIControllerCTF : Controller
 
             var delta = target.transform.position - position;
             _turretRotation = Quaternion.LookRotation(delta).eulerAngles.y;
-            // Fires only once the real turret is within 15 degrees of the aim; the raw euler
-            // difference does not wrap around 360.
-            _fireState = Mathf.Abs(_controller.Turret.rotation.eulerAngles.y - _turretRotation) < 15;
+            // Fires only once the real turret is within 15 degrees of the aim; the difference is
+            // taken across the 0/360 wrap.
+            _fireState = Mathf.Abs(Mathf.DeltaAngle(_controller.Turret.rotation.eulerAngles.y, _turretRotation)) < 15;
 
             return true;
         }

@@ -312,8 +312,8 @@ public class AIControllerClient : Controller
 			Vector3 lookAtDir2 = target.transform.position - position;
 			_turretRotation = Quaternion.LookRotation(lookAtDir2).eulerAngles.y;
 
-			// Raw euler yaw difference, so angles either side of 0/360 fail this 15-degree test.
-			bool turretAiming = Mathf.Abs(_controller.Turret.rotation.eulerAngles.y - _turretRotation) < 15;
+			// Yaw difference taken across the 0/360 wrap.
+			bool turretAiming = Mathf.Abs(Mathf.DeltaAngle(_controller.Turret.rotation.eulerAngles.y, _turretRotation)) < 15;
 
 			if (_dontKill && target.IsOfflineLocalPlayer)
 			{

@@ -267,7 +267,7 @@ public class AIControllerConquest : Controller
 
 			Vector3 lookAtDir2 = target.transform.position - position;
 			_turretRotation = Quaternion.LookRotation(lookAtDir2).eulerAngles.y;
-			_fireState = Mathf.Abs(_controller.Turret.rotation.eulerAngles.y - _turretRotation) < 15;
+			_fireState = Mathf.Abs(Mathf.DeltaAngle(_controller.Turret.rotation.eulerAngles.y, _turretRotation)) < 15;
 
 			return true;
 		}
