@@ -313,9 +313,9 @@ public partial class AIControllerCTF : Controller
             // Stops moving once both the enemy and the movement target are within the tolerance
             // distance.
             _moving = _moving && distance > tolerance && Vector3.Distance(transform.position, _target) > tolerance;
-            // Set above the 2 second limit so the next frame re-plans a target while an enemy is
-            // engaged.
-            _elapsedTarget = 18;
+            // Restart the 2-second timer, so a new target is planned 2 seconds after the last
+            // sighting.
+            _elapsedTarget = 0;
 
             var delta = target.transform.position - position;
             _turretRotation = Quaternion.LookRotation(delta).eulerAngles.y;
