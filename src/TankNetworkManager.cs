@@ -702,9 +702,9 @@ public class TankNetworkManager : NetworkManager
 
         if (Tournament != null) {
             var matchesStarted = App.UserProfile.Tournaments.tournaments.Find(x => x.tournamentId == Tournament.UniqueId);
-            // Assumes the tournament entry exists in the profile; a missing entry leaves this
-            // null.
-            matchesStarted.matchesStarted++;
+            // A missing tournament entry in the profile leaves nothing to count.
+            if (matchesStarted != null)
+                matchesStarted.matchesStarted++;
         }
         
         if(playData.Mode.WaitTimeSeconds > 0)
