@@ -12,7 +12,7 @@ namespace Game.Tests
       return GameFixture.Field<bool>(bot, "_dontKill");
     }
 
-    // Job 1 (job 30's first battle): a player with no battles yet is sent offline against seven bots added by
+    // The first battle: a player with no battles yet is sent offline against seven bots added by
     // ServerAddBot; the bots hold fire until the player kills, go back to holding after the player dies, and the
     // result is capped before it is applied and reported.
     [Fact]
@@ -112,7 +112,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 7: with no nickname change left, the edit window offers the change for purchase; the store answers unpaid
+    // With no nickname change left, the edit window offers the change for purchase; the store answers unpaid
     // until the test approves the payment, then the server grants the change and the new name is accepted, with the
     // flag picked in the flag window.
     [Fact]
@@ -171,7 +171,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 8: the profile window's battles tab lists the player's battles from the server; a battle opens its scoreboard,
+    // The profile window's battles tab lists the player's battles from the server; a battle opens its scoreboard,
     // and another player in it opens that player's public profile.
     [Fact]
     public void TheProfileWindowListsBattlesAndOpensAnotherPlayersProfile()

@@ -22,7 +22,7 @@ namespace Game.Tests
       return go.activeInHierarchy;
     }
 
-    // Job 3: the gate's status stops the connect on its screen.
+    // The gate's status stops the connect on its screen.
     [Theory]
     [InlineData("update_available", "_forceUpdate")]
     [InlineData("maintenance", "_maintenance")]
@@ -37,7 +37,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 3: a banned user sees the countdown until the ban ends, then the game syncs.
+    // A banned user sees the countdown until the ban ends, then the game syncs.
     [Fact]
     public void BanShowsCountdownThenResyncsWhenItEnds()
     {
@@ -64,7 +64,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 3: the server's kick shows its reason; the kick screen's button reconnects.
+    // The server's kick shows its reason; the kick screen's button reconnects.
     [Theory]
     [InlineData("account share", "Your account was opened on another device")]
     [InlineData("kick", "You were disconnected from the server")]
@@ -94,7 +94,7 @@ namespace Game.Tests
         Assert.True(game.Sync(2));
       }
     }
-    // Job 4: the listed regions are pinged and one is chosen; a region picked twice in RegionSelectWindow wins on the next sync.
+    // The listed regions are pinged and one is chosen; a region picked twice in RegionSelectWindow wins on the next sync.
     [Fact]
     public void RegionsArePingedAndAManualPickWinsAfterTwoPicks()
     {
@@ -127,7 +127,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 5: the options window's toggles, quality and language.
+    // The options window's toggles, quality and language.
     [Fact]
     public void OptionsChangeSoundVibrationMentionsQualityAndLanguage()
     {
@@ -165,7 +165,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 6: Google Play links itself at start; Facebook links when the player presses its button.
+    // Google Play links itself at start; Facebook links when the player presses its button.
     [Fact]
     public void LinksGooglePlayAndFacebookToTheAccount()
     {
@@ -184,7 +184,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 6: a Facebook id that belongs to another account shows it; confirming loads that account.
+    // A Facebook id that belongs to another account shows it; confirming loads that account.
     [Fact]
     public void FacebookIdOfAnotherAccountOffersToLoadIt()
     {
@@ -229,7 +229,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 7: the nickname and flag the edit window applies reach the server; a change with none left is refused and undone by the resync.
+    // The nickname and flag the edit window applies reach the server; a change with none left is refused and undone by the resync.
     [Fact]
     public void NicknameAndFlagChangesReachTheServer()
     {
@@ -252,7 +252,7 @@ namespace Game.Tests
       }
     }
 
-    // Job 8: another player's public profile, the battle history and an abuse report from ReportAbuseWindow.
+    // Another player's public profile, the battle history and an abuse report from ReportAbuseWindow.
     [Fact]
     public void PublicProfileBattleHistoryAndAbuseReport()
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // Job 51: content download.
+  // Content download.
   public class JobsAssetsTests
   {
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // Job 45: the bot check (captcha) on the way to a match, against the server stand-in's bot flag.
+  // The bot check (captcha) on the way to a match, against the server stand-in's bot flag.
   public class JobsBotCheckTests
   {
     private const string TeamMode = "30de0000-0000-4000-8000-000000000001";
@@ -285,7 +285,7 @@ namespace Game.Tests
     }
   }
 
-  // Job 33: the in-battle quick chat between two players of a match on the room server.
+  // The in-battle quick chat between two players of a match on the room server.
   public class JobsBattleChatTests
   {
     private static InGameChatMessageItem Phrase(GameHud hud, InGameChatController.InGameChatMessageType type)
@@ -361,7 +361,7 @@ namespace Game.Tests
 
 namespace Game.Tests
 {
-  // Job 34: spectating after death and the kill cam, in a last-man-standing battle (no respawn). The first battle of a
+  // Spectating after death and the kill cam, in a last-man-standing battle (no respawn). The first battle of a
   // player is played offline against bots, where the game runs the match itself and its kills take the same path
   // (TankNetworkManager.OnKilled) as a room server's.
   public class JobsSpectatorKillCamTests

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // Job 31: a player joins the room server and plays each mode's rules (the room server is the game started with
+  // A player joins the room server and plays each mode's rules (the room server is the game started with
   // --room-server and --room-play-data); then the room server's rules.
   public class JobsBattleModesTests : IDisposable
   {

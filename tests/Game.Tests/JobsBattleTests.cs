@@ -11,7 +11,7 @@ using static Game.Tests.PomeloSession;
 
 namespace Game.Tests
 {
-  // Jobs 30, 31, 35, 36, 45 and 52: matchmaking, parties, battle results and the room server.
+  // Matchmaking, parties, battle results and the room server.
   public class JobsBattleTests : IDisposable
   {
     private const string Mode = "30de0000-0000-4000-8000-000000000001";

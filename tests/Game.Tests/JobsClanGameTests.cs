@@ -11,8 +11,8 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  // Job 36's party and jobs 37-44 through the game: a returning launch synced with the server stand-in (App as the host
-  // builds it), then each job's windows and App calls driven as the player drives them.
+  // The party, clans, clan wars, chat, leaderboards and mailbox through the game: a returning launch synced with the
+  // server stand-in (App as the host builds it), then each job's windows and App calls driven as the player drives them.
   public class JobsClanGameTests : IDisposable
   {
     private GameFixture _game;
@@ -74,7 +74,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job37CreateLegionCreatesTheClanThenEditsItsBadgeAndDescription()
+    public void CreateLegionCreatesTheClanThenEditsItsBadgeAndDescription()
     {
       Launch();
       var window = Create<CreateLegion>();
@@ -107,7 +107,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job38SearchSuggestApplyAnswerInvitesAndLeave()
+    public void SearchSuggestApplyAnswerInvitesAndLeave()
     {
       Launch();
       var open = ServerClan(OtherUser(), "Open Door", 0);
@@ -153,7 +153,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job39OwnerInvitesPromotesDemotesAndKicksFromTheProfileWindow()
+    public void OwnerInvitesPromotesDemotesAndKicksFromTheProfileWindow()
     {
       UserRecord member = null, stranger = null;
       ClanRecord clan = null;
@@ -194,7 +194,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job36LeaderStartsTheFriendlyBattleOnceTheMemberIsReady()
+    public void LeaderStartsTheFriendlyBattleOnceTheMemberIsReady()
     {
       Launch();
       var clan = ServerClan(_user, "Convoy", 0);
@@ -241,7 +241,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job40ClanWarOptInScoreBarRewardsAndHistory()
+    public void ClanWarOptInScoreBarRewardsAndHistory()
     {
       ClanRecord opponent;
       var clan = LaunchInClan(out opponent);
@@ -292,7 +292,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job41SyncBattleReadyLobbyAndStart()
+    public void SyncBattleReadyLobbyAndStart()
     {
       ClanRecord opponent;
       var clan = LaunchInClan(out opponent);
@@ -341,7 +341,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job42ClanWarChatShowsHistorySendsMessagesAndMutesReportedPlayers()
+    public void ClanWarChatShowsHistorySendsMessagesAndMutesReportedPlayers()
     {
       ClanRecord opponent;
       var clan = LaunchInClan(out opponent);
@@ -401,7 +401,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job43LeaderboardTabsAndTopPlayersBarRankPlayersAndClans()
+    public void LeaderboardTabsAndTopPlayersBarRankPlayersAndClans()
     {
       var others = new List<UserRecord>();
       Launch(user =>
@@ -449,7 +449,7 @@ namespace Game.Tests
   
 
     [Fact]
-    public void Job44MailboxAcceptsClanInvitesAndShowsTheNewsOfTheCurrentLanguage()
+    public void MailboxAcceptsClanInvitesAndShowsTheNewsOfTheCurrentLanguage()
     {
       Launch();
       var inviting = ServerClan(OtherUser(), "Inviters", 1);

@@ -12,7 +12,7 @@ using ClanWrapper = HandlerResponses.ClanWrapper;
 
 namespace Game.Tests
 {
-  // Jobs 37-44 (clans, clan wars, chat, leaderboards) against the server stand-in, spoken to with the
+  // Clans, clan wars, chat and leaderboards against the server stand-in, spoken to with the
   // game's own Pomelo client and read back into the game's response classes.
   public class JobsClanTests : IDisposable
   {

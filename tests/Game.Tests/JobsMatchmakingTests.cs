@@ -7,7 +7,7 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  // Jobs 29, 30 and 31 from the program's start: the level list or the tournament panel finds a match, and the game
+  // From the program's start: the level list or the tournament panel finds a match, and the game
   // joins the room server process that the server stand-in keeps for the mode asked for (--room-server host:port=MODE).
   public class JobsMatchmakingTests : System.IDisposable
   {

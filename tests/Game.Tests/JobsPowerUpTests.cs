@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // Job 32: power-ups in battle, cards and map pickups, on the room server.
+  // Power-ups in battle, cards and map pickups, on the room server.
   public class JobsPowerUpTests
   {
     /// <summary>A match on the room server (the program started with --room-server) joined over UNET by the program's own

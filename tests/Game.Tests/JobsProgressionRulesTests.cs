@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // The rules jobs 23, 27, 28 and 51 rest on, through the game's own classes.
+  // The rules the progression and content jobs rest on, through the game's own classes.
   public class JobsProgressionRulesTests
   {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  // The server stand-in's progression routes (jobs 23-26, 29), driven over Pomelo as the client sends them.
+  // The server stand-in's progression routes, driven over Pomelo as the client sends them.
   public class JobsProgressionServerTests : IDisposable
   {
     private readonly GameFixture _game = GameFixture.ServerOnly(new ServerOptions { RoomHost = "127.0.0.1", RoomPort = 7777 });

@@ -10,8 +10,8 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  // Jobs 23-29, 46-51 from the program's start: the server stand-in in-process, a returning launch synced
-  // with it (App as the host builds it), then each job's classes driven as its screen drives them.
+  // Progression, missions, tournaments and content from the program's start: the server stand-in in-process, a
+  // returning launch synced with it (App as the host builds it), then each job's classes driven as its screen drives them.
   public class JobsProgressionTests : IDisposable
   {
     private GameFixture _game;

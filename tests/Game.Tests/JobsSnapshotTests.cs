@@ -12,7 +12,7 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  // Job 46: the garage's screenshot button (remote config "Screenshot" and more than six battles), the non-AR snapshot
+  // The garage's screenshot button (remote config "Screenshot" and more than six battles), the non-AR snapshot
   // screen with the player's tank driven by the joystick, and its shared capture.
   public class JobsSnapshotTests : IDisposable
   {
@@ -45,7 +45,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job46ScreenshotButtonOpensTheSnapshotScreenDrivesTheTankAndSharesTheCapture()
+    public void ScreenshotButtonOpensTheSnapshotScreenDrivesTheTankAndSharesTheCapture()
     {
       // The operator has turned the screenshot on in the live remote config.
       Launch(7, true);

@@ -8,8 +8,8 @@ using static Game.Tests.GameFixture;
 
 namespace Game.Tests
 {
-  /// <summary>Jobs 12, 17, 18 and 20 on the store, energy and chest packs of the data, run from the program's start
-  /// in one returning player's game (StoreSession); each ends with the same amounts in the game and on the server.</summary>
+  /// <summary>The store, energy and chest packs of the data, run from the program's start in one returning player's
+  /// game (StoreSession); each ends with the same amounts in the game and on the server.</summary>
   public class JobsStoreDataTests : StoreSessionTests
   {
     public JobsStoreDataTests(StoreSession session) : base(session)
@@ -28,7 +28,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job12_TheStoreListsItsCurrencyBundleAndChestPacksAndTheStorePaysForTheTankPack()
+    public void TheStoreListsItsCurrencyBundleAndChestPacksAndTheStorePaysForTheTankPack()
     {
       // The store window as the menus scene holds it: a list per tab, each with its row.
       var lists = new Dictionary<string, PackagesWindow>();
@@ -67,7 +67,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job17_AVipPlayerBuysTheStarterPackAtItsCouponPriceAndUsesTheCouponOnBothSides()
+    public void AVipPlayerBuysTheStarterPackAtItsCouponPriceAndUsesTheCouponOnBothSides()
     {
       var state = _session.Server.State;
       _user.VipEndingDate = state.Now.AddDays(10);
@@ -88,7 +88,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job18_AboveTheLowestRankTheEnergyPackIsBoughtForHardCurrencyAndFillsTheTankOnBothSides()
+    public void AboveTheLowestRankTheEnergyPackIsBoughtForHardCurrencyAndFillsTheTankOnBothSides()
     {
       _user.Energy = 5;
       App.UserProfile.Energy = 5;
@@ -101,7 +101,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job20_AChestBoughtInTheStoreIsOpenedAndItsContentsReachBothSides()
+    public void AChestBoughtInTheStoreIsOpenedAndItsContentsReachBothSides()
     {
       var popUp = Create<ChestRewardsPopUp>();
       var item = Create<ChestStoreListItem>(i => SetField(i, "_storeChestPopUp", popUp));

@@ -65,7 +65,7 @@ namespace Game.Tests
     }
   }
 
-  /// <summary>Issue 14 jobs run from the program's start: the game's own classes driven as the
+  /// <summary>The garage, store and economy jobs run from the program's start: the game's own classes driven as the
   /// player drives them, against the server stand-in.</summary>
   public class JobsStoreGameTests : StoreSessionTests
   {
@@ -193,7 +193,7 @@ namespace Game.Tests
 
 
     [Fact]
-    public void Job09_GarageBuysATankForHardCurrencyAndEquipsIt()
+    public void GarageBuysATankForHardCurrencyAndEquipsIt()
     {
       var user = _user;
       int hard = user.HardCurrency;
@@ -210,7 +210,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job10_ATimedDecalIsBoughtEquippedAndDroppedWhenItExpires()
+    public void ATimedDecalIsBoughtEquippedAndDroppedWhenItExpires()
     {
       var user = _user;
       const string decalId = "dec00000-0000-4000-8000-000000000002";
@@ -235,7 +235,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job11_AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
+    public void AnUpgradeIsBoughtThenSkippedForHardCurrencyAndClaimed()
     {
       var user = _user;
       int soft = user.SoftCurrency;
@@ -261,7 +261,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job12_AStorePackBoughtForHardCurrencyDeliversItsCurrencyAndChest()
+    public void AStorePackBoughtForHardCurrencyDeliversItsCurrencyAndChest()
     {
       var user = _user;
       int soft = user.SoftCurrency;
@@ -282,7 +282,7 @@ namespace Game.Tests
 
 
     [Fact]
-    public void Job20_AChestIsStartedThenOpenedEarlyForHardCurrencyAndItsRewardsReachTheProfile()
+    public void AChestIsStartedThenOpenedEarlyForHardCurrencyAndItsRewardsReachTheProfile()
     {
       var user = _user;
       int slot = Server.Handlers.ChestHandler.GiveChest(_session.Server.State, user);
@@ -314,7 +314,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job19_ARewardedVideoPaysItsPlacementAndIsReportedUntilTheCycleIsUsedUp()
+    public void ARewardedVideoPaysItsPlacementAndIsReportedUntilTheCycleIsUsedUp()
     {
       var user = _user;
       var placement = App.UserProfileData.AdsPlacements.First(p => p.UniqueId == new UniqueId("ad000000-0000-4000-8000-000000000001"));
@@ -336,7 +336,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job21_APowerUpCardPutInTheDeckIsSentToTheServer()
+    public void APowerUpCardPutInTheDeckIsSentToTheServer()
     {
       var user = _user;
       string card = new[] { "ca4d0000-0000-4000-8000-000000000002", "ca4d0000-0000-4000-8000-000000000003" }.First(c => c != user.BattleDeck[0]);
@@ -346,7 +346,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job13_RestoringPurchasesTellsTheServerRefreshesTheStoreWithANewNonceAndResyncs()
+    public void RestoringPurchasesTellsTheServerRefreshesTheStoreWithANewNonceAndResyncs()
     {
       int nonce = PlayerPrefs.GetInt("RestoreNonce", 0);
       int syncs = 0;
@@ -360,7 +360,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job16_VipLoginPointsAreAskedOnSyncAndTheirGainApplied()
+    public void VipLoginPointsAreAskedOnSyncAndTheirGainApplied()
     {
       var user = _user;
       Create<VipLoginPointsManager>();
@@ -375,7 +375,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job22_ThePiggyBankTakesBattleDepositsUntilFullThenCountsDownItsExpiry()
+    public void ThePiggyBankTakesBattleDepositsUntilFullThenCountsDownItsExpiry()
     {
       var bank = App.PiggyBankManager;
       var sync = bank.PiggyBankServerSync();
@@ -398,7 +398,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job21_TheDaysPowerUpShopIsShownAndACardBoughtThereReachesTheServer()
+    public void TheDaysPowerUpShopIsShownAndACardBoughtThereReachesTheServer()
     {
       var manager = App.PowerupShopManager;
       Run(() => manager.PowerupShop != null);
@@ -435,7 +435,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job18_AtTheLowestRankAnEmptyTankIsRefilledAtOnceAndOnTheServer()
+    public void AtTheLowestRankAnEmptyTankIsRefilledAtOnceAndOnTheServer()
     {
       var user = _session.User;
       user.Energy = 0;
@@ -458,7 +458,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job15_ASubscriptionStaysUnpaidUntilTheStoreApprovesItThenVipRunsToItsExpiry()
+    public void ASubscriptionStaysUnpaidUntilTheStoreApprovesItThenVipRunsToItsExpiry()
     {
       const string sku = "com.example.tanks.vip";
       // The store console lists the product (an earlier test may have started billing with others).

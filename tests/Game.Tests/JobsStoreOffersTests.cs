@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-  /// <summary>Jobs 14, 17, 19 and 22 run from the program's start against the server stand-in, in one
-  /// returning player's game (StoreSession).</summary>
+  /// <summary>The remote offer, coupons, ads and piggy bank run from the program's start against the server stand-in,
+  /// in one returning player's game (StoreSession).</summary>
   public class JobsStoreOffersTests : StoreSessionTests
   {
     public JobsStoreOffersTests(StoreSession session) : base(session)
@@ -16,7 +16,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job22_ThePiggyBankIsBoughtOnlyWhenTheStorePaysAfterTheServerAcksItsLoad()
+    public void ThePiggyBankIsBoughtOnlyWhenTheStorePaysAfterTheServerAcksItsLoad()
     {
       // A player who has paid before (a first purchase brings gifts of its own).
       _user.Paying = true;
@@ -60,7 +60,7 @@ namespace Game.Tests
     }
 
     [Fact]
-    public void Job19_AnAdWatchedWhileTheServerIsUnreachableIsReplayedOnTheNextConnect()
+    public void AnAdWatchedWhileTheServerIsUnreachableIsReplayedOnTheNextConnect()
     {
       var placement = App.UserProfileData.AdsPlacements.First(p => p.UniqueId == new UniqueId("ad000000-0000-4000-8000-000000000001"));
       var server = _session.Server;
@@ -85,7 +85,7 @@ namespace Game.Tests
     private const string StarterPackCoupon = "c0a90000-0000-4000-8000-000000000011";
 
     [Fact]
-    public void Job17_AVipPlayerClaimsHisRewardCouponsOneAfterAnotherAndDiscountCouponsApplyOnlyWithVip()
+    public void AVipPlayerClaimsHisRewardCouponsOneAfterAnotherAndDiscountCouponsApplyOnlyWithVip()
     {
       var state = _session.Server.State;
       var now = state.Now;
@@ -128,7 +128,7 @@ namespace Game.Tests
     private const string Offer = "0ff30000-0000-4000-8000-000000000001";
 
     [Fact]
-    public void Job14_TheRemoteOfferIsShownAtHomeSeenAndBoughtUntilItsUsesRunOut()
+    public void TheRemoteOfferIsShownAtHomeSeenAndBoughtUntilItsUsesRunOut()
     {
       // The offers are fetched at each connect, with the assets data that holds their prefabs.
       Run(() => App.RemoteOffersManager.ContainsKey(new UniqueId(Offer)));

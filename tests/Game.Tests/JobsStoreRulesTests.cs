@@ -7,7 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-  /// <summary>Rules the issue 14 jobs rest on (energy, coupons, VIP levels), through the game's own classes.</summary>
+  /// <summary>Rules the garage, store and economy jobs rest on (energy, coupons, VIP levels), through the game's own
+  /// classes.</summary>
   public class JobsStoreRulesTests
   {
     /// <summary>The profile's data answered from a table; unset members are their type's default.</summary>

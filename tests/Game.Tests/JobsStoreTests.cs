@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-  /// <summary>Issue 14 (garage, store, economy): the server stand-in's store routes as the client
+  /// <summary>Garage, store and economy: the server stand-in's store routes as the client
   /// calls them, then the client's store rules through the game's own code.</summary>
   public class JobsStoreTests : IDisposable
   {
