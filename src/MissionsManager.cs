@@ -431,7 +431,7 @@ public class MissionsManager : MonoBehaviour
         }
         var answer = false;
 
-        if (!_clanMissionHelper.CurrentItem.RewardCollected && wrapper.claimed && App.UserProfile != null)
+        if (wrapper.claimed && App.UserProfile != null)
         {
             // Credits only on the change from uncollected to claimed, so the currency is added
             // once per mission item.
