@@ -95,7 +95,7 @@ public class TournamentFeedBack : MonoBehaviour
 		}
 		// With no entry for this tournament the stored counts are taken as zero. For example, 3
 		// stored wins plus a victory gives a shown value of 4 out of WinsNeeded.
-		_val = ((!_victory) ? (((tourneyUserInfo != null) ? tourneyUserInfo.currentLoses : 0) + 1) : (((tourneyUserInfo != null) ? tourneyUserInfo.currentWins : 0) + 1));
+		_val = ((!_victory) ? (tourneyUserInfo?.currentLoses ?? 0) : (tourneyUserInfo?.currentWins ?? 0)) + 1;
 		_total = ((!_victory) ? tournamentData.MaxLoses : tournamentData.WinsNeeded);
 	}
 
