@@ -371,7 +371,8 @@ namespace Game.Tests
       // The first login of the day gives the non-VIP bonus once.
       Assert.True(user.VipPoints > points);
       Assert.Equal(user.VipPoints, App.UserProfile.VipPoints);
-      Assert.Equal(user.LastVipLoginDate.Value, App.UserProfile.LastVipLoginDate, TimeSpan.FromSeconds(1));
+      // The profile keeps server dates on the app's clock, so the server's date is compared shifted back by the offset.
+      Assert.Equal(user.LastVipLoginDate.Value - (App.ServerTime - App.UserProfileData.UtcNow), App.UserProfile.LastVipLoginDate, TimeSpan.FromSeconds(1));
     }
 
     [Fact]
@@ -382,7 +383,7 @@ namespace Game.Tests
       Run(() => sync.IsFinished);
       var info = bank.GetCurrentBankInfo().Value;
       Assert.Equal(_user.PiggyLoad, info.BankLoad);
-      var now = DateTime.UtcNow;
+      var now = App.UserProfileData.UtcNow;
       bank.BattleDeposit(now);
       Assert.Equal(info.BankLoad + 10, bank.GetCurrentBankInfo().Value.BankLoad);
       Assert.Null(bank.TimeLeftToExpire());
@@ -475,7 +476,8 @@ namespace Game.Tests
       AndroidBillingBinding.TestApproveNextPurchase();
       popup.Buy();
       Assert.True(_session.Run(() => App.UserProfile.HasVip));
-      Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
+      // The end date comes on the store's clock or, after a sync, on the app's; the two can differ by seconds.
+      Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30.1));
 
       // The store's notice has the server keep the end date: a resync leaves VIP on.
       var user = _session.User;

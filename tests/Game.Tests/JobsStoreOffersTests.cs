@@ -105,7 +105,7 @@ namespace Game.Tests
       Run(() => _user.HardCurrency == hard + 50 && App.UserProfile.HcRewardCoupon != coupon && App.UserProfile.HcRewardCoupon != null);
       Assert.Equal(hard + 50, App.UserProfile.HardCurrency);
       Assert.Empty(_user.HcRewardCoupons.Pending);
-      Assert.InRange(App.UserProfile.HcRewardCoupon.ExpireTime, DateTime.UtcNow.AddHours(23.9), DateTime.UtcNow.AddHours(24));
+      Assert.InRange(App.UserProfile.HcRewardCoupon.ExpireTime, App.UserProfileData.UtcNow.AddHours(23.9), App.UserProfileData.UtcNow.AddHours(24));
 
       // The starter pack is sold discounted with the coupon while VIP runs, and at its price without.
       Store.IBuyable pack = App.Packs.Get(new UniqueId("ba6c0000-0000-4000-8000-000000000001")).CreatePackItem();
