@@ -476,8 +476,7 @@ namespace Game.Tests
       AndroidBillingBinding.TestApproveNextPurchase();
       popup.Buy();
       Assert.True(_session.Run(() => App.UserProfile.HasVip));
-      // The end date comes on the store's clock or, after a sync, on the app's; the two can differ by seconds.
-      Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30.1));
+      Assert.InRange(App.UserProfile.VipEndingDate, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
 
       // The store's notice has the server keep the end date: a resync leaves VIP on.
       var user = _session.User;
