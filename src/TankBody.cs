@@ -458,12 +458,24 @@ public partial class TankBody : TankClientVisual
         else
         {
             DisableBlobShadow();
+            // Deactivation stops the tracer coroutine, so the tracer it flew is hidden and its
+            // flag cleared here.
+            _shootingCoroutine = false;
+            _fakeBullet.gameObject.SetActive(false);
         }
+
+        // Deactivation also stops the camera-distance poll, so reactivation starts it again.
+        bool restartCamDist = active && !gameObject.activeSelf;
 
         // Engine state is set before deactivation so smoke is stopped and cleared even as the
         // object turns off.
         SetEngineState(active ? EngineState.Idle : EngineState.Stopped);
         gameObject.SetActive(active);
+
+        if (restartCamDist)
+        {
+            StartCoroutine(CheckCamDist());
+        }
     }
 
     public override void Render(bool active)

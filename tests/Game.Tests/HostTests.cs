@@ -20,6 +20,22 @@ namespace Game.Tests
         var start = System.Array.ConvertAll(bots, b => b.transform.position);
         Engine.RunFrames(150);
         Assert.Contains(bots, b => Vector3.Distance(b.transform.position, start[System.Array.IndexOf(bots, b)]) > 1f);
+
+        // A bot fires at nothing (its tracer flies 1000 units) and dies: its body is hidden with the tracer still in
+        // flight. Respawned, its body goes on polling the camera distance, and its next tracer lands and hides.
+        var bot = bots[0].GetComponent<TankController>();
+        var body = (TankBody)bot.TankVisual;
+        var tracer = GameFixture.Field<Transform>(body, "_fakeBullet").gameObject;
+        body.Shoot(bot.transform.position);
+        App.NetworkManager.PowerUpHit(bots[1].GetComponent<TankController>(), bot, 1000f, 0);
+        Assert.True(game.Run(() => !body.gameObject.activeSelf, 5f));
+        Assert.False(tracer.activeSelf);
+        Assert.True(game.Run(() => body.gameObject.activeSelf, 30f));
+        bool close = GameFixture.Field<bool>(body, "_closeEnough");
+        GameFixture.SetField(body, "_maxDistanceToCamera", close ? -1f : 1e6f);
+        Assert.True(game.Run(() => GameFixture.Field<bool>(body, "_closeEnough") != close, 1f));
+        body.Shoot(bot.transform.position + bot.transform.forward * 30f);
+        Assert.True(game.Run(() => !tracer.activeSelf, 1f));
       }
     }
 
