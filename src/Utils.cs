@@ -591,21 +591,21 @@ public static partial class Utils
     }
     
     /// <summary>
-    /// Vector3 is a struct passed by value, so Set only changes the local copy.
+    /// The vector is taken by reference, so Set changes the caller's variable.
     /// </summary>
-    public static void SetX(this Vector3 vector, float value){vector.Set(value,vector.y,vector.z);}
-    public static void SetY(this Vector3 vector, float value){vector.Set(vector.x,value,vector.z);}
-    public static void SetZ(this Vector3 vector, float value){vector.Set(vector.x,vector.y,value);}
+    public static void SetX(this ref Vector3 vector, float value){vector.Set(value,vector.y,vector.z);}
+    public static void SetY(this ref Vector3 vector, float value){vector.Set(vector.x,value,vector.z);}
+    public static void SetZ(this ref Vector3 vector, float value){vector.Set(vector.x,vector.y,value);}
 
-    public static void AddX(this Vector3 vector, float value){vector.Set(vector.x+value,vector.y,vector.z);}
-    public static void AddY(this Vector3 vector, float value){vector.Set(vector.x,vector.y+value,vector.z);}
-    public static void AddZ(this Vector3 vector, float value){vector.Set(vector.x,vector.y,vector.z+value);}
+    public static void AddX(this ref Vector3 vector, float value){vector.Set(vector.x+value,vector.y,vector.z);}
+    public static void AddY(this ref Vector3 vector, float value){vector.Set(vector.x,vector.y+value,vector.z);}
+    public static void AddZ(this ref Vector3 vector, float value){vector.Set(vector.x,vector.y,vector.z+value);}
 
-    public static void SetX(this Vector2 vector, float value){vector.Set(value,vector.y);}
-    public static void SetY(this Vector2 vector, float value){ vector.Set(vector.x,value);}
+    public static void SetX(this ref Vector2 vector, float value){vector.Set(value,vector.y);}
+    public static void SetY(this ref Vector2 vector, float value){ vector.Set(vector.x,value);}
 
-    public static void AddX(this Vector2 vector, float value){vector.Set(vector.x+value,vector.y);}
-    public static void AddY(this Vector2 vector, float value){vector.Set(vector.x,vector.y+value);}
+    public static void AddX(this ref Vector2 vector, float value){vector.Set(vector.x+value,vector.y);}
+    public static void AddY(this ref Vector2 vector, float value){vector.Set(vector.x,vector.y+value);}
 
     /// <summary>
     /// Scales all three axes together until each nonzero axis fits within the target. A component
